@@ -1,0 +1,28 @@
+using System.ComponentModel;
+
+namespace EntityTypes.Enums
+{
+    /// <summary>
+    /// NONE is the default and carries no Description, so it has no display name.
+    /// </summary>
+    [DefaultValue(EntityType.NONE)]
+    public enum EntityType
+    {
+        NONE,
+
+        [Description("Generic")]
+        GENERIC_ENTITY,
+
+        [Description("Actor")]
+        ACTOR,
+
+        [Description("Character")]
+        CHARACTER,
+
+        [Description("Live input")]
+        UNPAIRED_LIVE_INPUT,
+
+        [Description("Coil Pro")]
+        COIL_PRO,
+    }
+}

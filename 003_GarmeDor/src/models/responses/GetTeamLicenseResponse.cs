@@ -1,0 +1,10 @@
+namespace GarmeDor.models.responses
+{
+    /// <summary>
+    /// The field name must match the query's root field for deserialisation.
+    /// </summary>
+    public class GetTeamLicenseResponse
+    {
+        public RmpTeamLicense GetTeamLicense;
+    }
+}

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace GarmeDor.models.responses
+{
+    /// <summary>
+    /// The field name must match the query's root field for deserialisation.
+    /// </summary>
+    public class GetUsedTeamTrialsResponse
+    {
+        public List<string> GetUsedTeamTrials;
+    }
+}

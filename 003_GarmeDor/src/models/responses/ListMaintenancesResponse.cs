@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using GarmeDor.models;
+
+namespace GarmeDor.models.responses
+{
+    /// <summary>
+    /// The field name must match the query's root field for deserialisation.
+    /// </summary>
+    public class ListMaintenancesResponse
+    {
+        public List<RmpMaintenance> ListMaintenances;
+    }
+}

@@ -1,0 +1,12 @@
+using GarmeDor.models.auth;
+
+namespace GarmeDor.models.responses
+{
+    /// <summary>
+    /// The field name must match the subscription's root field for deserialisation.
+    /// </summary>
+    public class OnChangedDeviceAccessResponse
+    {
+        public RmpUserDevices OnChangedDeviceAccess;
+    }
+}

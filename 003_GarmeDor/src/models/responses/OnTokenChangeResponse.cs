@@ -1,0 +1,10 @@
+namespace GarmeDor.models.responses
+{
+    /// <summary>
+    /// The field name must match the subscription's root field for deserialisation.
+    /// </summary>
+    public class OnTokenChangeResponse
+    {
+        public RmpRequestTokenInfo OnTokenChange;
+    }
+}

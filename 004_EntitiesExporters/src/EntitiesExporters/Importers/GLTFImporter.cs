@@ -1,0 +1,409 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using System.Threading;
+using System.Threading.Tasks;
+using Entities;
+using Entities.Animation;
+using Entities.Animation.Actions;
+using Entities.Animation.AnimatablePaths;
+using Entities.Animation.AnimXCurves;
+using Entities.Animation.ClipPlayer;
+using Entities.Animation.Layers;
+using Entities.Components;
+using Entities.Components.Animation;
+using Entities.Helper;
+using Entities.Persistence;
+using EntityTypes;
+using EntityTypes.BlendShapes;
+using EntityTypes.Bones;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Serilog;
+using SharpGLTF.Memory;
+using SharpGLTF.Schema2;
+using SharpGLTF.Transforms;
+using Animation = SharpGLTF.Schema2.Animation;
+using Object = System.Object;
+using Range = System.Range;
+using Vector3 = System.Numerics.Vector3;
+using Vector4 = System.Numerics.Vector4;
+
+namespace EntitiesExporters.Importers;
+
+/// <summary>
+/// Builds an entity hierarchy from a glTF model. Not thread-safe: the node map and skin queue are
+/// instance fields shared by every call, so one importer must not run two imports at once.
+/// </summary>
+public class GLTFImporter : IImporter<ImportOptions>
+{
+    public bool IsBinary { get; private set; } = true;
+
+    /// <summary>
+    /// Maps a glTF logical node index to its entity. Skin joints and animation channels are
+    /// resolved through it, so every imported node must be registered before skins or clips are
+    /// built.
+    /// </summary>
+    Dictionary<int, Entity> mapLogicalIndexToEntity = new Dictionary<int, Entity>();
+    /// <summary>
+    /// Skinned meshes are deferred because a skin's joints may be nodes that are imported later in
+    /// the traversal.
+    /// </summary>
+    List<(Entity, Node)>    queueSkinMeshes         = new List<(Entity, Node)>();
+
+    public GLTFImporter(bool isBinary = true)
+    {
+        IsBinary = isBinary;
+    }
+
+    public async Task<World> ReadWorldAsync(string filename, ImportOptions options, CancellationToken token = default)
+    {
+        // Runs the whole import on a thread-pool thread. Cancellation only stops the work between
+        // stages and does not fault the task, so a cancelled load still returns a partially filled
+        // world.
+        return await Task.Run(() => { return ReadWorldSync(filename, options, token); });
+    }
+
+    public async Task<World> ReadWorldAsync(MemoryStream stream, ImportOptions options, CancellationToken token = default)
+    {
+        return await Task.Run(() => { return ReadWorldSync(stream, options, token); });
+    }
+
+    public World ReadWorldSync(string filename, ImportOptions options, CancellationToken token = default)
+    {
+        World     world = new World();
+        ModelRoot root  = ModelRoot.Load(filename, null);
+
+        Import(world, root, options, token);
+
+        return world;
+    }
+
+    public World ReadWorldSync(MemoryStream stream, ImportOptions options, CancellationToken token = default)
+    {
+        World     world = new World();
+        // Only reads GLB from a stream, whatever IsBinary says.
+        ModelRoot root  = ModelRoot.ReadGLB(stream, null);
+
+        Import(world, root, options, token);
+
+        return world;
+    }
+
+
+    void Clear()
+    {
+        mapLogicalIndexToEntity.Clear();
+        queueSkinMeshes.Clear();
+    }
+
+    void Import(World world, ModelRoot inputModel, ImportOptions options, CancellationToken token = default)
+    {
+        // Clears state left by a previous import, since the maps are instance fields.
+        Clear();
+
+        AnimatableComponent? animatableComponent = null;
+
+        foreach (Node node in inputModel.DefaultScene.VisualChildren)
+        {
+            Entity entity = ImportNode(null, node);
+
+            // Every root gets an AnimatableComponent, but only the last one is kept. All clips
+            // target that last root, and it stays null when the scene has no roots.
+            animatableComponent = entity.AddComponent<AnimatableComponent>();
+
+            world.AddEntityAsRoot(entity);
+        }
+
+        if(token.IsCancellationRequested) return;
+
+        // Sets the local transforms a second time, from the logical nodes, after the whole
+        // hierarchy exists.
+        foreach (var kvp in mapLogicalIndexToEntity)
+        {
+            Node               node           = inputModel.LogicalNodes[kvp.Key];
+            TransformComponent transform      = kvp.Value.GetComponent<TransformComponent>();
+            AffineTransform    affineTransform = node.LocalTransform;
+
+            transform.SetLocalPosition(affineTransform.Translation);
+            transform.SetLocalRotation(affineTransform.Rotation);
+            transform.SetLocalScale(affineTransform.Scale);
+        }
+
+        if(token.IsCancellationRequested) return;
+
+        // Joint lookups here need every node in the map, which is why this runs after the
+        // traversal.
+        foreach ((Entity, Node) pair in queueSkinMeshes)
+        {
+            ConvertSkin(pair.Item1.GetComponent<MeshComponent>(), pair.Item2);
+        }
+
+        if(token.IsCancellationRequested) return;
+
+        foreach (Animation animation in inputModel.LogicalAnimations)
+        {
+            CharacterClip chClip = new CharacterClip() { name = animation.Name };
+
+            TimeActionLayer layer = chClip.AddTimeActionLayerWithTarget(animation.Name, animatableComponent);
+
+            TimeAction action = layer.typedAction;
+
+            foreach (var kvp in mapLogicalIndexToEntity)
+            {
+                Node               node           = inputModel.LogicalNodes[kvp.Key];
+                TransformComponent transform      = kvp.Value.GetComponent<TransformComponent>();
+                AnimationChannel?  positionAnims  = animation.FindTranslationChannel(node);
+                AnimationChannel?  rotationAnim   = animation.FindRotationChannel(node);
+                AnimationChannel?  scaleAnim      = animation.FindScaleChannel(node);
+
+                if(positionAnims != null)
+                {
+                    Vector3Curve                      curve = new Vector3Curve(0, CurveKeyType.Linear);
+                    foreach ((float, Vector3) valueTuple in positionAnims.GetTranslationSampler().GetLinearKeys())
+                    {
+                        var time  = valueTuple.Item1;
+                        var value = valueTuple.Item2;
+
+                        curve.AddKey(new TimeLong(time), value);
+                    }
+
+                    // Assumes that at least one root exists, because animatableComponent is
+                    // otherwise null.
+                    var path = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyName(transform, "localPosition");
+                    action.AddFCurve("*MainTarget*", path.ToString(), curve);
+                }
+
+                if(rotationAnim != null)
+                {
+                    QuaternionCurve curve = new QuaternionCurve(0, CurveKeyType.Linear);
+                    
+                    // first is never reassigned, so it stays Identity and the sign check below
+                    // never runs as written.
+                    var first = Quaternion.Identity;
+
+                    foreach ((float, Quaternion) valueTuple in rotationAnim.GetRotationSampler().GetLinearKeys())
+                    {
+                        var time  = valueTuple.Item1;
+                        var value = valueTuple.Item2;
+
+                        var targetQ = value;
+
+                        if (options.UseQuaternionJumpCheck && !first.IsIdentity)
+                        {
+                            // The W of first times conj(target) equals their 4D dot product. A
+                            // negative value means the key is on the opposite hemisphere, and
+                            // negating it gives the same rotation. For example, q and -q both
+                            // rotate by the same amount, but interpolating between them spins the
+                            // long way round.
+                            var dot = Quaternion.Multiply(first, Quaternion.Conjugate(targetQ)).W;
+
+                            if (dot < 0)
+                            {
+                                targetQ = -targetQ;
+                            }
+                        }
+
+                        curve.AddKey(new TimeLong(time), targetQ);
+                    }
+
+                    var path = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyName(transform, "localRotation");
+                    action.AddFCurve("*MainTarget*", path.ToString(), curve);
+                }
+
+                if(scaleAnim != null)
+                {
+                    Vector3Curve curve = new Vector3Curve(0, CurveKeyType.Linear);
+                    foreach ((float, Vector3) valueTuple in scaleAnim.GetScaleSampler().GetLinearKeys())
+                    {
+                        var time  = valueTuple.Item1;
+                        var value = valueTuple.Item2;
+
+                        curve.AddKey(new TimeLong(time), value);
+                    }
+                    
+                    var path = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyName(transform, "localScale");
+                    action.AddFCurve("*MainTarget*", path.ToString(), curve);
+                }
+            }
+            // Trims the curve storage once all channels for this animation have been added.
+            action.fCurves.ShrinkToKeyCount();
+
+            // The clip's play range is taken from the extent of its keys, so an animation with no
+            // matching channels gets an empty range.
+            chClip.SetPlayRangeToLayersRange();
+
+            world.AddClipPlayer(chClip);
+        }
+
+        Clear();
+    }
+
+    Entity ImportNode(Entity parentEntity, Node node)
+    {
+        Entity entity = new Entity(node.Name);
+
+        TransformComponent transform      = entity.AddComponent<TransformComponent>();
+        AffineTransform    affineTransform = node.LocalTransform;
+
+        transform.SetLocalPosition(affineTransform.Translation);
+        transform.SetLocalRotation(affineTransform.Rotation);
+        transform.SetLocalScale(affineTransform.Scale);
+
+        // Add throws when an index is repeated. Each glTF node has exactly one parent, so a repeat
+        // would mean a malformed hierarchy.
+        mapLogicalIndexToEntity.Add(node.LogicalIndex, entity);
+
+        if (node.Mesh != null)
+        {
+            MeshComponent meshComponent = entity.AddComponent<MeshComponent>();
+
+            ConvertMesh(meshComponent, node.Mesh);
+
+            if (node.Skin != null)
+            {
+                queueSkinMeshes.Add((entity, node));
+            }
+        }
+
+        parentEntity?.AddChild(entity);
+        foreach (Node child in node.VisualChildren)
+        {
+            ImportNode(entity, child);
+        }
+
+        return entity;
+    }
+
+    void ConvertSkin(MeshComponent meshComponent, Node node)
+    {
+        Skin skin = node.Skin;
+
+        var jCount = skin.JointsCount;
+
+        var bindPoses = new Matrix4x4[jCount];
+        var bones     = new TransformComponent[jCount];
+
+
+        for (int i = 0; i < jCount; i++)
+        {
+            var jointPair = skin.GetJoint(i);
+
+            var node_bone       = jointPair.Item1;
+            var invBindMatrices = jointPair.Item2;
+
+            // SharpGLTF uses System.Numerics row-vector matrices. The transpose switches them to
+            // the column-vector convention that bindPoses expects.
+            invBindMatrices = Matrix4x4.Transpose(invBindMatrices);
+
+            bindPoses[i] = invBindMatrices;
+            bones[i]     = mapLogicalIndexToEntity[node_bone.LogicalIndex].transform;
+        }
+
+        meshComponent.bindPoses = bindPoses;
+        meshComponent.bones     = bones;
+
+        Mesh mesh = node.Mesh;
+
+        // Weights and joints are read only from primitive 0, while the vertices come from
+        // whichever primitive ConvertMesh handled last. The two must agree for multi-primitive
+        // meshes.
+        MemoryAccessor accessor = mesh.Primitives[0].GetVertices("WEIGHTS_0");
+        MemoryAccessor accessor2 = mesh.Primitives[0].GetVertices("JOINTS_0");
+
+        Vector4Array weights = accessor.AsVector4Array();
+        Vector4Array indices = accessor2.AsVector4Array();
+
+        var vcount = meshComponent.vertices.Length;
+
+        // One entry per vertex. The loop indexes both accessors by vertex, so each accessor needs
+        // at least vcount elements.
+        meshComponent.boneWeights1 = new BoneWeight1[meshComponent.vertices.Length];
+
+        for (int i = 0; i < vcount; i++)
+        {
+            // Joint indices refer to positions in the skin's joint list, the same order as bones
+            // and bindPoses above.
+            meshComponent.boneWeights1[i].indices = new[] {(int)indices[i].X,(int)indices[i].Y,(int)indices[i].Z,(int)indices[i].W};
+            meshComponent.boneWeights1[i].weights = new[] {weights[i].X, weights[i].Y, weights[i].Z, weights[i].W};
+        }
+    }
+
+    void ConvertMesh(MeshComponent meshComponent, Mesh mesh)
+    {
+        // Each primitive overwrites the mesh arrays, so only the last primitive's geometry
+        // survives.
+        foreach (MeshPrimitive meshPrimitive in mesh.Primitives)
+        {
+            MemoryAccessor vertexAccessor = meshPrimitive.GetVertices("POSITION");
+            Vector3Array   vertexArray    = vertexAccessor.AsVector3Array();
+
+            meshComponent.vertices = new System.Numerics.Vector3[vertexArray.Count];
+            vertexArray.CopyTo(meshComponent.vertices, 0);
+
+            // Assumes TEXCOORD_0, NORMAL and indices are present on every primitive.
+            MemoryAccessor uvAccessor = meshPrimitive.GetVertices("TEXCOORD_0");
+            Vector2Array   uvArray    = uvAccessor.AsVector2Array();
+            meshComponent.uv = new System.Numerics.Vector2[uvArray.Count];
+            uvArray.CopyTo(meshComponent.uv, 0);
+
+            MemoryAccessor normalAccessor = meshPrimitive.GetVertices("NORMAL");
+            vertexArray            = normalAccessor.AsVector3Array();
+            meshComponent.normals = new System.Numerics.Vector3[vertexArray.Count];
+            vertexArray.CopyTo(meshComponent.normals, 0);
+
+            IList<uint> iList = meshPrimitive.GetIndices();
+            meshComponent.triangles = new int[iList.Count];
+            for (int i = 0; i < iList.Count; i++)
+                meshComponent.triangles[i] = (int)iList[i];
+
+
+            if (meshPrimitive.MorphTargetsCount > 0)
+            {
+                // At most 64 morph targets are imported, and any beyond that are dropped.
+                var morphCount = Math.Min(meshPrimitive.MorphTargetsCount, 64);
+
+                Blendshape blendshape = new Blendshape("MorphTargets", morphCount);
+
+                for (int j = 0; j < morphCount; j++)
+                {
+                    var morph = meshPrimitive.GetMorphTargetAccessors(j);
+
+                    Accessor? position = morph.TryGetValue("POSITION", out var vec) ? vec : null;
+                    if (position == null) continue;
+
+                    var positions = position.AsVector3Array();
+                    // Skips morph targets whose vertex count differs from the base mesh, because
+                    // their deltas could not be matched to vertices by index.
+                    if(positions.Count != meshComponent.vertices.Length) continue;
+
+                    List<Vector3> vList = new List<Vector3>(positions.Count);
+                    List<int>     vIndices  = new List<int>(positions.Count);
+
+                    for (int i = 0; i < positions.Count; i++)
+                    {
+                        // Stores the target sparsely. Only vertices whose delta is at least 0.01
+                        // in length (squared 0.0001) are kept, with their original vertex indices.
+                        if (positions[i].LengthSquared() < 0.0001f) continue;
+                        vList.Add(positions[i]);
+                        vIndices.Add(i);
+                    }
+                        
+                    // Channel and shape names use the morph target's glTF index j, so names keep
+                    // their positions even when some targets were skipped.
+                    BlendshapeChannel channel = new BlendshapeChannel($"Morph{j}", 1, 0f);
+                    BlendshapeShape   shape =  new ($"Morph{j}Shape", 100f, vIndices.ToArray(), null, vList.ToArray(), null, null);
+                    channel.AddShape(shape, false);
+                            
+                    blendshape.PlaceChannel( channel );
+                }
+                    
+                // A single Blendshape set holds all of the channels, and it replaces any set from
+                // an earlier primitive.
+                meshComponent.blendshapes = new [] {blendshape};
+            }
+        }
+    }
+}

@@ -1,0 +1,126 @@
+using EntitiesUserFunctions.Commands.Helper;
+using Entities.Commands;
+using System;
+using System.Collections.Generic;
+using Entities.Animation;
+using Entities.Components.Animation;
+using Entities.Animation.Layers;
+
+
+namespace EntitiesUserFunctions.Commands
+{ 
+	/// <summary>
+	/// Creates a layer of the given type and appends it to a clip. Paths and values are only filled
+	/// after Do or Undo runs.
+	/// </summary>
+	public class CreateLayerCommand : ICommand
+		{
+		private readonly BaseClip _clip;
+		private readonly Type _type;
+		private readonly AnimatableComponent _mainTarget;
+		private readonly string _name;
+
+		private BaseLayer _layer;
+
+		private string _doPath;
+		private string _undoPath;
+		private object[] _doValues;
+		private object[] _undoValues;
+
+		/// <summary>
+		/// Gets the do path.
+		/// </summary>
+		public string doPath => _doPath;
+
+		/// <summary>
+		/// Gets the undo path.
+		/// </summary>
+		public string undoPath => _undoPath;
+
+		/// <summary>
+		/// Gets the do values.
+		/// </summary>
+		public object[] doValues => _doValues;
+
+		/// <summary>
+		/// Gets the undo values.
+		/// </summary>
+		public object[] undoValues => _undoValues;
+
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="CreateLayerCommand"/> class.
+		/// </summary>
+		/// <param name="clip">The clip.</param>
+		/// <param name="type">The type.</param>
+		/// <param name="name">The name.</param>
+		/// <param name="mainTarget">The main target.</param>
+		/// <exception cref="System.ArgumentNullException">clip</exception>
+		public CreateLayerCommand(BaseClip clip, Type type, string name, AnimatableComponent mainTarget)
+			{
+			_clip = clip ?? throw new ArgumentNullException("clip");
+			_type = type;
+			_name = name;
+			_mainTarget = mainTarget;
+			}
+
+
+		/// <summary>
+		/// Performs the Create Layer.
+		/// </summary>
+		/// <returns></returns>
+		public bool Do()
+			{
+			// A null type throws NullReferenceException here, not this message, because the
+			// constructor does not check it.
+			if (!_type.IsSubclassOf(typeof(BaseLayer)))
+				throw new Exception(string.Format("{0} is not subclass of Baselayer", _type));
+
+			if (_type.Equals(typeof(TimeActionInstanceLayer)))
+				{
+				// The main target is only set when both a name and a target are given; otherwise a
+				// fixed name is used and no target is set.
+				if (!string.IsNullOrEmpty(_name) && _mainTarget != null)
+					{
+					_layer = new TimeActionInstanceLayer(_name);
+					_layer.SetMainTarget(_mainTarget);
+					}
+				else
+					_layer = new TimeActionInstanceLayer("LayerData");
+				}
+			// Default Constructor has calls for the layer name
+			else
+				_layer = Activator.CreateInstance(_type) as BaseLayer;
+
+			List<object> cmds = new List<object>();
+			// AddLayer fills cmds with the changes it makes, which are bundled into the do path
+			// and values.
+			_clip.AddLayer(_layer, cmds);
+			return cmds.CommitBundledCommands(out _doPath, out _doValues);
+			}
+
+
+		/// <summary>
+		/// Performs the add layer action.
+		/// </summary>
+		/// <returns></returns>
+		public bool Redo() => Do();
+
+		/// <summary>
+		/// Performs the remove layer action.
+		/// </summary>
+		/// <returns></returns>
+		public bool Undo()
+			{
+			// Returns false when Do never ran, since there is no layer yet.
+			if (_clip != null && _layer != null)
+				{
+				List<object> cmds = new List<object>();
+				_clip.Remove(_layer, cmds);
+				return cmds.CommitBundledCommands(out _undoPath, out _undoValues);
+				}
+			else
+				return false;
+			}
+		}
+	}

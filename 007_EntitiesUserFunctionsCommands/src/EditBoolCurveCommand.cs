@@ -1,0 +1,295 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using Entities;
+using Entities.Abstractions;
+using Entities.Abstractions.Helper;
+using Entities.Animation.Actions;
+using Entities.Animation.AnimXCurves;
+using Entities.Connection;
+using Entities.Helper;
+using EntityTypes;
+using Serilog;
+using static Serilog.Core.Constants;
+
+// ReSharper disable IdentifierTypo
+namespace EntitiesUserFunctions.Commands;
+
+/// <summary>
+/// Applies a batch of add, move, range-move and remove operations to one curve, collecting a path
+/// followed by a value array for each applied change into doValues or undoValues.
+/// </summary>
+public class EditBoolCurveCommand : ICommand {
+
+    private BaseAction action;
+    private FloatCurve curve;
+    private List<EditCurveOperation> curveOperations;
+
+    // ReSharper disable once InconsistentNaming
+    public string doPath { get; }
+    public string undoPath { get; }
+    public object[] doValues { get; set; }
+    public object[] undoValues { get; set; }
+
+    private TimeLong doMinTime;
+    private readonly ILogger _logger;
+
+    public EditBoolCurveCommand(BaseAction action, FloatCurve timeCurve, List<EditCurveOperation> operations) {
+        this.action = action;
+
+        this.curve = timeCurve;
+
+        this.curveOperations = operations;
+
+        this.doPath = "MultiplePropertiesPrefix";
+        this.undoPath = "MultiplePropertiesPrefix";
+
+        // Both paths are a fixed prefix, because the real path of each change is interleaved in
+        // the value arrays.
+        this._logger = Logger.GetLogger<EditBoolCurveCommand>();
+    }
+
+
+    public bool Do() {
+        if (this.curveOperations.Count <= 0)
+            return false;
+
+        var collectorList = new List<object>();
+
+        bool affectedCurve = false;
+        var minimumTime = TimeLong.maxTime;
+
+        foreach (var curveOperation in this.curveOperations) {
+            // doMinTime holds the earliest operation time. Redo passes it to RaiseChangeRequested
+            // so the curve is refreshed from that point on.
+            minimumTime = TimeLong.Min(curveOperation.timeValue, minimumTime);
+
+            this.doMinTime = minimumTime;
+
+            // Debug: Check key ids
+            if (curveOperation.type != EditOperationType.AddKey) {
+                Debug.Assert(curveOperation.keyReference.id != -1 && curve.IsValid(curveOperation.keyReference.id), "Debug Not Valid Id");
+            }
+
+            switch (curveOperation.type) {
+                case EditOperationType.AddKey:
+                    if (curveOperation.keyReference.id != KeyInfo.Invalid.id) {
+                        // A key that already has an id is re-inserted as is. This lets a Redo
+                        // after an Undo bring back the same key rather than creating a new one.
+                        curve.AddKey(ref curveOperation.keyReference);
+                    } else {
+                        Debug.Assert(curveOperation.timeValue != KeyInfo.Invalid.time, "Not valid key time");
+                        Debug.Assert(curveOperation.keyValue > 0, "Not valid key value");
+
+                        int index = curve.AddKey(curveOperation.timeValue, curveOperation.keyValue);
+                        // The id of the newly created key is written back into the operation so
+                        // that Undo can remove exactly that key.
+                        curve.GetKeyInfo(index, ref curveOperation.keyReference);
+                    }
+
+                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "AddKey_FCURVE" }));
+                    collectorList.Add(new object[] { curve.path, curveOperation.keyReference.time, curveOperation.keyReference.value, curveOperation.keyReference.tangent });
+
+                    affectedCurve = true;
+                    break;
+                case EditOperationType.MoveKey: {
+                        int index = curveOperation.keyReference.id;
+
+                        if (index != KeyInfo.Invalid.index) {
+                            // The pre-move time is kept on the operation, because Undo restores
+                            // from it rather than from the curve.
+                            curveOperation.oldTimeValue = curveOperation.keyReference.time;
+                            curve.MoveKeyById(curveOperation.keyReference.id, curveOperation.timeValue);
+
+                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                            collectorList.Add(new object[] { curve.path, curveOperation.keyReference.id, curveOperation.timeValue, curveOperation.keyReference.value });
+
+                            affectedCurve = true;
+                        }
+
+                        break;
+                    }
+                case EditOperationType.MoveRange: {
+                        int index = curveOperation.keyReference.id;
+
+                        if (index == KeyInfo.Invalid.id) {
+                            _logger.Warning($"[Entities|EditBoolCurveCommand] MoveRange: unable to find any keys within the given range [{curveOperation.segmentStart}, {curveOperation.segmentEnd}).");
+                            break;
+                        }
+
+                        if (index != KeyInfo.Invalid.id) {
+
+                            KeyInfo keyReference = default;
+                            if (curveOperation.timeValue > TimeLong.zero) {
+                                // When moving forward, keys are processed from last to first; when
+                                // moving backward, from first to last. This way no key passes over
+                                // a neighbour that has not moved yet. keyValue holds the number of
+                                // keys in the range.
+                                for (int i = index + curveOperation.keyValue - 1; i >= index; i--) {
+                                    curve.GetKeyInfo(i, ref keyReference);
+
+                                    TimeLong time = keyReference.time + curveOperation.timeValue;
+                                    curve.MoveKeyById(keyReference.id, time);
+
+                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                                    collectorList.Add(new object[] { curve.path, i, time, keyReference.value });
+
+                                    affectedCurve = true;
+                                }
+                            } else {
+                                for (int i = index; i < index + curveOperation.keyValue; i++) {
+                                    curve.GetKeyInfo(i, ref keyReference);
+
+                                    TimeLong time = keyReference.time + curveOperation.timeValue;
+                                    curve.MoveKeyById(keyReference.id, time);
+
+                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                                    collectorList.Add(new object[] { curve.path, i, time, keyReference.value });
+
+                                    affectedCurve = true;
+                                }
+                            }
+                        }
+
+                        break;
+                    }
+                case EditOperationType.RemoveKey: {
+                        int index = curveOperation.keyReference.id;
+                        // Remove is done by id. A failure is logged, and that operation is simply
+                        // skipped rather than aborting the batch.
+                        if (curve.RemoveKeyById(index)) {
+                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "RemoveKeyById_FCURVE" }));
+                            collectorList.Add(new object[] { curve.path, index });
+                            affectedCurve = true;
+                        } else {
+                            _logger.Error($"[EditBoolCurveCommand] Do failed to find a key {index} for the curve {curve.path}!");
+                        }
+                        break;
+                    }
+            }
+        }
+
+        if (affectedCurve && this.action is TimeAction ta) {
+            ta.fCurves.RequestTimeRangeUpdate();
+        }
+
+        doValues = collectorList.ToArray();
+        return affectedCurve;
+    }
+
+    public bool Undo() {
+        if (this.curveOperations.Count <= 0)
+            return false;
+
+        var collectorList = new List<object>();
+
+        bool affectedCurve = false;
+
+        // Operations are undone in reverse order, so later edits are reversed before the earlier
+        // ones they depend on.
+        var operationsReversed = new List<EditCurveOperation>(this.curveOperations);
+        operationsReversed.Reverse();
+
+        var minimumTime = TimeLong.maxTime;
+
+        foreach (var curveOperation in operationsReversed) {
+            minimumTime = TimeLong.Min(curveOperation.timeValue, minimumTime);
+
+            switch (curveOperation.type) {
+                case EditOperationType.AddKey: {
+                        int index = curveOperation.keyReference.id;
+                        if (curve.RemoveKeyById(index)) {
+                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "RemoveKeyById_FCURVE" }));
+                            collectorList.Add(new object[] { curve.path, index });
+
+                            affectedCurve = true;
+                        } else {
+                            _logger.Error($"[EditBoolCurveCommand] Undo failed to remove a key {index} for the curve {curve.path}");
+                        }
+                        break;
+                    }
+
+                case EditOperationType.MoveKey: {
+                        int index = curveOperation.keyReference.id;
+
+                        if (index != KeyInfo.Invalid.index) {
+                            curve.MoveKeyById(curveOperation.keyReference.id, curveOperation.oldTimeValue);
+
+                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                            collectorList.Add(new object[] { curve.path, index, curveOperation.oldTimeValue, curveOperation.keyReference.value });
+
+                            affectedCurve = true;
+                        }
+
+                        break;
+                    }
+
+                case EditOperationType.MoveRange: {
+                        int index = curveOperation.keyReference.id;
+
+                        if (index == KeyInfo.Invalid.id) {
+                            _logger.Warning($"[Entities|EditBoolCurveCommand] MoveRange: unable to find any keys within the given range [{curveOperation.segmentStart}, {curveOperation.segmentEnd}).");
+                            break;
+                        }
+
+                        if (index != KeyInfo.Invalid.id) {
+                            KeyInfo keyReference = default;
+                            if (curveOperation.timeValue > TimeLong.zero) {
+                                // Undo runs in the opposite direction to Do, so keys being shifted
+                                // back still never cross one another.
+                                for (int i = index; i < index + curveOperation.keyValue; i++) {
+                                    curve.GetKeyInfo(i, ref keyReference);
+
+                                    TimeLong time = keyReference.time - curveOperation.timeValue;
+                                    curve.MoveKeyById(keyReference.id, time);
+
+                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                                    collectorList.Add(new object[] { curve.path, i, time, keyReference.value });
+
+                                    affectedCurve = true;
+                                }
+                            } else {
+                                for (int i = index + curveOperation.keyValue - 1; i >= index; i--) {
+                                    curve.GetKeyInfo(i, ref keyReference);
+
+                                    TimeLong time = keyReference.time - curveOperation.timeValue;
+                                    curve.MoveKeyById(keyReference.id, time);
+
+                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                                    collectorList.Add(new object[] { curve.path, i, time, keyReference.value });
+
+                                    affectedCurve = true;
+                                }
+                            }
+                        }
+
+                        break;
+                    }
+                case EditOperationType.RemoveKey:
+                    // The stored key reference is re-added, bringing back the key with its tangent
+                    // as recorded when it was added.
+                    curve.AddKey(ref curveOperation.keyReference);
+
+                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "AddKey_FCURVE" }));
+                    collectorList.Add(new object[] { curve.path, curveOperation.keyReference.time, curveOperation.keyReference.value, curveOperation.keyReference.tangent });
+
+                    affectedCurve = true;
+                    break;
+            }
+        }
+
+        if (affectedCurve && this.action is TimeAction ta) {
+            ta.fCurves.RequestTimeRangeUpdate();
+        }
+
+        undoValues = collectorList.ToArray();
+        // The refresh is raised from the earliest time touched by any operation in the batch.
+        this.curve.RaiseChangeRequested(minimumTime);
+        return affectedCurve;
+    }
+
+    public bool Redo() {
+        var result = Do();
+        curve.RaiseChangeRequested(this.doMinTime);
+        return result;
+    }
+}

@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Entities;
+using Entities.Components;
+using Entities.Components.LiveInput;
+using Entities.Persistence;
+
+namespace EntitiesUserFunctions.Commands.LiveInputPairing
+{
+    /// <summary>
+    /// Unpairs a character from its left smartglove and remembers that glove for Undo.
+    /// </summary>
+    public class UnpairNewtonFromSmartglovesLeftCommand : ICommand
+    {
+        private readonly NewtonComponent _newtonComponent;
+        private readonly World _world;
+        private SmartglovesComponent _previouslyPairedSmartglovesComponent;
+
+        public string doPath => "MultiplePropertiesPrefix";
+        public string undoPath => "MultiplePropertiesPrefix";
+        public object[] doValues { get; set; }
+        public object[] undoValues { get; set; }
+
+        public UnpairNewtonFromSmartglovesLeftCommand( World world, NewtonComponent newton ) {
+            _world = world ?? throw new ArgumentNullException( nameof(world) );
+            _newtonComponent = newton ?? throw new ArgumentNullException( nameof(newton) );
+        }
+
+        /// <summary>
+        /// The glove is looked up before unpairing because afterwards it can no longer be found
+        /// from the character.
+        /// </summary>
+        public bool Do()
+        {
+            if( !_newtonComponent.TryGetPairedSmartgloveLeft( out IWorld.PairedSensorhubDevice<SmartglovesComponent> pairedSmartgloves,
+                                                              false ) )
+                return false;
+
+            //Unpair
+            if (!_world.UnpairNewtonFromLeftSmartglove(_newtonComponent, out List<object> values)) return false;
+
+            // Stored only after a successful unpair, so a failed Do leaves the earlier glove in
+            // place.
+            _previouslyPairedSmartglovesComponent = pairedSmartgloves.device;
+            doValues = values.ToArray();
+            return true;
+        }
+
+        public bool Redo() { return Do(); }
+
+        public bool Undo()
+        {
+            // If Do never succeeded there is nothing to re-pair and Undo reports failure.
+            if (_previouslyPairedSmartglovesComponent == null ||
+                !_world.PairNewtonWithSmartglove(_newtonComponent, _previouslyPairedSmartglovesComponent, out List<object> values))
+                return false;
+
+            undoValues = values.ToArray();
+            return true;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using MessagePack;
+
+namespace Entities.Animation.CustomProperties
+{
+    [MessagePackObject]
+    public class FloatCustomProperty : TypedCustomProperty<float>
+    {
+        public FloatCustomProperty() {}
+    }
+}

@@ -1,0 +1,56 @@
+using System;
+using Entities.Animation.Keys.TimeKeys;
+using EntityTypes;
+using MessagePack;
+
+namespace Entities.Animation.Keys.BezierKeys
+{
+    [MessagePackObject]
+    [Obsolete("Use AnimX version instead.")]
+    public abstract class BezierTimeCurveKey<ValueType> : TypedTimeCurveKey<ValueType>
+    {
+        [Key("inWeight")] public ValueType inWeight { get; private set; }
+
+        [Key("inTangent")] public ValueType inTangent { get; private set; }
+
+        [Key("outWeight")] public ValueType outWeight { get; private set; }
+
+        [Key("outTangent")] public ValueType outTangent { get; private set; }
+
+        /// <summary>
+        /// The argument order is value, inWeight, inTangent, outWeight, outTangent; swapping the
+        /// weights and tangents goes unnoticed by the compiler.
+        /// </summary>
+        public BezierTimeCurveKey(Time time, ValueType value, ValueType inWeight, ValueType inTangent, ValueType outWeight, ValueType outTangent) : base(time, value)
+        {
+            this.inWeight = inWeight;
+            this.inTangent = inTangent;
+            this.outWeight = outWeight;
+            this.outTangent = outTangent;
+        }
+
+        public void SetInWeight(ValueType weight)
+        {
+            inWeight = weight;
+            onKeyChange?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void SetOutWeight(ValueType weight)
+        {
+            outWeight = weight;
+            onKeyChange?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void SetInTangent(ValueType tangent)
+        {
+            inTangent = tangent;
+            onKeyChange?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void SetOutTangent(ValueType tangent)
+        {
+            outTangent = tangent;
+            onKeyChange?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Numerics;
+
+namespace Entities.Animation.Keys.RotationalKeys
+{
+    [Obsolete("Use AnimX version instead.")]
+    public class RotationalVector3Key : TypedRotationalCurveKey<Vector3>
+    {
+        public RotationalVector3Key(Quaternion time, Vector3 value) : base(time, value)
+        {
+        }
+
+        protected override bool IsValueEqual(Vector3 value)
+        {
+            return this.value == value;
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using MessagePack;
+using System;
+using System.Numerics;
+
+namespace Entities.Animation.Keys.SpatialKeys
+{
+    [MessagePackObject]
+    [Obsolete("Use AnimX version instead.")]
+    public abstract class TypedSpatialCurveKey<ValueType> : SpatialCurveKey
+    {
+        [Key("value")]
+        public ValueType value { get; protected set; }
+
+        public TypedSpatialCurveKey(Vector3 time, ValueType value) : base(time)
+        {
+            this.value = value;
+        }
+
+        public override object GetValue()
+        {
+            return value;
+        }
+
+        /// <summary>
+        /// Throws when the argument is not a ValueType.
+        /// </summary>
+        public override void SetValue(object value)
+        {
+            this.value = (ValueType)value;
+            onKeyChange?.Invoke(this, EventArgs.Empty);
+        }
+
+        internal void SetValue(ValueType newValue)
+        {
+            value = newValue;
+            onKeyChange?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}

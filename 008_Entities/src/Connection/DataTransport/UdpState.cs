@@ -1,0 +1,19 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Serilog;
+
+namespace Entities.Connection.DataTransport
+{
+    internal struct UdpState
+    {
+        public UdpClient client;
+        public IPEndPoint endPoint;
+        public UdpTransport transport;
+        public ManualResetEventSlim messageEvent;
+        public ILogger logger;
+        public CancellationToken token;
+        public bool IsCanceled() => token.IsCancellationRequested || !transport.isListening;
+
+    }
+}

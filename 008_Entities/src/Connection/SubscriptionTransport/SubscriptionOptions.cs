@@ -1,0 +1,8 @@
+namespace Entities.Connection.SubscriptionTransport
+{
+    public class SubscriptionOptions
+    {
+        public string Topic { get; set; }
+        public bool Reliable { get; set; }
+    }
+}
