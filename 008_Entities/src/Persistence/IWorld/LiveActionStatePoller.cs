@@ -6,7 +6,7 @@ using Entities.Abstractions;
 using Entities.Abstractions.Generics;
 using Entities.Animation.Actions.LiveActions;
 using Entities.Components.LiveInput;
-using Rokoko.Configuration;
+using Jalvorix.Configuration;
 using Serilog;
 
 
@@ -55,7 +55,7 @@ namespace Entities.Persistence.IWorld {
 		                             ISettings settings) {
 			// A null logger falls back to a logger created for this type, so _logger is never
 			// null.
-			this._logger = (logger?.ForContext<LiveActionStatePoller>() ?? Helper.Logger.GetLogger<LiveActionStatePoller>());
+			this._logger = (logger?.ForContext<LiveActionStatePoller>() ?? Abstractions.Helper.Logger.GetLogger<LiveActionStatePoller>());
 
 			this._world = world;
 

@@ -44,7 +44,7 @@ namespace Entities.Persistence.IWorld {
 		public IEventList GetSceneAnimationClipsEventListSource() => baseSceneClips;
 
 
-		[SerializationConstructor] public WorldAnimationContainer() : this(Helper.Logger.GetLogger()) { }
+		[SerializationConstructor] public WorldAnimationContainer() : this(Abstractions.Helper.Logger.GetLogger()) { }
 
 		public WorldAnimationContainer(ILogger logger) {
 			this._logger = logger.ForContext<WorldAnimationContainer>();
