@@ -7,7 +7,7 @@ using Entities.Enumerators;
 using Entities.Helper;
 using Entities.Persistence;
 using Entities.Persistence.IWorld;
-using Entities.ProjectObjects;
+using IWorld = Entities.Persistence.IWorld;
 using Entities.Reflection;
 using Entities.Synchronization;
 using MessagePack;

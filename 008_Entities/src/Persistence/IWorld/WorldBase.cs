@@ -1,9 +1,7 @@
 using EntityMathematics;
 using EntityMathematics.Extensions;
 using EntityTypes;
-using Entities.Abstractions.Constants;
 using Entities.Abstractions.Generics;
-using Entities.Abstractions.Generics.StringBuilding;
 using Entities.Abstractions.Helper;
 using Entities.Animation;
 using Entities.Animation.Actions;
@@ -12,26 +10,21 @@ using Entities.Animation.ClipPlayer;
 using Entities.Animation.Constraints;
 using Entities.Animation.Curves;
 using Entities.Animation.Layers;
-using Entities.Animation.Manager;
-using Entities.Animation.Manager.Commands;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.Animation.IK;
 using Entities.Components.LiveInput;
 using Entities.Components.Reference;
-using Entities.Components.CameraTrack;
 using Entities.Exceptions;
 using Entities.Enumerators;
 using Entities.ExposedDetails;
 using Entities.Events;
-using Entities.Events.LiveInputEvents;
+using static Entities.Events.LiveInputEvents;
 using Entities.Pipeline;
 using Entities.Reflection;
 using Entities.Helper;
-using Entities.Helper.DataStructures;
 using Entities.Helper.Debugging;
 using Entities.Helper.Enums;
-using Entities.Persistence.Exceptions;
 using Entities.Persistence.Serializer;
 using Entities.Persistence.Statistics;
 using Entities.JalvorixCaptureTools.SensorHub.Smartglove;
@@ -50,8 +43,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using Entities.Components.Animation.UI;
-using Entities.Helper.DataStructures.Buffer;
 
 namespace Entities.Persistence.IWorld
 {

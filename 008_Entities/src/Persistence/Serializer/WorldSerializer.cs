@@ -4,7 +4,6 @@ using System.IO;
 using Entities.Abstractions;
 using Entities.Animation;
 using MessagePack;
-using Entities.Sequencer;
 
 namespace Entities.Persistence.Serializer;
 
