@@ -163,15 +163,15 @@ namespace Entities.Helper
 
                     if(_boneTransformsHi.TryGetValue(kvp.Key, out var selfBoneTransform))
                     {
-                        if(selfBoneTransform.IsDirty(TransformDirtyState.Local_Position))
+                        if(selfBoneTransform.IsDirty(TransformDirtyState.LocalSpacePosition))
                         {
-                            selfBoneTransform.RemoveFlag(TransformDirtyState.Local_Position);
+                            selfBoneTransform.RemoveFlag(TransformDirtyState.LocalSpacePosition);
                             tc.localPosition = selfBoneTransform.localPosition;
                         }
 
-                        if(selfBoneTransform.IsDirty(TransformDirtyState.Local_Rotation))
+                        if(selfBoneTransform.IsDirty(TransformDirtyState.LocalSpaceRotation))
                         {
-                            selfBoneTransform.RemoveFlag(TransformDirtyState.Local_Rotation);
+                            selfBoneTransform.RemoveFlag(TransformDirtyState.LocalSpaceRotation);
                             tc.localRotation = selfBoneTransform.localRotation;
                         }
                     }
@@ -194,26 +194,26 @@ namespace Entities.Helper
 
                     if(_boneTransformsLo.TryGetValue(kvp.Key, out var selfBoneTransform))
                     {
-                        if(selfBoneTransform.IsDirty(TransformDirtyState.Local_Position))
+                        if(selfBoneTransform.IsDirty(TransformDirtyState.LocalSpacePosition))
                             tc.localPosition = selfBoneTransform.localPosition;
 
-                        if(selfBoneTransform.IsDirty(TransformDirtyState.Local_Rotation))
+                        if(selfBoneTransform.IsDirty(TransformDirtyState.LocalSpaceRotation))
                             tc.localRotation = selfBoneTransform.localRotation;
 
                         // World values are written after local ones, so they win when both are
                         // flagged.
-                        if(selfBoneTransform.IsDirty(TransformDirtyState.World_Position))
+                        if(selfBoneTransform.IsDirty(TransformDirtyState.WorldSpacePosition))
                             tc.position = selfBoneTransform.position;
 
-                        if(selfBoneTransform.IsDirty(TransformDirtyState.World_Rotation))
+                        if(selfBoneTransform.IsDirty(TransformDirtyState.WorldSpaceRotation))
                             tc.rotation = selfBoneTransform.rotation;
 
                         if(selfBoneTransform.timeout <= Time.zero)
                         {
-                            selfBoneTransform.RemoveFlag(TransformDirtyState.Local_Position);
-                            selfBoneTransform.RemoveFlag(TransformDirtyState.Local_Rotation);
-                            selfBoneTransform.RemoveFlag(TransformDirtyState.World_Position);
-                            selfBoneTransform.RemoveFlag(TransformDirtyState.World_Rotation);
+                            selfBoneTransform.RemoveFlag(TransformDirtyState.LocalSpacePosition);
+                            selfBoneTransform.RemoveFlag(TransformDirtyState.LocalSpaceRotation);
+                            selfBoneTransform.RemoveFlag(TransformDirtyState.WorldSpacePosition);
+                            selfBoneTransform.RemoveFlag(TransformDirtyState.WorldSpaceRotation);
                         }
                         else
                             newDirty = true;

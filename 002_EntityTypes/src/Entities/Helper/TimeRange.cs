@@ -26,13 +26,9 @@ namespace Entities.Helper
             this.start = time;
         }
 
-        /// <summary>
-        /// If Time is a struct, this changes a copy returned by the property getter, so start
-        /// itself is unaffected.
-        /// </summary>
         public void SetStart(float time)
         {
-            this.start.SetSeconds(time);
+            this.start = new Time(time);
         }
 
         public void SetEnd(Time time)
@@ -42,7 +38,7 @@ namespace Entities.Helper
 
         public void SetEnd(float time)
         {
-            this.end.SetSeconds(time);
+            this.end = new Time(time);
         }
 
         public void Set(TimeRange otherRange)
@@ -68,14 +64,14 @@ namespace Entities.Helper
         /// </summary>
         public TimeRange(ITimeRange otherRange)
         {
-            this.start.SetSeconds(otherRange.GetStart().GetSeconds());
-            this.end.SetSeconds(otherRange.GetEnd().GetSeconds());
+            this.start = new Time(otherRange.GetStart().GetSeconds());
+            this.end = new Time(otherRange.GetEnd().GetSeconds());
         }
 
         public TimeRange(float start, float end)
         {
-            this.start = start;
-            this.end = end;
+            this.start = new Time(start);
+            this.end = new Time(end);
         }
 
         public TimeRange() : this (0f, 0f) { }

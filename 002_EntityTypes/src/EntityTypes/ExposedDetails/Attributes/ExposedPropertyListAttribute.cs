@@ -24,6 +24,13 @@ namespace EntityTypes.ExposedDetails.Attributes
         {}
         
         /// <summary>
+        /// Short form: target is the list's item type, initializer the method that names an item.
+        /// </summary>
+        public ExposedPropertyListAttribute(string name, bool isModifiable = false, bool isReorderable = false, bool isExpandable = false, Type target = null, string initializer = null)
+            : this(name, isModifiable, isReorderable, isExpandable, new Type[]{target}, null, initializer)
+        {}
+
+        /// <summary>
         /// The base receives false for isExpandable and convertFromEnumName, so list names are
         /// never converted from enum names. isExpandable is then set through the protected setter.
         /// </summary>
