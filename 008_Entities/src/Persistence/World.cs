@@ -1287,7 +1287,7 @@ namespace Entities.Persistence
 
             // Only sensor hub buffers carry a target rate, and it is used only for interpolation.
             if (buffer is TypedLiveInputFrameBuffer<SensorHubFrame> sensorBuffer)
-                liveAction.inputProcessRate.SetTargetValueRate(sensorBuffer.GetLatestHistoryFrame()
+                liveAction.inputProcessRate.SetTargetValueRate(((SensorHubFrame)sensorBuffer.GetLatestHistoryFrame())
                     .TargetRate); // TargetRate used only for interpolation
 
             // Update live coilpro for hierarchy
@@ -1413,7 +1413,7 @@ namespace Entities.Persistence
             try
             {
                 Guid guid = GetGuidFromMessagePath(path);
-                var clip = GetAnimationClipByID(guid);
+                BaseClip clip = GetAnimationClipByID(guid);
                 if (clip == null) {
                     clip = GetLiveClipByID(guid);
                 }

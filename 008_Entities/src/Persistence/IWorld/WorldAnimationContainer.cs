@@ -172,7 +172,7 @@ namespace Entities.Persistence.IWorld {
 		public void Remove(IClipPlayer clip) {
 			if (clip is AnimationClip animationClip) {
 				if (baseSceneClips.Contains(animationClip)) {
-					baseSceneClips.Remove(clip);
+					baseSceneClips.Remove(animationClip);
 					if (cachedSceneAnimationClips.Contains(clip)) 
 						cachedSceneAnimationClips.Remove(clip);
 				}

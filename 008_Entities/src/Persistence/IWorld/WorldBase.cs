@@ -442,13 +442,13 @@ namespace Entities.Persistence.IWorld
 			Entity coilProEntity = EntityFactory.CreateCoilPro();
 			// The new component is cached at once, so GetCoilPro returns it without a scan.
 			_cachedCoilProComponent = coilProEntity.GetComponent<CoilProComponent>();
-			CoilProLiveAction coilProAction = (CoilProLiveAction) _cachedCoilProComponent.CreateNewLiveAction();
+			CoilProLiveAction coilProAction = (CoilProLiveAction) _cachedCoilProComponent.CreateNewLiveAction(null);
 			coilProAction.LastSystemTimestamp = systemTimestamp;
 			coilProAction.LastHardwareTimestamp = hardwareTimestamp;
 			// Constraints are set up, and the timestamps are copied from the triggering glove
 			// packet, before NotifyPacketReceived. Readers of the action then never see it live
 			// but half set up.
-			coilProAction.InitializeConstraints("*CoilPro*", _cachedCoilProComponent);
+			coilProAction.InitializeConstraints("*CoilPro*", _cachedCoilProComponent, null);
 
 			//notify we have received the packet only after everything is set
 			coilProAction.NotifyPacketReceived();
@@ -2972,7 +2972,7 @@ namespace Entities.Persistence.IWorld
 				{
 					// The position is written only when it is off by more than 0.0001, which
 					// avoids needless transform updates.
-					if (!rootEntity.transform.position.AreEqualWithinPrecision(skinOffsetComponent.Offset, 0.0001f))
+					if (!Vector3Extensions.AreEqualWithinPrecision(rootEntity.transform.position, skinOffsetComponent.Offset, 0.0001f))
 						rootEntity.transform.position = skinOffsetComponent.Offset;
 				}
 			}
@@ -3203,7 +3203,7 @@ namespace Entities.Persistence.IWorld
 			{
 				// A root layer is created when missing, so the visibility key always has an action
 				// to go on.
-				liveClip.AddRootLayerIfNotExist();
+				liveClip.AddRootLayerIfNotExist(null, null);
 			}
 
 			//ensure clear and key
