@@ -53,7 +53,7 @@ namespace EntitiesExporters.FbxSdkWrapper
             else Console.Error.WriteLine(message);
         }
 
-        public FbxStandInNode Root => Nodes[0];
+        [JsonIgnore] public FbxStandInNode Root => Nodes[0];
 
         public FbxStandInNode FindNode(ulong id)
         {
@@ -326,8 +326,8 @@ namespace EntitiesExporters.FbxSdkWrapper
         public FbxStandInSkin Skin;
         public List<FbxStandInBlendShape> BlendShapes = new List<FbxStandInBlendShape>();
 
-        public int ControlPointCount => ControlPoints.Length / 3;
-        public int PolygonCount => Triangles.Length / 3;
+        [JsonIgnore] public int ControlPointCount => ControlPoints.Length / 3;
+        [JsonIgnore] public int PolygonCount => Triangles.Length / 3;
 
         public FbxStandInLayer Layer(int index)
         {
@@ -335,7 +335,7 @@ namespace EntitiesExporters.FbxSdkWrapper
             return Layers[index];
         }
 
-        public FbxStandInElement Normals => Layers.Count > 0 ? Layers[0].Normals : null;
+        [JsonIgnore] public FbxStandInElement Normals => Layers.Count > 0 ? Layers[0].Normals : null;
 
         /// <summary>
         /// Area-weighted normals per control point, from the triangles.
@@ -400,7 +400,7 @@ namespace EntitiesExporters.FbxSdkWrapper
         public List<double> Direct = new List<double>();
         public List<int> Index = new List<int>();
 
-        public int DirectCount => Stride == 0 ? 0 : Direct.Count / Stride;
+        [JsonIgnore] public int DirectCount => Stride == 0 ? 0 : Direct.Count / Stride;
 
         public void CopyDirect(int index, double[] buffer)
         {
