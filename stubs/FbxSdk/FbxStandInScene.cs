@@ -122,7 +122,7 @@ namespace EntitiesExporters.FbxSdkWrapper
                     if (File.Exists(textureFile)) texture["EmbeddedContent"] = Convert.ToBase64String(File.ReadAllBytes(textureFile));
                 }
             }
-            File.WriteAllText(filePath, file.ToString(Formatting.Indented));
+            File.WriteAllText(filePath, file.ToString(Formatting.None));
         }
 
         /// <summary>
