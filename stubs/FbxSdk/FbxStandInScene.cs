@@ -196,11 +196,25 @@ namespace EntitiesExporters.FbxSdkWrapper
         /// </summary>
         public void PutKey(FbxStandInKey key)
         {
-            int index = Keys.FindIndex(k => k.TimeMs >= key.TimeMs);
-            if (index < 0) Keys.Add(key);
-            else if (Keys[index].TimeMs == key.TimeMs) Keys[index] = key;
-            else Keys.Insert(index, key);
+            int index = FirstKeyAfter(key.TimeMs) - 1;
+            if (index >= 0 && Keys[index].TimeMs == key.TimeMs) Keys[index] = key;
+            else Keys.Insert(index + 1, key);
             CurveCache.Clear();
+        }
+
+        /// <summary>
+        /// Index of the first key later than the time (binary search over the sorted keys).
+        /// </summary>
+        private int FirstKeyAfter(double timeMs)
+        {
+            int low = 0, high = Keys.Count;
+            while (low < high)
+            {
+                int middle = (low + high) / 2;
+                if (Keys[middle].TimeMs <= timeMs) low = middle + 1;
+                else high = middle;
+            }
+            return low;
         }
 
         /// <summary>
@@ -214,6 +228,10 @@ namespace EntitiesExporters.FbxSdkWrapper
             Vector3 s = FbxStandInMath.ToVector3(Scaling);
             if (timeMs.HasValue)
             {
+                // Key times are handed out in whole milliseconds, so a time within half a
+                // millisecond of a key is taken as that key's time.
+                int next = FirstKeyAfter(timeMs.Value + 0.5);
+                if (next > 0 && Math.Abs(Keys[next - 1].TimeMs - timeMs.Value) <= 0.5) timeMs = Keys[next - 1].TimeMs;
                 t = Sample(k => k.T, timeMs.Value, t, (a, b, f) => FbxStandInMath.ToVector3(a) * (1 - f) + FbxStandInMath.ToVector3(b) * f, FbxStandInMath.ToVector3);
                 r = Sample(k => k.R, timeMs.Value, r, (a, b, f) => Quaternion.Slerp(FbxStandInMath.ToQuaternion(a), FbxStandInMath.ToQuaternion(b), f), FbxStandInMath.ToQuaternion);
                 s = Sample(k => k.S, timeMs.Value, s, (a, b, f) => FbxStandInMath.ToVector3(a) * (1 - f) + FbxStandInMath.ToVector3(b) * f, FbxStandInMath.ToVector3);
@@ -229,12 +247,9 @@ namespace EntitiesExporters.FbxSdkWrapper
         private T Sample<T>(Func<FbxStandInKey, double[]> channel, double timeMs, T fallback, Func<double[], double[], float, T> lerp, Func<double[], T> single)
         {
             FbxStandInKey before = null, after = null;
-            foreach (FbxStandInKey key in Keys)
-            {
-                if (channel(key) == null) continue;
-                if (key.TimeMs <= timeMs) before = key;
-                else { after = key; break; }
-            }
+            int firstAfter = FirstKeyAfter(timeMs);
+            for (int i = firstAfter - 1; i >= 0 && before == null; i--) if (channel(Keys[i]) != null) before = Keys[i];
+            for (int i = firstAfter; i < Keys.Count && after == null; i++) if (channel(Keys[i]) != null) after = Keys[i];
             if (before == null) return after == null ? fallback : single(channel(after));
             // Constant keys (interpolation 1) hold their value until the next key.
             if (after == null || before.Interpolation == FbxStandInKey.Constant) return single(channel(before));
