@@ -20,7 +20,7 @@ namespace Entities.Reflection
 
         IDeepAccessor GetAccessor(string accessorName, BindingFlags bindingFlags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 
-        AttributeType GetCustomAttribute<AttributeType>(bool inherit) where AttributeType : Attribute;
+        AttributeType GetCustomAttribute<AttributeType>(bool inherit = true) where AttributeType : Attribute;
 
         IEnumerable<AttributeType> GetCustomAttributes<AttributeType>(bool inherit) where AttributeType : Attribute;
 

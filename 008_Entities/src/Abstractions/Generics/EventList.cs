@@ -18,6 +18,10 @@ namespace Entities.Abstractions.Generics
         public event EventHandler<EventArgsObjectIndex<object>> onObjectRemovedAt;
         public event EventHandler<EventArgsMovedObject<object>> onObjectMoved;
 
+        public EventList() { }
+
+        public EventList(IEnumerable<T> items) : base(items) { }
+
         public new T this[int index]
         {
             get => base[index];

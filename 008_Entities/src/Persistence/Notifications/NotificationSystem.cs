@@ -22,8 +22,18 @@ public static class NotificationSystem
             string? buttonText = null,
             Action buttonAction = null,
             bool isPersistent = false,
-            bool canBeRemoved = true) =>
-        notifier.Log(message, type, buttonText, buttonAction, isPersistent, canBeRemoved);
+            bool canBeRemoved = true,
+            bool debugOnly = false) =>
+        debugOnly && !IsDebugBuild ? null : notifier.Log(message, type, buttonText, buttonAction, isPersistent, canBeRemoved);
+
+    /// <summary>
+    /// Notifications logged with debugOnly are shown in debug builds only.
+    /// </summary>
+#if DEBUG
+    private const bool IsDebugBuild = true;
+#else
+    private const bool IsDebugBuild = false;
+#endif
 
     public static void Log(INotification notification) => notifier.Log(notification);
 
