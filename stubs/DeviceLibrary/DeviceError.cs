@@ -1,0 +1,8 @@
+// Stands in for the device library's DeviceError: the error a device reports.
+namespace DeviceLibrary
+{
+    public enum DeviceError
+    {
+        NONE,
+    }
+}
