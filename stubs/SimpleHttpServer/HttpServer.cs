@@ -18,6 +18,8 @@ namespace SimpleHttpServer
 
         private readonly List<Route> _routes;
         private readonly HttpListener _listener = new HttpListener();
+        private readonly object _lock = new object();
+        private bool _stopped;
 
         public HttpServer(int port, List<Route> routes)
         {
@@ -26,9 +28,16 @@ namespace SimpleHttpServer
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         }
 
+        /// <summary>
+        /// Throws if the port cannot be bound; returns at once if Stop came first.
+        /// </summary>
         public void Listen()
         {
-            _listener.Start();
+            lock (_lock)
+            {
+                if (_stopped) return;
+                _listener.Start();
+            }
             while (_listener.IsListening)
             {
                 HttpListenerContext context;
@@ -47,13 +56,17 @@ namespace SimpleHttpServer
 
         public void Stop()
         {
-            if (_listener.IsListening) _listener.Stop();
+            lock (_lock)
+            {
+                _stopped = true;
+                if (_listener.IsListening) _listener.Stop();
+            }
         }
 
         public void Dispose()
         {
             Stop();
-            _listener.Close();
+            lock (_lock) _listener.Close();
         }
 
         private void Handle(HttpListenerContext context)
