@@ -1,9 +1,9 @@
 // Stands in for the hosted motion-library search service and its client's MotionLibrarySearchApi.
 // The catalogue it searches is a JSON array of asset records (the fields of MotionLibraryAssetHit,
-// plus updated_at) read on every search from CatalogueSource: a file path, or an http URL such as
-// the backend stand-in's on 127.0.0.1. Text queries match word prefixes in the searchable
-// attributes; filters, facet filters, facet counts, pages and the sorting index work as the
-// callers use them.
+// plus updated_at) read on every search from the file path or http URL (such as the backend
+// stand-in's on 127.0.0.1) that the setting "MotionLibrarySearch.Catalogue" names. Text queries
+// match word prefixes in the searchable attributes; filters, facet filters, facet counts, pages
+// and the sorting index work as the callers use them.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,6 +12,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Algolia.Search.Models.Search;
+using Jalvorix.Configuration;
 using Newtonsoft.Json.Linq;
 
 namespace TeamSearch
@@ -21,9 +22,10 @@ namespace TeamSearch
         public const int HITS_PER_PAGE = 20;
 
         /// <summary>
-        /// File path or http(s) URL of the catalogue. Unset means an empty catalogue.
+        /// Setting naming the file path or http(s) URL of the catalogue; unset means an empty
+        /// catalogue.
         /// </summary>
-        public static string CatalogueSource { get; set; }
+        public const string CATALOGUE_SETTING = "MotionLibrarySearch.Catalogue";
 
         /// <summary>
         /// Earlier attributes weigh more in the text ranking.
@@ -65,7 +67,7 @@ namespace TeamSearch
 
         private static async Task<List<JObject>> LoadCatalogue()
         {
-            var source = CatalogueSource;
+            var source = SettingsManager.Current.GetValue<string>(CATALOGUE_SETTING, null);
             if (string.IsNullOrWhiteSpace(source)) return new List<JObject>();
 
             string json = source.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || source.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
