@@ -19,5 +19,11 @@ namespace EntityTypes
 		FRAMES59_94,
 		MSEC,
 		CUSTOM,
+
+		// Other names of CUSTOM: the rate is the one given alongside the mode.
+		Custom = CUSTOM,
+		SCS = CUSTOM,
+		MODE_FPS = CUSTOM,
+		Predefined = CUSTOM,
 	}
 }

@@ -13,6 +13,11 @@ namespace EntityTypes.CommandApiTypes
 		CurrentTime = 1 << 1,
 		GoToFirstFrame = 1 << 2,
 		GoToLastFrame = 1 << 3,
-		PlaybackSpeed = 1 << 4
+		PlaybackSpeed = 1 << 4,
+
+		PlayingState = IsPlaying,
+		Frame = CurrentTime,
+		FirstFrame = GoToFirstFrame,
+		LastFrame = GoToLastFrame
 	}
 }

@@ -49,13 +49,12 @@ namespace EntityTypes.CommandApiTypes
                 if (s_boneAttachedMap == null)
                 {
                     s_boneAttachedMap = new Dictionary<string, HumanBodyBone>();
-                    var boneAttachedNames = Enum.GetNames(typeof(HumanBodyBone));
-                    // Only the first 69 enum names are mapped, by declaration order cast to the
-                    // value, so this assumes HumanBodyBone declares at least 69 names numbered 0
-                    // upward.
-                    for (var i = 0; i < 69; i++)
+                    // Every name of the 69 bone slots (values 0 to 68) is mapped, in either spelling.
+                    foreach (var name in Enum.GetNames(typeof(HumanBodyBone)))
                     {
-                        s_boneAttachedMap.Add(boneAttachedNames[i], (HumanBodyBone)i);
+                        var bone = Enum.Parse<HumanBodyBone>(name);
+                        if (bone >= HumanBodyBone.HIPS && bone < HumanBodyBone.LAST)
+                            s_boneAttachedMap.Add(name, bone);
                     }
                 }
 

@@ -32,6 +32,9 @@ namespace EntityTypes.CommandApiTypes
 				/// JSON value "localref" maps to LocalReference.
 				/// </summary>
 				[EnumMember(Value = "localref")]
-				LocalReference
+				LocalReference,
+
+				Global = World,
+				DeltaReference = LocalReference
 		}
 }

@@ -24,5 +24,18 @@ namespace EntityTypes.Enums
 
         [Description("Coil Pro")]
         COIL_PRO,
+        RIG,
+
+        // The names the entity code uses for the kinds above.
+        GENERIC = GENERIC_ENTITY,
+        Entity = GENERIC_ENTITY,
+        Floating = GENERIC_ENTITY,
+        Actor = ACTOR,
+        Pilot = ACTOR,
+        DrivenActor = ACTOR,
+        Character = CHARACTER,
+        RetargetedSkin = CHARACTER,
+        UnpairedLiveInput = UNPAIRED_LIVE_INPUT,
+        CoilPro = COIL_PRO,
     }
 }

@@ -13,5 +13,9 @@ namespace EntityTypes.Enums
         ROTATION = 1 << 1,
         SCALE = 1 << 2,
         ALL = POSITION | ROTATION | SCALE,
+
+        Position = POSITION,
+        Rotation = ROTATION,
+        Scale = SCALE,
     }
 }

@@ -12,6 +12,12 @@ namespace EntityTypes.Folders
 		/// <summary>
 				/// Not specified
 				/// </summary>
-		Undefined = 1
+		Undefined = 1,
+		/// <summary>
+		/// Folders of the scene world
+		/// </summary>
+		SCENE_WORLD = 2,
+		CLIPS = ClipFolder,
+		Animations = ClipFolder
 	}
 }

@@ -5,5 +5,9 @@ namespace EntityTypes.MotionLibrary
 	/// </summary>
 	public enum AssetState
 	{
-				InStore = 0, 		InCart = 1, 		Purchased = 2 	}
+				InStore = 0, 		InCart = 1, 		Purchased = 2,
+		Available = InStore,
+		Owned = Purchased,
+		None = 3
+	}
 }

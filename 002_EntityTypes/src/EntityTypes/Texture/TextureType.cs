@@ -9,6 +9,20 @@ namespace EntityTypes.Texture
 		Normal,
 		Specular,
 		Emissive,
-		Unknown
+		Unknown,
+		HeightMap,
+
+		// Names the material, import and export code use for the types above.
+		DIFFUSE = Albedo,
+		BaseMap = Albedo,
+		color = Albedo,
+		NORM = Normal,
+		NormalMap = Normal,
+		normal = Normal,
+		SPECULAR = Specular,
+		speculars = Specular,
+		EMISSIVE = Emissive,
+		EmissionMap = Emissive,
+		emissive = Emissive
 	}
 }

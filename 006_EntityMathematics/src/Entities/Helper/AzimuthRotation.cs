@@ -24,7 +24,9 @@ namespace Entities.Helper
             X_FORWARD,
             Z_REVERSE,
             Y_REVERSE,
-            X_REVERSE
+            X_REVERSE,
+
+            X = X_FORWARD
         }
 
         //define all 3 x 2 rotations
