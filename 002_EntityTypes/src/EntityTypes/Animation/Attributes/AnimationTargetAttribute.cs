@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 
 namespace EntityTypes.Animation.Attributes
@@ -30,6 +31,7 @@ namespace EntityTypes.Animation.Attributes
 				public bool skipKeyReducer { get; protected set; }
 
 				public bool preExtrapolateAsDefault { get; protected set; }
+				public bool isActionRestricted { get; protected set; }
 
 
 		/// <summary>
@@ -47,8 +49,14 @@ namespace EntityTypes.Animation.Attributes
 			this.preExtrapolateAsDefault = preExtrapolateAsDefault;
 		}
 
-		public AnimationTargetAttribute(string curveTag, bool syncOnLiveInput = true, bool skipKeyReducer = false,
-			bool preExtrapolateAsDefault = false) : this(curveTag, syncOnLiveInput, skipKeyReducer, preExtrapolateAsDefault, subTargets: null) { }
+		/// <summary>
+		/// Without a curveTag the member's own name is the tag.
+		/// </summary>
+		public AnimationTargetAttribute([CallerMemberName] string curveTag = null, bool syncOnLiveInput = true, bool skipKeyReducer = false,
+			bool preExtrapolateAsDefault = false, bool isActionRestricted = false) : this(curveTag, syncOnLiveInput, skipKeyReducer, preExtrapolateAsDefault, subTargets: null)
+		{
+			this.isActionRestricted = isActionRestricted;
+		}
 
 
 		public IReadOnlyList<string> GetTargets()

@@ -13,11 +13,33 @@ namespace EntityTypes.ExposedDetails.Attributes
         /// </summary>
         public bool isExpandable { get; protected set; } = false;
         public string customSetter { get; set; } = null;
+        public bool isDynamic { get; private set; } = false;
+        public bool isReadOnly { get; private set; } = false;
+        public bool editable { get; private set; } = true;
+        public bool writable { get; private set; } = true;
+        public bool mergeData { get; private set; } = true;
+        public bool active { get; private set; } = true;
 
-        public ExposedPropertyAttribute(string name, bool isExpandable = false, bool convertFromEnumName = false)
+        /// <summary>
+        /// isTitled shows the name as a title, like convertFromEnumName; setter names the
+        /// custom setter method.
+        /// </summary>
+        public ExposedPropertyAttribute(string name, bool isExpandable = false, bool convertFromEnumName = false, bool isTitled = false,
+            bool isDynamic = false, bool isReadOnly = false, bool editable = true, bool writable = true, bool mergeData = true, bool active = true, string setter = null)
         {
-            this.name = convertFromEnumName ? ConvertEnumNameToDisplayName(name) : name;
+            this.name = convertFromEnumName || isTitled ? ConvertEnumNameToDisplayName(name) : name;
             this.isExpandable = isExpandable;
+            this.isDynamic = isDynamic;
+            this.isReadOnly = isReadOnly;
+            this.editable = editable;
+            this.writable = writable;
+            this.mergeData = mergeData;
+            this.active = active;
+            customSetter = setter;
+        }
+
+        public ExposedPropertyAttribute(string label) : this(label, false)
+        {
         }
 
         public ExposedPropertyAttribute(string name, string customSetter, bool isExpandable = false, bool convertFromEnumName = false) 
