@@ -341,9 +341,10 @@ namespace EntityTypes.Animation
 		ClapElbowsBend,
 		[EnumMember(Value = "wide-hand")]
 		WideHand,
-
-		Default = TPose,
-		Straight = StraightArmsDown
+		[EnumMember(Value = "default")]
+		Default,
+		[EnumMember(Value = "straight")]
+		Straight
 	}
 
 		public static class HumanBodyBoneUtils

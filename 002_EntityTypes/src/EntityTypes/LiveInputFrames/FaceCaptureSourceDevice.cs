@@ -18,10 +18,9 @@ namespace EntityTypes.LiveInputFrames
 				FACE_CAPTURE_IOS,
 				FACE_CAPTURE_ANDROID,
 				TwoD,
-
-				JalvorixWearable = GENERIC,
-				Apple = FACE_CAPTURE_IOS,
-				iPhone = FACE_CAPTURE_IOS,
-				Android = FACE_CAPTURE_ANDROID,
+				JalvorixWearable,
+				Apple,
+				iPhone,
+				Android,
 	}
 }

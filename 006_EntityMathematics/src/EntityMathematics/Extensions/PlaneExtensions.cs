@@ -35,19 +35,19 @@ namespace EntityMathematics.Extensions
         }
 
         /// <summary>
-        /// Normalizes the normal but subtracts D unscaled, so the result equals a true distance
-        /// only when the stored normal already has unit length.
+        /// Normalizes the normal but adds D unscaled, so the result equals a true distance only
+        /// when the stored normal already has unit length.
         /// </summary>
         public static float Distance(this Plane plane, Vector3 p)
         {
             Vector3 N = Vector3.Normalize(plane.Normal);
-            return p.X * N.X + p.Y * N.Y + p.Z * N.Z - plane.D;
+            return p.X * N.X + p.Y * N.Y + p.Z * N.Z + plane.D;
         }
 
         public static Vector3 Project(this Plane plane, Vector3 p)
         {
             Vector3 N = Vector3.Normalize(plane.Normal);
-            float dist = p.X * N.X + p.Y * N.Y + p.Z * N.Z - plane.D;
+            float dist = p.X * N.X + p.Y * N.Y + p.Z * N.Z + plane.D;
             // Moves the point along the unit normal by the value computed above.
             return p - N * dist;
         }

@@ -141,10 +141,10 @@ namespace EntityMathematics.Extensions
         {
             float unsignedAngle = Angle(from, to);
 
-            Vector3 cross_a_b = Vector3.Cross(from, axis);
-            // The sign comes from which side of the plane spanned by from and axis the target lies
-            // on; the magnitude always stays in 0 to 180 degrees.
-            float sign = Vector3.Dot(cross_a_b, to) < 0 ? -1.0f : 1.0f;
+            Vector3 cross_a_b = Vector3.Cross(from, to);
+            // Positive when turning from onto to is a turn about axis, negative when it is a turn
+            // about -axis; the magnitude always stays in 0 to 180 degrees.
+            float sign = Vector3.Dot(cross_a_b, axis) < 0 ? -1.0f : 1.0f;
             float signed_angle = unsignedAngle * sign;
             return signed_angle;
         }
