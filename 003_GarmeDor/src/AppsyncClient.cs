@@ -103,8 +103,12 @@ namespace GarmeDor
             }
         }
 
-        protected async Task<GraphQLResponse<T>> Query<T>(string query, object variables = null, TimeSpan? timeout = null, bool useCache = false, bool throwOnError = false, TimeSpan? cacheTtl = null)
+        protected async Task<GraphQLResponse<T>> Query<T>(string query, object variables = null, TimeSpan? timeout = null, bool useCache = false, bool throwOnError = false, TimeSpan? cacheTtl = null,
+            TimeSpan? cacheExpiration = null, bool cache = false, TimeSpan? lifetimeInMemory = null, bool useLongTermCaching = false, TimeSpan? cacheLifetime = null)
         {
+            // The callers' names for the cache flag and the per-call TTL; there is no long-term store.
+            useCache |= cache;
+            cacheTtl ??= cacheExpiration ?? lifetimeInMemory ?? cacheLifetime;
             // If the feature to always throw exceptions from this library is true, then override whatever the caller specified
             throwOnError = throwOnError || Entities.Helper.FeatureFlags.EntitiesResilience.AlwaysThrowFromAppsync;
 
@@ -209,11 +213,11 @@ namespace GarmeDor
             return polResult.Result;
         }
         
-        protected async Task<GraphQLResponse<T>> Mutation<T>(string mutation, object variables = null, TimeSpan? timeout = null, bool throwOnError = false)
+        protected async Task<GraphQLResponse<T>> Mutation<T>(string query, object variables = null, TimeSpan? timeout = null, bool throwOnError = false)
         {
             var request = new GraphQLRequest
             {
-                Query = mutation
+                Query = query
             };
             if (variables != null) request.Variables = variables;
 
@@ -438,7 +442,7 @@ namespace GarmeDor
             var authBytes = Encoding.UTF8.GetBytes(authStr);
             var strHeader64 = Convert.ToBase64String(authBytes);
 
-            var host = "wss://" + _realtimeApiId + ".appsync-realtime-api.us-east-1.amazonaws.com/graphql";
+            var host = JalvorixUrls.Local("wss://" + _realtimeApiId + ".appsync-realtime-api.us-east-1.amazonaws.com/graphql");
             var header = "?header=" + strHeader64;
             // The payload query parameter carries a fixed base64-encoded value alongside the
             // base64 auth header in the connection URL.

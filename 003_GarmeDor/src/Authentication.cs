@@ -113,7 +113,7 @@ namespace GarmeDor
 					{
 						environmentId = "development",
 						domain = "development.example",
-						cognitoServiceUrl = "https://auth.development.example", 
+						cognitoServiceUrl = JalvorixUrls.Local("https://auth.development.example"), 
 						cognitoUserPoolId = "<development-user-pool-id>",
 						cognitoClientId = Trans("őŕŎƉŐƑƍŏŌƍŔƉƇƉƇœƃōŔƏŔŒƏſƐŔ", -284),
 						cognitoClientSecret = Trans("ˤ̩˪ˣ̤˨̥̙ˤ̨̦̜̠̔˩̝˩˫̕˧˩̠˨̢̛̩̞̣̩̦ˣ̘ˬ̧̘̔̚ˬ̡̦̕˧ˤˬ̦ˤ̢̢̣̙̔˧", -691),
@@ -123,7 +123,7 @@ namespace GarmeDor
 					{
 						environmentId = "devrelease",
 						domain = "devrelease.example",
-						cognitoServiceUrl = "https://auth.devrelease.example",
+						cognitoServiceUrl = JalvorixUrls.Local("https://auth.devrelease.example"),
 						cognitoUserPoolId = "<devrelease-user-pool-id>",
 						cognitoClientId = Trans("ΆΌεκι΅ελ\u038Bω΄ξ΅μμΊχΈϊε΅΄τ\u038DΊζ", -852),
 						cognitoClientSecret = Trans("²æñµ¹â¸´î¶âçãè¸åèòï¹ôî÷çæ±èæ³ãêµçëìâí³êíñíë¹ºðäâºð÷ó", -129),
@@ -133,7 +133,7 @@ namespace GarmeDor
 					{
 						environmentId = "staging",
 						domain = "staging.example",
-						cognitoServiceUrl = "https://auth.staging.example",
+						cognitoServiceUrl = JalvorixUrls.Local("https://auth.staging.example"),
 						cognitoUserPoolId = "<staging-user-pool-id>",
 						cognitoClientId = Trans("ŌŉĐŐōĎĎŅŉŎņňċňēĐŁļłŃŀĻŅŃ", -218),
 						cognitoClientSecret = Trans("îĥĤíĲõñĠóĦĞİĥõíöĥĨĠóĨĭíıĢħĩĳïĦĨĬıĤòïĞĦĢĢĦĬğõĢĬīõģĬħĨ", -189),
@@ -143,7 +143,7 @@ namespace GarmeDor
 					{
 						environmentId = "production",
 						domain = "production.example",
-						cognitoServiceUrl = "https://auth.production.example",
+						cognitoServiceUrl = JalvorixUrls.Local("https://auth.production.example"),
 						cognitoUserPoolId = "<production-user-pool-id>",
 						cognitoClientId = Trans("¯åµÝÝçâñ±ð´¬éïìµµê±°Ý¯ìáïã", -124),
 						cognitoClientSecret = Trans("ɫȵȷɩɲɨɸɴȺȲɥɬȻȳɱɮɴɨɥȷɱɱɮȺɣɰɪɷɸɩɶɷɩɪȴȲɫɶȵɤȲɯȺɱɤɧȺɪȻɭɬ", -514),

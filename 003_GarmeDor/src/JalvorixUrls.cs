@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using GarmeDor.models;
 using GarmeDor.models.auth;
+using Jalvorix.Configuration;
 
 namespace GarmeDor
 {
@@ -25,7 +26,22 @@ namespace GarmeDor
             _authEnvironment = authEnvironment;
         }
 
-        public static string GetEnvironmentUrl(AuthEnvironment authEnvironment) => $"https://{s_environmentToUrlDictionary[authEnvironment]}.jalvorix.example";
+        public static string GetEnvironmentUrl(AuthEnvironment authEnvironment) => Local($"https://{s_environmentToUrlDictionary[authEnvironment]}.jalvorix.example");
+
+        /// <summary>
+        /// With the setting "Urls.LocalBackend" (for example http://127.0.0.1:5005) a URL goes to
+        /// that server instead, its host's first label becoming the first path segment:
+        /// https://rmp-gql.jalvorix.example/graphql gives http://127.0.0.1:5005/rmp-gql/graphql, and
+        /// a wss:// URL gives ws://. Without the setting the URL is returned unchanged.
+        /// </summary>
+        internal static string Local(string url)
+        {
+            var local = SettingsManager.Current.GetValue<string>("Urls.LocalBackend", null);
+            if (string.IsNullOrEmpty(local)) return url;
+            var rest = url.Substring(url.IndexOf("://") + 3);
+            var server = url.StartsWith("wss:") ? "ws" + local.Substring(local.IndexOf(':')) : local;
+            return $"{server.TrimEnd('/')}/{rest.Split('.')[0]}{(rest.Contains('/') ? rest.Substring(rest.IndexOf('/')) : "")}";
+        }
         
         public string GetCreateTeamUrl() => $"{GetEnvironmentUrl()}/en/teams/create";
         public string GetJalvorixIdUrl() => GetEnvironmentUrl() ?? "";
@@ -41,19 +57,19 @@ namespace GarmeDor
         /// The path contains a space in "Jalvorix Studio"; for Production on Windows this gives
         /// ".../release/Jalvorix Studio/Win/version_manifest.json".
         /// </summary>
-        public static string GetStudioVersionUrl(AuthEnvironment env, RmpUserPlatform platform) => $"https://cdn-studio.jalvorix.example/{GetStudioEnv(env)}/Jalvorix Studio/{GetStudioPlatform(platform)}/version_manifest.json";
-        public static string GetRmpApiUrl(AuthEnvironment env) => $"https://rmp-gql.{GetJalvorixDomain(env)}/graphql";
-        public static string GetPublicRmpApiUrl(AuthEnvironment env) => $"https://rmp-gql-public.{GetJalvorixDomain(env)}/graphql";
-        public static string GetMlApiUrl(AuthEnvironment env) => $"https://rmp-ml-gql.{GetJalvorixDomain(env)}/graphql";
-        public static string GetTeamApiUrl(AuthEnvironment env) => $"https://rmp-team-gql.{GetJalvorixDomain(env)}/graphql";
-        public static string GetTeamCdnUrl(AuthEnvironment env) => $"https://cdn-team.{GetJalvorixDomain(env)}";
+        public static string GetStudioVersionUrl(AuthEnvironment env, RmpUserPlatform platform) => Local($"https://cdn-studio.jalvorix.example/{GetStudioEnv(env)}/Jalvorix Studio/{GetStudioPlatform(platform)}/version_manifest.json");
+        public static string GetRmpApiUrl(AuthEnvironment env) => Local($"https://rmp-gql.{GetJalvorixDomain(env)}/graphql");
+        public static string GetPublicRmpApiUrl(AuthEnvironment env) => Local($"https://rmp-gql-public.{GetJalvorixDomain(env)}/graphql");
+        public static string GetMlApiUrl(AuthEnvironment env) => Local($"https://rmp-ml-gql.{GetJalvorixDomain(env)}/graphql");
+        public static string GetTeamApiUrl(AuthEnvironment env) => Local($"https://rmp-team-gql.{GetJalvorixDomain(env)}/graphql");
+        public static string GetTeamCdnUrl(AuthEnvironment env) => Local($"https://cdn-team.{GetJalvorixDomain(env)}");
         /// <summary>
         /// Motion library CDNs use their own domain table, where DevRelease shares the main
         /// DevRelease domain.
         /// </summary>
-        public static string GetMotionLibraryPublisherCdnUrl(AuthEnvironment env) => $"https://cdn-maya-org.{GetMotionLibraryDomain(env)}";
-        public static string GetMotionLibraryThumbnailCdnUrl(AuthEnvironment env) => $"https://cdn-entities-thumb.{GetMotionLibraryDomain(env)}";
-        public static string GetMotionLibraryPreviewCdnUrl(AuthEnvironment env) => $"https://cdn-entities-preview.{GetMotionLibraryDomain(env)}";
+        public static string GetMotionLibraryPublisherCdnUrl(AuthEnvironment env) => Local($"https://cdn-maya-org.{GetMotionLibraryDomain(env)}");
+        public static string GetMotionLibraryThumbnailCdnUrl(AuthEnvironment env) => Local($"https://cdn-entities-thumb.{GetMotionLibraryDomain(env)}");
+        public static string GetMotionLibraryPreviewCdnUrl(AuthEnvironment env) => Local($"https://cdn-entities-preview.{GetMotionLibraryDomain(env)}");
         
         /// <summary>
         /// Unknown environments throw NotImplementedException with the environment name.

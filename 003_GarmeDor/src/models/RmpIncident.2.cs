@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using GarmeDorUtil.Extensions;
 
 namespace GarmeDor.models
 {

@@ -1,4 +1,3 @@
-using GarmeDorUtil.Extensions;
 
 namespace GarmeDor.models
 {

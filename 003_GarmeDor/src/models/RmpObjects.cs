@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using GarmeDor.models.assets;
 using GarmeDor.models.ValueObjects;
 using GarmeDorUtil;
-using GarmeDorUtil.Extensions;
 
 namespace GarmeDor.models
 {

@@ -1,0 +1,9 @@
+namespace GarmeDor.models
+{
+    public enum RmpEntitlementStatus
+    {
+        NONE,
+        PAID,
+        REFUNDED
+    }
+}

@@ -1,0 +1,10 @@
+namespace GarmeDor.models
+{
+    public enum RmpIncidentState
+    {
+        Investigating,
+        Identified,
+        Monitoring,
+        Resolved
+    }
+}

@@ -1,0 +1,13 @@
+namespace GarmeDor.models.auth
+{
+    public enum JobArea
+    {
+        Unknown,
+        AnimationVfx,
+        GameVrArDevelopment,
+        AdvertisementCommunication,
+        Academic,
+        SportsHealth,
+        Other
+    }
+}

@@ -1,0 +1,13 @@
+namespace GarmeDor.models.auth
+{
+    public enum OrganizationSize
+    {
+        Unknown,
+        One,
+        TwoPlus,
+        ElevenPlus,
+        FiftyPlus,
+        TwoHundredPlus,
+        FiveHundredPlus
+    }
+}
