@@ -1,6 +1,5 @@
 // Part of the backend server stand-in (stubs/BackendServer): reads the GraphQL documents the
-// clients send, far enough to answer them: the root field, its arguments, and the selection used
-// to shape the answer.
+// clients send, far enough to answer them: the root field and its arguments.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,31 +10,14 @@ namespace BackendServer
 {
     /// <summary>
     /// One selected field: its name, its arguments (variables already filled in) and the fields
-    /// selected below it (empty for a leaf).
+    /// selected below it (empty for a leaf). The stand-in answers a root field with the whole
+    /// record it holds; the client reads the fields it knows.
     /// </summary>
     public class GraphQLField
     {
         public string Name;
         public JObject Arguments = new JObject();
         public List<GraphQLField> Selection = new List<GraphQLField>();
-
-        /// <summary>
-        /// Keeps only the selected fields of a value, as a GraphQL server answers; a selected field
-        /// the value lacks comes back null.
-        /// </summary>
-        public JToken Project(JToken value)
-        {
-            if (value == null || value.Type == JTokenType.Null || Selection.Count == 0)
-                return value?.DeepClone() ?? JValue.CreateNull();
-            if (value is JArray array)
-                return new JArray(array.Select(Project));
-            if (!(value is JObject obj))
-                return value.DeepClone();
-            var result = new JObject();
-            foreach (var field in Selection)
-                result[field.Name] = field.Project(obj.GetValue(field.Name));
-            return result;
-        }
     }
 
     public static class GraphQLDocument

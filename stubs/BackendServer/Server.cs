@@ -31,6 +31,9 @@ namespace BackendServer
         public string BaseUrl => $"http://127.0.0.1:{Port}";
         public SignInService SignIn { get; }
         public int SubscriptionCount => _subscriptions.Count;
+        public int GraphQLRequestCount => _graphQLRequestCount;
+
+        private int _graphQLRequestCount;
 
         /// <summary>
         /// usersFile is the sign-in service's users file; dataFile, when given, seeds the
@@ -85,6 +88,7 @@ namespace BackendServer
                 }
                 if (path.EndsWith("/graphql") && request.HttpMethod == "POST")
                 {
+                    Interlocked.Increment(ref _graphQLRequestCount);
                     var body = JObject.Parse(await new StreamReader(request.InputStream).ReadToEndAsync());
                     var answer = Execute((string)body["query"], body["variables"] as JObject, UserFrom(request), path.Contains("-public"));
                     await WriteAsync(response, 200, answer.ToString(Formatting.None), "application/json");
@@ -172,7 +176,7 @@ namespace BackendServer
                     JToken result;
                     lock (_data)
                         result = operation(new Call(field, userId));
-                    data[field.Name] = field.Project(result);
+                    data[field.Name] = result?.DeepClone() ?? JValue.CreateNull();
                 }
                 return new JObject { ["data"] = data };
             }
@@ -248,7 +252,7 @@ namespace BackendServer
                 {
                     ["id"] = s.Id,
                     ["type"] = "data",
-                    ["payload"] = new JObject { ["data"] = new JObject { [s.Field.Name] = s.Field.Project(value) } }
+                    ["payload"] = new JObject { ["data"] = new JObject { [s.Field.Name] = value.DeepClone() } }
                 };
                 _ = SendAsync(s.Socket, s.SendLock, message);
             }
