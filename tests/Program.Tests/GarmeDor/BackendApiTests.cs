@@ -18,7 +18,7 @@ namespace Program.Tests.GarmeDor
     {
         private readonly BackendFixture _f;
 
-        public BackendApiTests(BackendFixture fixture) => _f = fixture;
+        public BackendApiTests(BackendFixture fixture) => _f = fixture.UseSettings();
 
         [Fact]
         public async Task SignIn_Refresh_SignOut_RevokesTheRefreshToken()

@@ -26,6 +26,7 @@ namespace Program.Tests.GarmeDor
         public BackendServer.Server Server { get; }
         public ILogger Logger { get; } = new LoggerConfiguration().CreateLogger();
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "garmedor-tests-" + Guid.NewGuid());
+        private readonly string _settings;
 
         public BackendFixture()
         {
@@ -49,9 +50,18 @@ namespace Program.Tests.GarmeDor
             listener.Stop();
             Server = new BackendServer.Server(port, users, data).Start();
 
-            var settings = Path.Combine(_folder, "settings.json");
-            File.WriteAllText(settings, new JObject { ["Urls"] = new JObject { ["LocalBackend"] = Server.BaseUrl } }.ToString());
-            SettingsManager.Load(settings);
+            _settings = Path.Combine(_folder, "settings.json");
+            File.WriteAllText(_settings, new JObject { ["Urls"] = new JObject { ["LocalBackend"] = Server.BaseUrl } }.ToString());
+            UseSettings();
+        }
+
+        /// <summary>
+        /// Loads this fixture's settings again, in case another test loaded its own meanwhile.
+        /// </summary>
+        public BackendFixture UseSettings()
+        {
+            SettingsManager.Load(_settings);
+            return this;
         }
 
         public async Task<UserSession> SignInAsync()

@@ -16,7 +16,7 @@ namespace Program.Tests.GarmeDor
     {
         private readonly BackendFixture _f;
 
-        public GarmeDorRulesTests(BackendFixture fixture) => _f = fixture;
+        public GarmeDorRulesTests(BackendFixture fixture) => _f = fixture.UseSettings();
 
         [Fact]
         public void ValueObjects_CompareByValue_AndTravelAsPlainStringsInJson()
