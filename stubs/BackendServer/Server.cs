@@ -3,7 +3,9 @@
 // bound to 127.0.0.1 on the port given at start. Clients reach it through the "Urls.LocalBackend"
 // setting, which turns https://<service>.<domain>/<path> into http://127.0.0.1:<port>/<service>/<path>.
 // It keeps in memory what mutations write and gives it back to queries; every team is on the
-// basic plan with no paid entitlement, trials are refused and purchases stay unpaid.
+// basic plan with no paid entitlement, trials are refused and purchases stay unpaid. Any other PUT
+// stores a file at its path and GET gives it back (uploads, thumbnails, motion-library files);
+// GET /motion-library/catalogue lists the motion-library assets for the search stand-in.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -102,6 +104,13 @@ namespace BackendServer
                     _files[path] = bytes;
                     response.Headers["ETag"] = "\"" + Convert.ToHexString(MD5.HashData(bytes)).ToLowerInvariant() + "\"";
                     await WriteAsync(response, 200, "", "text/plain");
+                    return;
+                }
+                if (request.HttpMethod == "GET" && path == "/motion-library/catalogue")
+                {
+                    JArray catalogue;
+                    lock (_data) catalogue = MotionLibraryCatalogue();
+                    await WriteAsync(response, 200, catalogue.ToString(Formatting.None), "application/json");
                     return;
                 }
                 if (request.HttpMethod == "GET" && _files.TryGetValue(path, out var file))
