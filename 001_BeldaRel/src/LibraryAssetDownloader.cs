@@ -165,8 +165,8 @@ namespace BeldaRel
                 await FileTransfer.Download(downloadUrl, folderPath, accessToken);
                 NotificationSystem.Log("Motion Library asset '" + assetName + "' was downloaded successfully.",
                     type: Entities.Persistence.Notifications.NotificationType.Success,
-                    actionButtonLabel: "Open folder",
-                    action: openFolderAction);
+                    buttonText: "Open folder",
+                    buttonAction: openFolderAction);
 
                 return true;
             }

@@ -124,7 +124,7 @@ namespace BeldaRel
                         page,
                         filters,
                         sorting,
-                        teamLibraryIds: GetTeamLibraryIds()),
+                        idsToSearch: GetTeamLibraryIds()),
                 _ => _motionLibrarySearch.SearchMotionLibrary(
                     query,
                     page,

@@ -54,15 +54,15 @@ namespace BeldaRel
                        ILogger                     logger,
                        LocalTextureLibrary         localTextureLibrary,
                        TempPersistence             persistence,
-                       AuthEnvironment             environment = AuthEnvironment.Prod
+                       AuthEnvironment             environment = AuthEnvironment.Production
                       )
         {
             _logger             = logger.ForContext<Session>();
             _localTextureLibrary= localTextureLibrary;
             Environment = environment;
             _tempPersistence    = persistence;
-            notifier            = new Notifier(logger) { ReceiveOwnEvents = true };
-            assetDownloader     = new AssetDownloader(_logger);
+            notifier            = new Notifier(logger, teamApi) { ReceiveOwnEvents = true };
+            assetDownloader     = new AssetDownloader(_logger, _userSession);
         }
 
         private UserId _lastUserId = null;
@@ -415,7 +415,7 @@ namespace BeldaRel
 
         public Task<RmpAsset> CreateFolderAsset(TeamId teamId, string folderName, string folderPath, FolderCategory folderCategory, RmpAsset folderRmpAsset, bool throwOnError = false)
         {
-            RmpCreateAsset rmpCreateAsset = new RmpCreateAsset(RmpAssetType.FOLDER, RmpAssetSubType.PROCESSED, RmpClipSubType.PASSIVE)
+            RmpCreateAsset rmpCreateAsset = new RmpCreateAsset(RmpAssetType.Folder, RmpAssetSubType.PROCESSED, RmpClipSubType.PASSIVE)
                                             {
                                                 team_id       = teamId, project_id = folderRmpAsset.project_id,
                                                 scene_id      = folderRmpAsset.scene_id, asset_id = folderRmpAsset.asset_id,
@@ -864,7 +864,7 @@ namespace BeldaRel
             var filePathToDownload = Path.Combine(Path.GetTempPath(), Path.GetFileName(name));
 
             await FileTransfer.Download(downloadUrl, filePathToDownload, null, default, null);
-            return _localTextureLibrary.AddTextureFileToLibrary(filePathToDownload, move_file:true, dispose:true);
+            return _localTextureLibrary.AddTextureFileToLibrary(filePathToDownload, moveOriginal:true);
         }
 
         public Task SetCurrentTeamId(TeamId teamId)

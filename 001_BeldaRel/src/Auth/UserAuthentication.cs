@@ -18,7 +18,13 @@ namespace BeldaRel.Auth {
         InvalidCredentials,
         Timeout,
         Cancelled,
-        UnknownError
+        UnknownError,
+        SUCCESS = Success,
+        SESSION_EXPIRED = SessionInvalidOrExpired,
+        INVALID_CREDENTIALS = InvalidCredentials,
+        CALLBACK_TIMEOUT = Timeout,
+        CANCELLED = Cancelled,
+        ERROR_OTHER = UnknownError
     }
 
     public class UserAuthentication {
@@ -64,7 +70,7 @@ namespace BeldaRel.Auth {
             if (SessionIsNotExpired()) {
                 _serverAuth.SetSession(userSession);
                 CognitoResult result =
-                    await _serverAuth.SignInRefreshToken(userSession.userId, userSession.refreshToken);
+                    await _serverAuth.SignInRefreshToken(userSession.userId, userSession.refreshToken, CancellationToken.None);
                 return HandleSignInResult(result);
             }
 

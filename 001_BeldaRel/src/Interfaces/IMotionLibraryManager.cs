@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Entities.Abstractions.Generics;
 using Entities.Animation;
 using EntityTypes.MotionLibrary;
-using MotionLibrarySearch;
+using static BeldaRel.MotionLibrarySearch;
 using BeldaRel.models;
 using GarmeDor.models;
 using GarmeDor.models.ValueObjects;
