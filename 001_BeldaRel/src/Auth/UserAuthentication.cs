@@ -99,8 +99,8 @@ namespace BeldaRel.Auth {
 
         /// <summary>
         /// Only Success replaces userSession; every failure leaves the previous session in place.
-        /// Wrong email, too many attempts, a new-password request and a wrong password all map to
-        /// InvalidCredentials.
+        /// Wrong or unknown email, too many attempts, a new-password request and a wrong or refused
+        /// password all map to InvalidCredentials.
         /// </summary>
         private SignInResult HandleSignInResult(CognitoResult cogResult) {
             switch (cogResult) {
@@ -108,10 +108,12 @@ namespace BeldaRel.Auth {
                     userSession = _serverAuth.Session;
                     return SignInResult.Success;
 
+                case CognitoResult.UserNotFound:
                 case CognitoResult.WrongEmailAddress:
                     return SignInResult.InvalidCredentials;
                 case CognitoResult.TooManyWrongPasswordAttempts:
                     return SignInResult.InvalidCredentials;
+                case CognitoResult.Timeout:
                 case CognitoResult.TimedOut:
                     return SignInResult.Timeout;
                 case CognitoResult.Cancelled:
@@ -120,6 +122,7 @@ namespace BeldaRel.Auth {
                     return SignInResult.UnknownError;
                 case CognitoResult.NEW_PASSWORD:
                     return SignInResult.InvalidCredentials;
+                case CognitoResult.NotAuthorized:
                 case CognitoResult.WRONG_PASSWORD:
                     return SignInResult.InvalidCredentials;
                 default:
