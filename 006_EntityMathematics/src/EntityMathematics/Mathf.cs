@@ -24,7 +24,9 @@ namespace EntityMathematics
 
         public static float Clamp(float value, float min, float max) => value < min ? min : (value > max ? max : value);
         public static int Clamp(int value, int min, int max) => value < min ? min : (value > max ? max : value);
+        public static double Clamp(double value, double min, double max) => value < min ? min : (value > max ? max : value);
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
+        public static double Clamp01(double value) => Clamp(value, 0.0, 1.0);
         public static float ClampFromAbove(float value, float max) => value > max ? max : value;
 
         public static int RoundToInt(float value) => (int)Math.Round(value);

@@ -317,7 +317,8 @@ namespace EntityTypes.Animation
 				UpperChest = 98,
 				UpperSpine = 99,
 				root = 100,
-				Total = 101,
+				HeadTop = 101,
+				Total = 102,
 				AssumedLength = Total,
 	}
 

@@ -141,5 +141,29 @@ namespace EntityMathematics.Extensions
                 for (int j = 0; j < 4; j++)
                     buffer[i * 4 + j] = m[i, j];
         }
+
+        public static Vector3 GetVector3(this Vector4 v) => new Vector3(v.X, v.Y, v.Z);
+
+        /// <summary>
+        /// Sets the matrix to the rigid transform (rotation, then translation) that carries the
+        /// reference points onto the target points; the frame of each set is built from its first
+        /// three points, the translation from their centres.
+        /// </summary>
+        public static void ComputeRigidTransform(this ref Matrix4x4 m, Vector3[] from, Vector3[] to)
+        {
+            Matrix4x4 Frame(Vector3[] p)
+            {
+                var x = Vector3.Normalize(p[1] - p[0]);
+                var z = Vector3.Normalize(Vector3.Cross(x, p[2] - p[0]));
+                var y = Vector3.Cross(z, x);
+                return new Matrix4x4(x.X, x.Y, x.Z, 0, y.X, y.Y, y.Z, 0, z.X, z.Y, z.Z, 0, 0, 0, 0, 1);
+            }
+            var rotation = Matrix4x4.Transpose(Frame(from)) * Frame(to);
+            Vector3 fromCenter = Vector3.Zero, toCenter = Vector3.Zero;
+            for (int i = 0; i < from.Length; i++) fromCenter += from[i] / from.Length;
+            for (int i = 0; i < to.Length; i++) toCenter += to[i] / to.Length;
+            m = rotation;
+            m.Translation = toCenter - Vector3.Transform(fromCenter, rotation);
+        }
     }
 }

@@ -9,7 +9,7 @@ namespace EntityMathematics.Extensions
         /// matrix to a quaternion; if forward is parallel to up the cross product is zero and the
         /// result is NaN.
         /// </summary>
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up)
+        public static Quaternion LookRotation(this Vector3 forward, Vector3 up)
         {
             Vector3 forwardAxis = Vector3.Normalize(forward);
             Vector3 rightAxis = Vector3.Normalize(Vector3.Cross(up, forwardAxis));
@@ -73,7 +73,7 @@ namespace EntityMathematics.Extensions
         /// A quaternion counts as valid when every component is finite and not all are zero; it
         /// need not be unit length.
         /// </summary>
-        public static bool IsQuaternionValid(Quaternion quaternion)
+        public static bool IsQuaternionValid(this Quaternion quaternion)
         {
             return (
                 !float.IsNaN(quaternion.X) &&
@@ -92,7 +92,7 @@ namespace EntityMathematics.Extensions
         /// Angle in degrees between two rotations; taking the absolute dot treats q and -q as the
         /// same rotation, and the cap at 1 keeps Acos from returning NaN on rounding error.
         /// </summary>
-        public static float Angle(Quaternion a, Quaternion b)
+        public static float Angle(this Quaternion a, Quaternion b)
         {
             float dot = Quaternion.Dot(a, b);
             return (float)(System.Math.Acos(System.Math.Min(System.Math.Abs(dot), 1f)) * 2.0 * 57.29578f);

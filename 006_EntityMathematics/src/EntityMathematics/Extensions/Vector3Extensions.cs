@@ -77,12 +77,12 @@ namespace EntityMathematics.Extensions
             // Component-wise division; a zero component in b gives infinity or NaN.
             return new Vector3(a.X / b.X, a.Y / b.Y, a.Z / b.Z);
         }
-        public static bool IsVectorValid(Vector3 vector)
+        public static bool IsVectorValid(this Vector3 vector)
         {
             return (!float.IsNaN(vector.X) && !float.IsNaN(vector.Y) && !float.IsNaN(vector.Z) && !float.IsInfinity(vector.X) && !float.IsInfinity(vector.Y) && !float.IsInfinity(vector.Z));
         }
 
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
+        public static Vector3 Project(this Vector3 vector, Vector3 onNormal)
         {
             float sqrLength = Dot(onNormal, onNormal);
             // A near-zero normal has no direction, so projection onto it yields zero.
@@ -93,7 +93,7 @@ namespace EntityMathematics.Extensions
             return new Vector3(onNormal.X * dot / sqrLength, onNormal.Y * dot / sqrLength, onNormal.Z * dot / sqrLength);
         }
 
-        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
+        public static Vector3 ProjectOnPlane(this Vector3 vector, Vector3 planeNormal)
         {
             float sqrLength = Dot(planeNormal, planeNormal);
             // With a degenerate normal the vector is returned unchanged.
@@ -109,7 +109,7 @@ namespace EntityMathematics.Extensions
             return lhs.X * rhs.X + lhs.Y * rhs.Y + lhs.Z * rhs.Z;
         }
 
-        public static float SqrMagnitude(Vector3 vector)
+        public static float SqrMagnitude(this Vector3 vector)
         {
             return vector.X * vector.X + vector.Y * vector.Y + vector.Z * vector.Z;
         }

@@ -266,7 +266,7 @@ namespace Entities.Animation.Constraints
 
             // The target is built in world space, then converted into the toe's local space by
             // removing the foot rotation.
-            var res = footRotation.Invert() * Quaternionh.LookRotation(up2, -direction);
+            var res = footRotation.Invert() * QuaternionExtensions.LookRotation(up2, -direction);
             // Blends from the toe's current pose, weighted by enforcement and the verticality
             // fade.
             foot.toe.localRotation = Quaternion.Lerp(originalRotation, res, blend * verticallyLimited);
