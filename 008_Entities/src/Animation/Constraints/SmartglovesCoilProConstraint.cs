@@ -1,3 +1,4 @@
+using EntityTypes;
 using EntityMathematics.Extensions;
 using Entities.Components;
 using Entities.Components.Animation.IK;
