@@ -17,5 +17,10 @@ namespace EntityTypes.LiveInputFrames
 
 				FACE_CAPTURE_IOS,
 				FACE_CAPTURE_ANDROID,
+				TwoD,
+				JalvorixWearable,
+				Apple,
+				iPhone,
+				Android,
 	}
 }

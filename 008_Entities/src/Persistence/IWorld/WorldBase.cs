@@ -1,9 +1,7 @@
 using EntityMathematics;
 using EntityMathematics.Extensions;
 using EntityTypes;
-using Entities.Abstractions.Constants;
 using Entities.Abstractions.Generics;
-using Entities.Abstractions.Generics.StringBuilding;
 using Entities.Abstractions.Helper;
 using Entities.Animation;
 using Entities.Animation.Actions;
@@ -12,26 +10,21 @@ using Entities.Animation.ClipPlayer;
 using Entities.Animation.Constraints;
 using Entities.Animation.Curves;
 using Entities.Animation.Layers;
-using Entities.Animation.Manager;
-using Entities.Animation.Manager.Commands;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.Animation.IK;
 using Entities.Components.LiveInput;
 using Entities.Components.Reference;
-using Entities.Components.CameraTrack;
 using Entities.Exceptions;
 using Entities.Enumerators;
 using Entities.ExposedDetails;
 using Entities.Events;
-using Entities.Events.LiveInputEvents;
+using static Entities.Events.LiveInputEvents;
 using Entities.Pipeline;
 using Entities.Reflection;
 using Entities.Helper;
-using Entities.Helper.DataStructures;
 using Entities.Helper.Debugging;
 using Entities.Helper.Enums;
-using Entities.Persistence.Exceptions;
 using Entities.Persistence.Serializer;
 using Entities.Persistence.Statistics;
 using Entities.JalvorixCaptureTools.SensorHub.Smartglove;
@@ -50,8 +43,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using Entities.Components.Animation.UI;
-using Entities.Helper.DataStructures.Buffer;
 
 namespace Entities.Persistence.IWorld
 {
@@ -451,13 +442,13 @@ namespace Entities.Persistence.IWorld
 			Entity coilProEntity = EntityFactory.CreateCoilPro();
 			// The new component is cached at once, so GetCoilPro returns it without a scan.
 			_cachedCoilProComponent = coilProEntity.GetComponent<CoilProComponent>();
-			CoilProLiveAction coilProAction = (CoilProLiveAction) _cachedCoilProComponent.CreateNewLiveAction();
+			CoilProLiveAction coilProAction = (CoilProLiveAction) _cachedCoilProComponent.CreateNewLiveAction(null);
 			coilProAction.LastSystemTimestamp = systemTimestamp;
 			coilProAction.LastHardwareTimestamp = hardwareTimestamp;
 			// Constraints are set up, and the timestamps are copied from the triggering glove
 			// packet, before NotifyPacketReceived. Readers of the action then never see it live
 			// but half set up.
-			coilProAction.InitializeConstraints("*CoilPro*", _cachedCoilProComponent);
+			coilProAction.InitializeConstraints("*CoilPro*", _cachedCoilProComponent, null);
 
 			//notify we have received the packet only after everything is set
 			coilProAction.NotifyPacketReceived();
@@ -2981,7 +2972,7 @@ namespace Entities.Persistence.IWorld
 				{
 					// The position is written only when it is off by more than 0.0001, which
 					// avoids needless transform updates.
-					if (!rootEntity.transform.position.AreEqualWithinPrecision(skinOffsetComponent.Offset, 0.0001f))
+					if (!Vector3Extensions.AreEqualWithinPrecision(rootEntity.transform.position, skinOffsetComponent.Offset, 0.0001f))
 						rootEntity.transform.position = skinOffsetComponent.Offset;
 				}
 			}
@@ -3212,7 +3203,7 @@ namespace Entities.Persistence.IWorld
 			{
 				// A root layer is created when missing, so the visibility key always has an action
 				// to go on.
-				liveClip.AddRootLayerIfNotExist();
+				liveClip.AddRootLayerIfNotExist(null, null);
 			}
 
 			//ensure clear and key
