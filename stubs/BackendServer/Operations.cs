@@ -191,7 +191,8 @@ namespace BackendServer
                 string url = null;
                 if (c.Input["is_scene_thumb"]?.Value<bool>() == true)
                 {
-                    _files[url = $"/cdn-team/thumbnail/scene/{c.Input["scene_id"]}"] = image;
+                    // Scene thumbnails are served as the base64 text sent, which the clients decode.
+                    _files[url = $"/cdn-team/thumbnail/scene/{c.Input["scene_id"]}"] = System.Text.Encoding.ASCII.GetBytes((string)c.Input["base64_string"]);
                     var scene = Find("scenes", "scene_id", c.Input["scene_id"]);
                     if (scene != null) scene["thumbnail_last_modified"] = Now();
                 }

@@ -253,13 +253,14 @@ namespace BackendServer
         }
 
         /// <summary>
-        /// The motion-library assets as the search service lists them (one flat hit per asset), for
-        /// the search stand-in to read from GET /motion-library/catalogue.
+        /// The motion-library assets as the search service lists them (one flat hit per asset, the
+        /// free price category OTHER named FREE), for the search stand-in to read from GET
+        /// /motion-library/catalogue.
         /// </summary>
         private JArray MotionLibraryCatalogue() => new JArray(Col("motion_assets").Select(a => new JObject
         {
             ["objectID"] = a["id"], ["title"] = a["title"], ["organization"] = a["organization"]?["name"], ["actor_gender"] = a["actor_gender"],
-            ["is_looping"] = a["isLooping"], ["fps"] = a["fps"], ["price_category"] = a["price_category"]?["id"],
+            ["is_looping"] = a["isLooping"], ["fps"] = a["fps"], ["price_category"] = (string)a["price_category"]?["id"] == "OTHER" ? "FREE" : a["price_category"]?["id"],
             ["price_eur"] = a["price_category"]?["price_eur"], ["price_usd"] = a["price_category"]?["price_usd"],
             ["start_frame"] = a["start_frame"], ["end_frame"] = a["end_frame"], ["categories"] = a["categories"], ["sub_categories"] = a["sub_categories"],
             ["basic_motions"] = a["basic_motions"], ["custom_tags"] = a["custom_tags"], ["updated_at"] = a["updated_at"]
