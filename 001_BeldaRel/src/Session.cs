@@ -180,12 +180,12 @@ namespace BeldaRel
 
         public Task<List<RmpScene>> ListProjectScenes(TeamId teamId, ProjectId projectId) => teamApi.ListScenes(teamId, projectId);
 
-        public Task<List<RmpAsset>> ListSceneAssets(ProjectId projectId, SceneId sceneId, bool throwOnError = false) => teamApi.ListAssets(projectId, sceneId, throwOnError);
+        public async Task<List<RmpAsset>> ListSceneAssets(ProjectId projectId, SceneId sceneId, bool throwOnError = false, bool activeOnly = false) => (await teamApi.ListAssets(projectId, sceneId, throwOnError))?.Where(a => !activeOnly || !a.is_deleted).ToList();
 
         public Task<List<RmpScene>> ListSampleScenes() => teamApi.ListSampleScenes();
 
-        public Task<List<RmpAssetGroup>> ListAssetGroups(ProjectId project_id, SceneId scene_id, bool throwOnError = false)
-            => teamApi.ListAssetGroups(project_id, scene_id, throwOnError);
+        public async Task<List<RmpAssetGroup>> ListAssetGroups(ProjectId project_id, SceneId scene_id, bool throwOnError = false, bool activeOnly = false)
+            => (await teamApi.ListAssetGroups(project_id, scene_id, throwOnError))?.Where(g => !activeOnly || !g.is_deleted).ToList();
         
         /// <summary>
         /// Fetches the available promo Tiles
@@ -361,9 +361,9 @@ namespace BeldaRel
             return teamApi.DeleteScene(rmpDeleteSceneInput, throwOnError);
         }
         
-        public Task<List<RmpTexture>> ListSceneTextureAssets(TeamId teamId, SceneId sceneId, bool throwOnError = false)
+        public async Task<List<RmpTexture>> ListSceneTextureAssets(TeamId teamId, SceneId sceneId, bool throwOnError = false, bool activeOnly = false)
         {
-            return teamApi.ListSceneTextures(teamId, sceneId, throwOnError );
+            return (await teamApi.ListSceneTextures(teamId, sceneId, throwOnError ))?.Where(t => !activeOnly || !t.is_deleted).ToList();
         }
         
         public Task<List<RmpTexture>> ListTeamTextureAssets(TeamId teamId)
@@ -629,13 +629,13 @@ namespace BeldaRel
 
         public Task<RmpAsset> DeleteTeamAsset(TeamId teamId, AssetId assetId) => teamApi.DeleteAsset(new RmpAssetInput { team_id = teamId, asset_id = assetId });
 
-        public Task<RmpAsset> UpdateAsset(SceneId sceneId, RmpAsset asset, bool throwOnError = false)
+        public Task<RmpAsset> UpdateAsset(SceneId sceneId, RmpAsset asset, bool throwOnError = false, bool deleteAsset = false)
         {
             return teamApi.UpdateAsset(new RmpAssetInput
                                        {
                                            team_id = asset.team_id, project_id = asset.project_id, scene_id                = asset.scene_id, asset_id = asset.asset_id,
                                            asset_type = asset.asset_type, clip_subtype = asset.clip_subtype, created_at = asset.created_at, folder_id = asset.folder_id, folder_path = asset.folder_path,
-                                           name       = asset.name, take_metadata      = asset.take_metadata, last_modified = asset.last_modified, is_deleted = asset.is_deleted
+                                           name       = asset.name, take_metadata      = asset.take_metadata, last_modified = asset.last_modified, is_deleted = deleteAsset || asset.is_deleted
                                        }, throwOnError);
         }
 

@@ -56,7 +56,7 @@ namespace BeldaRel.Auth {
             return HasUserSession() && DateTime.UtcNow < userSession.refreshExpirationTime;
         }
 
-        public async Task<SignInResult> SignIn(string email, string password, CancellationToken ct) {
+        public async Task<SignInResult> SignIn(string email, string password, CancellationToken ct = default) {
             CognitoResult result = await _serverAuth.SignIn(email, password, ct);
 
             return HandleSignInResult(result);
