@@ -19,6 +19,7 @@ using Entities.Components.Animation;
 using Entities.Animation.AnimXCurves;
 using Entities.Persistence;
 using Entities.Persistence.IWorld;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace Entities.Animation
 {

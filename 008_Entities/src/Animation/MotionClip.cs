@@ -2,7 +2,6 @@ using Entities.Animation.Constraints;
 using Entities.Animation.Constraints.Collection;
 using Entities.Animation.Curves.Collection;
 using Entities.Animation.Curves.RotationalCurves;
-using Entities.Animation.EntityCurves;
 using Entities.Animation.Layers;
 using Entities.Persistence.IWorld;
 using MessagePack;

@@ -1,3 +1,4 @@
+using Entities.Helper;
 using EntityTypes;
 
 namespace Entities.Animation.AnimXCurves

@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using Entities.Animation.AnimXProcessors;
 using EntityTypes;
 using MessagePack;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Entities.Connection;
 using Entities.Helper;
 using Entities.Persistence;
+using EntityTypes;
 using Entities.Synchronization;
 using MessagePack;
 

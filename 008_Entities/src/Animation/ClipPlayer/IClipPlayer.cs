@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Entities.Helper;
 using Entities.Persistence;
 using EntityTypes;
 

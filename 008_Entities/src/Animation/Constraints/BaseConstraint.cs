@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Entities.Animation.AnimatableReference;
-using Entities.Animation.Constraints.OperatorConstraints;
+using static Entities.Animation.AnimatableReference;
 using Entities.Components;
 using Entities.Components.Animation;
-using Entities.Animation.Containers;
 using EntityTypes.ExposedDetails.Attributes;
 using EntityMathematics.Extensions;
 using Entities.Helper;

@@ -1,14 +1,10 @@
 using System;
 using EntityTypes.Animation;
 using EntityTypes.BlendShapes;
-using EntityTypes.Collections;
 using Entities.Components;
 using Entities.Character.Humanoid;
 using Vector3 = System.Numerics.Vector3;
 using Quaternion = System.Numerics.Quaternion;
-using Entities.Components.XRCore;
-using Entities.DynamicBones;
-using EntityTypes.Common;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using EntityMathematics.Extensions;
 using EntityTypes.ExposedDetails.Attributes;
@@ -19,6 +15,7 @@ using Serilog;
 using Entities.Animation;
 using Entities.Animation.Layers;
 using Entities.Animation.Layers.PostProcess;
+using Entities.Animation.Layers.Private;
 
 namespace Entities.Animation.Constraints
 {

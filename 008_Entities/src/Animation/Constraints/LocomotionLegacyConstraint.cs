@@ -5,7 +5,6 @@ using MessagePack;
 using Entities.Animation.Layers;
 using Entities.Animation.Layers.PostProcess;
 using Entities.Components;
-using Entities.Filters;
 using EntityMathematics.Extensions;
 using EntityTypes;
 using EntityTypes.Animation;

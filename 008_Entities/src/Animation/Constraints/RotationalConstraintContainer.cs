@@ -2,7 +2,6 @@ using Entities.Animation.Curves.Collection;
 using Entities.Animation.Curves.RotationalCurves;
 using MessagePack;
 using Entities.Persistence.IWorld;
-using Entities.Persistence.Reference;
 
 namespace Entities.Animation.Constraints
 {

@@ -8,13 +8,11 @@ using Entities.Components;
 using Entities.Components.LiveInput;
 using Entities.Persistence.IWorld;
 using Entities.JalvorixCaptureTools.SensorHub.Smartglove;
-using Entities.Components.Animatoring;
 using Entities.Helper;
 using EntityMathematics.Extensions;
 using Jalvorix.Configuration;
 using Serilog;
 
-using Entity = EntityMathematics.Entity;
 using Quaternion = System.Numerics.Quaternion;
 using Vector3 = System.Numerics.Vector3;
 using Time = EntityTypes.Time;
@@ -22,8 +20,6 @@ using Mathf = EntityMathematics.Mathf;
 using Euler = EntityMathematics.Extensions.NumericsExtension;
 using Angle = EntityMathematics.Extensions.Vector3Extensions;
 using Color = EntityTypes.Color.Color;
-using EntitiesGizmo = Entities.Persistence.EntitiesGizmo;
-using ZeroConfiguration = Entities.Helper.Prefabs.ZeroConfiguration;
 using LookRotation = EntityMathematics.Extensions.QuaternionExtensions;
 
 namespace Entities.Animation.Constraints 

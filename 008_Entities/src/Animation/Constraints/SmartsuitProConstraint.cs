@@ -6,7 +6,6 @@ using Entities.Components;
 using Entities.Components.LiveInput;
 using Entities.Persistence.IWorld;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
-using Entities.Components.Animatoring;
 using Entities.Helper;
 using Entities.Persistence;
 using Serilog;

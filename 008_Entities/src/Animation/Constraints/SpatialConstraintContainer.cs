@@ -2,7 +2,6 @@ using System.Numerics;
 using EntityTypes;
 using Entities.Animation.Curves;
 using Entities.Animation.Curves.Collection;
-using Entities.Helper.Evaluators;
 using Entities.Components;
 using Entities.Persistence.IWorld;
 using MessagePack;

@@ -1,11 +1,9 @@
 using EntityTypes;
 using Entities.Animation.Curves;
 using Entities.Animation.Curves.Collection;
-using Entities.Helper.Evaluators;
 using Entities.Components;
 using Entities.Persistence.IWorld;
 using MessagePack;
-using Entities.Components.Logic;
 
 namespace Entities.Animation.Constraints
 {

@@ -2,10 +2,8 @@ using System.Collections.Generic;
 using MessagePack;
 using Entities.Animation.Curves;
 using Entities.Animation.Curves.Collection;
-using Entities.Helper.Evaluators;
 using Entities.Persistence.IWorld;
 using Entities.Reflection;
-using Entities.Components.Lifetime;
 using Entities.Animation.AnimXCurves.Collections;
 
 using EntityTypes.ExposedDetails.Attributes;

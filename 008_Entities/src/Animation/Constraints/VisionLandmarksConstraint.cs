@@ -1,7 +1,6 @@
 using System;
 using System.Numerics;
 using Entities.Abstractions.Helper;
-using Entities.Attributes;
 using Entities.Components;
 using Entities.Components.LiveInput;
 using Entities.Components.Reference;

@@ -5,7 +5,6 @@ using EntityMathematics.Extensions;
 using EntityTypes;
 using EntityTypes.Animation;
 using Entities.Abstractions.Helper;
-using Entities.Animation.Elements;
 using Entities.Components;
 using EntityTypes.ExposedDetails.Attributes;
 using Entities.Persistence;

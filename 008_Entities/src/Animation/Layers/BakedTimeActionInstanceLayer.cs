@@ -1,10 +1,7 @@
-using Entities.Abstractions.Extensions;
 using Entities.Animation.Actions;
 using Entities.Animation.Actions.LiveActions;
-using Entities.Behaviours.Interfaces;
 using Entities.Components;
 using Entities.Components.Reference;
-using Entities.Behaviours;
 using Entities.Helper;
 using EntityTypes;
 using MessagePack;

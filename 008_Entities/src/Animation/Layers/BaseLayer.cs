@@ -5,24 +5,21 @@ using System.Runtime.CompilerServices;
 using EntityTypes.ExposedDetails.Attributes;
 using Entities.Abstractions.Generics;
 using Entities.Abstractions.Helper;
-using Entities.Abstractions.Interfaces;
 using Entities.Animation.AnimXCurves;
 using Entities.Animation.Actions;
 using Entities.Animation.Actions.LiveActions;
 using Entities.Animation.Constraints;
-using Entities.Behaviours.Interfaces;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
 using Entities.Components.Reference;
-using Entities.Behaviours;
 using Entities.ExposedDetails;
 using Entities.Helper;
 using Entities.Persistence;
-using Entities.Shared.GraphTraversal.Conditions;
 using EntityTypes;
 using MessagePack;
 using Serilog;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace Entities.Animation.Layers
 {

@@ -7,6 +7,7 @@ using Entities.Animation;
 using Entities.Animation.AnimXCurves;
 using Entities.Animation.Constraints;
 using Entities.Animation.Layers.PostProcess;
+using Entities.Animation.Layers.Private;
 using Entities.Components;
 using Entities.Components.Locomotion;
 using EntityMathematics;

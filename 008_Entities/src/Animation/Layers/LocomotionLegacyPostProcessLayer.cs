@@ -1,9 +1,7 @@
-using EntityContainers;
 using Entities.Animation.Actions;
 using Entities.Animation.AnimXCurves;
 using Entities.Animation.Constraints;
 using Entities.Animation.Layers.PostProcess;
-using Entities.Animation.Layers.TimeActions;
 using Entities.Persistence.IWorld;
 using EntityTypes;
 using EntityTypes.ExposedDetails.Attributes;

@@ -1,9 +1,6 @@
 using Entities.Animation.Actions;
 using Entities.Persistence.IWorld;
-using Entities.Persistence.IWorld.Serialization;
-using EntityContainers;
 using EntityTypes.ExposedDetails.Attributes;
-using EntityTypes.HierarchyManagement;
 using MessagePack;
 using System;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using Entities.Abstractions.Interfaces;
 using Entities.Animation.AnimXCurves;
 using EntityTypes;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Numerics;
-using Entities.Abstractions.Interfaces;
 using Entities.Animation.AnimXCurves;
 using Entities.Components.Animation;
-using Entities.Behaviours.Interfaces;
 using Entities.Animation.Actions.LiveActions;
 using EntityTypes;
 using Curve = Entities.Animation.AnimXCurves.Vector3Curve;

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Entities.Abstractions.Interfaces;
 using Curve = Entities.Animation.AnimXCurves.Vector3Curve;
 namespace Entities.Animation.PropertyAnimatable
 {

@@ -1,4 +1,3 @@
-using Entities.Animation.ActionSources;
 using Entities.Animation.Actions.LiveFrameCache;
 using Entities.Animation.AnimatablePaths;
 using Entities.Animation.AnimXCurves;
@@ -7,10 +6,8 @@ using Entities.Animation.Layers;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.Animation.IK;
-using Entities.Components.FootTracker;
 using Entities.Components.LiveInput;
 using Entities.Components.Reference;
-using Entities.Components.Rendering;
 using Entities.ExposedDetails;
 using EntityTypes.ExposedDetails.Attributes;
 using Entities.Exceptions;

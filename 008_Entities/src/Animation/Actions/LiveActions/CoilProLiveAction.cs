@@ -1,4 +1,3 @@
-using Entities.Animation.ActionSources;
 using Entities.Animation.Actions.LiveFrameCache;
 using Entities.Animation.AnimatablePaths;
 using Entities.Animation.AnimXCurves;
@@ -8,7 +7,6 @@ using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.Animation.IK;
 using Entities.Components.LiveInput;
-using Entities.Components.Rendering;
 using Entities.Exceptions;
 using Entities.ExposedDetails;
 using Entities.Helper;

@@ -1,4 +1,3 @@
-using Entities.Animation.ActionSources;
 using Entities.Animation.Actions.LiveFrameCache;
 using Entities.Animation.Constraints;
 using Entities.Animation.Layers;

@@ -1,17 +1,14 @@
 using System.Collections.Generic;
 using Entities.Abstractions.Generics;
 using Entities.Animation.AnimatablePaths;
-using Entities.Animation.AnimXCurveEvaluation;
 using Entities.Animation.AnimXCurves;
-using Entities.Animation.CurveEvaluator;
-using Entities.Animation.LiveAnimationTarget;
 using Entities.ExposedDetails;
 using Entities.Helper;
 using Entities.Persistence;
 using EntityTypes;
 using Newtonsoft.Json;
-using Jalvorix.Core.Helper;
 using Serilog;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace Entities.Animation.Actions.LiveActions
 {
@@ -154,6 +151,21 @@ namespace Entities.Animation.Actions.LiveActions
 		}
 
 		public override void Dispose()
+		{
+		}
+
+		/// <summary>
+		/// A generic live action records paths of its input world and runs no constraints.
+		/// </summary>
+		public override void InitializeConstraints(string animatableKey, Components.LiveInput.BaseLiveInputComponent liveInputComponent,
+		                                           List<object> bundledCommands)
+		{
+		}
+
+		public override void CheckConstraintsOnPair(string animatableKey, string animatableKey2,
+		                                            BaseClip clip, Components.LiveInput.BaseLiveInputComponent liveInputComponent,
+		                                            Components.NewtonComponent newtonComponent,
+		                                            List<object> bundledCommands)
 		{
 		}
 	}

@@ -1,9 +1,9 @@
 using System;
-using Entities.Abstractions.Behaviors;
 using Entities.Abstractions.Events;
 using Entities.Persistence;
 using MessagePack;
 using Serilog;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace Entities.Animation.Actions.LiveActions
 {

@@ -1,24 +1,18 @@
 using System.Collections.Generic;
-using Entities.Animation.AnimatableCurve;
 using Entities.Animation.AnimatablePaths;
 using Entities.Animation.Constraints;
 using Entities.Animation.Layers;
-using Entities.Animation.LiveAnimationTarget;
-using Entities.Animation.Recording;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
-using Entities.Ecs;
 using Entities.Animation.Actions.LiveFrameCache;
 using Entities.Animation.AnimXCurves;
 using Entities.ExposedDetails;
 using Entities.Helper;
 using Entities.Persistence;
-using Entities.Queries;
 using EntityMathematics;
 using EntityTypes;
 using Newtonsoft.Json;
-using Jalvorix.Core.Helper;
 using Serilog;
 
 namespace Entities.Animation.Actions.LiveActions

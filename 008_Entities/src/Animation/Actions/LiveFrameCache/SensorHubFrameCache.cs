@@ -2,8 +2,6 @@ using System;
 using Entities.Animation.AnimXCurves;
 using Entities.Components.LiveInput;
 using Entities.JalvorixCaptureTools.SensorHub;
-using EntityMathematics.Core.Quaternions;
-using EntityMathematics.Core.Vectors;
 using EntityMathematics.Extensions;
 using EntityTypes;
 using EntityTypes.LiveInputFrames;

@@ -6,8 +6,6 @@ using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
 
-using EntityMathematics.Core.Vectors;
-using EntityMathematics.Core.Quaternions;
 using Entities.Helper;
 using EntityTypes;
 using EntityTypes.LiveInputFrames;

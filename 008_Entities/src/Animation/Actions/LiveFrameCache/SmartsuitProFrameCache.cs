@@ -4,7 +4,6 @@ using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
 using Entities.Components.Locomotion;
-using Entities.JalvorixCaptureTools.Locomotion;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using EntityTypes;
 using MessagePack;

@@ -1,7 +1,6 @@
 using Entities.Animation.Actions;
 using Entities.Animation.AnimatablePaths;
 using Entities.Animation.AnimXCurves;
-using Entities.Animation.Layers.PostProcess.Locomotion;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.Locomotion;

@@ -1,21 +1,16 @@
 using Entities.Animation.AnimatablePaths;
 using Entities.Animation.AnimXCurves;
-using Entities.Animation.SmartsuitPro.SkeletonProfile;
-using Entities.Animation.Tracks;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
 using Entities.Components.Locomotion;
-using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro.SensorBodyModel;
+using static Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro.SensorBodyModel;
 using EntityTypes;
 using System.Numerics;
 using EntityTypes.ExposedDetails.Attributes;
 using Serilog;
 using Serilog.Context;
 using System;
-using Entities.Animation.Layers.Actors;
-using Entities.Animation.Layers.Locomotion;
-using Entities.Animation.Layers.Priority;
 
 namespace Entities.Animation.Layers.PostProcess
 {
