@@ -279,7 +279,7 @@ namespace Entities.Animation
 
             // Each command is a path string followed by its argument array, so the list grows by
             // two entries per recorded operation.
-            bundledCommands?.AddRange(new[] {
+            bundledCommands?.AddRange(new object[] {
                 ExposedPropertyFactory.BuildUniquePropertyTargetPath(this, nameof(layers)) + "#InsertAt", new object[]
                 {
                     index ,layer
@@ -288,7 +288,7 @@ namespace Entities.Animation
 
             // Undo of an insert is a removal at the same index, which is only correct if nothing
             // else shifts the list before the undo runs.
-            undoBundledCommands?.AddRange(new[] {
+            undoBundledCommands?.AddRange(new object[] {
                 ExposedPropertyFactory.BuildUniquePropertyTargetPath(this, nameof(layers)) + "#RemoveAt", new object[]
                 {
                     index
@@ -311,7 +311,7 @@ namespace Entities.Animation
 
             layers.Add(layer);
 
-            bundledCommands?.AddRange(new[] {
+            bundledCommands?.AddRange(new object[] {
                 ExposedPropertyFactory.BuildUniquePropertyTargetPath(this, nameof(layers)) + "#Add", new object[]
                 {
                     layer
@@ -320,7 +320,7 @@ namespace Entities.Animation
 
             // Computed after the Add, so the index points at the new layer; for example, with 3
             // layers already present, undo removes index 3.
-            undoBundledCommands?.AddRange(new[] {
+            undoBundledCommands?.AddRange(new object[] {
                 ExposedPropertyFactory.BuildUniquePropertyTargetPath(this, nameof(layers)) + "#RemoveAt", new object[]
                 {
                     layers.Count -1
@@ -339,7 +339,7 @@ namespace Entities.Animation
             if (undoBundledCommands != null)
             {
                 var undoLayer = layers[index];
-                undoBundledCommands.AddRange(new[] {
+                undoBundledCommands.AddRange(new object[] {
                     ExposedPropertyFactory.BuildUniquePropertyTargetPath(this, nameof(layers)) + "#InsertAt", new object[]
                     {
                         index, undoLayer
@@ -351,7 +351,7 @@ namespace Entities.Animation
             // appended when undoBundledCommands was given.
             layers.RemoveAt(index);
 
-            bundledCommands?.AddRange(new[] {
+            bundledCommands?.AddRange(new object[] {
                 ExposedPropertyFactory.BuildUniquePropertyTargetPath(this, nameof(layers)) + "#RemoveAt", new object[]
                 {
                     index

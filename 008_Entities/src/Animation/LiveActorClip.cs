@@ -262,7 +262,7 @@ namespace Entities.Animation
 
         private BaseLayer AddRootLayer(List<object> bundledCommands, List<object> undoBundledCommands)
         {
-            return this.AddRootLayer<LiveActorClip>(bundledCommands, undoBundledCommands);
+            return ActorClipExtensions.AddRootLayer(this, bundledCommands, undoBundledCommands);
         }
 
         /// <summary>
@@ -270,7 +270,7 @@ namespace Entities.Animation
         /// </summary>
         public BaseLayer GetRootLayer() => layers.Count > 0 ? layers[0] : null;
 
-        public TimeAction GetRootAction() => layers.Count > 0 ? layers[0].action : null;
+        public TimeAction GetRootAction() => layers.Count > 0 ? layers[0].action as TimeAction : null;
 
         public BaseLayer GetBodyLayer() => layers.Find(e => e.action == liveBodyCaptureAction.action);
 

@@ -386,7 +386,7 @@ namespace Entities.Animator
         public void FireEvents() {
             // Events fire only while paused and with no pipeline running, which avoids overlapping
             // with playback or processing.
-            if(!isPlaying && world != null && world.RunningPipeline == PipelineType.None) {
+            if(!isPlaying && world != null && world.RunningPipeline == 0) {
                 world.FireCurrentEventQueue(currentTime);
             }
         }

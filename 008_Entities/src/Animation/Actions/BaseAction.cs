@@ -491,7 +491,7 @@ namespace Entities.Animation.Actions
             // judged by TimeHelper.AreEqual. Moving a key onto its own current time also matches
             // itself and is refused.
             var conflictingKey = curve.FindClosestKey(newTime, out int conflictingKeyIndex);
-            if (conflictingKey is not null && TimeHelper.AreEqual(newTime, conflictingKey.GetTime()))
+            if (conflictingKey is not null && TimeHelper.AreEqual(newTime, (Time)conflictingKey.GetTime()))
             {
                 _logger.Error($"[{nameof(MoveKey)}] For curve {curvePath} trying to move key {keyIndex} on the existing key {conflictingKeyIndex} with time {newTime}!");
                 return;
@@ -542,7 +542,7 @@ namespace Entities.Animation.Actions
                 keys[i].SetValue(validInfos[i].value);
 
                 var conflictingKey = curve.FindClosestKey(validInfos[i].time, out var conflictingKeyIndex);
-                if (conflictingKey is not null && TimeHelper.AreEqual(validInfos[i].time, conflictingKey.GetTime()))
+                if (conflictingKey is not null && TimeHelper.AreEqual(validInfos[i].time, (Time)conflictingKey.GetTime()))
                 {
                     _logger.Error($"[MoveMult] For curve {curvePath} trying to move key {validInfos[i].index} on the existing key {conflictingKeyIndex} with time {validInfos[i].time}!");
                     continue;
@@ -574,7 +574,7 @@ namespace Entities.Animation.Actions
             // Adding at an occupied time is rejected and logged, so replaying the same add twice
             // leaves a single key.
             var conflictingKey = curve.FindClosestKey(newTime, out int conflictingKeyIndex);
-            if (conflictingKey is not null && TimeHelper.AreEqual(newTime, conflictingKey.GetTime()))
+            if (conflictingKey is not null && TimeHelper.AreEqual(newTime, (Time)conflictingKey.GetTime()))
             {
                 _logger.Error($"[{nameof(AddKey)}] For curve {curvePath} failed to add key with time {newTime}, key is already exist!");
                 return;

@@ -185,7 +185,7 @@ namespace Entities.Animation.Actions
 		}
 
         public SmartsuitProLiveAction(string name, string deviceID, AnimatableComponent smartsuitProAnimatableComponent)
-            : base(name, deviceID, productId: -1663953704, logger: Logger.GetLogger<SmartsuitProLiveAction>())
+            : base(name, deviceID, pluginID: -1663953704, logger: Logger.GetLogger<SmartsuitProLiveAction>())
 		{
 			liveTargetReference.component = smartsuitProAnimatableComponent;
 			AddNewtonReferenceListeners();
@@ -231,8 +231,8 @@ namespace Entities.Animation.Actions
 			SmartsuitProComponent sspComponent = solverSSPRootEntity.GetComponentInChildren<SmartsuitProComponent>();
 			foreach (var mcuComponent in sspComponent.GetAllMCUComponents())
 			{
-				targetAction.ClearAndKeyProperty(value: mcuComponent.calibrationOffset, component: mcuComponent, referenceKey: liveTargetReferenceKey, propertyName: "calibrationOffset", bundledCommands: bundledCommands);
-				targetAction.ClearAndKeyProperty(value: mcuComponent.GetRawForwardDirection(), component: mcuComponent, referenceKey: liveTargetReferenceKey, propertyName: "forwardDirection", bundledCommands: bundledCommands);
+				targetAction.ClearAndKeyProperty(newValue: mcuComponent.calibrationOffset, component: mcuComponent, referenceKey: liveTargetReferenceKey, propertyName: "calibrationOffset", bundledCommands: bundledCommands);
+				targetAction.ClearAndKeyProperty(newValue: mcuComponent.GetRawForwardDirection(), component: mcuComponent, referenceKey: liveTargetReferenceKey, propertyName: "forwardDirection", bundledCommands: bundledCommands);
 			}
 			
 			// Wait for frame cache so when calibration is recorded; it won't create live frame cache yet until
@@ -275,6 +275,8 @@ namespace Entities.Animation.Actions
 			}
 		}
 		
+		private bool IsCalibratedManually() => _isCalibrated;
+
 		private bool IsCalibrationPose()
 		{
 			if (liveNewtonReference.component == null || pairedNewtonReference.component == null ||
@@ -431,7 +433,7 @@ namespace Entities.Animation.Actions
 			sspConstraint.SetComponentReference(liveNewtonPath, MAIN_TARGET_REFERENCE_KEY);
 			// Index 1 of the constraint is retargeted to the recorded suit component; the first
 			// reference goes to the Newton path.
-			sspConstraint.SetComponentReference(referenceIndex: 1, newPath: liveSSPComponentPath, referenceKey: "SmartSuitPro");
+			sspConstraint.SetComponentReference(1, liveSSPComponentPath, "SmartSuitPro");
 
 			LocomotionConstraint locomotionConstraint = recordingAction.GetFirstConstraintByType<LocomotionConstraint>();
 			locomotionConstraint.SetComponentReference(liveNewtonPath, MAIN_TARGET_REFERENCE_KEY);
@@ -484,10 +486,10 @@ namespace Entities.Animation.Actions
         {
             newLayerAction.CloneConstraints(recordingAction);
 
-            newLayerAction.AddReference(referenceKey: liveTargetReferenceKey, target: liveTargetReference.component);
+            newLayerAction.AddReference(referenceKey: liveTargetReferenceKey, defaultTarget: liveTargetReference.component);
             
             NewtonComponent newtonComponent = pairedNewtonReference.component;
-            newtonComponent.CopyFootLocksCurves(recordingAction, leftFootLocked: false, rightFootLocked: true);
+            newtonComponent.CopyFootLocksCurves(recordingAction, false, true);
             newLayerAction.MigrateCurves(recordingAction.fCurves, recordingLength);
             
             AnimatablePaths.AnimatablePath leftFootLockPath = newtonComponent.footGaitAnalyzerComponent.GetLeftFootLockedPath(newtonComponent.animatableComponent);
@@ -793,7 +795,7 @@ namespace Entities.Animation.Actions
             _solverSSPWorld.AddEntityAsRoot(solverSSPRootEntity);
 
             SmartsuitProFrameToWorldUpdater updater = new SmartsuitProFrameToWorldUpdater();
-            updater.UpdateFrameToWorld(solverSSPRootEntity, lastSsFrame);
+            updater.UpdateFrameToWorld(solverSSPRootEntity, lastSsFrame, null);
 
             solverSSPAnimatable = solverSSPRootEntity.GetComponentInChildren<AnimatableComponent>();
             _solverSSPComponent = solverSSPRootEntity.GetComponentInChildren<SmartsuitProComponent>();
@@ -919,7 +921,7 @@ namespace Entities.Animation.Actions
             // Try to get SmartsuitProComponent that is paired with this live action, if not done yet.
             if (_pairedSSPComponent == null)
             {
-	            if (pairedNewtonReference.component.TryGetPairedBodyCapture(out IWorld.PairedSensorhubDevice<BaseLiveInputComponent> pairedBodyCapture, includeGhosts: false, allowTimeNegatives: true))
+	            if (pairedNewtonReference.component.TryGetPairedBodyCapture(out IWorld.PairedSensorhubDevice<BaseLiveInputComponent> pairedBodyCapture, false, true))
 	            {
 		            _pairedSSPComponent = pairedBodyCapture?.device as SmartsuitProComponent;
 	            }

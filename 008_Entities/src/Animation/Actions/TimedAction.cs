@@ -233,7 +233,7 @@ namespace Entities.Animation.Actions
 		}
 
 		public virtual void PlayConstraintsPass(ReadOnlySpan<BaseAnimatableReference> animatables, TimeType time,
-			BlendMethod blendmethod, bool ImmediatePass = false)
+			BlendMethod blendmethod, bool ImmediatePass = false, bool alwaysApplyPose = false)
 		{
 			IEnumerable<ConstraintContainerType> active = constraints.containers.FindAll(x =>
 			{
@@ -253,7 +253,7 @@ namespace Entities.Animation.Actions
 					continue;
 				}
 
-				typedConstraintContainer.Evaluate(animatables, time, blendmethod);
+				typedConstraintContainer.Evaluate(animatables, time, blendmethod, alwaysApplyPose);
 			}
 		}
 
@@ -327,7 +327,7 @@ namespace Entities.Animation.Actions
 			foreach (ConstraintContainerType container in (srcaction.baseConstraints as ConstraintCollectionType)
 			         .GetConstraintConstainers())
 			{
-				constraints.containers.Add(container.Copy());
+				constraints.containers.Add((ConstraintContainerType)container.Copy());
 			}
 		}
 

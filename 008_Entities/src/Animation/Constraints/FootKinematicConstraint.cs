@@ -103,7 +103,7 @@ namespace Entities.Animation.Constraints
 			var limb = humanoidComponent.GetBoneEntity(EndBone);
 			// Makes sure the world rotations read below are current before the pose is solved.
 			limb.transform.UnFreezeInternalUpdate(); // This will prevent issues with recalculating rotations based on global position/orientations
-			var leglimp = new Limp(limb.parent.parent.transform, limb.parent.transform, limb.transform, Vector3.UnitY);
+			var leglimp = new Limp(limb.parent.parent.transform, limb.parent.transform, limb.transform, Vector3.UnitY, false);
 			// The rotation of the end bone is saved and put back after solving, so the foot keeps
 			// its orientation and only the knee and thigh move.
 			var legend = leglimp.end.rotation;

@@ -66,7 +66,7 @@ namespace Entities.Animation.Constraints
             }
             else
             {
-                _logger.Verbose($"{nameof(LocomotionIKConstraint)}.{nameof(constrainedComponent)}: Could not find component {constrainedComponent.fullPath} for Constraint.");
+                _logger.Verbose($"{nameof(LocomotionConstraint)}.{nameof(constrainedComponent)}: Could not find component {constrainedComponent.fullPath} for Constraint.");
             }
         }
 

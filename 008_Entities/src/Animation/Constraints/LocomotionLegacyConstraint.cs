@@ -148,7 +148,7 @@ namespace Entities.Animation.Constraints
             if (angle > float.Epsilon)
             {
                 Vector3 crossProduct = Vector3.Normalize(Vector3.Cross(Vector3.UnitY, Vector3.Cross(start, end)));
-                float angleInRadians = angle * (float)EntityTypes.MathUtils.Deg2Rad;
+                float angleInRadians = angle * EntityMathematics.Mathf.Deg2Rad;
                 float length = angleInRadians * radius;
 
                 Vector3 result = crossProduct * length;

@@ -43,7 +43,7 @@ namespace Entities.Animation.Constraints
 
             // This call may also move the hand bone, so the hand's rotation is saved beforehand
             // and restored right after.
-            SmartGlovesNewtonRelations.PoseFingersInHand(humanoid, isRight, enforcement: 0, assumeHand: false);
+            SmartGlovesNewtonRelations.PoseFingersInHand(humanoid, isRight, 0, false);
 
 
             handTransform.SetWorldRotation(handRotation);

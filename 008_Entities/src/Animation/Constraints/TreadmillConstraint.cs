@@ -28,15 +28,15 @@ namespace Entities.Animation.Constraints
         public override int componentCount => 1;
 
         [Key("position")]
-        [DataAttribute(displayName: "Position")]
+        [DataAttribute(name: "Position")]
         public Vector3 Position = new Vector3(0, 1, 0);
 
         [Key("lockVertical")]
-        [DataAttribute(displayName: "Lock vertical")]
+        [DataAttribute(name: "Lock vertical")]
         public bool LockVertical = false;
 
         [Key("useCOM")]
-        [DataAttribute(displayName: "Use Center of Mass")]
+        [DataAttribute(name: "Use Center of Mass")]
         public bool UseCenterOfMass = true;
 
         public override void Execute(ReadOnlySpan<BaseAnimatableReference> animatables, bool forceExecute = false)

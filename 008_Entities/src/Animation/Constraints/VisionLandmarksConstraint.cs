@@ -15,17 +15,17 @@ namespace Entities.Animation.Constraints
     public class VisionLandmarksConstraint : ComponentConstraint<VisionLandmarksComponent>
     {
         [Key("visionLandmarks")]
-        [DataAttribute(displayName: "VisionLandmarks")]
+        [DataAttribute(name: "VisionLandmarks")]
         public ConstraintComponentReference<VisionInputComponent> visionSource {
             get; set;
         } = new ConstraintComponentReference<VisionInputComponent>();
 
         [IgnoreMember]
-        [DataAttribute(displayName: "Debug Draw")]
+        [DataAttribute(name: "Debug Draw")]
         public bool debugDraw = false;
 
         [IgnoreMember]
-        [DataAttribute(displayName: "Free Movement")]
+        [DataAttribute(name: "Free Movement")]
         public bool freeMovement = false;
 
 

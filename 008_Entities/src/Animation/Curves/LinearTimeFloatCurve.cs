@@ -37,7 +37,7 @@ namespace Entities.Animation.Curves
         {
             for (int i = 0; i < length; i++)
             {
-                TimeFloatKey key = CreateKey(times[i] * timeScale, valueScale * values[i]);
+                TimeFloatKey key = CreateKey((Time)(times[i] * timeScale), valueScale * values[i]);
                 AddKey(key);
             }
         }

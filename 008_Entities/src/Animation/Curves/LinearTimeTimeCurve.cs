@@ -24,7 +24,7 @@ namespace Entities.Animation.Curves
         public static LinearTimeTimeCurve One()
         {
             LinearTimeTimeCurve curve = new LinearTimeTimeCurve();
-            TimeTimeKey key0 = new TimeTimeKey(Time.zero, 1f);
+            TimeTimeKey key0 = new TimeTimeKey(Time.zero, (Time)1f);
             curve.AddKey(key0);
             return curve;
         }

@@ -418,7 +418,7 @@ namespace Entities.Animation.Layers
 		/// Returns the first matching constraint if any exist; otherwise creates one and adds it to
 		/// the action.
 		/// </summary>
-		public T AddConstraintIfNotExist<T>(Entity entity, List<object> bundledCommands) where T : BaseConstraint, new()
+		public T AddConstraintIfNotExist<T>(Entity entity, List<object> bundledCommands = null) where T : BaseConstraint, new()
 		{
 			var constraintPresetArray = GetConstraints<T>(entity);
 

@@ -164,8 +164,8 @@ namespace Entities.Animation.Layers {
             this._foot[LEFTFOOT].Init(_contacts[LEFTFOOT].entity.transform, totalFrames, snapSpacingParamValue);
             this._foot[RIGHTFOOT].Init(_contacts[RIGHTFOOT].entity.transform, totalFrames, snapSpacingParamValue);
 
-            this._foot[LEFTFOOT].Update(true, false);
-            this._foot[RIGHTFOOT].Update(true, false);
+            this._foot[LEFTFOOT].Update(true);
+            this._foot[RIGHTFOOT].Update(true);
             this._hipPosition = _hip.transform.position;
             this._hipVelocity = Vector3.Zero;
             this._hipModelPrevPosition = _hip.transform.position;

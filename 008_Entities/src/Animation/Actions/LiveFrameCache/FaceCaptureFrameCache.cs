@@ -33,7 +33,7 @@ namespace Entities.Animation.Actions.LiveFrameCache
             facialChannelsCurves = new FloatCurve[numIndices];
             for (int i = 0; i < numIndices; i++)
             {
-                string facialChannelString = hypFaceAPP.FaceShapesDefinitions.GetName(i);
+                string facialChannelString = EntityTypes.hypFaceAPP.FaceShapesDefinitions.GetName(i);
                 // The channel name is given an upper-case first letter to match the property name;
                 // an empty name would throw here.
                 string chan = char.ToUpper(facialChannelString[0]) + facialChannelString.Substring(1);

@@ -221,7 +221,7 @@ namespace Entities.Animation.Actions.LiveFrameCache
             // The order of these property names must match the order of the curve array below,
             // because AddFCurves pairs paths and curves by position and the casts further down
             // read the curves back by index.
-            var trackerPaths = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyNames(locomotionComponent, "trackerBindingBone", "trackerPosition", "trackerOrientation", "TrackerOrientationCorrection", "TrackerConfidence", "TrackerLevelConfidence");
+            var trackerPaths = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyNames(locomotionComponent, new[] { "trackerBindingBone", "trackerPosition", "trackerOrientation", "TrackerOrientationCorrection", "TrackerConfidence", "TrackerLevelConfidence" });
             IAnimationCurve[] trackerCurves;
             if (AreTrackerCurvesSampled)
             {
