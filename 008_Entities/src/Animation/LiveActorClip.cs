@@ -251,7 +251,7 @@ namespace Entities.Animation
         #endregion
 
         #region Layer's getter and setters
-        public BaseLayer AddRootLayerIfNotExist(List<object> bundledCommands, List<object> undoBundledCommands)
+        public BaseLayer AddRootLayerIfNotExist(List<object> bundledCommands = null, List<object> undoBundledCommands = null)
         {
             // A root layer is added when the stack is empty, or when the body action's layer
             // already sits at index 0. That case includes a null body action matching a layer with

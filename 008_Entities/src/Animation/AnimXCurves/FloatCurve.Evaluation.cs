@@ -5,6 +5,12 @@ namespace Entities.Animation.AnimXCurves
     public partial class FloatCurve
     {
         /// <summary>
+        /// Key allocation step the sampled caches pass as resize alignment, the same as the factory
+        /// methods' default.
+        /// </summary>
+        public const int DEFAULT_MIN_KEY_DISTANCE = 4;
+
+        /// <summary>
         /// Evaluates the span between the keys startIndex and endIndex at the given time. Linear and
         /// step keys interpolate as such, other tangents give a curve through control points a third
         /// of the span along each key's tangent.

@@ -13,7 +13,7 @@ namespace Entities.Animation.ClipPlayer
     /// A named group of clips that play together and share one play range.
     /// </summary>
     [MessagePackObject]
-    public class ClipGroup : SceneElement, IClipPlayer
+    public class ClipGroup : SceneElement, IClipPlayer, ISynchronizedMemberPathSegment
     {
         public const string PLAY_RANGE = "rangeChange";
         /// <summary>
