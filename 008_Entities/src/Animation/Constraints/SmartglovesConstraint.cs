@@ -20,6 +20,7 @@ using Mathf = EntityMathematics.Mathf;
 using Euler = EntityMathematics.Extensions.NumericsExtension;
 using Angle = EntityMathematics.Extensions.Vector3Extensions;
 using Color = EntityTypes.Color.Color;
+using EntitiesGizmo = Entities.Persistence.EntitiesGizmo;
 using LookRotation = EntityMathematics.Extensions.QuaternionExtensions;
 
 namespace Entities.Animation.Constraints 

@@ -22,6 +22,7 @@ using Vector3 = System.Numerics.Vector3;
 using Time = EntityTypes.Time;
 using TimeSpan = System.TimeSpan;
 using MathUnity = EntityMathematics.Mathf;
+using EntitiesGizmo = Entities.Persistence.EntitiesGizmo;
 using Color = EntityTypes.Color.Color;
 using Euler = EntityMathematics.Extensions.NumericsExtension;
 
