@@ -962,11 +962,9 @@ namespace Entities.Animation.AnimXCurves
             if (infinity == Infinity.Pre && preInfinity == InfinityType.CycleRelative)
             {
                 var difference = GetKeyValue(keyCount - 1) - GetKeyValue(0);
-                // CycleRelative before the first key shifts each repeat by the net change across
-                // the curve. With repeatTime 1 (within one interval before the start) the offset
-                // is -1 x difference, because repeatTime - 2 = -1. With keys 0 to 10, one repeat
-                // back adds -10.
-                value = value + (repeatTime - 2) * difference;
+                // CycleRelative before the first key shifts each repeat back by the net change
+                // across the curve. With keys 0 to 10, one repeat back adds -10, two add -20.
+                value = value - repeatTime * difference;
             }
             else if (infinity == Infinity.Post && postInfinity == InfinityType.CycleRelative)
             {

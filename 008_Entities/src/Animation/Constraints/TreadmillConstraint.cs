@@ -5,6 +5,7 @@ using Entities.Animation;
 using Entities.Components;
 using Entities.Components.Physics;
 using Entities.Persistence;
+using Entities.Physics;
 using EntityTypes.Animation;
 using MessagePack;
 using DataAttribute = EntityTypes.ExposedDetails.Attributes.ExposedPropertyAttribute;

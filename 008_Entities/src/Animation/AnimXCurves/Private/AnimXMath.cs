@@ -22,13 +22,13 @@ namespace Entities.Animation.AnimXCurves.Private
             return System.Math.Abs(a - b) <= epsilon;
         }
         /// <summary>
-        /// Uses Floor, so negatives round down; for example, -1.25 gives an intpart of -2 and
-        /// returns 0.75, always in the range from 0 up to but not including 1.
+        /// Like C's modf, truncates toward zero: -1.25 gives an intpart of -1 and returns -0.25, so
+        /// both parts keep the sign of x.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static double Modf(double x, out double intpart)
         {
-            intpart = Math.Floor(x);
+            intpart = Math.Truncate(x);
             return x - intpart;
         }
     }
