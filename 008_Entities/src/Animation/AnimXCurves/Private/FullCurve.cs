@@ -136,7 +136,7 @@ namespace Entities.Animation.AnimXCurves.Private
         /// </summary>
         public void Sort()
         {
-            Span<FullKey> keys = MemoryMarshal.Cast<byte, FullKey>(_curveModel.keys).Slice(0, _curveModel.keyCount);
+            Span<FullKey> keys = MemoryMarshal.Cast<byte, FullKey>(_curveModel.keys.AsSpan()).Slice(0, _curveModel.keyCount);
             FullKey[] sortedKeys = keys.ToArray();
             Array.Sort(sortedKeys, Comparer<FullKey>.Create((a, b) => a.timestamp.GetTicks().CompareTo(b.timestamp.GetTicks())));
             sortedKeys.AsSpan().CopyTo(keys);
