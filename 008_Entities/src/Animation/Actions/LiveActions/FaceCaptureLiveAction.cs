@@ -70,7 +70,7 @@ namespace Entities.Animation.Actions.LiveActions
         }
 
         public override void InitializeConstraints(string animatableKey, BaseLiveInputComponent liveInputComponent,
-                                                   List<object> bundledCommands)
+                                                   List<object> bundledCommands = null)
         {
             FaceCaptureConstraint constraint = new FaceCaptureConstraint();
             AddConstraint(constraint);
