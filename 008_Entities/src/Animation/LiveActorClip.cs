@@ -323,13 +323,12 @@ namespace Entities.Animation
             List<object> undoEditBundledCommands,
             bool autoCreate = true)
         {
-            // autoCreate is not passed on; true is always sent.
             ActorClipExtensions.KeyRootTransform(this, worldPosition,
             creationBundledCommands,
             editBundledCommands,
             undoCreationBundledCommands,
             undoEditBundledCommands,
-            true);
+            autoCreate);
         }
         /// <summary>
         /// Removes a key at the frame 0 of the root transform
