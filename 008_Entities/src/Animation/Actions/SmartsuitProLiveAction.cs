@@ -246,15 +246,15 @@ namespace Entities.Animation.Actions
 			// without a manual calibration and with the hip, feet and hands locked.
 			if (AUTO_CALIBRATION == false || IsCalibratedManually()
                 || pairedNewtonReference.component
-                    .IsSensorBoneLocked(SensorHubBonesMap.SolveChainingHumanoidBoneIndex(SmartsuitMCUSensorType.LeftHip)) == false
+                    .IsSensorBoneLocked(NewtonComponent.ConvertMCUSensorTypeToHumanBodyBone(SmartsuitMCUSensorType.LeftHip)) == false
                 || pairedNewtonReference.component
-                    .IsSensorBoneLocked(SensorHubBonesMap.SolveChainingHumanoidBoneIndex(SmartsuitMCUSensorType.LeftFoot)) == false
+                    .IsSensorBoneLocked(NewtonComponent.ConvertMCUSensorTypeToHumanBodyBone(SmartsuitMCUSensorType.LeftFoot)) == false
 				|| pairedNewtonReference.component
-				    .IsSensorBoneLocked(SensorHubBonesMap.SolveChainingHumanoidBoneIndex(SmartsuitMCUSensorType.RightFoot)) == false
+				    .IsSensorBoneLocked(NewtonComponent.ConvertMCUSensorTypeToHumanBodyBone(SmartsuitMCUSensorType.RightFoot)) == false
 				|| pairedNewtonReference.component
-				    .IsSensorBoneLocked(SensorHubBonesMap.SolveChainingHumanoidBoneIndex(SmartsuitMCUSensorType.LeftHand)) == false
+				    .IsSensorBoneLocked(NewtonComponent.ConvertMCUSensorTypeToHumanBodyBone(SmartsuitMCUSensorType.LeftHand)) == false
 				|| pairedNewtonReference.component
-				    .IsSensorBoneLocked(SensorHubBonesMap.SolveChainingHumanoidBoneIndex(SmartsuitMCUSensorType.RightHand)) == false)
+				    .IsSensorBoneLocked(NewtonComponent.ConvertMCUSensorTypeToHumanBodyBone(SmartsuitMCUSensorType.RightHand)) == false)
 				return;
 			// The pose must hold for AUTO_CALIBRATION_TIME seconds without a break; any frame out
 			// of pose restarts the full timeout.
