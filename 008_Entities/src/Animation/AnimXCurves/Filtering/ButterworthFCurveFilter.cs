@@ -56,7 +56,7 @@ namespace Entities.Animation.AnimXCurves.Filtering
             {
                 // Reinterprets the key bytes as floats so the filter writes straight into the
                 // resampled keys.
-                var keysCast = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(curveTyped.keys);
+                var keysCast = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(curveTyped.keys.AsSpan());
                 _ = Butterworth(keysCast, (float)samplingFrequency, (float)frequencyCutoff1);
                 curve.AssignFrom(curveReSampled);
 

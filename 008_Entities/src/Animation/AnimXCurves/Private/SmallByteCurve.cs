@@ -39,7 +39,7 @@ namespace Entities.Animation.AnimXCurves.Private
         {
             // Reinterprets the whole keys buffer as keys; any trailing bytes past a full key are
             // dropped by the cast.
-            Span<SmallByteKey> tmpKeys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+            Span<SmallByteKey> tmpKeys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys.AsSpan());
             EntityTypes.TimeLong res = new EntityTypes.TimeLong(tmpKeys[index].timestamp.GetSeconds());
 
             return res;
@@ -137,7 +137,7 @@ namespace Entities.Animation.AnimXCurves.Private
         /// </summary>
         public void GetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos)
         {
-            Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+            Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < length; i++)
             {
@@ -154,7 +154,7 @@ namespace Entities.Animation.AnimXCurves.Private
         }
         public void GetKeyInfos(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos)
         {
-            Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+            Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < indices.Length; i++)
             {
@@ -171,7 +171,7 @@ namespace Entities.Animation.AnimXCurves.Private
         }
         public void GetKeyInfosTime(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos)
         {
-            Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+            Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < indices.Length; i++)
             {
@@ -186,7 +186,7 @@ namespace Entities.Animation.AnimXCurves.Private
         /// </summary>
         public void SetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos)
         {
-            Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+            Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < length; i++)
             {
@@ -228,7 +228,7 @@ namespace Entities.Animation.AnimXCurves.Private
         /// </summary>
         public void Sort()
         {
-            Span<SmallByteKey> tmpKeys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+            Span<SmallByteKey> tmpKeys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys.AsSpan());
             SmallByteKey[] sortedKeys = tmpKeys.Slice(0, _curveModel.keyCount).ToArray();
 
             Array.Sort(sortedKeys, new SmallByteKeyComparer());
@@ -270,7 +270,7 @@ namespace Entities.Animation.AnimXCurves.Private
             EntityTypes.Time searchTime = new Time(
                 searchTimeLong.GetSeconds()
             );
-            Span<SmallByteKey> tmpKeys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+            Span<SmallByteKey> tmpKeys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys.AsSpan());
             int keysLen = _curveModel.keyCount;
 
             if (keysLen == 0)
@@ -318,7 +318,7 @@ namespace Entities.Animation.AnimXCurves.Private
             if (_curveModel.keyCount < 2)
                 return 0;
 
-            Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+            Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys.AsSpan());
 
             double prev = keys[0].timestamp.GetSecondsDouble();
             double diff = 0;

@@ -116,7 +116,7 @@ namespace Entities.Animation.AnimXCurves.Private
         /// </summary>
         public void GetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos)
         {
-            Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+            Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < length; i++)
             {
@@ -131,7 +131,7 @@ namespace Entities.Animation.AnimXCurves.Private
         }
         public void GetKeyInfos(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos)
         {
-            Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+            Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < indices.Length; i++)
             {
@@ -146,7 +146,7 @@ namespace Entities.Animation.AnimXCurves.Private
         }
         public void GetKeyInfosTime(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos)
         {
-            Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+            Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < indices.Length; i++)
             {
@@ -165,7 +165,7 @@ namespace Entities.Animation.AnimXCurves.Private
 
         public void SetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos)
         {
-            Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+            Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < length; i++)
             {
@@ -208,7 +208,7 @@ namespace Entities.Animation.AnimXCurves.Private
         /// </summary>
         public void Sort()
         {
-            Span<SmallKey> tmpKeys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+            Span<SmallKey> tmpKeys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys.AsSpan());
             SmallKey[] sortedKeys = tmpKeys.Slice(0, _curveModel.keyCount).ToArray();
 
             Array.Sort(sortedKeys, new SmallKeyComparer());
@@ -245,7 +245,7 @@ namespace Entities.Animation.AnimXCurves.Private
             int R
         )
         {
-            Span<SmallKey> tmpKeys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+            Span<SmallKey> tmpKeys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys.AsSpan());
             int keysLen = _curveModel.keyCount;
 
             if (keysLen == 0)
@@ -292,7 +292,7 @@ namespace Entities.Animation.AnimXCurves.Private
             if (_curveModel.keyCount < 2)
                 return 0;
 
-            Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+            Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys.AsSpan());
 
             TimeLong prev = keys[0].timestamp;
             TimeLong diff;

@@ -36,7 +36,7 @@ namespace Entities.Animation.AnimXCurves.Private
 
         public EntityTypes.TimeLong GetKeyTime(int index)
         {
-            Span<SmallHalfKey> tmpKeys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+            Span<SmallHalfKey> tmpKeys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys.AsSpan());
             // Converts through double seconds before building the TimeLong.
             EntityTypes.TimeLong res = new EntityTypes.TimeLong(tmpKeys[index].timestamp.GetSecondsDouble());
 
@@ -116,7 +116,7 @@ namespace Entities.Animation.AnimXCurves.Private
         /// </summary>
         public void GetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos)
         {
-            Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+            Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < length; i++)
             {
@@ -131,7 +131,7 @@ namespace Entities.Animation.AnimXCurves.Private
         }
         public void GetKeyInfos(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos)
         {
-            Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+            Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < indices.Length; i++)
             {
@@ -146,7 +146,7 @@ namespace Entities.Animation.AnimXCurves.Private
         }
         public void GetKeyInfosTime(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos)
         {
-            Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+            Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < indices.Length; i++)
             {
@@ -166,7 +166,7 @@ namespace Entities.Animation.AnimXCurves.Private
         }
         public void SetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos)
         {
-            Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+            Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys.AsSpan());
 
             for (int i = 0; i < length; i++)
             {
@@ -207,7 +207,7 @@ namespace Entities.Animation.AnimXCurves.Private
         /// </summary>
         public void Sort()
         {
-            Span<SmallHalfKey> tmpKeys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+            Span<SmallHalfKey> tmpKeys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys.AsSpan());
             SmallHalfKey[] sortedKeys = tmpKeys.Slice(0, _curveModel.keyCount).ToArray();
 
             Array.Sort(sortedKeys, new SmallHalfKeyComparer());
@@ -245,7 +245,7 @@ namespace Entities.Animation.AnimXCurves.Private
             EntityTypes.Time searchTime = new Time(
                 searchTimeLong.GetSeconds()
             );
-            Span<SmallHalfKey> tmpKeys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+            Span<SmallHalfKey> tmpKeys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys.AsSpan());
             int keysLen = _curveModel.keyCount;
 
             if (keysLen == 0)
@@ -293,7 +293,7 @@ namespace Entities.Animation.AnimXCurves.Private
             if (_curveModel.keyCount < 2)
                 return 0;
 
-            Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+            Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys.AsSpan());
 
             double prev = keys[0].timestamp.GetSecondsDouble();
             double diff = 0;
