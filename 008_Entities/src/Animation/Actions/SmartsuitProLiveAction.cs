@@ -3,9 +3,7 @@ using Entities.Animation.Actions.LiveFrameCache;
 using Entities.Animation.Actions.LiveActions;
 using Entities.Animation.AnimXCurves;
 using Entities.Animation.Constraints;
-using Entities.Animation.ExtraData;
 using Entities.Animation.Layers;
-using Entities.Characters.Points;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.Locomotion;
@@ -14,12 +12,10 @@ using Entities.Components.Reference;
 using Entities.ExposedDetails;
 using Entities.Helper;
 using Entities.Helper.Debugging;
-using Entities.Helper.Double;
 using Entities.Pipeline;
 using Entities.Persistence;
 using Entities.JalvorixCaptureTools.InputFrameBuffers;
 using Entities.JalvorixCaptureTools.SensorHub;
-using Entities.JalvorixCaptureTools.SensorHub.LiveInputSolvers;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using EntityMathematics;
 using EntityTypes;
@@ -27,7 +23,6 @@ using EntityTypes.Animation;
 using EntityTypes.Color;
 using EntityTypes.CommandApiTypes;
 using EntityTypes.LiveInputFrames;
-using EntityTypes.Resources;
 using MessagePack;
 using Serilog;
 using System;
@@ -37,9 +32,8 @@ using System.Linq;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using static Entities.Helper.UnityEnumConversionExtensions;
+using IWorld = Entities.Persistence.IWorld;
 using static Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitProNewtonRelations;
-using static Entities.Helper.PoseProcessorUtils;
 
 namespace Entities.Animation.Actions
 {
@@ -191,7 +185,7 @@ namespace Entities.Animation.Actions
 		}
 
         public SmartsuitProLiveAction(string name, string deviceID, AnimatableComponent smartsuitProAnimatableComponent)
-            : base(name, deviceID, productId: -1663953704, logger: Logger.GetLogger<SmartsuitProLiveAction>())
+            : base(name, deviceID, pluginID: -1663953704, logger: Logger.GetLogger<SmartsuitProLiveAction>())
 		{
 			liveTargetReference.component = smartsuitProAnimatableComponent;
 			AddNewtonReferenceListeners();
@@ -237,8 +231,8 @@ namespace Entities.Animation.Actions
 			SmartsuitProComponent sspComponent = solverSSPRootEntity.GetComponentInChildren<SmartsuitProComponent>();
 			foreach (var mcuComponent in sspComponent.GetAllMCUComponents())
 			{
-				targetAction.ClearAndKeyProperty(value: mcuComponent.calibrationOffset, component: mcuComponent, referenceKey: liveTargetReferenceKey, propertyName: "calibrationOffset", bundledCommands: bundledCommands);
-				targetAction.ClearAndKeyProperty(value: mcuComponent.GetRawForwardDirection(), component: mcuComponent, referenceKey: liveTargetReferenceKey, propertyName: "forwardDirection", bundledCommands: bundledCommands);
+				targetAction.ClearAndKeyProperty(newValue: mcuComponent.calibrationOffset, component: mcuComponent, referenceKey: liveTargetReferenceKey, propertyName: "calibrationOffset", bundledCommands: bundledCommands);
+				targetAction.ClearAndKeyProperty(newValue: mcuComponent.GetRawForwardDirection(), component: mcuComponent, referenceKey: liveTargetReferenceKey, propertyName: "forwardDirection", bundledCommands: bundledCommands);
 			}
 			
 			// Wait for frame cache so when calibration is recorded; it won't create live frame cache yet until
@@ -252,15 +246,15 @@ namespace Entities.Animation.Actions
 			// without a manual calibration and with the hip, feet and hands locked.
 			if (AUTO_CALIBRATION == false || IsCalibratedManually()
                 || pairedNewtonReference.component
-                    .IsSensorBoneLocked(SensorHubBonesMap.SolveChainingHumanoidBoneIndex(SmartsuitMCUSensorType.LeftHip)) == false
+                    .IsSensorBoneLocked(NewtonComponent.ConvertMCUSensorTypeToHumanBodyBone(SmartsuitMCUSensorType.LeftHip)) == false
                 || pairedNewtonReference.component
-                    .IsSensorBoneLocked(SensorHubBonesMap.SolveChainingHumanoidBoneIndex(SmartsuitMCUSensorType.LeftFoot)) == false
+                    .IsSensorBoneLocked(NewtonComponent.ConvertMCUSensorTypeToHumanBodyBone(SmartsuitMCUSensorType.LeftFoot)) == false
 				|| pairedNewtonReference.component
-				    .IsSensorBoneLocked(SensorHubBonesMap.SolveChainingHumanoidBoneIndex(SmartsuitMCUSensorType.RightFoot)) == false
+				    .IsSensorBoneLocked(NewtonComponent.ConvertMCUSensorTypeToHumanBodyBone(SmartsuitMCUSensorType.RightFoot)) == false
 				|| pairedNewtonReference.component
-				    .IsSensorBoneLocked(SensorHubBonesMap.SolveChainingHumanoidBoneIndex(SmartsuitMCUSensorType.LeftHand)) == false
+				    .IsSensorBoneLocked(NewtonComponent.ConvertMCUSensorTypeToHumanBodyBone(SmartsuitMCUSensorType.LeftHand)) == false
 				|| pairedNewtonReference.component
-				    .IsSensorBoneLocked(SensorHubBonesMap.SolveChainingHumanoidBoneIndex(SmartsuitMCUSensorType.RightHand)) == false)
+				    .IsSensorBoneLocked(NewtonComponent.ConvertMCUSensorTypeToHumanBodyBone(SmartsuitMCUSensorType.RightHand)) == false)
 				return;
 			// The pose must hold for AUTO_CALIBRATION_TIME seconds without a break; any frame out
 			// of pose restarts the full timeout.
@@ -281,6 +275,8 @@ namespace Entities.Animation.Actions
 			}
 		}
 		
+		private bool IsCalibratedManually() => _isCalibrated;
+
 		private bool IsCalibrationPose()
 		{
 			if (liveNewtonReference.component == null || pairedNewtonReference.component == null ||
@@ -437,7 +433,7 @@ namespace Entities.Animation.Actions
 			sspConstraint.SetComponentReference(liveNewtonPath, MAIN_TARGET_REFERENCE_KEY);
 			// Index 1 of the constraint is retargeted to the recorded suit component; the first
 			// reference goes to the Newton path.
-			sspConstraint.SetComponentReference(referenceIndex: 1, newPath: liveSSPComponentPath, referenceKey: "SmartSuitPro");
+			sspConstraint.SetComponentReference(1, liveSSPComponentPath, "SmartSuitPro");
 
 			LocomotionConstraint locomotionConstraint = recordingAction.GetFirstConstraintByType<LocomotionConstraint>();
 			locomotionConstraint.SetComponentReference(liveNewtonPath, MAIN_TARGET_REFERENCE_KEY);
@@ -490,10 +486,10 @@ namespace Entities.Animation.Actions
         {
             newLayerAction.CloneConstraints(recordingAction);
 
-            newLayerAction.AddReference(referenceKey: liveTargetReferenceKey, target: liveTargetReference.component);
+            newLayerAction.AddReference(referenceKey: liveTargetReferenceKey, defaultTarget: liveTargetReference.component);
             
             NewtonComponent newtonComponent = pairedNewtonReference.component;
-            newtonComponent.CopyFootLocksCurves(recordingAction, leftFootLocked: false, rightFootLocked: true);
+            newtonComponent.CopyFootLocksCurves(recordingAction, false, true);
             newLayerAction.MigrateCurves(recordingAction.fCurves, recordingLength);
             
             AnimatablePaths.AnimatablePath leftFootLockPath = newtonComponent.footGaitAnalyzerComponent.GetLeftFootLockedPath(newtonComponent.animatableComponent);
@@ -799,7 +795,7 @@ namespace Entities.Animation.Actions
             _solverSSPWorld.AddEntityAsRoot(solverSSPRootEntity);
 
             SmartsuitProFrameToWorldUpdater updater = new SmartsuitProFrameToWorldUpdater();
-            updater.UpdateFrameToWorld(solverSSPRootEntity, lastSsFrame);
+            updater.UpdateFrameToWorld(solverSSPRootEntity, lastSsFrame, null);
 
             solverSSPAnimatable = solverSSPRootEntity.GetComponentInChildren<AnimatableComponent>();
             _solverSSPComponent = solverSSPRootEntity.GetComponentInChildren<SmartsuitProComponent>();
@@ -925,7 +921,7 @@ namespace Entities.Animation.Actions
             // Try to get SmartsuitProComponent that is paired with this live action, if not done yet.
             if (_pairedSSPComponent == null)
             {
-	            if (pairedNewtonReference.component.TryGetPairedBodyCapture(out IWorld.PairedSensorhubDevice<BaseLiveInputComponent> pairedBodyCapture, includeGhosts: false, allowTimeNegatives: true))
+	            if (pairedNewtonReference.component.TryGetPairedBodyCapture(out IWorld.PairedSensorhubDevice<BaseLiveInputComponent> pairedBodyCapture, false, true))
 	            {
 		            _pairedSSPComponent = pairedBodyCapture?.device as SmartsuitProComponent;
 	            }

@@ -1,14 +1,10 @@
 using System;
 using EntityTypes.Animation;
 using EntityTypes.BlendShapes;
-using EntityTypes.Collections;
 using Entities.Components;
 using Entities.Character.Humanoid;
 using Vector3 = System.Numerics.Vector3;
 using Quaternion = System.Numerics.Quaternion;
-using Entities.Components.XRCore;
-using Entities.DynamicBones;
-using EntityTypes.Common;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using EntityMathematics.Extensions;
 using EntityTypes.ExposedDetails.Attributes;
@@ -19,6 +15,7 @@ using Serilog;
 using Entities.Animation;
 using Entities.Animation.Layers;
 using Entities.Animation.Layers.PostProcess;
+using Entities.Animation.Layers.Private;
 
 namespace Entities.Animation.Constraints
 {
@@ -106,7 +103,7 @@ namespace Entities.Animation.Constraints
 			var limb = humanoidComponent.GetBoneEntity(EndBone);
 			// Makes sure the world rotations read below are current before the pose is solved.
 			limb.transform.UnFreezeInternalUpdate(); // This will prevent issues with recalculating rotations based on global position/orientations
-			var leglimp = new Limp(limb.parent.parent.transform, limb.parent.transform, limb.transform, Vector3.UnitY);
+			var leglimp = new Limp(limb.parent.parent.transform, limb.parent.transform, limb.transform, Vector3.UnitY, false);
 			// The rotation of the end bone is saved and put back after solving, so the foot keeps
 			// its orientation and only the knee and thigh move.
 			var legend = leglimp.end.rotation;

@@ -5,24 +5,21 @@ using System.Runtime.CompilerServices;
 using EntityTypes.ExposedDetails.Attributes;
 using Entities.Abstractions.Generics;
 using Entities.Abstractions.Helper;
-using Entities.Abstractions.Interfaces;
 using Entities.Animation.AnimXCurves;
 using Entities.Animation.Actions;
 using Entities.Animation.Actions.LiveActions;
 using Entities.Animation.Constraints;
-using Entities.Behaviours.Interfaces;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
 using Entities.Components.Reference;
-using Entities.Behaviours;
 using Entities.ExposedDetails;
 using Entities.Helper;
 using Entities.Persistence;
-using Entities.Shared.GraphTraversal.Conditions;
 using EntityTypes;
 using MessagePack;
 using Serilog;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace Entities.Animation.Layers
 {
@@ -421,7 +418,7 @@ namespace Entities.Animation.Layers
 		/// Returns the first matching constraint if any exist; otherwise creates one and adds it to
 		/// the action.
 		/// </summary>
-		public T AddConstraintIfNotExist<T>(Entity entity, List<object> bundledCommands) where T : BaseConstraint, new()
+		public T AddConstraintIfNotExist<T>(Entity entity, List<object> bundledCommands = null) where T : BaseConstraint, new()
 		{
 			var constraintPresetArray = GetConstraints<T>(entity);
 
