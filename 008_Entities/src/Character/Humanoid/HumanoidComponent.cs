@@ -154,7 +154,7 @@ namespace Entities.Character.Humanoid
         /// True when the hips, the spine and the neck and head are mapped for the given view type.
         /// Throws for null and for unsupported view types.
         /// </summary>
-        public static bool AreRequiredBonesMapped(ICharacterView characterView)
+        public static bool AreRequiredBonesMapped(this ICharacterView characterView)
         {
             if (characterView == null)
             {

@@ -1,6 +1,7 @@
 using EntityTypes.ExposedDetails.Attributes;
 using Entities.Connection;
 using System.Reflection;
+using Entities.ExposedDetails.DetailContainers;
 
 namespace Entities.ExposedDetails.Methods 
 {
