@@ -19,7 +19,6 @@ using EntityTypes.ExposedDetails.Attributes;
 
 using Entities.Pipeline;
 using Entities.Persistence;
-using Entities.Serialization.TypeSpecific.MessagePackFormatters;
 using Entities.Helper;
 using Entities.Synchronization;
 using Entities.Connection;

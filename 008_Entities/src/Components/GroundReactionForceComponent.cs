@@ -1,6 +1,5 @@
 using MessagePack;
 using Serilog;
-using EntityMathematics.Conversion;
 using EntityMathematics.Extensions;
 using Entities.Abstractions.Helper;
 using Entities.Enumerators;

@@ -1,5 +1,4 @@
 using Entities.ExposedDetails.DetailContainers;
-using Entities.ExposedDetails.Delegates;
 using Entities.Persistence;
 using System.Collections.Generic;
 using System.Numerics;

@@ -2,7 +2,6 @@ using Entities.Character;
 using Entities.Character.Humanoid;
 using Entities.Components;
 using Entities.Components.Animation;
-using Entities.Components.Input;
 using Entities.Components.LiveInput;
 using Entities.Components.Material;
 using Entities.Components.Mesh;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Entities.Abstractions.Helper;
 
 using Entities.Components;
-using Entities.Components.Animation.Humanoid;
 using Serilog;
 
 namespace Entities.Character.Humanoid

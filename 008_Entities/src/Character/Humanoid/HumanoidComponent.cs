@@ -1,7 +1,6 @@
 using System;
 using Entities;
 using Entities.Components;
-using Entities.Components.Deserializer;
 using System.Collections.Generic;
 using System.Numerics;
 using EntityTypes.Animation;

@@ -3,7 +3,6 @@ using Entities.Animation;
 using Entities.Animation.AnimatablePaths;
 using Entities.Animation.Constraints;
 using Entities.Animation.CustomProperties;
-using Entities.Attributes;
 using Entities.Enumerators;
 using Entities.Helper;
 using Entities.Helper.Enums;

@@ -1,7 +1,6 @@
 using Entities.Abstractions.Generics;
 using Entities.Animation;
 using Entities.Animation.Relationships;
-using Entities.Serialization;
 using EntityTypes.ExposedDetails;
 using EntityTypes.ExposedDetails.Attributes;
 using MessagePack;

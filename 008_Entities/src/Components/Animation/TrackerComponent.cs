@@ -1,5 +1,4 @@
 using Entities.Persistence;
-using Entities.Pipeline.Base;
 using EntityMathematics.Extensions;
 using EntityTypes.ExposedDetails;
 using EntityTypes.ExposedDetails.Attributes;

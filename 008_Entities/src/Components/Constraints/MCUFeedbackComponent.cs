@@ -1,6 +1,5 @@
 using Entities.Components.LiveInput;
 using Entities.Components.Reference;
-using Entities.Interfaces;
 using EntityTypes.ExposedDetails.Attributes;
 using MessagePack;
 using System;

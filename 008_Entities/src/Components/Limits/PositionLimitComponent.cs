@@ -3,7 +3,6 @@ using System.Numerics;
 using EntityTypes.ExposedDetails.Attributes;
 using MessagePack;
 using Entities.Components.Reference;
-using Entities.Interfaces;
 using Entities.Components.DataContainers;
 
 namespace Entities.Components.Limits

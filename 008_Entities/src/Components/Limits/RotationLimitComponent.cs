@@ -5,7 +5,6 @@ using EntityTypes.ExposedDetails.Attributes;
 using Entities.Components.Reference;
 using Entities.Extensions;
 using MessagePack;
-using Entities.Interfaces;
 using Entities.Components.DataContainers;
 
 namespace Entities.Components.Limits

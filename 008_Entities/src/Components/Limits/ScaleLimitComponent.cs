@@ -4,7 +4,6 @@ using Entities.Components.Reference;
 using EntityTypes.ExposedDetails.Attributes;
 using MessagePack;
 using Entities.Extensions;
-using Entities.Interfaces;
 using Entities.Components.DataContainers;
 
 namespace Entities.Components.Limits

@@ -3,7 +3,6 @@ using EntityTypes.ExposedDetails.Attributes;
 using MessagePack;
 using EntityTypes;
 using EntityTypes.Animation.Attributes;
-using EntityTypes.Animation.Clips;
 using Entities.JalvorixCaptureTools.InputFrameBuffers;
 
 namespace Entities.Components.LiveInput

@@ -3,7 +3,6 @@ using Entities.Animation.Actions.LiveActions;
 using EntityTypes.Animation.Attributes;
 using EntityTypes.Color;
 using Entities.Components.Animation;
-using Entities.Components.Calibration;
 using Entities.Connection;
 using EntityTypes.ExposedDetails.Attributes;
 using Entities.Helper;

@@ -1,7 +1,5 @@
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using Entities.IO.Helper;
-using Entities.IO.LiveFrames;
 using EntityTypes.Animation.Attributes;
 using EntityTypes.ExposedDetails.Attributes;
 using MessagePack;

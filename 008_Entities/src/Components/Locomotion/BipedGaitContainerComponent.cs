@@ -1,6 +1,4 @@
 using Entities.Animation.AnimatablePaths;
-using Entities.Animation.Attributes;
-using Entities.Attributes.ComponentAttributes;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;

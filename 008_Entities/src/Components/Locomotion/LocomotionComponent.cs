@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using EntityTypes.Persistence;
 using Entities.Animation.PropertyAnimatable;
 using System.Diagnostics;
 using MessagePack;
@@ -22,7 +21,6 @@ using Entities.Abstractions.Helper;
 using Entities.Animation.AnimXCurves.Filtering;
 using Entities.Animation;
 using Entities.Animation.Curves;
-using Entities.Animation.Ruler;
 using EntityMathematics;
 using EntityMathematics.Extensions;
 using EntityTypes.ExposedDetails.Attributes;

@@ -1,11 +1,9 @@
 using Entities.Abstractions.Attributes;
-using Entities.Attributes;
 using EntityTypes.Color;
 using EntityTypes.ExposedDetails.Attributes;
 using EntityTypes.Texture;
 using MessagePack;
 using System.Collections.Generic;
-using Entities.Mobility;
 using Serilog;
 
 namespace Entities.Components.Material

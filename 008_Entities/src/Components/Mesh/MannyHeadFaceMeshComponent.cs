@@ -1,5 +1,4 @@
 using Entities.Abstractions.Attributes;
-using Entities.Attributes;
 using Entities.Persistence.IWorld;
 using Entities.Pipeline;
 using MessagePack;

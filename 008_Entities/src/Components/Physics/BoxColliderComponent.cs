@@ -4,7 +4,6 @@ using EntityTypes.ExposedDetails.Attributes;
 using EntityMathematics;
 using Entities.Persistence;
 using Entities.Helper;
-using Entities.Persistence.Buffer;
 using Entities.Physics;
 using EntityMathematics.Extensions;
 using EntityTypes.Color;

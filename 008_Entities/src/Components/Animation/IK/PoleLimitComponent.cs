@@ -5,7 +5,6 @@ using Entities.Pipeline;
 using Entities.Pipeline.Passes;
 using MessagePack;
 using EntityTypes.ExposedDetails.Attributes;
-using EntityTypes.Gizmos;
 
 namespace Entities.Components.Animation.IK
 {
