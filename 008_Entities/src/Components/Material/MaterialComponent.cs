@@ -1,4 +1,3 @@
-using Entities.Abstractions.Attributes;
 using EntityTypes.Color;
 using EntityTypes.ExposedDetails.Attributes;
 using EntityTypes.Texture;

@@ -1,4 +1,3 @@
-using Entities.Abstractions.Attributes;
 using Entities.Persistence.IWorld;
 using Entities.Pipeline;
 using MessagePack;
