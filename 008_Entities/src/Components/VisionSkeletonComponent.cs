@@ -10,10 +10,7 @@ using EntityMathematics.Extensions;
 using Entities.Persistence;
 using Entities.Animation;
 using Entities.Pipeline.Passes;
-using EntitiesResources.MMD.Asset;
 using Entities.Components.Physics;
-using EntitiesResources.MMD.Asset.PMX;
-using EntitiesResources.MMD.Importer;
 using Newtonsoft.Json;
 using Entities.Components.Animation;
 using Entities.Reflection;
@@ -21,7 +18,6 @@ using EntityMathematics;
 using Entities.Components.Reference;
 using Entities.Pipeline.Passes;
 using Entities.Components;
-using EntitiesResources.MMD;
 using EntityTypes;
 
 namespace Entities.Components
