@@ -713,9 +713,8 @@ namespace Entities.Components
             // pose hands and fingers
             for (int i = 0; i < 2; i++) {
                 // Fingers are posed before the lengths are set, so scaling starts from a known
-                // finger pose. The isLeftHand flag is true for i == 1, while _hands[0] was built
-                // from LeftHand.
-                SmartGlovesNewtonRelations.PoseFingersInHand(humanoid, isLeftHand: (i == 1), 0, false);
+                // finger pose.
+                SmartGlovesNewtonRelations.PoseFingersInHand(humanoid, IsRight: (i == 1), 0, false);
                 _hands[i].SetLength(new float[] { thumbLength, indexFingerLength, middleFingerLength, ringFingerLength, pinkyFingerLength }, handWidth);
             }
         }
@@ -989,7 +988,7 @@ namespace Entities.Components
                 Vector3 up = handRotation.MultiplyWithVector(Vector3.UnitY);
                 Vector3 forward = metacarpalRotation.MultiplyWithVector(Vector3.UnitX);
                 Vector3 right = Vector3.Cross(forward, up);
-                return right.LookRotation(up);
+                return QuaternionExtensions.LookRotation(right, up);
             }
 
             public void SetLength(float newlength, float widthscale)

@@ -61,7 +61,7 @@ public class ActorProfileData : IHaveActorDimensions, IEquatable<ActorProfileDat
             return value;
 
         // A missing key falls back to the helper's default for that dimension instead of throwing.
-        return GetDefaultValue(dimension, true);
+        return ActorProfileHelper.GetDefaultValue(dimension, true);
     }
 
     public float GetDimensionValue(Dimension dimension, out bool isAutosetValue)
@@ -85,7 +85,7 @@ public class ActorProfileData : IHaveActorDimensions, IEquatable<ActorProfileDat
 
     public void GetMinimumMaximum(Dimension dimension, out float min, out float max)
     {
-        GetDimensionsMinimumMaximum(this, dimension, out min, out max);
+        ActorProfileHelper.GetDimensionsMinimumMaximum(this, dimension, out min, out max);
     }
 
     public bool Equals(ActorProfileData other)

@@ -30,6 +30,7 @@ using EntityMathematics.Extensions;
 using EntityTypes;
 using EntityTypes.Animation;
 using EntityTypes.Color;
+using Color = EntityTypes.Color;
 using EntityTypes.CommandApiTypes;
 using EntityTypes.ExposedDetails.Attributes;
 using Serilog;
@@ -1681,7 +1682,7 @@ namespace Entities.Components
             if (ShowSkeleton)
             {
                 var p = entity.root.GetComponentsInChildren<TransformComponent>();
-                EntityGizmoShapes.RenderLinkedTransformComponents(p, 1f);
+                EntityGizmoShapes.RenderLinkedTransformComponents(p, 1f, true, true, false);
             }
 
             if (ShowHiPose && HasPoseProcessor())
@@ -1828,7 +1829,7 @@ namespace Entities.Components
         internal void PrepareForSmartGloves()
         {
             // NewtonBody visibility is determined by whether the LiveBodyCapture is present
-            SmartsuitProNewtonRelations.PrepareNewtonMeshes(this, typeof(NewtonLeftHandMeshComponent), typeof(NewtonRightHandMeshComponent));
+            SmartsuitProNewtonRelations.PrepareNewtonMeshes(this, new[] { typeof(NewtonLeftHandMeshComponent), typeof(NewtonRightHandMeshComponent) });
             SmartsuitProNewtonRelations.RemoveUncoveredColliders(this);
         }
 
@@ -1910,9 +1911,9 @@ namespace Entities.Components
             var footLockPropertyPaths = new[]
             {
                 this.animatableComponent.GetPathForPropertyInComponent(
-                    this.footGaitAnalyzerComponent.LeftFootAnalyzer, nameof(GaitAnalyzerComponent.isLocked)),
+                    this.footGaitAnalyzerComponent.LeftFootAnalyzer, nameof(BipedGaitFootAnalyzerComponent.isLocked)),
                 this.animatableComponent.GetPathForPropertyInComponent(
-                    this.footGaitAnalyzerComponent.RightFootAnalyzer, nameof(GaitAnalyzerComponent.isLocked))
+                    this.footGaitAnalyzerComponent.RightFootAnalyzer, nameof(BipedGaitFootAnalyzerComponent.isLocked))
             };
 
             var leftRightIndex = 0;

@@ -274,6 +274,6 @@ namespace EntitiesResources
         /// <summary>
         /// The bytes of a resource, in the format the factory reads resources in.
         /// </summary>
-        internal static byte[] Serialize<T>(T value) => WorldSerializer.externalSerializer.Serialize(value);
+        internal static byte[] Serialize<T>(T value) where T : class => WorldSerializer.externalSerializer.Serialize(value);
     }
 }

@@ -360,29 +360,29 @@ namespace Entities.ExposedDetails
             // as a nested object.
             if (member.GetObjectType() == typeof(EntityReference))
             {
-                return new ExposedEntityReference(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                return new ExposedEntityReference(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
             }
             else if (member.GetObjectType() == typeof(ClipReference))
             {
-                return new ExposedClipReference(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                return new ExposedClipReference(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
             }
             else if (member.GetObjectType() == typeof(ClipGroupReference))
             {
-                return new ExposedClipGroupReference(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                return new ExposedClipGroupReference(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
             }
             else if (typeof(IActionReference).IsAssignableFrom(member.GetObjectType()))
             {
-                return new ExposedActionReference(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                return new ExposedActionReference(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
             }
             else if (typeof(IComponentReference).IsAssignableFrom(member.GetObjectType()))
             {
-                return new ExposedComponentReference(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                return new ExposedComponentReference(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
             }
             else if (member.IsCollection())
             {
                 if (typeof(IEventList).IsAssignableFrom(member.GetObjectType()))
                 {
-                    return new ExposedEventListContainer(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true), noCollectionObject: false);
+                    return new ExposedEventListContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                 }
                 else if (typeof(IDictionary).IsAssignableFrom(member.GetObjectType()))
                 {
@@ -390,17 +390,17 @@ namespace Entities.ExposedDetails
                 }
                 else if (member.GetObjectType().IsArray)
                 {
-                    return new ExposedArrayContainer(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                    return new ExposedArrayContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                 }
                 else { throw new ArgumentException(string.Format("Unsupported collection type: {0}:{1} ", member, member.GetObjectType())); }
             }
             else if (member.IsCustomClass())
             {
-                return new ExposedClassContainer(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                return new ExposedClassContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
             }
             else if (ExposedBasicType.CalculatePropertyType(member.GetObjectType()) != DetailContainers.ExposedPropertyType.Unknown)
             {
-                return new ExposedBasicType(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                return new ExposedBasicType(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
             }
             else { throw new ArgumentException(string.Format("Member with name:{0} and type:{1} is not supported by the details framework.", member?.Name, member.GetObjectType())); }
         }
@@ -422,27 +422,27 @@ namespace Entities.ExposedDetails
                 {
                     if (member.GetObjectType() == typeof(EntityReference))
                     {
-                        ExposedEntityReference exposedEntityReference = new ExposedEntityReference(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                        ExposedEntityReference exposedEntityReference = new ExposedEntityReference(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                         result.Add(exposedEntityReference);
                     }
                     else if (member.GetObjectType() == typeof(ClipReference))
                     {
-                        ExposedClipReference exposedClipReference = new ExposedClipReference(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                        ExposedClipReference exposedClipReference = new ExposedClipReference(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                         result.Add(exposedClipReference);
                     }
                     else if (member.GetObjectType() == typeof(ClipGroupReference))
                     {
-                        ExposedClipGroupReference exposedClipGroupReference = new ExposedClipGroupReference(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                        ExposedClipGroupReference exposedClipGroupReference = new ExposedClipGroupReference(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                         result.Add(exposedClipGroupReference);
                     }
                     else if (typeof(IActionReference).IsAssignableFrom(member.GetObjectType()))
                     {
-                        ExposedActionReference exposedActionReference = new ExposedActionReference(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                        ExposedActionReference exposedActionReference = new ExposedActionReference(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                         result.Add(exposedActionReference);
                     }
                     else if (typeof(IComponentReference).IsAssignableFrom(member.GetObjectType()))
                     {
-                        ExposedComponentReference exposedComponentReference = new ExposedComponentReference(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                        ExposedComponentReference exposedComponentReference = new ExposedComponentReference(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                         result.Add(exposedComponentReference);
                     }
                     else if (member.IsCollection())
@@ -451,7 +451,7 @@ namespace Entities.ExposedDetails
                         {
                             // The member's current value is read and its items are built at once.
                             // A null list gives an empty container.
-                            ExposedEventListContainer exposedEventListContainer = new ExposedEventListContainer(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true), noCollectionObject: true);
+                            ExposedEventListContainer exposedEventListContainer = new ExposedEventListContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                             object listValue = member.GetValue(instance);
                             PopulateExposedEventList(exposedEventListContainer, listValue, rootDetail);
                             result.Add(exposedEventListContainer);
@@ -463,7 +463,7 @@ namespace Entities.ExposedDetails
                         }
                         else if (member.GetObjectType().IsArray)
                         {
-                            ExposedArrayContainer exposedArrayContainer = new ExposedArrayContainer(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                            ExposedArrayContainer exposedArrayContainer = new ExposedArrayContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                             object listValue = member.GetValue(instance);
                             PopulateExposedEventList(exposedArrayContainer, listValue, rootDetail);
                             result.Add(exposedArrayContainer);
@@ -472,7 +472,7 @@ namespace Entities.ExposedDetails
                     }
                     else if (member.IsCustomClass() && member.GetObjectType() != typeof(TimeFrameRate))
                     {
-                        ExposedClassContainer exposedClassContainer = new ExposedClassContainer(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                        ExposedClassContainer exposedClassContainer = new ExposedClassContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                         // The nested object's exposed members are walked with this container as
                         // parent. A null value gives a container with no children.
                         exposedClassContainer.nestedDetails.AddRange(GetExposedDetails(member.GetValue(instance), rootDetail, exposedClassContainer));
@@ -480,7 +480,7 @@ namespace Entities.ExposedDetails
                     }
                     else if (ExposedBasicType.CalculatePropertyType(member.GetObjectType()) != DetailContainers.ExposedPropertyType.Unknown)
                     {
-                        ExposedBasicType basicTypeDetail = new ExposedBasicType(member: member, rootDetail: rootDetail, parentDetail: parentDetail, exposedProperty: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                        ExposedBasicType basicTypeDetail = new ExposedBasicType(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
                         result.Add(basicTypeDetail);
                     }
                     else
@@ -506,7 +506,7 @@ namespace Entities.ExposedDetails
             if (item == null)
             {
                 return new ExposedBasicType(index: index,
-                                      memberType: null,
+                                      valueType: null,
                                       rootDetail: rootDetail,
                                       parentDetail: parentDetail,
                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -517,7 +517,7 @@ namespace Entities.ExposedDetails
                 if (itemType == typeof(EntityReference))
                 {
                     return new ExposedEntityReference(index: index,
-                                                      memberType: itemType,
+                                                      valueType: itemType,
                                                       rootDetail: rootDetail,
                                                       parentDetail: parentDetail,
                                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -525,7 +525,7 @@ namespace Entities.ExposedDetails
                 else if (itemType == typeof(ClipReference))
                 {
                     return new ExposedClipReference(index: index,
-                                                      memberType: itemType,
+                                                      valueType: itemType,
                                                       rootDetail: rootDetail,
                                                       parentDetail: parentDetail,
                                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -533,7 +533,7 @@ namespace Entities.ExposedDetails
                 else if (itemType == typeof(ClipGroupReference))
                 {
                     return new ExposedClipGroupReference(index: index,
-                                                      memberType: itemType,
+                                                      valueType: itemType,
                                                       rootDetail: rootDetail,
                                                       parentDetail: parentDetail,
                                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -541,7 +541,7 @@ namespace Entities.ExposedDetails
                 else if (typeof(IActionReference).IsAssignableFrom(itemType))
                 {
                     return new ExposedActionReference(index: index,
-                                                      memberType: itemType,
+                                                      valueType: itemType,
                                                       rootDetail: rootDetail,
                                                       parentDetail: parentDetail,
                                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -549,7 +549,7 @@ namespace Entities.ExposedDetails
                 else if (typeof(IComponentReference).IsAssignableFrom(itemType))
                 {
                     return new ExposedComponentReference(index: index,
-                                                      memberType: itemType,
+                                                      valueType: itemType,
                                                       rootDetail: rootDetail,
                                                       parentDetail: parentDetail,
                                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -559,11 +559,10 @@ namespace Entities.ExposedDetails
                     if (typeof(IEventList).IsAssignableFrom(itemType))
                     {
                         return new ExposedEventListContainer(index: index,
-                                                             memberType: itemType,
+                                                             valueType: itemType,
                                                              rootDetail: rootDetail,
                                                              parentDetail: parentDetail,
-                                                             listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod,
-                                                             noCollectionObject: false);
+                                                             listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
                     }
                     else if (typeof(IDictionary).IsAssignableFrom(itemType))
                     {
@@ -572,7 +571,7 @@ namespace Entities.ExposedDetails
                     else if (itemType.IsArray)
                     {
                         return new ExposedArrayContainer(index: index,
-                                                         memberType: itemType,
+                                                         valueType: itemType,
                                                          rootDetail: rootDetail,
                                                          parentDetail: parentDetail,
                                                          listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -582,7 +581,7 @@ namespace Entities.ExposedDetails
                 else if (itemType.IsCustomClass())
                 {
                     return new ExposedClassContainer(index: index,
-                                                     memberType: itemType,
+                                                     valueType: itemType,
                                                      rootDetail: rootDetail,
                                                      parentDetail: parentDetail,
                                                      listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -590,7 +589,7 @@ namespace Entities.ExposedDetails
                 else if (ExposedBasicType.CalculatePropertyType(itemType) != DetailContainers.ExposedPropertyType.Unknown)
                 {
                     return new ExposedBasicType(index: index,
-                                                memberType: itemType,
+                                                valueType: itemType,
                                                 rootDetail: rootDetail,
                                                 parentDetail: parentDetail,
                                                 listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -611,7 +610,7 @@ namespace Entities.ExposedDetails
             if (item == null)
             {
                 return new ExposedBasicType(index: index,
-                                      memberType: null,
+                                      valueType: null,
                                       rootDetail: rootDetail,
                                       parentDetail: parentDetail,
                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -622,7 +621,7 @@ namespace Entities.ExposedDetails
                 if (itemType == typeof(EntityReference))
                 {
                     return new ExposedEntityReference(index: index,
-                                                      memberType: itemType,
+                                                      valueType: itemType,
                                                       rootDetail: rootDetail,
                                                       parentDetail: parentDetail,
                                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -630,7 +629,7 @@ namespace Entities.ExposedDetails
                 else if (itemType == typeof(ClipReference))
                 {
                     return new ExposedClipReference(index: index,
-                                                      memberType: itemType,
+                                                      valueType: itemType,
                                                       rootDetail: rootDetail,
                                                       parentDetail: parentDetail,
                                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -638,7 +637,7 @@ namespace Entities.ExposedDetails
                 else if (itemType == typeof(ClipGroupReference))
                 {
                     return new ExposedClipGroupReference(index: index,
-                                                      memberType: itemType,
+                                                      valueType: itemType,
                                                       rootDetail: rootDetail,
                                                       parentDetail: parentDetail,
                                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -646,7 +645,7 @@ namespace Entities.ExposedDetails
                 else if (typeof(IActionReference).IsAssignableFrom(itemType))
                 {
                     return new ExposedActionReference(index: index,
-                                                      memberType: itemType,
+                                                      valueType: itemType,
                                                       rootDetail: rootDetail,
                                                       parentDetail: parentDetail,
                                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -654,7 +653,7 @@ namespace Entities.ExposedDetails
                 else if (typeof(IComponentReference).IsAssignableFrom(itemType))
                 {
                     return new ExposedComponentReference(index: index,
-                                                      memberType: itemType,
+                                                      valueType: itemType,
                                                       rootDetail: rootDetail,
                                                       parentDetail: parentDetail,
                                                       listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -664,11 +663,10 @@ namespace Entities.ExposedDetails
                     if (typeof(IEventList).IsAssignableFrom(itemType))
                     {
                         ExposedEventListContainer exposedEventListContainer = new ExposedEventListContainer(index: index,
-                                                             memberType: itemType,
+                                                             valueType: itemType,
                                                              rootDetail: rootDetail,
                                                              parentDetail: parentDetail,
-                                                             listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod,
-                                                             noCollectionObject: true);
+                                                             listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
                         // Nested event lists inside a list are filled in right away, so the whole
                         // subtree exists after the walk.
                         PopulateExposedEventList(exposedEventListContainer, item, rootDetail);
@@ -682,7 +680,7 @@ namespace Entities.ExposedDetails
                     else if (itemType.IsArray)
                     {
                         ExposedArrayContainer exposedArrayContainer = new ExposedArrayContainer(index: index,
-                                                         memberType: itemType,
+                                                         valueType: itemType,
                                                          rootDetail: rootDetail,
                                                          parentDetail: parentDetail,
                                                          listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -694,7 +692,7 @@ namespace Entities.ExposedDetails
                 else if (itemType.IsCustomClass())
                 {
                     ExposedClassContainer exposedClassContainer = new ExposedClassContainer(index: index,
-                                                     memberType: itemType,
+                                                     valueType: itemType,
                                                      rootDetail: rootDetail,
                                                      parentDetail: parentDetail,
                                                      listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -706,7 +704,7 @@ namespace Entities.ExposedDetails
                 else if (ExposedBasicType.CalculatePropertyType(itemType) != DetailContainers.ExposedPropertyType.Unknown)
                 {
                     return new ExposedBasicType(index: index,
-                                                memberType: itemType,
+                                                valueType: itemType,
                                                 rootDetail: rootDetail,
                                                 parentDetail: parentDetail,
                                                 listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
@@ -715,7 +713,7 @@ namespace Entities.ExposedDetails
                 {
                     _logger.Error(string.Format("Member with index:{0} and type:{1} is not supported by the details framework.", index, itemType));
                     return new ExposedBasicType(index: index,
-                                                memberType: null,
+                                                valueType: null,
                                                 rootDetail: rootDetail,
                                                 parentDetail: parentDetail,
                                                 listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);

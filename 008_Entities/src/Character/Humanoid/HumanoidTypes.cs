@@ -266,7 +266,7 @@ namespace Entities.Character.Humanoid
             int total = 0, identity = 0;
             for (int i = 0; i < BONES_BASE_COUNT; i++)
             {
-                if (_rotations[i].AreQuaternionsSimilar(Quaternion.Identity))
+                if (QuaternionExtensions.AreQuaternionsSimilar(_rotations[i], Quaternion.Identity))
                 {                    
                     identity += 1;
                 }

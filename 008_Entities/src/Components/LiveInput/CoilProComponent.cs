@@ -17,6 +17,7 @@ using MessagePack;
 using System;
 using System.Collections.Generic;
 using System.Numerics;
+using EntityTransform = Entities.Components.TransformComponent;
 
 namespace Entities.Components.LiveInput
 {
@@ -114,7 +115,7 @@ namespace Entities.Components.LiveInput
         [IgnoreMember]
         internal Dictionary<string, Volume> _residualVolumes { get; } = new Dictionary<string, Volume>();
         [IgnoreMember]
-        internal Volume _activeResidualVolume { get; private set; } = new Volume( 0f );
+        internal Volume _activeResidualVolume { get; private set; } = new Volume( 0f, 1 );
         [IgnoreMember]
         [ExposedProperty( "Draw Residual Volume", false, false )]
         public bool IsResidualVolumeVisible { get; set; } = RESIDUAL_VOLUME_VISIBLE_DEFAULT;

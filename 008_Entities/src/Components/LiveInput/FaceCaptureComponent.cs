@@ -175,7 +175,7 @@ namespace Entities.Components.LiveInput
             liveAction.liveTargetReference.component = animatableComponent;
             liveAction.AddReference(ANIMATABLE_KEY, animatableComponent);
             liveAction.liveTargetReferenceKey = ANIMATABLE_KEY;
-            liveAction.InitializeConstraints(ANIMATABLE_KEY, this);
+            liveAction.InitializeConstraints(ANIMATABLE_KEY, this, null);
             return liveAction;
         }
 

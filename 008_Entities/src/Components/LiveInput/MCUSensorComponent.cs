@@ -138,7 +138,7 @@ namespace Entities.Components.LiveInput
         {
             // Picks the Euler equivalent of the target nearest the buffer, so a wrap such as 179
             // to -179 is not damped the long way round.
-            target = _forwardDirectionBuffer.NearestEuler(target);
+            target = Vector3Extensions.NearestEuler(_forwardDirectionBuffer, target);
             // Offline sensors and the first call after a raw set jump straight to the target and
             // clear the velocity.
             if (isOffline || _firstSmoothForwardDirection)
@@ -239,7 +239,7 @@ namespace Entities.Components.LiveInput
         /// rotations and vectors into suit world space.
         /// </summary>
         [IgnoreMember]
-        Quaternion suitWorldRotation => (-forwardDirection.Y).AngleAxis(Vector3.UnitY);
+        Quaternion suitWorldRotation => NumericsExtension.AngleAxis(-forwardDirection.Y, Vector3.UnitY);
 
         [IgnoreMember]
         public Quaternion entityWorldRotation { get { return suitWorldRotation * entityRotation; } }

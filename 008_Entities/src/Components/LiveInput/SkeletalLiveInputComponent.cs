@@ -69,15 +69,15 @@ namespace Entities.Components.LiveInput
         public SkeletalLiveInputComponent(int pluginID, string deviceID) : base(pluginID, deviceID) { }
 
         /// <summary>
-        /// Both generators use the same -0.1 velocity threshold and differ only in the side flag,
-        /// so a change to one side's threshold should usually be made to both.
+        /// Both generators use the same -0.1 toe height offset and differ only in the side flag,
+        /// so a change to one side's offset should usually be made to both.
         /// </summary>
         public void GetFootlocksGenerators(out FootlocksGenerator leftFoot, out FootlocksGenerator rightFoot)
         {
             if (_leftFootlocks == null)
-                _leftFootlocks = new FootlocksGenerator(thresholdVelocity: -0.1f, isLeftFoot: true);
+                _leftFootlocks = new FootlocksGenerator(customBoneOffset: -0.1f, isLeft: true);
             if (_rightFootlocks == null)
-                _rightFootlocks = new FootlocksGenerator(thresholdVelocity: -0.1f, isLeftFoot: false);
+                _rightFootlocks = new FootlocksGenerator(customBoneOffset: -0.1f, isLeft: false);
 
             leftFoot = _leftFootlocks;
             rightFoot = _rightFootlocks;
@@ -92,11 +92,11 @@ namespace Entities.Components.LiveInput
             Entity baseEntity = entity;
             AnimatableComponent animatable = baseEntity.GetComponent<AnimatableComponent>();
             
-            SkeletalLiveAction sla = new SkeletalLiveAction(baseEntity.name, deviceID: this.DeviceID, pluginId: sensorHubFrameBuffer.pluginID);
+            SkeletalLiveAction sla = new SkeletalLiveAction(baseEntity.name, deviceID: this.DeviceID, pluginID: sensorHubFrameBuffer.pluginID);
             sla.liveTargetReference.component = animatable;
             sla.AddReference(animatableKey, animatable);
             sla.liveTargetReferenceKey = animatableKey;
-            sla.InitializeConstraints(animatableKey, inputDevice: this);
+            sla.InitializeConstraints(animatableKey, this, null);
             
             return sla;
         }

@@ -164,9 +164,9 @@ namespace Entities.Components.LiveInput
             }
 
             SmartGlovesNewtonRelations.GetEMFPositionAndRotation(
-                component: sensor,
-                position: out var pos,
-                rotation: out var rot);
+                sensor,
+                out var pos,
+                out var rot);
             var covariance = sensor.covariance_position;
             // The eigen matrix is scaled by 4; the signs and row order below must stay in step
             // with the axis convention of the position returned above.
@@ -336,8 +336,8 @@ namespace Entities.Components.LiveInput
                 }
             };
             sla.AddReference(
-                key: animatableKey,
-                obj: animatable);
+                animatableKey,
+                animatable);
             sla.liveTargetReferenceKey = animatableKey;
             sla.InitializeConstraints(
                 myReferenceKey: animatableKey,
@@ -367,12 +367,12 @@ namespace Entities.Components.LiveInput
             imuInWorldComponent.isSmartglove = true;
             imuInWorldComponent.positionOffset =
                 SmartGlovesNewtonRelations.GetDefaultPositionOffset(
-                    addr: imuInWorldComponent.byteAddr,
-                    isRight: IsRight);
+                    imuInWorldComponent.byteAddr,
+                    IsRight);
             imuInWorldComponent.isOffline = true; //armInWorld component should be always offline;
             Entity e2 = EntityFactory.CreateEntityWithTransform(name: imuInWorldComponent.GetHex());
-            e2.AddComponent(component: imuInWorldComponent);
-            e2.SetParent(parent: entity, false);
+            e2.AddComponent(imuInWorldComponent);
+            e2.SetParent(entity, false);
             e2.transform.SetLocalPosition(
                  new System.Numerics.Vector3(
                      ((float)imuInWorldComponent.byteAddr) / 10.0f * sign,

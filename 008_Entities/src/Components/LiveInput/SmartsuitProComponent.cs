@@ -219,14 +219,14 @@ namespace Entities.Components.LiveInput
                 new SmartsuitProLiveAction(
                     name: entity.name,
                     deviceID: this.DeviceID,
-                    animatableComp: animatable);
+                    smartsuitProAnimatableComponent: animatable);
             sla.AddReference(
-                key: animatableKey,
-                obj: animatable);
+                animatableKey,
+                animatable);
             sla.liveTargetReferenceKey = animatableKey;
             // The action receives the current frame at creation instead of waiting for the next
             // one.
-            sla.InputDataReceived(frame: sensorHubFrameBuffer);
+            sla.InputDataReceived(sensorHubFrameBuffer);
 
             return sla;
         }

@@ -231,10 +231,10 @@ namespace Entities.Components.Locomotion
         private void DetectFootPhaseOnWalk(Vector2 foot_hj_vel, Vector2 shin_hj_vel, float accel, float norm_ang_vel, bool isFootBelowOther)
         {
             // Likelihood functions for various gait phases
-            Vector2 foot_clamp = foot_hj_vel.Clamp(FootGaitStatePhaseThreshold.LAND_TH, FootGaitStatePhaseThreshold.TAKE_OFF_TH);
+            Vector2 foot_clamp = Vector2Extensions.Clamp(foot_hj_vel, FootGaitStatePhaseThreshold.LAND_TH, FootGaitStatePhaseThreshold.TAKE_OFF_TH);
             // Shin range is from SHINE_TAKE_OFF_TH up to SHIN_LAND_TH, the reverse order of the
             // foot range.
-            Vector2 shin_clamp = shin_hj_vel.Clamp(FootGaitStatePhaseThreshold.SHINE_TAKE_OFF_TH, FootGaitStatePhaseThreshold.SHIN_LAND_TH);
+            Vector2 shin_clamp = Vector2Extensions.Clamp(shin_hj_vel, FootGaitStatePhaseThreshold.SHINE_TAKE_OFF_TH, FootGaitStatePhaseThreshold.SHIN_LAND_TH);
 
             // exp(-|x - t|) is 1 at the threshold and about 0.98 within 0.02 of it, so the 0.98
             // tests mean "clamped at or almost at the limit".
@@ -259,17 +259,17 @@ namespace Entities.Components.Locomotion
             // still-foot limit.
             float foot_static_likelihood = accel_likelihood * norm_ang_vel_compensation;
             
-            float accelZero_clamp = accel.ClampFromAbove(3.5f);
+            float accelZero_clamp = Mathf.ClampFromAbove(accel, 3.5f);
             // Clamped from above, so any acceleration of 3.5 or more gives 1; at 2.5 it gives
             // exp(-1) ≈ 0.37, under the 0.4 take-off gate.
             float accelZero = (float)Math.Exp(-Math.Abs(accelZero_clamp - 3.5f));
-            accelZero_clamp = accel.ClampFromAbove(1.5f);
+            accelZero_clamp = Mathf.ClampFromAbove(accel, 1.5f);
             float accelZeroSoft = (float)Math.Exp(-Math.Abs(accelZero_clamp - 1.5f));
 
             // Clamping means magnitudes at or over the threshold all score 1 in the pre-swing
             // terms.
-            float foot_magnitude = foot_hj_vel.Magnitude().ClampFromAbove(FootGaitStatePhaseThreshold.PRE_SWING_TH);
-            float shin_magnitude = shin_hj_vel.Magnitude().ClampFromAbove(FootGaitStatePhaseThreshold.SHIN_PRE_SWING_TH); 
+            float foot_magnitude = Mathf.ClampFromAbove(foot_hj_vel.Magnitude(), FootGaitStatePhaseThreshold.PRE_SWING_TH);
+            float shin_magnitude = Mathf.ClampFromAbove(shin_hj_vel.Magnitude(), FootGaitStatePhaseThreshold.SHIN_PRE_SWING_TH); 
             
             float pre_swing_foot_magnitude = (float)Math.Exp(-Math.Abs(foot_magnitude - FootGaitStatePhaseThreshold.PRE_SWING_TH));
             float pre_swing_shin_magnitude = (float)Math.Exp(-Math.Abs(shin_magnitude - FootGaitStatePhaseThreshold.SHIN_PRE_SWING_TH));

@@ -8,6 +8,7 @@ using Entities.Animation.Actions;
 using Entities.Pipeline.Passes;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using Entities.Persistence;
+using IWorld = Entities.Persistence.IWorld;
 using Entities.Components.Physics;
 using Entities.Components.Animation;
 using Entities.Components.Reference;

@@ -40,7 +40,7 @@ namespace Entities.Components.Physics
         /// Only entries whose entity name appears in mask count; a name listed twice in mask counts
         /// that entry twice. No match divides by zero.
         /// </summary>
-        public Vector3 GetCenterOfMass(string[] mask)
+        public Vector3 GetCenterOfMass(params string[] mask)
         {
             Vector3 com = Vector3.Zero;
             float masses = 0;

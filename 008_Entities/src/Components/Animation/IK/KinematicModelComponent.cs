@@ -257,16 +257,16 @@ namespace Entities.Components.Animation.IK
             // shoulder is inverted on left hand side, but up is down
             _joints[leftShoulderIndex].RotationLimit = 
                 new CharacterJointLimit(NumericsExtension.Euler(0f, 15f, 90f), 
-                    new Vector3(-shoulderBackwardLimit, -5f, 0f), new Vector3(shoulderForwardLimit, shoulderUpwardLimit, 0f));
+                    new Vector3(-shoulderBackwardLimit, -5f, 0f), new Vector3(shoulderForwardLimit, shoulderUpwardLimit, 0f), Helper.AzimuthRotation.RollAxis.Z_FORWARD);
             _joints[rightShoulderIndex].RotationLimit = 
                 new CharacterJointLimit(NumericsExtension.Euler(0f, -15f, -90f), 
-                    new Vector3(-shoulderBackwardLimit, -shoulderUpwardLimit, 0f), new Vector3(shoulderForwardLimit, 5f, 0f));
+                    new Vector3(-shoulderBackwardLimit, -shoulderUpwardLimit, 0f), new Vector3(shoulderForwardLimit, 5f, 0f), Helper.AzimuthRotation.RollAxis.Z_FORWARD);
                     
             // limit everything in spine to small change
-            _joints[chestIndex].RotationLimit = new CharacterJointLimit(Quaternion.Identity, new Vector3(-5f, -5f, 0f), new Vector3(5f, 5f, 0f));
-            _joints[spine2Index].RotationLimit = new CharacterJointLimit(Quaternion.Identity, axisLimit, axisLimitInverse);
-            _joints[spine1Index].RotationLimit = new CharacterJointLimit(Quaternion.Identity, axisLimit, axisLimitInverse);
-            _joints[spineIndex].RotationLimit = new CharacterJointLimit(NumericsExtension.Euler(0f, 0f, 180f), axisLimit, axisLimitInverse);
+            _joints[chestIndex].RotationLimit = new CharacterJointLimit(Quaternion.Identity, new Vector3(-5f, -5f, 0f), new Vector3(5f, 5f, 0f), Helper.AzimuthRotation.RollAxis.Z_FORWARD);
+            _joints[spine2Index].RotationLimit = new CharacterJointLimit(Quaternion.Identity, axisLimit, axisLimitInverse, Helper.AzimuthRotation.RollAxis.Z_FORWARD);
+            _joints[spine1Index].RotationLimit = new CharacterJointLimit(Quaternion.Identity, axisLimit, axisLimitInverse, Helper.AzimuthRotation.RollAxis.Z_FORWARD);
+            _joints[spineIndex].RotationLimit = new CharacterJointLimit(NumericsExtension.Euler(0f, 0f, 180f), axisLimit, axisLimitInverse, Helper.AzimuthRotation.RollAxis.Z_FORWARD);
 
             // The left and right elbows get mirrored ranges of -165..0 and 0..165 degrees; the
             // knees use the reverse signs of the elbows.
