@@ -1566,7 +1566,7 @@ namespace Entities.Components
                     {
                         EntityGizmoShapes.Arc("cake", humanoidComponent.hip.entity.transform.position, Vector3.UnitY,
                             entity.transform.forward, 1f, -smartsuit.ForwardDirectionCorrection, 0,
-                            Color.Color.orange, clockwise: true);
+                            Color.Color.orange);
                     }
                 }
             }
@@ -1767,7 +1767,7 @@ namespace Entities.Components
                     smartglove.IsRight ? "R" : "L", 0.5f);
 
                 SmartGlovesNewtonRelations.DrawSensors(smartglove, coil,
-                    new Color.Color(0.2, 0.8, 1, 1));
+                    new Color.Color(0.2f, 0.8f, 1, 1));
             }
 
             var newtonOrientation =
