@@ -2466,6 +2466,15 @@ namespace Entities.Components
         }
 
         /// <summary>
+        /// True when the body model of this actor's locomotion has a locked (ground contact)
+        /// sensor on the bone; false without a body model.
+        /// </summary>
+        public bool IsSensorBoneLocked(HumanBodyBone bone)
+        {
+            return locomotionComponent?.bodymodel?.sensors.Exists(s => s.humanBodyBone == bone && s.isLocked) ?? false;
+        }
+
+        /// <summary>
         /// Returns true if the Coil Pro is connected and the signal quality of both gloves is at least the provided quality, otherwise returns false. 
         /// </summary>
         /// <param name="quality"></param>

@@ -982,6 +982,11 @@ namespace Entities.Components.LiveInput
 
         [IgnoreMember] public Matrix4x4 offsetTM = Matrix4x4.Identity;
 
+        /// <summary>
+        /// The head's rigid transform fitted from the reference face points to the live ones.
+        /// </summary>
+        [IgnoreMember] public Matrix4x4 faceTM = Matrix4x4.Identity;
+
         [IgnoreMember] internal Matrix4x4 _leftHandTM, _rightHandTM;
 
         [IgnoreMember] public Vector3 lastLeftKneeDir = Vector3.UnitZ, lastRightKneeDir = Vector3.UnitZ;
