@@ -6,6 +6,7 @@ using Entities;
 using Entities.Character.Humanoid;
 using Entities.Components;
 using Entities.Components.Material;
+using Entities.Enumerators;
 using Entities.Persistence;
 using Entities.Persistence.Serializer;
 using EntityTypes.Animation;
@@ -131,6 +132,9 @@ namespace EntitiesResources
         internal static HumanoidComponent AddHumanoid(Entity root, Dictionary<HumanBodyBone, Entity> bones)
         {
             var humanoid = root.AddComponent<HumanoidComponent>();
+            // Every base bone gets an entry, unmapped ones empty, so the mapping status is checked.
+            foreach (var bone in new HumanBodyBoneBaseEnumerator())
+                humanoid.SetBoneEntityReference(bone, null);
             foreach (var pair in bones)
                 humanoid.SetBoneEntityReference(pair.Key, pair.Value);
             humanoid.SetAsReferencePose();
