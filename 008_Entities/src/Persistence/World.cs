@@ -22,8 +22,8 @@ using Entities.Components.Animation;
 using Entities.Components.LiveInput;
 using Entities.Connection;
 using Entities.Enumerators;
-using Entities.Events.LiveInputEvents;
-using Entities.Events.WorldEvents;
+using static Entities.Events.LiveInputEvents;
+using static Entities.Events.WorldEvents;
 using Entities.Exceptions;
 using Entities.Helper;
 using Entities.Helper.Debugging;
@@ -1287,7 +1287,7 @@ namespace Entities.Persistence
 
             // Only sensor hub buffers carry a target rate, and it is used only for interpolation.
             if (buffer is TypedLiveInputFrameBuffer<SensorHubFrame> sensorBuffer)
-                liveAction.inputProcessRate.SetTargetValueRate(sensorBuffer.GetLatestHistoryFrame()
+                liveAction.inputProcessRate.SetTargetValueRate(((SensorHubFrame)sensorBuffer.GetLatestHistoryFrame())
                     .TargetRate); // TargetRate used only for interpolation
 
             // Update live coilpro for hierarchy
@@ -1413,7 +1413,7 @@ namespace Entities.Persistence
             try
             {
                 Guid guid = GetGuidFromMessagePath(path);
-                var clip = GetAnimationClipByID(guid);
+                BaseClip clip = GetAnimationClipByID(guid);
                 if (clip == null) {
                     clip = GetLiveClipByID(guid);
                 }
