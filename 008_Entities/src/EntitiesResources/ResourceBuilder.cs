@@ -82,7 +82,7 @@ namespace EntitiesResources
         /// <summary>
         /// Creates the bones the names map holds under parent, in T-pose, scaled by scale. A bone
         /// whose parent bone is not named hangs from the nearest named ancestor. A "HeadTip" end
-        /// entity is placed on top of the head.
+        /// entity is placed on top of the head and an "_end" entity past each finger.
         /// </summary>
         internal static Dictionary<HumanBodyBone, Entity> BuildSkeleton(Entity parent, IReadOnlyDictionary<HumanBodyBone, string> names, float scale = 1f)
         {
@@ -98,6 +98,16 @@ namespace EntitiesResources
             }
             if (bones.TryGetValue(HumanBodyBone.HEAD, out var head))
                 AddBone(head, "HeadTip", new Vector3(0, 1.77f, 0) * scale);
+            // Each finger ends in a tip entity 2.5 cm past its last bone.
+            for (int side = 0; side < 2; side++)
+            {
+                foreach (var (bone, _, part) in DefaultHumanoidMaps.FingerBones(side))
+                {
+                    if (part != "Distal" || !bones.TryGetValue(bone, out var distal)) continue;
+                    var tip = distal.transform.position + new Vector3(side == 0 ? -0.025f : 0.025f, 0, 0) * scale;
+                    AddBone(distal, distal.name + "_end", tip);
+                }
+            }
             return bones;
         }
 
