@@ -4,9 +4,6 @@ using System.Linq;
 using System.Numerics;
 using Entities.Abstractions.Helper;
 using Entities.Animation;
-using Entities.Animation.ActionClips;
-using Entities.Animation.ActionClips.BodyClips;
-using Entities.Animation.ActionClips.HandClips;
 using Entities.Animation.Actions;
 using Entities.Animation.Actions.LiveActions;
 using Entities.Animation.Constraints;
@@ -17,12 +14,12 @@ using Entities.Components.LiveInput;
 using Entities.Components.Locomotion;
 using Entities.Components.Physics;
 using Entities.Components.Reference;
-using Entities.Components.VisualGraph.Script;
 using Entities.Connection;
 using Entities.Extensions;
 using Entities.Helper;
 using Entities.Helper.Enums;
 using Entities.Persistence;
+using IWorld = Entities.Persistence.IWorld;
 using Entities.Physics;
 using Entities.Pipeline.Passes;
 using Entities.JalvorixCaptureTools.SensorHub.Smartglove;
@@ -33,6 +30,7 @@ using EntityMathematics.Extensions;
 using EntityTypes;
 using EntityTypes.Animation;
 using EntityTypes.Color;
+using Color = EntityTypes.Color;
 using EntityTypes.CommandApiTypes;
 using EntityTypes.ExposedDetails.Attributes;
 using Serilog;
@@ -1568,7 +1566,7 @@ namespace Entities.Components
                     {
                         EntityGizmoShapes.Arc("cake", humanoidComponent.hip.entity.transform.position, Vector3.UnitY,
                             entity.transform.forward, 1f, -smartsuit.ForwardDirectionCorrection, 0,
-                            Color.Color.orange, clockwise: true);
+                            Color.Color.orange);
                     }
                 }
             }
@@ -1684,7 +1682,7 @@ namespace Entities.Components
             if (ShowSkeleton)
             {
                 var p = entity.root.GetComponentsInChildren<TransformComponent>();
-                EntityGizmoShapes.RenderLinkedTransformComponents(p, 1f);
+                EntityGizmoShapes.RenderLinkedTransformComponents(p, 1f, true, true, false);
             }
 
             if (ShowHiPose && HasPoseProcessor())
@@ -1769,7 +1767,7 @@ namespace Entities.Components
                     smartglove.IsRight ? "R" : "L", 0.5f);
 
                 SmartGlovesNewtonRelations.DrawSensors(smartglove, coil,
-                    new Color.Color(0.2, 0.8, 1, 1));
+                    new Color.Color(0.2f, 0.8f, 1, 1));
             }
 
             var newtonOrientation =
@@ -1831,7 +1829,7 @@ namespace Entities.Components
         internal void PrepareForSmartGloves()
         {
             // NewtonBody visibility is determined by whether the LiveBodyCapture is present
-            SmartsuitProNewtonRelations.PrepareNewtonMeshes(this, typeof(NewtonLeftHandMeshComponent), typeof(NewtonRightHandMeshComponent));
+            SmartsuitProNewtonRelations.PrepareNewtonMeshes(this, new[] { typeof(NewtonLeftHandMeshComponent), typeof(NewtonRightHandMeshComponent) });
             SmartsuitProNewtonRelations.RemoveUncoveredColliders(this);
         }
 
@@ -1913,9 +1911,9 @@ namespace Entities.Components
             var footLockPropertyPaths = new[]
             {
                 this.animatableComponent.GetPathForPropertyInComponent(
-                    this.footGaitAnalyzerComponent.LeftFootAnalyzer, nameof(GaitAnalyzerComponent.isLocked)),
+                    this.footGaitAnalyzerComponent.LeftFootAnalyzer, nameof(BipedGaitFootAnalyzerComponent.isLocked)),
                 this.animatableComponent.GetPathForPropertyInComponent(
-                    this.footGaitAnalyzerComponent.RightFootAnalyzer, nameof(GaitAnalyzerComponent.isLocked))
+                    this.footGaitAnalyzerComponent.RightFootAnalyzer, nameof(BipedGaitFootAnalyzerComponent.isLocked))
             };
 
             var leftRightIndex = 0;
@@ -2465,6 +2463,15 @@ namespace Entities.Components
             if (!CoilProHelper.IsCoilProConnected(this, out _)) return false;
             return GetPairedSmartgloveLeft().device.IsCoilProSensorEmfSaturated() ||
                    GetPairedSmartgloveRight().device.IsCoilProSensorEmfSaturated();
+        }
+
+        /// <summary>
+        /// True when the body model of this actor's locomotion has a locked (ground contact)
+        /// sensor on the bone; false without a body model.
+        /// </summary>
+        public bool IsSensorBoneLocked(HumanBodyBone bone)
+        {
+            return locomotionComponent?.bodymodel?.sensors.Exists(s => s.humanBodyBone == bone && s.isLocked) ?? false;
         }
 
         /// <summary>
