@@ -4,19 +4,12 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using MQTTnet;
 using MQTTnet.Packets;
-using MQTTnet.Client.Connecting;
 using MQTTnet.Protocol;
-using MQTTnet.Client.Options;
 using Serilog;
 using Entities.Abstractions.Helper;
-using MQTTnet.Client.Receiving;
+using System.Buffers;
 using System.Security.Authentication;
 using MQTTnet.Formatter;
-using MQTTnet.Client;
-using MQTTnet.Client.Disconnecting;
-using MQTTnet.Client.Subscribing;
-using MQTTnet.Client.Unsubscribing;
-using MQTTnet.Client.Publishing;
 
 namespace Entities.Connection.SubscriptionTransport
 {
@@ -37,7 +30,7 @@ namespace Entities.Connection.SubscriptionTransport
         public CredentialsHandler credentials { get; set; }
 
         private IMqttClient client;
-        private Task<MqttClientAuthenticateResult> connectionTask;
+        private Task<MqttClientConnectResult> connectionTask;
         private string clientId;
         private string server;
         private int port;
@@ -60,9 +53,9 @@ namespace Entities.Connection.SubscriptionTransport
             this.port = port;
             this.clientId = clientId;
 
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             this.client = factory.CreateMqttClient();
-            client.ApplicationMessageReceivedHandler = new MqttApplicationMessageReceivedHandlerDelegate(e => {
+            client.ApplicationMessageReceivedAsync += e => {
                 if (subscriptionHandlers.ContainsKey(e.ApplicationMessage.Topic))
                 {
                     var metadata = new Dictionary<string, string>();
@@ -71,15 +64,17 @@ namespace Entities.Connection.SubscriptionTransport
                         metadata[prop.Name] = prop.Value;
                     });
                     subscriptionHandlers[e.ApplicationMessage.Topic].Invoke(
-                        new SubscriptionData(e.ApplicationMessage.Payload, metadata)
+                        new SubscriptionData(e.ApplicationMessage.Payload.ToArray(), metadata)
                     );
                 }
-            });
+                return Task.CompletedTask;
+            };
 
-            client.DisconnectedHandler = new MqttClientDisconnectedHandlerDelegate(e =>
+            client.DisconnectedAsync += e =>
             {
                 connectionTask = null;
-            });
+                return Task.CompletedTask;
+            };
         }
 
         public async Task<bool> Subscribe(SubscriptionOptions options, Action<SubscriptionData> handler)
@@ -140,7 +135,7 @@ namespace Entities.Connection.SubscriptionTransport
                     {
                         if (item.TopicFilter == topic)
                         {
-                            return item.ReasonCode == MqttClientUnsubscribeResultCode.Success;
+                            return item.ResultCode == MqttClientUnsubscribeResultCode.Success;
                         }
                     }
                 }
@@ -176,7 +171,7 @@ namespace Entities.Connection.SubscriptionTransport
                 var message = new MqttApplicationMessage
                 {
                     Topic = options.Topic,
-                    Payload = data,
+                    PayloadSegment = data,
                     QualityOfServiceLevel = options.Reliable ? MqttQualityOfServiceLevel.ExactlyOnce : MqttQualityOfServiceLevel.AtMostOnce
                 };
 
@@ -213,7 +208,7 @@ namespace Entities.Connection.SubscriptionTransport
 
         public bool HasStarted() => client != null;
 
-        private Task<MqttClientAuthenticateResult> EnsureConnected()
+        private Task<MqttClientConnectResult> EnsureConnected()
         {
             if (!client.IsConnected)
             {
@@ -226,11 +221,10 @@ namespace Entities.Connection.SubscriptionTransport
                     // Enable tls if using default secure port
                     if (port == 8883)
                     {
-                        optionsBuilder = optionsBuilder.WithTls(new MqttClientOptionsBuilderTlsParameters {
-                            UseTls = true,
-                            SslProtocol = SslProtocols.Tls12,
-                            CertificateValidationHandler = ValidateServerCertificate
-                        });
+                        optionsBuilder = optionsBuilder.WithTlsOptions(tls => tls
+                            .UseTls()
+                            .WithSslProtocols(SslProtocols.Tls12)
+                            .WithCertificateValidationHandler(ValidateServerCertificate));
                     }
 
                     if (!String.IsNullOrEmpty(clientId))
@@ -262,7 +256,7 @@ namespace Entities.Connection.SubscriptionTransport
             return connectionTask;
         }
 
-        private bool ValidateServerCertificate(MqttClientCertificateValidationCallbackContext ctx)
+        private bool ValidateServerCertificate(MqttClientCertificateValidationEventArgs ctx)
         {
             return ctx.Certificate?.GetCertHashString() == "91CA1527AE279E04585BA0BA05A29B8C098B5B84";
         }

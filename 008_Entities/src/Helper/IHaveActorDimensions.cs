@@ -1,0 +1,12 @@
+namespace Entities.Helper
+{
+    /// <summary>
+    /// A holder of actor body dimensions that ActorProfileHelper reads and writes.
+    /// </summary>
+    public interface IHaveActorDimensions
+    {
+        float GetDimensionValue(ActorProfileHelper.Dimension dimension);
+
+        void SetDimension(ActorProfileHelper.Dimension dimension, float value);
+    }
+}
