@@ -7,19 +7,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Entities.Animation.Actions.LiveActions;
-using Entities.Internal;
-using Jalvorix.IO;
 using System.Runtime.CompilerServices;
-using Entities.Authoring.EntityEditor;
-using EntityTypes.Abstraction;
 using Guid = System.Guid;
 using Entities.Animation.Actions;
-using Entities.Animation.Actions.CoilPro;
 using System.Security.Cryptography;
 using Entities.Animation.Curves;
 using EntityMathematics;
-using Entities.Mathematics;
-using Entities.LiveCalibration;
 
 namespace Entities.Helper {
     //Offers different helper functions specialised in getting different things from a clip player.

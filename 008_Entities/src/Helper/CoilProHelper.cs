@@ -8,7 +8,8 @@ using System.Linq;
 using Entities.Animation.Constraints;
 using Entities.Components;
 using Entities.Animation;
-using Entities.Mathematics;
+using Entities.Animation.Actions.LiveActions;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace Entities.Helper {
     //Offers different helpers for getting specific coilpro related data from newtoncomponents, so you can get anything you want from anywhere

@@ -1,6 +1,5 @@
 using Entities.Animation;
 using Entities.Animation.ClipPlayer;
-using Entities.Animation.Commands;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;

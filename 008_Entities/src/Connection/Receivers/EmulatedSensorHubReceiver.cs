@@ -1,6 +1,5 @@
 using Entities.Connection.DataTransport;
 using EntityTypes.LiveInputFrames;
-using EntityTypes.RemoteAPI.MessageTypes;
 using Entities.JalvorixCaptureTools.SensorHub.Serialization;
 
 namespace Entities.Connection.Receivers

@@ -5,7 +5,6 @@ using System.Numerics;
 using Entities.Components.Animation;
 using Entities.Components.Animation.IK;
 using Entities.Persistence;
-using Entities.StaticClasses;
 using EntityMathematics.Extensions;
 using EntityTypes;
 using EntityTypes.Color;

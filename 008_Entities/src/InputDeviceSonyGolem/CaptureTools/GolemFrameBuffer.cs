@@ -9,7 +9,6 @@ using Entities.Components.LiveInput;
 using Entities.Components.Reference;
 using EntityTypes;
 using EntityTypes.Animation;
-using EntityTypes.Mathematics;
 using Entities.Pipeline;
 using System.Collections.Generic;
 using Entities.Helper;

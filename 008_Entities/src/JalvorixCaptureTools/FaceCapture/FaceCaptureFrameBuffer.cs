@@ -1,5 +1,4 @@
 using Entities.Animation.Actions.LiveActions;
-using Entities.CaptureTools;
 using Entities.Components.LiveInput;
 using Entities.Pipeline;
 using Entities.JalvorixCaptureTools.InputFrameBuffers;

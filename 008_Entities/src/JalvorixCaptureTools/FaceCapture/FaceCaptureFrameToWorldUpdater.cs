@@ -1,13 +1,8 @@
 using Entities.Components;
-using Entities.Components.BoneControllers;
-using Entities.Components.Bones;
 using Entities.Components.LiveInput;
-using Entities.CoreComponents.PostEffects;
-using Entities.CoreComponents.Renderable;
 using Entities.Pipeline;
 using Entities.JalvorixCaptureTools.SensorHub;
 using EntityMathematics;
-using EntityTypes.Streaming.Commands;
 
 namespace Entities.JalvorixCaptureTools.FaceCapture
 {

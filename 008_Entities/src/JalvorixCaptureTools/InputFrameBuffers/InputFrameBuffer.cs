@@ -5,7 +5,6 @@ using EntityTypes;
 using Entities.Abstractions.Generics;
 using EntityTypes.LiveInputFrames;
 using Entities.Components;
-using Entities.Animation.Actions.TemporaryActions;
 
 namespace Entities.JalvorixCaptureTools.InputFrameBuffers
 {

@@ -1,6 +1,5 @@
 using Entities.Pipeline;
 using Entities.JalvorixCaptureTools.SensorHub.Serialization;
-using EntityTypes.Streaming.Commands;
 
 
 namespace Entities.JalvorixCaptureTools.SensorHub.Commands

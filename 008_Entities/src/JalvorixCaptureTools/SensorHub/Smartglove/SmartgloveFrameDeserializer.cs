@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using Entities.Abstractions.Helper;
 using Entities.JalvorixCaptureTools.SensorHub.Serialization;
-using Entities.JalvorixCaptureTools.Serialization;
 using EntityTypes.LiveInputFrames;
 using Serilog;
 

@@ -1,15 +1,9 @@
 using Entities.Abstractions.Helper;
-using Entities.Buffers;
 using Entities.Components.LiveInput;
 using Entities.Pipeline;
 using Entities.JalvorixCaptureTools.InputFrameBuffers;
-using Entities.JalvorixCaptureTools.SensorHub.Smartsuit;
-using Entities.JalvorixCaptureTools.Serialization;
 using EntityTypes;
-using EntityTypes.Animation.Skeletons;
 using EntityTypes.LiveInputFrames;
-using EntityTypes.Serialization.Standard.PlainBuffer;
-using Jalvorix.Configuration.Helper;
 using Serilog;
 
 namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove

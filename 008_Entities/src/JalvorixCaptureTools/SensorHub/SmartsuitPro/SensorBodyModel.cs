@@ -7,7 +7,6 @@ using Entities.Components;
 using Entities.Components.LiveInput;
 using Entities.Components.Reference;
 using EntityTypes.Animation;
-using EntityTypes.Physics;
 using MessagePack;
 using Serilog;
 using System;

@@ -20,7 +20,7 @@ using Entities.Physics;
 using Serilog;
 using Bounds = Entities.Physics.Bounds;
 using Color = EntityTypes.Color.Color;
-using Entity = Entities.Abstractions.Entity;
+using Entity = Entities.Entity;
 
 namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
 {
