@@ -27,6 +27,14 @@ namespace Entities.Helper {
         public ref KeyInfo endKey => ref GetEndKey();
 
         public TimeRangeLong limitRange { get; private set; }
+
+        public BoolCurveSegment(FloatCurve curve, int startKeyIndex, int endKeyIndex) {
+            this.curve = curve;
+            this.startKeyIndex = startKeyIndex;
+            this.endKeyIndex = endKeyIndex;
+            segmentRange = new TimeRangeLong(startKey.time, endKey.time);
+        }
+
         /// <summary>
         /// When the index is out of range, the last cached KeyInfo is returned unchanged instead of
         /// throwing.

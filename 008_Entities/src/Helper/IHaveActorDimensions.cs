@@ -7,6 +7,8 @@ namespace Entities.Helper
     {
         float GetDimensionValue(ActorProfileHelper.Dimension dimension);
 
+        float GetDimensionValue(ActorProfileHelper.Dimension dimension, out bool isAutosetValue);
+
         void SetDimension(ActorProfileHelper.Dimension dimension, float value);
     }
 }

@@ -3,6 +3,7 @@ using System.Numerics;
 using EntityMathematics;
 using EntityMathematics.Extensions;
 using EntityTypes.Color;
+using Entities;
 using Entities.Persistence;
 using System.Diagnostics;
 

@@ -1,7 +1,6 @@
 using EntityTypes;
 using EntityTypes.LiveInputFrames;
 using Entities.Components.LiveInput;
-using static Entities.Components.LiveInput.LiveInputComponentExtensions;
 using Entities.Pipeline;
 
 namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro

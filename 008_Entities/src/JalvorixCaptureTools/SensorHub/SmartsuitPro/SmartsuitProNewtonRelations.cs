@@ -269,7 +269,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
 			// The box is built lazily on first use and then shared by every caller.
 			if (!s_sharedSmartsuitProArmDeformation.IsInitialized)
 			{
-				s_sharedSmartsuitProArmDeformation = new FreeFormDeformationBox(Vector3.One * 1.2f);
+				s_sharedSmartsuitProArmDeformation = new FreeFormDeformationBox(Vector3.One * 1.2f, 3, 3, 3);
 				s_sharedSmartsuitProArmDeformation.AddValue(14, new Vector3(0.08f, -0.25f, 0));
 				s_sharedSmartsuitProArmDeformation.AddValue(23, new Vector3(0.00f, -0.25f, 0.00f));
 				s_sharedSmartsuitProArmDeformation.AddValue(22, new Vector3(0.00f, -0.125f, 0.08f));
