@@ -55,25 +55,30 @@ namespace Entities.Connection.DataTransport
             isListening = true;
             token.Register(() => { if (isListening) StopListening(); });
 
-            _thread = new Thread(() => ListenLoop(token))
+            var thread = new Thread(() => ListenLoop(token))
             {
                 IsBackground = true,
                 Name = GetType().Name
             };
-            _thread.Start();
+            _thread = thread;
+            thread.Start();
         }
 
+        /// <summary>
+        /// Closes the listener at once, then waits for the thread in the background. True once
+        /// listening has stopped, also when it had stopped before.
+        /// </summary>
         public Task<bool> StopListening()
         {
-            if (!isListening) return Task.FromResult(false);
+            if (!isListening) return Task.FromResult(true);
             isListening = false;
 
             var thread = _thread;
             _thread = null;
+            Close();
 
             return Task.Run(() =>
             {
-                Close();
                 if (thread != null && thread != Thread.CurrentThread && !thread.Join(STOP_TIMEOUT_MS))
                 {
                     Abort();
@@ -84,7 +89,8 @@ namespace Entities.Connection.DataTransport
 
         private void ListenLoop(CancellationToken token)
         {
-            while (isListening && !token.IsCancellationRequested)
+            // A thread replaced by a later StartListening leaves the loop even if listening resumed.
+            while (isListening && _thread == Thread.CurrentThread && !token.IsCancellationRequested)
             {
                 try
                 {

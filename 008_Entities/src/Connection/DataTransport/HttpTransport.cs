@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -107,7 +108,10 @@ namespace Entities.Connection.DataTransport
                 context.Response.SendChunked = false;
                 context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
                 context.Response.Headers.Add("Access-Control-Allow-Headers", "Accept, Origin, Content-type");
-                onDataReceived?.Invoke(this, new DataTransportResult(_assetSerializer.Serialize(context), context.Request.RemoteEndPoint));
+                var body = new MemoryStream();
+                context.Request.InputStream.CopyTo(body);
+                onDataReceived?.Invoke(this, new DataTransportResult(body.ToArray(), context.Request.RemoteEndPoint));
+                context.Response.Close();
             }
             catch (Exception e)
             {
