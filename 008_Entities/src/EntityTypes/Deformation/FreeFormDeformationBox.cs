@@ -3,7 +3,6 @@ using System.Numerics;
 using EntityMathematics;
 using EntityMathematics.Extensions;
 using EntityTypes.Color;
-using Entities;
 using Entities.Persistence;
 using System.Diagnostics;
 

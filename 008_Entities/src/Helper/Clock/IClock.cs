@@ -5,7 +5,7 @@ namespace Entities.Helper.Clock
     /// <summary>
     /// A clock that ticks a given number of times per second once started.
     /// </summary>
-    public interface IClock
+    public interface IClock : IDisposable
     {
         float playbackSpeedMultiplier { get; set; }
 

@@ -83,7 +83,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
 		/// Any byte outside SensorByteAddrList maps to Unknown, including 255 and the 0xA0 and
 		/// higher range that the legacy decoder treats as body model.
 		/// </summary>
-		public static SmartsuitMCUSensorType ConvertToSmartsuitMCUSensorType(byte addr)
+		public static SmartsuitMCUSensorType ConvertToSmartsuitMCUSensorType(this byte addr)
 		{
 			switch ((int)addr)
 			{

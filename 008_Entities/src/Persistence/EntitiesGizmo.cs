@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Numerics;
 using Color = EntityTypes.Color.Color;
 
-namespace Entities
+namespace Entities.Persistence
 {
     /// <summary>
     /// Debug drawing of lines, rays, spheres, discs and texts in world (or screen) space. The
