@@ -211,7 +211,7 @@ namespace Entities.Helper
             }
         }
 
-        public static void RenderLinkedTransformComponents(Components.TransformComponent[] transforms, float dtr, bool drawLines, bool drawCenters, bool drawNames)
+        public static void RenderLinkedTransformComponents(Components.TransformComponent[] transforms, float dtr, bool drawLines = true, bool drawCenters = true, bool drawNames = false)
         {
             foreach (var component in transforms)
             {

@@ -15,7 +15,7 @@ namespace Entities.Helper.IK
 		public Quaternion Rotation;
 		private readonly AzimuthRotation.RollAxis _axis;
 
-		public CharacterJointLimit(Quaternion rest, Vector3 min, Vector3 max, AzimuthRotation.RollAxis axis)
+		public CharacterJointLimit(Quaternion rest, Vector3 min, Vector3 max, AzimuthRotation.RollAxis axis = AzimuthRotation.RollAxis.Z_FORWARD)
 		{
 			Rotation = rest;
 			Min = min;

@@ -69,7 +69,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
         /// <param name="_end">The outer joint of this limp</param>
         /// <param name="_hingeaxis">the local hingeaxis of this limp's lower bone</param>
         /// <param name="_flipped">True if this limp's lower bone is mirrored</param>
-        public Limp(TransformComponent _upper, TransformComponent _lower, TransformComponent _end, Vector3 _hingeaxis, bool _flipped)
+        public Limp(TransformComponent _upper, TransformComponent _lower, TransformComponent _end, Vector3 _hingeaxis, bool _flipped = false)
         {
             Upper = new ComponentReference<TransformComponent>() { BaseComponent = _upper };
             Lower = new ComponentReference<TransformComponent>() { BaseComponent = _lower };

@@ -17,7 +17,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
 			return EntityFactory.CreateAnimatableEntityWithTransform(suitName);
 		}
 
-		public override SmartsuitProComponent UpdateFrameToWorld(Entity rootEntity, SensorHubFrame frame, SensorHubFrame definitionFrame)
+		public override SmartsuitProComponent UpdateFrameToWorld(Entity rootEntity, SensorHubFrame frame, SensorHubFrame definitionFrame = null)
 		{
 			var suit = SyncSuitRoot(frame, rootEntity);
 
