@@ -1,7 +1,6 @@
 using EntityTypes;
 using EntityTypes.LiveInputFrames;
 using Entities.Components.LiveInput;
-using static Entities.Components.LiveInput.LiveInputComponentExtensions;
 using Entities.Pipeline;
 
 namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
@@ -18,7 +17,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
 			return EntityFactory.CreateAnimatableEntityWithTransform(suitName);
 		}
 
-		public override SmartsuitProComponent UpdateFrameToWorld(Entity rootEntity, SensorHubFrame frame, SensorHubFrame definitionFrame)
+		public override SmartsuitProComponent UpdateFrameToWorld(Entity rootEntity, SensorHubFrame frame, SensorHubFrame definitionFrame = null)
 		{
 			var suit = SyncSuitRoot(frame, rootEntity);
 
