@@ -19,6 +19,7 @@ using Entities.Components.Animation;
 using Entities.Animation.AnimXCurves;
 using Entities.Persistence;
 using Entities.Persistence.IWorld;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace Entities.Animation
 {
@@ -250,7 +251,7 @@ namespace Entities.Animation
         #endregion
 
         #region Layer's getter and setters
-        public BaseLayer AddRootLayerIfNotExist(List<object> bundledCommands, List<object> undoBundledCommands)
+        public BaseLayer AddRootLayerIfNotExist(List<object> bundledCommands = null, List<object> undoBundledCommands = null)
         {
             // A root layer is added when the stack is empty, or when the body action's layer
             // already sits at index 0. That case includes a null body action matching a layer with
@@ -261,7 +262,7 @@ namespace Entities.Animation
 
         private BaseLayer AddRootLayer(List<object> bundledCommands, List<object> undoBundledCommands)
         {
-            return this.AddRootLayer<LiveActorClip>(bundledCommands, undoBundledCommands);
+            return ActorClipExtensions.AddRootLayer(this, bundledCommands, undoBundledCommands);
         }
 
         /// <summary>
@@ -269,7 +270,7 @@ namespace Entities.Animation
         /// </summary>
         public BaseLayer GetRootLayer() => layers.Count > 0 ? layers[0] : null;
 
-        public TimeAction GetRootAction() => layers.Count > 0 ? layers[0].action : null;
+        public TimeAction GetRootAction() => layers.Count > 0 ? layers[0].action as TimeAction : null;
 
         public BaseLayer GetBodyLayer() => layers.Find(e => e.action == liveBodyCaptureAction.action);
 
@@ -322,13 +323,12 @@ namespace Entities.Animation
             List<object> undoEditBundledCommands,
             bool autoCreate = true)
         {
-            // autoCreate is not passed on; true is always sent.
             ActorClipExtensions.KeyRootTransform(this, worldPosition,
             creationBundledCommands,
             editBundledCommands,
             undoCreationBundledCommands,
             undoEditBundledCommands,
-            true);
+            autoCreate);
         }
         /// <summary>
         /// Removes a key at the frame 0 of the root transform

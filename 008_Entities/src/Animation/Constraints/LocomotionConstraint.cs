@@ -6,10 +6,7 @@ using Entities.Animation.Layers;
 using Entities.Animation.Layers.PostProcess;
 using Entities.Components;
 using Entities.Components.Locomotion;
-using Entities.Components.Physics.RayCast;
-using Entities.Filters;
 using Entities.Helper;
-using Entities.Sequencer;
 using EntityMathematics.Extensions;
 using EntityTypes.Animation;
 using Entities.Abstractions.Helper;
@@ -69,7 +66,7 @@ namespace Entities.Animation.Constraints
             }
             else
             {
-                _logger.Verbose($"{nameof(LocomotionIKConstraint)}.{nameof(constrainedComponent)}: Could not find component {constrainedComponent.fullPath} for Constraint.");
+                _logger.Verbose($"{nameof(LocomotionConstraint)}.{nameof(constrainedComponent)}: Could not find component {constrainedComponent.fullPath} for Constraint.");
             }
         }
 
