@@ -9,6 +9,15 @@ namespace GarmeDor.models
         Admin,
         Creator,
         Member,
-        Viewer
+        Viewer,
+        UNDEFINED,
+
+        // The rights' names StudioUser checks: ADMIN and TEAM_ADMIN have every right (the owner and
+        // the billing admin), USER creates (a creator), PREVIEW_USER only spends team balance (a
+        // member).
+        ADMIN = Owner,
+        TEAM_ADMIN = Admin,
+        USER = Creator,
+        PREVIEW_USER = Member
     }
 }

@@ -4,6 +4,7 @@ namespace GarmeDor.models.assets
     {
         Undefined,
         Biped,
-        Humanoid
+        Humanoid,
+        PROCESSED
     }
 }

@@ -6,6 +6,7 @@ namespace GarmeDor.models.assets
         Motion_Clip,
         Live_Actor_Clip,
         Actor_Clip,
-        Character_Clip
+        Character_Clip,
+        PASSIVE
     }
 }
