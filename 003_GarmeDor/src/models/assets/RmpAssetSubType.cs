@@ -5,6 +5,7 @@ namespace GarmeDor.models.assets
         Undefined,
         Biped,
         Humanoid,
-        PROCESSED
+        PROCESSED,
+        Object
     }
 }

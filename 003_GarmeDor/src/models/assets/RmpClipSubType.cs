@@ -7,6 +7,14 @@ namespace GarmeDor.models.assets
         Live_Actor_Clip,
         Actor_Clip,
         Character_Clip,
-        PASSIVE
+        PASSIVE,
+
+        // The names the scene API gives the same clip kinds (actor, character, motion and live
+        // actor clips; anything else).
+        Object = Actor_Clip,
+        Skeleton = Character_Clip,
+        MotionGroup = Motion_Clip,
+        LiveClip = Live_Actor_Clip,
+        Other = Undefined
     }
 }
