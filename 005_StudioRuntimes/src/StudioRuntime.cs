@@ -31,12 +31,7 @@ using StudioRuntimes.Exceptions;
 using StudioRuntimes.FileAPI.Scene;
 using StudioRuntimes.FileAPI.Scene.Persistence;
 using StudioRuntimes.FileAPI.Team;
-using StudioRuntimes.Files;
-using StudioRuntimes.Files.IO;
-using StudioRuntimes.Files.IO.Exceptions;
-using StudioRuntimes.Files.IO.Jalvorix;
 using StudioRuntimes.Managers;
-using StudioRuntimes.Managers.Storage.JsonObjects;
 using StudioRuntimes.JalvorixDevices;
 using StudioRuntimes.Syncing;
 using StudioRuntimes.TriggerMessages;
@@ -52,8 +47,6 @@ using DeviceLibrary.Interfaces;
 using TaskManagement;
 using TaskManagement.Schedulers;
 using Newtonsoft.Json;
-using Jalvorix.EntitlementValidations;
-using StudioRuntimes.FileAPI.Jalvorix.Requests;
 using EntitiesExporters;
 
 namespace StudioRuntimes
@@ -330,13 +323,13 @@ namespace StudioRuntimes
         private void Notifier_onSceneChanged(object sender, RmpScene e)
         {
             Logger.Information("Remote scene:{sceneName} changed. Requesting sync.", e.name);
-            dashboardSyncing?.RequestSync(e.team_id, e.project_id, e.scene_id);
+            dashboardSyncing?.RequestSync(e.team_id, e.project_id, e.scene_id, true);
         }
 
         private void Notifier_onProjectChanged(object sender, RmpProject e)
         {
             Logger.Information("Remote project:{sceneName} changed. Requesting sync.", e.name);
-            dashboardSyncing?.RequestSync(e.team_id, e.project_id);
+            dashboardSyncing?.RequestSync(e.team_id, e.project_id, null, false);
         }
 
         /// <summary>
@@ -462,7 +455,7 @@ namespace StudioRuntimes
                     localTextureLibrary);
 
                 // awaitQueue is false and only the enqueued task is awaited before copying.
-                var job = sceneSyncing.RequestSync(sceneAPI, sourceScene.team_id, sourceScene.project_id, sourceScene.scene_id, force: true, awaitQueue: false);
+                var job = sceneSyncing.RequestSync(sceneAPI, sourceScene.team_id, sourceScene.project_id, sourceScene.scene_id, syncNow: true, stopOnRemoteChanges: false);
                 await job.EnqueuedTask;
             }
             // If offline, we should first confirm that the scene data is available offline, if not we should oly let user know.
@@ -648,7 +641,7 @@ namespace StudioRuntimes
                     _incidentManager.SubscribeToIncidents();
 
                     await TryLoadSampleScenesIfNotLoaded();
-                    await Sync(teamAPI.selectedTeamId, force: true);
+                    await Sync(teamAPI.selectedTeamId, runAsync: true, progress: null);
                     await InfoManager.TryLoadPromoTiles(teamAPI.selectedTeamId);
                 }
                 else

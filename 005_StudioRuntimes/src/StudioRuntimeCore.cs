@@ -4,7 +4,7 @@ using Entities.Abstractions.Helper.IO;
 using Entities.Animation.Actions.LiveActions;
 using Entities.Connection.DataTransport;
 using Entities.Connection.Receivers;
-using Entities.Events.LiveInputEvents;
+using static Entities.Events.LiveInputEvents;
 using Entities.LiveInput;
 using Entities.Persistence.IWorld;
 using Entities.Persistence.Texture;
@@ -42,7 +42,6 @@ using Entities.Persistence.Subscriber.TeamCollaboration;
 using Entities.SceneData;
 using BeldaRel.ObjectPersistence;
 using StudioRuntimes.Exceptions;
-using StudioRuntimes.Helpers;
 using Jalvorix.Configuration;
 using DeviceLibrary.Interfaces;
 using Entities.Animation.Coil;
@@ -324,7 +323,7 @@ namespace StudioRuntimes
             var taskPercentage = (1 - baseProgress) * 0.1f;
             var progressTask = new StudioRuntimeTask(
                 title: "Updating selected team",
-                id: StudioRuntimeTaskId.LoadingTeamData,
+                taskId: StudioRuntimeTaskId.LoadingTeamData,
                 0f, 20f);
             
             dashboardAPI.progressors.Add(progressTask);
@@ -434,7 +433,7 @@ namespace StudioRuntimes
             if (runAsync)
             {
                 // Sync teams configurations (fingerprints, names, etc) without async, to not lock other operations
-                teamSyncing.RequestSync(teamId);
+                teamSyncing.RequestSync(teamId, null, null);
 
                 // Sync scenes & other dashboard data with async, to not lock other operations and let the user start to work locally as soon as possible
                 dashboardSyncing.RequestSync(teamId, null, null, true);
@@ -481,7 +480,7 @@ namespace StudioRuntimes
         {
             var progressTask = new StudioRuntimeTask(
                 title: "Loading teams",
-                id: StudioRuntimeTaskId.LoadingTeams,
+                taskId: StudioRuntimeTaskId.LoadingTeams,
                 0f, 0f);
             
             dashboardAPI.progressors.Add(progressTask);
@@ -568,9 +567,9 @@ namespace StudioRuntimes
                 sceneSyncing.AttachEvents(sceneAPI, teamId, projectId, sceneId);
 
                 var JoinProgressor = sync
-                    ? new SyncProgress(e => { progressor?.Report(e.Percent, e.Title); }, step: 0.05f, max: 0.8f)
+                    ? new SyncProgress(e => { progressor?.Report(e.Percent, e.Title); }, offset: 0.05f, scale: 0.8f)
                     : null;
-                var job = sceneSyncing.RequestSync(sceneAPI, teamId, projectId, sceneId, join: true, join_stage: false,
+                var job = sceneSyncing.RequestSync(sceneAPI, teamId, projectId, sceneId, syncNow: true, stopOnRemoteChanges: false,
                     JoinProgressor);
 
                 try
@@ -587,8 +586,8 @@ namespace StudioRuntimes
 
             progressor?.Report(progressor.CurrentProgress, "Loading scene");
             var openSceneProgressor = sync
-                ? new Progress(f => { progressor?.Report(f); }, step: 0.85f, max: 0.15f)
-                : new Progress(f => { progressor?.Report(f); }, step: 0, max: 1f);
+                ? new Progress(f => { progressor?.Report(f); }, offset: 0.85f, scale: 0.15f)
+                : new Progress(f => { progressor?.Report(f); }, offset: 0, scale: 1f);
 
             var openedScene = await sceneManager.OpenScene(sceneAPI, openSceneProgressor);
 

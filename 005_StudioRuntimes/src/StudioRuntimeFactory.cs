@@ -8,13 +8,12 @@ using Polly;
 using Jalvorix.Configuration;
 using GarmeDor.models.auth;
 using GarmeDor.models.ValueObjects;
-using StudioRuntimes.Commercial;
 using StudioRuntimes.FileAPI.Dashboard;
 using StudioRuntimes.FileAPI.Dashboard.Persistence;
 using StudioRuntimes.FileAPI.Scene;
 using StudioRuntimes.FileAPI.Scene.Persistence;
 using StudioRuntimes.FileAPI.Team;
-using StudioRuntimes.LocalTextureLibrary;
+using StudioRuntimes.FileAPI.Team.Persistence;
 using StudioRuntimes.Login;
 using StudioRuntimes.Login.Persistence;
 using StudioRuntimes.Managers;
@@ -85,7 +84,7 @@ namespace StudioRuntimes
 			// studioRuntime.teamAPI, so InitializeAPIs must run first or that field is not set
 			// yet.
 			ITeamAPI backendTeamAPI = new TeamAPI(logger, backendTeamPersistence);
-			studioRuntime.InitializeTeamSyncing(new TeamSyncing(logger, backendTeamAPI, studioRuntime.teamAPI));
+			studioRuntime.InitializeTeamSyncing(new TeamSyncing(logger, backendTeamAPI, studioRuntime.teamAPI, studioRuntime.ConnectivityManager));
 
 			//note: new syncing framework
 			var backendSceneObjectFactory = new SceneSyncing(logger,

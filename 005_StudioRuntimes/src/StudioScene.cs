@@ -59,7 +59,6 @@ using GarmeDor.models.assets;
 using GarmeDor.models.ValueObjects;
 using Serilog;
 using StudioRuntimes.Exceptions;
-using StudioRuntimes.FFmpegAPI.Services;
 using StudioRuntimes.FileAPI.Scene;
 using StudioRuntimes.FileAPI.Scene.Persistence;
 using StudioRuntimes.Managers;
@@ -69,7 +68,6 @@ using StudioRuntimes.TransformHandles;
 using StudioRuntimes.TransformHandles.CoilPro;
 using StudioRuntimes.TransformHandles.Locomotion;
 using StudioRuntimes.TransformHandles.Retargeting;
-using StudioRuntimes.Utilities.Exporter;
 using StudioRuntimes.Utilities;
 using TaskManagement;
 using Entities.Surface;
@@ -94,8 +92,6 @@ using EntitiesUserFunctions.Commands.LocomotionFootslide;
 using JetBrains.Annotations;
 using GarmeDor.models.Templates;
 using Studio.LiveStreamFrames;
-using StudioRuntimes.Exceptions.AssetTemplateExceptions;
-using StudioRuntimes.Utilities.Notifications;
 namespace StudioRuntimes
 {
     public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandStack, IDisposable
@@ -262,7 +258,7 @@ namespace StudioRuntimes
             
             var entityStopwatch = new EntityStopwatch("Applying modifications", true);
             // Load missed old SerializedPropertyChanges
-            var sceneAssetModifications = await sceneAPI.LoadAllApplicablePropertyChanges();
+            var sceneAssetModifications = await sceneAPI.LoadAllApplicablePropertyChanges(-1);
             // Each stored change is applied on its own. A failed or throwing change is logged and
             // the rest are still applied.
             if (sceneAssetModifications != null && sceneAssetModifications.assetChanges.Count > 0)
@@ -1276,7 +1272,7 @@ namespace StudioRuntimes
                 folder_id = FolderId.EmptyFolderId,
                 last_modified = timestamp,
                 created_at = timestamp,
-            });
+            }, true);
             // The new folder's id equals the asset id returned by the backend.
             return FolderId.FromString(rmpAsset.asset_id.Value);
         }
@@ -2313,7 +2309,7 @@ namespace StudioRuntimes
                 // Uses the indexer, so a group asset must have an entry in
                 // _clipGroupAssetIdToRmpAssetGroup, or this throws.
                 var assetGroup = _clipGroupAssetIdToRmpAssetGroup[rmpAsset.asset_id];
-                await sceneAPI.DeleteSceneAssetGroup(assetGroup, assetGroup.asset_id);
+                await sceneAPI.DeleteSceneAssetGroup(assetGroup, assetGroup.asset_id, true);
                 _clipGroupAssetIdToRmpAssetGroup.Remove(rmpAsset.asset_id);
             }
 

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Capture.Interface;
 using CliWrap;
 using CliWrap.Buffered;
 using DeviceLibrary;
@@ -9,11 +8,8 @@ using DeviceLibrary.Models;
 using EntityTypes;
 using Polly;
 using Polly.Timeout;
-using JalvorixSDK.Helpers;
 using GarmeDor.models.enums.devices;
 using Serilog;
-using StudioRuntimes.Helpers;
-using StudioRuntimes.Persistence;
 
 namespace StudioRuntimes.JalvorixDevices
 {

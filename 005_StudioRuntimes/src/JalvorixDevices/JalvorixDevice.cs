@@ -688,6 +688,15 @@ namespace StudioRuntimes.JalvorixDevices
         }
 
         /// <summary>
+        /// True when this device's USB link is the one the failing HID names.
+        /// </summary>
+        private bool GetUSBDevice(string usbHID, out IUSBDevice usbDevice)
+        {
+            usbDevice = USBDevice is not null && USBDevice.DeviceID == usbHID ? USBDevice : null;
+            return usbDevice is not null;
+        }
+
+        /// <summary>
         /// Performs a device command.
         /// Adds information around the exception for easier debugging.
         /// </summary>

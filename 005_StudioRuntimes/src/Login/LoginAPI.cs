@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Entities.Helper;
 using BeldaRel.models;
-using StudioRuntimes.Settings;
 
 namespace StudioRuntimes.Login
 {

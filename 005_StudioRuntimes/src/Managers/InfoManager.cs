@@ -43,7 +43,7 @@ namespace StudioRuntimes.Managers
 		/// Starts from the offline fallback list, so it is what gets published whenever there is no
 		/// connectivity or the request throws.
 		/// </summary>
-		public async Task TryLoadPromoTiles(ValueObjects.TeamId teamId)
+		public async Task TryLoadPromoTiles(GarmeDor.models.ValueObjects.TeamId teamId)
 		{
 			IEnumerable<RmpPromoTile> promoTilesToSet = _fallbackPromoTiles;
 

@@ -45,8 +45,7 @@ namespace StudioRuntimes.Mixpanel
 			// event store.
 			databaseManager = new MixpanelDatabase(
 				databasePath: databasePath,
-				databaseName: "MixpanelEvents.db3",
-				loggingEnabled: true);
+				databaseName: "MixpanelEvents.db3");
 
 			publisher = new MixpanelEventPublisherWithPersistence(databaseManager);
 

@@ -24,7 +24,7 @@ namespace StudioRuntimes.Presets
 		public bool PresetDataEquals(IStudioPreset<T> other)
 		{
 			if (PresetData == null) return false;
-			if (other?.PresetData == null) return false;
+			if (other == null || other.PresetData == null) return false;
 			return PresetData.Equals(other.PresetData);
 		}
 		

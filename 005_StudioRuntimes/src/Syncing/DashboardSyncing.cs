@@ -309,7 +309,7 @@ namespace StudioRuntimes.Syncing
                 onSyncingProgress?.Invoke(this, new SyncProgressEventArgs("Syncing Team", 0f));
 
                 var localDashboardService = _localDashboardServiceFactory();
-                await localDashboardService.LoadData(teamId, force: true);
+                await localDashboardService.LoadData(teamId);
 
                 var remoteDashboardService = _remoteDashboardServiceFactory();
                 var hasRemoteChanges = await SyncDashboardImpl(teamId, localDashboardService, remoteDashboardService,
@@ -357,7 +357,7 @@ namespace StudioRuntimes.Syncing
                 localDashboardService = _localDashboardServiceFactory();
                 // A forced load drops the local cache so the comparison uses current stored data.
                 // A caller-supplied service is used as it is, without a reload.
-                await localDashboardService.LoadData(teamId, force: true); // flush local cache
+                await localDashboardService.LoadData(teamId); // flush local cache
             }
 
             var remoteDashboardService = _remoteDashboardServiceFactory();
@@ -385,7 +385,7 @@ namespace StudioRuntimes.Syncing
 
                 PopulateLocalSyncItems(localDashboardService);
 
-                await remoteDashboardService.LoadData(teamId, force: true); // flush online cache
+                await remoteDashboardService.LoadData(teamId); // flush online cache
 
                 // Projects are synced before scenes because scenes are created under existing
                 // projects. Projects fill 0 to 0.5 of this pass and scenes fill 0.5 to 1.
@@ -439,11 +439,11 @@ namespace StudioRuntimes.Syncing
                     return true;
 
                 case SyncPairStatus.NewLocal:
-                    rmpProject = await remoteDashboardService.CreateProject(teamId, pair.localAsset as RmpProject);
+                    rmpProject = await remoteDashboardService.CreateProject(teamId, pair.localAsset as RmpProject, false);
                     break;
 
                 case SyncPairStatus.NewOnline:
-                    rmpProject = await localDashboardService.CreateProject(teamId, pair.onlineAsset as RmpProject);
+                    rmpProject = await localDashboardService.CreateProject(teamId, pair.onlineAsset as RmpProject, false);
                     break;
 
                 // A deletion is carried as a modification, so it goes through the same update path
@@ -451,13 +451,13 @@ namespace StudioRuntimes.Syncing
                 case SyncPairStatus.DeletedLocal:
                 case SyncPairStatus.ModifiedLocal:
                     rmpProject = pair.localAsset as RmpProject;
-                    await remoteDashboardService.UpdateProject(teamId, rmpProject);
+                    await remoteDashboardService.UpdateProject(teamId, rmpProject, false);
                     break;
 
                 case SyncPairStatus.DeletedOnline:
                 case SyncPairStatus.ModifiedOnline:
                     rmpProject = pair.onlineAsset as RmpProject;
-                    await localDashboardService.UpdateProject(teamId, rmpProject);
+                    await localDashboardService.UpdateProject(teamId, rmpProject, false);
                     break;
 
                 // This removes the project locally and returns before the timestamp step, because
@@ -478,7 +478,7 @@ namespace StudioRuntimes.Syncing
             // NewOnline rely on the create having added it.
             var localRmpProject = localDashboardService.dashboardData.projects.Find(x => x.ID == rmpProject.ID);
             localRmpProject.localSyncTimestamp = rmpProject.last_modified;
-            await localDashboardService.UpdateProject(teamId, localRmpProject);
+            await localDashboardService.UpdateProject(teamId, localRmpProject, false);
 
             return true;
         }
@@ -553,7 +553,7 @@ namespace StudioRuntimes.Syncing
                             // no longer local. The catch below marks the item Failed.
                             var localRmpProject = localProjects[syncingItem.Project.project_id.Value];
                             localRmpProject.localSyncTimestamp = localRmpProject.last_modified;
-                            await localDashboardService.UpdateProject(teamId, localRmpProject);
+                            await localDashboardService.UpdateProject(teamId, localRmpProject, false);
                         }
 
                         syncingItem.SetStatus(status);
@@ -609,13 +609,13 @@ namespace StudioRuntimes.Syncing
 
                 case SyncPairStatus.DeletedLocal:
                 case SyncPairStatus.ModifiedLocal:
-                    await remoteDashboardService.UpdateScene(teamId, localScene);
+                    await remoteDashboardService.UpdateScene(teamId, localScene, false);
                     rmpScene = localScene;
                     break;
 
                 case SyncPairStatus.DeletedOnline:
                 case SyncPairStatus.ModifiedOnline:
-                    await localDashboardService.UpdateScene(teamId, onlineScene);
+                    await localDashboardService.UpdateScene(teamId, onlineScene, false);
                     rmpScene = onlineScene;
                     break;
 
@@ -637,7 +637,7 @@ namespace StudioRuntimes.Syncing
 
             localRmpScene.localSyncTimestamp = rmpScene.last_modified;
 
-            await localDashboardService.UpdateScene(localRmpScene.team_id, localRmpScene);
+            await localDashboardService.UpdateScene(localRmpScene.team_id, localRmpScene, false);
 
             return true;
         }
@@ -717,7 +717,7 @@ namespace StudioRuntimes.Syncing
                             var localRmpScene = localDashboardService.dashboardData.projectScenes[projectId].Find(x => x.scene_id == syncingItem.Scene.scene_id);
                             localRmpScene.localSyncTimestamp = localRmpScene.last_modified;
 
-                            await localDashboardService.UpdateScene(localRmpScene.team_id, localRmpScene);
+                            await localDashboardService.UpdateScene(localRmpScene.team_id, localRmpScene, false);
                         }
 
                         syncingItem.SetStatus(status);
@@ -868,12 +868,12 @@ namespace StudioRuntimes.Syncing
                             var scene = self.SceneSyncing.TryGetAttachedSceneAPI(syncKey.teamId, syncKey.projectId, syncKey.sceneId) ??
                                         self._localSceneAPIFactory(syncKey.teamId, syncKey.projectId, syncKey.sceneId).GetAwaiter().GetResult();
 
-                            self.SceneSyncing.RequestSync(scene, syncKey.teamId, syncKey.projectId, syncKey.sceneId, syncModifiedChanges: false, filesUpdated: true);
+                            self.SceneSyncing.RequestSync(scene, syncKey.teamId, syncKey.projectId, syncKey.sceneId);
                         }
                         else if (syncKey.projectId is null && syncKey.sceneId is null)
                         {
                             var localDashboardService = self._localDashboardServiceFactory();
-                            localDashboardService.LoadData(syncKey.teamId, force: true).GetAwaiter().GetResult();
+                            localDashboardService.LoadData(syncKey.teamId).GetAwaiter().GetResult();
 
                             var rmpScenes = localDashboardService.dashboardData.projectScenes.Values
                                                                  .SelectMany(x => x)
@@ -885,7 +885,7 @@ namespace StudioRuntimes.Syncing
                                 var scene = self.SceneSyncing.TryGetAttachedSceneAPI(sceneData.teamId, sceneData.projectId, sceneData.sceneId) ??
                                             self._localSceneAPIFactory(sceneData.teamId, sceneData.projectId, sceneData.sceneId).GetAwaiter().GetResult();
 
-                                self.SceneSyncing.RequestSync(scene, syncKey.teamId, sceneData.projectId, sceneData.sceneId, syncModifiedChanges: false, filesUpdated: true);
+                                self.SceneSyncing.RequestSync(scene, syncKey.teamId, sceneData.projectId, sceneData.sceneId);
                             }
                         }
                     }
@@ -970,7 +970,7 @@ namespace StudioRuntimes.Syncing
             var copiedResults = await remoteDashboardService.CopySampleSceneToProject(teamId, projectId, rmpScene);
             // The remote cache is reloaded after the copy so the new project and scene are present
             // in remote data.
-            await remoteDashboardService.LoadData(teamId, force: true); // flush online cache
+            await remoteDashboardService.LoadData(teamId); // flush online cache
 
             progress?.Report(0.4f);
 

@@ -404,10 +404,11 @@ namespace StudioRuntimes.Syncing
 
             return await toSceneAPI.CreateSceneAssetGroup
             (
-                id: rmpAssetGroup.group_id,
+                groupId: rmpAssetGroup.group_id,
                 name: rmpAssetGroup.name,
-                ids: rmpAssetGroup.asset_ids.ToArray(),
-                lastModified: rmpAssetGroup.last_modified
+                assetIds: rmpAssetGroup.asset_ids.ToArray(),
+                timestamp: rmpAssetGroup.last_modified,
+                raiseSync: false
             );
         }
 
@@ -429,7 +430,7 @@ namespace StudioRuntimes.Syncing
             if (assetToCreate.AssetType == GarmeDor.models.assets.RmpAssetType.FOLDER)
             {
                 var data = ExtractFolderCategoryFromFolderPath(assetToCreate.folder_path);
-                return await toSceneAPI.CreateFolderAsset(assetToCreate.name, data.FolderName, data.FolderCategory, assetToCreate);
+                return await toSceneAPI.CreateFolderAsset(assetToCreate.name, data.FolderName, data.FolderCategory, assetToCreate, false);
             }
 
             var messagePackType = GarmeDor.models.assets.RmpAsset.GetReflectedMessagePackType(assetToCreate.AssetType);
@@ -543,7 +544,7 @@ namespace StudioRuntimes.Syncing
                     else if (pair.localAsset is GarmeDor.models.assets.RmpAssetGroup deletedLocalRmpAssetGroup)
                     {
                         var changedRmpAssetGroup = (GarmeDor.models.assets.RmpAssetGroup)pair.onlineAsset;
-                        await remoteSceneAPI.DeleteSceneAssetGroup(changedRmpAssetGroup);
+                        await remoteSceneAPI.DeleteSceneAssetGroup(changedRmpAssetGroup, null, false);
                         changedRmpAssetGroup.localSyncTimestamp = TimestampHelper.GetUnixNow();
                     }
                     else if (pair.localAsset is GarmeDor.models.RmpTexture deletedLocalTexture)
@@ -570,7 +571,7 @@ namespace StudioRuntimes.Syncing
                         // The second argument is the group's last asset ID, taken at the index of
                         // the group's asset count minus one. An empty group or lists of different
                         // lengths throw here.
-                        await localSceneAPI.DeleteSceneAssetGroup(changedRmpAssetGroup, changedRmpAssetGroup.asset_ids[changedRmpAssetGroup.assets.Count - 1]);
+                        await localSceneAPI.DeleteSceneAssetGroup(changedRmpAssetGroup, changedRmpAssetGroup.asset_ids[changedRmpAssetGroup.assets.Count - 1], false);
                     }
                     else if (pair.onlineAsset is GarmeDor.models.RmpTexture deletedRemoteTexture)
                     {

@@ -198,19 +198,19 @@ namespace StudioRuntimes.Syncing
 				case SyncPairStatus.UpToDate:
 					return;
 				case SyncPairStatus.NewLocal:
-					targetPreset = await remoteDashboardService.CreateTeamPreset(teamId, pair.localAsset);
+					targetPreset = await remoteDashboardService.CreateTeamPreset(teamId, pair.localAsset, false);
 					break;
 				case SyncPairStatus.NewOnline:
-					targetPreset = await localDashboardService.CreateTeamPreset(teamId, pair.onlineAsset);
+					targetPreset = await localDashboardService.CreateTeamPreset(teamId, pair.onlineAsset, false);
 					break;
 				case SyncPairStatus.DeletedLocal:
 				case SyncPairStatus.ModifiedLocal:
-					await remoteDashboardService.UpdateTeamPreset(teamId, pair.localAsset);
+					await remoteDashboardService.UpdateTeamPreset(teamId, pair.localAsset, false);
 					targetPreset = pair.localAsset;
 					break;
 				case SyncPairStatus.DeletedOnline:
 				case SyncPairStatus.ModifiedOnline:
-					await localDashboardService.UpdateTeamPreset(teamId, pair.onlineAsset);
+					await localDashboardService.UpdateTeamPreset(teamId, pair.onlineAsset, false);
 					targetPreset = pair.onlineAsset;
 					break;
 				default:
@@ -221,7 +221,7 @@ namespace StudioRuntimes.Syncing
 			var localRmpPreset =
 				localDashboardService.teamData.teamPresets.Find(x => x.preset_id == targetPreset.preset_id);
 			localRmpPreset.localSyncTimestamp = targetPreset.last_modified;
-			await localDashboardService.UpdateTeamPreset(teamId, localRmpPreset);
+			await localDashboardService.UpdateTeamPreset(teamId, localRmpPreset, false);
 		}
 
 		public void RequestSync(TeamId teamId, ProjectId projectId, SceneId sceneId, bool triggerSceneSync = false)

@@ -205,8 +205,8 @@ namespace StudioRuntimes.TriggerMessages
             {
                 input.packetId = _triggerPacketId;
                 // Broadcasts to the port one above the default, not to triggerPort, whatever port
-                // is configured.
-                await receiver.Send(input, new IPEndPoint(IPAddress.Broadcast, DEFAULT_TRIGGER_PORT + 1));
+                // is configured. The "TriggerMessages.BroadcastAddress" setting can point it elsewhere.
+                await receiver.Send(input, new IPEndPoint(IPAddress.Parse(Jalvorix.Configuration.SettingsManager.Current.GetValue("TriggerMessages.BroadcastAddress", IPAddress.Broadcast.ToString())), DEFAULT_TRIGGER_PORT + 1));
                 _triggerPacketId += 1;
             }
             catch (Exception e)

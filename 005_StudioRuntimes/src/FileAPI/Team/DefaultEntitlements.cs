@@ -1,4 +1,5 @@
 using System;
+using GarmeDor.models;
 
 namespace StudioRuntimes.FileAPI.Team
 {

@@ -51,7 +51,7 @@ namespace StudioRuntimes.FileAPI.Team
                 throw new ArgumentNullException(nameof(teamId));
 
             StudioRuntimeTask selectTeamProgressor = CreateAutoProgressingTask(
-                "Loading selected team", StudioRuntimeTaskId.SelectingTeam);
+                "Loading selected team", StudioRuntimeTaskId.SelectingTeam, 0f);
 
             selectTeamProgressor.Report(0.1f);
 

@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json;
+using GarmeDor.models;
 using GarmeDor.models.ValueObjects;
 
 namespace StudioRuntimes.FileAPI.Team

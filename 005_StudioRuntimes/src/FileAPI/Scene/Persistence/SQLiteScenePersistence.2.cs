@@ -10,7 +10,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Entities.Abstractions;
 using Entities.Abstractions.Helper.IO;
-using StudioRuntimes.FileAPI.Scene.Internal;
 using Entities;
 
 namespace StudioRuntimes.FileAPI.Scene.Persistence

@@ -91,7 +91,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                                     "m.[Index], " +
                                     "m.[SyncTimestamp], " +
                                     "m.[property_change_base64]" +
-                                    $" FROM [{nameof(AssetChange)}s] AS m" +
+                                    $" FROM [AssetChanges] AS m" +
                                     " WHERE " +
                                     "m.[TeamId] = @teamId AND " +
                                     "m.[ProjectId] = @projectId AND " +
@@ -146,7 +146,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                 dbAsset.localLastModified, localSyncTimestamp, serverSyncTimestamp);
 
             dbCommand.CommandText =
-                $"UPDATE [{nameof(AssetChange)}s] SET [Timestamp] = @timestamp,[syncTimestamp] = @syncTimestamp,[Status] = @status WHERE [changeUId] = @changeUId";
+                $"UPDATE [AssetChanges] SET [Timestamp] = @timestamp,[syncTimestamp] = @syncTimestamp,[Status] = @status WHERE [changeUId] = @changeUId";
             dbCommand.Parameters.Clear();
             dbCommand.Parameters.Add("@timestamp", SqliteType.Integer);
             dbCommand.Parameters.Add("@syncTimestamp", SqliteType.Integer);
@@ -203,7 +203,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             await using SqliteCommand dbCommand = dbConnection.CreateCommand();
 
             dbCommand.CommandText =
-                $"UPDATE [{nameof(AssetChange)}s] SET [Status] = @status, [SyncTimestamp] = @syncTimestamp, [Timestamp] = @timestamp WHERE [ChangeUId] = @uid";
+                $"UPDATE [AssetChanges] SET [Status] = @status, [SyncTimestamp] = @syncTimestamp, [Timestamp] = @timestamp WHERE [ChangeUId] = @uid";
             dbCommand.Parameters.Add("@status", SqliteType.Integer);
             dbCommand.Parameters.Add("@syncTimestamp", SqliteType.Integer);
             dbCommand.Parameters.Add("@timestamp", SqliteType.Integer);
@@ -306,7 +306,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                                     "m.[Index], " +
                                     "m.[SyncTimestamp], " +
                                     "m.[property_change_base64]" +
-                                    $" FROM [{nameof(AssetChange)}s] AS m" +
+                                    $" FROM [AssetChanges] AS m" +
                                     " WHERE " +
                                     "m.[TeamId] = @teamId AND " +
                                     "m.[ProjectId] = @projectId AND " +
@@ -363,7 +363,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                                   "m.[Index], " +
                                   "m.[SyncTimestamp], " +
                                   "m.[property_change_base64]" +
-                                  $" FROM [{nameof(AssetChange)}s] AS m" +
+                                  $" FROM [AssetChanges] AS m" +
                                   " WHERE m.[AssetId] = @assetId AND m.[SyncTimestamp] > @lastSyncTimestamp";
                                   
             dbCommand.Parameters.AddWithValue("@assetId", assetId.Value);
@@ -421,7 +421,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                                   "m.[Index], " +
                                   "m.[SyncTimestamp], " +
                                   "m.[property_change_base64]" +
-                                  $" FROM [{nameof(AssetChange)}s] AS m WHERE " +
+                                  $" FROM [AssetChanges] AS m WHERE " +
                                   "m.[TeamId] = @teamId AND " +
                                   "m.[ProjectId] = @projectId AND " +
                                   "m.[SceneId] = @sceneId AND " +

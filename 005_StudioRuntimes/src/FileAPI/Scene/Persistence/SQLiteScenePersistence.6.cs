@@ -207,8 +207,6 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             }
         }
 
-        private readonly IDataSerializer _dataSerializer;
-
         #region Generic Helpers
 
         /// <summary>

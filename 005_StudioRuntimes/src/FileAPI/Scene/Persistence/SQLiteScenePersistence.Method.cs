@@ -175,7 +175,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             // Only objects loaded from the database carry the Id and Timestamp that the WHERE
             // clause needs. A plain RmpAsset is rejected, and so is null, because "as" yields
             // null.
-            var dbRmpAsset = rmpAsset as DbRmpAsset ?? throw new ArgumentException("Argument must be of type DbRmpAsset", nameof(dbRmpAsset));
+            var dbRmpAsset = rmpAsset as DbRmpAsset ?? throw new ArgumentException("Argument must be of type DbRmpAsset", nameof(rmpAsset));
 
             await using var dbConnection = new SqliteConnection(_connectionString);
             await dbConnection.OpenAsync();
@@ -348,7 +348,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
         public async Task MarkTextureAssetDeleted(TeamId teamId, RmpTexture rmpTexture, long lastModified)
         {
             if (rmpTexture == null) throw new ArgumentNullException(nameof(rmpTexture));
-            var dbRmpTexture = rmpTexture as DbRmpTexture ?? throw new ArgumentException("Argument must be of type DbRmpTexture", nameof(dbRmpTexture));
+            var dbRmpTexture = rmpTexture as DbRmpTexture ?? throw new ArgumentException("Argument must be of type DbRmpTexture", nameof(rmpTexture));
 
             await using var dbConnection = new SqliteConnection(_connectionString);
             await dbConnection.OpenAsync();

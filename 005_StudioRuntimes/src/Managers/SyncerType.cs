@@ -1,0 +1,9 @@
+namespace StudioRuntimes.Managers
+{
+    public enum SyncerType
+    {
+        TEAM,
+        DASHBOARD,
+        SCENE
+    }
+}

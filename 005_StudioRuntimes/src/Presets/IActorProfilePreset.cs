@@ -1,0 +1,8 @@
+using Entities.Components;
+
+namespace StudioRuntimes.Presets
+{
+	public interface IActorProfilePreset : IStudioPreset<ActorProfileData>
+	{
+	}
+}

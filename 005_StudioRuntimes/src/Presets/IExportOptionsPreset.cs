@@ -1,0 +1,8 @@
+using EntitiesExporters.Export;
+
+namespace StudioRuntimes.Presets
+{
+	public interface IExportOptionsPreset : IStudioPreset<ExportOptions>
+	{
+	}
+}

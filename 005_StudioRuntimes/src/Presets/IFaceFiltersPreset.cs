@@ -1,0 +1,8 @@
+using Entities.Animation.Constraints;
+
+namespace StudioRuntimes.Presets
+{
+	public interface IFaceFiltersPreset : IStudioPreset<FaceCorrectionConfiguration>
+	{
+	}
+}

@@ -1,0 +1,8 @@
+namespace StudioRuntimes
+{
+    public enum StudioSceneFolderOperation
+    {
+        MOVE,
+        DELETE
+    }
+}

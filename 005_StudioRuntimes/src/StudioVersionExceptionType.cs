@@ -1,0 +1,9 @@
+namespace StudioRuntimes
+{
+	public enum StudioVersionExceptionType
+	{
+		HttpError,
+		JsonError,
+		UnknownError
+	}
+}
