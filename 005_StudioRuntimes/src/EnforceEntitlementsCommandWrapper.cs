@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Entities.CommandTypes;
 using Entities.Persistence.Notifications;
 using EntityTypes.CommandApiTypes;
 using StudioRuntimes.CommandAPI.Commands;

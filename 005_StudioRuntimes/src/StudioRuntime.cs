@@ -22,8 +22,6 @@ using GarmeDor;
 using GarmeDor.models;
 using GarmeDor.models.ValueObjects;
 using GarmeDor.models.auth;
-using GarmeDor.models.googlepubsub;
-using GarmeDor.models.usage;
 using Serilog;
 using StudioRuntimes.CommandAPI;
 using StudioRuntimes.CommandAPI.Commands;

@@ -1,11 +1,9 @@
 using Entities;
-using Entities.Abstractions.Dashboard;
 using Entities.Abstractions.Helper.IO;
 using Entities.Animation.Actions.LiveActions;
 using Entities.Connection.DataTransport;
 using Entities.Connection.Receivers;
 using static Entities.Events.LiveInputEvents;
-using Entities.LiveInput;
 using Entities.Persistence.IWorld;
 using Entities.Persistence.Texture;
 using EntitiesUserFunctions.Commands.CoilPro;
@@ -32,20 +30,10 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Entities.Helper;
-using Entities.ObjectConnection;
-using Entities.Persistence.Persistence;
-using Entities.Persistence.SceneLiveInput;
-using Entities.Persistence.Scenes;
-using Entities.Persistence.ScenesElements;
-using Entities.Persistence.Subscriber;
-using Entities.Persistence.Subscriber.TeamCollaboration;
-using Entities.SceneData;
 using BeldaRel.ObjectPersistence;
 using StudioRuntimes.Exceptions;
 using Jalvorix.Configuration;
 using DeviceLibrary.Interfaces;
-using Entities.Animation.Coil;
-using Entities.Animation.Coil.CoilPro;
 
 namespace StudioRuntimes
 {

@@ -205,9 +205,8 @@ namespace StudioRuntimes
 			// Logged on every call, because the backend-with-sync path is always taken.
 			logger.Information("NewSyncingFramework is enabled");
 			
-			// Passes null, not the errorReporter argument, so a caller-supplied reporter does not
-			// reach the runtime.
-			return CreateStudioRuntime_BackendWithSync(logger, environment, persistentPath, wifiManager, usbManager, internetConnectivityManager, null);
+			// The caller-supplied error reporter is passed on to the runtime.
+			return CreateStudioRuntime_BackendWithSync(logger, environment, persistentPath, wifiManager, usbManager, internetConnectivityManager, errorReporter);
 		}
 
 		//The Studio will use default persistence, but the server will use backend persistence

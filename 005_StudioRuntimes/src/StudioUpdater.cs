@@ -73,7 +73,7 @@ namespace StudioRuntimes
 			_skipDownloadIfFileExits = settings.GetValue("StudioUpdater:SkipDownloadIfFileExists", true);
 			var environmentSegment = settings.GetValue("StudioUpdater:EnvironmentSegment", GetEnvironmentSegment(environment));
 			var platformSegment = GetStudioPlatformSegment(_platform);
-			_baseUrl = $"{BASE_STUDIO_URL}/{environmentSegment}/{APPLICATION_NAME}/{platformSegment}";
+			_baseUrl = $"{settings.GetValue("StudioUpdater:BaseUrl", BASE_STUDIO_URL)}/{environmentSegment}/{APPLICATION_NAME}/{platformSegment}";
 			_shortEnvName = GetEnvironmentShortName(environment);
 		}
 

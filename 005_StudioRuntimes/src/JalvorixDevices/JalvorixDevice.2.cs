@@ -8,7 +8,6 @@ using DeviceLibrary.Models;
 using EntityTypes;
 using Polly;
 using Polly.Timeout;
-using GarmeDor.models.enums.devices;
 using Serilog;
 
 namespace StudioRuntimes.JalvorixDevices

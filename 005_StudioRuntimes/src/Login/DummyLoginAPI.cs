@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Entities.Abstractions.Tasks;
 using BeldaRel.models;
 using GarmeDor.models;
 using GarmeDor.models.auth;

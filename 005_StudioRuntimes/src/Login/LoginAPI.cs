@@ -1,4 +1,3 @@
-using Entities.Abstractions.Tasks;
 using Newtonsoft.Json.Linq;
 using Serilog;
 using StudioRuntimes.FileAPI.Team;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DeviceLibrary;
 using DeviceLibrary.Helpers;
+using EntityTypes;
 using Entities.Animation.Actions.LiveActions;
 using Entities.Components;
 using Entities.Components.LiveInput;

@@ -47,7 +47,7 @@ namespace StudioRuntimes.Managers
         {
             // This path never performs the initial check; hasInternetConnectivity reads false
             // until the background loop's first request returns.
-            var manager = new InternetConnectivityManager(Logger.GetLogger(), new Configuration(WEB_HOST, checkEveryIntervalMS, CHECK_INTERVAL_WHEN_OFFLINE_MS, DURATION_TO_CHECK_BETWEEN_STATES_MS, REQUEST_TIMEOUT_MS));
+            var manager = new InternetConnectivityManager(Logger.GetLogger(), new Configuration(SettingsManager.Current.GetValue("Core:InternetConnectivityManager:Host", WEB_HOST), checkEveryIntervalMS, CHECK_INTERVAL_WHEN_OFFLINE_MS, DURATION_TO_CHECK_BETWEEN_STATES_MS, REQUEST_TIMEOUT_MS));
             manager.StartCheckingForInternetConnectivityChange();
             return manager;
         }

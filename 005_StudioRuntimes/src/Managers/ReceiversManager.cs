@@ -27,12 +27,13 @@ namespace StudioRuntimes.Managers
 
         public ReceiversManager(IWiFiManager wifiManager, IUSBManager usbManager)
         {
-            WifiManager = wifiManager ?? throw new ArgumentNullException(nameof(wifiManager));
-            USBManager = usbManager ?? throw new ArgumentNullException(nameof(usbManager));
+            // Either manager may be null (runtimes without devices); only the given ones are run.
+            WifiManager = wifiManager;
+            USBManager = usbManager;
 
             // List order sets the order in which receivers are aborted and disposed.
-            _receivers.Add(WifiManager);
-            _receivers.Add(USBManager);
+            if (WifiManager != null) _receivers.Add(WifiManager);
+            if (USBManager != null) _receivers.Add(USBManager);
 
             FaceCaptureReceiver = new FaceCaptureReceiver(new UdpTransport());
             EntityWorldReceiver = new EntityWorldReceiver(new HeaderLZ4MessagePackDataSerializer(), new UdpTransport());

@@ -6,7 +6,6 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using Entities.Abstractions.Generics;
-using Entities.Abstractions.Tasks;
 using Entities.Helper;
 
 namespace StudioRuntimes.Managers

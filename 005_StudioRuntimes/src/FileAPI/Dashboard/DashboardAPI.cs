@@ -1,6 +1,4 @@
 using Entities.Abstractions.Generics;
-using Entities.Mathematics;
-using EntityTypes.Exporters;
 using Polly;
 using Polly.Retry;
 using BeldaRel.models;

@@ -8,8 +8,6 @@ using Entities.Abstractions.Helper.IO;
 using Entities.Connection;
 using Entities.Persistence;
 using Entities.Persistence.Serializer;
-using Entities.Scenes;
-using EntityTypes.Connections.PropertyChanges;
 using GarmeDor.models.assets;
 using GarmeDor.models.ValueObjects;
 using StudioRuntimes.Syncing;

@@ -1,4 +1,3 @@
-using Entities.Abstractions.Helper.Windows;
 using Entities.Persistence.Serializer;
 using Microsoft.Data.Sqlite;
 using GarmeDor.models.assets;

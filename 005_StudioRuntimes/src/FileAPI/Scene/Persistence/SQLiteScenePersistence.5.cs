@@ -10,7 +10,6 @@ using Entities.Animation;
 using Entities.Animation.ClipPlayer;
 using Entities.Persistence.Serializer;
 using EntityTypes.Folders;
-using EntityTypes.Materials.Components;
 using EntityTypes.Texture;
 using Microsoft.Data.Sqlite;
 using GarmeDor.models;

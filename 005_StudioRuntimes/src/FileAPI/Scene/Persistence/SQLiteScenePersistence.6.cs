@@ -8,7 +8,6 @@ using EntityMathematics;
 using EntityTypes;
 using Entities;
 using Entities.Connection;
-using Entities.Log;
 using Newtonsoft.Json;
 using GarmeDor.models;
 using GarmeDor.models.assets;
@@ -17,8 +16,6 @@ using StudioRuntimes.FileAPI.Scene.Persistence;
 using Microsoft.Data.Sqlite;
 using System.Data.Common;
 using Entities.Persistence;
-using Entities.Persistence.Serializer;
-using Operation = Entities.Log.Operation;
 
 namespace StudioRuntimes.FileAPI.Scene.Persistence
 {

@@ -1,7 +1,4 @@
 using Entities.Abstractions.Helper.IO;
-using Entities.Application.Persistence;
-using Entities.Persistence.SQLite;
-using Entities.Persistence.SQLite.Serializer;
 using StudioRuntimes.Syncing;
 using GarmeDor.models;
 using GarmeDor.models.ValueObjects;

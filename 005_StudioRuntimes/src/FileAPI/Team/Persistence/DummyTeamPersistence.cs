@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using BeldaRel.models;
@@ -14,6 +15,8 @@ namespace StudioRuntimes.FileAPI.Team.Persistence
     {
         public TeamId selectedTeamId { get; private set; }
 
+        private UserId _loggedInUserId;
+
         public Task<List<RmpAsset>> LoadTeamAssets(TeamId teamId)
         {
             return Task.FromResult(new List<RmpAsset>());
@@ -26,7 +29,11 @@ namespace StudioRuntimes.FileAPI.Team.Persistence
 
         public Task<List<StudioUser>> LoadTeamMembers(TeamId teamId)
         {
-            return Task.FromResult(new List<StudioUser>());
+            // The signed-in user is the team's only member, as its owner.
+            teamData.teamMembers.Clear();
+            if (_loggedInUserId != null)
+                teamData.teamMembers.Add(new StudioUser(new RmpUser { user_id = _loggedInUserId, role = "OWNER" }));
+            return Task.FromResult(new List<StudioUser>(teamData.teamMembers));
         }
 
         public Task<List<RmpTeam>> LoadTeams()
@@ -37,7 +44,7 @@ namespace StudioRuntimes.FileAPI.Team.Persistence
             {
                 new RmpTeam() { team_id = TeamId.FromString("de3b1e54-1faf-4f8a-869b-6bf78675c879"), name = "DummyTestTeam1" },
             });
-            return Task.FromResult(rootData.teams);
+            return Task.FromResult<List<RmpTeam>>(rootData.teams);
         }
 
         public Task<RmpTeamUsersLastSeen> ReportLastSeen(TeamId teamId)
@@ -76,12 +83,13 @@ namespace StudioRuntimes.FileAPI.Team.Persistence
 
         public List<TeamExtraInfo> GetTeamsExtraInfo()
         {
-            throw new NotSupportedException();
+            // Dummy teams are on the default plan.
+            return rootData.teams.Select(x => TeamExtraInfo.CreateDefaultInfo(x.team_id)).ToList();
         }
 
         public TeamExtraInfo FindTeamExtraInfos(TeamId teamId)
         {
-            throw new NotSupportedException();
+            return TeamExtraInfo.CreateDefaultInfo(teamId);
         }
 
         public Task<List<RmpPreset>> LoadPresets(TeamId teamId)
@@ -105,10 +113,9 @@ namespace StudioRuntimes.FileAPI.Team.Persistence
         }
 
         /// <summary>
-        /// Throws rather than ignoring the user, so code that relies on a per-user selection fails
-        /// fast here.
+        /// Keeps the user, who becomes the dummy team's member.
         /// </summary>
-        public void SetLoggedInUser(UserId loggedInUserId) => throw new NotSupportedException();
+        public void SetLoggedInUser(UserId loggedInUserId) => _loggedInUserId = loggedInUserId;
 
         public void Dispose()
         {
