@@ -569,12 +569,12 @@ namespace StudioRuntimes
         {
             // Undo is repeated until the target command is reached. Whether the initial command
             // may be undone comes from the command manager.
-            UndoStack.PopStackUntilTarget(targetCommand, Undo,_entitiesCommandManager.AllowUndoInitialCommand);
+            StackHelper.PopStackUntilTarget(UndoStack, targetCommand, Undo,_entitiesCommandManager.AllowUndoInitialCommand);
         }
 
         public void GoToRedoCommand(ICommand targetCommand)
         {
-            RedoStack.PopStackUntilTarget(targetCommand, Redo,true);
+            StackHelper.PopStackUntilTarget(RedoStack, targetCommand, Redo,true);
         }
 
         private void SceneAPI_onSceneAssetAdded(object sender, SceneAssetEventArgs sceneAssetArgs)
