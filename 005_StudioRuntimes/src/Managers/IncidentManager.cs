@@ -7,7 +7,6 @@ using Flurl.Util;
 using GarmeDor;
 using GarmeDor.models;
 using GarmeDor.models.auth;
-using GarmeDorUtil.Extensions;
 using Serilog;
 
 namespace StudioRuntimes.Managers
