@@ -1,7 +1,6 @@
 using System;
 using Entities;
 using Entities.Components;
-using Entities.Components.Deserializer;
 using System.Collections.Generic;
 using System.Numerics;
 using EntityTypes.Animation;
@@ -154,7 +153,7 @@ namespace Entities.Character.Humanoid
         /// True when the hips, the spine and the neck and head are mapped for the given view type.
         /// Throws for null and for unsupported view types.
         /// </summary>
-        public static bool AreRequiredBonesMapped(ICharacterView characterView)
+        public static bool AreRequiredBonesMapped(this ICharacterView characterView)
         {
             if (characterView == null)
             {
