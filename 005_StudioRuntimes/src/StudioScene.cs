@@ -506,7 +506,7 @@ namespace StudioRuntimes
         {
             if (!(sender is World receivedWorld)) return;
             receivedWorld.DoNewtonTrackerAttachment(args.actorGuid, args.boneAttachedIndex, args.position,
-                args.rotation, args.timeout);
+                args.rotation, args.timeout, 1f, 1f);
         }
 
         private void _entitiesCommandManager_onUndoRedoStackUpdated(
@@ -724,7 +724,7 @@ namespace StudioRuntimes
 
         public void MoveTransformInWorldSpace(Entity entity, Vector3 newPosition)
         {
-            Do(new TransformPositionCommand(entity.transform, newPosition));
+            Do(new TransformPositionCommand(entity.transform, newPosition, false));
         }
 
         public void MoveTransformInLocalSpace(Entity entity, Vector3 newPosition)
@@ -734,7 +734,7 @@ namespace StudioRuntimes
 
         public void RotateTransformInWorldSpace(Entity entity, Quaternion newRotation)
         {
-            Do(new TransformRotationCommand(entity.transform, newRotation));
+            Do(new TransformRotationCommand(entity.transform, newRotation, false));
         }
 
         public void RotateTransformInLocalSpace(Entity entity, Quaternion newRotation)
@@ -2658,7 +2658,7 @@ namespace StudioRuntimes
             importInfo.SetImportDate(DateTime.Now);
 
             var animatableComponent = root.AddComponent<AnimatableComponent>();
-            animatableComponent.SetEntityVisibilityState(EntityVisibilityState.Visible);
+            animatableComponent.SetEntityVisibilityState(EntityVisibilityState.SHOW);
             
             var localOffset = root.AddComponent<UnpairedRetargetedSkinOffsetComponent>();
             // The offset is placed at a free Newton position, apart from existing actors.

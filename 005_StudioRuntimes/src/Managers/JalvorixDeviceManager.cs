@@ -101,7 +101,7 @@ public class JalvorixDeviceManager : IJalvorixDeviceManager, IDisposable
         await SetListenForDevices(ConnectionType.USB, !args.IsUpdating);
     }
 
-    private void UsbManager_onDeviceError(object? sender, string errorMessage) => NotificationSystem.Log(errorMessage, NotificationType.ERROR);
+    private void UsbManager_onDeviceError(object? sender, string errorMessage) => NotificationSystem.Log(errorMessage, NotificationType.Error);
 
     #region Public methods
     public bool HasAnyDevices => _devices.Count > 0;

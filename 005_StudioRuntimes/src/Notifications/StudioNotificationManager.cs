@@ -17,7 +17,7 @@ namespace StudioRuntimes.Notifications
 		/// The returned notification is what RemoveNotification needs later.
 		/// </summary>
 		[MustUseReturnValue]
-		public INotification Log(string message, NotificationType type = NotificationType.INFORMATION, string actionText = null, Action action = null, bool isPersistent = false, bool canBeRemoved = true)
+		public INotification Log(string message, NotificationType type = NotificationType.Info, string actionText = null, Action action = null, bool isPersistent = false, bool canBeRemoved = true)
 		{
 			var notif = new BaseNotification(message, type, actionText, action, isPersistent, canBeRemoved);
 			Notifications.Add(notif);

@@ -52,11 +52,11 @@ namespace StudioRuntimes.StudioUserFunctions
 			_removeComponent = Do(new RemoveComponentCommand(retargetedSkin));
 			_setCharacterVisibilityState =
 				Do(new ChangeEntityVisibilityCommand(
-					animatable, EntityVisibilityState.Hidden));
+					animatable, EntityVisibilityState.HIDE));
 			_setCharacterMeshVisibilityState = Do(new ChangeHumanoidMeshVisibilityCommand(animatable,
 				MeshVisibilityState.SelectedSoftColor));
 			_setActorVisibilityState = Do(new ChangeEntityVisibilityCommand(_actor.animatableComponent,
-				EntityVisibilityState.Visible));
+				EntityVisibilityState.SHOW));
 
 			if (animatable.entity.TryGetComponent(out HumanoidComponent humanoid))
 				Do(new RestoreToReferencePoseCommand(humanoid));

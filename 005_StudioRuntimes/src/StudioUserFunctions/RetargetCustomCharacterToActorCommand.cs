@@ -61,7 +61,7 @@ namespace StudioRuntimes.StudioUserFunctions
                 _hasExistingSkin = true;
                 var existingSkinComponent = (RetargetedSkinSourceComponent)existingSkin;
                 var otherActor = existingSkin.entity.GetComponent<NewtonComponent>();
-                _setPreviousActorVisibility = Do(new ChangeEntityVisibilityCommand(otherActor.animatableComponent, EntityVisibilityState.Hidden));
+                _setPreviousActorVisibility = Do(new ChangeEntityVisibilityCommand(otherActor.animatableComponent, EntityVisibilityState.HIDE));
                 _existingSkinClearTarget = Do(new SetRetargetedSkinTargetCommand(existingSkinComponent, null));
                 _existingSkinRemoveComponent = Do(new RemoveComponentCommand(existingSkinComponent));
                 if (_onActorRetargetUpdatedCallback != null)
@@ -96,12 +96,12 @@ namespace StudioRuntimes.StudioUserFunctions
 
             if (previousTarget != null)
             {
-                _setPreviousCharacterVisibility = Do(new ChangeEntityVisibilityCommand(previousTarget, EntityVisibilityState.Visible));
+                _setPreviousCharacterVisibility = Do(new ChangeEntityVisibilityCommand(previousTarget, EntityVisibilityState.SHOW));
                 _setPreviousCharacterMeshVisibility = Do(new ChangeHumanoidMeshVisibilityCommand(previousTarget, MeshVisibilityState.Off));
             }
 
             _setNewActorVisibility = Do(new ChangeEntityVisibilityCommand(_actor.animatableComponent, EntityVisibilityState.Skinned));
-            _setNewCharacterVisibility = Do(new ChangeEntityVisibilityCommand(_character, EntityVisibilityState.Hidden));
+            _setNewCharacterVisibility = Do(new ChangeEntityVisibilityCommand(_character, EntityVisibilityState.HIDE));
             // The character's mesh takes on the actor's current humanoid mesh state, so both show
             // the mesh the same way.
             _setNewCharacterMeshVisibility = Do(new ChangeHumanoidMeshVisibilityCommand(_character, _actor.animatableComponent.HumanoidMeshVisibilityState));
