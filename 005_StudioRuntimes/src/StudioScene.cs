@@ -22,7 +22,7 @@ using Entities.Components.Animation;
 using Entities.Components.LiveInput;
 using Entities.Components.Material;
 using Entities.Connection;
-using Entities.Constraints;
+using static Entities.Connection.PropertyChangeObjectType;
 using Entities.Events;
 using Entities.ExposedDetails.DetailContainers;
 using Entities.ExposedDetails.Methods;
@@ -30,13 +30,11 @@ using Entities.Helper;
 using Entities.Helper.Debugging;
 using Entities.Helper.Enums;
 using Entities.Persistence;
-using Entities.Persistence.FileManagement;
 using Entities.Persistence.IWorld;
 using Entities.Persistence.Notifications;
 using Entities.Persistence.Statistics;
 using Entities.Persistence.Texture;
 using Entities.Pipeline;
-using Entities.Timeline;
 using EntitiesExporters.Export;
 using EntitiesExporters.Helper;
 using EntitiesExporters.Importers.FBX;
@@ -46,7 +44,6 @@ using EntitiesUserFunctions.Commands.CoilPro;
 using EntitiesUserFunctions.Commands.CustomCharacterRetargeting;
 using EntitiesUserFunctions.Commands.LiveInputPairing;
 using EntitiesUserFunctions.Commands.Transform;
-using EntitiesUserFunctions.Commands.LocomotionOffset;
 using EntitiesUserFunctions.Commands.ActorProfile;
 using EntitiesUserFunctions.Commands.Clip;
 using EntitiesUserFunctions.Interfaces;
@@ -59,7 +56,6 @@ using GarmeDor.models.assets;
 using GarmeDor.models.ValueObjects;
 using Serilog;
 using StudioRuntimes.Exceptions;
-using StudioRuntimes.FFmpegAPI.Services;
 using StudioRuntimes.FileAPI.Scene;
 using StudioRuntimes.FileAPI.Scene.Persistence;
 using StudioRuntimes.Managers;
@@ -69,15 +65,12 @@ using StudioRuntimes.TransformHandles;
 using StudioRuntimes.TransformHandles.CoilPro;
 using StudioRuntimes.TransformHandles.Locomotion;
 using StudioRuntimes.TransformHandles.Retargeting;
-using StudioRuntimes.Utilities.Exporter;
 using StudioRuntimes.Utilities;
 using TaskManagement;
-using Entities.Surface;
 
 
 using Entities.Animation.Constraints;
 using Entities.Enumerators;
-using EntitiesUserFunctions.Constraints;
 using TimeCurve = Entities.Animation.Curves.TimeCurve;
 using CommandAPICalibrationInput = EntityTypes.CommandApiTypes.CommandAPICalibrationInput;
 using CommandAPIRecordingInput = EntityTypes.CommandApiTypes.CommandAPIRecordingInput;
@@ -87,15 +80,8 @@ using GarmeDor.models;
 using Entities.Animation.ClipPlayer;
 using Entities.Animation.Layers;
 using Entities.Animation.TimeTransform;
-using Entities.Components.Body;
-using Entities.Entity_Types;
-using Entities.Hand;
-using EntitiesUserFunctions.Commands.LocomotionFootslide;
 using JetBrains.Annotations;
-using GarmeDor.models.Templates;
 using Studio.LiveStreamFrames;
-using StudioRuntimes.Exceptions.AssetTemplateExceptions;
-using StudioRuntimes.Utilities.Notifications;
 namespace StudioRuntimes
 {
     public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandStack, IDisposable
@@ -262,7 +248,7 @@ namespace StudioRuntimes
             
             var entityStopwatch = new EntityStopwatch("Applying modifications", true);
             // Load missed old SerializedPropertyChanges
-            var sceneAssetModifications = await sceneAPI.LoadAllApplicablePropertyChanges();
+            var sceneAssetModifications = await sceneAPI.LoadAllApplicablePropertyChanges(-1);
             // Each stored change is applied on its own. A failed or throwing change is logged and
             // the rest are still applied.
             if (sceneAssetModifications != null && sceneAssetModifications.assetChanges.Count > 0)
@@ -520,7 +506,7 @@ namespace StudioRuntimes
         {
             if (!(sender is World receivedWorld)) return;
             receivedWorld.DoNewtonTrackerAttachment(args.actorGuid, args.boneAttachedIndex, args.position,
-                args.rotation, args.timeout);
+                args.rotation, args.timeout, 1f, 1f);
         }
 
         private void _entitiesCommandManager_onUndoRedoStackUpdated(
@@ -583,12 +569,12 @@ namespace StudioRuntimes
         {
             // Undo is repeated until the target command is reached. Whether the initial command
             // may be undone comes from the command manager.
-            UndoStack.PopStackUntilTarget(targetCommand, Undo,_entitiesCommandManager.AllowUndoInitialCommand);
+            StackHelper.PopStackUntilTarget(UndoStack, targetCommand, Undo,_entitiesCommandManager.AllowUndoInitialCommand);
         }
 
         public void GoToRedoCommand(ICommand targetCommand)
         {
-            RedoStack.PopStackUntilTarget(targetCommand, Redo,true);
+            StackHelper.PopStackUntilTarget(RedoStack, targetCommand, Redo,true);
         }
 
         private void SceneAPI_onSceneAssetAdded(object sender, SceneAssetEventArgs sceneAssetArgs)
@@ -738,7 +724,7 @@ namespace StudioRuntimes
 
         public void MoveTransformInWorldSpace(Entity entity, Vector3 newPosition)
         {
-            Do(new TransformPositionCommand(entity.transform, newPosition));
+            Do(new TransformPositionCommand(entity.transform, newPosition, false));
         }
 
         public void MoveTransformInLocalSpace(Entity entity, Vector3 newPosition)
@@ -748,7 +734,7 @@ namespace StudioRuntimes
 
         public void RotateTransformInWorldSpace(Entity entity, Quaternion newRotation)
         {
-            Do(new TransformRotationCommand(entity.transform, newRotation));
+            Do(new TransformRotationCommand(entity.transform, newRotation, false));
         }
 
         public void RotateTransformInLocalSpace(Entity entity, Quaternion newRotation)
@@ -1276,7 +1262,7 @@ namespace StudioRuntimes
                 folder_id = FolderId.EmptyFolderId,
                 last_modified = timestamp,
                 created_at = timestamp,
-            });
+            }, true);
             // The new folder's id equals the asset id returned by the backend.
             return FolderId.FromString(rmpAsset.asset_id.Value);
         }
@@ -2313,7 +2299,7 @@ namespace StudioRuntimes
                 // Uses the indexer, so a group asset must have an entry in
                 // _clipGroupAssetIdToRmpAssetGroup, or this throws.
                 var assetGroup = _clipGroupAssetIdToRmpAssetGroup[rmpAsset.asset_id];
-                await sceneAPI.DeleteSceneAssetGroup(assetGroup, assetGroup.asset_id);
+                await sceneAPI.DeleteSceneAssetGroup(assetGroup, assetGroup.asset_id, true);
                 _clipGroupAssetIdToRmpAssetGroup.Remove(rmpAsset.asset_id);
             }
 
@@ -2672,7 +2658,7 @@ namespace StudioRuntimes
             importInfo.SetImportDate(DateTime.Now);
 
             var animatableComponent = root.AddComponent<AnimatableComponent>();
-            animatableComponent.SetEntityVisibilityState(EntityVisibilityState.Visible);
+            animatableComponent.SetEntityVisibilityState(EntityVisibilityState.SHOW);
             
             var localOffset = root.AddComponent<UnpairedRetargetedSkinOffsetComponent>();
             // The offset is placed at a free Newton position, apart from existing actors.

@@ -1,4 +1,3 @@
-using Entities.Abstractions.Tasks;
 using Newtonsoft.Json.Linq;
 using Serilog;
 using StudioRuntimes.FileAPI.Team;
@@ -10,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Entities.Helper;
 using BeldaRel.models;
-using StudioRuntimes.Settings;
 
 namespace StudioRuntimes.Login
 {
