@@ -88,6 +88,7 @@ namespace Studio.LiveStreamFrames
                 if (root.GetComponent<AnimatableComponent>() == null) continue;
                 foreach (var entity in new AllEntitiesInHierarchyEnumerable(root))
                 {
+                    if (entity.transform == null) continue;
                     var position = entity.transform.position;
                     var rotation = entity.transform.rotation;
                     frame.entities.Add(new LiveStreamEntity
