@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using Entities.Animation;
-using Entities.Attributes;
 using Entities.Components;
 using Entities.Components.Physics;
 using Entities.Persistence;
@@ -30,15 +29,15 @@ namespace Entities.Animation.Constraints
         public override int componentCount => 1;
 
         [Key("position")]
-        [DataAttribute(displayName: "Position")]
+        [DataAttribute(name: "Position")]
         public Vector3 Position = new Vector3(0, 1, 0);
 
         [Key("lockVertical")]
-        [DataAttribute(displayName: "Lock vertical")]
+        [DataAttribute(name: "Lock vertical")]
         public bool LockVertical = false;
 
         [Key("useCOM")]
-        [DataAttribute(displayName: "Use Center of Mass")]
+        [DataAttribute(name: "Use Center of Mass")]
         public bool UseCenterOfMass = true;
 
         public override void Execute(ReadOnlySpan<BaseAnimatableReference> animatables, bool forceExecute = false)

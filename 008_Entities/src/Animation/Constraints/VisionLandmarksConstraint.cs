@@ -1,7 +1,6 @@
 using System;
 using System.Numerics;
 using Entities.Abstractions.Helper;
-using Entities.Attributes;
 using Entities.Components;
 using Entities.Components.LiveInput;
 using Entities.Components.Reference;
@@ -16,17 +15,17 @@ namespace Entities.Animation.Constraints
     public class VisionLandmarksConstraint : ComponentConstraint<VisionLandmarksComponent>
     {
         [Key("visionLandmarks")]
-        [DataAttribute(displayName: "VisionLandmarks")]
+        [DataAttribute(name: "VisionLandmarks")]
         public ConstraintComponentReference<VisionInputComponent> visionSource {
             get; set;
         } = new ConstraintComponentReference<VisionInputComponent>();
 
         [IgnoreMember]
-        [DataAttribute(displayName: "Debug Draw")]
+        [DataAttribute(name: "Debug Draw")]
         public bool debugDraw = false;
 
         [IgnoreMember]
-        [DataAttribute(displayName: "Free Movement")]
+        [DataAttribute(name: "Free Movement")]
         public bool freeMovement = false;
 
 
