@@ -13,9 +13,9 @@ namespace BeldaRel.models {
         public event EventHandler onRoleUpdated;
 
         /// <summary>
-        /// Starts Viewer, so every right is false until a role is set.
+        /// Starts UNDEFINED, so every right is false until a role is set.
         /// </summary>
-        private RmpUserRole _role = RmpUserRole.Viewer;
+        private RmpUserRole _role = RmpUserRole.UNDEFINED;
         public UserId userId { get; private set; }
         public string firstName { get; private set; }
         public string lastName { get; private set; }
@@ -32,14 +32,14 @@ namespace BeldaRel.models {
 
         public RmpUserRole role {
             get => _role;
-            // Owner and Admin get every right. Creator can create and spend team balance but not
-            // add to it. Member can only spend team balance.
+            // ADMIN and TEAM_ADMIN get every right. USER can create and spend team balance but not
+            // add to it. PREVIEW_USER can only spend team balance.
             set {
                 _role = value;
-                isAdmin = _role == RmpUserRole.Owner || _role == RmpUserRole.Admin;
-                canCreate = _role == RmpUserRole.Owner || _role == RmpUserRole.Admin || _role == RmpUserRole.Creator;
-                canAddToTeamBalance = _role == RmpUserRole.Owner || _role == RmpUserRole.Admin;
-                canUseTeamBalance = _role == RmpUserRole.Owner || _role == RmpUserRole.Admin || _role == RmpUserRole.Creator || _role == RmpUserRole.Member;
+                isAdmin = _role == RmpUserRole.ADMIN || _role == RmpUserRole.TEAM_ADMIN;
+                canCreate = _role == RmpUserRole.ADMIN || _role == RmpUserRole.TEAM_ADMIN || _role == RmpUserRole.USER;
+                canAddToTeamBalance = _role == RmpUserRole.ADMIN || _role == RmpUserRole.TEAM_ADMIN;
+                canUseTeamBalance = _role == RmpUserRole.ADMIN || _role == RmpUserRole.TEAM_ADMIN || _role == RmpUserRole.USER || _role == RmpUserRole.PREVIEW_USER;
                 onRoleUpdated?.Invoke(this, EventArgs.Empty);
             }
         }
