@@ -55,8 +55,8 @@ namespace Entities.Exporters
 
             public void Execute()
             {
-                _humanoidConstraint.Execute(_animatables, avatarOnly: false);
-                _faceConstraint?.Execute(_animatables, avatarOnly: false);
+                _humanoidConstraint.Execute(_animatables, forceExecute: false);
+                _faceConstraint?.Execute(_animatables, forceExecute: false);
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using Entities.Pipeline.Asset;
 using EntitiesExporters.Exporters.Enumerables;
 
 namespace EntitiesExporters.Export

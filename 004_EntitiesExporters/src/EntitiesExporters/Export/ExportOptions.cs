@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Entities.Exporters;
-using EntitiesExporters.Exporters.FBX.Options;
 using EntitiesExporters.Helper;
 using Newtonsoft.Json;
 

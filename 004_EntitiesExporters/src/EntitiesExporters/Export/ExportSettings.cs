@@ -15,7 +15,8 @@ namespace EntitiesExporters.Export
     public enum ExportRootNodeNaming
     {
         [ExportOption("Actor name", false)]        ACTOR_NAME,
-        [ExportOption("Root", false)]              ROOT
+        [ExportOption("Root", false)]              ROOT,
+        [ExportOption("Actor name", false)]        CHARACTER_NAME = ACTOR_NAME
     }
     
     public enum ExportSkeletonNamingSet
@@ -48,7 +49,9 @@ namespace EntitiesExporters.Export
         [ExportOption("Unreal Engine 4", false)]  UE4,
         [ExportOption("Unreal Engine 5", false)]  UE5,
         [ExportOption("Biped", false)]      Biped,
-        [ExportOption("Custom", true)]      Custom
+        [ExportOption("Custom", true)]      Custom,
+        [ExportOption("Default", false)]    NotSelected = Default,
+        [ExportOption("Custom", true)]      Use_Preset_From_Mocap_Source = Custom
     }
     public enum ExportSkeletonTarget
     {

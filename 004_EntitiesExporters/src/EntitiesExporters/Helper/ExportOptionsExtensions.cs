@@ -10,13 +10,10 @@ using Entities.Pipeline;
 using Entities.Pipeline.Asset;
 using EntitiesExporters.Exporters;
 using EntitiesExporters.Exporters.Enumerables;
-using EntitiesExporters.Exporters.Settings;
 using EntitiesExporters.Helper;
 using EntitiesResources;
-using EntityMath;
 using Serilog;
 using Guid = System.Guid;
-using TextureFormat = EntitiesResources.TextureFormat;
 
 namespace EntitiesExporters.Helper
 {

@@ -6,17 +6,12 @@ using Entities.Pipeline.Asset;
 using Entities.Serialization;
 using Entities.Resources.Asset;
 using EntitiesResources;
-using EntityMath;
 using Serilog;
 using SharpGLTF.Schema2;
 using EntitiesExporters.Exporters.Enumerables;
-using EntitiesExporters.Exporters.Settings;
 using EntitiesExporters.Helper;
-using EntitiesExporters.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Schema;
-using SkeletonSerializationContext = Entities.Serialization.Context.SkeletonSerializationContext;
 
 namespace EntitiesExporters.Helper
 {

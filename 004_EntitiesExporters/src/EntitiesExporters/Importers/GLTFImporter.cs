@@ -310,11 +310,11 @@ public class GLTFImporter : IImporter<ImportOptions>
         // Weights and joints are read only from primitive 0, while the vertices come from
         // whichever primitive ConvertMesh handled last. The two must agree for multi-primitive
         // meshes.
-        MemoryAccessor accessor = mesh.Primitives[0].GetVertices("WEIGHTS_0");
-        MemoryAccessor accessor2 = mesh.Primitives[0].GetVertices("JOINTS_0");
+        Accessor accessor = mesh.Primitives[0].GetVertexAccessor("WEIGHTS_0");
+        Accessor accessor2 = mesh.Primitives[0].GetVertexAccessor("JOINTS_0");
 
-        Vector4Array weights = accessor.AsVector4Array();
-        Vector4Array indices = accessor2.AsVector4Array();
+        IAccessorArray<Vector4> weights = accessor.AsVector4Array();
+        IAccessorArray<Vector4> indices = accessor2.AsVector4Array();
 
         var vcount = meshComponent.vertices.Length;
 
@@ -337,19 +337,19 @@ public class GLTFImporter : IImporter<ImportOptions>
         // survives.
         foreach (MeshPrimitive meshPrimitive in mesh.Primitives)
         {
-            MemoryAccessor vertexAccessor = meshPrimitive.GetVertices("POSITION");
-            Vector3Array   vertexArray    = vertexAccessor.AsVector3Array();
+            Accessor vertexAccessor = meshPrimitive.GetVertexAccessor("POSITION");
+            IAccessorArray<Vector3> vertexArray = vertexAccessor.AsVector3Array();
 
             meshComponent.vertices = new System.Numerics.Vector3[vertexArray.Count];
             vertexArray.CopyTo(meshComponent.vertices, 0);
 
             // Assumes TEXCOORD_0, NORMAL and indices are present on every primitive.
-            MemoryAccessor uvAccessor = meshPrimitive.GetVertices("TEXCOORD_0");
-            Vector2Array   uvArray    = uvAccessor.AsVector2Array();
+            Accessor uvAccessor = meshPrimitive.GetVertexAccessor("TEXCOORD_0");
+            IAccessorArray<System.Numerics.Vector2> uvArray = uvAccessor.AsVector2Array();
             meshComponent.uv = new System.Numerics.Vector2[uvArray.Count];
             uvArray.CopyTo(meshComponent.uv, 0);
 
-            MemoryAccessor normalAccessor = meshPrimitive.GetVertices("NORMAL");
+            Accessor normalAccessor = meshPrimitive.GetVertexAccessor("NORMAL");
             vertexArray            = normalAccessor.AsVector3Array();
             meshComponent.normals = new System.Numerics.Vector3[vertexArray.Count];
             vertexArray.CopyTo(meshComponent.normals, 0);

@@ -1,6 +1,5 @@
 using Entities.Components;
 using EntitiesExporters.Export;
-using EntitiesExporters.FileExporters.BVH;
 using EntitiesExporters.Helper;
 using EntityMathematics.Extensions;
 using EntityMathematics;
@@ -66,6 +65,10 @@ namespace Entities.Exporters.FBX
         private bool _usePreRotations;
 
         private ExportSkeletonPose _skeletonPose;
+
+        public BVHExporter(Serilog.ILogger logger) : base(logger)
+        {
+        }
 
         protected override void InitializeExport(Persistence.World world)
         {

@@ -54,6 +54,12 @@ namespace Entities.Exporters.FBX
         private TransformComponent _rootTransformReference = null;
         private (Vector3, Quaternion) _cachedRootTransformValues = (Vector3.Zero, Quaternion.Identity);
 
+        public FBXExporter(ILogger logger) : base(logger)
+        {
+            _sharedPositionForAddFrame = new double[3];
+            _sharedRotationForAddFrame = new double[4];
+        }
+
         protected override void InitializeExport(World world)
         {
             base.InitializeExport(world);
@@ -75,7 +81,7 @@ namespace Entities.Exporters.FBX
         /// than FBX 2011.
         /// </summary>
         private bool isInbetweenShapesSupported => ExportTask.Options.ExportInbetweenShapes
-            && ExportTask.Options.FbxFileVersion > ExportOptions.FbxSdkVersionNames.FBX_2011;
+            && ExportTask.Options.FbxFileVersion > FBXFileVersion.FBX201100;
 
         private void ExportBlendShapes(IntPtr meshPtr, IMeshComponent meshComponent)
         {
@@ -780,7 +786,7 @@ namespace Entities.Exporters.FBX
             return true;
         }
 
-        private bool _useUnrealEngineRootAlignment => ExportTask.Options.SkeletonTarget is ExportSkeletonTarget.UE5Skeleton
+        private bool _useUnrealEngineRootAlignment => ExportTask.Options.SkeletonTarget is ExportSkeletonTarget.MannyUE5
             or ExportSkeletonTarget.MannequinUE4;
 
         private void BeginUnrealEngineRootAlignment(Entity rootEntity)

@@ -1,4 +1,3 @@
-using EntitiesExporters.Enumerables.Interface;
 using System.Collections;
 using System.Collections.Generic;
 

@@ -10,7 +10,6 @@ using Entities.Exporters;
 using Entities.Persistence;
 using EntityTypes;
 using EntityTypes.Animation;
-using EntityTypes.Animation.CurveParameters;
 using EntityMathematics.Extensions;
 using EntityTypes.BlendShapes;
 using EntityTypes.Bones;
@@ -19,7 +18,6 @@ using SharpGLTF.Geometry;
 using SharpGLTF.Geometry.VertexTypes;
 using SharpGLTF.Materials;
 using SharpGLTF.Schema2;
-using ParameterCurve = EntityTypes.Animation.CurveParameters.ParameterCurve;
 
 namespace EntitiesExporters.Exporters.GLTF
 {
@@ -47,6 +45,16 @@ namespace EntitiesExporters.Exporters.GLTF
 		private Dictionary<Guid, (Quaternion, Quaternion)> _modelRestRotations;
 		
 		#endregion
+
+		public GLTFExporter(Serilog.ILogger logger, bool isBinary) : base(logger)
+		{
+			_isBinary = isBinary;
+			_model = ModelRoot.CreateModel();
+			_scene = _model.UseScene("Scene");
+			_mapEntityToNode = new Dictionary<Guid, Node>();
+			_transforms = new Dictionary<Entity, TransformKeyframes>();
+			_modelRestRotations = new Dictionary<Guid, (Quaternion, Quaternion)>();
+		}
 
 		protected override void InitializeExport(World world)
 		{

@@ -707,7 +707,7 @@ namespace EntitiesExporters.Importers.FBX
 
                 Entity parentEntity = nodeIdToEntityMap[parentId];
                 
-                entity.SetParent(parentEntity, worldPositionStays:false);
+                entity.SetParent(parentEntity, persistLocalValues: true);
              }
 
             ulong nodeId = NativeMethods.ExposeNode_GetUniqueID(nodePtr);
@@ -2596,7 +2596,7 @@ namespace EntitiesExporters.Importers.FBX
 
             if (NativeMethods.ExposeSurfMat_MaterialClassIdIsFbxSurfacePhong(materialPtr))
             {
-                materialComponent.SetShadingModel(isLambert: false, isPhong: true);
+                materialComponent.SetShadingModel(lambert: false, phong: true);
                 NativeMethods.ExposeSurfMat_GetAmbientColor(materialPtr, data);
                 Color ambientColor = new Color(data[0], data[1], data[2], 1.0f);
                 materialComponent.ambientColor = ambientColor;
@@ -2633,7 +2633,7 @@ namespace EntitiesExporters.Importers.FBX
 
             else if (NativeMethods.ExposeSurfMat_MaterialClassIdIsFbxSurfaceLambert(materialPtr))
             {
-                materialComponent.SetShadingModel(isLambert: true, isPhong: false);
+                materialComponent.SetShadingModel(lambert: true, phong: false);
                 NativeMethods.ExposeSurfMat_GetAmbientColor(materialPtr, data);
                 Color ambientColor = new Color(data[0], data[1], data[2], 0.0f);
                 materialComponent.ambientColor = ambientColor;
