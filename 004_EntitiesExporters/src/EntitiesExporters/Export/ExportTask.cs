@@ -1,12 +1,11 @@
 using System;
 using System.IO;
-using Entities.BuiltIn;
-using Entities.DebugService;
 using Entities.Helper;
 using Entities.Persistence;
 using EntitiesResources;
 using EntitiesExporters.Helper;
 using EntityGuid = System.Guid;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace EntitiesExporters.Export
 {

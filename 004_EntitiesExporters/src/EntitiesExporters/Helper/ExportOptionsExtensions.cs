@@ -7,13 +7,13 @@ using Entities.Animation.ClipPlayer;
 using Entities.Helper;
 using Entities.Persistence;
 using Entities.Pipeline;
-using Entities.Pipeline.Asset;
 using EntitiesExporters.Exporters;
 using EntitiesExporters.Exporters.Enumerables;
 using EntitiesExporters.Helper;
 using EntitiesResources;
 using Serilog;
 using Guid = System.Guid;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace EntitiesExporters.Helper
 {

@@ -1,10 +1,6 @@
 using System.Collections.Generic;
 using Entities;
-using Entities.Components.Rendering;
 using Entities.Pipeline;
-using Entities.Pipeline.Asset;
-using Entities.Serialization;
-using Entities.Resources.Asset;
 using EntitiesResources;
 using Serilog;
 using SharpGLTF.Schema2;

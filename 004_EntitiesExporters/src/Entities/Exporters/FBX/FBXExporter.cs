@@ -2,7 +2,6 @@ using Entities;
 using Entities.Components;
 using Entities.Components.Material;
 using Entities.Enumerators;
-using Entities.Export;
 using EntitiesExporters.Export;
 using EntitiesExporters.Helper;
 using EntityMathematics;

@@ -19,8 +19,6 @@ using Entities.Animation.Constraints;
 using Entities.Animation.Curves;
 using Entities.Animation.Curves.Collection;
 using Entities.Animation.Layers;
-using Entities.Animation.Target;
-using Entities.Animation.WriteHelpers;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.Material;

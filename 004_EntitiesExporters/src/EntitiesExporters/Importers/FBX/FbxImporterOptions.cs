@@ -6,7 +6,6 @@ using Entities.Animation.ClipPlayer;
 using Entities.Components.Animation;
 using Entities.Helper;
 using Entities.Pipeline;
-using Entities.Pipeline.Asset;
 using Entities.Persistence;
 using Serilog;
 
