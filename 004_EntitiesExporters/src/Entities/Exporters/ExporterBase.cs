@@ -436,7 +436,7 @@ namespace Entities.Exporters
                         foreach (var tip in fingerTips)
                         {
                             Entity tipEntity = null;
-                            if (rootEntity.TryFindEntityInHierarchy(tip, ref tipEntity))
+                            if (rootEntity.TryFindEntityInHierarchy(tip, out tipEntity))
                             {
                                 if (!newtonHeadless.BindPoseSnapshot.Contains(tipEntity))
                                 {
@@ -450,7 +450,7 @@ namespace Entities.Exporters
                     if (rootEntity.TryGetComponentInChildren(out NewtonHeadMeshComponent newtonHead))
                     {
                         Entity headTipEntity = null;
-                        if (rootEntity.TryFindEntityInHierarchy("HeadTip", ref headTipEntity))
+                        if (rootEntity.TryFindEntityInHierarchy("HeadTip", out headTipEntity))
                         {
                             if (!newtonHead.BindPoseSnapshot.Contains(headTipEntity))
                             {
@@ -463,7 +463,7 @@ namespace Entities.Exporters
                     if (rootEntity.TryGetComponentInChildren(out NewtonHeadFacelessMeshComponent newtonHeadFaceless))
                     {
                         Entity headLimitEntity = null;
-                        if (rootEntity.TryFindEntityInHierarchy("HeadTip", ref headLimitEntity))
+                        if (rootEntity.TryFindEntityInHierarchy("HeadTip", out headLimitEntity))
                         {
                             if (!newtonHeadFaceless.BindPoseSnapshot.Contains(headLimitEntity))
                             {
@@ -570,7 +570,7 @@ namespace Entities.Exporters
                 if (namingSet != SkeletonTemplateResource.SkeletonTemplateType.Default && exportRoot.TryGetComponent(out HumanoidComponent humanoid))
                 {
                     var nameMapping = new Dictionary<Guid, string>();
-                    humanoid.MapSkeletonTemplate(namingSet, nameMapping);
+                    HumanoidComponent.MapSkeletonTemplate(humanoid, namingSet, nameMapping);
                     _nameMapping.Add(humanoid.entity.root.guid, nameMapping);
                 }
             }
@@ -1018,7 +1018,7 @@ namespace Entities.Exporters
             Entity headface = null;
             // Retarget data is registered only if the source has "Newton_HeadFace"; the face
             // constraint is added only when the target also has a face mesh.
-            if (rootEntity.TryFindEntityInHierarchy("Newton_HeadFace", ref headface))
+            if (rootEntity.TryFindEntityInHierarchy("Newton_HeadFace", out headface))
             {
                 var targetFaceMesh = headface.GetComponent<NewtonHeadMeshComponent>();
 

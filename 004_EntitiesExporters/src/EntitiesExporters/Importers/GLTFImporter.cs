@@ -147,7 +147,7 @@ public class GLTFImporter : IImporter<ImportOptions>
         {
             CharacterClip chClip = new CharacterClip() { name = animation.Name };
 
-            TimeActionLayer layer = chClip.AddTimeActionLayerWithTarget(animation.Name, animatableComponent);
+            TimeActionInstanceLayer layer = chClip.AddTimeActionLayerWithTarget(animation.Name, animatableComponent);
 
             TimeAction action = layer.typedAction;
 

@@ -887,7 +887,7 @@ namespace Entities.Exporters.FBX
 
             // The mesh entity's transform is used when present; the root bone's parent is only the
             // fallback.
-            var meshNodeWorldMatrix = skinnedMesh.rootBone.parent.localToWorldMatrix;
+            var meshNodeWorldMatrix = (skinnedMesh as MeshBaseComponent).rootBone.parent.localToWorldMatrix;
             if (meshNode != null)
             {
                 meshNodeWorldMatrix = meshNode.transform.localToWorldMatrix;

@@ -1976,7 +1976,7 @@ namespace EntitiesExporters.Importers.FBX
         }
         private static bool ValidateMaterialTexturePathIsATexture(byte[] data, TextureFileHeaderEnumerable fileTypeIterator)
         {
-            foreach (var header in fileTypeIterator)
+            foreach (byte[] header in fileTypeIterator)
             {
                 int headerI = 0;
                 bool headerMatch = true;
