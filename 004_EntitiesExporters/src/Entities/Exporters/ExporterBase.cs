@@ -570,7 +570,7 @@ namespace Entities.Exporters
                 if (namingSet != SkeletonTemplateResource.SkeletonTemplateType.Default && exportRoot.TryGetComponent(out HumanoidComponent humanoid))
                 {
                     var nameMapping = new Dictionary<Guid, string>();
-                    HumanoidComponent.MapSkeletonTemplate(humanoid, namingSet, nameMapping);
+                    HumanoidExtensions.MapSkeletonTemplate(humanoid, namingSet, nameMapping);
                     _nameMapping.Add(humanoid.entity.root.guid, nameMapping);
                 }
             }
