@@ -1049,8 +1049,9 @@ namespace Entities.Exporters.FBX
 
         protected override void SaveToFile(string filePath)
         {
-            // Pivot animation is converted at the export framerate before writing.
-            NativeMethods.CloneAnimator_ConvertPivotAnimation(exporterInstance, ExportTask.Options.Framerate, false);
+            // Pivot animation is converted at the export framerate before writing; constant keys
+            // are reduced when the options ask for it.
+            NativeMethods.CloneAnimator_ConvertPivotAnimation(exporterInstance, ExportTask.Options.Framerate, ExportTask.Options.UseConstKeyReducer);
 
             // The extension is stripped because the native export appends its own.
             bool success = NativeMethods.CloneAnimator_Export(exporterInstance, (int)ExportTask.Options.FbxFileFormat, Path.ChangeExtension(filePath, null),
