@@ -1,0 +1,186 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using Entities;
+using Entities.Animation;
+using Entities.Animation.AnimXCurves;
+using Entities.Components;
+using Entities.Helper;
+using Entities.Persistence;
+using Entities.Pipeline;
+using EntitiesExporters.Export;
+using EntitiesExporters.Exporters.Enumerables;
+using EntitiesExporters.Helper;
+using EntitiesExporters.Importers;
+using EntitiesExporters.Importers.FBX;
+using EntityTypes;
+using EntityTypes.Animation;
+using SharpGLTF.Schema2;
+using Xunit;
+
+namespace Program.Tests.Exporters
+{
+    public class ExporterTests
+    {
+        private readonly World _world;
+        private readonly Entity _actor;
+        private readonly Entity _hips;
+        private readonly Vector3 _hipsStart;
+        private readonly ExportTask _task;
+
+        /// <summary>
+        /// An actor whose hips are keyed over one second, x going from 0 to 1 m.
+        /// </summary>
+        public ExporterTests()
+        {
+            _world = EntityFactory.LoadNewtonWorld(true);
+            _actor = _world.RootEntities[0];
+            var newton = _actor.GetComponent<NewtonComponent>();
+            _hips = newton.humanoidComponent.GetBoneEntity(HumanBodyBone.Hips);
+
+            var clip = new ActorClip(newton) { name = "Walk" };
+            var layer = clip.AddTimeActionLayerWithTarget("Keys", newton.animatableComponent);
+            var curve = new Vector3Curve(0, CurveKeyType.Linear);
+            _hipsStart = _hips.transform.localPosition;
+            curve.AddKey(new TimeLong(0d), _hipsStart);
+            curve.AddKey(new TimeLong(1d), _hipsStart + Vector3.UnitX);
+            var path = newton.animatableComponent.GetPathForAnimationAttributeInComponentByPropertyName(_hips.transform, "localPosition");
+            layer.typedAction.AddFCurve("*MainTarget*", path.ToString(), curve);
+            clip.SetPlayRange(new TimeRangeLong(0d, 1d));
+            _world.AddClipPlayer(clip);
+
+            _task = new ExportTask
+            {
+                Options = new ExportOptions(),
+                ExportDirectory = Directory.CreateTempSubdirectory("export").FullName,
+                FileName = "take",
+                ClipGuidsToExport = new[] { clip.guid },
+                EntityGuidsToExport = new[] { _actor.guid },
+            };
+        }
+
+        /// <summary>
+        /// As the runtime's export task does: the exporter whose type matches the options.
+        /// </summary>
+        private string Export(ExportFormats format)
+        {
+            _task.Options.Format = format;
+            var exporter = new ExportersEnumerable().First(e => e.ExporterType == _task.Options.ToExporterEnum());
+            exporter.Export(_world, _task, null);
+            return Directory.GetFiles(_task.ExportDirectory).Single(f => exporter.Extensions.Contains(Path.GetExtension(f)));
+        }
+
+        private static Entity Find(World world, string name)
+        {
+            world.RootEntities[0].TryFindEntityInHierarchy(name, out var entity);
+            return entity;
+        }
+
+        private static (float time, Vector3 value)[] TranslationKeys(ModelRoot model, string nodeName) =>
+            model.LogicalAnimations.Single().FindTranslationChannel(model.LogicalNodes.Single(n => n.Name == nodeName))
+                .GetTranslationSampler().GetLinearKeys().ToArray();
+
+        [Fact]
+        public void Bvh()
+        {
+            string[] lines = File.ReadAllLines(Export(ExportFormats.BVH));
+
+            Assert.Equal("HIERARCHY", lines[0]);
+            Assert.Equal("ROOT Hips", lines[1]);
+            Assert.Contains("Frames: 31", lines);
+            // Last frame: hips x moved 1 m, written in cm with x negated.
+            Assert.Equal("-100.0000", lines[^1].Split(' ')[0]);
+        }
+
+        [Fact]
+        public void Gltf()
+        {
+            var model = ModelRoot.Load(Export(ExportFormats.GLTF));
+
+            Assert.NotEmpty(model.LogicalSkins);
+            Assert.Contains(model.LogicalSkins[0].GetJoint(0).Joint.Name, _actor.GetComponentsInChildren<TransformComponent>().Select(t => t.entity.name));
+            var keys = TranslationKeys(model, "Hips");
+            Assert.Equal(31, keys.Length);
+            Assert.Equal(1f, keys[^1].time, 3);
+            Assert.Equal(1f, keys[^1].value.X, 3);
+        }
+
+        [Fact]
+        public void FbxThenImport()
+        {
+            World imported = new FbxImporter().ReadWorldSync(Export(ExportFormats.FBX), new FbxImporterOptions());
+
+            var bones = new Entities.Enumerators.AllEntitiesInHierarchyEnumerable(_hips).Where(e => e.GetComponentWithInterface<IMeshComponent>() == null);
+            Assert.All(bones, bone => Assert.NotNull(Find(imported, bone.name)));
+            var clip = imported.animation.sceneAnimationClips.Single();
+            clip.PlaybackAnimationPass(new TimeLong(0.5d));
+            Assert.Equal(_hipsStart + new Vector3(0.5f, 0, 0), Find(imported, "Hips").transform.localPosition);
+        }
+
+        [Fact]
+        public void GltfImportOfExportedFile()
+        {
+            // The importer reads meshes with normals and UVs, which the exporter's meshes lack.
+            _task.Options.ExportMesh = false;
+            World imported = new GLTFImporter(false).ReadWorldSync(Export(ExportFormats.GLTF), new ImportOptions());
+
+            var clip = imported.animation.sceneAnimationClips.Single();
+            clip.PlaybackAnimationPass(new TimeLong(1d));
+            Assert.Equal(1f, Find(imported, "Hips").transform.localPosition.X, 3);
+        }
+
+        [Fact]
+        public void FramesAreSampledAtTheExportFramerate()
+        {
+            _task.Options.Framerate = 24;
+            var keys = TranslationKeys(ModelRoot.Load(Export(ExportFormats.GLTF)), "Hips");
+
+            Assert.Equal(25, keys.Length);
+            Assert.Equal(1f / 24, keys[1].time, 5);
+            Assert.Equal(1f / 24, keys[1].value.X, 3);
+        }
+
+        [Fact]
+        public void RootMotionMovesToTheHipsParent()
+        {
+            string hipsParent = _hips.parent.name;
+            _task.Options.ExtractRootMotion = true;
+            World imported = new FbxImporter().ReadWorldSync(Export(ExportFormats.FBX), new FbxImporterOptions());
+
+            imported.animation.sceneAnimationClips.Single().PlaybackAnimationPass(new TimeLong(1d));
+            Assert.Equal(1f, Find(imported, hipsParent).transform.position.X, 1);
+            Assert.Equal(0f, Find(imported, hipsParent).transform.position.Y, 3);
+            Assert.Equal(1f, Find(imported, "Hips").transform.position.X, 3);
+        }
+
+        [Fact]
+        public void SkeletonPresetPicksTheRetargetSkeleton()
+        {
+            _task.Options.SkeletonPreset = ExportSkeletonPreset.UE4;
+            string file = Export(ExportFormats.GLTF);
+
+            Assert.Equal("take_ue4.gltf", Path.GetFileName(file));
+            var model = ModelRoot.Load(file);
+            Assert.DoesNotContain(model.LogicalNodes, n => n.Name == "Hips");
+            var keys = TranslationKeys(model, "pelvis");
+            Assert.True(keys[^1].value.X - keys[1].value.X > 0.5f);
+        }
+
+        [Fact]
+        public void ConstKeyReducerDropsUnchangingKeys()
+        {
+            int SpineKeys(bool reduce)
+            {
+                _task.Options.UseConstKeyReducer = reduce;
+                _task.Options.OverrideExistingFiles = true;
+                World imported = new FbxImporter().ReadWorldSync(Export(ExportFormats.FBX), new FbxImporterOptions());
+                var action = (Entities.Animation.Actions.TimeAction)((BaseClip)imported.animation.sceneAnimationClips.Single()).GetLayers().Single().action;
+                return action.fCurves.GetBaseCurve(action.fCurves.paths.Single(p => p.EndsWith(".@.Spine1.!.TransformComponent.&.localRotation"))).keyCount;
+            }
+
+            Assert.Equal(31, SpineKeys(false));
+            Assert.True(SpineKeys(true) < 4);
+        }
+    }
+}
