@@ -7,16 +7,13 @@ using Entities.Animation.ClipPlayer;
 using Entities.Helper;
 using Entities.Persistence;
 using Entities.Pipeline;
-using Entities.Pipeline.Asset;
 using EntitiesExporters.Exporters;
 using EntitiesExporters.Exporters.Enumerables;
-using EntitiesExporters.Exporters.Settings;
 using EntitiesExporters.Helper;
 using EntitiesResources;
-using EntityMath;
 using Serilog;
 using Guid = System.Guid;
-using TextureFormat = EntitiesResources.TextureFormat;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace EntitiesExporters.Helper
 {

@@ -19,8 +19,6 @@ using Entities.Animation.Constraints;
 using Entities.Animation.Curves;
 using Entities.Animation.Curves.Collection;
 using Entities.Animation.Layers;
-using Entities.Animation.Target;
-using Entities.Animation.WriteHelpers;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.Material;
@@ -707,7 +705,7 @@ namespace EntitiesExporters.Importers.FBX
 
                 Entity parentEntity = nodeIdToEntityMap[parentId];
                 
-                entity.SetParent(parentEntity, worldPositionStays:false);
+                entity.SetParent(parentEntity, persistLocalValues: true);
              }
 
             ulong nodeId = NativeMethods.ExposeNode_GetUniqueID(nodePtr);
@@ -1978,7 +1976,7 @@ namespace EntitiesExporters.Importers.FBX
         }
         private static bool ValidateMaterialTexturePathIsATexture(byte[] data, TextureFileHeaderEnumerable fileTypeIterator)
         {
-            foreach (var header in fileTypeIterator)
+            foreach (byte[] header in fileTypeIterator)
             {
                 int headerI = 0;
                 bool headerMatch = true;
@@ -2596,7 +2594,7 @@ namespace EntitiesExporters.Importers.FBX
 
             if (NativeMethods.ExposeSurfMat_MaterialClassIdIsFbxSurfacePhong(materialPtr))
             {
-                materialComponent.SetShadingModel(isLambert: false, isPhong: true);
+                materialComponent.SetShadingModel(lambert: false, phong: true);
                 NativeMethods.ExposeSurfMat_GetAmbientColor(materialPtr, data);
                 Color ambientColor = new Color(data[0], data[1], data[2], 1.0f);
                 materialComponent.ambientColor = ambientColor;
@@ -2633,7 +2631,7 @@ namespace EntitiesExporters.Importers.FBX
 
             else if (NativeMethods.ExposeSurfMat_MaterialClassIdIsFbxSurfaceLambert(materialPtr))
             {
-                materialComponent.SetShadingModel(isLambert: true, isPhong: false);
+                materialComponent.SetShadingModel(lambert: true, phong: false);
                 NativeMethods.ExposeSurfMat_GetAmbientColor(materialPtr, data);
                 Color ambientColor = new Color(data[0], data[1], data[2], 0.0f);
                 materialComponent.ambientColor = ambientColor;
