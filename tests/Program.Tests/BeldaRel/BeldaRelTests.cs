@@ -110,9 +110,11 @@ namespace Program.Tests.BeldaRel
         {
             ICommandLine command = new TeamSessionCacheDebugCommandLine();
             Assert.Equal("team-session-cache-debug", command.GetType().GetCustomAttribute<CommandLineAttribute>().Name);
+            var thumbnails = ThumbnailCache.Instance.Count;
+            await ThumbnailCache.Instance.GetOrAdd(Guid.NewGuid().ToString(), () => Task.FromResult(new byte[1]));
             var reports = new List<string>();
             await command.Execute("team-session-cache-debug", new SyncProgress(reports));
-            Assert.Matches(@"^SSC:\d+ - TC:\d+$", Assert.Single(reports));
+            Assert.Equal($"SSC:{SingleShotCache.Instance.Count} - TC:{thumbnails + 1}", Assert.Single(reports));
         }
 
         private class SyncProgress : IProgress<CommandProgressInfo>
