@@ -1,4 +1,3 @@
-using Entities.Commands;
 using Entities.Animation.AnimXCurves;
 using EntityTypes;
 using Entities.Animation.Actions;

@@ -128,6 +128,7 @@ namespace EntitiesUserFunctions.Commands
                 else
                 {
                     // Clear keys in existing curve
+                    overwrittenCurves[fCurve] = fCurve.Copy();
                     fCurve.Clear();
                 }
 
@@ -266,10 +267,12 @@ namespace EntitiesUserFunctions.Commands
                 // Add to clip
                 if (isJustCreated)
                 {
-                    writeIntoCharacterClip.AddTimeActionLayerWithTarget(mainAction, targetAnimatable);
+                    addedLayer = writeIntoCharacterClip.AddTimeActionLayerWithTarget(mainAction, targetAnimatable);
                 }
 
                 // Set main target
+                previousMainTarget = writeIntoCharacterClip.mainTarget.component;
+                previousActiveClip = world.activeClip;
                 writeIntoCharacterClip.mainTarget.component = targetAnimatable;
 
                 // Set as active
@@ -289,6 +292,7 @@ namespace EntitiesUserFunctions.Commands
                 characterClip.SetPlayRangeToLayersRange();
 
                 _logger.Information($"new character clip {characterClip.name} created");
+                bakedClip = characterClip;
                 world.OnNewClipBaked(characterClip);
             }
 

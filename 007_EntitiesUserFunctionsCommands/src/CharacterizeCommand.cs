@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Entities;
 using Entities.Components;
-using Entities.Commands;
 using Entities.Components.Animation;
 using Entities.Components.Reference;
 using Entities.Connection;

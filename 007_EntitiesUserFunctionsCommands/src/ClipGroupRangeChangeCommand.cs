@@ -1,4 +1,3 @@
-using Entities.Commands;
 using Entities.Connection;
 using Entities.Animation.ClipPlayer;
 using Entities.Helper;

@@ -1,4 +1,3 @@
-using Entities.Commands;
 using Entities.Animation;
 using Entities.Animation.Constraints;
 using Entities.Components.Animation;

@@ -1,5 +1,4 @@
 using EntitiesUserFunctions.Commands.Helper;
-using Entities.Commands;
 using System;
 using System.Collections.Generic;
 using Entities.Animation;

@@ -1,7 +1,5 @@
-using Entities.Commands;
 using Entities.Animation;
 using Entities.Animation.Constraints;
-using Entities.Types;
 using Entities.Components;
 
 namespace EntitiesUserFunctions.Commands

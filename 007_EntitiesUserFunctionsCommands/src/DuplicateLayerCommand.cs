@@ -1,5 +1,4 @@
 using EntitiesUserFunctions.Commands.Helper;
-using Entities.Commands;
 using Entities.Animation;
 using Entities.Components.Animation;
 using Entities.Animation.Layers;

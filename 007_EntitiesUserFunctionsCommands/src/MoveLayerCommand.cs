@@ -1,4 +1,3 @@
-using Entities.Commands;
 using System.Collections.Generic;
 using Entities.Animation;
 using Entities.Animation.Layers;

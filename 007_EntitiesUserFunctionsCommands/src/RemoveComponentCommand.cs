@@ -3,7 +3,6 @@ using Entities;
 using Entities.Components;
 using Entities.Components.Reference;
 using Entities.Connection;
-using Entities.UndoRedo;
 
 namespace EntitiesUserFunctions.Commands {
 	/// <summary>

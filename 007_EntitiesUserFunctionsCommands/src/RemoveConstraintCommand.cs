@@ -6,7 +6,6 @@ using Entities.Animation.Curves.Collection;
 using Entities.Components;
 using Entities.Connection;
 using Entities.Persistence;
-using Entities.UndoRedo;
 
 namespace EntitiesUserFunctions.Commands {
 	/// <summary>

@@ -1,5 +1,4 @@
 using EntitiesUserFunctions.Commands.Helper;
-using Entities.Commands;
 using Entities.Animation;
 using System.Collections.Generic;
 using Entities.Animation.Layers;

@@ -2,7 +2,6 @@ using Entities;
 using Entities.Animation;
 using Entities.Connection;
 using Entities.ExposedDetails;
-using Entities.UndoRedo;
 
 namespace EntitiesUserFunctions.Commands {
 	/// <summary>

@@ -1,7 +1,6 @@
 using Entities;
 using Entities.Animation;
 using Entities.Connection;
-using Entities.UndoRedo;
 
 namespace EntitiesUserFunctions.Commands {
 	/// <summary>

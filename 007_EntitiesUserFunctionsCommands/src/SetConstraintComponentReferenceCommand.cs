@@ -2,12 +2,9 @@ using System;
 using System.Reflection;
 using System.Xml.Serialization;
 using Entities;
-using Entities.Hierarchy;
-using Entities.Abilities;
 using EntityMathematics;
 using Entities.Animation;
 using System.Numerics;
-using SerializationData;
 using EntityTypes;
 using Entities.Animation.Layers;
 using Entities.Persistence;
@@ -15,8 +12,6 @@ using Entities.Animation.TimeTransform;
 using Entities.Helper;
 using Entities.Connection;
 using Entities.Animation.ClipPlayer;
-using Entities.Animation.Shots;
-using Entities.Animation.Folders;
 using Entities.Animation.Actions;
 using Entities.Animation.Constraints;
 using Entities.Components;
@@ -28,8 +23,8 @@ namespace EntitiesUserFunctions.Commands
 	/// <summary>
 	/// Changes the component reference value in an constraint
 	/// </summary>
-	/// <seealso cref="EntitiesUserFunctions.Interfaces.ICommand" />
-	public class SetConstraintComponentReferenceCommand : Interfaces.ICommand
+	/// <seealso cref="EntitiesUserFunctions.ICommand" />
+	public class SetConstraintComponentReferenceCommand : ICommand
 	{
 		#region Fields
 		BaseLayer _layer;

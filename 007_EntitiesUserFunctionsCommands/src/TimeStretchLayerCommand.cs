@@ -3,12 +3,9 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using Entities;
-using Entities.Hierarchy;
-using Entities.Abilities;
 using EntityMathematics;
 using Entities.Animation;
 using System.Numerics;
-using SerializationData;
 using EntityTypes;
 using Entities.Animation.Layers;
 using Entities.Persistence;
@@ -16,8 +13,6 @@ using Entities.Animation.TimeTransform;
 using Entities.Helper;
 using Entities.Connection;
 using Entities.Animation.ClipPlayer;
-using Entities.Animation.Shots;
-using Entities.Animation.Folders;
 using Entities.Animation.Actions;
 using Entities.Animation.Constraints;
 using Entities.Components;
@@ -30,7 +25,7 @@ namespace EntitiesUserFunctions.Commands
     /// Stretches a layer to a new range by scaling its ActionTimeTransform speed. Sync is sent as
     /// alternating path and value-array pairs under one multi-property prefix.
     /// </summary>
-    public class TimeStretchLayerCommand : Interfaces.ICommand
+    public class TimeStretchLayerCommand : ICommand
     {
         readonly World world;
         readonly AnimationClip clip;

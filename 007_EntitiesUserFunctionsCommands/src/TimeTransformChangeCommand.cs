@@ -1,12 +1,9 @@
 using System;
 using System.Xml.Serialization;
 using Entities;
-using Entities.Hierarchy;
-using Entities.Abilities;
 using EntityMathematics;
 using Entities.Animation;
 using System.Numerics;
-using SerializationData;
 using EntityTypes;
 using Entities.Animation.Layers;
 using Entities.Persistence;
@@ -14,8 +11,6 @@ using Entities.Animation.TimeTransform;
 using Entities.Helper;
 using Entities.Connection;
 using Entities.Animation.ClipPlayer;
-using Entities.Animation.Shots;
-using Entities.Animation.Folders;
 using Entities.Animation.Actions;
 using Entities.Animation.Constraints;
 using Entities.Components;
@@ -27,8 +22,8 @@ namespace EntitiesUserFunctions.Commands
     /// <summary>
     /// Command for changning the time transform of a actor clip in a time action layer
     /// </summary>
-    /// <seealso cref="EntitiesUserFunctions.Interfaces.ICommand" />
-    public class TimeTransformChangeCommand : Interfaces.ICommand
+    /// <seealso cref="EntitiesUserFunctions.ICommand" />
+    public class TimeTransformChangeCommand : ICommand
     {
         readonly BaseTimeActionLayer layer;
         readonly BaseTimeTransform timeTransform;

@@ -3,12 +3,9 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using Entities;
-using Entities.Hierarchy;
-using Entities.Abilities;
 using EntityMathematics;
 using Entities.Animation;
 using System.Numerics;
-using SerializationData;
 using EntityTypes;
 using Entities.Animation.Layers;
 using Entities.Persistence;
@@ -16,8 +13,6 @@ using Entities.Animation.TimeTransform;
 using Entities.Helper;
 using Entities.Connection;
 using Entities.Animation.ClipPlayer;
-using Entities.Animation.Shots;
-using Entities.Animation.Folders;
 using Entities.Animation.Actions;
 using Entities.Animation.Constraints;
 using Entities.Components;
@@ -30,7 +25,7 @@ namespace EntitiesUserFunctions.Commands
     /// Trims a layer to a new range, adjusting its action time transform so the same content stays
     /// under the trimmed part.
     /// </summary>
-    public class TrimLayerCommand : Interfaces.ICommand
+    public class TrimLayerCommand : ICommand
     {
         readonly World world;
         readonly AnimationClip clip;

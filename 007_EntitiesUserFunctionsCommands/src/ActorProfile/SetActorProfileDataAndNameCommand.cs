@@ -23,8 +23,8 @@ namespace EntitiesUserFunctions.Commands.ActorProfile
         {
             // Profile data is applied before the rename; both steps go through the bundle so they
             // are undone together.
-            Do(_setActorProfileDataCommand, callLayer:true);
-            Do(_renameEntityCommand, callLayer:true);
+            Do(_setActorProfileDataCommand, addCommand:true);
+            Do(_renameEntityCommand, addCommand:true);
         }
     }
 }

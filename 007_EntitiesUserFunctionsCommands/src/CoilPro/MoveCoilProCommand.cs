@@ -9,7 +9,6 @@ using EntitiesUserFunctions.Commands.Transform;
 using System.Numerics;
 using Entities.Components;
 using Entities.Components.LiveInput;
-using EntitiesUserFunctions.Commands.LayerOperations;
 using EntitiesUserFunctions.Interfaces;
 using Entities.Components.Animation;
 using EntityTypes.Animation;
