@@ -100,7 +100,7 @@ namespace EntitiesUserFunctions.Commands
             // the layer already had.
             _constrainedAnimatableKeyAdded = false;
             // On failure the key filled in by the call is the one registered for the animatable.
-            if (!_layer.TryGetKeyForAnimatable(constrainedAnimatable, ref _constrainedAnimatableKey))
+            if (!_layer.TryGetKeyForAnimatable(constrainedAnimatable, out _constrainedAnimatableKey))
             {
                 _action.AddReference(_constrainedAnimatableKey, constrainedAnimatable);
                 _constrainedAnimatableKeyAdded = true;
@@ -110,7 +110,7 @@ namespace EntitiesUserFunctions.Commands
 
             if (_sourceComponent != null)
             {
-                if (_sourceComponent.GetType() != constraint.GetSourceComponentType())
+                if (_sourceComponent.GetType() != constraint.GetSourceComponentType(1))
                 {
                     throw new Exception(
                         "Constraint Type does not match SourceComponent type");
@@ -130,7 +130,7 @@ namespace EntitiesUserFunctions.Commands
                 _sourceComponentPath = _sourceAnimatable.GetPathForComponent(_sourceComponent);
 
                 _sourceAnimatableKeyAdded = false;
-                if (!_layer.TryGetKeyForAnimatable(_sourceAnimatable, ref _sourceAnimatableKey))
+                if (!_layer.TryGetKeyForAnimatable(_sourceAnimatable, out _sourceAnimatableKey))
                 {
                     _action.AddReference(_sourceAnimatableKey, _sourceAnimatable);
                     _sourceAnimatableKeyAdded = true;

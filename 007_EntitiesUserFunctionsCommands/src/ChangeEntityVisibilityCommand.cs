@@ -65,8 +65,8 @@ namespace EntitiesUserFunctions.Commands
                     _animatableComponent,
                     "*MainTarget*",
                     "entityVisibilityState", 
-                    doObjects: doValues,
-                    undoObjects: undoValues);
+                    bundledCommands: doValues,
+                    undoBundledCommands: undoValues);
             }
 
             this.doValues = doValues.ToArray();

@@ -68,8 +68,8 @@ namespace EntitiesUserFunctions.Commands
                     _animatableComponent,
                     "*MainTarget*",
                     "HumanoidMeshVisibilityState",
-                    doObjects: doValues,
-                    undoObjects: undoValues);
+                    bundledCommands: doValues,
+                    undoBundledCommands: undoValues);
             }
 
             this.doValues = doValues.ToArray();

@@ -31,8 +31,8 @@ namespace EntitiesUserFunctions.Commands {
 		public LocomotionFootlocksRevertCommand(BaseLayer layer) {
 			this.layer = layer == null ? throw new ArgumentNullException(nameof(layer)) : layer;
 
-			storageCurves[0] = new FloatCurve(CurveFormat.Float, CurveKeyType.Float, TimeLong.zero, 100.0, false);
-			storageCurves[1] = new FloatCurve(CurveFormat.Float, CurveKeyType.Float, TimeLong.zero, 100.0, false);
+			storageCurves[0] = new FloatCurve(0, CurveKeyType.Float, TimeLong.zero, 100.0, false);
+			storageCurves[1] = new FloatCurve(0, CurveKeyType.Float, TimeLong.zero, 100.0, false);
 
 			// The prefix marks doValues and undoValues as a list of alternating path and value
 			// pairs rather than one property.

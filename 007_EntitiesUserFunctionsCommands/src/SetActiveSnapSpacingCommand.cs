@@ -90,7 +90,7 @@ namespace EntitiesUserFunctions.Commands {
 			}
 			else {
 				_wasCurveCreated = true;
-				var curve = new FloatCurve(CurveFormat.Float, CurveKeyType.Float, TimeLong.zero, 100.0, false);
+				var curve = new FloatCurve(0, CurveKeyType.Float, TimeLong.zero, 100.0, false);
 				// A new curve gets a single key at time zero, which is key 0 read by later calls.
 				curve.AddKey(TimeLong.zero, _setValue ? 1f : 0f);
 				_action.AddFCurve(_reference, _path, curve);

@@ -47,7 +47,7 @@ namespace EntitiesUserFunctions.Commands.CoilPro
                 _actorOffsets = new Vector3[_actors.Length];
                 for (var i = 0; i < _actors.Length; i++)
                 {
-                    var actorPrevPos = _actors[i].humanoidComponent.GetBoneEntity(HumanBodyBone.root)
+                    var actorPrevPos = _actors[i].humanoidComponent.GetBoneEntity(HumanBodyBone.HIPS)
                         .root.transform.position;
                     // Offsets are taken from the coil's world position at construction, so later
                     // updates keep actors where they stood relative to the coil then.
@@ -91,7 +91,7 @@ namespace EntitiesUserFunctions.Commands.CoilPro
                     mainLayer = actorClip.GetRootLayer();
                 }
 
-                var actorRoot = actorComponent.humanoidComponent.GetBoneEntity(HumanBodyBone.root).root.transform;
+                var actorRoot = actorComponent.humanoidComponent.GetBoneEntity(HumanBodyBone.HIPS).root.transform;
                 var moveActorCommand = new TransformPositionCommand(actorRoot,
                     _position + _actorOffsets[i], _isLocal, _addAKey,
                     mainLayer.action as TimeAction, "*MainTarget*") { MoveInGroundPlane = true };

@@ -20,7 +20,7 @@ namespace EntitiesUserFunctions.Commands.CoilPro
             _newton = newton ?? throw new ArgumentNullException(nameof(newton),
                 "PlaceCoilProToHaveActorInOriginCommand doesn't get a reference to the actor component");
             var coilProPosition = component.entity.transform;
-            var actorPosition = _newton.humanoidComponent.GetBoneEntity(HumanBodyBone.root).root.transform;
+            var actorPosition = _newton.humanoidComponent.GetBoneEntity(HumanBodyBone.HIPS).root.transform;
             // Coil position minus actor root position; the coil at (5,0,2) with the actor at
             // (6,0,2) yields (-1,0,0).
             var newPosition = Vector3.Subtract(coilProPosition.position, actorPosition.position);

@@ -27,22 +27,22 @@ namespace EntitiesUserFunctions.Commands.ExposedDetailCommands {
             switch (exposedPropertyContainer)
             {
                 case ExposedEntityReference _:
-                    oldValue = exposedPropertyContainer.GetValue<EntityReference>().entityId.ToString();
+                    oldValue = ((EntityReference)exposedPropertyContainer.GetValue()).entityId.ToString();
                     // Anything that is not an Entity, including null, becomes a null new value.
                     this.newValue = (newValue as Entity)?.guid.ToString();
                     break;
                 case ExposedComponentReference _:
-                    oldValue = exposedPropertyContainer.GetValue<IComponentReference>().ComponentID.ToString();
+                    oldValue = ((IComponentReference)exposedPropertyContainer.GetValue()).ComponentID.ToString();
                     // Anything that is not an EntityComponent becomes null.
                     this.newValue = (newValue as EntityComponent)?.guid.ToString();
                     break;
                 case ExposedClipReference _:
-                    oldValue = exposedPropertyContainer.GetValue<ClipReference>().clipId.ToString();
+                    oldValue = ((ClipReference)exposedPropertyContainer.GetValue()).clipId.ToString();
                     // Anything that is not an AnimationClip becomes null.
                     this.newValue = (newValue as AnimationClip)?.guid.ToString();
                     break;
                 case ExposedActionReference _:
-                    oldValue = exposedPropertyContainer.GetValue<IActionReference>().GetActionID().ToString();
+                    oldValue = ((IActionReference)exposedPropertyContainer.GetValue()).GetActionID().ToString();
                     // Anything that is not a BaseAction becomes null.
                     this.newValue = (newValue as BaseAction)?.guid.ToString();
                     break;

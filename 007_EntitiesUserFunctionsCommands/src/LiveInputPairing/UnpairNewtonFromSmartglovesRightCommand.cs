@@ -5,6 +5,7 @@ using Entities;
 using Entities.Components;
 using Entities.Components.LiveInput;
 using Entities.Persistence;
+using IWorld = Entities.Persistence.IWorld;
 
 namespace EntitiesUserFunctions.Commands.LiveInputPairing
 {
