@@ -66,18 +66,18 @@ public class EditBoolCurveCommand : ICommand {
             this.doMinTime = minimumTime;
 
             // Debug: Check key ids
-            if (curveOperation.type != EditOperationType.AddKey) {
-                Debug.Assert(curveOperation.keyReference.id != -1 && curve.IsValid(curveOperation.keyReference.id), "Debug Not Valid Id");
+            if (curveOperation.type != EditOperationType.Add) {
+                Debug.Assert(curveOperation.keyReference.index != -1 && curveOperation.keyReference.index < curve.keyCount, "Debug Not Valid Id");
             }
 
             switch (curveOperation.type) {
-                case EditOperationType.AddKey:
-                    if (curveOperation.keyReference.id != KeyInfo.Invalid.id) {
+                case EditOperationType.Add:
+                    if (curveOperation.keyReference.index != KeyInfo.invalid.index) {
                         // A key that already has an id is re-inserted as is. This lets a Redo
                         // after an Undo bring back the same key rather than creating a new one.
                         curve.AddKey(ref curveOperation.keyReference);
                     } else {
-                        Debug.Assert(curveOperation.timeValue != KeyInfo.Invalid.time, "Not valid key time");
+                        Debug.Assert(curveOperation.timeValue != KeyInfo.invalid.time, "Not valid key time");
                         Debug.Assert(curveOperation.keyValue > 0, "Not valid key value");
 
                         int index = curve.AddKey(curveOperation.timeValue, curveOperation.keyValue);
@@ -87,21 +87,21 @@ public class EditBoolCurveCommand : ICommand {
                     }
 
                     collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "AddKey_FCURVE" }));
-                    collectorList.Add(new object[] { curve.path, curveOperation.keyReference.time, curveOperation.keyReference.value, curveOperation.keyReference.tangent });
+                    collectorList.Add(new object[] { curve.path, curveOperation.keyReference.time, curveOperation.keyReference.value });
 
                     affectedCurve = true;
                     break;
-                case EditOperationType.MoveKey: {
-                        int index = curveOperation.keyReference.id;
+                case EditOperationType.Move: {
+                        int index = curveOperation.keyReference.index;
 
-                        if (index != KeyInfo.Invalid.index) {
+                        if (index != KeyInfo.invalid.index) {
                             // The pre-move time is kept on the operation, because Undo restores
                             // from it rather than from the curve.
                             curveOperation.oldTimeValue = curveOperation.keyReference.time;
-                            curve.MoveKeyById(curveOperation.keyReference.id, curveOperation.timeValue);
+                            curve.MoveKey(curveOperation.keyReference.index, curveOperation.timeValue);
 
-                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
-                            collectorList.Add(new object[] { curve.path, curveOperation.keyReference.id, curveOperation.timeValue, curveOperation.keyReference.value });
+                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKey_FCURVE" }));
+                            collectorList.Add(new object[] { curve.path, curveOperation.keyReference.index, curveOperation.timeValue, curveOperation.keyReference.value });
 
                             affectedCurve = true;
                         }
@@ -109,14 +109,14 @@ public class EditBoolCurveCommand : ICommand {
                         break;
                     }
                 case EditOperationType.MoveRange: {
-                        int index = curveOperation.keyReference.id;
+                        int index = curveOperation.keyReference.index;
 
-                        if (index == KeyInfo.Invalid.id) {
+                        if (index == KeyInfo.invalid.index) {
                             _logger.Warning($"[Entities|EditBoolCurveCommand] MoveRange: unable to find any keys within the given range [{curveOperation.segmentStart}, {curveOperation.segmentEnd}).");
                             break;
                         }
 
-                        if (index != KeyInfo.Invalid.id) {
+                        if (index != KeyInfo.invalid.index) {
 
                             KeyInfo keyReference = default;
                             if (curveOperation.timeValue > TimeLong.zero) {
@@ -128,9 +128,9 @@ public class EditBoolCurveCommand : ICommand {
                                     curve.GetKeyInfo(i, ref keyReference);
 
                                     TimeLong time = keyReference.time + curveOperation.timeValue;
-                                    curve.MoveKeyById(keyReference.id, time);
+                                    curve.MoveKey(keyReference.index, time);
 
-                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKey_FCURVE" }));
                                     collectorList.Add(new object[] { curve.path, i, time, keyReference.value });
 
                                     affectedCurve = true;
@@ -140,9 +140,9 @@ public class EditBoolCurveCommand : ICommand {
                                     curve.GetKeyInfo(i, ref keyReference);
 
                                     TimeLong time = keyReference.time + curveOperation.timeValue;
-                                    curve.MoveKeyById(keyReference.id, time);
+                                    curve.MoveKey(keyReference.index, time);
 
-                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKey_FCURVE" }));
                                     collectorList.Add(new object[] { curve.path, i, time, keyReference.value });
 
                                     affectedCurve = true;
@@ -152,12 +152,12 @@ public class EditBoolCurveCommand : ICommand {
 
                         break;
                     }
-                case EditOperationType.RemoveKey: {
-                        int index = curveOperation.keyReference.id;
+                case EditOperationType.Remove: {
+                        int index = curveOperation.keyReference.index;
                         // Remove is done by id. A failure is logged, and that operation is simply
                         // skipped rather than aborting the batch.
-                        if (curve.RemoveKeyById(index)) {
-                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "RemoveKeyById_FCURVE" }));
+                        if (curve.RemoveKeyAt(index)) {
+                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "RemoveKey_FCURVE" }));
                             collectorList.Add(new object[] { curve.path, index });
                             affectedCurve = true;
                         } else {
@@ -195,10 +195,10 @@ public class EditBoolCurveCommand : ICommand {
             minimumTime = TimeLong.Min(curveOperation.timeValue, minimumTime);
 
             switch (curveOperation.type) {
-                case EditOperationType.AddKey: {
-                        int index = curveOperation.keyReference.id;
-                        if (curve.RemoveKeyById(index)) {
-                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "RemoveKeyById_FCURVE" }));
+                case EditOperationType.Add: {
+                        int index = curveOperation.keyReference.index;
+                        if (curve.RemoveKeyAt(index)) {
+                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "RemoveKey_FCURVE" }));
                             collectorList.Add(new object[] { curve.path, index });
 
                             affectedCurve = true;
@@ -208,13 +208,13 @@ public class EditBoolCurveCommand : ICommand {
                         break;
                     }
 
-                case EditOperationType.MoveKey: {
-                        int index = curveOperation.keyReference.id;
+                case EditOperationType.Move: {
+                        int index = curveOperation.keyReference.index;
 
-                        if (index != KeyInfo.Invalid.index) {
-                            curve.MoveKeyById(curveOperation.keyReference.id, curveOperation.oldTimeValue);
+                        if (index != KeyInfo.invalid.index) {
+                            curve.MoveKey(curveOperation.keyReference.index, curveOperation.oldTimeValue);
 
-                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                            collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKey_FCURVE" }));
                             collectorList.Add(new object[] { curve.path, index, curveOperation.oldTimeValue, curveOperation.keyReference.value });
 
                             affectedCurve = true;
@@ -224,14 +224,14 @@ public class EditBoolCurveCommand : ICommand {
                     }
 
                 case EditOperationType.MoveRange: {
-                        int index = curveOperation.keyReference.id;
+                        int index = curveOperation.keyReference.index;
 
-                        if (index == KeyInfo.Invalid.id) {
+                        if (index == KeyInfo.invalid.index) {
                             _logger.Warning($"[Entities|EditBoolCurveCommand] MoveRange: unable to find any keys within the given range [{curveOperation.segmentStart}, {curveOperation.segmentEnd}).");
                             break;
                         }
 
-                        if (index != KeyInfo.Invalid.id) {
+                        if (index != KeyInfo.invalid.index) {
                             KeyInfo keyReference = default;
                             if (curveOperation.timeValue > TimeLong.zero) {
                                 // Undo runs in the opposite direction to Do, so keys being shifted
@@ -240,9 +240,9 @@ public class EditBoolCurveCommand : ICommand {
                                     curve.GetKeyInfo(i, ref keyReference);
 
                                     TimeLong time = keyReference.time - curveOperation.timeValue;
-                                    curve.MoveKeyById(keyReference.id, time);
+                                    curve.MoveKey(keyReference.index, time);
 
-                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKey_FCURVE" }));
                                     collectorList.Add(new object[] { curve.path, i, time, keyReference.value });
 
                                     affectedCurve = true;
@@ -252,9 +252,9 @@ public class EditBoolCurveCommand : ICommand {
                                     curve.GetKeyInfo(i, ref keyReference);
 
                                     TimeLong time = keyReference.time - curveOperation.timeValue;
-                                    curve.MoveKeyById(keyReference.id, time);
+                                    curve.MoveKey(keyReference.index, time);
 
-                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKeyById_FCURVE" }));
+                                    collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "MoveKey_FCURVE" }));
                                     collectorList.Add(new object[] { curve.path, i, time, keyReference.value });
 
                                     affectedCurve = true;
@@ -264,13 +264,13 @@ public class EditBoolCurveCommand : ICommand {
 
                         break;
                     }
-                case EditOperationType.RemoveKey:
+                case EditOperationType.Remove:
                     // The stored key reference is re-added, bringing back the key with its tangent
                     // as recorded when it was added.
                     curve.AddKey(ref curveOperation.keyReference);
 
                     collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "AddKey_FCURVE" }));
-                    collectorList.Add(new object[] { curve.path, curveOperation.keyReference.time, curveOperation.keyReference.value, curveOperation.keyReference.tangent });
+                    collectorList.Add(new object[] { curve.path, curveOperation.keyReference.time, curveOperation.keyReference.value });
 
                     affectedCurve = true;
                     break;
