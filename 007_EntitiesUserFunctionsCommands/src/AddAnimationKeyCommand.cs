@@ -97,6 +97,7 @@ namespace EntitiesUserFunctions.Commands
 				{
 					timeCurve.path,
 					existingKeyIndex,
+					time,
 					value
 				};
 
@@ -105,6 +106,7 @@ namespace EntitiesUserFunctions.Commands
 				{
 					timeCurve.path,
 					existingKeyIndex,
+					time,
 					originalValue
 				};
 			}
