@@ -5,7 +5,6 @@ using MessagePack;
 using Entities.Animation.Layers;
 using Entities.Animation.Layers.PostProcess;
 using Entities.Components;
-using Entities.Filters;
 using EntityMathematics.Extensions;
 using EntityTypes;
 using EntityTypes.Animation;
@@ -149,7 +148,7 @@ namespace Entities.Animation.Constraints
             if (angle > float.Epsilon)
             {
                 Vector3 crossProduct = Vector3.Normalize(Vector3.Cross(Vector3.UnitY, Vector3.Cross(start, end)));
-                float angleInRadians = angle * (float)EntityTypes.MathUtils.Deg2Rad;
+                float angleInRadians = angle * EntityMathematics.Mathf.Deg2Rad;
                 float length = angleInRadians * radius;
 
                 Vector3 result = crossProduct * length;
