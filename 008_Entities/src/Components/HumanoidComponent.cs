@@ -67,7 +67,7 @@ namespace Entities.Components
         public const string APPLY_POSE = nameof(ApplyPose);
         public const string SET_AS_REFERENCE_POSE = nameof(SetAsReferencePose);
         public const string SYNCHRONIZE_MAPPING = nameof(SynchronizeMapping);
-        public const string AUTO_MAP_FROM_ROKOKO_CONVENTION = nameof(AutoMapFromRokokoConvention);
+        public const string AUTO_MAP_FROM_ROKOKO_CONVENTION = nameof(AutoMapFromJalvorixConvention);
         public const string AUTO_MAP_FROM_MOTION_LIBRARY_CONVENTION = nameof(AutoMapFromMotionLibraryConvention);
         public const string AUTO_MAP_FROM_HUMAN_IK_CONVENTION = nameof(AutoMapFromHumanIKConvention);
 
@@ -417,7 +417,7 @@ namespace Entities.Components
         }
 
         [ExposedMethod]
-        public void AutoMapFromRokokoConvention()
+        public void AutoMapFromJalvorixConvention()
         {
             ApplyHumanoidCharacterBoneMap(DefaultHumanoidMaps.GetRokokoDefaultMap());
         }
