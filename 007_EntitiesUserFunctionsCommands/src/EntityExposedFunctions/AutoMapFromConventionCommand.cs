@@ -33,29 +33,24 @@ namespace EntitiesUserFunctions.Commands.EntityExposedFunctions
 
             var list = new List<HumanoidComponent.BoneToEntityReference>();
 
-            // With no bones mapped yet, the snapshot lists every bone with an empty Guid, so Undo
-            // clears all mappings instead of leaving the auto-mapped ones.
-            if (humanoidComponent.entitybones.Count == 0)
+            // Bones not mapped yet are listed with an empty Guid, so Undo clears the mappings the
+            // auto-map adds instead of leaving them.
+            foreach (var bone in new HumanBodyBoneBaseEnumerator())
             {
-                foreach (var bone in new HumanBodyBoneBaseEnumerator())
+                if (humanoidComponent.entitybones.ContainsKey(bone)) continue;
+                list.Add(new HumanoidComponent.BoneToEntityReference
                 {
-                    list.Add(new HumanoidComponent.BoneToEntityReference
-                    {
-                        bone = bone,
-                        entityReferenceGUID = new Guid()
-                    });
-                }
+                    bone = bone,
+                    entityReferenceGUID = new Guid()
+                });
             }
-            else
+            foreach (var keyValue in humanoidComponent.entitybones)
             {
-                foreach (var keyValue in humanoidComponent.entitybones)
+                list.Add(new HumanoidComponent.BoneToEntityReference()
                 {
-                    list.Add(new HumanoidComponent.BoneToEntityReference()
-                    {
-                        bone = keyValue.Key,
-                        entityReferenceGUID = keyValue.Value.entityId
-                    });
-                }
+                    bone = keyValue.Key,
+                    entityReferenceGUID = keyValue.Value.entityId
+                });
             }
 
             // Taken in the constructor, so the snapshot reflects the state before Do runs.
