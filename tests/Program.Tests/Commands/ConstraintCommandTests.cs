@@ -57,6 +57,13 @@ namespace Program.Tests.Commands
             Assert.Null(action.GetConstraintById(locomotion.guid));
             manager.Redo();
             Assert.Same(locomotion, action.GetConstraintById(locomotion.guid));
+
+            var face = new FaceCaptureConstraint();
+            action.AddConstraint(face);
+            manager.Do(new ChangeFaceCaptureConfigurationCommand(clip, new FaceCorrectionConfiguration { JawMult = 1.5f }));
+            Assert.Equal(1.5f, face.Configuration.JawMult);
+            manager.Undo();
+            Assert.Equal(FaceCorrectionConfiguration.DEFAULT.JawMult, face.Configuration.JawMult);
         }
 
         [Fact]
@@ -71,7 +78,13 @@ namespace Program.Tests.Commands
             Assert.Null(body.action.GetFirstConstraintByType(typeof(PositionConstraint)));
             manager.Redo();
             constraint = (PositionConstraint)body.action.GetFirstConstraintByType(typeof(PositionConstraint));
-            Assert.NotNull(constraint);
+            string headPath = constraint.sourceComponent.componentPath;
+
+            var hand = newton.humanoidComponent.GetBoneEntity(HumanBodyBone.LEFT_HAND);
+            manager.Do(new SetConstraintComponentReferenceCommand(body, constraint, constraint.sourceComponent, hand.transform));
+            Assert.NotEqual(headPath, constraint.sourceComponent.componentPath);
+            manager.Undo();
+            Assert.Equal(headPath, constraint.sourceComponent.componentPath);
         }
     }
 }
