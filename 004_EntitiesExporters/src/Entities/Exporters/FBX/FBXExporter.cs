@@ -2,7 +2,6 @@ using Entities;
 using Entities.Components;
 using Entities.Components.Material;
 using Entities.Enumerators;
-using Entities.Export;
 using EntitiesExporters.Export;
 using EntitiesExporters.Helper;
 using EntityMathematics;
@@ -54,6 +53,12 @@ namespace Entities.Exporters.FBX
         private TransformComponent _rootTransformReference = null;
         private (Vector3, Quaternion) _cachedRootTransformValues = (Vector3.Zero, Quaternion.Identity);
 
+        public FBXExporter(ILogger logger) : base(logger)
+        {
+            _sharedPositionForAddFrame = new double[3];
+            _sharedRotationForAddFrame = new double[4];
+        }
+
         protected override void InitializeExport(World world)
         {
             base.InitializeExport(world);
@@ -75,7 +80,7 @@ namespace Entities.Exporters.FBX
         /// than FBX 2011.
         /// </summary>
         private bool isInbetweenShapesSupported => ExportTask.Options.ExportInbetweenShapes
-            && ExportTask.Options.FbxFileVersion > ExportOptions.FbxSdkVersionNames.FBX_2011;
+            && ExportTask.Options.FbxFileVersion > FBXFileVersion.FBX201100;
 
         private void ExportBlendShapes(IntPtr meshPtr, IMeshComponent meshComponent)
         {
@@ -780,7 +785,7 @@ namespace Entities.Exporters.FBX
             return true;
         }
 
-        private bool _useUnrealEngineRootAlignment => ExportTask.Options.SkeletonTarget is ExportSkeletonTarget.UE5Skeleton
+        private bool _useUnrealEngineRootAlignment => ExportTask.Options.SkeletonTarget is ExportSkeletonTarget.MannyUE5
             or ExportSkeletonTarget.MannequinUE4;
 
         private void BeginUnrealEngineRootAlignment(Entity rootEntity)
@@ -882,7 +887,7 @@ namespace Entities.Exporters.FBX
 
             // The mesh entity's transform is used when present; the root bone's parent is only the
             // fallback.
-            var meshNodeWorldMatrix = skinnedMesh.rootBone.parent.localToWorldMatrix;
+            var meshNodeWorldMatrix = (skinnedMesh as MeshBaseComponent).rootBone.parent.localToWorldMatrix;
             if (meshNode != null)
             {
                 meshNodeWorldMatrix = meshNode.transform.localToWorldMatrix;
@@ -1044,8 +1049,9 @@ namespace Entities.Exporters.FBX
 
         protected override void SaveToFile(string filePath)
         {
-            // Pivot animation is converted at the export framerate before writing.
-            NativeMethods.CloneAnimator_ConvertPivotAnimation(exporterInstance, ExportTask.Options.Framerate, false);
+            // Pivot animation is converted at the export framerate before writing; constant keys
+            // are reduced when the options ask for it.
+            NativeMethods.CloneAnimator_ConvertPivotAnimation(exporterInstance, ExportTask.Options.Framerate, ExportTask.Options.UseConstKeyReducer);
 
             // The extension is stripped because the native export appends its own.
             bool success = NativeMethods.CloneAnimator_Export(exporterInstance, (int)ExportTask.Options.FbxFileFormat, Path.ChangeExtension(filePath, null),
