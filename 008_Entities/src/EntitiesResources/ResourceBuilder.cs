@@ -228,6 +228,7 @@ namespace EntitiesResources
             mesh.triangles = triangles.ToArray();
             mesh.materialIndices = Enumerable.Repeat(materialIndex, triangles.Count / 3).ToArray();
             mesh.boneWeights = weights.ToArray();
+            mesh.boneWeights1 = weights.Select(w => new BoneWeight1 { indices = new[] { w.boneIndex0 }, weights = new[] { w.weight0 } }).ToArray();
             mesh.bindPoses = bindPoses;
             mesh.BindPoseSnapshot = snapshot;
             mesh.bones = bones.Select(b => b.transform).ToArray();

@@ -20,6 +20,8 @@ namespace Entities.Persistence.IWorld
 
         void AddEntityAsRoot(Entity entity);
 
+        IClipPlayer GetClipPlayerByID(Guid guid);
+
         void Remove(Entity entity);
 
         void IndexHierarchy(Entity entity);
