@@ -37,11 +37,11 @@ namespace StudioRuntimes
         private const int TIME_BEFORE_INVOKED_DEVICE_IS_TIMED_OUT = 1;
 
         /// <summary>
-        /// Retries only InternalError results: 5 retries at about 200 ms each, with jitter, so up
+        /// Retries only INTERNAL_SERVER_ERROR results: 5 retries at about 200 ms each, with jitter, so up
         /// to 6 calls in all. Any other ApiException is not retried.
         /// </summary>
         private readonly Polly.Retry.AsyncRetryPolicy _retryPolicy = Policy
-            .Handle<ApiException>(e => e.Result == ApiException.ApiResult.InternalError)
+            .Handle<ApiException>(e => e.Result == ApiException.ApiResult.INTERNAL_SERVER_ERROR)
             .WaitAndRetryAsync(Backoff.ConstantBackoff(TimeSpan.FromMilliseconds(200), 5, true));
 
 
@@ -288,7 +288,7 @@ namespace StudioRuntimes
                 }
             }
 
-            // Revokes run in sequence. ValueError is tolerated, but any other API error stops the
+            // Revokes run in sequence. DEVICE_ACCESS_NOT_FOUND (already revoked) is tolerated, but any other API error stops the
             // remaining revokes.
             foreach (var device in rmpDevices)
             {
@@ -298,7 +298,7 @@ namespace StudioRuntimes
                 }
                 catch (ApiException e)
                 {
-                    if (e.Result != ApiException.ApiResult.ValueError)
+                    if (e.Result != ApiException.ApiResult.DEVICE_ACCESS_NOT_FOUND)
                         throw;
                 }
             }
@@ -368,7 +368,7 @@ namespace StudioRuntimes
                 }
                 catch (ApiException e)
                 {
-                    if (e.Result != ApiException.ApiResult.ValueError)
+                    if (e.Result != ApiException.ApiResult.DEVICE_ACCESS_NOT_FOUND)
                     {
                         throw;
                     }

@@ -626,8 +626,8 @@ namespace StudioRuntimes
         {
             try
             {
-                var createSceneAssetTask = sceneManager.GetActiveStudioScene().CreateSceneElement(liveInputAssets.liveInputEntity, RmpAssetType.LiveInputAsset);
-                var createActionTask = sceneManager.GetActiveStudioScene().CreateSceneElement(liveInputAssets.liveInputAction, RmpAssetType.LiveInputAction);
+                var createSceneAssetTask = sceneManager.GetActiveStudioScene().CreateSceneElement(liveInputAssets.liveInputEntity, RmpAssetType.Live_Input);
+                var createActionTask = sceneManager.GetActiveStudioScene().CreateSceneElement(liveInputAssets.liveInputAction, RmpAssetType.Action);
                 await Task.WhenAll(createSceneAssetTask, createActionTask);
 
                 Logger.Information(liveInputAssets.liveInputEntity.name + " connected");
@@ -648,7 +648,7 @@ namespace StudioRuntimes
             {
                 ISceneElement recordedClip = recordingAssets.NewClip;
                 var scene = sceneManager.GetActiveStudioScene();
-                var assetType = recordedClip is Entities.Animation.ClipPlayer.ClipGroup? RmpAssetType.ClipGroup : RmpAssetType.Clip;
+                var assetType = recordedClip is Entities.Animation.ClipPlayer.ClipGroup? RmpAssetType.ClipGroup : RmpAssetType.Take;
                 var recordingContext = recordingAssets.RecordingContext as RecordingContext;
                 StudioFolder folder = recordingContext != null ? scene.FindFolderById(recordingContext.FolderId, FolderCategory.Animations) : null;
                 

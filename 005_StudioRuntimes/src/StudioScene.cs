@@ -234,7 +234,7 @@ namespace StudioRuntimes
             {
                 AddAssetToAssetMap(kvp.Key, kvp.Value);
                 // Initialize folders on loading
-                if(kvp.Value == null && !kvp.Key.is_deleted && kvp.Key.AssetType == RmpAssetType.ASSET_FOLDER) InitializeSceneFolder(kvp.Key);
+                if(kvp.Value == null && !kvp.Key.is_deleted && kvp.Key.AssetType == RmpAssetType.Folder) InitializeSceneFolder(kvp.Key);
             }
             // Runs after every folder in the scene has been created, so that each element's
             // folder_id can be resolved to a folder.
@@ -294,7 +294,7 @@ namespace StudioRuntimes
                                 // changes, the migration call and the version bump. Replaying them
                                 // elsewhere gives the same result, and a stored version of 1 makes
                                 // later loads skip this branch.
-                                migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{recordLayer.action.TotalPath, nameof(IMigrateAnimX0To1.migrate_from_0_to_1)}), new object[0], null));
+                                migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{recordLayer.action.TotalPath, BaseAction.MIGRATE_FROM_VERSION_0_TO_VERSION_1}), new object[0], null));
                                 migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{recordLayer.action.TotalPath, "change_ver_number"}), new object[]{(int)1}, null));
                             }
                         }
@@ -320,7 +320,7 @@ namespace StudioRuntimes
                         // Same pattern as for recorded layers: migrate in memory, set version 1,
                         // and queue both steps for persistence once the command manager is wired
                         // up.
-                        migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{timeAction.TotalPath, nameof(IMigrateAnimX0To1.migrate_from_0_to_1)}), new object[0], null));
+                        migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{timeAction.TotalPath, BaseAction.MIGRATE_FROM_VERSION_0_TO_VERSION_1}), new object[0], null));
                         migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{timeAction.TotalPath, "change_ver_number"}), new object[]{(int)1}, null));
                     }
                 }
@@ -408,7 +408,7 @@ namespace StudioRuntimes
                         name = "Live Clip (" + newton.entity.name + ")"
                     };
 
-                    await CreateSceneElement(liveClip, RmpAssetType.ASSET_TAKE);
+                    await CreateSceneElement(liveClip, RmpAssetType.Take);
                 }
             }
         }
@@ -584,25 +584,25 @@ namespace StudioRuntimes
             // Folders are handled separately and never go to RPC_AddSceneElement.
             switch (sceneAssetArgs.asset.AssetType)
             {
-                case RmpAssetType.ASSET_ACTOR:
-                case RmpAssetType.ASSET_CUBE:
-                case RmpAssetType.ASSET_CAMERA:
-                case RmpAssetType.ASSET_CHARACTER:
-                case RmpAssetType.ASSET_ENVIRONMENT:
-                case RmpAssetType.ASSET_FBX:
-                case RmpAssetType.ASSET_LIGHT:
+                case RmpAssetType.Actor:
+                case RmpAssetType.Prop:
+                case RmpAssetType.Camera:
+                case RmpAssetType.Character:
+                case RmpAssetType.Environment:
+                case RmpAssetType.Imported_Character:
+                case RmpAssetType.Light:
                     foreach (var entity in new AllEntitiesInHierarchyEnumerable(sceneElement as Entity))
                     {
                         entity.OnDeserialize();
                     }
                     break;
-                case RmpAssetType.ASSET_GROUP:
-                case RmpAssetType.ASSET_FILTER:
-                case RmpAssetType.ASSET_TIMELINE:
-                case RmpAssetType.ASSET_ACTION:
-                case RmpAssetType.ASSET_TAKE:
+                case RmpAssetType.ClipGroup:
+                case RmpAssetType.Filter:
+                case RmpAssetType.Timeline:
+                case RmpAssetType.Action:
+                case RmpAssetType.Take:
                     break;
-                case RmpAssetType.ASSET_FOLDER:
+                case RmpAssetType.Folder:
                     InitializeSceneFolder(sceneAssetArgs.asset);
                     return;
             }
@@ -611,7 +611,7 @@ namespace StudioRuntimes
 
         private void SceneAPI_onSceneAssetDeleted(object sender, RmpAsset e)
         {
-            if (e.AssetType == RmpAssetType.ASSET_FOLDER)
+            if (e.AssetType == RmpAssetType.Folder)
             {
                 // Folder ids are derived from the folder asset's own asset id.
                 var folderElement = FindFolderById(FolderId.FromString(e.asset_id.Value), FolderCategory.SCENE_WORLD);
@@ -1586,7 +1586,7 @@ namespace StudioRuntimes
         internal Task HandleSceneAssetCreateNotifications(RmpAsset asset)
         {
             // FoldersElements
-            if (asset.AssetType == RmpAssetType.ASSET_FOLDER)
+            if (asset.AssetType == RmpAssetType.Folder)
             {
                 LoadFolderAsset(asset);
             }
@@ -1610,31 +1610,31 @@ namespace StudioRuntimes
             }
             
             // Folder 
-            if (asset.AssetType == RmpAssetType.ASSET_FOLDER)
+            if (asset.AssetType == RmpAssetType.Folder)
             {
                 LoadFolderAsset(asset);
             }
             
             switch (asset.AssetType)
             {
-                case RmpAssetType.ASSET_ACTOR:
-                case RmpAssetType.ASSET_CUBE:
-                case RmpAssetType.ASSET_CAMERA:
-                case RmpAssetType.ASSET_CHARACTER:
-                case RmpAssetType.ASSET_ENVIRONMENT:
-                case RmpAssetType.ASSET_FBX:
-                case RmpAssetType.ASSET_LIGHT:
-                case RmpAssetType.ASSET_GROUP:
+                case RmpAssetType.Actor:
+                case RmpAssetType.Prop:
+                case RmpAssetType.Camera:
+                case RmpAssetType.Character:
+                case RmpAssetType.Environment:
+                case RmpAssetType.Imported_Character:
+                case RmpAssetType.Light:
+                case RmpAssetType.ClipGroup:
                     var root = GetRootEntityFromRmpAsset(asset);
                     root.Rename(asset.name);
                     break;
-                case RmpAssetType.ASSET_TIMELINE:
+                case RmpAssetType.Timeline:
                     break;
-                case RmpAssetType.ASSET_FILTER:
+                case RmpAssetType.Filter:
                     break;
-                case RmpAssetType.ASSET_ACTION:
+                case RmpAssetType.Action:
                     break;
-                case RmpAssetType.ASSET_TAKE:
+                case RmpAssetType.Take:
                 {    
                     var sceneElement = GetISceneElement(asset);
                     // The previously mapped asset is kept so the old and new folder ids can be
@@ -1645,7 +1645,7 @@ namespace StudioRuntimes
                     
                     break;
                 }
-                case RmpAssetType.ASSET_FOLDER:
+                case RmpAssetType.Folder:
                     var folder = FindFolderById(FolderId.FromString(asset.asset_id.Value));
                     if (folder != null)
                     {
@@ -1671,14 +1671,14 @@ namespace StudioRuntimes
         {
             switch (asset.AssetType)
             {
-                case RmpAssetType.ASSET_ACTOR:
-                case RmpAssetType.ASSET_CUBE:
-                case RmpAssetType.ASSET_CAMERA:
-                case RmpAssetType.ASSET_CHARACTER:
-                case RmpAssetType.ASSET_ENVIRONMENT:
-                case RmpAssetType.ASSET_FBX:
-                case RmpAssetType.ASSET_LIGHT:
-                case RmpAssetType.ASSET_GROUP:
+                case RmpAssetType.Actor:
+                case RmpAssetType.Prop:
+                case RmpAssetType.Camera:
+                case RmpAssetType.Character:
+                case RmpAssetType.Environment:
+                case RmpAssetType.Imported_Character:
+                case RmpAssetType.Light:
+                case RmpAssetType.ClipGroup:
                 {
                     var root = GetRootEntityFromRmpAsset(asset);
                     if (root == null)
@@ -1690,11 +1690,11 @@ namespace StudioRuntimes
                     RemoveAssetFromAssetMap(root);
                     return true;
                 }
-                case RmpAssetType.ASSET_TIMELINE:
+                case RmpAssetType.Timeline:
                     return true;
-                case RmpAssetType.ASSET_FILTER:
+                case RmpAssetType.Filter:
                     return true;
-                case RmpAssetType.ASSET_ACTION:
+                case RmpAssetType.Action:
                 {
                     // Live actions are matched by their mapped asset id. GetAssetId logs a warning
                     // for each unmapped action it checks.
@@ -1708,7 +1708,7 @@ namespace StudioRuntimes
                     RemoveAssetFromAssetMap(action);
                     return true;
                 }
-                case RmpAssetType.ASSET_TAKE:
+                case RmpAssetType.Take:
                     // First, look inside AnimationTakePlayer.
                     
                     if (new List<IClipPlayer>(world.animation.sceneAnimationClips)
@@ -1731,7 +1731,7 @@ namespace StudioRuntimes
                     _logger.Warning(
                         $"No clip asset with assetId, {asset.asset_id}, exists in this scene."); 
                     return true;
-                case RmpAssetType.ASSET_FOLDER:
+                case RmpAssetType.Folder:
                     if (FindFolderById(FolderId.FromString(asset.asset_id.Value)) is {} folderElement)
                     {
                         RemoveFolderFromFolderMap(asset);
@@ -1904,7 +1904,7 @@ namespace StudioRuntimes
                 // Searches recorded clips, including clips inside groups, and then live actor
                 // clips, for the layer whose action has this guid. The owning clip is the element
                 // the change is stored against.
-                case nameof(ClipAction):
+                case SerializedPropertyChange.CLIPACTION_PREFIX:
                 {
                     foreach (var clipPlayer in world.animation.sceneAnimationClips)
                     {
@@ -1956,7 +1956,7 @@ namespace StudioRuntimes
                     }
                     break;
                 }
-                case nameof(EntityComponentMethod) or nameof(EntityComponentProperty):
+                case SerializedPropertyChange.ENTITY_COMPONENT_METHOD_PREFIX or nameof(EntityComponentProperty):
                     var component = (world.GetComponentByID(new Guid(pathArray.ElementAt(1))));
                     if (component == null)
                     {
@@ -1968,12 +1968,12 @@ namespace StudioRuntimes
                     }
                     findGuid = component.entity.guid;
                     break;
-                case nameof(ClipGroupProperty):
+                case SerializedPropertyChange.CLIP_GROUP_PROPERTY_PREFIX:
                     var clipGroupGuid = Guid.Parse(pathArray.ElementAt(1));
                     var clipGroup = world.GetClipGroupByID(clipGroupGuid);
                     if(clipGroup == null)
                     {
-                        throw new InvalidOperationException($"{nameof(ClipGroup)} with Id:{clipGroupGuid} not found");
+                        throw new InvalidOperationException($"{nameof(Entities.Animation.ClipPlayer.ClipGroup)} with Id:{clipGroupGuid} not found");
                     }
 
                     findGuid = clipGroup.guid;
@@ -2136,7 +2136,7 @@ namespace StudioRuntimes
             bool markActiveTake = false, IProgress<float> progress = null) where ClipType : AnimationClip,new()
         {
             var clip = new ClipType {name = takeName};            
-            bool isAdded = await CreateSceneElement(clip,RmpAssetType.ASSET_TAKE,folder);
+            bool isAdded = await CreateSceneElement(clip,RmpAssetType.Take,folder);
             
             // Both operands are plain bools, so the non-short-circuit & gives the same result as
             // &&.
@@ -2179,7 +2179,7 @@ namespace StudioRuntimes
             
             // Creating an actor also creates its live actor clip, named after the actor's entity.
             // The method returns the result of creating that clip.
-            if (assetType == RmpAssetType.ASSET_ACTOR
+            if (assetType == RmpAssetType.Actor
                 && (sceneElement as Entity).TryGetComponentInChildren<NewtonComponent>(out var newton))
             {
                 bool success = await CreateSceneElementImpl(sceneElement, assetType, folder, progress);
@@ -2188,7 +2188,7 @@ namespace StudioRuntimes
                     {
                         name = "Live Clip (" + newton.entity.name + ")"
                     };
-                    return await CreateSceneElement(liveClip, RmpAssetType.ASSET_TAKE);
+                    return await CreateSceneElement(liveClip, RmpAssetType.Take);
             }
             
             return await CreateSceneElementImpl(sceneElement,assetType,folder,progress);
@@ -2442,7 +2442,7 @@ namespace StudioRuntimes
             sceneElement.SetIsSyncing(true);
 
             foreach (AnimationClip clip in animationClips) 
-                taskList.Add(CreateSceneElementImpl(clip, RmpAssetType.ASSET_TAKE, folder, progress));
+                taskList.Add(CreateSceneElementImpl(clip, RmpAssetType.Take, folder, progress));
             
             await Task.WhenAll(taskList);
 
@@ -2497,7 +2497,7 @@ namespace StudioRuntimes
             List<Task<bool>> clipTaskList = new List<Task<bool>>();
             for (int i = 0; i < animationClips.Count; ++i)
             {
-                clipTaskList.Add(CreateSceneElement(animationClips[i] as SceneElement, RmpAssetType.ASSET_TAKE));
+                clipTaskList.Add(CreateSceneElement(animationClips[i] as SceneElement, RmpAssetType.Take));
             }
 
             await createSceneAssetTask;
@@ -2767,11 +2767,11 @@ namespace StudioRuntimes
             Entity entity;
             switch (assetType)
             {
-                case RmpAssetType.ASSET_ACTOR:
+                case RmpAssetType.Actor:
                     entity = EntityFactory.CreateEntityWithActorProfile();
                     break;
-                case RmpAssetType.ASSET_CUBE:
-                case RmpAssetType.ASSET_FBX:
+                case RmpAssetType.Prop:
+                case RmpAssetType.Imported_Character:
                     // An FBX default asset is created as a cube.
                     entity = EntityFactory.CreateCubeWorld("Cube").RootEntities[0];
                     break;
@@ -2787,10 +2787,10 @@ namespace StudioRuntimes
             // Add optional components for the asset type
             switch (assetType)
             {
-                case RmpAssetType.ASSET_CAMERA:
+                case RmpAssetType.Camera:
                     var camera = entity.AddComponent<CameraComponent>();
                     break;
-                case RmpAssetType.ASSET_LIGHT:
+                case RmpAssetType.Light:
                     var light = entity.AddComponent<LightComponent>();
                     break;
             }

@@ -128,7 +128,7 @@ namespace StudioRuntimes
 			return _platform switch
 			{
 				RmpUserPlatform.Windows => $"{filenamePrefix}.exe",
-				RmpUserPlatform.Mac => $"{filenamePrefix}.pkg",
+				RmpUserPlatform.MacOS => $"{filenamePrefix}.pkg",
 				_ => throw new NotSupportedException($"Platform: {_platform} not supported")
 			};
 		}
@@ -158,7 +158,7 @@ namespace StudioRuntimes
 				case RmpUserPlatform.Windows:
                     CliWrap.Cli.Wrap(installerPath).ExecuteAsync();
                     break;
-				case RmpUserPlatform.Mac:
+				case RmpUserPlatform.MacOS:
                     Cli.Wrap("open").WithArguments(new[] { installerPath }).ExecuteAsync();
 					break;
 				default:
@@ -246,7 +246,7 @@ namespace StudioRuntimes
 			return platform switch
 			{
 				RmpUserPlatform.Windows => "Win",
-				RmpUserPlatform.Mac => "Mac",
+				RmpUserPlatform.MacOS => "Mac",
 				_ => throw new ArgumentOutOfRangeException(nameof(platform), platform, null)
 			};
 		}

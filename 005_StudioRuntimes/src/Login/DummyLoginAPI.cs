@@ -69,7 +69,7 @@ namespace StudioRuntimes.Login
 			userSession = new UserSession
 			{
 				accessToken = Guid.NewGuid().ToString(),
-				analyticsConsent = ConsentState.YES,
+				analyticsConsent = ConsentState.Accepted,
 				givenName = user.firstName,
 				userId = user.userId,
 				email = user.email,

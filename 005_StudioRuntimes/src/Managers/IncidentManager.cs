@@ -69,7 +69,7 @@ namespace StudioRuntimes.Managers
             ActiveStatusEvent = null;
             // Any incident with a severity wins over maintenance; maintenance is only checked when
             // there is none.
-            ActiveStatusEvent = _rmpIncidentList.LastOrDefault(incident => incident.Severity != RmpSeverity.None);
+            ActiveStatusEvent = _rmpIncidentList.LastOrDefault(incident => incident.Severity != RmpIncidentSeverity.None);
 
             if (ActiveStatusEvent != null)
             {

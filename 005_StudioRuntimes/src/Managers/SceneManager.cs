@@ -90,11 +90,11 @@ public class SceneManager : ISceneManager, IDisposable
         {
             // Compares against the enum name upper-cased, so asset_type must arrive in upper case
             // to match.
-            if (asset.asset_type == nameof(RmpAssetType.ASSET_ACTION).ToUpper())
+            if (asset.asset_type == nameof(RmpAssetType.Action).ToUpper())
             {
                 // For now, prevent the same client as an operation gets broadcasted with created_by set to itself, instead SceneAPI.AddSceneAction is uses it to show notifications.
                 if (asset.created_by != _session.userId
-                       && operation == RmpOperation.CREATE)
+                       && operation == RmpOperation.Create)
                     await scene.HandleSceneAssetCreateNotifications(asset);
             }
         }

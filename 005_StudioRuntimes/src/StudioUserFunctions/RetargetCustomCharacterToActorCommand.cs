@@ -100,7 +100,7 @@ namespace StudioRuntimes.StudioUserFunctions
                 _setPreviousCharacterMeshVisibility = Do(new ChangeHumanoidMeshVisibilityCommand(previousTarget, MeshVisibilityState.Off));
             }
 
-            _setNewActorVisibility = Do(new ChangeEntityVisibilityCommand(_actor.animatableComponent, EntityVisibilityState.Skinned));
+            _setNewActorVisibility = Do(new ChangeEntityVisibilityCommand(_actor.animatableComponent, EntityVisibilityState.SHOW));
             _setNewCharacterVisibility = Do(new ChangeEntityVisibilityCommand(_character, EntityVisibilityState.HIDE));
             // The character's mesh takes on the actor's current humanoid mesh state, so both show
             // the mesh the same way.

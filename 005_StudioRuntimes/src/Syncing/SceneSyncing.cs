@@ -427,7 +427,7 @@ namespace StudioRuntimes.Syncing
                 throw new InvalidOperationException("Asset has no type.");
             }
 
-            if (assetToCreate.AssetType == GarmeDor.models.assets.RmpAssetType.FOLDER)
+            if (assetToCreate.AssetType == GarmeDor.models.assets.RmpAssetType.Folder)
             {
                 var data = ExtractFolderCategoryFromFolderPath(assetToCreate.folder_path);
                 return await toSceneAPI.CreateFolderAsset(assetToCreate.name, data.FolderName, data.FolderCategory, assetToCreate, false);

@@ -380,6 +380,20 @@ namespace Entities.Animation
         }
 
         /// <summary>
+        /// A live clip plays without an end; scenes from older versions could store one in its play
+        /// range. Such a range is zeroed and true returned. No recorded clip is split off, so
+        /// clip is always null.
+        /// </summary>
+        [Obsolete]
+        public bool BackwardsCompatibility_IfEndOfTimelineSet(IWorldOfEntities world, out AnimationClip clip)
+        {
+            clip = null;
+            if (playRange.end == TimeLong.zero) return false;
+            playRange.SetZero();
+            return true;
+        }
+
+        /// <summary>
         /// Reads the first key of the main target's UseSnapSpacing curve on the body action.
         /// Returns false when there is no body action, no such curve, no keys, or a non-FloatCurve.
         /// </summary>

@@ -22,6 +22,25 @@ namespace EntityTypes.CommandApiTypes
         }
     }
 
+    /// <summary>
+    /// The sections the info command lists: device ids, clips, actors and characters.
+    /// </summary>
+    [Serializable]
+    public class CommandAPIInfoInput
+    {
+        [JsonProperty(PropertyName = "devices_info")]
+        public bool DoDevicesInfo { get; set; }
+
+        [JsonProperty(PropertyName = "clips_info")]
+        public bool DoClipsInfo { get; set; }
+
+        [JsonProperty(PropertyName = "actors_info")]
+        public bool DoActorsInfo { get; set; }
+
+        [JsonProperty(PropertyName = "characters_info")]
+        public bool DoCharactersInfo { get; set; }
+    }
+
     [Serializable]
     public class CommandAPIPlaybackInput
     {

@@ -21,6 +21,13 @@ namespace GarmeDor.models.assets
         Take = 1 << 10,
         Live_Input = 1 << 11,
         Folder = 1 << 12,
-        ClipGroup = 1 << 13
+        ClipGroup = 1 << 13,
+        // Kinds the studio's scene code names that no type code maps to.
+        Joint = 1 << 14,
+        Timeline = 1 << 15,
+        Filter = 1 << 16,
+
+        // The kinds loaded as entity hierarchies (those GetReflectedMessagePackType gives Entity).
+        Hierarchy = Actor | Animation | Camera | Character | Imported_Character | Prop | Light | Live_Input
     }
 }

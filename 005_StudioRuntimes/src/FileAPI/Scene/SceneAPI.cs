@@ -848,7 +848,7 @@ namespace StudioRuntimes.FileAPI.Scene
         private async Task LoadWorldClipGroups(World sceneWorld, List<RmpAssetGroup> sceneAssetGroups, List<RmpAsset> sceneAssets, IDictionary<RmpAsset, RmpAssetGroup> rmpAssetToRmpAssetGroup, IDictionary<RmpAsset, ISceneElement> assetToSceneElement, IProgress<float>? progress = null)
         {
             List<RmpAsset> takeRmpAssets = sceneAssets.FindAll(x => x.AssetType == RmpAssetType.Take);
-            List<RmpAsset> groupRmpAssets = sceneAssets.FindAll(x => x.AssetType == RmpAssetType.Group);
+            List<RmpAsset> groupRmpAssets = sceneAssets.FindAll(x => x.AssetType == RmpAssetType.ClipGroup);
             
             Task<List<BaseClip>> takeAssetsTask = LoadAssets<BaseClip>(takeRmpAssets);
             Task<List<ClipGroup>> clipGroupAssetsTasks = LoadAssets<ClipGroup>(groupRmpAssets);

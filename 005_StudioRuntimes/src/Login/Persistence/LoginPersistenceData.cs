@@ -9,7 +9,7 @@ namespace StudioRuntimes.Login.Persistence
 		/// Persisted login state defaults to an OWNER role, an empty session and no avatar until
 		/// loaded.
 		/// </summary>
-		public RmpUserRole UserRole { get; internal set; } = RmpUserRole.OWNER;
+		public RmpUserRole UserRole { get; internal set; } = RmpUserRole.Owner;
 		public UserSession userSession { get; internal set; } = new UserSession();
 		public byte[] userAvatar { get; internal set; } = null;
 	}

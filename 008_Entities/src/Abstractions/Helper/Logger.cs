@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Serilog;
 
 namespace Entities.Abstractions.Helper
@@ -10,5 +11,12 @@ namespace Entities.Abstractions.Helper
         public static ILogger GetLogger() => Log.Logger;
 
         public static ILogger GetLogger<T>() => Log.Logger.ForContext<T>();
+
+        /// <summary>
+        /// Tags the logger with the calling member, file and line.
+        /// </summary>
+        public static ILogger WithSourceInfo(this ILogger logger, [CallerMemberName] string memberName = "",
+            [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) =>
+            logger.ForContext("MemberName", memberName).ForContext("FilePath", sourceFilePath).ForContext("LineNumber", sourceLineNumber);
     }
 }

@@ -9,7 +9,7 @@ namespace Entities.Animation.ClipPlayer
     /// <summary>
     /// Something the timeline plays: a single animation clip, or a group of clips played together.
     /// </summary>
-    public interface IClipPlayer
+    public interface IClipPlayer : ISceneElement
     {
         string name { get; set; }
         Guid guid { get; set; }

@@ -177,7 +177,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             // Joint assets are excluded by comparing against the upper-case enum name, which must
             // match how asset_type is stored. Changes that belong to deleted assets are dropped by
             // the join as well.
-            dbCommand.Parameters.AddWithValue("@assetType", RmpAssetType.JOINT.ToString().ToUpperInvariant());
+            dbCommand.Parameters.AddWithValue("@assetType", RmpAssetType.Joint.ToString().ToUpperInvariant());
             dbCommand.Parameters.AddWithValue("@lastSyncTimestamp", lastSynced);
             await using SqliteDataReader dbReader = await dbCommand.ExecuteReaderAsync();
             while (await dbReader.ReadAsync())
