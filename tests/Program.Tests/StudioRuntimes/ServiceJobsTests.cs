@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Entities.Persistence.Notifications;
+using Entities.Persistence.Texture;
+using GarmeDor.models;
+using GarmeDor.models.auth;
+using GarmeDor.models.inputs;
+using Jalvorix.Configuration;
+using Newtonsoft.Json.Linq;
+using Program.Tests.GarmeDor;
+using StudioRuntimes;
+using StudioRuntimes.Managers;
+using StudioRuntimes.Mixpanel;
+using StudioRuntimes.Notifications;
+using Xunit;
+
+namespace Program.Tests.StudioRuntimes
+{
+    /// <summary>
+    /// The runtime's services: analytics, incidents, updater, connectivity, texture library and
+    /// notifications, each against the backend stand-in or a loopback server the test starts.
+    /// </summary>
+    [Collection("GarmeDor backend")]
+    public class ServiceJobsTests : IDisposable
+    {
+        private readonly BackendFixture _f;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "service-jobs-" + Guid.NewGuid());
+
+        public ServiceJobsTests(BackendFixture f)
+        {
+            _f = f.UseSettings();
+            Directory.CreateDirectory(_folder);
+        }
+
+        public void Dispose() => Directory.Delete(_folder, true);
+
+        private static RmpMixpanelInput Event(string name) =>
+            new RmpMixpanelInput { event_name = name, distinct_id = "device-1", client_id = "studio", event_properties = "{}" };
+
+        private bool Tracked(string name) => _f.Server.Col("tracked_events").ToList().Any(e => (string)e["event_name"] == name);
+
+        [Fact]
+        public async Task Analytics_EventsQueuedInSqlite_ArePostedToTheBackend_AndLeaveTheStore()
+        {
+            using var system = await MixpanelEventPersistenceSystem.CreateAndSetupNewInstance(_f.Logger, _folder, AuthEnvironment.Production, 100);
+            var name = "scene_opened_" + Guid.NewGuid();
+            await system.publisher.SendMixPanelEvent(Event(name));
+
+            await BackendFixture.WaitUntil(() => Tracked(name));
+            await BackendFixture.WaitUntil(() => system.databaseManager.DatabaseNumberOfEntries().Result == 0);
+        }
+
+        [Fact]
+        public async Task Analytics_EventsLeftFromAnEarlierSession_ArePostedByTheNextOne()
+        {
+            var earlier = new MixpanelDatabase(_folder);
+            await earlier.CreateDatabaseIfNotExists();
+            var name = "left_over_" + Guid.NewGuid();
+            await earlier.StoreNewEvent(Event(name));
+
+            using var system = await MixpanelEventPersistenceSystem.CreateAndSetupNewInstance(_f.Logger, _folder, AuthEnvironment.Production, 100);
+            await BackendFixture.WaitUntil(() => Tracked(name));
+        }
+
+        [Fact]
+        public async Task Incidents_AreListedFromTheBackend_AndTheNewestWithASeverityBecomesActive()
+        {
+            using var manager = new IncidentManager(_f.Logger, AuthEnvironment.Production);
+            IStatusEvent raised = null;
+            manager.onActiveStatusEventUpdated += (s, e) => raised = e;
+
+            await manager.Initialize();
+
+            Assert.Equal("inc-1", manager.ActiveStatusEvent?.id);
+            Assert.Same(manager.ActiveStatusEvent, raised);
+        }
+
+        /// <summary>
+        /// Serves files from memory at their paths on 127.0.0.1 while started; stopped, the port
+        /// refuses connections.
+        /// </summary>
+        private sealed class LoopbackServer : IDisposable
+        {
+            public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
+            public readonly int Port;
+            public int Requests;
+            private HttpListener _listener;
+
+            public LoopbackServer()
+            {
+                var free = new TcpListener(IPAddress.Loopback, 0);
+                free.Start();
+                Port = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+            }
+
+            public string BaseUrl => $"http://127.0.0.1:{Port}";
+
+            public LoopbackServer Start()
+            {
+                _listener = new HttpListener();
+                _listener.Prefixes.Add(BaseUrl + "/");
+                _listener.Start();
+                var listener = _listener;
+                _ = Task.Run(async () =>
+                {
+                    while (listener.IsListening)
+                    {
+                        HttpListenerContext c;
+                        try { c = await listener.GetContextAsync(); } catch (Exception) { return; }
+                        Interlocked.Increment(ref Requests);
+                        var found = Files.TryGetValue(Uri.UnescapeDataString(c.Request.Url.AbsolutePath), out var bytes);
+                        c.Response.StatusCode = found || c.Request.Url.AbsolutePath == "/" ? 200 : 404;
+                        if (found) await c.Response.OutputStream.WriteAsync(bytes);
+                        c.Response.Close();
+                    }
+                });
+                return this;
+            }
+
+            public void Stop() => _listener?.Close();
+
+            public void Dispose() => Stop();
+        }
+
+        private async Task<(StudioUpdater, IVersionInfo)> UpdaterWithInstaller(LoopbackServer cdn, byte[] installer, string checksum)
+        {
+            var version = $"9.{Random.Shared.Next(1000, 9999)}.0";
+            var manifest = new JObject
+            {
+                ["latestVersion"] = version,
+                ["allAvailableVersions"] = new JArray(new JObject
+                {
+                    ["version"] = version, ["title"] = "New release", ["installer_url"] = cdn.BaseUrl + "/installers/setup.exe", ["installer_checksum"] = checksum
+                })
+            };
+            cdn.Files["/release/Jalvorix Studio/Win/version_manifest_v2.json"] = Encoding.UTF8.GetBytes(manifest.ToString());
+            cdn.Files["/installers/setup.exe"] = installer;
+
+            var settings = new JsonSettings(new JObject { ["StudioUpdater"] = new JObject { ["BaseUrl"] = cdn.BaseUrl } }.ToString());
+            var updater = new StudioUpdater(settings, new Version(1, 0, 0), RmpUserPlatform.Windows, AuthEnvironment.Production);
+            return (updater, await updater.GetVersionInfoAsync());
+        }
+
+        [Fact]
+        public async Task Updater_FindsANewerVersionInTheManifest_AndDownloadsItsInstaller()
+        {
+            using var cdn = new LoopbackServer().Start();
+            var installer = Encoding.UTF8.GetBytes("installer bytes");
+            var (updater, info) = await UpdaterWithInstaller(cdn, installer, Convert.ToHexStringLower(MD5.HashData(installer)));
+            using var _ = updater;
+
+            Assert.True(updater.NewVersionAvailable);
+            Assert.Equal("New release", info.Title);
+            var path = await updater.DownloadInstallerAsync(info);
+            try { Assert.Equal(installer, File.ReadAllBytes(path)); }
+            finally { File.Delete(path); }
+        }
+
+        [Fact]
+        public async Task Updater_RefusesAnInstallerWhoseMd5DoesNotMatch()
+        {
+            using var cdn = new LoopbackServer().Start();
+            var (updater, info) = await UpdaterWithInstaller(cdn, Encoding.UTF8.GetBytes("tampered"), Convert.ToHexStringLower(MD5.HashData(new byte[] { 1 })));
+            using var _ = updater;
+
+            await Assert.ThrowsAsync<Exception>(() => updater.DownloadInstallerAsync(info));
+            File.Delete(Path.Combine(Path.GetTempPath(), $"Jalvorix Studio v{info.Version}.exe"));
+        }
+
+        [Fact]
+        public async Task Connectivity_FollowsTheHostGoingDownAndUp()
+        {
+            using var host = new LoopbackServer().Start();
+            var settings = new JsonSettings(new JObject
+            {
+                ["Core"] = new JObject { ["InternetConnectivityManager"] = new JObject
+                {
+                    ["Host"] = host.BaseUrl + "/", ["CheckEveryIntervalMS"] = 100, ["CheckIntervalWhenOfflineMS"] = 100, ["DurationToCheckBetweenStatesMS"] = 200, ["RequestTimeoutMS"] = 1000
+                } }
+            }.ToString());
+            var manager = await InternetConnectivityManager.CreateAndStartAsync(_f.Logger, InternetConnectivityManager.Configuration.Get(settings, "Core:InternetConnectivityManager"));
+            var changes = new ConcurrentQueue<bool>();
+            manager.onInternetConnectivityChanged += (s, online) => changes.Enqueue(online);
+            try
+            {
+                Assert.True(manager.hasInternetConnectivity);
+
+                // The first check of the polling loop sets the state without an event; stop after it.
+                await BackendFixture.WaitUntil(() => host.Requests >= 3);
+                host.Stop();
+                await BackendFixture.WaitUntil(() => changes.Contains(false));
+                Assert.False(manager.hasInternetConnectivity);
+
+                host.Start();
+                await BackendFixture.WaitUntil(() => changes.LastOrDefault());
+                Assert.Equal(new[] { false, true }, changes.ToArray());
+            }
+            finally { ((IDisposable)manager).Dispose(); }
+        }
+
+        [Fact]
+        public void TextureLibrary_AddsATexture_FindsItAfterARestart_AndRemovesIt()
+        {
+            var texture = Path.Combine(_folder, "skin.png");
+            File.WriteAllBytes(texture, new byte[] { 137, 80, 78, 71, 1, 2, 3 });
+            var library = new LocalTextureLibrary(_folder, _f.Logger);
+            var md5 = library.GetMd5(texture);
+
+            var stored = library.AddTextureFileToLibrary(texture);
+            Assert.Equal(Path.Combine(library.LibraryDirectory, $"skin_{md5}.png"), stored);
+            Assert.Equal(stored, library.AddTextureFileToLibrary(texture));
+
+            var reopened = new LocalTextureLibrary(_folder, _f.Logger);
+            Assert.Equal(stored, reopened.GetLocalTexturePath(md5));
+            Assert.True(reopened.DeleteTextureFromLibrary(md5));
+            Assert.False(File.Exists(stored));
+            Assert.False(reopened.LibraryContainsTextureFile(texture));
+        }
+
+        [Fact]
+        public void Notifications_RaisedThroughTheSystem_AreListedByTheStudioManager_UntilRemoved()
+        {
+            var previous = NotificationSystem.notifier;
+            var manager = new StudioNotificationManager();
+            NotificationSystem.notifier = manager;
+            try
+            {
+                INotification added = null;
+                manager.Notifications.onItemAdded += (s, n) => added = n;
+                var notification = NotificationSystem.Log("Deleted <b>Take 1</b> successfully.", NotificationType.Success);
+
+                Assert.Same(notification, added);
+                Assert.Contains(notification, manager.Notifications);
+                NotificationSystem.RemoveNotification(notification);
+                Assert.DoesNotContain(notification, manager.Notifications);
+            }
+            finally { NotificationSystem.notifier = previous; }
+        }
+    }
+}
