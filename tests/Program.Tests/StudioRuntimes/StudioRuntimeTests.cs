@@ -1,0 +1,147 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using DeviceLibrary.USB;
+using DeviceLibrary.WiFi;
+using GarmeDor.models.auth;
+using Jalvorix.Configuration;
+using Newtonsoft.Json.Linq;
+using Program.Tests.GarmeDor;
+using StudioRuntimes;
+using Xunit;
+
+namespace Program.Tests.StudioRuntimes
+{
+    /// <summary>
+    /// The runtime as the host drives it, against the backend stand-in (its ping path answers the
+    /// connectivity check).
+    /// </summary>
+    [Collection("GarmeDor backend")]
+    public class StudioRuntimeTests
+    {
+        private readonly BackendFixture _backend;
+
+        public StudioRuntimeTests(BackendFixture backend)
+        {
+            _backend = backend;
+            var settings = Path.Combine(NewFolder(), "settings.json");
+            new HttpClient().PutAsync(backend.Server.BaseUrl + "/ping", new ByteArrayContent(new byte[0])).Wait();
+            File.WriteAllText(settings, new JObject
+            {
+                ["Urls"] = new JObject { ["LocalBackend"] = backend.Server.BaseUrl },
+                ["Core:InternetConnectivityManager:Host"] = backend.Server.BaseUrl + "/ping"
+            }.ToString());
+            SettingsManager.Load(settings);
+        }
+
+        private static string NewFolder() => Directory.CreateTempSubdirectory("studio-runtime-").FullName;
+
+        private StudioRuntime NewRuntime() => StudioRuntimeFactory.CreateStudioRuntime(_backend.Logger, AuthEnvironment.Production,
+            NewFolder(), new WiFiManager(0), new USBManager(NewFolder(), NewFolder()));
+
+        private static async Task<StudioRuntime> SignedIn(StudioRuntime rt)
+        {
+            await BackendFixture.WaitUntil(() => rt.ConnectivityManager.hasInternetConnectivity);
+            bool loaded = false;
+            rt.dashboardAPI.onDashboardDataLoaded += (_, _) => loaded = true;
+            Assert.True(await rt.loginAPI.SignIn(BackendFixture.Email, BackendFixture.Password));
+            await BackendFixture.WaitUntil(() => loaded);
+            return rt;
+        }
+
+        [Fact]
+        public void EachFactoryVariantStartsAndStops()
+        {
+            var log = _backend.Logger;
+            var env = AuthEnvironment.Production;
+            IDisposable[] runtimes =
+            {
+                NewRuntime(),
+                StudioRuntimeFactory.CreateStudioRuntime_BackendNoSync(log, env, NewFolder()),
+                StudioRuntimeFactory.CreateStudioRuntime_WithVirtualServer(log, env, NewFolder()),
+                StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(log, env, NewFolder(), null, null),
+                StudioRuntimeFactory.CreateRuntimeCoreWithSync(log, env, NewFolder(), NewFolder(), null, null),
+                StudioRuntimeFactory.CreateDummyLoginDummyTeamAndLocalSyncing(log, NewFolder(), NewFolder(), null, null),
+            };
+            foreach (var runtime in runtimes)
+                runtime.Dispose();
+        }
+
+        [Fact]
+        public async Task SignInSelectsTeamAndSignOutEndsSession()
+        {
+            using var rt = await SignedIn(NewRuntime());
+            Assert.True(rt.loginAPI.isSignedIn);
+            Assert.NotNull(rt.teamAPI.selectedTeamId);
+            rt.loginAPI.SignOut();
+            Assert.False(rt.loginAPI.isSignedIn);
+        }
+
+        [Fact]
+        public async Task WrongPasswordIsRefused()
+        {
+            using var rt = NewRuntime();
+            await BackendFixture.WaitUntil(() => rt.ConnectivityManager.hasInternetConnectivity);
+            Assert.False(await rt.loginAPI.SignIn(BackendFixture.Email, "wrong-password"));
+            Assert.False(rt.loginAPI.isSignedIn);
+        }
+
+        [Fact]
+        public async Task ProjectsAndScenesAreCreatedRenamedAndDeleted()
+        {
+            using var rt = await SignedIn(NewRuntime());
+            var teamId = rt.teamAPI.selectedTeamId;
+            var project = await rt.dashboardAPI.CreateProject(teamId, "Shoot");
+            var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Take one");
+            await rt.dashboardAPI.RenameProject(project, "Reshoot");
+            await rt.dashboardAPI.RenameScene(scene, "Take two");
+            Assert.Equal("Reshoot", rt.dashboardAPI.GetProjectNameFromId(project.project_id));
+            Assert.Equal("Take two", rt.dashboardAPI.GetSceneNameFromId(project.project_id, scene.scene_id));
+
+            Assert.True(await rt.dashboardAPI.DeleteScene(teamId, project.project_id, scene.scene_id, true));
+            Assert.Empty(rt.dashboardAPI.GetProjectScenes(project.project_id));
+            await rt.dashboardAPI.DeleteProject(teamId, project.project_id, true);
+            Assert.False(rt.dashboardAPI.TryGetProjectFromId(project.project_id, out _));
+        }
+
+        [Fact]
+        public async Task CommandApiRefusesAdvancedCommandsOnTheBasicPlan()
+        {
+            using var rt = await SignedIn(NewRuntime());
+            var teamId = rt.teamAPI.selectedTeamId;
+            var project = await rt.dashboardAPI.CreateProject(teamId, "Stage");
+            var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Live");
+            await rt.OpenScene(teamId, project.project_id, scene.scene_id);
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            rt.StartCommandApi("key", port);
+            try
+            {
+                using var http = new HttpClient();
+                async Task<HttpResponseMessage> Post(string command, string body)
+                {
+                    for (int i = 0; ; i++)
+                    {
+                        try { return await http.PostAsync($"http://127.0.0.1:{port}/v2/key/{command}", new StringContent(body)); }
+                        catch (HttpRequestException) when (i < 50) { await Task.Delay(50); } // the server starts listening on a pool thread
+                    }
+                }
+                var playback = await Post("playback", "{\"is_playing\":false,\"current_time\":0,\"playback_speed\":1,\"change_flag\":0}");
+                var tracker = await Post("tracker", "");
+                Assert.Equal(HttpStatusCode.OK, playback.StatusCode);
+                Assert.Equal(HttpStatusCode.NotAcceptable, tracker.StatusCode);
+                Assert.Contains("NOT_SUPPORTED_IN_SUBSCRIPTION_PLAN", await tracker.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                rt.StopCommandApi();
+            }
+        }
+    }
+}
