@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Entities.Persistence.Notifications;
 using Entities.Persistence.Texture;
+using GarmeDor;
 using GarmeDor.models;
 using GarmeDor.models.auth;
 using GarmeDor.models.inputs;
@@ -81,6 +82,17 @@ namespace Program.Tests.StudioRuntimes
 
             Assert.Equal("inc-1", manager.ActiveStatusEvent?.id);
             Assert.Same(manager.ActiveStatusEvent, raised);
+        }
+
+        [Fact]
+        public async Task PromoTiles_AreListedForTheSignedInTeam()
+        {
+            var session = await _f.SignInAsync();
+            var teamId = (await _f.Client(new RmpApi(_f.Logger, AuthEnvironment.Production), session).ListMyTeamsWithLicenses())[0].team_id;
+            _f.Server.Col("promo_tiles").Add(new JObject { ["id"] = "tile-1", ["Name"] = "spring", ["Title"] = "Spring sale", ["Link"] = "/store", ["CreatedAt"] = 1700000000, ["UpdatedAt"] = 1700000000 });
+
+            var tiles = await _f.Client(new TeamApi(_f.Logger, AuthEnvironment.Production), session).ListPromoTiles(new RmpPromoTileInput { team_id = teamId, utc_offset = 60 });
+            Assert.Equal("Spring sale", tiles.Single(t => t.Id == "tile-1").Title);
         }
 
         /// <summary>
