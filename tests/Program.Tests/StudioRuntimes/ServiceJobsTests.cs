@@ -71,6 +71,37 @@ namespace Program.Tests.StudioRuntimes
             await BackendFixture.WaitUntil(() => Tracked(name));
         }
 
+        private sealed class RefusingOnceApi : IPublicApi
+        {
+            public readonly ConcurrentQueue<string> Sent = new ConcurrentQueue<string>();
+            private int _calls;
+
+            public Task<bool> TrackEvents(RmpBatchEventInput input)
+            {
+                if (Interlocked.Increment(ref _calls) == 1) return Task.FromResult(false);
+                foreach (var e in input.events) Sent.Enqueue(e.event_name);
+                return Task.FromResult(true);
+            }
+        }
+
+        [Fact]
+        public async Task Analytics_ABatchTheBackendRefuses_StaysStored_AndIsSentAgain()
+        {
+            var database = new MixpanelDatabase(_folder);
+            await database.CreateDatabaseIfNotExists();
+            await database.StoreNewEvent(Event("export_done"));
+            var api = new RefusingOnceApi();
+            var processor = new MixpanelEventsProcessor(database, api, TimeSpan.FromMilliseconds(50));
+
+            processor.StartListeningForNewMixpanelEvents();
+            try
+            {
+                await BackendFixture.WaitUntil(() => api.Sent.Contains("export_done"));
+                await BackendFixture.WaitUntil(() => database.DatabaseNumberOfEntries().Result == 0);
+            }
+            finally { processor.StopListeningForNewMixpanelEvents(); }
+        }
+
         [Fact]
         public async Task Incidents_AreListedFromTheBackend_AndTheNewestWithASeverityBecomesActive()
         {
@@ -173,7 +204,12 @@ namespace Program.Tests.StudioRuntimes
             Assert.True(updater.NewVersionAvailable);
             Assert.Equal("New release", info.Title);
             var path = await updater.DownloadInstallerAsync(info);
-            try { Assert.Equal(installer, File.ReadAllBytes(path)); }
+            try
+            {
+                Assert.Equal(installer, File.ReadAllBytes(path));
+                cdn.Files.Clear();
+                Assert.Equal(path, await updater.DownloadInstallerAsync(info)); // a valid earlier download is kept
+            }
             finally { File.Delete(path); }
         }
 
