@@ -98,6 +98,10 @@ namespace EntitiesResources
             }
             if (bones.TryGetValue(HumanBodyBone.HEAD, out var head))
                 AddBone(head, "HeadTip", new Vector3(0, 1.77f, 0) * scale);
+            // Each toe ends in a tip entity 5 cm ahead of it (the toe-bend constraint reads it).
+            foreach (var toe in new[] { HumanBodyBone.LEFT_TOE, HumanBodyBone.RIGHT_TOE })
+                if (bones.TryGetValue(toe, out var t))
+                    AddBone(t, t.name + "_end", t.transform.position + new Vector3(0, 0, 0.05f) * scale);
             // Each finger ends in a tip entity 2.5 cm past its last bone.
             for (int side = 0; side < 2; side++)
             {

@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using Entities;
+using Entities.Components.LiveInput;
+using Entities.JalvorixCaptureTools.SensorHub.Smartglove;
+using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
+using Entities.Persistence;
+using EntityTypes;
+using EntityTypes.LiveInputFrames;
+using Xunit;
+
+namespace Program.Tests.Entities
+{
+    public class LiveInputTests
+    {
+        /// <summary>A sensor-hub packet: 36-byte header (id 1, records offset, product id, hub fields, time in ms), then 60-byte records.</summary>
+        internal static byte[] HubPacket(string productId, uint hubStatus, uint timeMs, params (byte addr, Quaternion q)[] sensors)
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(1u); w.Write(36u);
+            w.Write(productId.PadRight(4, '\0').ToCharArray());
+            w.Write(0u); w.Write(0u); w.Write(hubStatus); w.Write(7u); w.Write((uint)(sensors.Length * 60)); w.Write(timeMs);
+            foreach (var (addr, q) in sensors)
+            {
+                w.Write((uint)addr);
+                w.Write(0f); w.Write(0f); w.Write(9.8f);
+                w.Write(q.W); w.Write(q.X); w.Write(q.Y); w.Write(q.Z);
+                for (int i = 0; i < 6; i++) w.Write(0.5f);
+                w.Write(0u);
+            }
+            return ms.ToArray();
+        }
+
+        internal static readonly Quaternion Turn = Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.5f);
+
+        [Fact]
+        public void SuitAndGloveFramesDecodeAndSyncIntoWorld()
+        {
+            var suit = new SmartsuitProFrameDeserializer().DeserializeBytes(HubPacket("S001", 0, 1500, (64, Turn), (0, Quaternion.Identity)));
+            Assert.Equal(("S001", 1.5), (suit.UserProductID, suit.TimeStamp.GetSecondsDouble()));
+            var head = suit.sensors[SmartsuitMCUSensorTypeHelper.GetIndexOfAddr(64)];
+            Assert.True(head.isPopulatedByHubFrame);
+            Assert.Equal(Turn, head.quaternion);
+            Assert.False(suit.sensors[1].isPopulatedByHubFrame);
+
+            var glove = new SmartgloveFrameDeserializer().DeserializeBytes(HubPacket("G001", 1, 1500, (3, Turn)));
+            Assert.False(glove.isSmartsuit || glove.isSmartgloveRight);
+            Assert.Equal(Turn, glove.sensors[0].quaternion);
+
+            var world = new World();
+            world.onLiveInput += (_, e) => { world.AddEntityAsRoot(e.liveInputEntity); world.AddLiveAction(e.liveInputAction); e.Set(); };
+            Assert.True(world.TrySyncLiveInputHubFrame(ref suit));
+            Assert.True(world.TrySyncLiveInputHubFrame(ref glove));
+            world.PlaybackAtTime(new TimeLong(1.5));
+            Assert.NotNull(world.GetLiveActionByDeviceID("G001"));
+            var action = world.GetLiveActionByDeviceID("S001");
+            Assert.NotNull(action);
+            var component = action.GetSyncedLiveEntity().GetComponent<SmartsuitProComponent>();
+            Assert.True(component.TryGetMCUComponentForSensorType(SmartsuitMCUSensorType.Head, out MCUSensorComponent mcu));
+            Assert.Equal(Turn, mcu.quaternion);
+        }
+    }
+}
