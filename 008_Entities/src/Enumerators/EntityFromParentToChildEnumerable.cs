@@ -18,7 +18,7 @@ namespace Entities.Enumerators
 		/// With includeParent false, the parent is left out. When parent and child are the same
 		/// entity, the result is then empty.
 		/// </summary>
-		public EntityFromParentToChildEnumerable(Entity parent, Entity child, bool includeParent = true)
+		public EntityFromParentToChildEnumerable(Entity parent, Entity child, bool includeParent = false)
 		{
 			if (child == null)
 			{

@@ -2,13 +2,21 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Numerics;
+using System.Threading.Tasks;
 using Entities;
+using Entities.Animation;
 using Entities.Components.LiveInput;
+using Entities.Components;
+using Entities.Pipeline;
+using System.Reflection;
+using Entities.Animation.AnimXCurves;
 using Entities.JalvorixCaptureTools.SensorHub.Smartglove;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using Entities.Persistence;
 using EntityTypes;
 using EntityTypes.LiveInputFrames;
+using EntityTypes.Animation;
+using Entities.Connection.Receivers;
 using Xunit;
 
 namespace Program.Tests.Entities
@@ -36,6 +44,60 @@ namespace Program.Tests.Entities
 
         internal static readonly Quaternion Turn = Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.5f);
 
+        /// <summary>A world that takes in what its live input brings, as the studio scene does.</summary>
+        internal static World LiveWorld()
+        {
+            var world = new World();
+            world.onLiveInput += (_, e) => { world.AddEntityAsRoot(e.liveInputEntity); world.AddLiveAction(e.liveInputAction); e.Set(); };
+            return world;
+        }
+
+        private static SensorHubFrame Glove(uint timeMs, float angle)
+        {
+            var sensors = new (byte, Quaternion)[7];
+            for (byte i = 0; i < 7; i++) sensors[i] = (i, Quaternion.CreateFromAxisAngle(Vector3.UnitX, angle));
+            return new SmartgloveFrameDeserializer().DeserializeBytes(HubPacket("G001", 1, timeMs, sensors));
+        }
+
+        [Fact]
+        public async Task RecordedLiveFramesPlayBackThroughClipLayers()
+        {
+            var world = LiveWorld();
+            for (uint i = 0; i < 2; i++)
+            {
+                var first = Glove(990 + i * 10, 0f);
+                world.TrySyncLiveInputHubFrame(ref first);
+                world.PlaybackAtTime(new TimeLong(1.0));
+            }
+
+            Entity actor = EntityFactory.CreateEntityWithActorProfile();
+            world.AddEntityAsRoot(actor);
+            world.AddLiveClip(new LiveActorClip(actor.GetComponent<NewtonComponent>()) { name = "Live Clip (Actor)" });
+            var glove = world.GetLiveActionByDeviceID("G001").GetSyncedLiveEntity().GetComponent<SmartglovesComponent>();
+            // The pairing the studio's PairNewtonWithSmartgloveCommand (007) runs.
+            var pair = typeof(World).GetMethod("PairNewtonWithSmartglove", BindingFlags.Instance | BindingFlags.NonPublic, new[] { typeof(NewtonComponent), typeof(SmartglovesComponent) });
+            Assert.True((bool)pair.Invoke(world, new object[] { actor.GetComponent<NewtonComponent>(), glove }));
+
+            Assert.True(await world.StartRecording(TimeLong.zero, "Take"));
+            for (uint i = 1; i <= 50; i++)
+            {
+                var frame = Glove(1000 + i * 10, i * 0.02f);
+                world.TrySyncLiveInputHubFrame(ref frame);
+            }
+            var clip = (AnimationClip)await world.StopRecording(new TimeLong(0.5));
+            Assert.Same(clip, world.activeClip);
+            Assert.Equal(2, clip.GetLayers().Count);
+            Assert.True(clip.GetLayers()[1].action.curveCount > 0);
+
+            var finger = actor.GetComponent<HumanoidComponent>().GetBoneEntity(HumanBodyBone.LeftIndexProximal).transform;
+            world.PlaybackAtTime(new TimeLong(0.1));
+            var early = finger.localRotation;
+            world.PlaybackAtTime(new TimeLong(0.4));
+            Assert.NotEqual(early, finger.localRotation);
+            world.PlaybackAtTime(new TimeLong(0.1));
+            Assert.Equal(early, finger.localRotation);
+        }
+
         [Fact]
         public void SuitAndGloveFramesDecodeAndSyncIntoWorld()
         {
@@ -50,8 +112,7 @@ namespace Program.Tests.Entities
             Assert.False(glove.isSmartsuit || glove.isSmartgloveRight);
             Assert.Equal(Turn, glove.sensors[0].quaternion);
 
-            var world = new World();
-            world.onLiveInput += (_, e) => { world.AddEntityAsRoot(e.liveInputEntity); world.AddLiveAction(e.liveInputAction); e.Set(); };
+            var world = LiveWorld();
             Assert.True(world.TrySyncLiveInputHubFrame(ref suit));
             Assert.True(world.TrySyncLiveInputHubFrame(ref glove));
             world.PlaybackAtTime(new TimeLong(1.5));

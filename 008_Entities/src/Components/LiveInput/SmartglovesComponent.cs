@@ -48,7 +48,7 @@ namespace Entities.Components.LiveInput
         public const string BACKWARDS_COMPATIBILITY_CREATE_ARMINWORLD_SENSOR = nameof(BackwardsCompatibility_CreateArmInWorldSensor);
 
         [Key("HandWidth")]
-        [AnimationTarget]
+        [AnimationTarget(nameof(HandWidth))]
         [ExposedProperty(name: "Hand Width", isDynamic: false, isReadOnly: false)]
         public float HandWidth = 0;
 
