@@ -1,0 +1,101 @@
+using System;
+using System.Numerics;
+using Entities;
+using Entities.Animation.AnimXCurves;
+using Entities.Animation.AnimXCurves.Filtering;
+using Entities.Components;
+using Entities.Components.Animation;
+using Entities.Connection;
+using Entities.ExposedDetails;
+using Entities.JalvorixCaptureTools.SensorHub.Smartglove;
+using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
+using Entities.Persistence;
+using Entities.Pipeline;
+using EntityTypes;
+using EntityTypes.Animation;
+using Xunit;
+
+namespace Program.Tests.Entities
+{
+    public class RuleTests
+    {
+        [Fact]
+        public void SuitDecoderSkipsUnknownSensorsAndRefusesBadPackets()
+        {
+            var decoder = new SmartsuitProFrameDeserializer();
+            var frame = decoder.DeserializeBytes(LiveInputTests.HubPacket("S001", 0, 10, (250, LiveInputTests.Turn), (96, LiveInputTests.Turn)));
+            Assert.Equal(LiveInputTests.Turn, frame.sensors[SmartsuitMCUSensorTypeHelper.GetIndexOfAddr(96)].quaternion);
+            Assert.Single(Array.FindAll(frame.sensors, s => s.isPopulatedByHubFrame));
+
+            var wrongHeader = LiveInputTests.HubPacket("S002", 0, 10, (64, LiveInputTests.Turn));
+            wrongHeader[0] = 2;
+            Assert.Null(decoder.DeserializeBytes(wrongHeader).UserProductID);
+            Assert.Null(decoder.DeserializeBytes(new byte[20]).sensors);
+
+            var bodyModel = LiveInputTests.HubPacket("S003", 0, 10);
+            bodyModel[16] = 0x10;
+            Assert.ThrowsAny<Exception>(() => decoder.DeserializeBytes(bodyModel));
+        }
+
+        [Fact]
+        public void WorldRefusesFramesWithoutDeviceOrOfAnotherKind()
+        {
+            var world = LiveInputTests.LiveWorld();
+            var anonymous = new SmartsuitProFrameDeserializer().DeserializeBytes(LiveInputTests.HubPacket("", 0, 10, (64, LiveInputTests.Turn)));
+            Assert.False(world.TrySyncLiveInputHubFrame(ref anonymous));
+
+            var suit = new SmartsuitProFrameDeserializer().DeserializeBytes(LiveInputTests.HubPacket("D001", 0, 10, (64, LiveInputTests.Turn)));
+            Assert.True(world.TrySyncLiveInputHubFrame(ref suit));
+            var glove = new SmartgloveFrameDeserializer().DeserializeBytes(LiveInputTests.HubPacket("D001", 1, 20, (3, LiveInputTests.Turn)));
+            Assert.False(world.TrySyncLiveInputHubFrame(ref glove));
+        }
+
+        [Fact]
+        public void AnimatablePathsResolveToComponentsOnTheirOwnEntityAndBelow()
+        {
+            Entity root = EntityFactory.LoadNewtonWorld().RootEntities[0];
+            var animatable = root.GetComponent<AnimatableComponent>();
+            var hand = root.GetComponent<HumanoidComponent>().GetBoneEntity(HumanBodyBone.LeftHand).transform;
+
+            Assert.Same(hand, animatable.ResolvePathForComponent(animatable.GetPathForComponent(hand)));
+            Assert.Same(root.transform, animatable.ResolvePathForComponent(animatable.GetPathForComponent(root.transform)));
+            var position = animatable.ResolvePath(animatable.GetPathForPropertyInComponent(hand, nameof(TransformComponent.localPosition)).ToString());
+            Assert.NotNull(position);
+        }
+
+        [Fact]
+        public void CurvesHoldEndValuesOutsideTheirKeysAndFiltersLeaveShortOrFlatCurves()
+        {
+            var curve = new FloatCurve(0, CurveKeyType.FULL);
+            curve.AddKey(new TimeLong(1.0), 2f);
+            curve.AddKey(new TimeLong(2.0), 4f);
+            Assert.Equal((2f, 4f, 2f), (curve.Evaluate(new TimeLong(0.0)), curve.Evaluate(new TimeLong(5.0)), curve.Evaluate(new TimeLong(1.0))));
+
+            Assert.False(new SmoothFCurveFilter { feather = 2 }.Filter(curve));
+            Assert.Equal(4f, curve.GetKeyValue(1));
+
+            var flat = new FloatCurve(0, CurveKeyType.FULL);
+            for (int i = 0; i < 50; i++) flat.AddKey(new TimeLong(i * 0.01), 3f);
+            Assert.True(new ButterworthFCurveFilter().Filter(flat));
+            Assert.Equal(3f, flat.Evaluate(new TimeLong(0.25)), 3);
+
+            var euro = new OneEuroFilter(1f, 0f);
+            Assert.Equal(5f, euro.Filter(5f, 0.01f));
+            Assert.Equal(5f, euro.Filter(9f, 0f));
+        }
+
+        [Fact]
+        public void ChangesToUnknownTargetsAreRefused()
+        {
+            World world = EntityFactory.LoadNewtonWorld();
+            var transform = world.RootEntities[0].GetComponent<TransformComponent>();
+            string missingMember = ExposedDetailsPath(transform, "noSuchMember");
+            Assert.False(world.ApplyChange(new SerializedPropertyChange(missingMember, 1f)));
+            string missingComponent = SerializedPropertyChange.BuildPath(SerializedPropertyChange.ENTITY_COMPONENT_PROPERTY_PREFIX, Guid.NewGuid().ToString(), "localPosition");
+            Assert.False(world.ApplyChange(new SerializedPropertyChange(missingComponent, Vector3.One)));
+        }
+
+        private static string ExposedDetailsPath(EntityComponent component, string member) =>
+            ExposedPropertyFactory.BuildUniquePropertyTargetPath(component, member);
+    }
+}
