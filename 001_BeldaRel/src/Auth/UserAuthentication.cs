@@ -18,7 +18,13 @@ namespace BeldaRel.Auth {
         InvalidCredentials,
         Timeout,
         Cancelled,
-        UnknownError
+        UnknownError,
+        SUCCESS = Success,
+        SESSION_EXPIRED = SessionInvalidOrExpired,
+        INVALID_CREDENTIALS = InvalidCredentials,
+        CALLBACK_TIMEOUT = Timeout,
+        CANCELLED = Cancelled,
+        ERROR_OTHER = UnknownError
     }
 
     public class UserAuthentication {
@@ -50,7 +56,7 @@ namespace BeldaRel.Auth {
             return HasUserSession() && DateTime.UtcNow < userSession.refreshExpirationTime;
         }
 
-        public async Task<SignInResult> SignIn(string email, string password, CancellationToken ct) {
+        public async Task<SignInResult> SignIn(string email, string password, CancellationToken ct = default) {
             CognitoResult result = await _serverAuth.SignIn(email, password, ct);
 
             return HandleSignInResult(result);
@@ -64,7 +70,7 @@ namespace BeldaRel.Auth {
             if (SessionIsNotExpired()) {
                 _serverAuth.SetSession(userSession);
                 CognitoResult result =
-                    await _serverAuth.SignInRefreshToken(userSession.userId, userSession.refreshToken);
+                    await _serverAuth.SignInRefreshToken(userSession.userId, userSession.refreshToken, CancellationToken.None);
                 return HandleSignInResult(result);
             }
 
@@ -93,8 +99,8 @@ namespace BeldaRel.Auth {
 
         /// <summary>
         /// Only Success replaces userSession; every failure leaves the previous session in place.
-        /// Wrong email, too many attempts, a new-password request and a wrong password all map to
-        /// InvalidCredentials.
+        /// Wrong or unknown email, too many attempts, a new-password request and a wrong or refused
+        /// password all map to InvalidCredentials.
         /// </summary>
         private SignInResult HandleSignInResult(CognitoResult cogResult) {
             switch (cogResult) {
@@ -102,10 +108,12 @@ namespace BeldaRel.Auth {
                     userSession = _serverAuth.Session;
                     return SignInResult.Success;
 
+                case CognitoResult.UserNotFound:
                 case CognitoResult.WrongEmailAddress:
                     return SignInResult.InvalidCredentials;
                 case CognitoResult.TooManyWrongPasswordAttempts:
                     return SignInResult.InvalidCredentials;
+                case CognitoResult.Timeout:
                 case CognitoResult.TimedOut:
                     return SignInResult.Timeout;
                 case CognitoResult.Cancelled:
@@ -114,6 +122,7 @@ namespace BeldaRel.Auth {
                     return SignInResult.UnknownError;
                 case CognitoResult.NEW_PASSWORD:
                     return SignInResult.InvalidCredentials;
+                case CognitoResult.NotAuthorized:
                 case CognitoResult.WRONG_PASSWORD:
                     return SignInResult.InvalidCredentials;
                 default:
