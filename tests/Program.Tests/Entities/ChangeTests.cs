@@ -7,7 +7,7 @@ using Entities.Persistence;
 using Entities.Pipeline;
 using Xunit;
 
-namespace Program.Tests.Entities
+namespace Program.Tests.EntitiesCore
 {
     public class ChangeTests
     {

@@ -4,7 +4,7 @@ using Entities.Animation.AnimXCurves.Filtering;
 using EntityTypes;
 using Xunit;
 
-namespace Program.Tests.Entities
+namespace Program.Tests.EntitiesCore
 {
     public class CurveTests
     {

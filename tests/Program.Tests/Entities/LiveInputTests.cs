@@ -19,7 +19,7 @@ using EntityTypes.Animation;
 using Entities.Connection.Receivers;
 using Xunit;
 
-namespace Program.Tests.Entities
+namespace Program.Tests.EntitiesCore
 {
     public class LiveInputTests
     {

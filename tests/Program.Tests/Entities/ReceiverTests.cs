@@ -15,7 +15,7 @@ using InputDeviceSonyGolem.Receivers;
 using InputDeviceSonyGolem.World;
 using Xunit;
 
-namespace Program.Tests.Entities
+namespace Program.Tests.EntitiesCore
 {
     public class ReceiverTests
     {

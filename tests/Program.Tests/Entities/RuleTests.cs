@@ -15,7 +15,7 @@ using EntityTypes;
 using EntityTypes.Animation;
 using Xunit;
 
-namespace Program.Tests.Entities
+namespace Program.Tests.EntitiesCore
 {
     public class RuleTests
     {

@@ -9,7 +9,7 @@ using Entities.Pipeline;
 using EntityTypes.Animation;
 using Xunit;
 
-namespace Program.Tests.Entities
+namespace Program.Tests.EntitiesCore
 {
     public class WorldTests
     {
