@@ -1,22 +1,18 @@
-using System;
 using System.IO;
-using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
 using Entities;
 using Entities.Animation;
-using Entities.Components.LiveInput;
 using Entities.Components;
-using Entities.Pipeline;
-using System.Reflection;
-using Entities.Animation.AnimXCurves;
+using Entities.Components.LiveInput;
 using Entities.JalvorixCaptureTools.SensorHub.Smartglove;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using Entities.Persistence;
+using Entities.Pipeline;
 using EntityTypes;
-using EntityTypes.LiveInputFrames;
 using EntityTypes.Animation;
-using Entities.Connection.Receivers;
+using EntityTypes.LiveInputFrames;
+using EntitiesUserFunctions.Commands.LiveInputPairing;
 using Xunit;
 
 namespace Program.Tests.EntitiesCore
@@ -74,9 +70,7 @@ namespace Program.Tests.EntitiesCore
             world.AddEntityAsRoot(actor);
             world.AddLiveClip(new LiveActorClip(actor.GetComponent<NewtonComponent>()) { name = "Live Clip (Actor)" });
             var glove = world.GetLiveActionByDeviceID("G001").GetSyncedLiveEntity().GetComponent<SmartglovesComponent>();
-            // The pairing the studio's PairNewtonWithSmartgloveCommand (007) runs.
-            var pair = typeof(World).GetMethod("PairNewtonWithSmartglove", BindingFlags.Instance | BindingFlags.NonPublic, new[] { typeof(NewtonComponent), typeof(SmartglovesComponent) });
-            Assert.True((bool)pair.Invoke(world, new object[] { actor.GetComponent<NewtonComponent>(), glove }));
+            Assert.True(new PairNewtonWithSmartglovesCommand(world, actor.GetComponent<NewtonComponent>(), glove).Do());
 
             Assert.True(await world.StartRecording(TimeLong.zero, "Take"));
             for (uint i = 1; i <= 50; i++)
