@@ -11,6 +11,8 @@ using Entities.Components.Physics;
 using Entities.Components.Reference;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using EntityTypes.Animation;
+using EntityTypes.BlendShapes;
+using EntityTypes.hypFaceAPP;
 
 namespace EntitiesResources
 {
@@ -208,9 +210,25 @@ namespace EntitiesResources
         private static T AddMesh<T>(Entity root, string name, Newton resource, IEnumerable<Entity> bones) where T : ReferenceMeshComponent, new()
         {
             // Material 1 is the skin; the head mesh's mouth materials (0, 2, 3) are left unused.
-            var mesh = ResourceBuilder.AddReferenceMesh<T>(root, name, bones, out var bytes, materialIndex: 1);
+            var mesh = ResourceBuilder.AddReferenceMesh<T>(root, name, bones, out var bytes, materialIndex: 1,
+                setupOriginal: resource == Newton.HeadMesh ? FaceShapes : null);
             s_meshes[resource] = bytes;
             return mesh;
+        }
+
+        /// <summary>
+        /// The face mesh carries one blend shape with a channel (no offsets) for each face capture
+        /// shape, which the face capture constraint drives by name.
+        /// </summary>
+        private static void FaceShapes(MeshComponent mesh)
+        {
+            var face = new Blendshape("Face", FaceShapesDefinitions.Count);
+            for (int i = 0; i < FaceShapesDefinitions.Count; i++)
+            {
+                var name = FaceShapesDefinitions.GetName(i);
+                face.PlaceChannel(new BlendshapeChannel(name, new[] { new BlendshapeShape(name, 100f, Array.Empty<int>(), Array.Empty<int>(), Array.Empty<Vector3>(), Array.Empty<Vector3>()) }, 0f));
+            }
+            mesh.blendshapes = new[] { face };
         }
     }
 }

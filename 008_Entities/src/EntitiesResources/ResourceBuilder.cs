@@ -176,9 +176,10 @@ namespace EntitiesResources
         /// setup before it takes the original's bone references).
         /// </summary>
         internal static T AddReferenceMesh<T>(Entity root, string name, IEnumerable<Entity> bones, out byte[] resourceBytes,
-            Action<T> setup = null, int materialIndex = 0) where T : ReferenceMeshComponent, new()
+            Action<T> setup = null, int materialIndex = 0, Action<MeshComponent> setupOriginal = null) where T : ReferenceMeshComponent, new()
         {
             var original = AddBoxMesh<MeshComponent>(root, name, bones, materialIndex: materialIndex);
+            setupOriginal?.Invoke(original);
             resourceBytes = Serialize(original);
             var reference = original.entity.AddComponent<T>();
             setup?.Invoke(reference);

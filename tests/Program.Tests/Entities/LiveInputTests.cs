@@ -5,6 +5,7 @@ using Entities;
 using Entities.Animation;
 using Entities.Components;
 using Entities.Components.LiveInput;
+using Entities.Connection.Receivers;
 using Entities.JalvorixCaptureTools.SensorHub.Smartglove;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using Entities.Persistence;
@@ -90,6 +91,21 @@ namespace Program.Tests.EntitiesCore
             Assert.NotEqual(early, finger.localRotation);
             world.PlaybackAtTime(new TimeLong(0.1));
             Assert.Equal(early, finger.localRotation);
+        }
+
+        [Fact]
+        public void FaceFramesDriveTheGhostFace()
+        {
+            var world = LiveWorld();
+            for (uint i = 0; i < 3; i++)
+            {
+                var frame = FaceFrameDTO.CreateFaceFrame(new FaceFrameDTO { UserProductID = "F001", TimeStamp = 1f + i * 0.01f, jawOpen = 0.6f, headRotation = Quaternion.Identity });
+                Assert.True(world.TrySyncLiveInputFaceCaptureFrame(ref frame));
+                world.PlaybackAtTime(new TimeLong(1.0 + i * 0.01));
+            }
+            Assert.True(world.TryGetGhostNewtonComponent("F001", out var ghost));
+            var face = ghost.faceMeshComponentReference.component.blendshapes[0];
+            Assert.Equal(0.6f, face.FindChannelByName("jawOpen").deformValue, 2);
         }
 
         [Fact]
