@@ -1,4 +1,3 @@
-using Entities.Commands;
 using Entities.Animation.AnimXCurves;
 using EntityTypes;
 using Entities.Animation.Actions;
@@ -98,6 +97,7 @@ namespace EntitiesUserFunctions.Commands
 				{
 					timeCurve.path,
 					existingKeyIndex,
+					time,
 					value
 				};
 
@@ -106,6 +106,7 @@ namespace EntitiesUserFunctions.Commands
 				{
 					timeCurve.path,
 					existingKeyIndex,
+					time,
 					originalValue
 				};
 			}
