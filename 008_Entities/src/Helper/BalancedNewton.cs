@@ -222,7 +222,9 @@ namespace Entities.Helper {
         private static TransformComponent Bone(this NewtonComponent newton, HumanBones b) => newton.humanoidComponent.GetBoneEntity(b)?.transform;
         private static EntityTypes.ITransform BoneTransform(this NewtonComponent newton, HumanBones b, bool getCalibrationBone) {
             if (getCalibrationBone) return newton.GetCalibrationPoseTransform(b);
-            else return newton.humanoidComponent.GetBoneEntity(b)?.transform;
+            // An unmapped bone (the stock actor has no UpperChest or HeadTop) gets a fresh
+            // default transform, as GetCalibrationPoseTransform gives.
+            else return (EntityTypes.ITransform)newton.humanoidComponent.GetBoneEntity(b)?.transform ?? new EntityTypes.Transform();
         }
 
         /// <summary>
