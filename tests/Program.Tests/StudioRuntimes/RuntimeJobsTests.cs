@@ -1,0 +1,229 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Entities.Animation;
+using Entities.Components;
+using EntitiesExporters.Export;
+using EntitiesExporters.FbxSdkWrapper;
+using GarmeDor.models.assets;
+using GarmeDor.models.auth;
+using GarmeDor.models.ValueObjects;
+using Jalvorix.Configuration;
+using Microsoft.Data.Sqlite;
+using Newtonsoft.Json.Linq;
+using Program.Tests.GarmeDor;
+using StudioRuntimes;
+using StudioRuntimes.Exceptions;
+using StudioRuntimes.FileAPI.Scene.Persistence;
+using StudioRuntimes.Login;
+using StudioRuntimes.Login.Persistence;
+using StudioRuntimes.Managers;
+using StudioRuntimes.Presets;
+using Xunit;
+
+namespace Program.Tests.StudioRuntimes
+{
+    /// <summary>
+    /// The runtime's jobs as the host drives them, against the backend stand-in: offline window,
+    /// teams and the device seat, scene editing, virtual-server syncing, presets and export.
+    /// </summary>
+    [Collection("GarmeDor backend")]
+    public sealed class RuntimeJobsTests : IDisposable
+    {
+        private readonly BackendFixture _fx;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "runtime-jobs-" + Guid.NewGuid());
+
+        public RuntimeJobsTests(BackendFixture fx)
+        {
+            _fx = fx;
+            Directory.CreateDirectory(_folder);
+            // The fixture's settings, plus a connectivity host on the stand-in for the variants
+            // that make their own connectivity manager.
+            using (var http = new HttpClient())
+                http.PutAsync(fx.Server.BaseUrl + "/ping", new ByteArrayContent(new byte[] { 1 })).Result.EnsureSuccessStatusCode();
+            var settings = Path.Combine(_folder, "settings.json");
+            File.WriteAllText(settings, new JObject
+            {
+                ["Urls"] = new JObject { ["LocalBackend"] = fx.Server.BaseUrl },
+                ["Core:InternetConnectivityManager:Host"] = fx.Server.BaseUrl + "/ping"
+            }.ToString());
+            SettingsManager.Load(settings);
+        }
+
+        public void Dispose()
+        {
+            _fx.UseSettings();
+            SqliteConnection.ClearAllPools();
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+        }
+
+        private sealed class Connectivity : IInternetConnectivityManager
+        {
+            public Connectivity(bool online) => hasInternetConnectivity = online;
+            public event EventHandler<bool> onInternetConnectivityChanged { add { } remove { } }
+            public bool hasInternetConnectivity { get; }
+            public void StartCheckingForInternetConnectivityChange() { }
+            public void StopCheckingForInternetConnectivityChange() { }
+            public void Dispose() { }
+        }
+
+        private string Data(string name) => Path.Combine(_folder, name);
+
+        /// <summary>
+        /// Signs in (with password, or with the stored refresh token) and waits until the runtime
+        /// has loaded teams and the dashboard.
+        /// </summary>
+        private static async Task<T> SignIn<T>(T rt, bool withRefreshToken = false) where T : StudioRuntimeCore
+        {
+            var loaded = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            rt.dashboardAPI.onDashboardDataLoaded += (_, _) => loaded.TrySetResult(true);
+            Assert.True(withRefreshToken
+                ? await rt.loginAPI.SignInWithRefreshToken()
+                : await rt.loginAPI.SignIn(BackendFixture.Email, BackendFixture.Password));
+            Assert.Same(loaded.Task, await Task.WhenAny(loaded.Task, Task.Delay(20000)));
+            return rt;
+        }
+
+        private Task<StudioRuntime> Runtime(string folder, bool online = true) =>
+            SignIn(StudioRuntimeFactory.CreateStudioRuntime(_fx.Logger, AuthEnvironment.Production, Data(folder), null, null, new Connectivity(online)));
+
+        private static async Task<(TeamId team, ProjectId project, SceneId scene)> NewScene(StudioRuntimeCore rt)
+        {
+            var team = rt.teamAPI.selectedTeamId;
+            var project = await rt.dashboardAPI.CreateProject(team, "Project " + Guid.NewGuid());
+            var scene = await rt.dashboardAPI.CreateScene(team, project.project_id, "Scene");
+            return (team, project.project_id, scene.scene_id);
+        }
+
+        private static string Jwt(DateTime issuedAt) => "e30." + Convert.ToBase64String(Encoding.UTF8.GetBytes(
+            new JObject { ["iat"] = new DateTimeOffset(issuedAt).ToUnixTimeSeconds() }.ToString())).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
+
+        [Fact]
+        public async Task Offline_sign_in_with_the_stored_refresh_token_is_allowed_within_the_teams_window()
+        {
+            (await Runtime("offline")).Dispose();
+
+            using var offline = StudioRuntimeFactory.CreateStudioRuntime(_fx.Logger, AuthEnvironment.Production, Data("offline"), null, null, new Connectivity(false));
+            Assert.True(await offline.loginAPI.SignInWithRefreshToken());
+            Assert.True(offline.loginAPI.isSignedIn);
+        }
+
+        [Fact]
+        public async Task Offline_sign_in_past_the_window_is_refused_and_reported()
+        {
+            var persistence = new LoginPersistence(_folder, false);
+            await persistence.SaveUserSession(new UserSession
+            {
+                userId = UserId.New(), accessToken = Jwt(DateTime.UtcNow.AddHours(-2)), refreshToken = "refresh",
+                refreshExpirationTime = DateTime.UtcNow.AddDays(1)
+            });
+            // No team stored: the 50-minute default window holds.
+            var login = new StudioLoginAPI(_fx.Logger, AuthEnvironment.Production, new LoginPersistence(_folder, false), null, new Connectivity(false));
+            var expired = false;
+            login.onOfflineLicenseExpired += (_, _) => expired = true;
+
+            Assert.False(await login.SignInWithRefreshToken());
+            Assert.True(expired);
+            Assert.False(login.isSignedIn);
+        }
+
+        [Fact]
+        public async Task Teams_load_and_a_second_device_is_refused_the_basic_plans_one_seat()
+        {
+            using var rt = await Runtime("seat");
+            var team = rt.teamAPI.selectedTeamId;
+            Assert.NotNull(team);
+            Assert.Contains(rt.teamAPI.rootData.teams, t => t.team_id == team);
+            Assert.NotNull(rt.deviceLimitManager.GetCurrentDevice());
+
+            var second = new DeviceLimitManager(rt.session, "second-device");
+            var full = false;
+            second.onSignInTeamIsFull += (_, _) => full = true;
+            Assert.Null(await second.InvokeDeviceAccess(team));
+            Assert.False(await second.HandleSelectTeam(team));
+            Assert.True(full);
+        }
+
+        [Fact]
+        public async Task A_scene_edit_is_undone_redone_and_kept_in_the_scene_store_across_unload_and_reopen()
+        {
+            using var rt = await Runtime("scene");
+            var (team, project, sceneId) = await NewScene(rt);
+            var scene = await rt.OpenScene(team, project, sceneId);
+            var prop = await scene.CreateDefaultAsset(RmpAssetType.Prop);
+
+            scene.RenameEntity(prop, "Box");
+            scene.Undo();
+            Assert.Equal("Prop", prop.name);
+            scene.Redo();
+            Assert.Equal("Box", prop.name);
+            await Task.Delay(500);
+
+            Assert.True(rt.UnloadScene(sceneId));
+            var reopened = await rt.OpenScene(team, project, sceneId);
+            Assert.NotSame(scene, reopened);
+            Assert.Equal("Box", reopened.world.GetEntityByID(prop.guid).name);
+        }
+
+        [Fact]
+        public async Task The_virtual_server_variant_syncs_a_scenes_assets_into_its_server_folder()
+        {
+            using var rt = StudioRuntimeFactory.CreateStudioRuntime_WithVirtualServer(_fx.Logger, AuthEnvironment.Production, Data("local"));
+            await BackendFixture.WaitUntil(() => rt.ConnectivityManager.hasInternetConnectivity);
+            await SignIn(rt);
+            var (team, project, sceneId) = await NewScene(rt);
+            var scene = await rt.OpenScene(team, project, sceneId);
+            var prop = await scene.CreateDefaultAsset(RmpAssetType.Prop);
+            Assert.True(rt.UnloadScene(sceneId));
+            await rt.OpenScene(team, project, sceneId);
+
+            var server = await SQLiteScenePersistence.Create(Path.Combine(Data("local"), "VirtualServer"), team, project, sceneId);
+            var synced = await server.LoadSceneData(team, project, sceneId);
+            Assert.Contains(synced.sceneAssets, a => a.name == prop.name && !a.is_deleted);
+        }
+
+        [Fact]
+        public async Task Presets_are_added_within_the_basic_plans_limits_and_refused_past_them()
+        {
+            using var rt = await Runtime("presets");
+            var presets = rt.PresetsManager;
+
+            var added = await presets.AddPreset(StudioPresetType.ACTOR_PROFILE, "Tall", new ActorProfileData());
+            Assert.Contains(added, presets.GetPresets(StudioPresetType.ACTOR_PROFILE));
+            await Assert.ThrowsAsync<EntitlementAccessViolationException>(() => presets.AddPreset(StudioPresetType.ACTOR_PROFILE, "Short", new ActorProfileData()));
+            await Assert.ThrowsAsync<EntitlementAccessViolationException>(() => presets.AddPreset(StudioPresetType.EXPORT_OPTIONS, "Mine", new ExportOptions()));
+        }
+
+        [Fact]
+        public async Task An_export_is_scheduled_and_one_with_a_format_the_basic_plan_lacks_is_refused()
+        {
+            using var rt = await Runtime("export");
+            var (team, project, sceneId) = await NewScene(rt);
+            var scene = await rt.OpenScene(team, project, sceneId);
+            var newton = (await scene.CreateDefaultAsset(RmpAssetType.Actor)).GetComponent<NewtonComponent>();
+            var clip = new ActorClip(newton) { name = "Walk" };
+            clip.AddTimeActionLayerWithTarget("Keys", newton.animatableComponent);
+            Assert.True(await scene.CreateSceneElement(clip, RmpAssetType.Take));
+            ExportTask Export(ExportFormats format) => new ExportTask
+            {
+                Options = new ExportOptions { Format = format, FbxFileVersion = FBXFileVersion.FBX_2020 },
+                ExportDirectory = Data("exported"), FileName = "walk", ClipGuidsToExport = new[] { clip.guid }
+            };
+
+            await Assert.ThrowsAsync<EntitlementAccessViolationException>(() =>
+                rt.ScheduleExportTask(scene, Export(ExportFormats.BVH), new Progress<float>(), new CancellationTokenSource()));
+
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            await rt.ScheduleExportTask(scene, Export(ExportFormats.FBX), new Progress<float>(), new CancellationTokenSource(),
+                onTaskCompleted: () => done.TrySetResult(true), onTaskCancelled: () => done.TrySetResult(false),
+                onExceptionThrown: e => done.TrySetException(e));
+            Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(20000)));
+            Assert.True(await done.Task);
+            Assert.NotEmpty(Directory.GetFiles(Data("exported")));
+        }
+    }
+}
