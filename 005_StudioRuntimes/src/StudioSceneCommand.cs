@@ -51,7 +51,7 @@ namespace StudioRuntimes
         public static bool operator >(StudioSceneCommand a, StudioSceneCommand b) => a.CompareTo(b) > 0;
         public static bool operator >=(StudioSceneCommand a, StudioSceneCommand b) => a.CompareTo(b) >= 0;
         public static bool operator <=(StudioSceneCommand a, StudioSceneCommand b) => a.CompareTo(b) <= 0;
-        public static bool operator ==(StudioSceneCommand a, StudioSceneCommand b) => a.CompareTo(b) == 0;
-        public static bool operator !=(StudioSceneCommand a, StudioSceneCommand b) => a.CompareTo(b) != 0;
+        public static bool operator ==(StudioSceneCommand a, StudioSceneCommand b) => a is null || b is null ? ReferenceEquals(a, b) : a.CompareTo(b) == 0;
+        public static bool operator !=(StudioSceneCommand a, StudioSceneCommand b) => !(a == b);
     }
 }
