@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Entities.Animation;
 using Entities.Components;
+using Entities.Pipeline;
 using EntitiesExporters.Export;
 using EntitiesExporters.FbxSdkWrapper;
 using GarmeDor.models.assets;
@@ -186,15 +187,18 @@ namespace Program.Tests.StudioRuntimes
             Assert.Contains(synced.sceneAssets, a => a.name == prop.name && !a.is_deleted);
         }
 
+        private static ActorProfileData Profile() =>
+            new ActorProfileData(EntityFactory.CreateEntityWithActorProfile().GetComponent<ActorProfileComponent>());
+
         [Fact]
         public async Task Presets_are_added_within_the_basic_plans_limits_and_refused_past_them()
         {
             using var rt = await Runtime("presets");
             var presets = rt.PresetsManager;
 
-            var added = await presets.AddPreset(StudioPresetType.ACTOR_PROFILE, "Tall", new ActorProfileData());
+            var added = await presets.AddPreset(StudioPresetType.ACTOR_PROFILE, "Tall", Profile());
             Assert.Contains(added, presets.GetPresets(StudioPresetType.ACTOR_PROFILE));
-            await Assert.ThrowsAsync<EntitlementAccessViolationException>(() => presets.AddPreset(StudioPresetType.ACTOR_PROFILE, "Short", new ActorProfileData()));
+            await Assert.ThrowsAsync<EntitlementAccessViolationException>(() => presets.AddPreset(StudioPresetType.ACTOR_PROFILE, "Short", Profile()));
             await Assert.ThrowsAsync<EntitlementAccessViolationException>(() => presets.AddPreset(StudioPresetType.EXPORT_OPTIONS, "Mine", new ExportOptions()));
         }
 
