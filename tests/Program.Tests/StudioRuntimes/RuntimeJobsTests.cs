@@ -113,22 +113,36 @@ namespace Program.Tests.StudioRuntimes
             Assert.True(offline.loginAPI.isSignedIn);
         }
 
+        /// <summary>
+        /// An offline StudioLoginAPI over a stored session; no team is stored, so the 50-minute
+        /// default window holds.
+        /// </summary>
+        private async Task<StudioLoginAPI> OfflineLogin(DateTime issuedAt, DateTime refreshExpiry)
+        {
+            await new LoginPersistence(_folder, false).SaveUserSession(new UserSession
+            {
+                userId = UserId.New(), accessToken = Jwt(issuedAt), refreshToken = "refresh", refreshExpirationTime = refreshExpiry
+            });
+            return new StudioLoginAPI(_fx.Logger, AuthEnvironment.Production, new LoginPersistence(_folder, false), null, new Connectivity(false));
+        }
+
         [Fact]
         public async Task Offline_sign_in_past_the_window_is_refused_and_reported()
         {
-            var persistence = new LoginPersistence(_folder, false);
-            await persistence.SaveUserSession(new UserSession
-            {
-                userId = UserId.New(), accessToken = Jwt(DateTime.UtcNow.AddHours(-2)), refreshToken = "refresh",
-                refreshExpirationTime = DateTime.UtcNow.AddDays(1)
-            });
-            // No team stored: the 50-minute default window holds.
-            var login = new StudioLoginAPI(_fx.Logger, AuthEnvironment.Production, new LoginPersistence(_folder, false), null, new Connectivity(false));
+            var login = await OfflineLogin(DateTime.UtcNow.AddHours(-2), DateTime.UtcNow.AddDays(1));
             var expired = false;
             login.onOfflineLicenseExpired += (_, _) => expired = true;
 
             Assert.False(await login.SignInWithRefreshToken());
             Assert.True(expired);
+            Assert.False(login.isSignedIn);
+        }
+
+        [Fact]
+        public async Task Offline_sign_in_within_the_window_is_refused_once_the_refresh_session_has_expired()
+        {
+            var login = await OfflineLogin(DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(-1));
+            Assert.False(await login.SignInWithRefreshToken());
             Assert.False(login.isSignedIn);
         }
 
