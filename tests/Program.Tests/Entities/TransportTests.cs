@@ -1,0 +1,100 @@
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Entities.Connection.DataTransport;
+using Entities.Connection.SubscriptionTransport;
+using MQTTnet;
+using MQTTnet.Server;
+using Xunit;
+
+namespace Program.Tests.EntitiesCore
+{
+    public class TransportTests
+    {
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        private static async Task<T> Within<T>(Task<T> task)
+        {
+            Assert.Same(task, await Task.WhenAny(task, Task.Delay(5000)));
+            return task.Result;
+        }
+
+        private static Task<byte[]> NextData(IDataTransport transport)
+        {
+            var received = new TaskCompletionSource<byte[]>();
+            transport.onDataReceived += (_, r) => received.TrySetResult(r.data);
+            return received.Task;
+        }
+
+        [Fact]
+        public async Task TcpTransportReceivesAndSendsOverLoopback()
+        {
+            var transport = new TcpTransport();
+            var received = NextData(transport);
+            int port = FreePort();
+            Assert.True(transport.StartListening(port, CancellationToken.None));
+            using (var client = new TcpClient())
+            {
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                await client.GetStream().WriteAsync(Encoding.UTF8.GetBytes("to transport"));
+            }
+            Assert.Equal("to transport", Encoding.UTF8.GetString(await Within(received)));
+            Assert.True(await transport.StopListening());
+
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            var accepted = peer.AcceptTcpClientAsync();
+            Assert.True(await transport.Send(Encoding.UTF8.GetBytes("from transport"), (IPEndPoint)peer.LocalEndpoint));
+            using var connection = await Within(accepted);
+            var buffer = new byte[64];
+            int read = await connection.GetStream().ReadAsync(buffer);
+            peer.Stop();
+            Assert.Equal("from transport", Encoding.UTF8.GetString(buffer, 0, read));
+        }
+
+        [Fact]
+        public async Task HttpTransportRaisesPostedBody()
+        {
+            var transport = new HttpTransport("127.0.0.1");
+            var received = NextData(transport);
+            int port = FreePort();
+            Assert.True(transport.StartListening(port, CancellationToken.None));
+            using var http = new HttpClient();
+            var response = await http.PostAsync($"http://127.0.0.1:{port}/", new StringContent("{\"command\":1}"));
+            Assert.Equal("{\"command\":1}", Encoding.UTF8.GetString(await Within(received)));
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("*", string.Join("", response.Headers.GetValues("Access-Control-Allow-Origin")));
+            await transport.StopListening();
+        }
+
+        [Fact]
+        public async Task MqttTransportPublishesToItsSubscription()
+        {
+            int port = FreePort();
+            using var broker = new MqttServerFactory().CreateMqttServer(
+                new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(port).Build());
+            await broker.StartAsync();
+            using var transport = new MqttTransport("127.0.0.1", port, () => ("transport-key", "transport-secret"), "test-client");
+            var received = new TaskCompletionSource<SubscriptionData>();
+            var options = new SubscriptionOptions { Topic = "scene/1/changes", Reliable = true };
+            Assert.True(await transport.Subscribe(options, d => received.TrySetResult(d)));
+            Assert.True(await transport.Send(Encoding.UTF8.GetBytes("change"), new Dictionary<string, string> { { "assetId", "A1" } }, options));
+            var data = await Within(received.Task);
+            Assert.Equal(("change", "A1"), (Encoding.UTF8.GetString(data.data), data.metaData["assetId"]));
+            Assert.True(await transport.Unsubscribe(options.Topic));
+            await transport.Abort();
+            await broker.StopAsync();
+        }
+    }
+}
