@@ -39,8 +39,8 @@ namespace Program.Tests.StudioRuntimes
 
         private static string NewFolder() => Directory.CreateTempSubdirectory("studio-runtime-").FullName;
 
-        private StudioRuntime NewRuntime() => StudioRuntimeFactory.CreateStudioRuntime(_backend.Logger, AuthEnvironment.Production,
-            NewFolder(), new WiFiManager(0), new USBManager(NewFolder(), NewFolder()));
+        private StudioRuntime NewRuntime(string folder = null) => StudioRuntimeFactory.CreateStudioRuntime(_backend.Logger, AuthEnvironment.Production,
+            folder ?? NewFolder(), new WiFiManager(0), new USBManager(NewFolder(), NewFolder()));
 
         private static async Task<StudioRuntime> SignedIn(StudioRuntime rt)
         {
@@ -90,9 +90,10 @@ namespace Program.Tests.StudioRuntimes
         }
 
         [Fact]
-        public async Task ProjectsAndScenesAreCreatedRenamedAndDeleted()
+        public async Task ProjectsAndScenesAreCreatedRenamedCopiedAndDeleted()
         {
-            using var rt = await SignedIn(NewRuntime());
+            var folder = NewFolder();
+            using var rt = await SignedIn(NewRuntime(folder));
             var teamId = rt.teamAPI.selectedTeamId;
             var project = await rt.dashboardAPI.CreateProject(teamId, "Shoot");
             var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Take one");
@@ -101,8 +102,11 @@ namespace Program.Tests.StudioRuntimes
             Assert.Equal("Reshoot", rt.dashboardAPI.GetProjectNameFromId(project.project_id));
             Assert.Equal("Take two", rt.dashboardAPI.GetSceneNameFromId(project.project_id, scene.scene_id));
 
+            var copy = await rt.dashboardAPI.CopyScene(folder, scene, "Take copy", teamId, project.project_id, null);
+            Assert.Equal(2, rt.dashboardAPI.GetProjectScenes(project.project_id).Count);
+
             Assert.True(await rt.dashboardAPI.DeleteScene(teamId, project.project_id, scene.scene_id, true));
-            Assert.Empty(rt.dashboardAPI.GetProjectScenes(project.project_id));
+            Assert.Equal(copy.scene_id, Assert.Single(rt.dashboardAPI.GetProjectScenes(project.project_id)).scene_id);
             await rt.dashboardAPI.DeleteProject(teamId, project.project_id, true);
             Assert.False(rt.dashboardAPI.TryGetProjectFromId(project.project_id, out _));
         }
