@@ -6,11 +6,15 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using DeviceLibrary.USB;
 using DeviceLibrary.WiFi;
+using Entities.Components;
+using Entities.Components.LiveInput;
+using Entities.Pipeline;
 using GarmeDor.models.auth;
 using Jalvorix.Configuration;
 using Newtonsoft.Json.Linq;
 using Program.Tests.GarmeDor;
 using StudioRuntimes;
+using StudioRuntimes.Exceptions;
 using Xunit;
 
 namespace Program.Tests.StudioRuntimes
@@ -50,6 +54,14 @@ namespace Program.Tests.StudioRuntimes
             Assert.True(await rt.loginAPI.SignIn(BackendFixture.Email, BackendFixture.Password));
             await BackendFixture.WaitUntil(() => loaded);
             return rt;
+        }
+
+        private static async Task<StudioScene> OpenNewScene(StudioRuntime rt)
+        {
+            var teamId = rt.teamAPI.selectedTeamId;
+            var project = await rt.dashboardAPI.CreateProject(teamId, "Stage");
+            var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Live");
+            return await rt.OpenScene(teamId, project.project_id, scene.scene_id);
         }
 
         [Fact]
@@ -115,10 +127,7 @@ namespace Program.Tests.StudioRuntimes
         public async Task CommandApiRefusesAdvancedCommandsOnTheBasicPlan()
         {
             using var rt = await SignedIn(NewRuntime());
-            var teamId = rt.teamAPI.selectedTeamId;
-            var project = await rt.dashboardAPI.CreateProject(teamId, "Stage");
-            var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Live");
-            await rt.OpenScene(teamId, project.project_id, scene.scene_id);
+            await OpenNewScene(rt);
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -146,6 +155,16 @@ namespace Program.Tests.StudioRuntimes
             {
                 rt.StopCommandApi();
             }
+        }
+
+        [Fact]
+        public async Task FaceCapturePairingIsRefusedOnTheBasicPlan()
+        {
+            using var rt = await SignedIn(NewRuntime());
+            var scene = await OpenNewScene(rt);
+            var newton = EntityFactory.CreateEntityWithActorProfile().GetComponent<NewtonComponent>();
+            var face = EntityFactory.CreateAnimatableEntityWithTransform("Face").AddComponent<FaceCaptureComponent>();
+            Assert.Throws<EntitlementAccessViolationException>(() => rt.InputPairingManager.PairLiveInputWithActor(scene, newton, face, false));
         }
     }
 }
