@@ -8,6 +8,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using DeviceLibrary.USB;
+using DeviceLibrary.WiFi;
 using Entities.Persistence.Notifications;
 using Entities.Persistence.Texture;
 using GarmeDor;
@@ -124,6 +126,24 @@ namespace Program.Tests.StudioRuntimes
 
             var tiles = await _f.Client(new TeamApi(_f.Logger, AuthEnvironment.Production), session).ListPromoTiles(new RmpPromoTileInput { team_id = teamId, utc_offset = 60 });
             Assert.Equal("Spring sale", tiles.Single(t => t.Id == "tile-1").Title);
+        }
+
+        [Fact]
+        public async Task Incidents_PushedWhileTheRuntimeRunsOnline_BecomeActive()
+        {
+            using var ping = new LoopbackServer().Start();
+            var online = await InternetConnectivityManager.CreateAndStartAsync(_f.Logger, new InternetConnectivityManager.Configuration(ping.BaseUrl + "/"));
+            var subscriptions = _f.Server.SubscriptionCount;
+            using (var rt = StudioRuntimeFactory.CreateStudioRuntime(_f.Logger, AuthEnvironment.Production, _folder,
+                       new WiFiManager(0), new USBManager(Directory.CreateDirectory(Path.Combine(_folder, "fw")).FullName, Directory.CreateDirectory(Path.Combine(_folder, "logs")).FullName), online))
+            {
+                await rt.incidentManager.Initialize();
+                await BackendFixture.WaitUntil(() => _f.Server.SubscriptionCount > subscriptions);
+
+                _f.Server.AddIncident(new JObject { ["id"] = "inc-3", ["title"] = "Sign-in errors", ["severity"] = "Critical", ["state"] = "Investigating", ["created_at"] = 10 });
+                await BackendFixture.WaitUntil(() => rt.incidentManager.ActiveStatusEvent?.id == "inc-3");
+            }
+            ((IDisposable)online).Dispose();
         }
 
         /// <summary>
