@@ -185,7 +185,7 @@ namespace Entities.Animation.AnimatablePaths
         /// <summary>
         /// Declared abstract to force each path type to define its own ToString.
         /// </summary>
-        public abstract String ToString();
+        public abstract override String ToString();
 
         /// <summary>
         /// builds upon <paramref name="stringBuilder"/> a portion of a <see cref="AnimatableSimplePath"/> designating
