@@ -1,0 +1,117 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using EntityTypes.CommandApiTypes;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using StudioRuntimes.FileAPI.Scene.Persistence;
+using Xunit;
+
+namespace Program.Tests.StudioHost
+{
+    [CollectionDefinition("StudioHost", DisableParallelization = true)]
+    public class StudioHostCollection { }
+
+    [Collection("StudioHost")]
+    public class StudioHostTests
+    {
+        /// <summary>A suit hub packet: 36-byte header (id 1, records offset, product id, hub fields, time in ms), then 60-byte sensor records.</summary>
+        private static byte[] HubPacket(uint timeMs)
+        {
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            byte[] sensors = { 0, 1, 2, 3, 64 };
+            w.Write(1u); w.Write(36u); w.Write("S001".ToCharArray());
+            w.Write(0u); w.Write(0u); w.Write(0u); w.Write(timeMs / 10); w.Write((uint)(sensors.Length * 60)); w.Write(timeMs);
+            foreach (var addr in sensors)
+            {
+                w.Write((uint)addr);
+                w.Write(0f); w.Write(0f); w.Write(9.8f);
+                w.Write(1f); w.Write(0f); w.Write(0f); w.Write(0f);
+                for (int i = 0; i < 6; i++) w.Write(0.5f);
+                w.Write(0u);
+            }
+            return ms.ToArray();
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static async Task Until(Func<Task<bool>> condition)
+        {
+            for (int i = 0; i < 300; i++, Thread.Sleep(100))
+                if (await condition()) return;
+            Assert.Fail("timed out");
+        }
+
+        [Fact]
+        public async Task CommandApiRecordsHubInputIntoTheSceneStoreAndRefusesInfoOnTheBasicPlan()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "studiohost-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            int backend = FreePort(), api = FreePort(), hub = FreePort();
+            File.WriteAllText(Path.Combine(folder, "users.json"), new JArray(new JObject
+            {
+                ["username"] = "6f1c2d3e-0000-4000-8000-00000000000b", ["email"] = "grace@studio.example", ["password"] = "pass-word-7", ["given_name"] = "Grace", ["confirmed"] = true
+            }).ToString());
+            var settings = Path.Combine(folder, "settings.json");
+            File.WriteAllText(settings, new JObject
+            {
+                ["StudioHost"] = new JObject
+                {
+                    ["BackendPort"] = backend, ["UsersFile"] = "users.json", ["User"] = "grace@studio.example", ["Password"] = "pass-word-7",
+                    ["CommandApiPort"] = api, ["HubPort"] = hub, ["TriggerPort"] = FreePort()
+                },
+                ["Urls"] = new JObject { ["LocalBackend"] = $"http://127.0.0.1:{backend}" },
+                ["Core"] = new JObject { ["InternetConnectivityManager"] = new JObject { ["Host"] = $"http://127.0.0.1:{backend}/motion-library/catalogue" } },
+                ["TriggerMessages"] = new JObject { ["BroadcastAddress"] = "127.0.0.1" }
+            }.ToString());
+
+            var data = Path.Combine(folder, "data");
+            using (var host = await global::StudioHost.Host.Start(data, settings, TextWriter.Null))
+            using (var udp = new UdpClient())
+            using (var sending = new CancellationTokenSource())
+            using (var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{api}/v2/1234/") })
+            {
+                _ = Task.Run(async () =>
+                {
+                    for (uint ms = 1000; !sending.IsCancellationRequested; ms += 10)
+                    {
+                        await udp.SendAsync(HubPacket(ms), new IPEndPoint(IPAddress.Loopback, hub));
+                        await Task.Delay(10);
+                    }
+                });
+                await Until(async () => await host.PairDevices() > 0);
+
+                var start = await http.PostAsync("recording/start", new StringContent("{\"filename\":\"Host take\",\"time\":\"00:00:00:00\"}"));
+                Assert.Equal(HttpStatusCode.OK, start.StatusCode);
+                await Until(() => Task.FromResult(host.Scene.worldAnimatorController.isRecording));
+                await Task.Delay(500);
+                var stop = await http.PostAsync("recording/stop", new StringContent("{\"filename\":\"Host take\",\"time\":\"00:00:00:50\"}"));
+                Assert.Equal(HttpStatusCode.OK, stop.StatusCode);
+
+                var info = await http.PostAsync("info", new StringContent(""));
+                Assert.Equal(HttpStatusCode.NotAcceptable, info.StatusCode);
+                Assert.Equal(CommandApiResponseCodes.NOT_SUPPORTED_IN_SUBSCRIPTION_PLAN,
+                    JsonConvert.DeserializeObject<ResponseMessage>(await info.Content.ReadAsStringAsync()).response_code);
+
+                var scene = host.Scene;
+                var store = await SQLiteScenePersistence.Create(data, scene.teamId, scene.projectId, scene.sceneId);
+                await Until(async () => (await store.LoadSceneData(scene.teamId, scene.projectId, scene.sceneId)).sceneAssets.Any(a => a.name == "Host take"));
+                sending.Cancel();
+            }
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+    }
+}
