@@ -17,7 +17,6 @@ using Serilog;
 using StudioRuntimes;
 using StudioRuntimes.CommandAPI;
 using StudioRuntimes.TriggerMessages;
-using StudioRuntimes.Utilities;
 
 namespace StudioHost
 {
@@ -136,9 +135,9 @@ namespace StudioHost
         public async Task<int> PairDevices()
         {
             var actor = Scene.world.RootEntities.FirstOrDefault(e => e.TryGetComponent(out NewtonComponent _) && !e.TryGetComponent(out GhostComponent _))
-                        ?? await Scene.CreateDefaultAsset(RmpAssetType.ASSET_ACTOR);
+                        ?? await Scene.CreateDefaultAsset(RmpAssetType.Actor);
             int paired = 0;
-            foreach (var type in Enum.GetValues<InputDeviceTypes>().Distinct().Where(t => t.CanPairToActor()))
+            foreach (var type in Enum.GetValues<InputDeviceTypes>().Distinct())
                 foreach (var device in Runtime.InputPairingManager.GetPairableDevicesOfType(type, Scene.world).Values)
                     paired += Runtime.InputPairingManager.PairLiveInputWithActor(Scene, actor.GetComponent<NewtonComponent>(), device, false)?.Count ?? 0;
             Say($"{paired} device(s) paired with {actor.name}");
