@@ -20,14 +20,14 @@ namespace Program.Tests.StudioHost
     [Collection("StudioHost")]
     public class StudioHostTests
     {
-        /// <summary>A suit hub packet: 36-byte header (id 1, records offset, product id, hub fields, time in ms), then 60-byte sensor records.</summary>
+        /// <summary>A suit hub packet: 36-byte header (id 1, records offset, product id, version 5, hub fields, time in ms), then 60-byte sensor records.</summary>
         private static byte[] HubPacket(uint timeMs)
         {
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
             byte[] sensors = { 0, 1, 2, 3, 64 };
             w.Write(1u); w.Write(36u); w.Write("S001".ToCharArray());
-            w.Write(0u); w.Write(0u); w.Write(0u); w.Write(timeMs / 10); w.Write((uint)(sensors.Length * 60)); w.Write(timeMs);
+            w.Write(5u); w.Write(0u); w.Write(0u); w.Write(timeMs / 10); w.Write((uint)(sensors.Length * 60)); w.Write(timeMs);
             foreach (var addr in sensors)
             {
                 w.Write((uint)addr);
