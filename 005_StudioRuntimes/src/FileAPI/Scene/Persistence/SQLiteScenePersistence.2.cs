@@ -1,4 +1,3 @@
-using Entities.Abstractions.Helper.Windows;
 using Entities.Persistence.Serializer;
 using Microsoft.Data.Sqlite;
 using GarmeDor.models.assets;
@@ -10,7 +9,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Entities.Abstractions;
 using Entities.Abstractions.Helper.IO;
-using StudioRuntimes.FileAPI.Scene.Internal;
 using Entities;
 
 namespace StudioRuntimes.FileAPI.Scene.Persistence

@@ -1,0 +1,11 @@
+namespace GarmeDor.models.assets
+{
+    public enum RmpAssetSubType
+    {
+        Undefined,
+        Biped,
+        Humanoid,
+        PROCESSED,
+        Object
+    }
+}
