@@ -54,15 +54,15 @@ namespace BeldaRel
                        ILogger                     logger,
                        LocalTextureLibrary         localTextureLibrary,
                        TempPersistence             persistence,
-                       AuthEnvironment             environment = AuthEnvironment.Prod
+                       AuthEnvironment             environment = AuthEnvironment.Production
                       )
         {
             _logger             = logger.ForContext<Session>();
             _localTextureLibrary= localTextureLibrary;
             Environment = environment;
             _tempPersistence    = persistence;
-            notifier            = new Notifier(logger) { ReceiveOwnEvents = true };
-            assetDownloader     = new AssetDownloader(_logger);
+            notifier            = new Notifier(logger, teamApi) { ReceiveOwnEvents = true };
+            assetDownloader     = new AssetDownloader(_logger, _userSession);
         }
 
         private UserId _lastUserId = null;
@@ -180,12 +180,12 @@ namespace BeldaRel
 
         public Task<List<RmpScene>> ListProjectScenes(TeamId teamId, ProjectId projectId) => teamApi.ListScenes(teamId, projectId);
 
-        public Task<List<RmpAsset>> ListSceneAssets(ProjectId projectId, SceneId sceneId, bool throwOnError = false) => teamApi.ListAssets(projectId, sceneId, throwOnError);
+        public async Task<List<RmpAsset>> ListSceneAssets(ProjectId projectId, SceneId sceneId, bool throwOnError = false, bool activeOnly = false) => (await teamApi.ListAssets(projectId, sceneId, throwOnError))?.Where(a => !activeOnly || !a.is_deleted).ToList();
 
         public Task<List<RmpScene>> ListSampleScenes() => teamApi.ListSampleScenes();
 
-        public Task<List<RmpAssetGroup>> ListAssetGroups(ProjectId project_id, SceneId scene_id, bool throwOnError = false)
-            => teamApi.ListAssetGroups(project_id, scene_id, throwOnError);
+        public async Task<List<RmpAssetGroup>> ListAssetGroups(ProjectId project_id, SceneId scene_id, bool throwOnError = false, bool activeOnly = false)
+            => (await teamApi.ListAssetGroups(project_id, scene_id, throwOnError))?.Where(g => !activeOnly || !g.is_deleted).ToList();
         
         /// <summary>
         /// Fetches the available promo Tiles
@@ -361,9 +361,9 @@ namespace BeldaRel
             return teamApi.DeleteScene(rmpDeleteSceneInput, throwOnError);
         }
         
-        public Task<List<RmpTexture>> ListSceneTextureAssets(TeamId teamId, SceneId sceneId, bool throwOnError = false)
+        public async Task<List<RmpTexture>> ListSceneTextureAssets(TeamId teamId, SceneId sceneId, bool throwOnError = false, bool activeOnly = false)
         {
-            return teamApi.ListSceneTextures(teamId, sceneId, throwOnError );
+            return (await teamApi.ListSceneTextures(teamId, sceneId, throwOnError ))?.Where(t => !activeOnly || !t.is_deleted).ToList();
         }
         
         public Task<List<RmpTexture>> ListTeamTextureAssets(TeamId teamId)
@@ -415,7 +415,7 @@ namespace BeldaRel
 
         public Task<RmpAsset> CreateFolderAsset(TeamId teamId, string folderName, string folderPath, FolderCategory folderCategory, RmpAsset folderRmpAsset, bool throwOnError = false)
         {
-            RmpCreateAsset rmpCreateAsset = new RmpCreateAsset(RmpAssetType.FOLDER, RmpAssetSubType.PROCESSED, RmpClipSubType.PASSIVE)
+            RmpCreateAsset rmpCreateAsset = new RmpCreateAsset(RmpAssetType.Folder, RmpAssetSubType.PROCESSED, RmpClipSubType.PASSIVE)
                                             {
                                                 team_id       = teamId, project_id = folderRmpAsset.project_id,
                                                 scene_id      = folderRmpAsset.scene_id, asset_id = folderRmpAsset.asset_id,
@@ -629,13 +629,13 @@ namespace BeldaRel
 
         public Task<RmpAsset> DeleteTeamAsset(TeamId teamId, AssetId assetId) => teamApi.DeleteAsset(new RmpAssetInput { team_id = teamId, asset_id = assetId });
 
-        public Task<RmpAsset> UpdateAsset(SceneId sceneId, RmpAsset asset, bool throwOnError = false)
+        public Task<RmpAsset> UpdateAsset(SceneId sceneId, RmpAsset asset, bool throwOnError = false, bool deleteAsset = false)
         {
             return teamApi.UpdateAsset(new RmpAssetInput
                                        {
                                            team_id = asset.team_id, project_id = asset.project_id, scene_id                = asset.scene_id, asset_id = asset.asset_id,
                                            asset_type = asset.asset_type, clip_subtype = asset.clip_subtype, created_at = asset.created_at, folder_id = asset.folder_id, folder_path = asset.folder_path,
-                                           name       = asset.name, take_metadata      = asset.take_metadata, last_modified = asset.last_modified, is_deleted = asset.is_deleted
+                                           name       = asset.name, take_metadata      = asset.take_metadata, last_modified = asset.last_modified, is_deleted = deleteAsset || asset.is_deleted
                                        }, throwOnError);
         }
 
@@ -864,7 +864,7 @@ namespace BeldaRel
             var filePathToDownload = Path.Combine(Path.GetTempPath(), Path.GetFileName(name));
 
             await FileTransfer.Download(downloadUrl, filePathToDownload, null, default, null);
-            return _localTextureLibrary.AddTextureFileToLibrary(filePathToDownload, move_file:true, dispose:true);
+            return _localTextureLibrary.AddTextureFileToLibrary(filePathToDownload, moveOriginal:true);
         }
 
         public Task SetCurrentTeamId(TeamId teamId)
