@@ -10,6 +10,7 @@ using DeviceLibrary;
 using DeviceLibrary.USB;
 using DeviceLibrary.WiFi;
 using Entities.Components;
+using Entities.Helper.Clock;
 using GarmeDor.models.assets;
 using GarmeDor.models.auth;
 using Jalvorix.Configuration;
@@ -113,6 +114,8 @@ namespace StudioHost
             Scene = await Runtime.OpenScene(teamId, project.project_id, scene.scene_id);
             Say($"scene \"{sceneName}\" ({scene.scene_id}) of project \"{projectName}\" ({project.project_id}) open");
 
+            // The UI's frame loop drives the scene's animator; here a clock thread does.
+            Scene.worldAnimatorController.SetClock(new ThreadClock());
             // The scene's record requests go to the world as the UI hands them on.
             Scene.onStartRecordingCommand += (_, input) => Report("recording", Scene.worldAnimatorController.Record(recordingClipName: input.filename));
             Scene.onStopRecordingCommand += (_, input) => Report("recorded", Scene.worldAnimatorController.StopRecording());
