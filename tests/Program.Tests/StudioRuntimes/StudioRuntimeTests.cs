@@ -6,11 +6,15 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using DeviceLibrary.USB;
 using DeviceLibrary.WiFi;
+using Entities.Components;
+using Entities.Components.LiveInput;
+using Entities.Pipeline;
 using GarmeDor.models.auth;
 using Jalvorix.Configuration;
 using Newtonsoft.Json.Linq;
 using Program.Tests.GarmeDor;
 using StudioRuntimes;
+using StudioRuntimes.Exceptions;
 using Xunit;
 
 namespace Program.Tests.StudioRuntimes
@@ -39,8 +43,8 @@ namespace Program.Tests.StudioRuntimes
 
         private static string NewFolder() => Directory.CreateTempSubdirectory("studio-runtime-").FullName;
 
-        private StudioRuntime NewRuntime() => StudioRuntimeFactory.CreateStudioRuntime(_backend.Logger, AuthEnvironment.Production,
-            NewFolder(), new WiFiManager(0), new USBManager(NewFolder(), NewFolder()));
+        private StudioRuntime NewRuntime(string folder = null) => StudioRuntimeFactory.CreateStudioRuntime(_backend.Logger, AuthEnvironment.Production,
+            folder ?? NewFolder(), new WiFiManager(0), new USBManager(NewFolder(), NewFolder()));
 
         private static async Task<StudioRuntime> SignedIn(StudioRuntime rt)
         {
@@ -50,6 +54,14 @@ namespace Program.Tests.StudioRuntimes
             Assert.True(await rt.loginAPI.SignIn(BackendFixture.Email, BackendFixture.Password));
             await BackendFixture.WaitUntil(() => loaded);
             return rt;
+        }
+
+        private static async Task<StudioScene> OpenNewScene(StudioRuntime rt)
+        {
+            var teamId = rt.teamAPI.selectedTeamId;
+            var project = await rt.dashboardAPI.CreateProject(teamId, "Stage");
+            var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Live");
+            return await rt.OpenScene(teamId, project.project_id, scene.scene_id);
         }
 
         [Fact]
@@ -90,9 +102,10 @@ namespace Program.Tests.StudioRuntimes
         }
 
         [Fact]
-        public async Task ProjectsAndScenesAreCreatedRenamedAndDeleted()
+        public async Task ProjectsAndScenesAreCreatedRenamedCopiedAndDeleted()
         {
-            using var rt = await SignedIn(NewRuntime());
+            var folder = NewFolder();
+            using var rt = await SignedIn(NewRuntime(folder));
             var teamId = rt.teamAPI.selectedTeamId;
             var project = await rt.dashboardAPI.CreateProject(teamId, "Shoot");
             var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Take one");
@@ -101,8 +114,11 @@ namespace Program.Tests.StudioRuntimes
             Assert.Equal("Reshoot", rt.dashboardAPI.GetProjectNameFromId(project.project_id));
             Assert.Equal("Take two", rt.dashboardAPI.GetSceneNameFromId(project.project_id, scene.scene_id));
 
+            var copy = await rt.dashboardAPI.CopyScene(folder, scene, "Take copy", teamId, project.project_id, null);
+            Assert.Equal(2, rt.dashboardAPI.GetProjectScenes(project.project_id).Count);
+
             Assert.True(await rt.dashboardAPI.DeleteScene(teamId, project.project_id, scene.scene_id, true));
-            Assert.Empty(rt.dashboardAPI.GetProjectScenes(project.project_id));
+            Assert.Equal(copy.scene_id, Assert.Single(rt.dashboardAPI.GetProjectScenes(project.project_id)).scene_id);
             await rt.dashboardAPI.DeleteProject(teamId, project.project_id, true);
             Assert.False(rt.dashboardAPI.TryGetProjectFromId(project.project_id, out _));
         }
@@ -111,10 +127,7 @@ namespace Program.Tests.StudioRuntimes
         public async Task CommandApiRefusesAdvancedCommandsOnTheBasicPlan()
         {
             using var rt = await SignedIn(NewRuntime());
-            var teamId = rt.teamAPI.selectedTeamId;
-            var project = await rt.dashboardAPI.CreateProject(teamId, "Stage");
-            var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Live");
-            await rt.OpenScene(teamId, project.project_id, scene.scene_id);
+            await OpenNewScene(rt);
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -142,6 +155,16 @@ namespace Program.Tests.StudioRuntimes
             {
                 rt.StopCommandApi();
             }
+        }
+
+        [Fact]
+        public async Task FaceCapturePairingIsRefusedOnTheBasicPlan()
+        {
+            using var rt = await SignedIn(NewRuntime());
+            var scene = await OpenNewScene(rt);
+            var newton = EntityFactory.CreateEntityWithActorProfile().GetComponent<NewtonComponent>();
+            var face = EntityFactory.CreateAnimatableEntityWithTransform("Face").AddComponent<FaceCaptureComponent>();
+            Assert.Throws<EntitlementAccessViolationException>(() => rt.InputPairingManager.PairLiveInputWithActor(scene, newton, face, false));
         }
     }
 }
