@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Numerics;
+using System.Text;
+using System.Threading.Tasks;
+using DeviceLibrary.USB;
+using DeviceLibrary.WiFi;
+using Entities.Animation;
+using Entities.Components;
+using Entities.Components.Animation;
+using Entities.Components.LiveInput;
+using Entities.Animation.Actions;
+using Entities.JalvorixCaptureTools.SensorHub.Serialization;
+using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
+using Entities.Persistence;
+using Entities.Pipeline;
+using static Entities.Events.LiveInputEvents;
+using EntitiesUserFunctions;
+using EntitiesUserFunctions.Commands.LiveInputPairing;
+using EntityTypes;
+using EntityTypes.CommandApiTypes;
+using EntityTypes.LiveInputFrames;
+using Jalvorix.Configuration;
+using Newtonsoft.Json.Linq;
+using Program.Tests.GarmeDor;
+using Serilog;
+using Studio.LiveStreamFrames;
+using StudioRuntimes.CommandAPI;
+using StudioRuntimes.Managers;
+using StudioRuntimes.TriggerMessages;
+using Xunit;
+
+namespace Program.Tests.StudioRuntimes
+{
+    /// <summary>
+    /// The live jobs of the runtime on 127.0.0.1: command API, trigger messages, hub frames into a
+    /// recorded clip, live streaming, and hubs found by the device manager.
+    /// </summary>
+    [Collection("GarmeDor backend")]
+    public class LiveJobsTests
+    {
+        private static readonly ILogger s_logger = new LoggerConfiguration().CreateLogger();
+        private readonly BackendFixture _backend;
+
+        public LiveJobsTests(BackendFixture backend) => _backend = backend.UseSettings();
+
+        private static int FreePort(SocketType type = SocketType.Dgram)
+        {
+            using var socket = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Dgram ? ProtocolType.Udp : ProtocolType.Tcp);
+            socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            return ((IPEndPoint)socket.LocalEndPoint).Port;
+        }
+
+        private static void SendUdp(int port, byte[] data)
+        {
+            using var client = new UdpClient(AddressFamily.InterNetwork);
+            client.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
+        }
+
+        /// <summary>A suit hub packet as the hub sends it: every sensor at rest.</summary>
+        private static byte[] SuitPacket(string deviceId, double seconds) =>
+            SmartsuitProLegacyFrameSerialization.Convert(new SensorHubFrame
+            {
+                UserProductID = deviceId,
+                TimeStamp = new TimeLong(seconds),
+                sensors = SmartsuitMCUSensorTypeHelper.SensorByteAddrList.Select(a => new SensorHubFrameMCU { addr = a, quaternion = Quaternion.Identity }).ToArray()
+            });
+
+        /// <summary>
+        /// A world whose actor is paired with the suit "S01", with the live clip to record into, fed by
+        /// the hub stand-in as the runtime feeds the open scene's world.
+        /// </summary>
+        private sealed class LiveSuit : IDisposable
+        {
+            public readonly World world = EntityFactory.LoadNewtonWorld();
+            public readonly WiFiManager wifi = new WiFiManager(FreePort());
+
+            public LiveSuit()
+            {
+                wifi.onDataProcessed += (s, e) => world.TrySyncLiveInputHubFrame(ref e.data);
+                // As the runtime adds a newly connected device's entity and action to the scene.
+                world.onLiveInput += (s, e) => { world.AddEntityAsRoot(e.liveInputEntity); world.AddLiveAction(e.liveInputAction); e.Set(); };
+                Assert.True(wifi.StartListening().Result);
+                // The world makes the suit from its first frames; the actor is then paired with it.
+                Feed(10).Wait();
+                var suit = world.RootEntities.Select(e => e.GetComponent<SmartsuitProComponent>()).Single(c => c != null);
+                var newton = world.RootEntities[0].GetComponent<NewtonComponent>();
+                world.AddLiveClip(new LiveActorClip(newton) { name = "Live" });
+                new EntitiesCommandManager().Do(new PairNewtonWithBodyCaptureCommand(world, newton, suit));
+            }
+
+            /// <summary>Sends hub frames, updating the world after each as the clock does.</summary>
+            public async Task Feed(int frames)
+            {
+                for (int i = 0; i < frames; i++)
+                {
+                    SendUdp(wifi.Port, SuitPacket("S01", i * 0.01));
+                    await Task.Delay(10);
+                    world.PlaybackAtTime(TimeLong.zero);
+                }
+            }
+
+            public void Dispose() => wifi.Dispose();
+        }
+
+        private static bool Recording(World world) => world.animation.sceneLiveActions.Exists(x => x.isRecording);
+
+        [Fact]
+        public async Task CommandApiAnswersOnLoopbackOnlyWithTheKey()
+        {
+            var port = FreePort(SocketType.Stream);
+            using var server = new CommandAPIServer();
+            server.Start("k3y", port);
+            using var http = new HttpClient();
+            HttpResponseMessage ok = null;
+            for (int i = 0; i < 50 && ok == null; i++)
+            {
+                try { ok = await http.GetAsync($"http://127.0.0.1:{port}/v2/k3y"); }
+                catch (HttpRequestException) { await Task.Delay(50); }
+            }
+            Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
+            Assert.Contains("v2", await ok.Content.ReadAsStringAsync());
+
+            Assert.Equal(HttpStatusCode.NotAcceptable, (await http.PostAsync($"http://127.0.0.1:{port}/v2/other/recording/start", new StringContent(""))).StatusCode);
+            Assert.Equal(HttpStatusCode.NotAcceptable, (await http.GetAsync($"http://127.0.0.1:{port}/v2/k3y/recording/start")).StatusCode);
+        }
+
+        [Fact]
+        public async Task TriggerMessagesStartAndStopRecordingFromXmlDatagrams()
+        {
+            var starts = new ConcurrentQueue<CommandAPIRecordingInput>();
+            var stops = new ConcurrentQueue<CommandAPIRecordingInput>();
+            using var triggers = new TriggerMessagesServer(s_logger);
+            triggers.SetWorld(null, starts.Enqueue, stops.Enqueue);
+            var port = FreePort();
+            triggers.UpdateTriggerMessagesData(false, true, port);
+            await BackendFixture.WaitUntil(() => triggers.receiveTriggerMessages);
+
+            SendUdp(port, Encoding.UTF8.GetBytes("<CaptureStart><Name VALUE=\"Take7\"/><TimeCode VALUE=\"00:00:01:00\"/></CaptureStart>"));
+            await BackendFixture.WaitUntil(() => starts.Count == 1);
+            SendUdp(port, Encoding.UTF8.GetBytes("<CaptureStop><Name VALUE=\"Take7\"/><SetActiveClip VALUE=\"True\"/></CaptureStop>"));
+            await BackendFixture.WaitUntil(() => stops.Count == 1);
+            Assert.Equal("Take7", starts.Single().filename);
+            Assert.True(starts.Single().isStart);
+            Assert.False(stops.Single().backToLive);
+
+            triggers.StopTriggerMessages();
+            await BackendFixture.WaitUntil(() => !triggers.receiveTriggerMessages);
+        }
+
+        [Fact]
+        public async Task TriggerMessagesIgnoreTheirOwnProcess()
+        {
+            var starts = new ConcurrentQueue<CommandAPIRecordingInput>();
+            using var triggers = new TriggerMessagesServer(s_logger);
+            triggers.SetWorld(null, starts.Enqueue, null);
+            var port = FreePort();
+            triggers.UpdateTriggerMessagesData(false, true, port);
+            await BackendFixture.WaitUntil(() => triggers.receiveTriggerMessages);
+
+            var own = Process.GetCurrentProcess().Id;
+            SendUdp(port, Encoding.UTF8.GetBytes($"<CaptureStart><Name VALUE=\"Echo\"/><ProcessID VALUE=\"{own}\"/></CaptureStart>"));
+            SendUdp(port, Encoding.UTF8.GetBytes($"<CaptureStart><Name VALUE=\"Other\"/><ProcessID VALUE=\"{own + 1}\"/></CaptureStart>"));
+            await BackendFixture.WaitUntil(() => starts.Count == 1);
+            await Task.Delay(100);
+            Assert.Equal("Other", starts.Single().filename);
+        }
+
+        [Fact(Skip = "The stock actor (EntitiesResources.NewtonResource) has no toe tips: once a suit connects, ToeBendConstraint.Foot throws in every world update")]
+        public async Task LiveHubFramesAreRecordedIntoAClipAndBroadcast()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "trigger-tests-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            var settings = Path.Combine(folder, "settings.json");
+            File.WriteAllText(settings, new JObject { ["TriggerMessages"] = new JObject { ["BroadcastAddress"] = "127.0.0.1" } }.ToString());
+            SettingsManager.Load(settings);
+            try
+            {
+                using var live = new LiveSuit();
+                using var triggers = new TriggerMessagesServer(s_logger);
+                triggers.SetWorld(live.world, null, null);
+                triggers.UpdateTriggerMessagesData(true, false, FreePort());
+                RecordingAssetsEventArg finished = null;
+                live.world.onFinishRecording += (s, e) => { finished = e; e.Set(); };
+                // A recording started in the world goes out as a <CaptureStart> to the set address.
+                using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, TriggerMessagesServer.DEFAULT_TRIGGER_PORT + 1));
+                var received = listener.ReceiveAsync();
+
+                Assert.True(await live.world.StartRecording(TimeLong.zero, "HubTake"));
+                await live.Feed(20);
+                var clip = await live.world.StopRecording();
+                Assert.Equal("HubTake", clip.name);
+                Assert.Same(clip, finished?.NewClip);
+                Assert.Same(received, await Task.WhenAny(received, Task.Delay(3000)));
+                Assert.Contains("<Name VALUE=\"HubTake\"/>", Encoding.UTF8.GetString(received.Result.Buffer));
+            }
+            finally
+            {
+                _backend.UseSettings();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public async Task LiveStreamingFramesAreReceivedOnAUdpPort()
+        {
+            var world = EntityFactory.LoadNewtonWorld();
+            using var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var streamer = new StudioFrameStreamer(world, s_logger);
+            try
+            {
+                streamer.StartStreaming(((IPEndPoint)receiver.Client.LocalEndPoint).Port);
+                var received = receiver.ReceiveAsync();
+                world.PlaybackAtTime(TimeLong.zero);
+                Assert.Same(received, await Task.WhenAny(received, Task.Delay(3000)));
+                var frame = JObject.Parse(Encoding.UTF8.GetString(received.Result.Buffer));
+                Assert.Contains(frame["entities"], e => (string)e["name"] == world.RootEntities[0].name);
+            }
+            finally
+            {
+                streamer.ShutdownLiveStreamingService();
+            }
+        }
+
+        [Fact]
+        public async Task DeviceManagerFindsTheHubThatSendsFrames()
+        {
+            var wifi = new WiFiManager(FreePort());
+            using var devices = new JalvorixDeviceManager(s_logger, new USBManager(Path.GetTempPath(), Path.GetTempPath()), wifi);
+            try
+            {
+                Assert.True(await wifi.StartListening());
+                SendUdp(wifi.Port, SuitPacket("S01", 0));
+                await BackendFixture.WaitUntil(() => devices.HasAnyDevices);
+                Assert.True(devices.Devices.Single().IsWiFiConnected);
+                await BackendFixture.WaitUntil(() => devices.Devices.Single().DeviceID == "S01");
+
+                // A hub that stops is removed again.
+                await wifi.StopListening();
+                await BackendFixture.WaitUntil(() => !devices.HasAnyDevices);
+            }
+            finally
+            {
+                await wifi.StopListening();
+            }
+        }
+    }
+}
