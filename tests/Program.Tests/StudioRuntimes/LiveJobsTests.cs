@@ -172,7 +172,7 @@ namespace Program.Tests.StudioRuntimes
             Assert.Equal("Other", starts.Single().filename);
         }
 
-        [Fact(Skip = "The stock actor (EntitiesResources.NewtonResource) has no toe tips: once a suit connects, ToeBendConstraint.Foot throws in every world update")]
+        [Fact(Skip = "The stock actor (EntitiesResources.ResourceBuilder) lacks bones the suit solve reads: toe tips (ToeBendConstraint.Foot) and LeftPM3/RightPM3 (SmartsuitProNewtonRelations); the solver thread then crashes the test host")]
         public async Task LiveHubFramesAreRecordedIntoAClipAndBroadcast()
         {
             var folder = Path.Combine(Path.GetTempPath(), "trigger-tests-" + Guid.NewGuid());
