@@ -98,6 +98,10 @@ namespace EntitiesResources
             }
             if (bones.TryGetValue(HumanBodyBone.HEAD, out var head))
                 AddBone(head, "HeadTip", new Vector3(0, 1.77f, 0) * scale);
+            // Each toe ends in a tip entity 5 cm ahead of it (the toe-bend constraint reads it).
+            foreach (var toe in new[] { HumanBodyBone.LEFT_TOE, HumanBodyBone.RIGHT_TOE })
+                if (bones.TryGetValue(toe, out var t))
+                    AddBone(t, t.name + "_end", t.transform.position + new Vector3(0, 0, 0.05f) * scale);
             // Each finger ends in a tip entity 2.5 cm past its last bone.
             for (int side = 0; side < 2; side++)
             {
@@ -172,9 +176,10 @@ namespace EntitiesResources
         /// setup before it takes the original's bone references).
         /// </summary>
         internal static T AddReferenceMesh<T>(Entity root, string name, IEnumerable<Entity> bones, out byte[] resourceBytes,
-            Action<T> setup = null, int materialIndex = 0) where T : ReferenceMeshComponent, new()
+            Action<T> setup = null, int materialIndex = 0, Action<MeshComponent> setupOriginal = null) where T : ReferenceMeshComponent, new()
         {
             var original = AddBoxMesh<MeshComponent>(root, name, bones, materialIndex: materialIndex);
+            setupOriginal?.Invoke(original);
             resourceBytes = Serialize(original);
             var reference = original.entity.AddComponent<T>();
             setup?.Invoke(reference);
