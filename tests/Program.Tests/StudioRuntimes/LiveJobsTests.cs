@@ -32,6 +32,8 @@ using Program.Tests.GarmeDor;
 using Serilog;
 using Studio.LiveStreamFrames;
 using StudioRuntimes.CommandAPI;
+using StudioRuntimes.CommandAPI.Commands;
+using Entities.Animator;
 using StudioRuntimes.Managers;
 using StudioRuntimes.TriggerMessages;
 using Xunit;
@@ -109,26 +111,70 @@ namespace Program.Tests.StudioRuntimes
             public void Dispose() => wifi.Dispose();
         }
 
+        /// <summary>A world whose actor is paired with a suit that sends nothing yet.</summary>
+        private static World PairedWorld()
+        {
+            var world = EntityFactory.LoadNewtonWorld();
+            var newton = world.RootEntities[0].GetComponent<NewtonComponent>();
+            var suitEntity = EntityFactory.CreateAnimatableEntityWithTransform("Suit");
+            var suit = suitEntity.AddComponent<SmartsuitProComponent>();
+            suit.SetDeviceID("S01");
+            world.AddEntityAsRoot(suitEntity);
+            var suitAnimatable = suitEntity.GetComponent<AnimatableComponent>();
+            var action = new SmartsuitProLiveAction("Suit", "S01", suitAnimatable) { liveTargetReferenceKey = suit.animatableKey };
+            action.AddReference(suit.animatableKey, suitAnimatable);
+            world.AddLiveAction(action);
+            world.AddLiveClip(new LiveActorClip(newton) { name = "Live" });
+            new EntitiesCommandManager().Do(new PairNewtonWithBodyCaptureCommand(world, newton, suit));
+            return world;
+        }
+
         private static bool Recording(World world) => world.animation.sceneLiveActions.Exists(x => x.isRecording);
 
         [Fact]
-        public async Task CommandApiAnswersOnLoopbackOnlyWithTheKey()
+        public async Task CommandApiAnswersEachBasicCommand()
         {
+            var world = PairedWorld();
+            var starts = new ConcurrentQueue<CommandAPIRecordingInput>();
+            int calibrations = 0;
             var port = FreePort(SocketType.Stream);
             using var server = new CommandAPIServer();
+            // The basic commands under the paths the runtime adds when a scene opens.
+            server.AddCommand("calibrate", new CalibrateCommand(world, (s, e) => calibrations++));
+            server.AddCommand("recording/stop", new StopRecordingCommand(world, (s, e) => { }));
+            server.AddCommand("recording/start", new StartRecordingCommand(world, (s, e) => starts.Enqueue(e)));
+            server.AddCommand("playback", new PlaybackCommand(new WorldAnimatorController(world)));
             server.Start("k3y", port);
             using var http = new HttpClient();
-            HttpResponseMessage ok = null;
-            for (int i = 0; i < 50 && ok == null; i++)
+            async Task<(HttpStatusCode code, string body)> Post(string command, string body, string key = "k3y")
             {
-                try { ok = await http.GetAsync($"http://127.0.0.1:{port}/v2/k3y"); }
-                catch (HttpRequestException) { await Task.Delay(50); }
+                for (int i = 0; ; i++)
+                {
+                    try
+                    {
+                        var response = await http.PostAsync($"http://127.0.0.1:{port}/v2/{key}/{command}", new StringContent(body));
+                        return (response.StatusCode, await response.Content.ReadAsStringAsync());
+                    }
+                    catch (HttpRequestException) when (i < 50) { await Task.Delay(50); }
+                }
             }
-            Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
-            Assert.Contains("v2", await ok.Content.ReadAsStringAsync());
 
-            Assert.Equal(HttpStatusCode.NotAcceptable, (await http.PostAsync($"http://127.0.0.1:{port}/v2/other/recording/start", new StringContent(""))).StatusCode);
-            Assert.Equal(HttpStatusCode.NotAcceptable, (await http.GetAsync($"http://127.0.0.1:{port}/v2/k3y/recording/start")).StatusCode);
+            var calibrate = await Post("calibrate", "");
+            var start = await Post("recording/start", "{\"filename\":\"Take1\"}");
+            var stop = await Post("recording/stop", "");
+            var playback = await Post("playback", "{\"is_playing\":false,\"current_time\":0,\"playback_speed\":1,\"change_flag\":0}");
+            Assert.Equal((HttpStatusCode.OK, 1), (calibrate.code, calibrations));
+            Assert.Equal(HttpStatusCode.OK, start.code);
+            Assert.Equal("Take1", starts.Single().filename);
+            // Nothing records yet (the start only reached the scene's handler), so stop is refused.
+            Assert.Equal(HttpStatusCode.NotAcceptable, stop.code);
+            Assert.Contains("NO_RECORDING_STARTED", stop.body);
+            Assert.Equal(HttpStatusCode.OK, playback.code);
+            Assert.Contains("Playback updated", playback.body);
+            // Another key or an unknown command is refused.
+            Assert.Equal(HttpStatusCode.NotAcceptable, (await Post("recording/start", "", "other")).code);
+            Assert.Equal(1, starts.Count);
+            Assert.Equal(HttpStatusCode.NotAcceptable, (await Post("recording/pause", "")).code);
         }
 
         [Fact]
