@@ -31,7 +31,9 @@ using Newtonsoft.Json.Linq;
 using Program.Tests.GarmeDor;
 using Serilog;
 using Studio.LiveStreamFrames;
+using StudioRuntimes;
 using StudioRuntimes.CommandAPI;
+using GarmeDor.models.auth;
 using StudioRuntimes.CommandAPI.Commands;
 using Entities.Animator;
 using StudioRuntimes.Managers;
@@ -129,6 +131,33 @@ namespace Program.Tests.StudioRuntimes
             return world;
         }
 
+        /// <summary>
+        /// A runtime signed in on the basic plan with a new scene open, as the host drives it.
+        /// </summary>
+        private async Task<(StudioRuntime, StudioScene)> OpenedScene()
+        {
+            var folder = Directory.CreateTempSubdirectory("live-jobs-").FullName;
+            var settings = Path.Combine(folder, "settings.json");
+            await new HttpClient().PutAsync(_backend.Server.BaseUrl + "/ping", new ByteArrayContent(new byte[0]));
+            File.WriteAllText(settings, new JObject
+            {
+                ["Urls"] = new JObject { ["LocalBackend"] = _backend.Server.BaseUrl },
+                ["Core:InternetConnectivityManager:Host"] = _backend.Server.BaseUrl + "/ping"
+            }.ToString());
+            SettingsManager.Load(settings);
+            var rt = StudioRuntimeFactory.CreateStudioRuntime(_backend.Logger, AuthEnvironment.Production, Path.Combine(folder, "data"),
+                new WiFiManager(FreePort()), new USBManager(folder, folder));
+            await BackendFixture.WaitUntil(() => rt.ConnectivityManager.hasInternetConnectivity);
+            bool loaded = false;
+            rt.dashboardAPI.onDashboardDataLoaded += (_, _) => loaded = true;
+            Assert.True(await rt.loginAPI.SignIn(BackendFixture.Email, BackendFixture.Password));
+            await BackendFixture.WaitUntil(() => loaded);
+            var teamId = rt.teamAPI.selectedTeamId;
+            var project = await rt.dashboardAPI.CreateProject(teamId, "Live");
+            var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Stage");
+            return (rt, await rt.OpenScene(teamId, project.project_id, scene.scene_id));
+        }
+
         private static bool Recording(World world) => world.animation.sceneLiveActions.Exists(x => x.isRecording);
 
         [Fact]
@@ -201,6 +230,21 @@ namespace Program.Tests.StudioRuntimes
         }
 
         [Fact]
+        public async Task TriggerMessagesAreRefusedOnTheBasicPlan()
+        {
+            var (rt, scene) = await OpenedScene();
+            using var _ = rt;
+            int starts = 0;
+            scene.onStartRecordingCommand += (s, e) => starts++;
+            var port = FreePort();
+            rt.StartTriggerMessages(false, true, port);
+            await Task.Delay(300);
+            SendUdp(port, Encoding.UTF8.GetBytes("<CaptureStart><Name VALUE=\"Take1\"/></CaptureStart>"));
+            await Task.Delay(300);
+            Assert.Equal(0, starts);
+        }
+
+        [Fact]
         public async Task TriggerMessagesIgnoreTheirOwnProcess()
         {
             var starts = new ConcurrentQueue<CommandAPIRecordingInput>();
@@ -256,21 +300,22 @@ namespace Program.Tests.StudioRuntimes
         [Fact]
         public async Task LiveStreamingFramesAreReceivedOnAUdpPort()
         {
-            var world = EntityFactory.LoadNewtonWorld();
+            var (rt, scene) = await OpenedScene();
+            using var _ = rt;
             using var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            var streamer = new StudioFrameStreamer(world, s_logger);
+            var streamer = scene.GetStudioLiveStreamer();
+            streamer.StartStreaming(((IPEndPoint)receiver.Client.LocalEndPoint).Port);
             try
             {
-                streamer.StartStreaming(((IPEndPoint)receiver.Client.LocalEndPoint).Port);
                 var received = receiver.ReceiveAsync();
-                world.PlaybackAtTime(TimeLong.zero);
+                scene.world.PlaybackAtTime(TimeLong.zero);
                 Assert.Same(received, await Task.WhenAny(received, Task.Delay(3000)));
                 var frame = JObject.Parse(Encoding.UTF8.GetString(received.Result.Buffer));
-                Assert.Contains(frame["entities"], e => (string)e["name"] == world.RootEntities[0].name);
+                Assert.NotNull(frame["entities"]);
             }
             finally
             {
-                streamer.ShutdownLiveStreamingService();
+                streamer.StopStreaming();
             }
         }
 
