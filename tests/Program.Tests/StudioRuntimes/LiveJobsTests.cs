@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Numerics;
 using System.Text;
 using System.Threading.Tasks;
+using DeviceLibrary;
 using DeviceLibrary.USB;
 using DeviceLibrary.WiFi;
 using Entities.Animation;
@@ -34,8 +35,7 @@ using Studio.LiveStreamFrames;
 using StudioRuntimes;
 using StudioRuntimes.CommandAPI;
 using GarmeDor.models.auth;
-using StudioRuntimes.CommandAPI.Commands;
-using Entities.Animator;
+using GarmeDor.models.assets;
 using StudioRuntimes.Managers;
 using StudioRuntimes.TriggerMessages;
 using Xunit;
@@ -113,24 +113,6 @@ namespace Program.Tests.StudioRuntimes
             public void Dispose() => wifi.Dispose();
         }
 
-        /// <summary>A world whose actor is paired with a suit that sends nothing yet.</summary>
-        private static World PairedWorld()
-        {
-            var world = EntityFactory.LoadNewtonWorld();
-            var newton = world.RootEntities[0].GetComponent<NewtonComponent>();
-            var suitEntity = EntityFactory.CreateAnimatableEntityWithTransform("Suit");
-            var suit = suitEntity.AddComponent<SmartsuitProComponent>();
-            suit.SetDeviceID("S01");
-            world.AddEntityAsRoot(suitEntity);
-            var suitAnimatable = suitEntity.GetComponent<AnimatableComponent>();
-            var action = new SmartsuitProLiveAction("Suit", "S01", suitAnimatable) { liveTargetReferenceKey = suit.animatableKey };
-            action.AddReference(suit.animatableKey, suitAnimatable);
-            world.AddLiveAction(action);
-            world.AddLiveClip(new LiveActorClip(newton) { name = "Live" });
-            new EntitiesCommandManager().Do(new PairNewtonWithBodyCaptureCommand(world, newton, suit));
-            return world;
-        }
-
         /// <summary>
         /// A runtime signed in on the basic plan with a new scene open, as the host drives it.
         /// </summary>
@@ -159,52 +141,6 @@ namespace Program.Tests.StudioRuntimes
         }
 
         private static bool Recording(World world) => world.animation.sceneLiveActions.Exists(x => x.isRecording);
-
-        [Fact]
-        public async Task CommandApiAnswersEachBasicCommand()
-        {
-            var world = PairedWorld();
-            var starts = new ConcurrentQueue<CommandAPIRecordingInput>();
-            int calibrations = 0;
-            var port = FreePort(SocketType.Stream);
-            using var server = new CommandAPIServer();
-            // The basic commands under the paths the runtime adds when a scene opens.
-            server.AddCommand("calibrate", new CalibrateCommand(world, (s, e) => calibrations++));
-            server.AddCommand("recording/stop", new StopRecordingCommand(world, (s, e) => { }));
-            server.AddCommand("recording/start", new StartRecordingCommand(world, (s, e) => starts.Enqueue(e)));
-            server.AddCommand("playback", new PlaybackCommand(new WorldAnimatorController(world)));
-            server.Start("k3y", port);
-            using var http = new HttpClient();
-            async Task<(HttpStatusCode code, string body)> Post(string command, string body, string key = "k3y")
-            {
-                for (int i = 0; ; i++)
-                {
-                    try
-                    {
-                        var response = await http.PostAsync($"http://127.0.0.1:{port}/v2/{key}/{command}", new StringContent(body));
-                        return (response.StatusCode, await response.Content.ReadAsStringAsync());
-                    }
-                    catch (HttpRequestException) when (i < 50) { await Task.Delay(50); }
-                }
-            }
-
-            var calibrate = await Post("calibrate", "");
-            var start = await Post("recording/start", "{\"filename\":\"Take1\"}");
-            var stop = await Post("recording/stop", "");
-            var playback = await Post("playback", "{\"is_playing\":false,\"current_time\":0,\"playback_speed\":1,\"change_flag\":0}");
-            Assert.Equal((HttpStatusCode.OK, 1), (calibrate.code, calibrations));
-            Assert.Equal(HttpStatusCode.OK, start.code);
-            Assert.Equal("Take1", starts.Single().filename);
-            // Nothing records yet (the start only reached the scene's handler), so stop is refused.
-            Assert.Equal(HttpStatusCode.NotAcceptable, stop.code);
-            Assert.Contains("NO_RECORDING_STARTED", stop.body);
-            Assert.Equal(HttpStatusCode.OK, playback.code);
-            Assert.Contains("Playback updated", playback.body);
-            // Another key or an unknown command is refused.
-            Assert.Equal(HttpStatusCode.NotAcceptable, (await Post("recording/start", "", "other")).code);
-            Assert.Equal(1, starts.Count);
-            Assert.Equal(HttpStatusCode.NotAcceptable, (await Post("recording/pause", "")).code);
-        }
 
         [Fact]
         public async Task TriggerMessagesStartAndStopRecordingFromXmlDatagrams()
@@ -316,6 +252,83 @@ namespace Program.Tests.StudioRuntimes
             finally
             {
                 streamer.StopStreaming();
+            }
+        }
+
+        /// <summary>An opened scene with an actor paired, through the runtime, with a suit that sends nothing yet.</summary>
+        private async Task<(StudioRuntime, StudioScene, NewtonComponent)> PairedScene()
+        {
+            var (rt, scene) = await OpenedScene();
+            var newton = (await scene.CreateDefaultAsset(RmpAssetType.Actor)).GetComponent<NewtonComponent>();
+            // A suit as the runtime adds a connected device to the scene.
+            var suitEntity = EntityFactory.CreateAnimatableEntityWithTransform("Suit");
+            var suit = suitEntity.AddComponent<SmartsuitProComponent>();
+            suit.SetDeviceID("S01");
+            var suitAnimatable = suitEntity.GetComponent<AnimatableComponent>();
+            var action = new SmartsuitProLiveAction("Suit", "S01", suitAnimatable) { liveTargetReferenceKey = suit.animatableKey };
+            action.AddReference(suit.animatableKey, suitAnimatable);
+            Assert.True(await scene.CreateSceneElement(suitEntity, RmpAssetType.Live_Input));
+            Assert.True(await scene.CreateSceneElement(action, RmpAssetType.Action));
+            Assert.Single(rt.InputPairingManager.PairLiveInputWithActor(scene, newton, suit, false));
+            return (rt, scene, newton);
+        }
+
+        [Fact]
+        public async Task DevicePairingThroughTheRuntime()
+        {
+            var (rt, scene, newton) = await PairedScene();
+            using var _ = rt;
+            Assert.True(newton.IsPairedToBodyCapture());
+            Assert.True(scene.world.IsLiveActionManuallyPaired(scene.world.animation.sceneLiveActions.Single()));
+            rt.InputPairingManager.UnpairDeviceTypeFromActor(InputDeviceTypes.SmartsuitPro, scene, newton, false);
+            Assert.False(newton.IsPairedToBodyCapture());
+        }
+
+        [Fact]
+        public async Task CommandApiAnswersEachBasicCommand()
+        {
+            var (rt, scene, _) = await PairedScene();
+            using var __ = rt;
+            int calibrations = 0;
+            var starts = new ConcurrentQueue<CommandAPIRecordingInput>();
+            scene.onCalibrateCommand += (s, e) => calibrations++;
+            scene.onStartRecordingCommand += (s, e) => starts.Enqueue(e);
+            var port = FreePort(SocketType.Stream);
+            rt.StartCommandApi("k3y", port);
+            try
+            {
+                using var http = new HttpClient();
+                async Task<(HttpStatusCode code, string body)> Post(string command, string body, string key = "k3y")
+                {
+                    for (int i = 0; ; i++)
+                    {
+                        try
+                        {
+                            var response = await http.PostAsync($"http://127.0.0.1:{port}/v2/{key}/{command}", new StringContent(body));
+                            return (response.StatusCode, await response.Content.ReadAsStringAsync());
+                        }
+                        catch (HttpRequestException) when (i < 50) { await Task.Delay(50); } // the server listens from a pool thread
+                    }
+                }
+
+                Assert.Equal((HttpStatusCode.OK, 1), ((await Post("calibrate", "")).code, calibrations));
+                Assert.Equal(HttpStatusCode.OK, (await Post("recording/start", "{\"filename\":\"Take1\"}")).code);
+                Assert.Equal("Take1", starts.Single().filename);
+                // Nothing records yet (the start only reached the scene's handler), so stop is refused.
+                var stop = await Post("recording/stop", "");
+                Assert.Equal(HttpStatusCode.NotAcceptable, stop.code);
+                Assert.Contains("NO_RECORDING_STARTED", stop.body);
+                var playback = await Post("playback", "{\"is_playing\":false,\"current_time\":0,\"playback_speed\":1,\"change_flag\":0}");
+                Assert.Equal(HttpStatusCode.OK, playback.code);
+                Assert.Contains("Playback updated", playback.body);
+                // Another key or an unknown command is refused.
+                Assert.Equal(HttpStatusCode.NotAcceptable, (await Post("recording/start", "", "other")).code);
+                Assert.Single(starts);
+                Assert.Equal(HttpStatusCode.NotAcceptable, (await Post("recording/pause", "")).code);
+            }
+            finally
+            {
+                rt.StopCommandApi();
             }
         }
 
