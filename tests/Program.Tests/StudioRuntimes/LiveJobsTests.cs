@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -12,30 +13,23 @@ using System.Threading.Tasks;
 using DeviceLibrary;
 using DeviceLibrary.USB;
 using DeviceLibrary.WiFi;
-using Entities.Animation;
+using Entities.Animation.Actions;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
-using Entities.Animation.Actions;
 using Entities.JalvorixCaptureTools.SensorHub.Serialization;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
-using Entities.Persistence;
 using Entities.Pipeline;
-using static Entities.Events.LiveInputEvents;
-using EntitiesUserFunctions;
-using EntitiesUserFunctions.Commands.LiveInputPairing;
 using EntityTypes;
+using GarmeDor.models.assets;
+using GarmeDor.models.auth;
 using EntityTypes.CommandApiTypes;
 using EntityTypes.LiveInputFrames;
 using Jalvorix.Configuration;
 using Newtonsoft.Json.Linq;
 using Program.Tests.GarmeDor;
 using Serilog;
-using Studio.LiveStreamFrames;
 using StudioRuntimes;
-using StudioRuntimes.CommandAPI;
-using GarmeDor.models.auth;
-using GarmeDor.models.assets;
 using StudioRuntimes.Managers;
 using StudioRuntimes.TriggerMessages;
 using Xunit;
@@ -47,12 +41,21 @@ namespace Program.Tests.StudioRuntimes
     /// recorded clip, live streaming, and hubs found by the device manager.
     /// </summary>
     [Collection("GarmeDor backend")]
-    public class LiveJobsTests
+    public class LiveJobsTests : IDisposable
     {
         private static readonly ILogger s_logger = new LoggerConfiguration().CreateLogger();
         private readonly BackendFixture _backend;
 
+        private readonly List<string> _folders = new List<string>();
+
         public LiveJobsTests(BackendFixture backend) => _backend = backend.UseSettings();
+
+        public void Dispose()
+        {
+            _backend.UseSettings();
+            foreach (var folder in _folders)
+                Directory.Delete(folder, true);
+        }
 
         private static int FreePort(SocketType type = SocketType.Dgram)
         {
@@ -77,48 +80,12 @@ namespace Program.Tests.StudioRuntimes
             });
 
         /// <summary>
-        /// A world whose actor is paired with the suit "S01", with the live clip to record into, fed by
-        /// the hub stand-in as the runtime feeds the open scene's world.
-        /// </summary>
-        private sealed class LiveSuit : IDisposable
-        {
-            public readonly World world = EntityFactory.LoadNewtonWorld();
-            public readonly WiFiManager wifi = new WiFiManager(FreePort());
-
-            public LiveSuit()
-            {
-                wifi.onDataProcessed += (s, e) => world.TrySyncLiveInputHubFrame(ref e.data);
-                // As the runtime adds a newly connected device's entity and action to the scene.
-                world.onLiveInput += (s, e) => { world.AddEntityAsRoot(e.liveInputEntity); world.AddLiveAction(e.liveInputAction); e.Set(); };
-                Assert.True(wifi.StartListening().Result);
-                // The world makes the suit from its first frames; the actor is then paired with it.
-                Feed(10).Wait();
-                var suit = world.RootEntities.Select(e => e.GetComponent<SmartsuitProComponent>()).Single(c => c != null);
-                var newton = world.RootEntities[0].GetComponent<NewtonComponent>();
-                world.AddLiveClip(new LiveActorClip(newton) { name = "Live" });
-                new EntitiesCommandManager().Do(new PairNewtonWithBodyCaptureCommand(world, newton, suit));
-            }
-
-            /// <summary>Sends hub frames, updating the world after each as the clock does.</summary>
-            public async Task Feed(int frames)
-            {
-                for (int i = 0; i < frames; i++)
-                {
-                    SendUdp(wifi.Port, SuitPacket("S01", i * 0.01));
-                    await Task.Delay(10);
-                    world.PlaybackAtTime(TimeLong.zero);
-                }
-            }
-
-            public void Dispose() => wifi.Dispose();
-        }
-
-        /// <summary>
         /// A runtime signed in on the basic plan with a new scene open, as the host drives it.
         /// </summary>
         private async Task<(StudioRuntime, StudioScene)> OpenedScene()
         {
             var folder = Directory.CreateTempSubdirectory("live-jobs-").FullName;
+            _folders.Add(folder);
             var settings = Path.Combine(folder, "settings.json");
             await new HttpClient().PutAsync(_backend.Server.BaseUrl + "/ping", new ByteArrayContent(new byte[0]));
             File.WriteAllText(settings, new JObject
@@ -139,8 +106,6 @@ namespace Program.Tests.StudioRuntimes
             var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Stage");
             return (rt, await rt.OpenScene(teamId, project.project_id, scene.scene_id));
         }
-
-        private static bool Recording(World world) => world.animation.sceneLiveActions.Exists(x => x.isRecording);
 
         [Fact]
         public async Task TriggerMessagesStartAndStopRecordingFromXmlDatagrams()
@@ -199,38 +164,31 @@ namespace Program.Tests.StudioRuntimes
         }
 
         [Fact(Skip = "The stock actor (EntitiesResources.ResourceBuilder) lacks bones the suit solve reads: toe tips (ToeBendConstraint.Foot) and LeftPM3/RightPM3 (SmartsuitProNewtonRelations); the solver thread then crashes the test host")]
-        public async Task LiveHubFramesAreRecordedIntoAClipAndBroadcast()
+        public async Task LiveHubFramesAreRecordedIntoAClipSavedInTheScene()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "trigger-tests-" + Guid.NewGuid());
-            Directory.CreateDirectory(folder);
-            var settings = Path.Combine(folder, "settings.json");
-            File.WriteAllText(settings, new JObject { ["TriggerMessages"] = new JObject { ["BroadcastAddress"] = "127.0.0.1" } }.ToString());
-            SettingsManager.Load(settings);
-            try
+            var (rt, scene) = await OpenedScene();
+            using var _ = rt;
+            var wifi = (WiFiManager)rt.receiversManager.WifiManager;
+            Assert.True(await wifi.StartListening());
+            async Task Feed(int frames)
             {
-                using var live = new LiveSuit();
-                using var triggers = new TriggerMessagesServer(s_logger);
-                triggers.SetWorld(live.world, null, null);
-                triggers.UpdateTriggerMessagesData(true, false, FreePort());
-                RecordingAssetsEventArg finished = null;
-                live.world.onFinishRecording += (s, e) => { finished = e; e.Set(); };
-                // A recording started in the world goes out as a <CaptureStart> to the set address.
-                using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, TriggerMessagesServer.DEFAULT_TRIGGER_PORT + 1));
-                var received = listener.ReceiveAsync();
-
-                Assert.True(await live.world.StartRecording(TimeLong.zero, "HubTake"));
-                await live.Feed(20);
-                var clip = await live.world.StopRecording();
-                Assert.Equal("HubTake", clip.name);
-                Assert.Same(clip, finished?.NewClip);
-                Assert.Same(received, await Task.WhenAny(received, Task.Delay(3000)));
-                Assert.Contains("<Name VALUE=\"HubTake\"/>", Encoding.UTF8.GetString(received.Result.Buffer));
+                for (int i = 0; i < frames; i++)
+                {
+                    SendUdp(wifi.Port, SuitPacket("S01", i * 0.01));
+                    await Task.Delay(10);
+                    scene.world.PlaybackAtTime(TimeLong.zero);
+                }
             }
-            finally
-            {
-                _backend.UseSettings();
-                Directory.Delete(folder, true);
-            }
+            await Feed(10);
+            // The runtime has added the suit the hub's frames made to the scene; an actor is paired with it.
+            var suit = scene.world.RootEntities.Select(e => e.GetComponent<SmartsuitProComponent>()).Single(c => c != null);
+            var newton = (await scene.CreateDefaultAsset(RmpAssetType.Actor)).GetComponent<NewtonComponent>();
+            rt.InputPairingManager.PairLiveInputWithActor(scene, newton, suit, false);
+            await Feed(10);
+            Assert.True(await scene.worldAnimatorController.Record(TimeLong.zero, "HubTake"));
+            await Feed(20);
+            await scene.worldAnimatorController.StopRecording();
+            await BackendFixture.WaitUntil(() => scene.world.animation.sceneAnimationClips.Any(c => c.name == "HubTake"));
         }
 
         [Fact]
