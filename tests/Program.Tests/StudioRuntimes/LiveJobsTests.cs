@@ -45,7 +45,6 @@ namespace Program.Tests.StudioRuntimes
     {
         private static readonly ILogger s_logger = new LoggerConfiguration().CreateLogger();
         private readonly BackendFixture _backend;
-
         private readonly List<string> _folders = new List<string>();
 
         public LiveJobsTests(BackendFixture backend) => _backend = backend.UseSettings();
