@@ -52,8 +52,11 @@ namespace Program.Tests.StudioRuntimes
         public void Dispose()
         {
             _backend.UseSettings();
+            // The runtime's background writes may still be finishing after it is disposed.
             foreach (var folder in _folders)
-                Directory.Delete(folder, true);
+                for (int i = 0; Directory.Exists(folder); i++)
+                    try { Directory.Delete(folder, true); }
+                    catch (IOException) when (i < 40) { System.Threading.Thread.Sleep(50); }
         }
 
         private static int FreePort(SocketType type = SocketType.Dgram)
