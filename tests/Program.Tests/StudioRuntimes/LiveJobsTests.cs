@@ -46,17 +46,27 @@ namespace Program.Tests.StudioRuntimes
         private static readonly ILogger s_logger = new LoggerConfiguration().CreateLogger();
         private readonly BackendFixture _backend;
         private readonly List<string> _folders = new List<string>();
+        private readonly List<(StudioRuntime rt, StudioScene scene)> _opened = new List<(StudioRuntime, StudioScene)>();
 
         public LiveJobsTests(BackendFixture backend) => _backend = backend.UseSettings();
 
         public void Dispose()
         {
+            // As the host closes: the scene first, then the runtime.
+            foreach (var (rt, scene) in _opened)
+            {
+                rt.UnloadScene(scene.sceneId);
+                rt.Dispose();
+            }
             _backend.UseSettings();
-            // The runtime's background writes may still be finishing after it is disposed.
+            // The scene store may still be written for a moment after the runtime is disposed.
             foreach (var folder in _folders)
-                for (int i = 0; Directory.Exists(folder); i++)
+                for (int i = 0; i < 40 && (i < 6 || Directory.Exists(folder)); i++)
+                {
                     try { Directory.Delete(folder, true); }
-                    catch (IOException) when (i < 40) { System.Threading.Thread.Sleep(50); }
+                    catch (IOException) { }
+                    System.Threading.Thread.Sleep(50);
+                }
         }
 
         private static int FreePort(SocketType type = SocketType.Dgram)
@@ -106,7 +116,8 @@ namespace Program.Tests.StudioRuntimes
             var teamId = rt.teamAPI.selectedTeamId;
             var project = await rt.dashboardAPI.CreateProject(teamId, "Live");
             var scene = await rt.dashboardAPI.CreateScene(teamId, project.project_id, "Stage");
-            return (rt, await rt.OpenScene(teamId, project.project_id, scene.scene_id));
+            _opened.Add((rt, await rt.OpenScene(teamId, project.project_id, scene.scene_id)));
+            return _opened[^1];
         }
 
         [Fact]
@@ -136,7 +147,6 @@ namespace Program.Tests.StudioRuntimes
         public async Task TriggerMessagesAreRefusedOnTheBasicPlan()
         {
             var (rt, scene) = await OpenedScene();
-            using var _ = rt;
             int starts = 0;
             scene.onStartRecordingCommand += (s, e) => starts++;
             var port = FreePort();
@@ -169,7 +179,6 @@ namespace Program.Tests.StudioRuntimes
         public async Task LiveHubFramesAreRecordedIntoAClipSavedInTheScene()
         {
             var (rt, scene) = await OpenedScene();
-            using var _ = rt;
             var wifi = (WiFiManager)rt.receiversManager.WifiManager;
             Assert.True(await wifi.StartListening());
             async Task Feed(int frames)
@@ -197,7 +206,6 @@ namespace Program.Tests.StudioRuntimes
         public async Task LiveStreamingFramesAreReceivedOnAUdpPort()
         {
             var (rt, scene) = await OpenedScene();
-            using var _ = rt;
             using var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             var streamer = scene.GetStudioLiveStreamer();
             streamer.StartStreaming(((IPEndPoint)receiver.Client.LocalEndPoint).Port);
@@ -237,7 +245,6 @@ namespace Program.Tests.StudioRuntimes
         public async Task DevicePairingThroughTheRuntime()
         {
             var (rt, scene, newton) = await PairedScene();
-            using var _ = rt;
             Assert.True(newton.IsPairedToBodyCapture());
             Assert.True(scene.world.IsLiveActionManuallyPaired(scene.world.animation.sceneLiveActions.Single()));
             rt.InputPairingManager.UnpairDeviceTypeFromActor(InputDeviceTypes.SmartsuitPro, scene, newton, false);
@@ -248,7 +255,6 @@ namespace Program.Tests.StudioRuntimes
         public async Task CommandApiAnswersEachBasicCommand()
         {
             var (rt, scene, _) = await PairedScene();
-            using var __ = rt;
             int calibrations = 0;
             var starts = new ConcurrentQueue<CommandAPIRecordingInput>();
             scene.onCalibrateCommand += (s, e) => calibrations++;
