@@ -175,7 +175,7 @@ namespace Program.Tests.StudioRuntimes
             Assert.Equal("Other", starts.Single().filename);
         }
 
-        [Fact(Skip = "The stock actor lacks the toe tips and LeftPM3/RightPM3 the suit solve reads; the solver thread then crashes the test host")]
+        [Fact]
         public async Task LiveHubFramesAreRecordedIntoAClipSavedInTheScene()
         {
             var (rt, scene) = await OpenedScene();
