@@ -109,6 +109,7 @@ namespace Program.Tests.StudioHost
                 var scene = host.Scene;
                 var store = await SQLiteScenePersistence.Create(data, scene.teamId, scene.projectId, scene.sceneId);
                 await Until(async () => (await store.LoadSceneData(scene.teamId, scene.projectId, scene.sceneId)).sceneAssets.Any(a => a.name == "Host take"));
+                await Until(() => Task.FromResult(!scene.postProcessController.isFirstPassInProgress && !scene.postProcessController.isSecondPassInProgress));
                 sending.Cancel();
             }
             try { Directory.Delete(folder, true); } catch (IOException) { }

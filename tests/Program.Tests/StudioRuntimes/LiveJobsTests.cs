@@ -55,6 +55,9 @@ namespace Program.Tests.StudioRuntimes
             // As the host closes: the scene first, then the runtime.
             foreach (var (rt, scene) in _opened)
             {
+                // The post-process run a recording starts is let finish before the scene goes.
+                for (int i = 0; i < 100 && (scene.postProcessController.isFirstPassInProgress || scene.postProcessController.isSecondPassInProgress); i++)
+                    System.Threading.Thread.Sleep(50);
                 rt.UnloadScene(scene.sceneId);
                 rt.Dispose();
             }

@@ -171,9 +171,12 @@ namespace Program.Tests.StudioRuntimes
             var scene = await rt.OpenScene(team, project, sceneId);
             var prop = await scene.CreateDefaultAsset(RmpAssetType.Prop);
 
+            // Each step's asset rename is stored before the next step, as between a user's clicks.
             scene.RenameEntity(prop, "Box");
+            await Task.Delay(300);
             scene.Undo();
             Assert.Equal("Prop", prop.name);
+            await Task.Delay(300);
             scene.Redo();
             Assert.Equal("Box", prop.name);
             await Task.Delay(500);

@@ -864,8 +864,9 @@ namespace Entities.Animation.Actions
             SensorHubFrameQueueInterpolator solverFrames = new SensorHubFrameQueueInterpolator();
            
             // After _isProcessing is cleared, the loop keeps draining until both the input buffer
-            // and the interpolation queue are empty. Only then is inputBuffer released.
-            while ((_isProcessing || inputBuffer.IsDataReady()) || solverFrames.IsQueueEmpty() == false)
+            // and the interpolation queue are empty. Only then is inputBuffer released. A buffer
+            // released meanwhile (the action stopped or re-read) counts as holding no data.
+            while ((_isProcessing || inputBuffer?.IsDataReady() == true) || solverFrames.IsQueueEmpty() == false)
             {
                 if (HasNewtons() == false)
                 {
@@ -877,7 +878,7 @@ namespace Entities.Animation.Actions
 
                 // This is the idle branch. It still advances queued substeps, finishes a pending
                 // stop and signals _emptyEvent so that SolverWait can return.
-                if (inputBuffer.IsDataReady() == false)
+                if (inputBuffer?.IsDataReady() != true)
                 {
                     // Not needed since we should keep track of interpolated quaternions but
                     // it adds extra measure of safety.

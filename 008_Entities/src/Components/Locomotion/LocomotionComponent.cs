@@ -864,9 +864,9 @@ namespace Entities.Components.Locomotion
 			// only when they were produced, which requires KneePop_Filter.
 			postProcessLayerAction.RemoveAllFCurves();
 
-			postProcessLayerAction.AddFCurve(nameof(bodyPositionPost), bodyPositionPost.GetLayerCurves(AnimatableLayerID.BAKED));
-			postProcessLayerAction.AddFCurve(nameof(leftFootIKPositionPost), leftFootIKPositionPost.GetLayerCurves(AnimatableLayerID.BAKED));
-			postProcessLayerAction.AddFCurve(nameof(rightFootIKPositionPost), rightFootIKPositionPost.GetLayerCurves(AnimatableLayerID.BAKED));
+			postProcessLayerAction.AddFCurve(nameof(bodyPositionPost), postProcessLocomotion.bodyPositionPost.GetLayerCurves(AnimatableLayerID.BAKED));
+			postProcessLayerAction.AddFCurve(nameof(leftFootIKPositionPost), postProcessLocomotion.leftFootIKPositionPost.GetLayerCurves(AnimatableLayerID.BAKED));
+			postProcessLayerAction.AddFCurve(nameof(rightFootIKPositionPost), postProcessLocomotion.rightFootIKPositionPost.GetLayerCurves(AnimatableLayerID.BAKED));
 
 			if (postProcessLocomotion._cacheLeftKneeAngles != null)
 			{
