@@ -171,14 +171,15 @@ namespace Program.Tests.StudioRuntimes
             var scene = await rt.OpenScene(team, project, sceneId);
             var prop = await scene.CreateDefaultAsset(RmpAssetType.Prop);
 
-            // Each step's asset rename is stored before the next step, as between a user's clicks.
+            // Each step's asset rename is stored in the background and then applied to the entity
+            // too, so every step is awaited until the entity shows it, as between a user's clicks.
             scene.RenameEntity(prop, "Box");
-            await Task.Delay(300);
+            await BackendFixture.WaitUntil(() => prop.name == "Box");
             scene.Undo();
-            Assert.Equal("Prop", prop.name);
+            await BackendFixture.WaitUntil(() => prop.name == "Prop");
             await Task.Delay(300);
             scene.Redo();
-            Assert.Equal("Box", prop.name);
+            await BackendFixture.WaitUntil(() => prop.name == "Box");
             await Task.Delay(500);
 
             Assert.True(rt.UnloadScene(sceneId));
