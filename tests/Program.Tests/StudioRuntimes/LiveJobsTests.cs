@@ -251,7 +251,7 @@ namespace Program.Tests.StudioRuntimes
             Assert.True(newton.IsPairedToBodyCapture());
             Assert.True(scene.world.IsLiveActionManuallyPaired(scene.world.animation.sceneLiveActions.Single()));
             rt.InputPairingManager.UnpairDeviceTypeFromActor(InputDeviceTypes.SmartsuitPro, scene, newton, false);
-            Assert.False(newton.IsPairedToBodyCapture());
+            await BackendFixture.WaitUntil(() => !newton.IsPairedToBodyCapture());
         }
 
         [Fact]
