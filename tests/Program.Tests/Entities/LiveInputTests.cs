@@ -78,6 +78,7 @@ namespace Program.Tests.EntitiesCore
             {
                 var frame = Glove(1000 + i * 10, i * 0.02f);
                 world.TrySyncLiveInputHubFrame(ref frame);
+                await Task.Delay(5); // frames arrive spread over time, as from a device
             }
             var clip = (AnimationClip)await world.StopRecording(new TimeLong(0.5));
             Assert.Same(clip, world.activeClip);
