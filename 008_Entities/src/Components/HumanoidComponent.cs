@@ -387,7 +387,7 @@ namespace Entities.Components
             // If the Rokoko map leaves 5 or more of the counted bones unmapped, the motion library
             // map is applied on top. Because ApplyHumanoidCharacterBoneMap clears every bone
             // first, this second map fully replaces the result of the first.
-            if(!ApplyHumanoidCharacterBoneMap(DefaultHumanoidMaps.GetRokokoDefaultMap())) {
+            if(!ApplyHumanoidCharacterBoneMap(DefaultHumanoidMaps.GetJalvorixDefaultMap())) {
                 ApplyHumanoidCharacterBoneMap(DefaultHumanoidMaps.GetMotionLibraryDefaultMap());
             }
         }
@@ -419,7 +419,7 @@ namespace Entities.Components
         [ExposedMethod]
         public void AutoMapFromJalvorixConvention()
         {
-            ApplyHumanoidCharacterBoneMap(DefaultHumanoidMaps.GetRokokoDefaultMap());
+            ApplyHumanoidCharacterBoneMap(DefaultHumanoidMaps.GetJalvorixDefaultMap());
         }
 
         [ExposedMethod]

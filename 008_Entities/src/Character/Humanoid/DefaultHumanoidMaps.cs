@@ -19,7 +19,7 @@ namespace Entities.Character.Humanoid
         /// <summary>
         /// The names the studio's own actor skeleton uses; matched exactly.
         /// </summary>
-        public static HumanoidCharacterBoneMap GetRokokoDefaultMap() =>
+        public static HumanoidCharacterBoneMap GetJalvorixDefaultMap() =>
             new HumanoidCharacterBoneMap(HumanoidCharacterBoneMap.NameMatchingPattern.Exact, GetActorNames());
 
         /// <summary>
