@@ -40,7 +40,8 @@ namespace BackendServer
         /// <summary>
         /// usersFile is the sign-in service's users file; dataFile, when given, seeds the
         /// collections (a JSON object of collection name to array, for example "incidents",
-        /// "maintenances", "organizations", "motion_assets", "sample_scenes", "promo_tiles").
+        /// "maintenances", "organizations", "motion_assets", "sample_scenes", "promo_tiles") and,
+        /// under "files", files by path (such as the update CDN's version manifest).
         /// </summary>
         public Server(int port, string usersFile, string dataFile = null)
         {
@@ -48,7 +49,10 @@ namespace BackendServer
             SignIn = new SignInService(usersFile);
             if (dataFile != null && File.Exists(dataFile))
                 foreach (var pair in JObject.Parse(File.ReadAllText(dataFile)))
-                    Col(pair.Key).AddRange(pair.Value.Cast<JObject>());
+                    if (pair.Key == "files")
+                        foreach (var file in (JObject)pair.Value) _files[file.Key] = Encoding.UTF8.GetBytes(file.Value.ToString());
+                    else
+                        Col(pair.Key).AddRange(pair.Value.Cast<JObject>());
             _listener.Prefixes.Add(BaseUrl + "/");
             RegisterOperations();
         }
