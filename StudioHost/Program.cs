@@ -1,22 +1,36 @@
 // The start: does the UI host's part and no more. StudioHost <data folder> <settings.json>
 // starts the stand-ins the settings name, creates the runtime, signs in, waits for the dashboard,
-// opens the scene the settings name (creating project and scene on first run), starts the command
-// API on 127.0.0.1 and trigger messages, and runs until stdin closes or Ctrl+C.
+// starts the services the UI starts after sign-in (incidents, motion library, analytics, updater
+// check), opens the scene the settings name (creating project and scene on first run), hands the
+// scene's requests on as the UI does, starts the command API on 127.0.0.1 and trigger messages,
+// runs the console commands typed on stdin, and runs until stdin closes or Ctrl+C.
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using CommandLine;
 using DeviceLibrary;
 using DeviceLibrary.USB;
 using DeviceLibrary.WiFi;
+using Entities.Animation.ClipPlayer;
 using Entities.Components;
+using Entities.Helper;
 using Entities.Helper.Clock;
+using Entities.Persistence.Notifications;
+using EntityTypes.CommandApiTypes;
+using GarmeDor.models;
 using GarmeDor.models.assets;
 using GarmeDor.models.auth;
+using GarmeDor.models.inputs;
 using Jalvorix.Configuration;
+using Newtonsoft.Json.Linq;
 using Serilog;
 using StudioRuntimes;
 using StudioRuntimes.CommandAPI;
+using StudioRuntimes.Managers;
+using StudioRuntimes.Mixpanel;
+using StudioRuntimes.Notifications;
 using StudioRuntimes.TriggerMessages;
 
 namespace StudioHost
@@ -36,10 +50,8 @@ namespace StudioHost
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; stopped.TrySetResult(); };
             _ = Task.Run(async () =>
             {
-                // A line "pair" pairs the devices the scene sees with its actor, as the UI's pairing panel does.
                 for (string line; (line = Console.ReadLine()) != null;)
-                    if (line.Trim() == "pair")
-                        try { await host.PairDevices(); } catch (Exception e) { Console.WriteLine($"pairing failed: {e.Message}"); }
+                    try { await host.RunLine(line); } catch (Exception e) { Console.WriteLine($"{line.Trim()} failed: {e.Message}"); }
                 stopped.TrySetResult();
             });
             await stopped.Task;
@@ -53,6 +65,8 @@ namespace StudioHost
         public WiFiManager WiFi { get; private set; }
         public StudioRuntime Runtime { get; private set; }
         public StudioScene Scene { get; private set; }
+        public MixpanelEventPersistenceSystem Analytics { get; private set; }
+        public StudioUpdater Updater { get; private set; }
 
         private TextWriter _output;
 
@@ -75,24 +89,35 @@ namespace StudioHost
         {
             SettingsManager.Load(settingsFile);
             var settings = SettingsManager.Current;
+            FeatureFlags.NewSyncingFramework.SetEnabled(settings);
+            FeatureFlags.TeamSharedScenes.SetEnabled(settings);
+            FeatureFlags.EntitiesResilience.SetEnabled(settings);
+            var environment = settings.GetValue("StudioHost.Environment", AuthEnvironment.Production);
             Directory.CreateDirectory(dataFolder);
             Log.Logger = new LoggerConfiguration().WriteTo.File(Path.Combine(dataFolder, "Logs", "studio.log")).CreateLogger();
+            // The UI's notification panel lists what is added; here each is printed.
+            var notifications = new StudioNotificationManager();
+            notifications.Notifications.onItemAdded += (_, notification) => Say($"{notification.Type}: {notification.Message}");
+            NotificationSystem.notifier = notifications;
 
             var backendPort = settings.GetValue("StudioHost.BackendPort", 0);
             if (backendPort > 0)
             {
                 var usersFile = Path.Combine(Path.GetDirectoryName(settingsFile), settings.GetValue("StudioHost.UsersFile", "users.json"));
-                Backend = new BackendServer.Server(backendPort, usersFile).Start();
+                var dataFile = settings.GetValue<string>("StudioHost.BackendData");
+                Backend = new BackendServer.Server(backendPort, usersFile, dataFile == null ? null : Path.Combine(Path.GetDirectoryName(settingsFile), dataFile)).Start();
                 Say($"backend and sign-in stand-in on {Backend.BaseUrl}");
             }
 
             var hubPort = settings.GetValue("StudioHost.HubPort", WiFiManager.DEFAULT_PORT);
             WiFi = new WiFiManager(hubPort);
-            Say(await WiFi.StartListening() ? $"device stand-in takes hub packets on UDP 127.0.0.1:{hubPort}" : $"UDP port {hubPort} is taken: no hub packets");
             var usb = new USBManager(Path.Combine(dataFolder, "Firmware"), Path.Combine(dataFolder, "Logs"));
 
-            Runtime = StudioRuntimeFactory.CreateStudioRuntime(Log.Logger, settings.GetValue("StudioHost.Environment", AuthEnvironment.Production), dataFolder, WiFi, usb);
+            var connectivity = await InternetConnectivityManager.CreateAndStartAsync(Log.Logger, InternetConnectivityManager.Configuration.Get(settings, "Core:InternetConnectivityManager"));
+            Runtime = StudioRuntimeFactory.CreateStudioRuntime(Log.Logger, environment, dataFolder, WiFi, usb, connectivity);
             Say($"runtime created on {dataFolder}");
+            // Listening starts once the runtime's device list is there, so a hub already sending is listed.
+            Say(await WiFi.StartListening() ? $"device stand-in takes hub packets on UDP 127.0.0.1:{hubPort}" : $"UDP port {hubPort} is taken: no hub packets");
 
             var dashboardLoaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             Runtime.dashboardAPI.onDashboardDataLoaded += (_, _) => dashboardLoaded.TrySetResult();
@@ -103,6 +128,19 @@ namespace StudioHost
             await dashboardLoaded.Task.WaitAsync(TimeSpan.FromMinutes(1));
             var teamId = Runtime.teamAPI.selectedTeamId;
             Say($"team {teamId} selected, dashboard loaded");
+
+            // What the UI starts after sign-in: the status banner, the motion library, analytics and the update check.
+            Runtime.incidentManager.onActiveStatusEventUpdated += (_, status) => Say($"{(status is RmpIncident ? "incident" : "maintenance")}: {status.title}: {status.message}");
+            await Runtime.incidentManager.Initialize();
+            Runtime.InitializeMotionLibrary(Log.Logger, environment);
+            Analytics = await MixpanelEventPersistenceSystem.CreateAndSetupNewInstance(Log.Logger, dataFolder, environment);
+            await Analytics.publisher.SendMixPanelEvent(new RmpMixpanelInput
+            {
+                event_name = "Studio started", distinct_id = Runtime.loginAPI.user.userId.ToString(), client_id = "StudioHost",
+                event_properties = new JObject { ["team_id"] = teamId.ToString() }.ToString(), created_at = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+            });
+            Updater = new StudioUpdater(settings, typeof(Host).Assembly.GetName().Version, OperatingSystem.IsMacOS() ? RmpUserPlatform.MacOS : RmpUserPlatform.Windows, environment);
+            Report("updater", CheckForUpdate());
 
             var data = Runtime.dashboardAPI.dashboardData;
             var projectName = settings.GetValue("StudioHost.Project", "Studio host");
@@ -116,9 +154,25 @@ namespace StudioHost
 
             // The UI's frame loop drives the scene's animator; here a clock thread does.
             Scene.worldAnimatorController.SetClock(new ThreadClock());
-            // The scene's record requests go to the world as the UI hands them on.
-            Scene.onStartRecordingCommand += (_, input) => Report("recording", Scene.worldAnimatorController.Record(recordingClipName: input.filename));
-            Scene.onStopRecordingCommand += (_, input) => Report("recorded", Scene.worldAnimatorController.StopRecording());
+            // The scene's requests go where the UI hands them: calibration to the runtime, record requests to the world.
+            Scene.onCalibrateCommand += (_, input) => Report("calibrated", Calibrate(input));
+            Scene.onStartRecordingCommand += (_, input) =>
+            {
+                // As the UI does before a take: back to live, so the last take is no longer the active clip.
+                if (Scene.world.TryGetActiveClip(out IClipPlayer _))
+                    Scene.DeselectActiveClip();
+                Report("recording", Scene.worldAnimatorController.Record(recordingClipName: input.filename));
+            };
+            Scene.onStopRecordingCommand += (_, input) => Report("recorded", Scene.worldAnimatorController.StopRecording(setActiveClip: !input.backToLive));
+            var liveStreamPort = settings.GetValue("StudioHost.LiveStreamPort", 14043);
+            Scene.OnLiveStreamCommand += (_, input) =>
+            {
+                if (input.Enabled)
+                    Scene.GetStudioLiveStreamer().StartStreaming(liveStreamPort);
+                else
+                    Scene.GetStudioLiveStreamer().StopStreaming();
+                Say(input.Enabled ? $"live streaming to UDP 127.0.0.1:{liveStreamPort}" : "live streaming stopped");
+            };
 
             var apiKey = settings.GetValue("StudioHost.CommandApiKey", CommandAPIServer.API_KEY);
             var apiPort = settings.GetValue("StudioHost.CommandApiPort", CommandAPIServer.COMMAND_API_DEFAULT_PORT);
@@ -147,6 +201,44 @@ namespace StudioHost
             return paired;
         }
 
+        /// <summary>
+        /// Runs a line typed on stdin: "pair", or a console command named by its [CommandLine] attribute,
+        /// printing what it reports.
+        /// </summary>
+        public async Task RunLine(string line)
+        {
+            var name = line.Trim().Split(' ')[0];
+            if (name == "pair")
+            {
+                await PairDevices();
+                return;
+            }
+            var command = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => a.GetReferencedAssemblies().Any(r => r.Name == typeof(ICommandLine).Assembly.GetName().Name))
+                .SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.GetCustomAttribute<CommandLineAttribute>()?.Name == name);
+            if (command == null)
+                Say($"no command {name}");
+            else
+                await ((ICommandLine)Activator.CreateInstance(command)).Execute(line, new Progress<CommandProgressInfo>(info => Say(info.Message)));
+        }
+
+        /// <summary>
+        /// Calibrates each actor of the scene that can be calibrated, as the UI's calibration does; gives their names.
+        /// </summary>
+        private async Task<string> Calibrate(CommandAPICalibrationInput input)
+        {
+            var actors = Scene.world.RootEntities.Where(e => e.TryGetComponent(out NewtonComponent newton) && newton.IsCalibratable(out _)).ToList();
+            foreach (var actor in actors)
+                await Runtime.CalibrateActor(Scene, actor.GetComponent<NewtonComponent>(), input);
+            return string.Join(", ", actors.Select(a => a.name));
+        }
+
+        private async Task<string> CheckForUpdate()
+        {
+            var latest = await Updater.GetVersionInfoAsync();
+            return $"latest version {latest.Version} \"{latest.Title}\"{(Updater.NewVersionAvailable ? $", newer than {Updater.StudioCurrentVersion}" : "")}";
+        }
+
         private async void Report<T>(string what, Task<T> task)
         {
             try
@@ -166,6 +258,8 @@ namespace StudioHost
         {
             Runtime?.StopTriggerMessages();
             Runtime?.StopCommandApi();
+            Analytics?.Dispose();
+            Updater?.Dispose();
             Runtime?.Dispose();
             WiFi?.Dispose();
             Backend?.Dispose();
