@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Entities.Components;
 using EntityTypes.CommandApiTypes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -56,7 +57,7 @@ namespace Program.Tests.StudioHost
         }
 
         [Fact]
-        public async Task CommandApiRecordsHubInputIntoTheSceneStoreAndRefusesInfoOnTheBasicPlan()
+        public async Task CommandApiRecordsTwoTakesWithACalibrationBetweenIntoTheSceneStore_RefusesInfoOnTheBasicPlan_AndAConsoleCommandReports()
         {
             var folder = Path.Combine(Path.GetTempPath(), "studiohost-" + Guid.NewGuid());
             Directory.CreateDirectory(folder);
@@ -75,11 +76,14 @@ namespace Program.Tests.StudioHost
                 },
                 ["Urls"] = new JObject { ["LocalBackend"] = $"http://127.0.0.1:{backend}" },
                 ["Core"] = new JObject { ["InternetConnectivityManager"] = new JObject { ["Host"] = $"http://127.0.0.1:{backend}/motion-library/catalogue" } },
+                ["StudioUpdater"] = new JObject { ["BaseUrl"] = $"http://127.0.0.1:{backend}/cdn-studio" },
                 ["TriggerMessages"] = new JObject { ["BroadcastAddress"] = "127.0.0.1" }
             }.ToString());
 
             var data = Path.Combine(folder, "data");
-            using (var host = await global::StudioHost.Host.Start(data, settings, TextWriter.Null))
+            var written = new StringWriter();
+            var output = TextWriter.Synchronized(written);
+            using (var host = await global::StudioHost.Host.Start(data, settings, output))
             using (var udp = new UdpClient())
             using (var sending = new CancellationTokenSource())
             using (var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{api}/v2/1234/") })
@@ -93,13 +97,30 @@ namespace Program.Tests.StudioHost
                     }
                 });
                 await Until(async () => await host.PairDevices() > 0);
+                var actor = host.Scene.world.RootEntities.Select(e => e.GetComponent<NewtonComponent>()).First(n => n != null && n.IsCalibratable(out _));
 
-                var start = await http.PostAsync("recording/start", new StringContent("{\"filename\":\"Host take\",\"time\":\"00:00:00:00\"}"));
-                Assert.Equal(HttpStatusCode.OK, start.StatusCode);
-                await Until(() => Task.FromResult(host.Scene.worldAnimatorController.isRecording));
-                await Task.Delay(500);
-                var stop = await http.PostAsync("recording/stop", new StringContent("{\"filename\":\"Host take\",\"time\":\"00:00:00:50\"}"));
-                Assert.Equal(HttpStatusCode.OK, stop.StatusCode);
+                string Written()
+                {
+                    lock (output) return written.ToString();
+                }
+
+                async Task Take(string name)
+                {
+                    var start = await http.PostAsync("recording/start", new StringContent($"{{\"filename\":\"{name}\",\"time\":\"00:00:00:00\"}}"));
+                    Assert.Equal(HttpStatusCode.OK, start.StatusCode);
+                    await Until(() => Task.FromResult(host.Scene.worldAnimatorController.isRecording));
+                    await Task.Delay(500);
+                    var stop = await http.PostAsync("recording/stop", new StringContent($"{{\"filename\":\"{name}\",\"time\":\"00:00:00:50\"}}"));
+                    Assert.Equal(HttpStatusCode.OK, stop.StatusCode);
+                    await Until(() => Task.FromResult(!host.Scene.worldAnimatorController.isRecording));
+                }
+
+                // Two takes in a row, the actor calibrated between them.
+                await Take("Host take");
+                Assert.True(actor.NeedsCalibration());
+                Assert.Equal(HttpStatusCode.OK, (await http.PostAsync("calibrate", new StringContent(""))).StatusCode);
+                await Until(() => Task.FromResult(!actor.NeedsCalibration()));
+                await Take("Second take");
 
                 var info = await http.PostAsync("info", new StringContent(""));
                 Assert.Equal(HttpStatusCode.NotAcceptable, info.StatusCode);
@@ -108,9 +129,12 @@ namespace Program.Tests.StudioHost
 
                 var scene = host.Scene;
                 var store = await SQLiteScenePersistence.Create(data, scene.teamId, scene.projectId, scene.sceneId);
-                await Until(async () => (await store.LoadSceneData(scene.teamId, scene.projectId, scene.sceneId)).sceneAssets.Any(a => a.name == "Host take"));
+                await Until(async () => (await store.LoadSceneData(scene.teamId, scene.projectId, scene.sceneId)).sceneAssets.Count(a => a.name is "Host take" or "Second take") == 2);
                 await Until(() => Task.FromResult(!scene.postProcessController.isFirstPassInProgress && !scene.postProcessController.isSecondPassInProgress));
                 sending.Cancel();
+
+                await host.RunLine("team-session-cache-debug");
+                await Until(() => Task.FromResult(System.Text.RegularExpressions.Regex.IsMatch(Written(), @"SSC:\d+ - TC:\d+")));
             }
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
