@@ -65,7 +65,7 @@ public class EditBoolCurveCommand : ICommand {
 
             this.doMinTime = minimumTime;
 
-            // Debug: Check key ids
+            // Debug: Check key indexes
             if (curveOperation.type != EditOperationType.Add) {
                 Debug.Assert(curveOperation.keyReference.index != -1 && curveOperation.keyReference.index < curve.keyCount, "Debug Not Valid Id");
             }
@@ -73,16 +73,16 @@ public class EditBoolCurveCommand : ICommand {
             switch (curveOperation.type) {
                 case EditOperationType.Add:
                     if (curveOperation.keyReference.index != KeyInfo.invalid.index) {
-                        // A key that already has an id is re-inserted as is. This lets a Redo
-                        // after an Undo bring back the same key rather than creating a new one.
+                        // A key that already has an index (a Redo after an Undo) is added again
+                        // at its recorded time and value.
                         curve.AddKey(ref curveOperation.keyReference);
                     } else {
                         Debug.Assert(curveOperation.timeValue != KeyInfo.invalid.time, "Not valid key time");
                         Debug.Assert(curveOperation.keyValue > 0, "Not valid key value");
 
                         int index = curve.AddKey(curveOperation.timeValue, curveOperation.keyValue);
-                        // The id of the newly created key is written back into the operation so
-                        // that Undo can remove exactly that key.
+                        // The new key's info, its index included, is written back into the
+                        // operation so that Undo can remove the key at that index.
                         curve.GetKeyInfo(index, ref curveOperation.keyReference);
                     }
 
@@ -154,7 +154,7 @@ public class EditBoolCurveCommand : ICommand {
                     }
                 case EditOperationType.Remove: {
                         int index = curveOperation.keyReference.index;
-                        // Remove is done by id. A failure is logged, and that operation is simply
+                        // Remove is done by index. A failure is logged, and that operation is simply
                         // skipped rather than aborting the batch.
                         if (curve.RemoveKeyAt(index)) {
                             collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "RemoveKey_FCURVE" }));
@@ -265,8 +265,8 @@ public class EditBoolCurveCommand : ICommand {
                         break;
                     }
                 case EditOperationType.Remove:
-                    // The stored key reference is re-added, bringing back the key with its tangent
-                    // as recorded when it was added.
+                    // The stored key reference is added again as a key of its recorded time and
+                    // value.
                     curve.AddKey(ref curveOperation.keyReference);
 
                     collectorList.Add(SerializedPropertyChange.BuildPath(new[] { action.TotalPath, "AddKey_FCURVE" }));
