@@ -94,7 +94,7 @@ namespace Entities.Connection.DataTransport
 
         public override Task<bool> Send(byte[] payload, IPEndPoint endPoint)
         {
-            throw new NotImplementedException("[HttpTrasport]: Use onDataReceived result.context to answer to the client making the request!");
+            throw new NotImplementedException("[HttpTrasport]: The listener answers each request itself once onDataReceived has run; nothing is sent otherwise!");
         }
 
         protected override void ListenTransportInThread(CancellationToken token)
