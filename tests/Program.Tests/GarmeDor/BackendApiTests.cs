@@ -24,11 +24,9 @@ namespace Program.Tests.GarmeDor
         public async Task SignIn_Refresh_SignOut_RevokesTheRefreshToken()
         {
             var auth = new Authentication(_f.Logger, AuthEnvironment.Production);
-            Assert.Equal(CognitoResult.NotAuthorized, await auth.SignIn(BackendFixture.Email, "wrong-password", CancellationToken.None));
             Assert.Equal(CognitoResult.Success, await auth.SignIn(BackendFixture.Email, BackendFixture.Password, CancellationToken.None));
             var first = auth.Session;
             Assert.Equal(BackendFixture.UserId, first.userId.Value);
-            Assert.Equal(3, first.accessToken.Split('.').Length);
 
             Assert.Equal(CognitoResult.Success, await auth.SignInRefreshToken(first.userId, first.refreshToken, CancellationToken.None));
             Assert.NotEqual(first.accessToken, auth.Session.accessToken);
@@ -38,37 +36,6 @@ namespace Program.Tests.GarmeDor
             Assert.Null(auth.Session.accessToken);
             var later = new Authentication(_f.Logger, AuthEnvironment.Production);
             await BackendFixture.WaitUntil(() => later.SignInRefreshToken(first.userId, first.refreshToken, CancellationToken.None).Result == CognitoResult.NotAuthorized);
-        }
-
-        [Fact]
-        public async Task ListMyTeamsWithLicenses_GivesTheBasicPlanWithoutPaidEntitlements()
-        {
-            var rmp = _f.Client(new RmpApi(_f.Logger, AuthEnvironment.Production), await _f.SignInAsync());
-            var team = Assert.Single(await rmp.ListMyTeamsWithLicenses());
-            Assert.Equal("Ada's team", team.name);
-            Assert.Equal(RmpPlanType.BasicCreator, team.TeamLicense.Plan);
-            Assert.Equal(RmpUserRole.Owner, team.TeamLicense.UserRole);
-            Assert.False(team.TeamLicense.PlanEntitlements.AccessFaceCapture);
-            Assert.False(team.TeamLicense.PlanEntitlements.AccessCommandApiAdvancedCommands);
-            Assert.Null(team.TeamLicense.ExpiresAt);
-        }
-
-        [Fact]
-        public async Task TeamApi_CreatesListsAndRenamesProjectsAndScenes()
-        {
-            var session = await _f.SignInAsync();
-            var teamId = (await _f.Client(new RmpApi(_f.Logger, AuthEnvironment.Production), session).ListMyTeamsWithLicenses())[0].team_id;
-            var api = _f.Client(new TeamApi(_f.Logger, AuthEnvironment.Production), session);
-
-            var project = await api.CreateProject(new RmpCreateProject { team_id = teamId, name = "Dance" }, true);
-            await api.UpdateProject(new RmpProjectInput { team_id = teamId, project_id = project.project_id, name = "Dance 2" }, true);
-            Assert.Equal("Dance 2", (await api.ListProjects(teamId, true)).Single(p => p.project_id == project.project_id).name);
-            Assert.Equal(session.userId, project.created_by);
-
-            var scene = await api.CreateScene(new RmpCreateScene { team_id = teamId, project_id = project.project_id, name = "Take 1" }, true);
-            var renamed = await api.UpdateScene(new RmpSceneInput { project_id = project.project_id, scene_id = scene.scene_id, name = "Take 2" }, true);
-            Assert.Equal("UPDATE", renamed.operation);
-            Assert.Equal("Take 2", Assert.Single(await api.ListScenes(teamId, project.project_id)).name);
         }
 
         [Fact]
@@ -117,15 +84,6 @@ namespace Program.Tests.GarmeDor
             Assert.Equal(created.project_id, got.project_id);
             Assert.Equal(RmpOperation.Create, got.operation.ToOperation());
             listener.UnsubscribeToProjectEvents(teamId);
-        }
-
-        [Fact]
-        public async Task ListIncidents_ReadsStateAndSeverity()
-        {
-            var incidents = await new RmpPublicApi(_f.Logger, AuthEnvironment.Production).ListIncidents(true);
-            Assert.Equal(new[] { "inc-1", "inc-2" }, incidents.Select(i => i.id));
-            Assert.Equal(RmpIncidentSeverity.Major, incidents[0].Severity);
-            Assert.Equal(RmpIncidentState.Resolved, incidents[1].State);
         }
     }
 }

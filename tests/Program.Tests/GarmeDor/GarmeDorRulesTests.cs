@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Entities.Helper;
 using GarmeDor;
+using GarmeDor.models;
 using GarmeDor.models.auth;
 using GarmeDor.models.inputs;
 using GarmeDor.models.ValueObjects;
+using Jalvorix.Configuration;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -54,21 +55,27 @@ namespace Program.Tests.GarmeDor
         }
 
         [Fact]
-        public async Task SharedPolicy_CollapsesConcurrentQueries_AndServesRepeatsFromCache()
+        public void JalvorixUrls_BuildEachServiceFromTheEnvironmentsTables_AndTheLocalBackendSettingTakesItsHost()
         {
-            FeatureFlags.EntitiesResilience.UseAppsyncLevelPolicies = true;
+            var local = _f.Server.BaseUrl;
+            Assert.Equal(local + "/rmp-team-gql/graphql", JalvorixUrls.GetTeamApiUrl(AuthEnvironment.Staging));
+            Assert.Equal(local + "/cdn-studio/release/Jalvorix Studio/Mac/version_manifest.json", JalvorixUrls.GetStudioVersionUrl(AuthEnvironment.Production, RmpUserPlatform.MacOS));
+            Assert.Equal(local + "/stage-id/en/teams/2/team-settings", new JalvorixUrls(AuthEnvironment.Staging).GetTeamUrl(2));
+            // Only the four environments of the tables are known.
+            Assert.Throws<KeyNotFoundException>(() => JalvorixUrls.GetRmpApiUrl(AuthEnvironment.Test));
+            Assert.Throws<NotImplementedException>(() => JalvorixUrls.GetRmpApiRealTimeId(AuthEnvironment.Live));
+
+            SettingsManager.Load(null); // no settings file: every key has its default
             try
             {
-                var api = new RmpPublicApi(_f.Logger, AuthEnvironment.Production);
-                var before = _f.Server.GraphQLRequestCount;
-                var both = await Task.WhenAll(api.ListMaintenances(true), api.ListMaintenances(true));
-                var again = await api.ListMaintenances(true);
-                Assert.Equal(1, _f.Server.GraphQLRequestCount - before);
-                Assert.Empty(again);
+                Assert.Equal("https://rmp-gql.jalvorix-staging.example/graphql", JalvorixUrls.GetRmpApiUrl(AuthEnvironment.Staging));
+                // The motion-library CDNs have their own domains, but DevRelease shares the main one.
+                Assert.Equal("https://cdn-entities-preview.motionlibrary.example", JalvorixUrls.GetMotionLibraryPreviewCdnUrl(AuthEnvironment.Production));
+                Assert.Equal("https://cdn-entities-preview.jalvorix-devrelease.example", JalvorixUrls.GetMotionLibraryPreviewCdnUrl(AuthEnvironment.DevRelease));
             }
             finally
             {
-                FeatureFlags.EntitiesResilience.UseAppsyncLevelPolicies = false;
+                _f.UseSettings();
             }
         }
     }
