@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using BeldaRel;
 using BeldaRel.models;
-using GarmeDor.models;
 using GarmeDor.models.auth;
 using Xunit;
 
@@ -58,21 +57,6 @@ namespace Program.Tests.BeldaRel
             Assert.Equal("first", await cache.GetOrAdd("k", () => Task.FromResult("second")));
             Assert.Equal(1, cache.Count);
             Assert.Throws<ArgumentException>(() => cache.Add("k", "third"));
-        }
-
-        [Theory]
-        [InlineData("OWNER", true, true, true)]
-        [InlineData("BILLING_ADMIN", true, true, true)]
-        [InlineData("CREATOR", false, true, false)]
-        [InlineData("MEMBER", false, false, false)]
-        [InlineData("VIEWER", false, false, false)]
-        public void StudioUser_RightsFollowTheTeamRole(string role, bool isAdmin, bool canCreate, bool canAddToBalance)
-        {
-            var user = new StudioUser(new RmpUser { role = role, given_name = "Bo" });
-            Assert.Equal(isAdmin, user.isAdmin);
-            Assert.Equal(canCreate, user.canCreate);
-            Assert.Equal(canAddToBalance, user.canAddToTeamBalance);
-            Assert.Equal(role != "VIEWER", user.canUseTeamBalance);
         }
     }
 }

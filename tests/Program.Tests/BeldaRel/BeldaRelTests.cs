@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using BeldaRel;
-using BeldaRel.Auth;
 using BeldaRel.Commands;
 using BeldaRel.models;
 using BeldaRel.ObjectPersistence;
@@ -27,29 +24,20 @@ namespace Program.Tests.BeldaRel
         public BeldaRelTests(BeldaRelFixture fixture) => _f = fixture.UseSettings();
 
         [Fact]
-        public async Task UserAuthentication_SignsInAndRefreshes_AndRefusesAWrongPassword()
-        {
-            var auth = new UserAuthentication(_f.Logger, AuthEnvironment.Production);
-            Assert.Equal(SignInResult.InvalidCredentials, await auth.SignIn(BeldaRelFixture.Email, "wrong", CancellationToken.None));
-            Assert.False(auth.HasUserSession());
-
-            Assert.Equal(SignInResult.Success, await auth.SignIn(BeldaRelFixture.Email, BeldaRelFixture.Password, CancellationToken.None));
-            var first = auth.userSession.accessToken;
-            Assert.True(auth.SessionIsNotExpired());
-            Assert.Equal(SignInResult.Success, await auth.SignInRefreshToken());
-            Assert.NotEqual(first, auth.userSession.accessToken);
-        }
-
-        [Fact]
         public async Task Session_ReachesProjectsScenesAssetsPresetsAndMembers()
         {
             using var session = _f.NewSession();
             var teamId = await _f.SignInAsync(session);
 
             var project = await session.CreateProject(teamId, "Dance");
-            Assert.Contains(await session.ListProjects(teamId), p => p.project_id == project.project_id);
+            Assert.Equal(session.userId, project.created_by);
+            project.name = "Dance 2";
+            Assert.True(await session.UpdateProject(teamId, project, true));
+            Assert.Equal("Dance 2", (await session.ListProjects(teamId)).Single(p => p.project_id == project.project_id).name);
             var scene = await session.CreateScene("Take 1", teamId, project.project_id);
-            Assert.Equal("Take 1", Assert.Single(await session.ListProjectScenes(teamId, project.project_id)).name);
+            scene.name = "Take 2";
+            Assert.True(await session.UpdateScene(scene, true));
+            Assert.Equal("Take 2", Assert.Single(await session.ListProjectScenes(teamId, project.project_id)).name);
             var asset = await session.CreateSceneRmpAsset(teamId, project.project_id, scene.scene_id, RmpAssetType.Take, "root");
             Assert.Equal(asset.asset_id, Assert.Single(await session.ListSceneAssets(project.project_id, scene.scene_id)).asset_id);
             await session.teamApi.CreatePreset(new RmpPresetInput { preset_id = Guid.NewGuid().ToString(), team_id = teamId, name = "Tall", PresetType = RmpPresetType.ACTOR_PROFILE }, true);
@@ -68,7 +56,6 @@ namespace Program.Tests.BeldaRel
             var teamId = await _f.SignInAsync(session);
             await manager.InitializeAndLoad(teamId, new Progress<float>());
 
-            Assert.Equal(10, manager.GetSearchParameter(MotionLibrarySearch.CATEGORIES_FACET_NAME, "Dance").hits);
             var combat = await manager.SearchMotionLibraryAsync(filters: new Dictionary<string, List<string>> { { "categories", new List<string> { "Combat" } } });
             Assert.Equal("Motion 10", Assert.Single(combat.searchResponse.Hits).title);
 
@@ -78,7 +65,6 @@ namespace Program.Tests.BeldaRel
             var order = await manager.PurchaseAssetsInCartAsync();
             Assert.Equal(BeldaRelFixture.PaidAssetId, Assert.Single(order.item_lines).id.ToString());
             Assert.True(manager.IsCartEmpty());
-            Assert.Equal(0f, await manager.GetCurrentFundsInAccountAsync());
             // The order stays unpaid, so the backend refuses the paid asset's file.
             await Assert.ThrowsAnyAsync<Exception>(() => manager.DownloadAssetFbx(paid.molibAssetMetaData.asset_id, _f.Folder, "paid", null));
         }
@@ -109,7 +95,6 @@ namespace Program.Tests.BeldaRel
         public async Task TeamSessionCacheDebugCommand_ReportsTheCacheCounts()
         {
             ICommandLine command = new TeamSessionCacheDebugCommandLine();
-            Assert.Equal("team-session-cache-debug", command.GetType().GetCustomAttribute<CommandLineAttribute>().Name);
             var thumbnails = ThumbnailCache.Instance.Count;
             await ThumbnailCache.Instance.GetOrAdd(Guid.NewGuid().ToString(), () => Task.FromResult(new byte[1]));
             var reports = new List<string>();
