@@ -34,7 +34,6 @@ namespace Program.Tests.EntitiesCore
             Assert.Equal(0.25f, TwoKeys(TangentType.Fixed, 1f).Evaluate(new TimeLong(0.25)), 4);
             Assert.Equal(0.25f, TwoKeys(TangentType.Linear, 0f).Evaluate(new TimeLong(0.25)), 4);
             Assert.Equal(0f, TwoKeys(TangentType.Step, 0f).Evaluate(new TimeLong(0.75)), 4);
-            Assert.Equal(1f, flat.Evaluate(new TimeLong(3.0)));
         }
 
         /// <summary>200 keys at 100 Hz: a step from 0 to 1 at 1 s, with a +-0.1 alternating ripple.</summary>

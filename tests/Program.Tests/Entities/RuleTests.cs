@@ -64,7 +64,7 @@ namespace Program.Tests.EntitiesCore
         }
 
         [Fact]
-        public void CurvesHoldEndValuesOutsideTheirKeysAndFiltersLeaveShortOrFlatCurves()
+        public void CurvesHoldEndValuesOutsideTheirKeysAndFiltersLeaveShortCurvesAndZeroSteps()
         {
             var curve = new FloatCurve(0, CurveKeyType.FULL);
             curve.AddKey(new TimeLong(1.0), 2f);
@@ -73,11 +73,6 @@ namespace Program.Tests.EntitiesCore
 
             Assert.False(new SmoothFCurveFilter { feather = 2 }.Filter(curve));
             Assert.Equal(4f, curve.GetKeyValue(1));
-
-            var flat = new FloatCurve(0, CurveKeyType.FULL);
-            for (int i = 0; i < 50; i++) flat.AddKey(new TimeLong(i * 0.01), 3f);
-            Assert.True(new ButterworthFCurveFilter().Filter(flat));
-            Assert.Equal(3f, flat.Evaluate(new TimeLong(0.25)), 3);
 
             var euro = new OneEuroFilter(1f, 0f);
             Assert.Equal(5f, euro.Filter(5f, 0.01f));

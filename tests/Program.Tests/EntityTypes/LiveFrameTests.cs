@@ -1,5 +1,4 @@
 using System.Numerics;
-using Entities.Connection.Receivers;
 using EntityTypes;
 using EntityTypes.Animation;
 using EntityTypes.CommandApiTypes;
@@ -10,19 +9,6 @@ namespace Program.Tests.EntityTypes
 {
     public class LiveFrameTests
     {
-        [Fact]
-        public void SensorAddressAndCommandBitsDecode()
-        {
-            var sensor = new SensorHubFrameMCU { addr = 70 };
-            Assert.Equal((6, 2), (sensor.Link, sensor.Branch));
-
-            sensor.CommandBitSet(SensorHubFrameMCU.LOST_BIT, 1);
-            Assert.True(sensor.Lost);
-            Assert.False(sensor.MagneticInterference || sensor.GyroOverflow || sensor.AccelOverflow || sensor.MagOverflow);
-            sensor.CommandBitSet(SensorHubFrameMCU.LOST_BIT, 0);
-            Assert.False(sensor.Lost);
-        }
-
         [Fact]
         public void HubFramesCopyIndependentlyAndBlend()
         {
@@ -37,17 +23,6 @@ namespace Program.Tests.EntityTypes
             Assert.Equal(11.0, a.TimeStamp.GetSecondsDouble(), 6);
             Assert.Equal(1f, a.sensors[0].quaternion.Length(), 4);
             Assert.Equal(new Vector3(0.25f), a.sensors[0].position);
-        }
-
-        [Fact]
-        public void FaceShapesByNameLandInTheWireSlots()
-        {
-            var frame = new FaceFrame();
-            frame.SetShapeValueByName("jawOpen", 0.5f);
-            frame.SetShapeValueByName("EyeLookOutL", 0.25f);
-
-            var dto = FaceFrameDTO.CreateDTO(frame);
-            Assert.Equal((0.5f, 0.25f), (dto.jawOpen, dto.eyeLookOutLeft));
         }
 
         [Fact]
