@@ -96,12 +96,16 @@ namespace Program.Tests.Exporters
         [Fact]
         public void Gltf()
         {
+            _task.Options.Framerate = 24;
             var model = ModelRoot.Load(Export(ExportFormats.GLTF));
 
             Assert.NotEmpty(model.LogicalSkins);
             Assert.Contains(model.LogicalSkins[0].GetJoint(0).Joint.Name, _actor.GetComponentsInChildren<TransformComponent>().Select(t => t.entity.name));
+            // Frames are sampled at the export framerate.
             var keys = TranslationKeys(model, "Hips");
-            Assert.Equal(31, keys.Length);
+            Assert.Equal(25, keys.Length);
+            Assert.Equal(1f / 24, keys[1].time, 5);
+            Assert.Equal(1f / 24, keys[1].value.X, 3);
             Assert.Equal(1f, keys[^1].time, 3);
             Assert.Equal(1f, keys[^1].value.X, 3);
         }
@@ -128,17 +132,6 @@ namespace Program.Tests.Exporters
             var clip = imported.animation.sceneAnimationClips.Single();
             clip.PlaybackAnimationPass(new TimeLong(1d));
             Assert.Equal(1f, Find(imported, "Hips").transform.localPosition.X, 3);
-        }
-
-        [Fact]
-        public void FramesAreSampledAtTheExportFramerate()
-        {
-            _task.Options.Framerate = 24;
-            var keys = TranslationKeys(ModelRoot.Load(Export(ExportFormats.GLTF)), "Hips");
-
-            Assert.Equal(25, keys.Length);
-            Assert.Equal(1f / 24, keys[1].time, 5);
-            Assert.Equal(1f / 24, keys[1].value.X, 3);
         }
 
         [Fact]
