@@ -47,7 +47,9 @@ namespace Program.Tests.Commands
             var newton = world.RootEntities[0].GetComponent<NewtonComponent>();
             manager.Do(new CalibrationCommand(newton, new CommandAPICalibrationInput { skipSuit = true, skipGloves = true }));
             Assert.Empty(changes);
-            Assert.True(manager.CanUndo);
+            // A calibration has no undo: undoing it raises no change.
+            manager.Undo();
+            Assert.Empty(changes);
         }
     }
 }
