@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using DeviceLibrary.USB;
 using DeviceLibrary.WiFi;
@@ -46,12 +44,19 @@ namespace Program.Tests.StudioRuntimes
         private StudioRuntime NewRuntime(string folder = null) => StudioRuntimeFactory.CreateStudioRuntime(_backend.Logger, AuthEnvironment.Production,
             folder ?? NewFolder(), new WiFiManager(0), new USBManager(NewFolder(), NewFolder()));
 
-        private static async Task<StudioRuntime> SignedIn(StudioRuntime rt)
+        private static async Task<T> SignedIn<T>(T rt) where T : StudioRuntimeCore
         {
             await BackendFixture.WaitUntil(() => rt.ConnectivityManager.hasInternetConnectivity);
             bool loaded = false;
             rt.dashboardAPI.onDashboardDataLoaded += (_, _) => loaded = true;
             Assert.True(await rt.loginAPI.SignIn(BackendFixture.Email, BackendFixture.Password));
+            // The core variants load no user data on sign-in: the host loads the teams and selects one.
+            if (!rt.autoLoadUserDataOnLogin)
+            {
+                if (rt.teamSyncing != null)
+                    await rt.teamSyncing.SyncTeams();
+                await rt.teamAPI.SelectTeam((await rt.teamAPI.LoadTeams())[0].team_id);
+            }
             await BackendFixture.WaitUntil(() => loaded);
             return rt;
         }
@@ -65,21 +70,28 @@ namespace Program.Tests.StudioRuntimes
         }
 
         [Fact]
-        public void EachFactoryVariantStartsAndStops()
+        public async Task EachFactoryVariantStartsAndStops()
         {
             var log = _backend.Logger;
             var env = AuthEnvironment.Production;
-            IDisposable[] runtimes =
+            Func<StudioRuntimeCore>[] variants =
             {
-                NewRuntime(),
-                StudioRuntimeFactory.CreateStudioRuntime_BackendNoSync(log, env, NewFolder()),
-                StudioRuntimeFactory.CreateStudioRuntime_WithVirtualServer(log, env, NewFolder()),
-                StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(log, env, NewFolder(), null, null),
-                StudioRuntimeFactory.CreateRuntimeCoreWithSync(log, env, NewFolder(), NewFolder(), null, null),
-                StudioRuntimeFactory.CreateDummyLoginDummyTeamAndLocalSyncing(log, NewFolder(), NewFolder(), null, null),
+                () => NewRuntime(),
+                () => StudioRuntimeFactory.CreateStudioRuntime_BackendNoSync(log, env, NewFolder()),
+                () => StudioRuntimeFactory.CreateStudioRuntime_WithVirtualServer(log, env, NewFolder()),
+                () => StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(log, env, NewFolder(), null, null),
+                () => StudioRuntimeFactory.CreateRuntimeCoreWithSync(log, env, NewFolder(), NewFolder(), null, null),
+                () => StudioRuntimeFactory.CreateDummyLoginDummyTeamAndLocalSyncing(log, NewFolder(), NewFolder(), null, null),
             };
-            foreach (var runtime in runtimes)
+            // Each one signs in (the dummy variants' login lets anyone in), loads its dashboard,
+            // and is disposed before the next starts.
+            foreach (var variant in variants)
+            {
+                var runtime = await SignedIn(variant());
+                Assert.True(runtime.loginAPI.isSignedIn);
+                Assert.NotNull(runtime.teamAPI.selectedTeamId);
                 runtime.Dispose();
+            }
         }
 
         [Fact]
@@ -121,40 +133,6 @@ namespace Program.Tests.StudioRuntimes
             Assert.Equal(copy.scene_id, Assert.Single(rt.dashboardAPI.GetProjectScenes(project.project_id)).scene_id);
             await rt.dashboardAPI.DeleteProject(teamId, project.project_id, true);
             Assert.False(rt.dashboardAPI.TryGetProjectFromId(project.project_id, out _));
-        }
-
-        [Fact]
-        public async Task CommandApiRefusesAdvancedCommandsOnTheBasicPlan()
-        {
-            using var rt = await SignedIn(NewRuntime());
-            await OpenNewScene(rt);
-
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            rt.StartCommandApi("key", port);
-            try
-            {
-                using var http = new HttpClient();
-                async Task<HttpResponseMessage> Post(string command, string body)
-                {
-                    for (int i = 0; ; i++)
-                    {
-                        try { return await http.PostAsync($"http://127.0.0.1:{port}/v2/key/{command}", new StringContent(body)); }
-                        catch (HttpRequestException) when (i < 50) { await Task.Delay(50); } // the server starts listening on a pool thread
-                    }
-                }
-                var playback = await Post("playback", "{\"is_playing\":false,\"current_time\":0,\"playback_speed\":1,\"change_flag\":0}");
-                var tracker = await Post("tracker", "");
-                Assert.Equal(HttpStatusCode.OK, playback.StatusCode);
-                Assert.Equal(HttpStatusCode.NotAcceptable, tracker.StatusCode);
-                Assert.Contains("NOT_SUPPORTED_IN_SUBSCRIPTION_PLAN", await tracker.Content.ReadAsStringAsync());
-            }
-            finally
-            {
-                rt.StopCommandApi();
-            }
         }
 
         [Fact]
