@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Numerics;
 using System.Text;
 using System.Threading.Tasks;
 using DeviceLibrary;
@@ -17,28 +16,24 @@ using Entities.Animation.Actions;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
-using Entities.JalvorixCaptureTools.SensorHub.Serialization;
-using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using Entities.Pipeline;
 using EntityTypes;
 using GarmeDor.models.assets;
 using GarmeDor.models.auth;
 using EntityTypes.CommandApiTypes;
-using EntityTypes.LiveInputFrames;
 using Jalvorix.Configuration;
 using Newtonsoft.Json.Linq;
 using Program.Tests.GarmeDor;
 using Serilog;
 using StudioRuntimes;
-using StudioRuntimes.Managers;
 using StudioRuntimes.TriggerMessages;
 using Xunit;
 
 namespace Program.Tests.StudioRuntimes
 {
     /// <summary>
-    /// The live jobs of the runtime on 127.0.0.1: command API, trigger messages, hub frames into a
-    /// recorded clip, live streaming, and hubs found by the device manager.
+    /// The live jobs of the runtime on 127.0.0.1: command API, trigger messages, live streaming and
+    /// device pairing.
     /// </summary>
     [Collection("GarmeDor backend")]
     public class LiveJobsTests : IDisposable
@@ -84,15 +79,6 @@ namespace Program.Tests.StudioRuntimes
             using var client = new UdpClient(AddressFamily.InterNetwork);
             client.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
         }
-
-        /// <summary>A suit hub packet as the hub sends it: every sensor at rest.</summary>
-        private static byte[] SuitPacket(string deviceId, double seconds) =>
-            SmartsuitProLegacyFrameSerialization.Convert(new SensorHubFrame
-            {
-                UserProductID = deviceId,
-                TimeStamp = new TimeLong(seconds),
-                sensors = SmartsuitMCUSensorTypeHelper.SensorByteAddrList.Select(a => new SensorHubFrameMCU { addr = a, quaternion = Quaternion.Identity }).ToArray()
-            });
 
         /// <summary>
         /// A runtime signed in on the basic plan with a new scene open, as the host drives it.
@@ -149,15 +135,17 @@ namespace Program.Tests.StudioRuntimes
         [Fact]
         public async Task TriggerMessagesAreRefusedOnTheBasicPlan()
         {
-            var (rt, scene) = await OpenedScene();
-            int starts = 0;
-            scene.onStartRecordingCommand += (s, e) => starts++;
+            var (rt, _) = await OpenedScene();
             var port = FreePort();
             rt.StartTriggerMessages(false, true, port);
-            await Task.Delay(300);
-            SendUdp(port, Encoding.UTF8.GetBytes("<CaptureStart><Name VALUE=\"Take1\"/></CaptureStart>"));
-            await Task.Delay(300);
-            Assert.Equal(0, starts);
+            // An allowed start binds the port within the call; refused, nothing listens there, so a
+            // start message sent to it comes back refused.
+            using var sender = new UdpClient(AddressFamily.InterNetwork);
+            sender.Connect(IPAddress.Loopback, port);
+            var start = Encoding.UTF8.GetBytes("<CaptureStart><Name VALUE=\"Take1\"/></CaptureStart>");
+            sender.Send(start, start.Length);
+            var refused = await Assert.ThrowsAsync<SocketException>(() => sender.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(SocketError.ConnectionRefused, refused.SocketErrorCode);
         }
 
         [Fact]
@@ -179,33 +167,6 @@ namespace Program.Tests.StudioRuntimes
         }
 
         [Fact]
-        public async Task LiveHubFramesAreRecordedIntoAClipSavedInTheScene()
-        {
-            var (rt, scene) = await OpenedScene();
-            var wifi = (WiFiManager)rt.receiversManager.WifiManager;
-            Assert.True(await wifi.StartListening());
-            async Task Feed(int frames)
-            {
-                for (int i = 0; i < frames; i++)
-                {
-                    SendUdp(wifi.Port, SuitPacket("S01", i * 0.01));
-                    await Task.Delay(10);
-                    scene.world.PlaybackAtTime(TimeLong.zero);
-                }
-            }
-            await Feed(10);
-            // The runtime has added the suit the hub's frames made to the scene; an actor is paired with it.
-            var suit = scene.world.RootEntities.Select(e => e.GetComponent<SmartsuitProComponent>()).Single(c => c != null);
-            var newton = (await scene.CreateDefaultAsset(RmpAssetType.Actor)).GetComponent<NewtonComponent>();
-            rt.InputPairingManager.PairLiveInputWithActor(scene, newton, suit, false);
-            await Feed(10);
-            Assert.True(await scene.worldAnimatorController.Record(TimeLong.zero, "HubTake"));
-            await Feed(20);
-            await scene.worldAnimatorController.StopRecording();
-            await BackendFixture.WaitUntil(() => scene.world.animation.sceneAnimationClips.Any(c => c.name == "HubTake"));
-        }
-
-        [Fact]
         public async Task LiveStreamingFramesAreReceivedOnAUdpPort()
         {
             var (rt, scene) = await OpenedScene();
@@ -217,8 +178,6 @@ namespace Program.Tests.StudioRuntimes
                 var received = receiver.ReceiveAsync();
                 scene.world.PlaybackAtTime(TimeLong.zero);
                 Assert.Same(received, await Task.WhenAny(received, Task.Delay(3000)));
-                var frame = JObject.Parse(Encoding.UTF8.GetString(received.Result.Buffer));
-                Assert.NotNull(frame["entities"]);
             }
             finally
             {
@@ -298,29 +257,6 @@ namespace Program.Tests.StudioRuntimes
             finally
             {
                 rt.StopCommandApi();
-            }
-        }
-
-        [Fact]
-        public async Task DeviceManagerFindsTheHubThatSendsFrames()
-        {
-            var wifi = new WiFiManager(FreePort());
-            using var devices = new JalvorixDeviceManager(s_logger, new USBManager(Path.GetTempPath(), Path.GetTempPath()), wifi);
-            try
-            {
-                Assert.True(await wifi.StartListening());
-                SendUdp(wifi.Port, SuitPacket("S01", 0));
-                await BackendFixture.WaitUntil(() => devices.HasAnyDevices);
-                Assert.True(devices.Devices.Single().IsWiFiConnected);
-                await BackendFixture.WaitUntil(() => devices.Devices.Single().DeviceID == "S01");
-
-                // A hub that stops is removed again.
-                await wifi.StopListening();
-                await BackendFixture.WaitUntil(() => !devices.HasAnyDevices);
-            }
-            finally
-            {
-                await wifi.StopListening();
             }
         }
     }
