@@ -53,24 +53,18 @@ namespace Program.Tests.StudioRuntimes
         [Fact]
         public async Task Analytics_EventsQueuedInSqlite_ArePostedToTheBackend_AndLeaveTheStore()
         {
+            // One event left in the store by an earlier session, one sent in this one.
+            var earlier = new MixpanelDatabase(_folder);
+            await earlier.CreateDatabaseIfNotExists();
+            var left = "left_over_" + Guid.NewGuid();
+            await earlier.StoreNewEvent(Event(left));
+
             using var system = await MixpanelEventPersistenceSystem.CreateAndSetupNewInstance(_f.Logger, _folder, AuthEnvironment.Production, 100);
             var name = "scene_opened_" + Guid.NewGuid();
             await system.publisher.SendMixPanelEvent(Event(name));
 
-            await BackendFixture.WaitUntil(() => Tracked(name));
+            await BackendFixture.WaitUntil(() => Tracked(left) && Tracked(name));
             await BackendFixture.WaitUntil(() => system.databaseManager.DatabaseNumberOfEntries().Result == 0);
-        }
-
-        [Fact]
-        public async Task Analytics_EventsLeftFromAnEarlierSession_ArePostedByTheNextOne()
-        {
-            var earlier = new MixpanelDatabase(_folder);
-            await earlier.CreateDatabaseIfNotExists();
-            var name = "left_over_" + Guid.NewGuid();
-            await earlier.StoreNewEvent(Event(name));
-
-            using var system = await MixpanelEventPersistenceSystem.CreateAndSetupNewInstance(_f.Logger, _folder, AuthEnvironment.Production, 100);
-            await BackendFixture.WaitUntil(() => Tracked(name));
         }
 
         private sealed class RefusingOnceApi : IPublicApi
@@ -115,6 +109,39 @@ namespace Program.Tests.StudioRuntimes
 
             Assert.Equal("inc-1", manager.ActiveStatusEvent?.id);
             Assert.Same(manager.ActiveStatusEvent, raised);
+        }
+
+        [Fact]
+        public async Task Maintenance_BecomesActive_WhileItIsNotifiedAndNoIncidentHasASeverity()
+        {
+            // A backend of its own: the shared one holds a Major incident, which wins over any maintenance.
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var data = Path.Combine(_folder, "status.json");
+            File.WriteAllText(data, new JObject
+            {
+                ["incidents"] = new JArray(new JObject { ["id"] = "inc-9", ["title"] = "Resolved outage", ["severity"] = "None", ["state"] = "Resolved", ["created_at"] = now - 600 }),
+                ["maintenances"] = new JArray(
+                    new JObject { ["id"] = "mnt-ended", ["title"] = "Done", ["notify_at"] = now - 7200, ["time_start"] = now - 3600, ["time_end"] = now - 60 },
+                    new JObject { ["id"] = "mnt-soon", ["title"] = "Not told yet", ["notify_at"] = now + 300, ["time_start"] = now + 400, ["time_end"] = now + 900 },
+                    new JObject { ["id"] = "mnt-1", ["title"] = "Database upgrade", ["notify_at"] = now - 60, ["time_start"] = now + 600, ["time_end"] = now + 3600 })
+            }.ToString());
+            using var backend = new BackendServer.Server(new LoopbackServer().Port, null, data).Start();
+            var settings = Path.Combine(_folder, "status-settings.json");
+            File.WriteAllText(settings, new JObject { ["Urls"] = new JObject { ["LocalBackend"] = backend.BaseUrl } }.ToString());
+            SettingsManager.Load(settings);
+            IncidentManager manager;
+            try { manager = new IncidentManager(_f.Logger, AuthEnvironment.Production); }
+            finally { _f.UseSettings(); }
+
+            using (manager)
+            {
+                IStatusEvent raised = null;
+                manager.onActiveStatusEventUpdated += (s, e) => raised = e;
+                await manager.Initialize();
+
+                Assert.Equal("mnt-1", manager.ActiveStatusEvent?.id);
+                Assert.Same(manager.ActiveStatusEvent, raised);
+            }
         }
 
         [Fact]
