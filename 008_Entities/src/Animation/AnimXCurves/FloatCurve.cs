@@ -1380,20 +1380,25 @@ namespace Entities.Animation.AnimXCurves
 
         void IAnimationCurve.SetKeyValue(int index, object value)
         {
-            SetKeyValue(index, (float)value);
+            SetKeyValue(index, ToFloatValue(value));
         }
 
         int IAnimationCurve.AddKey(TimeLong time, object value)
         {
+            return AddKey(time, ToFloatValue(value));
+        }
+
+        private static float ToFloatValue(object value)
+        {
             return value switch
             {
-                float floatValue => AddKey(time, floatValue),
-                Time timeValue => AddKey(time, (float)timeValue.GetSeconds()),
-                TimeLong timeLongValue => AddKey(time, (float)timeLongValue.GetSeconds()),
-                bool boolValue => AddKey(time, boolValue ? 1f : 0f),
-                int intValue => AddKey(time, intValue),
-                Enum enumValue => AddKey(time, Convert.ToSingle(enumValue)),
-                _ => AddKey(time, (float)value)
+                float floatValue => floatValue,
+                Time timeValue => (float)timeValue.GetSeconds(),
+                TimeLong timeLongValue => (float)timeLongValue.GetSeconds(),
+                bool boolValue => boolValue ? 1f : 0f,
+                int intValue => intValue,
+                Enum enumValue => Convert.ToSingle(enumValue),
+                _ => (float)value
             };
         }
 
