@@ -79,7 +79,8 @@ namespace InputDeviceSonyGolem.World
             liveStatistics?.ReportReceivedPacket(1);
             if (frame.data.isDefinition)
                 SyncLiveInputStaticFrame(currentWorld, frame.data);
-            else
+            // A frame without joints (a "/Golem/state" packet) is not motion.
+            else if (frame.data.jointIds != null)
                 SyncLiveInputDynamicFrame(currentWorld, frame.data);
         }
 
