@@ -7,6 +7,7 @@ namespace Entities.Animation.ClipPlayer
     {
         ANIMATION_CLIP,
         CLIP_GROUP,
-        GROUP_ASSET
+        // Another name of a clip group (StudioSceneHelper.IsGroupAsset asks for it): one kind, one value.
+        GROUP_ASSET = CLIP_GROUP
     }
 }
