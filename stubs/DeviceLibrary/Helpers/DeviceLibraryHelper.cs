@@ -7,6 +7,8 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DeviceLibrary.Models;
+using Entities.Animation.Actions.LiveActions;
+using Entities.Components.LiveInput;
 using EntityTypes;
 using EntityTypes.LiveInputFrames;
 
@@ -22,9 +24,9 @@ namespace DeviceLibrary.Helpers
         public const int COIL_PRO_PRODUCT_ID = -1896110854;
 
         /// <summary>
-        /// Coil firmware files in the firmware folder are named like "coil_1.2.3.bin".
+        /// Firmware files in the firmware folder are named by kind and version, like "coil_1.2.3.bin".
         /// </summary>
-        private static readonly Regex s_coilFirmwareFileName = new Regex(@"^coil[_-]v?(\d+\.\d+(?:\.\d+)?)", RegexOptions.IgnoreCase);
+        private static Regex FirmwareFileName(string kind) => new Regex("^" + kind + @"[_-]v?(\d+\.\d+(?:\.\d+)?)", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// With specific set, a suit is told by model and a glove by side; otherwise the generic kind
@@ -44,6 +46,8 @@ namespace DeviceLibrary.Helpers
                     return InputDevices.SmartsuitPro;
                 case SMARTGLOVE_PRODUCT_ID:
                     if (!specific) return InputDevices.Smartgloves;
+                    // A glove's live action takes its side from the glove it syncs.
+                    if (device is BaseLiveAction action) device = action.GetLiveInputComponent<SmartglovesComponent>();
                     if (device is ISmartgloveInputDevice glove) return glove.IsRight ? InputDevices.SmartgloveRight : InputDevices.SmartgloveLeft;
                     return InputDevices.Smartgloves;
                 case COIL_PRO_PRODUCT_ID:
@@ -122,16 +126,31 @@ namespace DeviceLibrary.Helpers
         /// </summary>
         public static FirmwareVersion GetLatestAvailableCoilFirmwareVersion(string firmwareFolderPath)
         {
+            GetLatestFirmwareFile(firmwareFolderPath, "coil", out var latest);
+            return latest;
+        }
+
+        /// <summary>
+        /// The firmware file of the kind ("coil", "hub", "sensor") with the highest version in the
+        /// folder, and that version; null when there is none.
+        /// </summary>
+        public static string GetLatestFirmwareFile(string firmwareFolderPath, string kind, out FirmwareVersion latest)
+        {
+            latest = null;
             if (string.IsNullOrWhiteSpace(firmwareFolderPath) || !Directory.Exists(firmwareFolderPath)) return null;
 
-            FirmwareVersion latest = null;
+            string latestFile = null;
+            var fileName = FirmwareFileName(kind);
             foreach (var file in Directory.EnumerateFiles(firmwareFolderPath))
             {
-                var match = s_coilFirmwareFileName.Match(Path.GetFileName(file));
+                var match = fileName.Match(Path.GetFileName(file));
                 if (match.Success && FirmwareVersion.TryParse(match.Groups[1].Value, out var version) && version.CompareTo(latest) > 0)
+                {
                     latest = version;
+                    latestFile = file;
+                }
             }
-            return latest;
+            return latestFile;
         }
     }
 }
