@@ -1,8 +1,14 @@
 // Stands in for the live-streaming library's frame streamer. After each world update it sends
 // the transforms of the world's animated entities (each root entity with an AnimatableComponent
-// and all entities below it) as one JSON datagram (Structs.LiveStreamFrame, the stand-in's own
+// and all entities below it) as one UTF-8 JSON frame (Structs.LiveStreamFrame, the stand-in's own
 // format) to the UDP port the host names, on 127.0.0.1 unless the host names another address.
+// A frame is split over datagrams of at most 8192 bytes of JSON each (PART_SIZE; a scene with a
+// suit and two gloves is 60-70 KB, past what one datagram holds). Each datagram is a 12-byte
+// header, all little-endian: the frame number (8 bytes), the part index (2 bytes, from 0) and the
+// part count (2 bytes); then the part's bytes. A receiver joins parts 0 to count-1 of one frame
+// number in index order to get the frame's JSON; a frame missing a part is dropped.
 using System;
+using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -18,6 +24,8 @@ namespace Studio.LiveStreamFrames
     public class StudioFrameStreamer : IStudioLiveStreamer
     {
         public const string DEFAULT_ADDRESS = "127.0.0.1";
+        public const int HEADER_SIZE = 12;
+        public const int PART_SIZE = 8192;
 
         private readonly World _world;
         private readonly ILogger _logger;
@@ -102,12 +110,22 @@ namespace Studio.LiveStreamFrames
             }
 
             var data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(frame));
+            var partCount = (data.Length + PART_SIZE - 1) / PART_SIZE;
             lock (_lock)
             {
                 if (_client == null) return;
                 try
                 {
-                    _client.Send(data, data.Length, _endPoint);
+                    for (int part = 0; part < partCount; part++)
+                    {
+                        var length = Math.Min(PART_SIZE, data.Length - part * PART_SIZE);
+                        var datagram = new byte[HEADER_SIZE + length];
+                        BinaryPrimitives.WriteInt64LittleEndian(datagram, frame.frame);
+                        BinaryPrimitives.WriteUInt16LittleEndian(datagram.AsSpan(8), (ushort)part);
+                        BinaryPrimitives.WriteUInt16LittleEndian(datagram.AsSpan(10), (ushort)partCount);
+                        Array.Copy(data, part * PART_SIZE, datagram, HEADER_SIZE, length);
+                        _client.Send(datagram, datagram.Length, _endPoint);
+                    }
                 }
                 catch (SocketException ex)
                 {

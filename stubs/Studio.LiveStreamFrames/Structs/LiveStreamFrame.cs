@@ -1,5 +1,6 @@
 // Stands in for the live-streaming library's frame structs. The layout is the stand-in's own
-// format, not the real wire format: one JSON object a datagram, for example
+// format, not the real wire format: one JSON object a frame (sent in parts, as StudioFrameStreamer
+// says at its top), for example
 // {"frame":12,"time":3.2,"entities":[{"name":"Actor","parent":null,"position":[0,1,0],"rotation":[0,0,0,1]}]}
 // positions in world space, rotations as quaternions x, y, z, w.
 using System.Collections.Generic;
