@@ -93,6 +93,7 @@ namespace StudioHost
 
             Runtime = StudioRuntimeFactory.CreateStudioRuntime(Log.Logger, settings.GetValue("StudioHost.Environment", AuthEnvironment.Production), dataFolder, WiFi, usb);
             Say($"runtime created on {dataFolder}");
+            await usb.StartListening();
 
             var dashboardLoaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             Runtime.dashboardAPI.onDashboardDataLoaded += (_, _) => dashboardLoaded.TrySetResult();
