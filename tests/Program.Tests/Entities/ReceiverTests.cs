@@ -60,6 +60,9 @@ namespace Program.Tests.EntitiesCore
             var plugin = new SonyGolemInputPlugin(null);
             plugin.SetWorld(new World());
             var mocopi = plugin.AddANewReceiver(SonyGolemReceiver.DEFAULT_PORT);
+            // A "/Golem/state" packet has no joints: it is passed on, but not as motion.
+            var state = await Receive<SkeletalInputFrame>(mocopi, set => mocopi.onDataProcessed += (_, r) => set(r.data), Encoding.ASCII.GetBytes("/Golem/state<p>1<p>1<p>1<p>1<p>1<p>1"));
+            Assert.Null(state.jointIds);
             var skeleton = await Receive<SkeletalInputFrame>(mocopi, set => mocopi.onDataProcessed += (_, r) => set(r.data), Encoding.ASCII.GetBytes(definition));
             plugin.Dispose();
             Assert.True(skeleton.isDefinition);

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -11,14 +12,18 @@ using System.Numerics;
 using System.Text;
 using System.Threading.Tasks;
 using DeviceLibrary;
+using DeviceLibrary.Models;
 using DeviceLibrary.USB;
 using DeviceLibrary.WiFi;
 using Entities.Animation.Actions;
+using Entities.Animation.ClipPlayer;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
 using Entities.JalvorixCaptureTools.SensorHub.Serialization;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
+using Entities.Persistence;
+using Entities.Persistence.Serializer;
 using Entities.Pipeline;
 using EntityTypes;
 using GarmeDor.models.assets;
@@ -95,22 +100,31 @@ namespace Program.Tests.StudioRuntimes
             });
 
         /// <summary>
+        /// A runtime made as the host makes it, on a new data folder, with settings pointing it at the
+        /// backend stand-in besides the given ones.
+        /// </summary>
+        private async Task<(StudioRuntime rt, string data)> NewRuntime(JObject settings = null)
+        {
+            var folder = Directory.CreateTempSubdirectory("live-jobs-").FullName;
+            _folders.Add(folder);
+            var data = Path.Combine(folder, "data");
+            var file = Path.Combine(folder, "settings.json");
+            await new HttpClient().PutAsync(_backend.Server.BaseUrl + "/ping", new ByteArrayContent(new byte[0]));
+            settings ??= new JObject();
+            settings["Urls"] = new JObject { ["LocalBackend"] = _backend.Server.BaseUrl };
+            settings["Core:InternetConnectivityManager:Host"] = _backend.Server.BaseUrl + "/ping";
+            File.WriteAllText(file, settings.ToString());
+            SettingsManager.Load(file);
+            return (StudioRuntimeFactory.CreateStudioRuntime(_backend.Logger, AuthEnvironment.Production, data,
+                new WiFiManager(FreePort()), new USBManager(Path.Combine(data, "Firmware"), Path.Combine(data, "Logs"))), data);
+        }
+
+        /// <summary>
         /// A runtime signed in on the basic plan with a new scene open, as the host drives it.
         /// </summary>
         private async Task<(StudioRuntime, StudioScene)> OpenedScene()
         {
-            var folder = Directory.CreateTempSubdirectory("live-jobs-").FullName;
-            _folders.Add(folder);
-            var settings = Path.Combine(folder, "settings.json");
-            await new HttpClient().PutAsync(_backend.Server.BaseUrl + "/ping", new ByteArrayContent(new byte[0]));
-            File.WriteAllText(settings, new JObject
-            {
-                ["Urls"] = new JObject { ["LocalBackend"] = _backend.Server.BaseUrl },
-                ["Core:InternetConnectivityManager:Host"] = _backend.Server.BaseUrl + "/ping"
-            }.ToString());
-            SettingsManager.Load(settings);
-            var rt = StudioRuntimeFactory.CreateStudioRuntime(_backend.Logger, AuthEnvironment.Production, Path.Combine(folder, "data"),
-                new WiFiManager(FreePort()), new USBManager(folder, folder));
+            var (rt, _) = await NewRuntime();
             await BackendFixture.WaitUntil(() => rt.ConnectivityManager.hasInternetConnectivity);
             bool loaded = false;
             rt.dashboardAPI.onDashboardDataLoaded += (_, _) => loaded = true;
@@ -178,47 +192,125 @@ namespace Program.Tests.StudioRuntimes
             Assert.Equal("Other", starts.Single().filename);
         }
 
+        /// <summary>Sends each suit's hub frames and plays the scene after each round, as the clock does.</summary>
+        private static async Task Feed(StudioScene scene, WiFiManager wifi, int frames, params string[] suitIds)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                foreach (var suitId in suitIds)
+                    SendUdp(wifi.Port, SuitPacket(suitId, i * 0.01));
+                await Task.Delay(10);
+                scene.world.PlaybackAtTime(TimeLong.zero);
+            }
+        }
+
         [Fact]
         public async Task LiveHubFramesAreRecordedIntoAClipSavedInTheScene()
         {
             var (rt, scene) = await OpenedScene();
             var wifi = (WiFiManager)rt.receiversManager.WifiManager;
             Assert.True(await wifi.StartListening());
-            async Task Feed(int frames)
-            {
-                for (int i = 0; i < frames; i++)
-                {
-                    SendUdp(wifi.Port, SuitPacket("S01", i * 0.01));
-                    await Task.Delay(10);
-                    scene.world.PlaybackAtTime(TimeLong.zero);
-                }
-            }
-            await Feed(10);
+            await Feed(scene, wifi, 10, "S01");
             // The runtime has added the suit the hub's frames made to the scene; an actor is paired with it.
             var suit = scene.world.RootEntities.Select(e => e.GetComponent<SmartsuitProComponent>()).Single(c => c != null);
             var newton = (await scene.CreateDefaultAsset(RmpAssetType.Actor)).GetComponent<NewtonComponent>();
             rt.InputPairingManager.PairLiveInputWithActor(scene, newton, suit, false);
-            await Feed(10);
+            await Feed(scene, wifi, 10, "S01");
             Assert.True(await scene.worldAnimatorController.Record(TimeLong.zero, "HubTake"));
-            await Feed(20);
+            await Feed(scene, wifi, 20, "S01");
             await scene.worldAnimatorController.StopRecording();
             await BackendFixture.WaitUntil(() => scene.world.animation.sceneAnimationClips.Any(c => c.name == "HubTake"));
         }
 
         [Fact]
-        public async Task LiveStreamingFramesAreReceivedOnAUdpPort()
+        public async Task ATakeOfTwoActorsIsSavedAsAClipGroupAndReopenedFromTheSceneStore()
         {
             var (rt, scene) = await OpenedScene();
+            var wifi = (WiFiManager)rt.receiversManager.WifiManager;
+            Assert.True(await wifi.StartListening());
+            await Feed(scene, wifi, 10, "S01", "S02");
+            await BackendFixture.WaitUntil(() => scene.world.RootEntities.Count(e => e.GetComponent<SmartsuitProComponent>() != null) == 2);
+            foreach (var suit in scene.world.RootEntities.Select(e => e.GetComponent<SmartsuitProComponent>()).Where(c => c != null).ToList())
+                rt.InputPairingManager.PairLiveInputWithActor(scene, (await scene.CreateDefaultAsset(RmpAssetType.Actor)).GetComponent<NewtonComponent>(), suit, false);
+            await Feed(scene, wifi, 10, "S01", "S02");
+            Assert.True(await scene.worldAnimatorController.Record(TimeLong.zero, "DuoTake"));
+            await Feed(scene, wifi, 20, "S01", "S02");
+            await scene.worldAnimatorController.StopRecording();
+            await BackendFixture.WaitUntil(() => scene.world.animation.sceneAnimationClips.Any(c => c.name == "DuoTake" && c.IsSyncingComplete()));
+
+            // Opened again, the scene reads the take and its two clips back from its store.
+            var (teamId, projectId, sceneId) = (scene.teamId, scene.projectId, scene.sceneId);
+            rt.UnloadScene(sceneId);
+            var reopened = await rt.OpenScene(teamId, projectId, sceneId);
+            _opened[^1] = (rt, reopened);
+            var take = Assert.IsType<ClipGroup>(reopened.world.animation.sceneAnimationClips.Single(c => c.name == "DuoTake"));
+            Assert.Equal(2, take.GetClips().Count);
+        }
+
+        [Fact]
+        public async Task WorldReceiverDatagramsReachTheScene()
+        {
+            var (rt, scene) = await OpenedScene();
+            var receiver = rt.receiversManager.EntityWorldReceiver;
+            int synced = 0;
+            // As the host hands each received world to the open scene.
+            receiver.onDataProcessed += (_, result) => { if (scene.world.TrySyncLiveInputWorld(result.data)) synced++; };
+            var port = FreePort();
+            Assert.True(await receiver.StartListening(port));
+            var input = new World();
+            var prop = EntityFactory.CreateAnimatableEntityWithTransform("Prop");
+            prop.AddComponent<GenericLiveInputComponent>().SetDeviceID("P01");
+            input.AddEntityAsRoot(prop);
+            // The first world makes the scene's live entity; each newer one is merged into its live action.
+            for (int i = 1; i <= 3; i++)
+            {
+                input.liveInputWorldTime = new TimeLong(i * 0.1);
+                SendUdp(port, WorldSerializer.Serialize(input));
+                await BackendFixture.WaitUntil(() => synced == i);
+                scene.world.PlaybackAtTime(TimeLong.zero);
+                await BackendFixture.WaitUntil(() => scene.world.RootEntities.Any(e => e.name == "Prop"));
+            }
+        }
+
+        [Fact]
+        public async Task LiveStreamingSendsFramesLargerThanADatagramInParts()
+        {
+            var (rt, scene) = await OpenedScene();
+            // A rig of 800 bones: its frame is past what one datagram holds.
+            var rig = EntityFactory.CreateAnimatableEntityWithTransform("Rig");
+            for (int i = 0; i < 800; i++)
+                EntityFactory.CreateEntityWithTransform($"Bone {i}").SetParent(rig);
+            scene.world.AddEntityAsRoot(rig);
             using var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            receiver.Client.ReceiveBufferSize = 1 << 20;
             var streamer = scene.GetStudioLiveStreamer();
             streamer.StartStreaming(((IPEndPoint)receiver.Client.LocalEndPoint).Port);
+            // Joins the parts of the next whole frame, as the header at the top of StudioFrameStreamer lays them out.
+            async Task<(long number, int parts, JObject frame)> NextFrame()
+            {
+                var parts = new Dictionary<long, byte[][]>();
+                while (true)
+                {
+                    var received = receiver.ReceiveAsync();
+                    Assert.Same(received, await Task.WhenAny(received, Task.Delay(3000)));
+                    var datagram = received.Result.Buffer;
+                    var number = BinaryPrimitives.ReadInt64LittleEndian(datagram);
+                    if (!parts.TryGetValue(number, out var frameParts))
+                        parts[number] = frameParts = new byte[BinaryPrimitives.ReadUInt16LittleEndian(datagram.AsSpan(10))][];
+                    frameParts[BinaryPrimitives.ReadUInt16LittleEndian(datagram.AsSpan(8))] = datagram[12..];
+                    if (frameParts.All(p => p != null))
+                        return (number, frameParts.Length, JObject.Parse(Encoding.UTF8.GetString(frameParts.SelectMany(p => p).ToArray())));
+                }
+            }
             try
             {
-                var received = receiver.ReceiveAsync();
                 scene.world.PlaybackAtTime(TimeLong.zero);
-                Assert.Same(received, await Task.WhenAny(received, Task.Delay(3000)));
-                var frame = JObject.Parse(Encoding.UTF8.GetString(received.Result.Buffer));
-                Assert.NotNull(frame["entities"]);
+                var first = await NextFrame();
+                Assert.True(first.parts > 1);
+                Assert.Equal(801, first.frame["entities"].Count());
+                // Streaming goes on after the first frame.
+                scene.world.PlaybackAtTime(TimeLong.zero);
+                Assert.True((await NextFrame()).number > first.number);
             }
             finally
             {
@@ -299,6 +391,27 @@ namespace Program.Tests.StudioRuntimes
             {
                 rt.StopCommandApi();
             }
+        }
+
+        [Fact]
+        public async Task UsbSuitTakesFirmwareAndWifiSettingsThroughTheRuntime()
+        {
+            var (rt, data) = await NewRuntime(new JObject { [USBManager.USB_SUIT_IDS_SETTING] = new JArray("S07") });
+            using var runtime = rt;
+            Directory.CreateDirectory(Path.Combine(data, "Firmware"));
+            File.WriteAllBytes(Path.Combine(data, "Firmware", "hub_1.4.2.bin"), new byte[64]);
+            Assert.True(await rt.receiversManager.USBManager.StartListening());
+            var suit = rt.JalvorixDeviceManager.Devices.Single();
+            Assert.Equal(("S07", true, true), (suit.DeviceID, suit.IsUSBConnected, suit.HasNewHubFirmware));
+
+            Assert.True((await suit.UpdateFirmware()).HubFirmwareUpdated);
+            Assert.Equal((new FirmwareVersion(1, 4, 2), false), (suit.CurrentHubVersion, suit.HasNewHubFirmware));
+
+            var network = new DeviceLibrary.Models.NetworkConfiguration { SSID = "Stage", Password = "secret", RsiBand = RsiBandType.BAND_5, ReceiverIp = IPAddress.Loopback, ReceiverPort = 14041 };
+            Assert.True((await suit.ConnectToWifiNetwork(network)).ConnectedToNetwork);
+            await suit.ScanForWifiNetworks();
+            Assert.Equal("Stage", suit.NetworkConfiguration.SSID);
+            Assert.Equal(RsiBandType.BAND_5, suit.ScannedWifiNetworks.Single().RsiBand);
         }
 
         [Fact]
