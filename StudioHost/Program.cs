@@ -116,8 +116,9 @@ namespace StudioHost
             var connectivity = await InternetConnectivityManager.CreateAndStartAsync(Log.Logger, InternetConnectivityManager.Configuration.Get(settings, "Core:InternetConnectivityManager"));
             Runtime = StudioRuntimeFactory.CreateStudioRuntime(Log.Logger, environment, dataFolder, WiFi, usb, connectivity);
             Say($"runtime created on {dataFolder}");
-            // Listening starts once the runtime's device list is there, so a hub already sending is listed.
+            // Listening starts once the runtime's device lists are there, so a hub already sending is listed.
             Say(await WiFi.StartListening() ? $"device stand-in takes hub packets on UDP 127.0.0.1:{hubPort}" : $"UDP port {hubPort} is taken: no hub packets");
+            await usb.StartListening();
 
             var dashboardLoaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             Runtime.dashboardAPI.onDashboardDataLoaded += (_, _) => dashboardLoaded.TrySetResult();
