@@ -382,7 +382,7 @@ namespace Entities.ExposedDetails
             {
                 if (typeof(IEventList).IsAssignableFrom(member.GetObjectType()))
                 {
-                    return new ExposedEventListContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                    return new ExposedEventListContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true), addListeners: false);
                 }
                 else if (typeof(IDictionary).IsAssignableFrom(member.GetObjectType()))
                 {
@@ -451,7 +451,7 @@ namespace Entities.ExposedDetails
                         {
                             // The member's current value is read and its items are built at once.
                             // A null list gives an empty container.
-                            ExposedEventListContainer exposedEventListContainer = new ExposedEventListContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
+                            ExposedEventListContainer exposedEventListContainer = new ExposedEventListContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true), addListeners: true);
                             object listValue = member.GetValue(instance);
                             PopulateExposedEventList(exposedEventListContainer, listValue, rootDetail);
                             result.Add(exposedEventListContainer);

@@ -6,7 +6,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Entities.Animation;
+using Entities.Animation.Layers;
 using Entities.Components;
+using Entities.ExposedDetails;
+using Entities.ExposedDetails.DetailContainers;
 using Entities.Pipeline;
 using EntitiesExporters.Export;
 using EntitiesExporters.FbxSdkWrapper;
@@ -188,6 +191,49 @@ namespace Program.Tests.StudioRuntimes
             Assert.Equal("Box", reopened.world.GetEntityByID(prop.guid).name);
         }
 
+        /// <summary>A new actor and a take of it with one keys layer, stored in the scene.</summary>
+        private static async Task<(NewtonComponent, ActorClip)> TakeOfANewActor(StudioScene scene)
+        {
+            var newton = (await scene.CreateDefaultAsset(RmpAssetType.Actor)).GetComponent<NewtonComponent>();
+            var clip = new ActorClip(newton) { name = "Walk" };
+            clip.AddTimeActionLayerWithTarget("Keys", newton.animatableComponent);
+            Assert.True(await scene.CreateSceneElement(clip, RmpAssetType.Take));
+            return (newton, clip);
+        }
+
+        [Fact]
+        public async Task A_layers_creation_is_undone_and_redone_while_a_panel_holds_its_detail_and_the_removal_is_kept()
+        {
+            using var rt = await Runtime("layer");
+            var (team, project, sceneId) = await NewScene(rt);
+            var scene = await rt.OpenScene(team, project, sceneId);
+            var (newton, clip) = await TakeOfANewActor(scene);
+            // Each step is awaited until its changes are stored, as between a user's clicks.
+            var stored = 0;
+            scene.sceneAPI.onSyncRequested += (_, _) => Interlocked.Increment(ref stored);
+            async Task Step(Action step)
+            {
+                var before = Volatile.Read(ref stored);
+                step();
+                await BackendFixture.WaitUntil(() => Volatile.Read(ref stored) > before);
+            }
+
+            await Step(() => scene.CreateLayer(clip, typeof(TimeActionInstanceLayer), "Extra", newton.animatableComponent));
+            var panel = ExposedPropertyFactory.GetProperties(clip, scene.world);
+            var layerDetail = ExposedPropertyFactory.GetProperty<BaseExposedDetail>(clip, scene.world, new object[] { "layers", 1 });
+            Assert.NotNull(layerDetail);
+            await Step(scene.Undo);
+            await Step(scene.Redo);
+            await Step(scene.Undo);
+            Assert.False(scene.CanUndo);
+            Assert.Single(clip.GetLayers());
+            Assert.Single(((ExposedEventListContainer)panel.exposedDetails.Single(d => d.memberName == "layers")).nestedDetails);
+
+            Assert.True(rt.UnloadScene(sceneId));
+            var reopened = await rt.OpenScene(team, project, sceneId);
+            Assert.Single(reopened.world.GetAnimationClipByID(clip.guid).GetLayers());
+        }
+
         [Fact]
         public async Task The_virtual_server_variant_syncs_a_scenes_assets_into_its_server_folder()
         {
@@ -226,10 +272,7 @@ namespace Program.Tests.StudioRuntimes
             using var rt = await Runtime("export");
             var (team, project, sceneId) = await NewScene(rt);
             var scene = await rt.OpenScene(team, project, sceneId);
-            var newton = (await scene.CreateDefaultAsset(RmpAssetType.Actor)).GetComponent<NewtonComponent>();
-            var clip = new ActorClip(newton) { name = "Walk" };
-            clip.AddTimeActionLayerWithTarget("Keys", newton.animatableComponent);
-            Assert.True(await scene.CreateSceneElement(clip, RmpAssetType.Take));
+            var (_, clip) = await TakeOfANewActor(scene);
             ExportTask Export(ExportFormats format) => new ExportTask
             {
                 Options = new ExportOptions { Format = format, FbxFileVersion = FBXFileVersion.FBX_2020 },
