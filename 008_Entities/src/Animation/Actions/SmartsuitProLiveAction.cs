@@ -745,6 +745,9 @@ namespace Entities.Animation.Actions
             return true;
         }
 
+        // The hub's frames (here) and the pairing (TryToRunSolver) come on different threads: each
+        // checks for a running solver thread and starts one, so the check and start go one at a time.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void SolverAddFrame(SmartsuitProFrameBuffer sensorHubFrameBuffer)
         {
             // Lock data receiving when we are about to delete SolverWorld.
@@ -807,6 +810,7 @@ namespace Entities.Animation.Actions
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void TryToRunSolver()
         {
             // Lock data receiving when we are about to delete SolverWorld.
