@@ -1,5 +1,6 @@
 // Stands in for the outside SimpleHttpServer library's HttpServer: serves the given routes over
-// HTTP on 127.0.0.1 at the given port. Listen blocks until Stop or Dispose.
+// HTTP on 127.0.0.1 at the given port. The listener starts with the server, so the port answers
+// once it is made; Listen serves it and blocks until Stop or Dispose.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,25 +20,21 @@ namespace SimpleHttpServer
         private readonly List<Route> _routes;
         private readonly HttpListener _listener = new HttpListener();
         private readonly object _lock = new object();
-        private bool _stopped;
 
         public HttpServer(int port, List<Route> routes)
         {
             Port = port;
             _routes = routes ?? new List<Route>();
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            // Throws if the port cannot be bound.
+            _listener.Start();
         }
 
         /// <summary>
-        /// Throws if the port cannot be bound; returns at once if Stop came first.
+        /// Returns at once if Stop came first.
         /// </summary>
         public void Listen()
         {
-            lock (_lock)
-            {
-                if (_stopped) return;
-                _listener.Start();
-            }
             while (_listener.IsListening)
             {
                 HttpListenerContext context;
@@ -58,7 +55,6 @@ namespace SimpleHttpServer
         {
             lock (_lock)
             {
-                _stopped = true;
                 if (_listener.IsListening) _listener.Stop();
             }
         }

@@ -269,15 +269,8 @@ namespace Program.Tests.StudioRuntimes
                 using var http = new HttpClient();
                 async Task<(HttpStatusCode code, string body)> Post(string command, string body, string key = "k3y")
                 {
-                    for (int i = 0; ; i++)
-                    {
-                        try
-                        {
-                            var response = await http.PostAsync($"http://127.0.0.1:{port}/v2/{key}/{command}", new StringContent(body));
-                            return (response.StatusCode, await response.Content.ReadAsStringAsync());
-                        }
-                        catch (HttpRequestException) when (i < 50) { await Task.Delay(50); } // the server listens from a pool thread
-                    }
+                    var response = await http.PostAsync($"http://127.0.0.1:{port}/v2/{key}/{command}", new StringContent(body));
+                    return (response.StatusCode, await response.Content.ReadAsStringAsync());
                 }
 
                 Assert.Equal((HttpStatusCode.OK, 1), ((await Post("calibrate", "")).code, calibrations));

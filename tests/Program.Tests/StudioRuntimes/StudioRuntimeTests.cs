@@ -137,14 +137,8 @@ namespace Program.Tests.StudioRuntimes
             try
             {
                 using var http = new HttpClient();
-                async Task<HttpResponseMessage> Post(string command, string body)
-                {
-                    for (int i = 0; ; i++)
-                    {
-                        try { return await http.PostAsync($"http://127.0.0.1:{port}/v2/key/{command}", new StringContent(body)); }
-                        catch (HttpRequestException) when (i < 50) { await Task.Delay(50); } // the server starts listening on a pool thread
-                    }
-                }
+                Task<HttpResponseMessage> Post(string command, string body) =>
+                    http.PostAsync($"http://127.0.0.1:{port}/v2/key/{command}", new StringContent(body));
                 var playback = await Post("playback", "{\"is_playing\":false,\"current_time\":0,\"playback_speed\":1,\"change_flag\":0}");
                 var tracker = await Post("tracker", "");
                 Assert.Equal(HttpStatusCode.OK, playback.StatusCode);
