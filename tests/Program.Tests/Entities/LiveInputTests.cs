@@ -62,7 +62,7 @@ namespace Program.Tests.EntitiesCore
             var world = LiveWorld();
             for (uint i = 0; i < 2; i++)
             {
-                var first = Glove(990 + i * 10, 0f);
+                var first = Glove(980 + i * 10, 0f);
                 world.TrySyncLiveInputHubFrame(ref first);
                 world.PlaybackAtTime(new TimeLong(1.0));
             }
@@ -72,6 +72,11 @@ namespace Program.Tests.EntitiesCore
             world.AddLiveClip(new LiveActorClip(actor.GetComponent<NewtonComponent>()) { name = "Live Clip (Actor)" });
             var glove = world.GetLiveActionByDeviceID("G001").GetSyncedLiveEntity().GetComponent<SmartglovesComponent>();
             Assert.True(new PairNewtonWithSmartglovesCommand(world, actor.GetComponent<NewtonComponent>(), glove).Do());
+            // The glove keeps sending while the actor is set up: the recording's base is its last
+            // frame before the start, however long the setup took.
+            var last = Glove(1000, 0f);
+            world.TrySyncLiveInputHubFrame(ref last);
+            world.PlaybackAtTime(new TimeLong(1.0));
 
             Assert.True(await world.StartRecording(TimeLong.zero, "Take"));
             for (uint i = 1; i <= 50; i++)
