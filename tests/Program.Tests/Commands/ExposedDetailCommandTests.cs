@@ -38,7 +38,9 @@ namespace Program.Tests.Commands
             world.AddClipPlayer(clip);
             var layer = new TimeActionInstanceLayer("Layer");
             clip.AddLayer(layer);
-            var list = ExposedPropertyFactory.GetProperty<ExposedEventListContainer>(clip, world, new object[] { "layers", 0, "curveShortcuts" });
+            // As a property panel holds it: from the clip's full details, which follow their lists.
+            var list = ExposedPropertyFactory.GetProperties(clip, world).FindDetail<ExposedEventListContainer>("layers")
+                .GetDetailAt<ExposedClassContainer>(0).FindDetail<ExposedEventListContainer>("curveShortcuts");
             var a = new CurveReference { Label = "a" };
             var b = new CurveReference { Label = "b" };
 

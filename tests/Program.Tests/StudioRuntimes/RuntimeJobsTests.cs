@@ -227,7 +227,7 @@ namespace Program.Tests.StudioRuntimes
             await Step(scene.Undo);
             Assert.False(scene.CanUndo);
             Assert.Single(clip.GetLayers());
-            Assert.Single(((ExposedEventListContainer)panel.exposedDetails.Single(d => d.memberName == "layers")).nestedDetails);
+            Assert.Single(panel.FindDetail<ExposedEventListContainer>("layers").nestedDetails);
 
             Assert.True(rt.UnloadScene(sceneId));
             var reopened = await rt.OpenScene(team, project, sceneId);
