@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Numerics;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,6 +12,7 @@ using Entities.Components;
 using Entities.ExposedDetails;
 using Entities.ExposedDetails.DetailContainers;
 using Entities.Pipeline;
+using EntityTypes.Enums;
 using EntitiesExporters.Export;
 using EntitiesExporters.FbxSdkWrapper;
 using GarmeDor.models.assets;
@@ -27,6 +29,7 @@ using StudioRuntimes.Login;
 using StudioRuntimes.Login.Persistence;
 using StudioRuntimes.Managers;
 using StudioRuntimes.Presets;
+using StudioRuntimes.TransformHandles;
 using Xunit;
 
 namespace Program.Tests.StudioRuntimes
@@ -189,6 +192,27 @@ namespace Program.Tests.StudioRuntimes
             var reopened = await rt.OpenScene(team, project, sceneId);
             Assert.NotSame(scene, reopened);
             Assert.Equal("Box", reopened.world.GetEntityByID(prop.guid).name);
+        }
+
+        [Fact]
+        public async Task A_drag_through_a_transform_handle_is_one_undo_step_and_a_cancelled_drag_none()
+        {
+            using var rt = await Runtime("handle");
+            var (team, project, sceneId) = await NewScene(rt);
+            var scene = await rt.OpenScene(team, project, sceneId);
+            var prop = await scene.CreateDefaultAsset(RmpAssetType.Prop);
+            int steps = scene.UndoStack.Count;
+
+            Assert.True(prop.TryRequestTransformHandle(TransformType.Position, scene, out var handle, out _));
+            handle.UpdateContinuous(new Vector3(1, 0, 0));
+            handle.UpdateContinuous(new Vector3(2, 0, 0));
+            handle.Commit();
+            Assert.Equal((new Vector3(2, 0, 0), steps + 1), (prop.transform.localPosition, scene.UndoStack.Count));
+            handle.UpdateContinuous(new Vector3(5, 0, 0));
+            handle.Cancel();
+            Assert.Equal((new Vector3(2, 0, 0), steps + 1), (prop.transform.localPosition, scene.UndoStack.Count));
+            scene.Undo();
+            Assert.Equal(Vector3.Zero, prop.transform.localPosition);
         }
 
         /// <summary>A new actor and a take of it with one keys layer, stored in the scene.</summary>
