@@ -120,8 +120,8 @@ namespace BeldaRel
                 onDeviceAccessChanges?.Invoke(this, deviceAccessChanges);
             });
 
-            // Unlike the other subscribe methods, exceptions from either subscription propagate to
-            // the caller.
+            // Unlike the other subscribe methods, exceptions from either subscription are not
+            // caught here; they fault the returned task, which ends only when both streams end.
             await Task.WhenAll(new Task[2] { revokeDeviceRequestsTask, deviceAccessChangesTask });
         }
 

@@ -109,13 +109,14 @@ namespace BeldaRel
             // always uses the clients created by the latest SetUserSession.
             notifier.SetTeamApi(teamApi);
             // Team events need a team; with a null team id only device limiting and library
-            // subscriptions are made.
+            // subscriptions are made. Each subscribe task ends only when its streams end, so
+            // none is awaited.
             if (teamId != null) 
                 notifier.SubscribeToTeamEvents(teamId);
             notifier.SetRmpApi(rmpApi);
-            await notifier.SubscribeToDeviceLimitingEvents(userId, NetworkHelper.GetMostReliableMAC());
+            notifier.SubscribeToDeviceLimitingEvents(userId, NetworkHelper.GetMostReliableMAC());
             notifier.SetMolibApi(moLibApi);
-            await notifier.SubscribeToTeamLibraryEvents(teamId);
+            notifier.SubscribeToTeamLibraryEvents(teamId);
         }
 
         public void UnsubscribeAll()
