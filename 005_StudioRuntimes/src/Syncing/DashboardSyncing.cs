@@ -604,7 +604,7 @@ namespace StudioRuntimes.Syncing
                     break;
 
                 case SyncPairStatus.NewOnline:
-                    rmpScene = await localDashboardService.CreateScene(teamId, onlineScene.project_id, onlineScene);
+                    rmpScene = await localDashboardService.CreateScene(teamId, onlineScene.project_id, onlineScene, isSystemOperation: true);
                     break;
 
                 case SyncPairStatus.DeletedLocal:
