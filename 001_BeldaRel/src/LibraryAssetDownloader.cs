@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BeldaRel.Interfaces;
@@ -129,7 +130,7 @@ namespace BeldaRel
                 // concurrently.
                 var downloadUrl =
                     await GetMotionLibraryFreeAssetDownloadUrlAsync(assetToDownload.molibAssetMetaData.asset_id);
-                var folderPath = _tempPersistence.GetTempPersistencePath() + _motionLibraryExportFolderName;
+                var folderPath = Path.Combine(_tempPersistence.GetTempPersistencePath(), _motionLibraryExportFolderName);
                 // Uses the display name when set, otherwise the asset id; two assets with the same
                 // name write to the same file.
                 var filename = (!string.IsNullOrEmpty(assetToDownload.name)
