@@ -94,43 +94,43 @@ namespace StudioRuntimes
         {
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportAdvancedFileFormats || o.Format == ExportFormats.FBX,
-		        (ExportOptions options) => options.Format = ExportFormats.FBX,
+		        (ref ExportOptions options) => options.Format = ExportFormats.FBX,
 		        $"Only the <b>{ExportFormats.FBX.GetDescription()}</b> file format is available"),
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportSkeletonPresetOverrides || o.SkeletonPreset != ExportSkeletonPreset.Use_Preset_From_Mocap_Source,
-		        (o) => o.SkeletonPreset = ExportSkeletonPreset.NotSelected,
+		        (ref o) => o.SkeletonPreset = ExportSkeletonPreset.NotSelected,
 		        $"Skeleton preset overrides are not available"),
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportAdvancedOptions || o.FbxFileFormat == FBXFileFormat.Binary,
-		        (o) => o.FbxFileFormat = FBXFileFormat.Binary,
+		        (ref o) => o.FbxFileFormat = FBXFileFormat.Binary,
 		        $"Only the <b>{FBXFileFormat.Binary.GetDescription()}</b> FBX file format is available"),
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportAdvancedOptions || o.FbxFileVersion == FBXFileVersion.FBX_2020,
-		        (o) => o.FbxFileVersion = FBXFileVersion.FBX_2020,
+		        (ref o) => o.FbxFileVersion = FBXFileVersion.FBX_2020,
 		        $"Only the <b>{FBXFileVersion.FBX_2020}</b> FBX file version is available"),
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportAdvancedOptions || Math.Abs(o.Framerate - 30) < double.Epsilon,
-		        (o) => o.Framerate = 30,
+		        (ref o) => o.Framerate = 30,
 		        $"Only <b>{30:F0} fps</b> is available"),
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportAdvancedOptions || o.ExportReferencePose,
-		        (o) => o.ExportReferencePose = true,
+		        (ref o) => o.ExportReferencePose = true,
 		        $"Only <b>Export reference pose</b> set to ON is available"),
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportAdvancedOptions || !o.ExtractRootMotion,
-		        (o) => o.ExtractRootMotion = false,
+		        (ref o) => o.ExtractRootMotion = false,
 		        $"Only <b>Extract root motion</b> set to OFF is available"),
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportAdvancedOptions || o.StartAnimationAtTimeZero,
-		        (o) => o.StartAnimationAtTimeZero = true,
+		        (ref o) => o.StartAnimationAtTimeZero = true,
 		        $"Only <b>Use Clip start time as time zero</b> set to ON is available"),
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportAdvancedOptions || !o.ExportInbetweenShapes,
-		        (o) => o.ExportInbetweenShapes = false,
+		        (ref o) => o.ExportInbetweenShapes = false,
 		        $"Only <b>Inbetween Blendshapes</b> set to OFF is available"),
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportAdvancedOptions || o.UseConstKeyReducer,
-		        (o) => o.UseConstKeyReducer = true,
+		        (ref o) => o.UseConstKeyReducer = true,
 		        $"Only <b>Constant Key Reducer</b> set to ON is available")
         };
 
@@ -146,11 +146,13 @@ namespace StudioRuntimes
         {
             public string Message { get; }
 
+            internal delegate void ResetValueFunc(ref ExportOptions options);
+
             private readonly Func<ExportOptions, IPlanEntitlements, bool> _validatorFunc;
-            private readonly Action<ExportOptions> _resetValueFunc;
+            private readonly ResetValueFunc _resetValueFunc;
 
             public ExportOptionValidator(Func<ExportOptions, IPlanEntitlements, bool> validatorFunc,
-	            Action<ExportOptions> resetValueFunc, string message)
+	            ResetValueFunc resetValueFunc, string message)
             {
 	            _validatorFunc = validatorFunc ?? throw new ArgumentNullException(nameof(validatorFunc));
 	            _resetValueFunc = resetValueFunc ?? throw new ArgumentNullException(nameof(resetValueFunc));
@@ -160,9 +162,9 @@ namespace StudioRuntimes
             public bool Validate(ExportOptions options, IPlanEntitlements entitlements) =>
 	            _validatorFunc.Invoke(options, entitlements);
 
-            public void ResetValue(ExportOptions options)
+            public void ResetValue(ref ExportOptions options)
             {
-	            _resetValueFunc.Invoke(options);
+	            _resetValueFunc.Invoke(ref options);
             }
         }
 
@@ -334,12 +336,13 @@ namespace StudioRuntimes
         /// Resets only the options that fail against the selected team's plan, in list order.
         /// Options the plan allows are left as they are.
         /// </summary>
-        public void ResetExportOptionsToActiveTeamEntitlementsDefaults(ExportOptions options)
+        public void ResetExportOptionsToActiveTeamEntitlementsDefaults(ref ExportOptions options)
         {
 	        var entitlements = CommercialManager.GetSelectedTeamEntitlementsOrDefault();
-	        foreach (var validator in _exportOptionsValidators.Where(x => !x.Validate(options, entitlements)))
+	        foreach (var validator in _exportOptionsValidators)
 	        {
-                validator.ResetValue(options);
+                if (!validator.Validate(options, entitlements))
+                    validator.ResetValue(ref options);
 	        }
         }
         
