@@ -229,7 +229,7 @@ namespace BackendServer
                 Col("carts").Remove(cart);
                 return cart;
             };
-            // The order is placed but stays unpaid: its entitlements are recorded without PAID.
+            // The order is placed but stays unpaid, so no entitlement is granted for its items.
             _operations["CheckoutV2"] = c =>
             {
                 var cart = Find("carts", "cart_id", c.Input["cart_id"]) ?? throw new GraphQLException("300.006 cart not found");
@@ -239,12 +239,6 @@ namespace BackendServer
                     ["created_at"] = DateTime.UtcNow, ["updated_at"] = DateTime.UtcNow, ["status"] = "PENDING", ["item_lines"] = cart["item_lines"].DeepClone()
                 };
                 Col("orders").Add(order);
-                foreach (var line in cart["item_lines"])
-                    Col("entitlements").Add(new JObject
-                    {
-                        ["user_id"] = c.UserId, ["team_id"] = c.Input["team_id"], ["item_id"] = line["id"], ["order_id"] = order["order_id"],
-                        ["created_at"] = DateTime.UtcNow, ["updated_at"] = DateTime.UtcNow, ["status"] = "UNPAID"
-                    });
                 cart["active"] = false;
                 cart["order_id"] = order["order_id"];
                 Publish("OnCheckoutTeamCart", order);
