@@ -217,14 +217,16 @@ namespace BackendServer
                     ["change_list"] = new JArray(changes), ["changes_s3_url"] = null
                 };
             };
+            // The sent changes are stored (an uploaded list is gzip-compressed JSON), and the answer
+            // holds every stored change of the asset since the caller's last sync, its own included.
             _operations["syncSceneAssetChanges"] = c =>
             {
                 var list = c.Input["change_list"] as JArray;
                 var s3 = (string)c.Input["changes_s3_url"];
                 if (list == null && s3 != null && _files.TryGetValue(new Uri(s3).AbsolutePath, out var uploaded))
-                    list = JArray.Parse(System.Text.Encoding.UTF8.GetString(uploaded));
+                    list = JArray.Parse(new System.IO.StreamReader(new System.IO.Compression.GZipStream(new System.IO.MemoryStream(uploaded), System.IO.Compression.CompressionMode.Decompress)).ReadToEnd());
                 var serverTs = Now();
-                var stored = (list ?? new JArray()).Select(ch =>
+                foreach (var ch in list ?? new JArray())
                 {
                     var change = (JObject)ch.DeepClone();
                     change["scene_id"] = c.Input["scene_id"];
@@ -232,12 +234,12 @@ namespace BackendServer
                     change["server_ts"] = serverTs;
                     change["created_by"] = c.UserId;
                     Col("asset_changes").Add(change);
-                    return change;
-                }).ToList();
+                }
+                var since = c.Input["last_synced_timestamp"]?.Value<long>() ?? 0;
                 return new JObject
                 {
                     ["scene_id"] = c.Input["scene_id"], ["asset_id"] = c.Input["asset_id"], ["last_server_ts"] = serverTs,
-                    ["change_list"] = new JArray(stored), ["changes_s3_url"] = s3
+                    ["change_list"] = new JArray(Where("asset_changes", c.Input, "scene_id", "asset_id").Where(ch => (long)ch["server_ts"] > since)), ["changes_s3_url"] = null
                 };
             };
         }
