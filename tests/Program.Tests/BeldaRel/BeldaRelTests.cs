@@ -73,6 +73,15 @@ namespace Program.Tests.BeldaRel
             Assert.Equal("Motion 10", Assert.Single(combat.searchResponse.Hits).title);
 
             var paid = manager.motionLibraryNewestAssets.Single(a => a.molibAssetMetaData.asset_id.ToString() == BeldaRelFixture.PaidAssetId);
+            // A second session of the team subscribes to its events and hears of the checkout.
+            using var teammate = _f.NewSession();
+            var listening = new MotionLibraryManager(_f.Logger, teammate, new LibraryAssetDownloader(teammate, new TempPersistence(_f.Folder), "MotionLibrary"));
+            await listening.InitializeAndLoad(await _f.SignInAsync(teammate), new Progress<float>());
+            var subscriptions = _f.Server.SubscriptionCount;
+            await teammate.SubscribeAll(teamId).WaitAsync(TimeSpan.FromSeconds(10));
+            await Program.Tests.GarmeDor.BackendFixture.WaitUntil(() => _f.Server.SubscriptionCount >= subscriptions + 7);
+            var purchased = new TaskCompletionSource<List<MotionLibraryAssetViewData>>(TaskCreationOptions.RunContinuationsAsynchronously);
+            listening.onTeamPurchaseCompleted += (_, order) => purchased.TrySetResult(order);
             await manager.AddAssetToCartAsync(paid);
             Assert.True(manager.IsAssetInCart(paid));
             var order = await manager.PurchaseAssetsInCartAsync();
@@ -81,6 +90,9 @@ namespace Program.Tests.BeldaRel
             Assert.Equal(0f, await manager.GetCurrentFundsInAccountAsync());
             // The order stays unpaid, so the backend refuses the paid asset's file.
             await Assert.ThrowsAnyAsync<Exception>(() => manager.DownloadAssetFbx(paid.molibAssetMetaData.asset_id, _f.Folder, "paid", null));
+            Assert.Equal(BeldaRelFixture.PaidAssetId, Assert.Single(await purchased.Task.WaitAsync(TimeSpan.FromSeconds(10))).molibAssetMetaData.asset_id.ToString());
+            Assert.False(manager.IsAssetPurchased(paid));
+            Assert.False(listening.IsAssetPurchased(paid));
         }
 
         [Fact]
@@ -88,7 +100,7 @@ namespace Program.Tests.BeldaRel
         {
             using var session = _f.NewSession();
             var temp = new TempPersistence(Path.Combine(_f.Folder, Guid.NewGuid().ToString()));
-            var libraryDownloader = new LibraryAssetDownloader(session, temp, "/Exports");
+            var libraryDownloader = new LibraryAssetDownloader(session, temp, "MotionLibrary");
             var manager = new MotionLibraryManager(_f.Logger, session, libraryDownloader);
             var sceneDownloader = new SceneAssetDownloader(_f.Logger, session);
             var teamId = await _f.SignInAsync(session);
@@ -96,7 +108,7 @@ namespace Program.Tests.BeldaRel
             var free = manager.motionLibraryNewestAssets.Single(a => a.molibAssetMetaData.asset_id.ToString() == BeldaRelFixture.FreeAssetId);
 
             Assert.True(await libraryDownloader.DownloadMotionLibraryFreeAnimationAndExportAsync(new List<MotionLibraryAssetViewData> { free }));
-            Assert.Equal(BeldaRelFixture.FreeAssetFile, File.ReadAllBytes(temp.GetTempPersistencePath() + "/Exports/Motion 0.fbx"));
+            Assert.Equal(BeldaRelFixture.FreeAssetFile, File.ReadAllBytes(Path.Combine(temp.GetTempPersistencePath(), "MotionLibrary", "Motion 0.fbx")));
 
             var project = await session.CreateProject(teamId, "Thumbs");
             var scene = await session.CreateScene("Lit", teamId, project.project_id);

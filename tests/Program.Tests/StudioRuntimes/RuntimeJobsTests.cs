@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Numerics;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -205,6 +206,45 @@ namespace Program.Tests.StudioRuntimes
             Assert.Contains(synced.sceneAssets, a => a.name == prop.name && !a.is_deleted);
         }
 
+        /// <summary>
+        /// Waits for a condition that a background sync (its timers wait 5 s) brings about.
+        /// </summary>
+        private static async Task Synced(Func<bool> condition)
+        {
+            for (int i = 0; i < 600 && !condition(); i++)
+                await Task.Delay(50);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public async Task Two_runtimes_of_one_team_sync_projects_scenes_assets_and_edits_through_the_backend()
+        {
+            // The dashboard is shown once the remote projects are stored; scenes are opened when
+            // the sign-in sync has ended, as its progress shows.
+            using var first = await Runtime("first");
+            await Synced(() => first.dashboardAPI.progressors.Count == 0);
+            var (team, project, sceneId) = await NewScene(first);
+            var scene = await first.OpenScene(team, project, sceneId);
+            var prop = await scene.CreateDefaultAsset(RmpAssetType.Prop);
+            await Synced(() => _fx.Server.Col("assets").ToList().Any(a => (string)a["scene_id"] == sceneId.Value));
+
+            using var second = await Runtime("second");
+            Assert.True(second.dashboardAPI.TryGetSceneFromId(project, sceneId, out _));
+            await Synced(() => second.dashboardAPI.progressors.Count == 0);
+            var other = await second.OpenScene(team, project, sceneId);
+            var copy = other.world.GetEntityByID(prop.guid);
+            Assert.NotNull(copy);
+
+            // The second edits the asset too before it syncs, so it sends its own change and gets
+            // the first's back in the answer.
+            int Changes() => _fx.Server.Col("asset_changes").ToList().Count(c => (string)c["scene_id"] == sceneId.Value);
+            var before = Changes();
+            scene.MoveTransformInWorldSpace(prop, new Vector3(1, 2, 3));
+            await Synced(() => Changes() > before);
+            other.RotateTransformInWorldSpace(copy, Quaternion.CreateFromYawPitchRoll(1, 0, 0));
+            await Synced(() => copy.transform.position == new Vector3(1, 2, 3));
+        }
+
         private static ActorProfileData Profile() =>
             new ActorProfileData(EntityFactory.CreateEntityWithActorProfile().GetComponent<ActorProfileComponent>());
 
@@ -230,17 +270,19 @@ namespace Program.Tests.StudioRuntimes
             var clip = new ActorClip(newton) { name = "Walk" };
             clip.AddTimeActionLayerWithTarget("Keys", newton.animatableComponent);
             Assert.True(await scene.CreateSceneElement(clip, RmpAssetType.Take));
-            ExportTask Export(ExportFormats format) => new ExportTask
+            var options = new ExportOptions { Format = ExportFormats.BVH, Framerate = 60, FbxFileVersion = FBXFileVersion.FBX201600 };
+            ExportTask Export() => new ExportTask
             {
-                Options = new ExportOptions { Format = format, FbxFileVersion = FBXFileVersion.FBX_2020 },
-                ExportDirectory = Data("exported"), FileName = "walk", ClipGuidsToExport = new[] { clip.guid }
+                Options = options, ExportDirectory = Data("exported"), FileName = "walk", ClipGuidsToExport = new[] { clip.guid }
             };
 
             await Assert.ThrowsAsync<EntitlementAccessViolationException>(() =>
-                rt.ScheduleExportTask(scene, Export(ExportFormats.BVH), new Progress<float>(), new CancellationTokenSource()));
+                rt.ScheduleExportTask(scene, Export(), new Progress<float>(), new CancellationTokenSource()));
 
+            // The options are reset to what the plan allows, and the export then runs.
+            rt.ResetExportOptionsToActiveTeamEntitlementsDefaults(ref options);
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            await rt.ScheduleExportTask(scene, Export(ExportFormats.FBX), new Progress<float>(), new CancellationTokenSource(),
+            await rt.ScheduleExportTask(scene, Export(), new Progress<float>(), new CancellationTokenSource(),
                 onTaskCompleted: () => done.TrySetResult(true), onTaskCancelled: () => done.TrySetResult(false),
                 onExceptionThrown: e => done.TrySetException(e));
             Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(20000)));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -105,6 +106,8 @@ namespace Program.Tests.StudioRuntimes
         public async Task ProjectsAndScenesAreCreatedRenamedCopiedAndDeleted()
         {
             var folder = NewFolder();
+            var sampleId = Guid.NewGuid().ToString();
+            _backend.Server.Col("sample_scenes").Add(new JObject { ["scene_id"] = sampleId, ["name"] = "Sample dance" });
             using var rt = await SignedIn(NewRuntime(folder));
             var teamId = rt.teamAPI.selectedTeamId;
             var project = await rt.dashboardAPI.CreateProject(teamId, "Shoot");
@@ -116,6 +119,10 @@ namespace Program.Tests.StudioRuntimes
 
             var copy = await rt.dashboardAPI.CopyScene(folder, scene, "Take copy", teamId, project.project_id, null);
             Assert.Equal(2, rt.dashboardAPI.GetProjectScenes(project.project_id).Count);
+            // The sample list may arrive after the dashboard is first shown.
+            await BackendFixture.WaitUntil(() => rt.dashboardAPI.dashboardData.sampleScenes.Any(s => s.scene_id.Value == sampleId));
+            var sample = await rt.CopySampleScene(rt.dashboardAPI.dashboardData.sampleScenes.Single(s => s.scene_id.Value == sampleId), teamId);
+            Assert.Equal("Sample dance", rt.dashboardAPI.GetSceneNameFromId(sample.project_id, sample.scene_id));
 
             Assert.True(await rt.dashboardAPI.DeleteScene(teamId, project.project_id, scene.scene_id, true));
             Assert.Equal(copy.scene_id, Assert.Single(rt.dashboardAPI.GetProjectScenes(project.project_id)).scene_id);
