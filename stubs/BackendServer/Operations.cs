@@ -218,7 +218,8 @@ namespace BackendServer
                 };
             };
             // The sent changes are stored (an uploaded list is gzip-compressed JSON), and the answer
-            // holds every stored change of the asset since the caller's last sync, its own included.
+            // holds the other stored changes of the asset since the caller's last sync: the caller
+            // applies each change it is answered, so the ones it just sent are left out.
             _operations["syncSceneAssetChanges"] = c =>
             {
                 var list = c.Input["change_list"] as JArray;
@@ -236,10 +237,11 @@ namespace BackendServer
                     Col("asset_changes").Add(change);
                 }
                 var since = c.Input["last_synced_timestamp"]?.Value<long>() ?? 0;
+                var sent = (list ?? new JArray()).Select(ch => (string)ch["id"]).ToHashSet();
                 return new JObject
                 {
                     ["scene_id"] = c.Input["scene_id"], ["asset_id"] = c.Input["asset_id"], ["last_server_ts"] = serverTs,
-                    ["change_list"] = new JArray(Where("asset_changes", c.Input, "scene_id", "asset_id").Where(ch => (long)ch["server_ts"] > since)), ["changes_s3_url"] = null
+                    ["change_list"] = new JArray(Where("asset_changes", c.Input, "scene_id", "asset_id").Where(ch => (long)ch["server_ts"] > since && !sent.Contains((string)ch["id"]))), ["changes_s3_url"] = null
                 };
             };
         }
