@@ -77,9 +77,9 @@ namespace Program.Tests.GarmeDor
             return client;
         }
 
-        public static async Task WaitUntil(Func<bool> condition)
+        public static async Task WaitUntil(Func<bool> condition, int seconds = 5)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
+            for (int i = 0; i < seconds * 20 && !condition(); i++)
                 await Task.Delay(50);
             Assert.True(condition());
         }

@@ -278,12 +278,7 @@ namespace Program.Tests.StudioRuntimes
         /// <summary>
         /// Waits for a condition that a background sync (its timers wait 5 s) brings about.
         /// </summary>
-        private static async Task Synced(Func<bool> condition)
-        {
-            for (int i = 0; i < 600 && !condition(); i++)
-                await Task.Delay(50);
-            Assert.True(condition());
-        }
+        private static Task Synced(Func<bool> condition) => BackendFixture.WaitUntil(condition, 30);
 
         [Fact]
         public async Task Two_runtimes_of_one_team_sync_projects_scenes_assets_and_edits_through_the_backend()
