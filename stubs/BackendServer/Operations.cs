@@ -134,6 +134,7 @@ namespace BackendServer
             {
                 var sample = Find("sample_scenes", "scene_id", c.Input["scene_id"]) ?? throw new GraphQLException("300.004 sample scene not found");
                 var project = Find("projects", "project_id", c.Input["project_id"])
+                              ?? Col("projects").FirstOrDefault(p => Same(p["team_id"], c.Input["team_id"]) && Same(p["name"], "My sample scenes") && p["is_deleted"]?.Value<bool>() != true)
                               ?? Write(c, "projects", "project_id", new JObject { ["team_id"] = c.Input["team_id"], ["name"] = "My sample scenes" }, "CREATE", "300.003", projectEvents);
                 var scene = CopyScene(c, sample, (string)c.Input["team_id"], (string)project["project_id"], (string)sample["name"]);
                 return new JObject { ["destination_project"] = project, ["destination_scene"] = scene, ["sample_scene_to_copy"] = sample };

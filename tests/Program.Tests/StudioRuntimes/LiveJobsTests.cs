@@ -375,12 +375,17 @@ namespace Program.Tests.StudioRuntimes
             using var runtime = rt;
             Directory.CreateDirectory(Path.Combine(data, "Firmware"));
             File.WriteAllBytes(Path.Combine(data, "Firmware", "hub_1.4.2.bin"), new byte[64]);
+            File.WriteAllBytes(Path.Combine(data, "Firmware", "sensor_2.0.1.bin"), new byte[64]);
             Assert.True(await rt.receiversManager.USBManager.StartListening());
             var suit = rt.JalvorixDeviceManager.Devices.Single();
             Assert.Equal(("S07", true, true), (suit.DeviceID, suit.IsUSBConnected, suit.HasNewHubFirmware));
+            await suit.SetSensorsToBoot();
+            Assert.True(suit.RequiresReboot);
 
-            Assert.True((await suit.UpdateFirmware()).HubFirmwareUpdated);
-            Assert.Equal((new FirmwareVersion(1, 4, 2), false), (suit.CurrentHubVersion, suit.HasNewHubFirmware));
+            var update = await suit.UpdateFirmware();
+            Assert.Equal((true, true), (update.HubFirmwareUpdated, update.SensorFirmwareUpdated));
+            Assert.Equal((new FirmwareVersion(1, 4, 2), new FirmwareVersion(2, 0, 1), false, false),
+                (suit.CurrentHubVersion, suit.CurrentSensorVersion, suit.HasNewFirmware, suit.RequiresReboot));
 
             var network = new DeviceLibrary.Models.NetworkConfiguration { SSID = "Stage", Password = "secret", RsiBand = RsiBandType.BAND_5, ReceiverIp = IPAddress.Loopback, ReceiverPort = 14041 };
             Assert.True((await suit.ConnectToWifiNetwork(network)).ConnectedToNetwork);

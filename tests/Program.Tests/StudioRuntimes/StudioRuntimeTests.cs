@@ -136,6 +136,9 @@ namespace Program.Tests.StudioRuntimes
             await BackendFixture.WaitUntil(() => rt.dashboardAPI.dashboardData.sampleScenes.Any(s => s.scene_id.Value == sampleId));
             var sample = await rt.CopySampleScene(rt.dashboardAPI.dashboardData.sampleScenes.Single(s => s.scene_id.Value == sampleId), teamId);
             Assert.Equal("Sample dance", rt.dashboardAPI.GetSceneNameFromId(sample.project_id, sample.scene_id));
+            await rt.CopySampleScene(rt.dashboardAPI.dashboardData.sampleScenes.Single(s => s.scene_id.Value == sampleId), teamId);
+            Assert.Single(rt.dashboardAPI.dashboardData.projects, p => p.IsSampleProject());
+            Assert.Equal(2, rt.dashboardAPI.GetProjectScenes(sample.project_id).Count);
 
             Assert.True(await rt.dashboardAPI.DeleteScene(teamId, project.project_id, scene.scene_id, true));
             Assert.Equal(copy.scene_id, Assert.Single(rt.dashboardAPI.GetProjectScenes(project.project_id)).scene_id);

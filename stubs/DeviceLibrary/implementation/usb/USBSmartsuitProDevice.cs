@@ -1,18 +1,21 @@
 // Stands in for the device library's USB suit device: a suit hub the host names as plugged in over
 // USB (see USB.USBManager). Nothing reaches hardware: the device keeps what its members are sent and
-// answers from that. A firmware update takes the newest "hub_<version>.bin" (hub) or
-// "sensor_<version>.bin" (sensors) file of the firmware folder, whose version is then the current
-// one; the Wi-Fi network written is kept, and a Wi-Fi scan finds the network written; set to boot,
-// the sensors wait in their boot loader until a sensor firmware update; the device log lists the
-// commands the device took.
+// answers from that. It reports the suit's sensors, as many as a suit's hub frames carry. A firmware
+// update takes the newest "hub_<version>.bin" (hub) or "sensor_<version>.bin" (sensors) file of the
+// firmware folder, whose version is then the current one; the Wi-Fi network written is kept, and a
+// Wi-Fi scan finds the network written; set to boot, the sensors wait in their boot loader until a
+// sensor firmware update; the device log lists the commands the device took.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DeviceLibrary.Helpers;
 using DeviceLibrary.Interfaces;
 using DeviceLibrary.Models;
+using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
+using EntityTypes.LiveInputFrames;
 
 namespace DeviceLibrary.implementation.usb
 {
@@ -83,12 +86,13 @@ namespace DeviceLibrary.implementation.usb
         }
 
         /// <summary>
-        /// Sensor data streams over Wi-Fi only.
+        /// One sensor at each address a suit's hub frames carry; their motion data streams over
+        /// Wi-Fi only.
         /// </summary>
         public bool TryGetSensorData(out SensorWifiData sensorData)
         {
-            sensorData = null;
-            return false;
+            sensorData = new SensorWifiData { Sensors = SmartsuitMCUSensorTypeHelper.SensorByteAddrList.Select(addr => new SensorHubFrameMCU { addr = addr }).ToArray() };
+            return true;
         }
 
         public bool HasNewFirmware(string firmwareFolderPath) =>
