@@ -95,7 +95,7 @@ namespace StudioRuntimes
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportAdvancedFileFormats || o.Format == ExportFormats.FBX,
 		        (ref ExportOptions options) => options.Format = ExportFormats.FBX,
-		        $"Only the <b>{ExportFormats.FBX.GetDescription()}</b> file format is available"),
+		        $"Only the <b>{EntitiesExporters.Helper.ExportOptionAttributeHelper.GetExportOptionInfo(ExportFormats.FBX).Name}</b> file format is available"),
 	        new ExportOptionValidator(
 		        (o, e) => e.AccessExportSkeletonPresetOverrides || o.SkeletonPreset != ExportSkeletonPreset.Use_Preset_From_Mocap_Source,
 		        (ref o) => o.SkeletonPreset = ExportSkeletonPreset.NotSelected,

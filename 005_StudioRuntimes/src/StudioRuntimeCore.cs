@@ -534,7 +534,7 @@ namespace StudioRuntimes
             StudioRuntimeTask progressor = null, bool sync = true)
         {
             if (teamAPI.selectedTeamId != teamId)
-                throw new TeamMismatchException(teamId, teamAPI.selectedTeamId);
+                throw new TeamMismatchException(teamAPI.selectedTeamId, teamId);
 
             if (sceneManager.activeSceneId == sceneId)
                 return sceneManager.GetActiveStudioScene();

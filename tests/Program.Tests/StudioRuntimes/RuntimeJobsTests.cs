@@ -174,6 +174,9 @@ namespace Program.Tests.StudioRuntimes
         {
             using var rt = await Runtime("scene");
             var (team, project, sceneId) = await NewScene(rt);
+            var otherTeam = TeamId.New();
+            var mismatch = await Assert.ThrowsAsync<TeamMismatchException>(() => rt.OpenScene(otherTeam, project, sceneId));
+            Assert.Equal($"Invalid team id provided: {otherTeam}. Expected: {team}", mismatch.Message);
             var scene = await rt.OpenScene(team, project, sceneId);
             var prop = await scene.CreateDefaultAsset(RmpAssetType.Prop);
 
@@ -337,8 +340,9 @@ namespace Program.Tests.StudioRuntimes
                 Options = options, ExportDirectory = Data("exported"), FileName = "walk", ClipGuidsToExport = new[] { clip.guid }
             };
 
-            await Assert.ThrowsAsync<EntitlementAccessViolationException>(() =>
+            var refusal = await Assert.ThrowsAsync<EntitlementAccessViolationException>(() =>
                 rt.ScheduleExportTask(scene, Export(), new Progress<float>(), new CancellationTokenSource()));
+            Assert.StartsWith("Only the <b>FBX</b> file format is available", refusal.Message);
 
             // The options are reset to what the plan allows, and the export then runs.
             rt.ResetExportOptionsToActiveTeamEntitlementsDefaults(ref options);
