@@ -8,6 +8,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using CommandLine;
 using DeviceLibrary;
@@ -19,6 +20,7 @@ using Entities.Helper;
 using Entities.Helper.Clock;
 using Entities.Persistence.Notifications;
 using EntityTypes.CommandApiTypes;
+using GarmeDor;
 using GarmeDor.models;
 using GarmeDor.models.assets;
 using GarmeDor.models.auth;
@@ -28,6 +30,7 @@ using Newtonsoft.Json.Linq;
 using Serilog;
 using StudioRuntimes;
 using StudioRuntimes.CommandAPI;
+using StudioRuntimes.Exceptions;
 using StudioRuntimes.Managers;
 using StudioRuntimes.Mixpanel;
 using StudioRuntimes.Notifications;
@@ -120,13 +123,15 @@ namespace StudioHost
             Say(await WiFi.StartListening() ? $"device stand-in takes hub packets on UDP 127.0.0.1:{hubPort}" : $"UDP port {hubPort} is taken: no hub packets");
             await usb.StartListening();
 
-            var dashboardLoaded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            Runtime.dashboardAPI.onDashboardDataLoaded += (_, _) => dashboardLoaded.TrySetResult();
+            // The dashboard is also loaded inside the sign-in's sync, before the local scenes are synced; as the UI lets a
+            // scene be chosen only once the sign-in's own tasks (teams, then the selected team's sync) have ended, the start waits for that.
+            var signInEnded = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            Runtime.dashboardAPI.progressors.onItemRemoved += (_, _) => { if (Runtime.dashboardAPI.progressors.Count == 0) signInEnded.TrySetResult(); };
             var user = settings.GetValue<string>("StudioHost.User");
             if (!await Runtime.loginAPI.SignIn(user, settings.GetValue<string>("StudioHost.Password")))
                 throw new InvalidOperationException($"sign-in of {user} refused");
             Say($"signed in as {user}");
-            await dashboardLoaded.Task.WaitAsync(TimeSpan.FromMinutes(1));
+            await signInEnded.Task.WaitAsync(TimeSpan.FromMinutes(1));
             var teamId = Runtime.teamAPI.selectedTeamId;
             Say($"team {teamId} selected, dashboard loaded");
 
@@ -135,11 +140,16 @@ namespace StudioHost
             await Runtime.incidentManager.Initialize();
             Runtime.InitializeMotionLibrary(Log.Logger, environment);
             Analytics = await MixpanelEventPersistenceSystem.CreateAndSetupNewInstance(Log.Logger, dataFolder, environment);
-            await Analytics.publisher.SendMixPanelEvent(new RmpMixpanelInput
-            {
-                event_name = "Studio started", distinct_id = Runtime.loginAPI.user.userId.ToString(), client_id = "StudioHost",
-                event_properties = new JObject { ["team_id"] = teamId.ToString() }.ToString(), created_at = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
-            });
+            // Events are posted only with the user's consent, which the sign-in service keeps as a user attribute.
+            var consent = new Authentication(Log.Logger, environment);
+            consent.SetSession(Runtime.loginAPI.userSession);
+            await consent.CheckUserAttributeOptedInAnalytics(CancellationToken.None);
+            if (consent.Session.analyticsConsent == ConsentState.Accepted)
+                await Analytics.publisher.SendMixPanelEvent(new RmpMixpanelInput
+                {
+                    event_name = "Studio started", distinct_id = Runtime.loginAPI.user.userId.ToString(), client_id = "StudioHost",
+                    event_properties = new JObject { ["team_id"] = teamId.ToString() }.ToString(), created_at = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
+                });
             Updater = new StudioUpdater(settings, typeof(Host).Assembly.GetName().Version, OperatingSystem.IsMacOS() ? RmpUserPlatform.MacOS : RmpUserPlatform.Windows, environment);
             Report("updater", CheckForUpdate());
 
@@ -152,6 +162,8 @@ namespace StudioHost
             scene ??= await Runtime.dashboardAPI.CreateScene(teamId, project.project_id, sceneName);
             Scene = await Runtime.OpenScene(teamId, project.project_id, scene.scene_id);
             Say($"scene \"{sceneName}\" ({scene.scene_id}) of project \"{projectName}\" ({project.project_id}) open");
+            // A sync that meets another client's changes to the open scene stops and tells so; the UI syncs it again, taking them in.
+            Scene.sceneAPI.RemoteChangesDetected += (_, _) => Runtime.sceneSyncing.RequestSync(Scene.sceneAPI, teamId, project.project_id, scene.scene_id, syncNow: true, stopOnRemoteChanges: false);
 
             // The UI's frame loop drives the scene's animator; here a clock thread does.
             Scene.worldAnimatorController.SetClock(new ThreadClock());
@@ -184,11 +196,19 @@ namespace StudioHost
             Runtime.StartTriggerMessages(true, true, triggerPort);
             Say(Runtime.CommercialManager.GetSelectedTeamEntitlementsOrDefault().AccessRecordingTriggerMessages
                 ? $"trigger messages on UDP port {triggerPort}" : "trigger messages are not on this team's plan");
+
+            // The runtime hands face frames to the open scene; each world the world receiver decodes is handed to it here.
+            var receivers = Runtime.receiversManager;
+            receivers.EntityWorldReceiver.onDataProcessed += (_, result) => Scene.world.TrySyncLiveInputWorld(result.data);
+            var facePort = settings.GetValue("StudioHost.FaceCapturePort", 14045);
+            var worldPort = settings.GetValue("StudioHost.WorldReceiverPort", 14049);
+            Say(await receivers.FaceCaptureReceiver.StartListening(facePort) ? $"face frames on UDP port {facePort}" : $"UDP port {facePort} is taken: no face frames");
+            Say(await receivers.EntityWorldReceiver.StartListening(worldPort) ? $"worlds on UDP port {worldPort}" : $"UDP port {worldPort} is taken: no worlds");
         }
 
         /// <summary>
         /// Pairs each device the scene sees with the scene's actor (made when the scene has none), as the
-        /// UI's pairing panel does; gives how many were paired.
+        /// UI's pairing panel does, printing each refused by the team's plan; gives how many were paired.
         /// </summary>
         public async Task<int> PairDevices()
         {
@@ -196,8 +216,15 @@ namespace StudioHost
                         ?? await Scene.CreateDefaultAsset(RmpAssetType.Actor);
             int paired = 0;
             foreach (var type in Enum.GetValues<InputDeviceTypes>().Distinct())
-                foreach (var device in Runtime.InputPairingManager.GetPairableDevicesOfType(type, Scene.world).Values)
-                    paired += Runtime.InputPairingManager.PairLiveInputWithActor(Scene, actor.GetComponent<NewtonComponent>(), device, false)?.Count ?? 0;
+                foreach (var (name, device) in Runtime.InputPairingManager.GetPairableDevicesOfType(type, Scene.world))
+                    try
+                    {
+                        paired += Runtime.InputPairingManager.PairLiveInputWithActor(Scene, actor.GetComponent<NewtonComponent>(), device, false)?.Count ?? 0;
+                    }
+                    catch (EntitlementAccessViolationException e)
+                    {
+                        Say($"{name} not paired: {e.Message}");
+                    }
             Say($"{paired} device(s) paired with {actor.name}");
             return paired;
         }
