@@ -4,10 +4,19 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Numerics;
 using System.Threading;
 using System.Threading.Tasks;
+using DeviceLibrary;
 using Entities.Components;
+using Entities.Components.LiveInput;
+using Entities.Connection.Receivers;
+using Entities.Persistence;
+using Entities.Persistence.Serializer;
+using Entities.Pipeline;
 using EntityTypes.CommandApiTypes;
+using EntityTypes.RemoteAPI;
+using GarmeDor.models.assets;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using StudioRuntimes.FileAPI.Scene.Persistence;
@@ -56,29 +65,47 @@ namespace Program.Tests.StudioHost
             Assert.Fail("timed out");
         }
 
-        [Fact]
-        public async Task CommandApiRecordsTwoTakesWithACalibrationBetweenIntoTheSceneStore_RefusesInfoOnTheBasicPlan_AndAConsoleCommandReports()
+        /// <summary>
+        /// Writes the settings of one start into its folder: the user, free ports, and the backend at 127.0.0.1:backend, which
+        /// this start runs when it names a users file. Gives the file and the StudioHost keys.
+        /// </summary>
+        private static (string file, JObject host) Settings(string folder, int backend, string user, string usersFile = null)
         {
-            var folder = Path.Combine(Path.GetTempPath(), "studiohost-" + Guid.NewGuid());
             Directory.CreateDirectory(folder);
-            int backend = FreePort(), api = FreePort(), hub = FreePort();
-            File.WriteAllText(Path.Combine(folder, "users.json"), new JArray(new JObject
-            {
-                ["username"] = "6f1c2d3e-0000-4000-8000-00000000000b", ["email"] = "grace@studio.example", ["password"] = "pass-word-7", ["given_name"] = "Grace", ["confirmed"] = true
-            }).ToString());
+            var host = new JObject { ["BackendPort"] = usersFile == null ? 0 : backend, ["UsersFile"] = usersFile, ["User"] = $"{user}@studio.example", ["Password"] = "pass-word-7" };
+            foreach (var port in new[] { "CommandApiPort", "HubPort", "TriggerPort", "FaceCapturePort", "WorldReceiverPort" })
+                host[port] = FreePort();
             var settings = Path.Combine(folder, "settings.json");
             File.WriteAllText(settings, new JObject
             {
-                ["StudioHost"] = new JObject
-                {
-                    ["BackendPort"] = backend, ["UsersFile"] = "users.json", ["User"] = "grace@studio.example", ["Password"] = "pass-word-7",
-                    ["CommandApiPort"] = api, ["HubPort"] = hub, ["TriggerPort"] = FreePort()
-                },
+                ["StudioHost"] = host,
                 ["Urls"] = new JObject { ["LocalBackend"] = $"http://127.0.0.1:{backend}" },
                 ["Core"] = new JObject { ["InternetConnectivityManager"] = new JObject { ["Host"] = $"http://127.0.0.1:{backend}/motion-library/catalogue" } },
                 ["StudioUpdater"] = new JObject { ["BaseUrl"] = $"http://127.0.0.1:{backend}/cdn-studio" },
                 ["TriggerMessages"] = new JObject { ["BroadcastAddress"] = "127.0.0.1" }
             }.ToString());
+            return (settings, host);
+        }
+
+        private static JObject User(string id, string name, string team = null) => new JObject
+        {
+            ["username"] = id, ["email"] = $"{name}@studio.example", ["password"] = "pass-word-7", ["given_name"] = name, ["confirmed"] = true, ["team"] = team
+        };
+
+        private static void Send(int port, byte[] datagram)
+        {
+            using var udp = new UdpClient();
+            udp.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, port));
+        }
+
+        [Fact]
+        public async Task PairingPassesOverARefusedFaceDevice_AWorldDatagramReachesTheScene_CommandApiRecordsTwoTakesWithACalibrationBetweenIntoTheSceneStore_RefusesInfoOnTheBasicPlan_AndAConsoleCommandReports()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "studiohost-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "users.json"), new JArray(User("6f1c2d3e-0000-4000-8000-00000000000b", "grace")).ToString());
+            var (settings, hostSettings) = Settings(folder, FreePort(), "grace", "users.json");
+            int api = (int)hostSettings["CommandApiPort"], hub = (int)hostSettings["HubPort"];
 
             var data = Path.Combine(folder, "data");
             var written = new StringWriter();
@@ -96,7 +123,19 @@ namespace Program.Tests.StudioHost
                         await Task.Delay(10);
                     }
                 });
+                // A face device, which the basic plan refuses, is passed over and the suit paired.
+                var face = new NewtonsoftJsonSerializer();
+                Send((int)hostSettings["FaceCapturePort"], face.Serialize(new RemoteApiMessage { payload = face.Serialize(new FaceFrameDTO { UserProductID = "F001", TimeStamp = 1, headRotation = Quaternion.Identity }) }));
+                await Until(() => Task.FromResult(host.Runtime.InputPairingManager.HasAnyPairableInputDevice(InputDeviceTypes.FaceCapture, host.Scene.world)));
                 await Until(async () => await host.PairDevices() > 0);
+                // A world sent to the world port reaches the open scene.
+                var world = new World();
+                var prop = EntityFactory.CreateAnimatableEntityWithTransform("Sent prop");
+                prop.AddComponent<GenericLiveInputComponent>().SetDeviceID("P01");
+                world.AddEntityAsRoot(prop);
+                Send((int)hostSettings["WorldReceiverPort"], WorldSerializer.Serialize(world));
+                await Until(() => Task.FromResult(host.Scene.world.RootEntities.Any(e => e.name == "Sent prop")));
+
                 var actor = host.Scene.world.RootEntities.Select(e => e.GetComponent<NewtonComponent>()).First(n => n != null && n.IsCalibratable(out _));
 
                 string Written()
@@ -135,6 +174,25 @@ namespace Program.Tests.StudioHost
 
                 await host.RunLine("team-session-cache-debug");
                 await Until(() => Task.FromResult(System.Text.RegularExpressions.Regex.IsMatch(Written(), @"SSC:\d+ - TC:\d+")));
+            }
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public async Task TwoStartsOfOneTeamSeeWhatTheOtherAddsToTheOpenScene()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "studiohost-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "users.json"), new JArray(
+                User("6f1c2d3e-0000-4000-8000-00000000000c", "hedy", "Studio team"), User("6f1c2d3e-0000-4000-8000-00000000000d", "alan", "Studio team")).ToString());
+            int backend = FreePort();
+            using (var first = await global::StudioHost.Host.Start(Path.Combine(folder, "first", "data"), Settings(Path.Combine(folder, "first"), backend, "hedy", "../users.json").file, TextWriter.Null))
+            using (var second = await global::StudioHost.Host.Start(Path.Combine(folder, "second", "data"), Settings(Path.Combine(folder, "second"), backend, "alan").file, TextWriter.Null))
+            {
+                var prop = await first.Scene.CreateDefaultAsset(RmpAssetType.Prop);
+                await Until(() => Task.FromResult(second.Scene.world.GetEntityByID(prop.guid) != null));
+                var actor = await second.Scene.CreateDefaultAsset(RmpAssetType.Actor);
+                await Until(() => Task.FromResult(first.Scene.world.GetEntityByID(actor.guid) != null));
             }
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
