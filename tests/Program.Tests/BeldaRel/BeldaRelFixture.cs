@@ -59,10 +59,7 @@ namespace Program.Tests.BeldaRel
                 ["motion_assets"] = new JArray(assets)
             }.ToString());
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = Loopback.FreePort(SocketType.Stream);
             Server = new BackendServer.Server(port, users, data).Start();
             using (var http = new HttpClient())
                 http.PutAsync($"{Server.BaseUrl}/files/motion/{FreeAssetId}", new ByteArrayContent(FreeAssetFile)).Result.EnsureSuccessStatusCode();

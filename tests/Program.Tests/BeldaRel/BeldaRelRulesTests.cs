@@ -16,10 +16,7 @@ namespace Program.Tests.BeldaRel
         [Fact]
         public async Task AssetDownloader_RunsAtMostFourQueuedDownloadsAtOnce()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = Loopback.FreePort(SocketType.Stream);
             using var http = new HttpListener();
             http.Prefixes.Add($"http://127.0.0.1:{port}/");
             http.Start();

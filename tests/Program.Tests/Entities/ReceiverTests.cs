@@ -14,17 +14,12 @@ using EntityTypes.RemoteAPI;
 using InputDeviceSonyGolem.Receivers;
 using InputDeviceSonyGolem.World;
 using Xunit;
+using static Program.Tests.Loopback;
 
 namespace Program.Tests.EntitiesCore
 {
     public class ReceiverTests
     {
-        private static int FreePort()
-        {
-            using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-        }
-
         /// <summary>Starts the receiver on a free port, sends the datagram to 127.0.0.1 and waits for the processed result.</summary>
         private static async Task<T> Receive<T>(DataReceiver receiver, Action<Action<T>> subscribe, byte[] datagram)
         {

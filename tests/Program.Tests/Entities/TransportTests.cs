@@ -10,20 +10,12 @@ using Entities.Connection.SubscriptionTransport;
 using MQTTnet;
 using MQTTnet.Server;
 using Xunit;
+using static Program.Tests.Loopback;
 
 namespace Program.Tests.EntitiesCore
 {
     public class TransportTests
     {
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         private static async Task<T> Within<T>(Task<T> task)
         {
             Assert.Same(task, await Task.WhenAny(task, Task.Delay(5000)));
@@ -42,7 +34,7 @@ namespace Program.Tests.EntitiesCore
         {
             var transport = new TcpTransport();
             var received = NextData(transport);
-            int port = FreePort();
+            int port = FreePort(SocketType.Stream);
             Assert.True(transport.StartListening(port, CancellationToken.None));
             using (var client = new TcpClient())
             {
@@ -68,7 +60,7 @@ namespace Program.Tests.EntitiesCore
         {
             var transport = new HttpTransport("127.0.0.1");
             var received = NextData(transport);
-            int port = FreePort();
+            int port = FreePort(SocketType.Stream);
             Assert.True(transport.StartListening(port, CancellationToken.None));
             using var http = new HttpClient();
             var response = await http.PostAsync($"http://127.0.0.1:{port}/", new StringContent("{\"command\":1}"));
@@ -81,7 +73,7 @@ namespace Program.Tests.EntitiesCore
         [Fact]
         public async Task MqttTransportPublishesToItsSubscription()
         {
-            int port = FreePort();
+            int port = FreePort(SocketType.Stream);
             using var broker = new MqttServerFactory().CreateMqttServer(
                 new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(port).Build());
             await broker.StartAsync();

@@ -44,10 +44,7 @@ namespace Program.Tests.GarmeDor
                     new JObject { ["id"] = "inc-2", ["title"] = "Resolved outage", ["severity"] = "None", ["state"] = "Resolved", ["created_at"] = 50 })
             }.ToString());
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = Loopback.FreePort(SocketType.Stream);
             Server = new BackendServer.Server(port, users, data).Start();
 
             _settings = Path.Combine(_folder, "settings.json");

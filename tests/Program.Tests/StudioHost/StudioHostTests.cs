@@ -21,6 +21,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using StudioRuntimes.FileAPI.Scene.Persistence;
 using Xunit;
+using static Program.Tests.Loopback;
 
 namespace Program.Tests.StudioHost
 {
@@ -30,34 +31,6 @@ namespace Program.Tests.StudioHost
     [Collection("StudioHost")]
     public class StudioHostTests
     {
-        /// <summary>A suit hub packet: 36-byte header (id 1, records offset, product id, version 5, hub fields, time in ms), then 60-byte sensor records.</summary>
-        private static byte[] HubPacket(uint timeMs)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            byte[] sensors = { 0, 1, 2, 3, 64 };
-            w.Write(1u); w.Write(36u); w.Write("S001".ToCharArray());
-            w.Write(5u); w.Write(0u); w.Write(0u); w.Write(timeMs / 10); w.Write((uint)(sensors.Length * 60)); w.Write(timeMs);
-            foreach (var addr in sensors)
-            {
-                w.Write((uint)addr);
-                w.Write(0f); w.Write(0f); w.Write(9.8f);
-                w.Write(1f); w.Write(0f); w.Write(0f); w.Write(0f);
-                for (int i = 0; i < 6; i++) w.Write(0.5f);
-                w.Write(0u);
-            }
-            return ms.ToArray();
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         private static async Task Until(Func<Task<bool>> condition)
         {
             for (int i = 0; i < 300; i++, Thread.Sleep(100))
@@ -74,7 +47,7 @@ namespace Program.Tests.StudioHost
             Directory.CreateDirectory(folder);
             var host = new JObject { ["BackendPort"] = usersFile == null ? 0 : backend, ["UsersFile"] = usersFile, ["User"] = $"{user}@studio.example", ["Password"] = "pass-word-7" };
             foreach (var port in new[] { "CommandApiPort", "HubPort", "TriggerPort", "FaceCapturePort", "WorldReceiverPort" })
-                host[port] = FreePort();
+                host[port] = FreePort(SocketType.Stream);
             var settings = Path.Combine(folder, "settings.json");
             File.WriteAllText(settings, new JObject
             {
@@ -92,19 +65,13 @@ namespace Program.Tests.StudioHost
             ["username"] = id, ["email"] = $"{name}@studio.example", ["password"] = "pass-word-7", ["given_name"] = name, ["confirmed"] = true, ["team"] = team
         };
 
-        private static void Send(int port, byte[] datagram)
-        {
-            using var udp = new UdpClient();
-            udp.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, port));
-        }
-
         [Fact]
         public async Task PairingPassesOverARefusedFaceDevice_AWorldDatagramReachesTheScene_CommandApiRecordsTwoTakesWithACalibrationBetweenIntoTheSceneStore_RefusesInfoOnTheBasicPlan_AndAConsoleCommandReports()
         {
             var folder = Path.Combine(Path.GetTempPath(), "studiohost-" + Guid.NewGuid());
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "users.json"), new JArray(User("6f1c2d3e-0000-4000-8000-00000000000b", "grace")).ToString());
-            var (settings, hostSettings) = Settings(folder, FreePort(), "grace", "users.json");
+            var (settings, hostSettings) = Settings(folder, FreePort(SocketType.Stream), "grace", "users.json");
             int api = (int)hostSettings["CommandApiPort"], hub = (int)hostSettings["HubPort"];
 
             var data = Path.Combine(folder, "data");
@@ -119,13 +86,13 @@ namespace Program.Tests.StudioHost
                 {
                     for (uint ms = 1000; !sending.IsCancellationRequested; ms += 10)
                     {
-                        await udp.SendAsync(HubPacket(ms), new IPEndPoint(IPAddress.Loopback, hub));
+                        await udp.SendAsync(SuitPacket("S001", ms / 1000.0), new IPEndPoint(IPAddress.Loopback, hub));
                         await Task.Delay(10);
                     }
                 });
                 // A face device, which the basic plan refuses, is passed over and the suit paired.
                 var face = new NewtonsoftJsonSerializer();
-                Send((int)hostSettings["FaceCapturePort"], face.Serialize(new RemoteApiMessage { payload = face.Serialize(new FaceFrameDTO { UserProductID = "F001", TimeStamp = 1, headRotation = Quaternion.Identity }) }));
+                SendUdp((int)hostSettings["FaceCapturePort"], face.Serialize(new RemoteApiMessage { payload = face.Serialize(new FaceFrameDTO { UserProductID = "F001", TimeStamp = 1, headRotation = Quaternion.Identity }) }));
                 await Until(() => Task.FromResult(host.Runtime.InputPairingManager.HasAnyPairableInputDevice(InputDeviceTypes.FaceCapture, host.Scene.world)));
                 await Until(async () => await host.PairDevices() > 0);
                 // A world sent to the world port reaches the open scene.
@@ -133,7 +100,7 @@ namespace Program.Tests.StudioHost
                 var prop = EntityFactory.CreateAnimatableEntityWithTransform("Sent prop");
                 prop.AddComponent<GenericLiveInputComponent>().SetDeviceID("P01");
                 world.AddEntityAsRoot(prop);
-                Send((int)hostSettings["WorldReceiverPort"], WorldSerializer.Serialize(world));
+                SendUdp((int)hostSettings["WorldReceiverPort"], WorldSerializer.Serialize(world));
                 await Until(() => Task.FromResult(host.Scene.world.RootEntities.Any(e => e.name == "Sent prop")));
 
                 var actor = host.Scene.world.RootEntities.Select(e => e.GetComponent<NewtonComponent>()).First(n => n != null && n.IsCalibratable(out _));
@@ -185,7 +152,7 @@ namespace Program.Tests.StudioHost
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "users.json"), new JArray(
                 User("6f1c2d3e-0000-4000-8000-00000000000c", "hedy", "Studio team"), User("6f1c2d3e-0000-4000-8000-00000000000d", "alan", "Studio team")).ToString());
-            int backend = FreePort();
+            int backend = FreePort(SocketType.Stream);
             using (var first = await global::StudioHost.Host.Start(Path.Combine(folder, "first", "data"), Settings(Path.Combine(folder, "first"), backend, "hedy", "../users.json").file, TextWriter.Null))
             using (var second = await global::StudioHost.Host.Start(Path.Combine(folder, "second", "data"), Settings(Path.Combine(folder, "second"), backend, "alan").file, TextWriter.Null))
             {

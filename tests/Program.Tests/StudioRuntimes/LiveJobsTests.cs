@@ -37,6 +37,7 @@ using Serilog;
 using StudioRuntimes;
 using StudioRuntimes.TriggerMessages;
 using Xunit;
+using static Program.Tests.Loopback;
 
 namespace Program.Tests.StudioRuntimes
 {
@@ -75,28 +76,6 @@ namespace Program.Tests.StudioRuntimes
                     System.Threading.Thread.Sleep(50);
                 }
         }
-
-        private static int FreePort(SocketType type = SocketType.Dgram)
-        {
-            using var socket = new Socket(AddressFamily.InterNetwork, type, type == SocketType.Dgram ? ProtocolType.Udp : ProtocolType.Tcp);
-            socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)socket.LocalEndPoint).Port;
-        }
-
-        private static void SendUdp(int port, byte[] data)
-        {
-            using var client = new UdpClient(AddressFamily.InterNetwork);
-            client.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
-        }
-
-        /// <summary>A suit hub packet as the hub sends it: every sensor at rest.</summary>
-        private static byte[] SuitPacket(string deviceId, double seconds) =>
-            SmartsuitProLegacyFrameSerialization.Convert(new SensorHubFrame
-            {
-                UserProductID = deviceId,
-                TimeStamp = new TimeLong(seconds),
-                sensors = SmartsuitMCUSensorTypeHelper.SensorByteAddrList.Select(a => new SensorHubFrameMCU { addr = a, quaternion = Quaternion.Identity }).ToArray()
-            });
 
         /// <summary>
         /// A runtime made as the host makes it, on a new data folder, with settings pointing it at the

@@ -102,12 +102,16 @@ namespace Program.Tests.StudioRuntimes
         public async Task Incidents_AreListedFromTheBackend_AndTheNewestWithASeverityBecomesActive()
         {
             using var manager = new IncidentManager(_f.Logger, AuthEnvironment.Production);
+            await InitializeAndAssertActive(manager, "inc-1");
+        }
+
+        /// <summary>Initializes the manager and checks that the given status event became active and was raised as such.</summary>
+        private static async Task InitializeAndAssertActive(IncidentManager manager, string id)
+        {
             IStatusEvent raised = null;
             manager.onActiveStatusEventUpdated += (s, e) => raised = e;
-
             await manager.Initialize();
-
-            Assert.Equal("inc-1", manager.ActiveStatusEvent?.id);
+            Assert.Equal(id, manager.ActiveStatusEvent?.id);
             Assert.Same(manager.ActiveStatusEvent, raised);
         }
 
@@ -134,14 +138,7 @@ namespace Program.Tests.StudioRuntimes
             finally { _f.UseSettings(); }
 
             using (manager)
-            {
-                IStatusEvent raised = null;
-                manager.onActiveStatusEventUpdated += (s, e) => raised = e;
-                await manager.Initialize();
-
-                Assert.Equal("mnt-1", manager.ActiveStatusEvent?.id);
-                Assert.Same(manager.ActiveStatusEvent, raised);
-            }
+                await InitializeAndAssertActive(manager, "mnt-1");
         }
 
         [Fact]
@@ -186,10 +183,7 @@ namespace Program.Tests.StudioRuntimes
 
             public LoopbackServer()
             {
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                Port = ((IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
+                Port = Loopback.FreePort(SocketType.Stream);
             }
 
             public string BaseUrl => $"http://127.0.0.1:{Port}";
