@@ -85,7 +85,7 @@ namespace BeldaRel
         public string GetPublisherBanner(string org_id) => _moLibApi.GetPublisherBannerUrl(org_id);
 
         public string GetMotionLibraryAssetAnimationPreviewUrl(AssetId asset_id) =>
-            _moLibApi.GetMLAssetThumbnailUrl(asset_id);
+            _moLibApi.GetMLAssetPreviewUrl(asset_id);
 
         public Task<byte[]> DownloadFileFromUrlAsync(string fileUrl, bool useSessionAccessToken = false) =>
             _assetDownloader.DownloadFileFromUrlAsync(fileUrl, useSessionAccessToken);
