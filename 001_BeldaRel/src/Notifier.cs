@@ -73,7 +73,8 @@ namespace BeldaRel
         {
             if (_teamApi == null || sceneId == null) return;
             // Stored so UnsubscribeToSceneAssetEvents can later release this scene; a second call
-            // overwrites it, leaving the earlier scene subscribed.
+            // first releases the earlier scene.
+            UnsubscribeToSceneAssetEvents();
             _sceneId = sceneId;
 
             Task<bool> sceneAssetEventsTask = _teamApi.SubscribeToSceneAssetEvents(sceneId, (rmpAsset) => 
