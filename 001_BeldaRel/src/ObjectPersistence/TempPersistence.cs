@@ -46,6 +46,7 @@ namespace BeldaRel.ObjectPersistence {
         /// </summary>
         public void ClearCache() {
             IOHelper.DeleteFolder(GetTempPersistencePath(), recursive: true);
+            IOHelper.CreateDirectory(GetTempPersistencePath());
         }
     }
 }
