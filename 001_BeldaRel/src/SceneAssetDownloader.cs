@@ -50,9 +50,16 @@ namespace BeldaRel
             // If two callers race past the lookup, TryAdd keeps only the first task; the second
             // still awaits its own download.
             _currentSceneThumbnailDownloadingTasks.TryAdd(scene.scene_id, downloadAndDecodeThumbnailTask);
-            var thumbnailJpgByteArray = await downloadAndDecodeThumbnailTask;
-            // Removed after completion so a later call fetches a fresh thumbnail.
-            _currentSceneThumbnailDownloadingTasks.TryRemove(scene.scene_id, out _);
+            byte[] thumbnailJpgByteArray;
+            try
+            {
+                thumbnailJpgByteArray = await downloadAndDecodeThumbnailTask;
+            }
+            finally
+            {
+                // Removed after completion so a later call fetches a fresh thumbnail.
+                _currentSceneThumbnailDownloadingTasks.TryRemove(scene.scene_id, out _);
+            }
             return thumbnailJpgByteArray;
         }
 
