@@ -21,12 +21,14 @@ namespace BeldaRel.models {
 
         /// <summary>
         /// The retriever runs outside the lock, so two callers can fetch the same key at once; the
-        /// second Contains check skips the Add when another caller finished first.
+        /// second check, taken under the lock, skips the Add when another caller finished first.
         /// </summary>
         public async Task<T> GetOrAdd(string key, Func<Task<T>> retreiver) {
             if (!Contains(key)) {
                 var data = await retreiver();
-                if (!Contains(key)) Add(key, data);
+                lock (threadLock) {
+                    if (!cache.ContainsKey(key)) cache.Add(key, data);
+                }
             }
 
             // Reads back from the cache, so callers get the first stored value even if their own
