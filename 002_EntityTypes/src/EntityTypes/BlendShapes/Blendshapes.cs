@@ -118,10 +118,10 @@ namespace EntityTypes.BlendShapes
 
 				public void PlaceChannel(BlendshapeChannel blendshapeChannel)
 		{
-						// The lookup is created here rather than rebuilt, so channels placed in
-						// order are indexed as they arrive.
+						// The lookup is rebuilt here from channels already placed, so channels
+						// placed in order are indexed as they arrive.
 						if (_lookupChannels == null)
-				_lookupChannels = new Dictionary<int, BlendshapeChannel>();
+				PrepareLookUpTable();
 
 						// With 3 channels, a fourth PlaceChannel call throws; slots fill strictly
 						// in order 0, 1, 2.
