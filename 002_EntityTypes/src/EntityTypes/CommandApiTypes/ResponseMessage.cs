@@ -95,7 +95,7 @@ namespace EntityTypes.CommandApiTypes
                         default:
                             // Other tokens go back through the untyped deserializer; objects come
                             // back as JObject for the checks below.
-                            parsed = JsonConvert.DeserializeObject(jTokens[i].ToString());
+                            parsed = JsonConvert.DeserializeObject(jTokens[i].ToString(Formatting.None));
                             break;
                     }
 
