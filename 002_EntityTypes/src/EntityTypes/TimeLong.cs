@@ -244,21 +244,20 @@ namespace EntityTypes
         public static readonly TimeLong maxTime = new TimeLong(long.MaxValue);
 
         /// <summary>
-        /// Formats hh:mm:ss:ff; the rate is truncated to an int, so 29.97 fps counts 29 frames per
+        /// Formats hh:mm:ss:ff; the rate is rounded to an int, so 29.97 fps counts 30 frames per
         /// second of timecode.
         /// </summary>
         public readonly string ToTimeCodeString(TimeFrameRate customRate)
         {
             int frames = GetFrame(customRate);
             float framesP = GetFramePrecise(customRate);
-            int rate = (int)customRate.rate;
+            int rate = (int)Math.Round(customRate.rate);
             // Hours are not wrapped at 24.
             int hours = (frames / (3600 * rate));
             int minutes = (frames / (60 * rate) % 60);
             int seconds = frames / rate % 60;
-            // The frame field uses the unrounded frame position, so it can differ from the rounded
-            // count used for the other fields.
-            int remainingFrames = (int)(framesP % rate);
+            // The frame field comes from the same rounded count as the other fields.
+            int remainingFrames = frames % rate;
 
             return $"{hours:D2}:{minutes:D2}:{seconds:D2}:{remainingFrames:D2}"; ;
         }

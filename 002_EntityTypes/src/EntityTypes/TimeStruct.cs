@@ -198,11 +198,11 @@ namespace EntityTypes
 
         public string ToString(TimeFrameRate customRate)
         {
-            // The cast truncates: 29.97 gives 29 and 23.98 gives 23. A rate below 1 gives 0, and
-            // the integer divisions below then throw DivideByZeroException.
-            int rate = (int)customRate.rate; //We need a working rounded rate for calculating timecode. Dropframe is ignored.
+            // The rate is rounded: 29.97 gives 30 and 23.98 gives 24. A rate of 0.5 or less gives 0,
+            // and the integer divisions below then throw DivideByZeroException.
+            int rate = (int)Math.Round(customRate.rate); //We need a working rounded rate for calculating timecode. Dropframe is ignored.
             // Total frames are counted at the exact rate and rounded, then split into fields using
-            // the truncated rate.
+            // the rounded rate.
             int frames = this.GetFrame(customRate);
             float framesPrecise = this.GetFramePrecise(customRate);
 
@@ -211,9 +211,8 @@ namespace EntityTypes
                 int currentHour = frames / (3600 * rate);
                 int currentMinute = (frames / (60 * rate)) % 60;
                 int currentSecond = (frames / rate) % 60;
-                // The frame field comes from the unrounded count, truncated, so it can differ from
-                // the rounded total used by the other fields.
-                int currentFrame = (int)(framesPrecise % rate);
+                // The frame field comes from the same rounded total as the other fields.
+                int currentFrame = frames % rate;
 
                 // Short forms: below one second, frames only with an "f" suffix; below one minute,
                 // seconds and frames. At 100 fps, 0.25 s gives "25f", 1.5 s gives "01:50" and 3725
@@ -236,27 +235,27 @@ namespace EntityTypes
         /// </summary>
         public string ToTimeCodeString(TimeFrameRate customRate)
         {
-            int rate = (int)customRate.rate; //We need a working rounded rate for calculating timecode. Dropframe is ignored.
+            int rate = (int)Math.Round(customRate.rate); //We need a working rounded rate for calculating timecode. Dropframe is ignored.
             int frames = this.GetFrame(customRate);
             float framesPrecise = this.GetFramePrecise(customRate);
             int currentHour = frames / (3600 * rate);
             int currentMinute = (frames / (60 * rate)) % 60;
             int currentSecond = (frames / rate) % 60;
-            int currentFrame = (int)(framesPrecise % rate);
+            int currentFrame = frames % rate;
 
             return string.Format("{0:D2}:{1:D2}:{2:D2}:{3:D2}", currentHour, currentMinute, currentSecond, currentFrame);
         }
 
         public void ToTimeCode(out int hours, out int minutes, out int seconds, out int frames, TimeFrameRate customRate)
         {
-            int rate = (int)customRate.rate; //We need a working rounded rate for calculating timecode. Dropframe is ignored.
+            int rate = (int)Math.Round(customRate.rate); //We need a working rounded rate for calculating timecode. Dropframe is ignored.
             int totalFrames = this.GetFrame(customRate);
             float totalFramesPrecise = this.GetFramePrecise(customRate);
 
             hours = totalFrames / (3600 * rate);
             minutes = (totalFrames / (60 * rate)) % 60;
             seconds = (totalFrames / rate) % 60;
-            frames = (int)(totalFramesPrecise % rate);
+            frames = totalFrames % rate;
         }
 
         public float GetSeconds() => value;
