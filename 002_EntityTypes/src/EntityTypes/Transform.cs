@@ -151,8 +151,8 @@ namespace EntityTypes
                 else
                 {
                     // Inverse of the forward path on line 373: subtract parent position, undo
-                    // parent scale, then undo parent rotation.
-                    this.localPosition = parent.rotation.Invert().MultiplyWithVector((this.position - parent.position).UnScale(parent.lossyScale));
+                    // parent rotation, then undo parent scale.
+                    this.localPosition = parent.rotation.Invert().MultiplyWithVector(this.position - parent.position).UnScale(parent.lossyScale);
                 }
             }
             else
@@ -164,7 +164,7 @@ namespace EntityTypes
                 }
                 else
                 {
-                    this.position = parent.position + parent.rotation.MultiplyWithVector(this.localPosition).Scale(parent.lossyScale);
+                    this.position = parent.position + parent.rotation.MultiplyWithVector(this.localPosition.Scale(parent.lossyScale));
                 }
             }
         }
