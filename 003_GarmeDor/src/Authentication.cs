@@ -318,9 +318,10 @@ namespace GarmeDor
 				}
 				catch (Exception ex)
 				{
-					// A failure while opening the browser is only logged. The method still goes on
-					// to subscribe using whatever _requestId holds.
+					// A failure while opening the browser is logged and then passed on to the
+					// outer handler, so no subscription is made.
 					Logger.GetLogger<Authentication>().Information("An error occurred trying to open the login tab:" + ex.ToString());	
+					throw;
 					
 				}
 
@@ -402,22 +403,23 @@ namespace GarmeDor
 				return CognitoResult.InvalidInput;
 			}
 
+			var clientId = _config.cognitoClientId;
 			if (!isTestContext)
 			{
-				// This permanently changes the shared config for this instance. Every later
-				// CognitoUser, and any provider rebuilt after a timeout, uses the web client id.
-				_config.cognitoClientId = _webClientId; 
+				// The web client id is used for this call only. The shared config keeps its own
+				// client id.
+				clientId = _webClientId; 
 			}
 
 			CognitoUser user;
 			if (!isTestContext)
 			{
 				// No client secret is passed on this path, while the test path below passes one.
-				user = new CognitoUser(userId.Value, _config.cognitoClientId, _userPool, _provider, null);
+				user = new CognitoUser(userId.Value, clientId, _userPool, _provider, null);
 			}
 			else
 			{
-				user = new CognitoUser(userId.Value, _config.cognitoClientId, _userPool, _provider, _config.cognitoClientSecret);
+				user = new CognitoUser(userId.Value, clientId, _userPool, _provider, _config.cognitoClientSecret);
 			}
 			
 			try
@@ -775,8 +777,8 @@ namespace GarmeDor
 			config.Timeout = TimeSpan.FromSeconds(_timeoutSeconds - 0.5); 
 			
 			_provider = new AmazonCognitoIdentityProviderClient(new AnonymousAWSCredentials(), config);
-			// The pool reads cognitoClientId from _config each time it is built. After
-			// SignInRefreshToken replaces that value, a rebuild uses the web client id.
+			// The pool reads cognitoClientId from _config each time it is built.
+			// SignInRefreshToken does not change that value.
 			_userPool = new CognitoUserPool(_config.cognitoUserPoolId, _config.cognitoClientId, _provider, _config.cognitoClientSecret);
 		}
 		
