@@ -10,7 +10,7 @@ namespace GarmeDor
 {
     /// <summary>
     /// Tracks every token source it hands out so a whole group can be cancelled at once. The set is
-    /// not synchronized, so concurrent callers share it without locking.
+    /// guarded by a lock, so concurrent callers can share it.
     /// </summary>
     public class CancellationTokenSourceProvider
     {
@@ -19,7 +19,7 @@ namespace GarmeDor
         public CancellationTokenSource GetCancellationTokenSource()
         {
             var newTokenSource = new CancellationTokenSource();
-            cancellationTokenSources.Add(newTokenSource);
+            lock (cancellationTokenSources) cancellationTokenSources.Add(newTokenSource);
             return newTokenSource;
         }
         
@@ -37,13 +37,15 @@ namespace GarmeDor
             catch (ObjectDisposedException)
             { }
 
-            cancellationTokenSources.Remove(cancellationTokenSource);
+            lock (cancellationTokenSources) cancellationTokenSources.Remove(cancellationTokenSource);
         }
         
         public void CancelDisposeAndRemoveCancellationTokenSources()
         {
             // Iterates over a copy because each removal mutates the set being enumerated.
-            foreach (var cancellationTokenSource in cancellationTokenSources.ToList())
+            List<CancellationTokenSource> snapshot;
+            lock (cancellationTokenSources) snapshot = cancellationTokenSources.ToList();
+            foreach (var cancellationTokenSource in snapshot)
             {
                 RemoveReferenceToCancellationTokenSource(cancellationTokenSource);
             }
@@ -76,8 +78,12 @@ namespace GarmeDor
 
         public static void CancelAndDispose(CancellationTokenSourceTypes tokenSourceType)
         {
-            if (!cancellationTokenSourceProviders.TryGetValue(tokenSourceType, out var cancellationTokenSourceProvider))
-                return;
+            CancellationTokenSourceProvider cancellationTokenSourceProvider;
+            lock (cancellationTokenSourceProviders)
+            {
+                if (!cancellationTokenSourceProviders.TryGetValue(tokenSourceType, out cancellationTokenSourceProvider))
+                    return;
+            }
             
             s_logger.Debug("Cancelling {TokenSourceType}", tokenSourceType);
             cancellationTokenSourceProvider.CancelDisposeAndRemoveCancellationTokenSources();
@@ -85,13 +91,16 @@ namespace GarmeDor
         
         internal static CancellationTokenSourceProvider GetCancellationTokenSourceProviderOfType(CancellationTokenSourceTypes cancellationTokenSourceType)
         {
-            // Creates the provider lazily on first use; the dictionary is not synchronized either.
-            if (!cancellationTokenSourceProviders.ContainsKey(cancellationTokenSourceType))
+            // Creates the provider lazily on first use; the dictionary is guarded by a lock as well.
+            lock (cancellationTokenSourceProviders)
             {
-                cancellationTokenSourceProviders.Add(cancellationTokenSourceType, new CancellationTokenSourceProvider());
-            }
+                if (!cancellationTokenSourceProviders.ContainsKey(cancellationTokenSourceType))
+                {
+                    cancellationTokenSourceProviders.Add(cancellationTokenSourceType, new CancellationTokenSourceProvider());
+                }
 
-            return cancellationTokenSourceProviders[cancellationTokenSourceType];
+                return cancellationTokenSourceProviders[cancellationTokenSourceType];
+            }
         }
         
         /// <summary>
