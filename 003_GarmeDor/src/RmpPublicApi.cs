@@ -88,7 +88,7 @@ namespace GarmeDor
             body["input"]["event_name"] = input.event_name;
             body["input"]["event_properties"] = input.event_properties;
             var res = await Mutation<TrackInMixpanelResponse>(RmpSchema.Mutations.TrackInMixpanel, body);
-            return res?.Data.TrackInMixpanel ?? false;
+            return res?.Data?.TrackInMixpanel ?? false;
         }
 
         /// <summary>
