@@ -715,8 +715,7 @@ namespace Entities.Exporters
                 // Newton replace on entity and export root
                 if (GetExportRootEntity(out var exportRoot, rootEntity, index))
                 {
-                    // Throws if SetupRetargetConstraints did not register this entity (no
-                    // "Newton_HeadFace" found), since the indexer has no fallback.
+                    // SetupRetargetConstraints registers every retargeted entity.
                     _exportRetargetData[rootEntity].Execute();
 
                     ++index;
@@ -815,6 +814,7 @@ namespace Entities.Exporters
 
         private void HandleMeshesInWorld(List<Entity> entities, Time zeroTime)
         {
+            _exportRetargetData.Clear();
             int index = 0;
             foreach (Entity entity in entities)
             {
@@ -1016,23 +1016,23 @@ namespace Entities.Exporters
             }
 
             Entity headface = null;
-            // Retarget data is registered only if the source has "Newton_HeadFace"; the face
-            // constraint is added only when the target also has a face mesh.
+            FaceRetargetingConstraint exportFaceConstraint = default;
+            // Retarget data is always registered; the face constraint is added only when the
+            // source has "Newton_HeadFace" and the target also has a face mesh.
             if (rootEntity.TryFindEntityInHierarchy("Newton_HeadFace", out headface))
             {
                 var targetFaceMesh = headface.GetComponent<NewtonHeadMeshComponent>();
 
-                FaceRetargetingConstraint exportFaceConstraint = default;
                 if (exportFaceMesh != null)
                 {
                     exportFaceConstraint = new FaceRetargetingConstraint();
                     exportFaceConstraint.constrainedComponent.SetPath("*MainTarget*", aAnimatable.GetPathForComponent(exportFaceMesh));
                     exportFaceConstraint.sourceComponent.SetPath("SourceChar", bAnimatable.GetPathForComponent(targetFaceMesh));
                 }
-
-                var exportRetargetData = new ExportRetargetData(humanoidConstraint, exportFaceConstraint, animatableReferences.ToArray());
-                _exportRetargetData.Add(rootEntity, exportRetargetData);
             }
+
+            var exportRetargetData = new ExportRetargetData(humanoidConstraint, exportFaceConstraint, animatableReferences.ToArray());
+            _exportRetargetData.Add(rootEntity, exportRetargetData);
         }
 
         private static bool IsChildOfInHierarchy(Entity entity, Entity target)
@@ -1136,7 +1136,7 @@ namespace Entities.Exporters
             // e.g. "walk (1).glb".
             if (!alwaysOverride && IOHelper.FileExists(filepath))
             {
-                var path = GetFullFilePath(includeExtension: false);
+                var path = Path.ChangeExtension(GetFullFilePath(includeExtension: false), null);
 
                 int n = 0;
                 do
