@@ -544,10 +544,10 @@ namespace Entities.Exporters.FBX
         private static int GetWrittenChannels(string data)
         {
             string[] separated = Regex.Split(data, "\n");
-            // This assumes the text ends with a newline followed by one more line. The frame line
-            // counted here is the third segment from the end.
-            var writtentLine = separated[separated.Length - 3];
-            return writtentLine.Count(x => x == '\t');
+            // This assumes the text ends with the last frame line and no trailing newline. Each
+            // value on that line is followed by one space, so the spaces give the value count.
+            var writtentLine = separated[separated.Length - 1];
+            return writtentLine.Count(x => x == ' ');
         }
 
         private static int GetDeclaredChannels(string data)
@@ -561,7 +561,7 @@ namespace Entities.Exporters.FBX
                 var value = matches[i].Value;
                 // Parsing works only if the text left after this replace is the digit alone.
                 // Otherwise int.Parse throws.
-                count += int.Parse(value.Replace("CHANNELS\t", ""));
+                count += int.Parse(value.Replace("CHANNELS\t", "").Replace("CHANNELS ", ""));
             }
             return count;
         }
