@@ -52,6 +52,8 @@ namespace Entities.Exporters.FBX
 
         private TransformComponent _rootTransformReference = null;
         private (Vector3, Quaternion) _cachedRootTransformValues = (Vector3.Zero, Quaternion.Identity);
+        private TransformComponent _rootBoneReference = null;
+        private (Vector3, Quaternion) _cachedRootBoneValues = (Vector3.Zero, Quaternion.Identity);
 
         public FBXExporter(ILogger logger) : base(logger)
         {
@@ -84,16 +86,15 @@ namespace Entities.Exporters.FBX
 
         private void ExportBlendShapes(IntPtr meshPtr, IMeshComponent meshComponent)
         {
-            // Both must be null to return early; a mesh with triangles but null blendshapes
-            // reaches the foreach below, which throws on null.
-            if (meshComponent.blendshapes == null && meshComponent.triangles == null) return;
+            // Returns early when either blend shapes or triangles are missing.
+            if (meshComponent.blendshapes == null || meshComponent.triangles == null) return;
 
             // Four doubles per point: x, y, z and a zero pad, matching SHAPE_CONTROL_POINT_STRIDE.
             var originalControlPoints = new double[meshComponent.vertices.Length * 4];
             var shapeControlPoints = new double[meshComponent.vertices.Length * 4];
 
-            var originalNormals = new double[meshComponent.normals.Length * 4];
-            var shapeNormals = new double[meshComponent.normals.Length * 4];
+            var originalNormals = new double[(meshComponent.normals?.Length ?? 0) * 4];
+            var shapeNormals = new double[(meshComponent.normals?.Length ?? 0) * 4];
 
             for (int i = 0; i < meshComponent.vertices.Length; i++)
             {
@@ -107,7 +108,7 @@ namespace Entities.Exporters.FBX
             }
 
 
-            for (int i = 0; i < meshComponent.normals.Length; i++)
+            for (int i = 0; i < (meshComponent.normals?.Length ?? 0); i++)
             {
                 Vector3 normal = meshComponent.normals[i];
                 originalNormals[i * SHAPE_CONTROL_POINT_STRIDE] = normal.X;
@@ -202,7 +203,7 @@ namespace Entities.Exporters.FBX
 
                 // When there is one normal per triangle index, normals are per polygon vertex;
                 // otherwise they are taken as per control point.
-                var numberOfTriangleIndices = meshComponent.normals.Length == meshComponent.triangles.Length; //By Triangle
+                var numberOfTriangleIndices = meshComponent.normals?.Length == meshComponent.triangles.Length; //By Triangle
                 IntPtr shapeElementNormal = NativeMethods.ExposeShape_CreateElementNormal(shapePtr);
                 if (numberOfTriangleIndices)
                 {
@@ -216,7 +217,7 @@ namespace Entities.Exporters.FBX
                 }
 
                 NativeMethods.ExposeLayerElementNormal_SetReferenceMode(shapeElementNormal, (int)FBXReferenceMode.eDirect);
-                NativeMethods.ExposeLayerElementNormal_CopyFromBuffer(shapeElementNormal, meshComponent.normals.Length,
+                NativeMethods.ExposeLayerElementNormal_CopyFromBuffer(shapeElementNormal, meshComponent.normals?.Length ?? 0,
                     shapeNormals, 0, null);
 
                 if (!NativeMethods.ExposeBlendshapeChannel_AddTargetShape(blendshapeChannelPtr, shapePtr,
@@ -611,7 +612,7 @@ namespace Entities.Exporters.FBX
             //Export BlendShapes
             if (entity.GetComponentWithInterface<MeshBaseComponent>() is MeshBaseComponent meshComponent && meshComponent.Visible)
             {
-                for (var i = 0; i < meshComponent.blendshapes.Length; i++)
+                for (var i = 0; i < (meshComponent.blendshapes?.Length ?? 0); i++)
                 {
                     Blendshape blendShape = meshComponent.blendshapes[i];
                     for (var c = 0; c < blendShape.numberOfChannels; c++)
@@ -790,8 +791,8 @@ namespace Entities.Exporters.FBX
 
         private void BeginUnrealEngineRootAlignment(Entity rootEntity)
         {
-            // Only humanoids with a mapped Hips bone are aligned; the hips parent transform is
-            // backed up before it changes.
+            // Only humanoids with a mapped Hips bone are aligned; the hips and hips parent
+            // transforms are backed up before they change.
             if (rootEntity.TryGetComponent(out HumanoidComponent humanoidComponent) &&
                 humanoidComponent.GetBoneEntity(HumanBodyBone.Hips)?.transform is TransformComponent rootBone)
             {
@@ -805,6 +806,8 @@ namespace Entities.Exporters.FBX
                _rootTransformReference.localRotation *= Quaternion.CreateFromYawPitchRoll(0, -90f * Mathf.Deg2Rad, 0);
                
                //Then handle the actual bone reference
+               _rootBoneReference = rootBone;
+               _cachedRootBoneValues = (rootBone.localPosition, rootBone.localRotation);
                Vector3 tempPosition = rootBone.localPosition;
                rootBone.localPosition = new Vector3(tempPosition.X, -tempPosition.Z,
                    tempPosition.Y);
@@ -815,7 +818,12 @@ namespace Entities.Exporters.FBX
 
         private void EndUnrealEngineRootAlignment()
         {
-            // Restores the hips parent from the backup; without a prior Begin this does nothing.
+            // Restores the hips and hips parent from the backup; without a prior Begin this does nothing.
+            if (_rootBoneReference != null)
+            {
+                (_rootBoneReference.localPosition, _rootBoneReference.localRotation) = _cachedRootBoneValues;
+                _rootBoneReference = null;
+            }
             if (_rootTransformReference == null) return;
             (_rootTransformReference.localPosition,  _rootTransformReference.localRotation) = _cachedRootTransformValues;
             _rootTransformReference = null;
@@ -973,6 +981,7 @@ namespace Entities.Exporters.FBX
                                     break;
                                 }
                             }
+                            if (handledException) break;
                         }
                     }
                     if (!handledException)
