@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using System.Text;
@@ -178,6 +179,14 @@ namespace EntitiesExporters.Exporters.CSV
                     subBuffer.Add(new ValueVariables(ValueType.Rotation, newRotation.X, Vector3.Zero));
                     subBuffer.Add(new ValueVariables(ValueType.Rotation, newRotation.Y, Vector3.Zero));
                     subBuffer.Add(new ValueVariables(ValueType.Rotation, newRotation.Z, Vector3.Zero));
+                    if (transform.entity.name.Equals("LeftArm"))
+                    {
+                        _lastLeftArmValues = newRotation;
+                    }
+                    else if (transform.entity.name.Equals("RightArm"))
+                    {
+                        _lastRightArmValues = newRotation;
+                    }
                 }
                 
                 
@@ -405,7 +414,7 @@ namespace EntitiesExporters.Exporters.CSV
                     {
                         // NaN is written as 0. NaN can come from a zero time difference between
                         // two frames.
-                        _buffer.Append(float.IsNaN(valueVariables.value) ? 0.0f : valueVariables.value).Append(",");
+                        _buffer.Append((float.IsNaN(valueVariables.value) ? 0.0f : valueVariables.value).ToString(CultureInfo.InvariantCulture)).Append(",");
                     }
                 }
                 _buffer.Length--; 
