@@ -157,7 +157,7 @@ namespace EntitiesExporters.Exporters.GLTF
 			}
 
 			// If we use more than one blendshape, all the others are added to the mesh, which lets the mesh get really big really fast.
-			bool useBlendShape = (skinnedMesh.blendshapes.Length > 0) && (skinnedMesh.blendshapes[0].numberOfChannels > 0);
+			bool useBlendShape = (skinnedMesh.blendshapes?.Length > 0) && (skinnedMesh.blendshapes[0].numberOfChannels > 0);
 
 			// process blendshapes if any.
 			if (useBlendShape)
@@ -252,20 +252,23 @@ namespace EntitiesExporters.Exporters.GLTF
 			for (var i = 0; i < rootEntity.childCount; i++)
 				AllocateKeyframesRecursive(rootEntity.children[i], humanoid?.GetBoneEntity(HumanBodyBone.Hips), numberOfKeys);
 
+			if (_usePreRotations)
+			{
+				// The rest pose must be applied before rest rotations are captured; capturing
+				// them twice for the same entity throws because Add rejects duplicates.
+				if (humanoid != null)
+					PutSkeletonInATargetPose(humanoid, ExportTask.Options.RestPose);
+				foreach (var node in _transforms.Keys)
+				{
+					_modelRestRotations.Add(node.guid, 
+						(node.transform.rotation, node.transform.rotation.Invert()));
+				}
+				_modelRestRotations.Add(rootEntity.guid,
+					(rootEntity.transform.rotation, rootEntity.transform.rotation.Invert()));
+			}
+
 			if (humanoid != null)
 			{
-				if (_usePreRotations)
-				{
-					// The rest pose must be applied before rest rotations are captured; capturing
-					// them twice for the same entity throws because Add rejects duplicates.
-					PutSkeletonInATargetPose(humanoid, ExportTask.Options.RestPose);
-					foreach (var node in _transforms.Keys)
-					{
-						_modelRestRotations.Add(node.guid, 
-							(node.transform.rotation, node.transform.rotation.Invert()));
-					}
-				}
-
 				if (ExportTask.Options.ExportReferencePose)
 				{
 					PutSkeletonInATargetPose(humanoid, ExportTask.Options.ReferencePose);
