@@ -231,9 +231,9 @@ namespace EntitiesExporters.Importers.FBX
 
                     int normDiffCount = 0;
                     int normalCount = normalDeltas != null ? normalDeltas.Length : 0;
-                    int[] normalIndices = normDiffCount > 0 ? new int[normDiffCount] : Array.Empty<int>();
+                    int[] normalIndices = normalCount > 0 ? new int[normalCount] : Array.Empty<int>();
 
-                    for (int i = 0; i < normDiffCount && !token.IsCancellationRequested; i++)
+                    for (int i = 0; i < normalCount && !token.IsCancellationRequested; i++)
                     {
 
                         token.ThrowIfCancellationRequested();
@@ -490,7 +490,7 @@ namespace EntitiesExporters.Importers.FBX
             try
             {
                 unmanagedPointer = Marshal.AllocHGlobal((int)stream.Length);
-                Marshal.Copy(stream.GetBuffer(), 0, unmanagedPointer, (int)stream.Length);
+                Marshal.Copy(stream.ToArray(), 0, unmanagedPointer, (int)stream.Length);
 
                 World world = ImportFbxSceneToNewWorld(
                     () => NativeMethods.ExposeScene_LoadFbxFromBytes(unmanagedPointer, (int)stream.Length, options.redirectStdHandles),
@@ -1486,12 +1486,12 @@ namespace EntitiesExporters.Importers.FBX
             for (int i = 0; i < noControlPoints && !token.IsCancellationRequested; i++)
             {
                 int idx = isDirect ? i : (i < referenceBuffer.Length ? referenceBuffer[i] : -1);
-                if (idx < 0 || idx >= normals.Length || idx >= normalsBuffer.Length / 4)
+                if (idx < 0 || idx >= normalsBuffer.Length / 4)
                 {
                     s_logger.Error($"invalid normal index detected at {i}");
                     continue;
                 }
-                normals[idx] = ReadFloatVectorFromBuffer(normalsBuffer, idx * 4);
+                normals[i] = ReadFloatVectorFromBuffer(normalsBuffer, idx * 4);
             }
             token.ThrowIfCancellationRequested();
             meshComponent.normals = normals;
@@ -2249,9 +2249,9 @@ namespace EntitiesExporters.Importers.FBX
         private static Quaternion GetQuaternionFromAxis(Vector3 axis1, Vector3 axis2, Vector3 axis3,
                                                                 Vector3 euler)
         {
-            return Quaternion.CreateFromAxisAngle(axis3, MathF_Deg2Rad * euler.Z)
-                     * Quaternion.CreateFromAxisAngle(axis2, MathF_Deg2Rad * euler.Y)
-                     * Quaternion.CreateFromAxisAngle(axis1, MathF_Deg2Rad * euler.X);
+            return Quaternion.CreateFromAxisAngle(axis3, MathF_Deg2Rad * Vector3.Dot(axis3, euler))
+                     * Quaternion.CreateFromAxisAngle(axis2, MathF_Deg2Rad * Vector3.Dot(axis2, euler))
+                     * Quaternion.CreateFromAxisAngle(axis1, MathF_Deg2Rad * Vector3.Dot(axis1, euler));
         }
 
         private static void
