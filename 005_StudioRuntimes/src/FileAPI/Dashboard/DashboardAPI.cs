@@ -92,6 +92,8 @@ namespace StudioRuntimes.FileAPI.Dashboard
                 projectId,
                 scene.scene_id,
                 createdByUserId);
+
+            onSyncRequested?.Invoke(this, new RaiseSyncEventArgs(scene.team_id, scene.project_id, scene.scene_id, true, null));
         }
 
         public async Task<bool> IsSceneAvailableOffline(IScenePersistenceFactory scenePersistenceFactory, RmpScene scene)
