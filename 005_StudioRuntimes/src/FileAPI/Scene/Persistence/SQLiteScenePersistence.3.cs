@@ -406,7 +406,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             // held in memory. Any other writer that has moved Timestamp on makes this match zero
             // rows.
             dbCommand.CommandText =
-                @"UPDATE [RmpAssets] SET [Name] = @name, [LastModified] = @lastModified, [IsDeleted] = @isDeleted, [Operation] = @operation, [LocalSyncTimestamp] = @localSyncTimestamp, [asset_reference] = @asset_reference, [scene_asset_reference] = @scene_asset_reference, [file_last_modified] = @file_last_modified, [thumb_size_jpg] = @thumb_size_jpg, [thumb_size_png] = @thumb_size_png, [thumb_size_entities] = @thumb_size_entities, [fbx_size] = @fbx_size, [asset_type] = @asset_type, [asset_subtype] = @asset_subtype, [team_tags] = @team_tags, [take_metadata] = @take_metadata, [clip_subtype] = @clip_subtype, [folder_id] = @folder_id, [folder_path] = @folder_path, [temp_id] = @temp_id, [server_sync_ts] = @server_sync_ts, [localLastModified] = @localLastModified, [Timestamp] = @timestamp WHERE [Id] = @id AND [Timestamp] = @originalTimestamp";
+                @"UPDATE [RmpAssets] SET [Name] = @name, [LastModified] = @lastModified, [IsDeleted] = @isDeleted, [Operation] = @operation, [LocalSyncTimestamp] = @localSyncTimestamp, [asset_reference] = COALESCE(@asset_reference, [asset_reference]), [scene_asset_reference] = COALESCE(@scene_asset_reference, [scene_asset_reference]), [file_last_modified] = @file_last_modified, [thumb_size_jpg] = @thumb_size_jpg, [thumb_size_png] = @thumb_size_png, [thumb_size_entities] = @thumb_size_entities, [fbx_size] = @fbx_size, [asset_type] = @asset_type, [asset_subtype] = @asset_subtype, [team_tags] = @team_tags, [take_metadata] = @take_metadata, [clip_subtype] = @clip_subtype, [folder_id] = @folder_id, [folder_path] = @folder_path, [temp_id] = @temp_id, [server_sync_ts] = @server_sync_ts, [localLastModified] = @localLastModified, [Timestamp] = @timestamp WHERE [Id] = @id AND [Timestamp] = @originalTimestamp";
             
             // The shared command is rebuilt on every call with AddWithValue. Nullable reference
             // fields are mapped to DBNull so that SQL NULL is written instead of failing.
@@ -418,7 +418,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             dbCommand.Parameters.AddWithValue("@operation", (object)dbRmpAsset.operation ?? DBNull.Value);
             dbCommand.Parameters.AddWithValue("@localSyncTimestamp", localSyncTimestamp);
             
-            // The asset and scene asset references are not changed here, so null values are written for them
+            // The asset and scene asset references are not changed here, so null is passed and the stored values are kept
             dbCommand.Parameters.AddWithValue("@asset_reference", DBNull.Value);
             dbCommand.Parameters.AddWithValue("@scene_asset_reference", DBNull.Value);
             
