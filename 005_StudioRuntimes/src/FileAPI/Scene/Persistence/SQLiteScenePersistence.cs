@@ -411,7 +411,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                                         // A texture keeps its own fields but is reattached to the
                                         // new id of its asset. An asset outside the copy makes the
                                         // lookup throw.
-                                        rmpTexture.asset_id = assetsMap[rmpTexture.asset_id.Value];
+                                        rmpTexture.asset_id = rmpTexture.asset_id == null ? null : assetsMap[rmpTexture.asset_id.Value];
 
 
                                         rmpTexture.last_modified = timestamp;
