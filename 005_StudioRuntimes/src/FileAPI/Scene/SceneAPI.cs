@@ -593,8 +593,8 @@ namespace StudioRuntimes.FileAPI.Scene
 
 
         /// <summary>
-        /// Downloads run in parallel. Null results are dropped, so the returned list can be shorter
-        /// than sceneAssets and its indices then no longer line up with it.
+        /// Downloads run in parallel. Null results are kept as null entries, so the returned list
+        /// always lines up index for index with sceneAssets.
         /// </summary>
         private async Task<List<T>> LoadAssets<T>(List<RmpAsset> sceneAssets, IProgress<float>? progress = null) where T : class
         {
@@ -615,6 +615,7 @@ namespace StudioRuntimes.FileAPI.Scene
 	            if (downloadAssetTasks[i].Result is null)
 	            {
 		            _logger.Error("{typeof(T)} is null for asset:{sceneAssetName} and type:{sceneAssetsType}", typeof(T), sceneAssets[i].name, sceneAssets[i].asset_type);
+		            assets.Add(null!);
 		            continue;
 	            }
                 assets.Add(downloadAssetTasks[i].Result!);
@@ -633,9 +634,10 @@ namespace StudioRuntimes.FileAPI.Scene
             for (var i = 0; i < rootEntities.Count; i++)
             {
                 Entity sceneAssetRootEntity = rootEntities[i];
+                if (sceneAssetRootEntity is null)
+                    continue;
 
-                // rootEntities[i] is paired with rootAssets[i], which is correct only while no
-                // download came back null.
+                // rootEntities[i] is paired with rootAssets[i]; failed downloads are skipped.
                 assetToSceneElement.Add(rootAssets[i], sceneAssetRootEntity);
 
                 // Every entity is deserialised before the root enters the world, and dependencies
@@ -667,8 +669,9 @@ namespace StudioRuntimes.FileAPI.Scene
             for (var i = 0; i < takes.Count; i++)
             {
                 var sceneTake = takes[i];
-                // The same index pairing applies as for roots; a dropped null take shifts the
-                // mapping.
+                if (sceneTake is null)
+                    continue;
+                // The same index pairing applies as for roots; a null take is skipped.
                 assetIdToGuid.Add(takeAssets[i], sceneTake);
                 
                 BaseClip clip = sceneTake;
@@ -835,6 +838,8 @@ namespace StudioRuntimes.FileAPI.Scene
             for (var i = 0; i < actions.Count; i++)
             {
                 BaseLiveAction action = actions[i];
+                if (action is null)
+                    continue;
                 assetIdToGuid.Add(actionAssets[i], action);
                 sceneWorld.AddLiveAction(action);
                 progress?.Report(overallProgress += 0.2f/actionAssets.Count);
@@ -864,8 +869,8 @@ namespace StudioRuntimes.FileAPI.Scene
             //Similar as AddComponent
             for (var i = 0; i < takeRmpAssets.Count; i++)
             {
-                // LoadAssets never returns nulls, so this check cannot trigger, and a dropped take
-                // shifts the index pairing instead.
+                // LoadAssets keeps failed downloads as null entries, so the index pairing holds
+                // and this check skips them.
                 var sceneTake = takeAssets[i];
                 if (sceneTake is null)
                 {
@@ -890,7 +895,7 @@ namespace StudioRuntimes.FileAPI.Scene
                 //Get the corresponding group for this clip-group asset
                 RmpAssetGroup assetGroup = FindAssetGroup(sceneAssetGroups, groupRmpAssets[i]);
 
-			    // A null clip group is only logged and is still added below.
+			    // A null clip group is logged and skipped, as a null take is above.
 			    if (sceneClipGroup is null)
 			    {
 				    _logger.Error(
@@ -898,6 +903,7 @@ namespace StudioRuntimes.FileAPI.Scene
 					    groupRmpAssets[i].ToString(),
 					    groupRmpAssets[i].asset_type,
 					    groupRmpAssets[i].asset_id);
+				    continue;
 			    }
 
 			    sceneWorld.animation.AddClipGroupStandalone(sceneClipGroup);
