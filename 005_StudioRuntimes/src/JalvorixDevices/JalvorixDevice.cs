@@ -195,6 +195,10 @@ namespace StudioRuntimes.JalvorixDevices
                 else if (JalvorixDeviceHelper.GetConnectionType(device) == ConnectionType.WIFI && IsUSBConnected)
                     await USBDevice.LoadDeviceName();
             }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "Failed to reload device name after rename for {Device}", this);
+            }
             finally
             {
                 // Values are refreshed even if reloading the name on the other link throws.
@@ -266,14 +270,12 @@ namespace StudioRuntimes.JalvorixDevices
 
             device.onDeviceIDSet += Device_onDeviceIDSet;
             // If the device has already initialized, its initialized event has already fired and
-            // would never reach this handler, so its values are read now instead.
+            // did not reach this handler, so its values are read now as well. The handler is still
+            // subscribed so later reinitializations are seen.
+            device.onDeviceInitialized += Device_onDeviceInitialized;
             if (device.HasInitialized)
             {
                 SetInitializedDeviceValues(device);
-            }
-            else
-            {
-                device.onDeviceInitialized += Device_onDeviceInitialized;
             }
 
             device.onDeviceStatusUpdate += Device_onDeviceStatusUpdate;
