@@ -42,6 +42,7 @@ namespace StudioRuntimes.Login
 		public bool isSignedIn { get; private set; } = false;
 
 		private readonly CancellationTokenSource _refreshTokenSource = new CancellationTokenSource();
+		private int _refreshLoopGeneration;
 
 		private DateTime _authIssuedAt = DateTime.UtcNow;
 		private TimeSpan _offlineTimeSpan = TimeSpan.FromSeconds(REFRESH_TOKEN_INTERVAL_SECONDS);
@@ -200,7 +201,8 @@ namespace StudioRuntimes.Login
 		
 		private async Task AutoRefreshSignInTokenEveryInterval()
 		{
-			while (isSignedIn)
+			var generation = _refreshLoopGeneration;
+			while (isSignedIn && generation == _refreshLoopGeneration)
 			{
 				try
 				{
@@ -208,6 +210,11 @@ namespace StudioRuntimes.Login
 					await Task.Delay(REFRESH_TOKEN_INTERVAL_SECONDS * 1000, _refreshTokenSource.Token);
 				}
 				catch
+				{
+					break;
+				}
+
+				if (!isSignedIn || generation != _refreshLoopGeneration)
 				{
 					break;
 				}
@@ -236,8 +243,9 @@ namespace StudioRuntimes.Login
 			user = new StudioUser(auth.userSession);
 			user.UpdateAvatar(loginPersistence.userAvatar);
 
-			// The loop runs detached; it stops only when isSignedIn turns false or Dispose cancels
-			// the token.
+			// The loop runs detached; it stops when isSignedIn turns false, a newer loop starts, or
+			// Dispose cancels the token.
+			_refreshLoopGeneration++;
 			TaskHelper.FireAndForgetExecute(AutoRefreshSignInTokenEveryInterval());
 			onUserLoginSuccess?.Invoke(this, user);
 
