@@ -87,11 +87,17 @@ namespace StudioRuntimes.Managers
 			// separately, and only the first stored task is shared.
 			_currentPromoTileImageDownloadingTasks.TryAdd(tile.Id, downloadAndDecodeImageTask);
 
-			var imagePngByteArray = await downloadAndDecodeImageTask;
-			// Removed once finished, so a later call downloads again rather than reusing a
-			// completed result.
-			_currentPromoTileImageDownloadingTasks.TryRemove(tile.Id, out _);
-			return imagePngByteArray;
+			try
+			{
+				var imagePngByteArray = await downloadAndDecodeImageTask;
+				return imagePngByteArray;
+			}
+			finally
+			{
+				// Removed once finished, so a later call downloads again rather than reusing a
+				// completed result.
+				_currentPromoTileImageDownloadingTasks.TryRemove(tile.Id, out _);
+			}
 		}
 
 		/// <summary>
@@ -105,9 +111,15 @@ namespace StudioRuntimes.Managers
 			Task<byte[]> downloadAndDecodeImageTask = DownloadImageByteArray(versionInfo.ImageUrl);
 			_currentReleaseInfoImageDownloadingTasks.TryAdd(versionInfo.Version, downloadAndDecodeImageTask);
 
-			var imagePngByteArray = await downloadAndDecodeImageTask;
-			_currentReleaseInfoImageDownloadingTasks.TryRemove(versionInfo.Version, out _);
-			return imagePngByteArray;
+			try
+			{
+				var imagePngByteArray = await downloadAndDecodeImageTask;
+				return imagePngByteArray;
+			}
+			finally
+			{
+				_currentReleaseInfoImageDownloadingTasks.TryRemove(versionInfo.Version, out _);
+			}
 		}
 
 		private async Task<byte[]> DownloadImageByteArray(string imageUrl)
