@@ -27,6 +27,7 @@ namespace StudioRuntimes.Managers
         public bool hasInternetConnectivity { get; private set; }
 
         private bool _isCheckingForInternetConnectivity = false;
+        private int _loopGeneration = 0;
         private readonly ILogger _logger;
 
         private readonly HttpClient _httpClient;
@@ -90,6 +91,7 @@ namespace StudioRuntimes.Managers
         private void StartCheckingForInternetConnectivityChangeTask()
         {
             _isCheckingForInternetConnectivity = true;
+            int generation = System.Threading.Interlocked.Increment(ref _loopGeneration);
             // The task is not awaited or kept; faults outside the try around
             // ChangeConnectivityState are not observed by anyone.
             Task.Run(async () =>
@@ -98,7 +100,7 @@ namespace StudioRuntimes.Managers
                 // reported to subscribers.
                 this.hasInternetConnectivity = await CheckForInternetConnectivityAsync();
 
-                while (_isCheckingForInternetConnectivity)
+                while (_isCheckingForInternetConnectivity && generation == System.Threading.Volatile.Read(ref _loopGeneration))
                 {
                     bool internetConnectivity = await CheckForInternetConnectivityAsync();
                     if (!hasInternetConnectivity.Equals(internetConnectivity))
