@@ -120,10 +120,18 @@ public class SceneManager : ISceneManager, IDisposable
             // does not load twice.
             _sceneIdToStudioSceneDictionary.Add(sceneAPI.SceneId, studioScene);
 
-            await Task.Run(async () =>
+            try
             {
-                await studioScene.LoadWorld(progress);
-            });
+                await Task.Run(async () =>
+                {
+                    await studioScene.LoadWorld(progress);
+                });
+            }
+            catch
+            {
+                _sceneIdToStudioSceneDictionary.Remove(sceneAPI.SceneId);
+                throw;
+            }
             // Runs after the background load completes, back on the caller's context.
             studioScene.world.PlaybackAtTime(EntityTypes.TimeLong.zero);
         }
@@ -144,15 +152,20 @@ public class SceneManager : ISceneManager, IDisposable
             throw new KeyNotFoundException($"Scene with id {sceneId} is not loaded");
         }
 
-        // Stop listening to socket events for this scene
-        _session.notifier.UnsubscribeToSceneAssetEvents();
+        bool isActiveScene = sceneId.Equals(activeSceneId);
+        if (isActiveScene)
+        {
+            // Stop listening to socket events for this scene
+            _session.notifier.UnsubscribeToSceneAssetEvents();
+        }
 
         // Raised before Dispose so listeners can still reach the scene through its id.
         onSceneUnloaded?.Invoke(this, sceneId.Value);
 
         studioScene.Dispose();
         _sceneIdToStudioSceneDictionary.Remove(sceneId);
-        // Cleared even when the unloaded scene was not the active one.
-        activeSceneId = null;
+        // Cleared only when the unloaded scene was the active one.
+        if (isActiveScene)
+            activeSceneId = null;
     }
 }
