@@ -33,12 +33,16 @@ namespace StudioRuntimes
             StudioRuntimeTask progressor = new StudioRuntimeTask(progressName, taskId, 0, 0);
             progressors.Add(progressor);
 
-            // If the awaited task throws, the progressor is never reported or removed and stays in
-            // the list.
-            await task;
-
-            progressor.Report(1f);
-            progressors.Remove(progressor);
+            // The progressor is reported and removed even if the awaited task throws.
+            try
+            {
+                await task;
+            }
+            finally
+            {
+                progressor.Report(1f);
+                progressors.Remove(progressor);
+            }
         }
 
         protected async Task<T> ExecuteProgressionTask<T>(Task<T> task, string progressName, StudioRuntimeTaskId taskId)
@@ -46,12 +50,17 @@ namespace StudioRuntimes
             StudioRuntimeTask progressor = new StudioRuntimeTask(progressName, taskId, 0, 0);
             progressors.Add(progressor);
 
-            T result = await task;
+            try
+            {
+                T result = await task;
 
-            progressor.Report(1f);
-            progressors.Remove(progressor);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                progressor.Report(1f);
+                progressors.Remove(progressor);
+            }
         }
     }
 }
