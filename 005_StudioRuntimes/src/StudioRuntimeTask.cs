@@ -41,9 +41,9 @@ namespace StudioRuntimes
             // 0.5.
             CurrentProgress = (float)Math.Round(Math.Clamp(value, CurrentProgress, 1f), 2); // 2 precision is enough if per pixel update on the application.
             if (CurrentProgress >= 1f) _autoProgressCancellationSource?.Cancel();
-            // Listeners receive the raw reported value, not the clamped and rounded
-            // CurrentProgress.
-            onProgressChanged?.Invoke(this, value);
+            // Listeners receive the clamped and rounded CurrentProgress, not the raw reported
+            // value.
+            onProgressChanged?.Invoke(this, CurrentProgress);
         }
 
         /// <summary>
@@ -70,9 +70,9 @@ namespace StudioRuntimes
                 {
                     await Task.Delay(AUTO_PROGRESS_UPDATE_INTERVAL);
                     duration += AUTO_PROGRESS_UPDATE_INTERVAL;
-                    // Each tick adds 0.01, so from 0 reaching 1 takes 100 ticks, about 3.3 seconds
-                    // at 33 ms.
-                    Report(CurrentProgress + AUTO_PROGRESS_RELATIVE_PROGRESS);
+                    // Each tick reports the elapsed share of the expected duration, so progress
+                    // reaches 1 as the expected duration elapses.
+                    Report(duration / _expectedDuration);
                 }
             });
         }
