@@ -229,6 +229,11 @@ namespace StudioRuntimes
             }
 
             var sceneData = await sceneAPI.LoadWorld(progress);
+            if (world != null)
+            {
+                world.onSetActiveClip -= World_onSetActiveClip;
+                world.onClearActiveClip -= World_onClearActiveClip;
+            }
             world = sceneData.world;
             foreach (var kvp in sceneData.assetToSceneElement)
             {
@@ -360,6 +365,8 @@ namespace StudioRuntimes
                 _logger.Error(e, "Error while trying to start liveinput check after loading world");
             }
             
+            _entitiesCommandManager.onCommandApplied -= EntitiesCommandManager_onCommandApplied;
+            _entitiesCommandManager.onUndoRedoStackUpdated -= _entitiesCommandManager_onUndoRedoStackUpdated;
             _entitiesCommandManager.onCommandApplied += EntitiesCommandManager_onCommandApplied;
             _entitiesCommandManager.onUndoRedoStackUpdated += _entitiesCommandManager_onUndoRedoStackUpdated;
             
@@ -369,8 +376,13 @@ namespace StudioRuntimes
             SetCoilProResidualVolume(sceneAPI.SceneId.Value);
             world.onSetActiveClip += World_onSetActiveClip;
             world.onClearActiveClip += World_onClearActiveClip;
+            onTrackerCommand -= World_SetNewtonTrackerAttachment;
             onTrackerCommand += World_SetNewtonTrackerAttachment;
 
+            sceneAPI.onSceneAssetAdded -= SceneAPI_onSceneAssetAdded;
+            sceneAPI.onSceneAssetDeleted -= SceneAPI_onSceneAssetDeleted;
+            sceneAPI.onSceneAssetGroupDeleted -= SceneAPI_onSceneAssetGroupDeleted;
+            sceneAPI.onSyncRequested -= SceneAPI_onSyncRequested;
             sceneAPI.onSceneAssetAdded += SceneAPI_onSceneAssetAdded;
             sceneAPI.onSceneAssetDeleted += SceneAPI_onSceneAssetDeleted;
             sceneAPI.onSceneAssetGroupDeleted += SceneAPI_onSceneAssetGroupDeleted;
@@ -1305,10 +1317,9 @@ namespace StudioRuntimes
             {
                 var asset = GetRmpAsset(sceneElements[i]);
                 assetIds[i] = asset.asset_id;
-                // Looks up the destination folder, not the element's current one, so the value
-                // stored for each element is the destination folder, or null when moving out of
-                // all folders.
-                var currentFolder = FindFolderById(newFolderId, folder?.GetFolderCategory() ?? FolderCategory.SCENE_WORLD);
+                // Looks up the element's current folder, or null when it is in none, so it can be
+                // removed from that folder after the move.
+                var currentFolder = FindFolderById(asset.folder_id);
                 arrayOfFoldersCurrentAssetsBelongIn.Add(sceneElements[i],currentFolder);
                 taskList.Add(UpdateRmpAssetFolder(asset,newFolderId));
             }
@@ -1416,7 +1427,7 @@ namespace StudioRuntimes
         public async Task EmptyFolderContents(StudioFolder folder)
         {
             if (!folder.IsPopulated()) return;
-            var sceneElements = folder.folderContents;
+            var sceneElements = folder.folderContents.ToList();
             AssetId[] assetIds = new AssetId[sceneElements.Count];
             FolderCategory category = folder.GetFolderCategory();
             for (int i = 0; i < sceneElements.Count; i++)
@@ -1490,13 +1501,15 @@ namespace StudioRuntimes
         {
             if (category == FolderCategory.SCENE_WORLD)
             {
-                // SCENE_WORLD searches every other category. When nothing matches, it falls
-                // through to line 1409, which looks SCENE_WORLD up directly.
+                // SCENE_WORLD searches every other registered category. When nothing matches, it
+                // returns null.
                 foreach (var x in new FolderCategoryValueEnumerator().Where(x => x != FolderCategory.SCENE_WORLD))
                 {
-                    var candidateFolder = FindFolderInListWithName(_folderCategoryToList[x], folderName);
+                    if (!_folderCategoryToList.TryGetValue(x, out var categorySpecificList)) continue;
+                    var candidateFolder = FindFolderInListWithName(categorySpecificList, folderName);
                     if (candidateFolder != null) return candidateFolder;
                 }
+                return null;
             }
             return FindFolderInListWithName(_folderCategoryToList[category], folderName);
         }
@@ -2327,10 +2340,10 @@ namespace StudioRuntimes
 
             foreach (var task in taskList)
             {
-                if (task.Result) return true;
+                if (!task.Result) return false;
             }
 
-            return false;
+            return true;
         }
 
         private async Task DeleteTexturesInEntityHierarchy(Entity targetEntity, RmpAsset rmpAsset)
