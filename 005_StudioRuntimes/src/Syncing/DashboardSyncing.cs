@@ -781,6 +781,8 @@ namespace StudioRuntimes.Syncing
                 return;
             }
 
+            try
+            {
             // The loop repeats while new requests arrive during a pass, so requests queued
             // mid-sync are handled before the lock is released.
             do
@@ -901,10 +903,18 @@ namespace StudioRuntimes.Syncing
             while (!self._syncQueue.IsEmpty);
 
             // The scene timer work runs while the dashboard lock is still held, so it never
-            // overlaps a dashboard pass. If it throws, the lock is not released.
+            // overlaps a dashboard pass. The lock is released even if it throws.
             SceneSyncing.SyncTimerCallbackAsync(self.SceneSyncing).GetAwaiter().GetResult();
-
+            }
+            catch (Exception ex)
+            {
+                // Caught here, as an exception leaving a timer callback would end the process.
+                self._logger.Error(ex, "An error has occurred while syncing.");
+            }
+            finally
+            {
             Monitor.Exit(s_syncingLockObject);
+            }
         }
 
         private void RaiseSyncingStarted(EventArgs args)
