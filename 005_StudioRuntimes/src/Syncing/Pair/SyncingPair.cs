@@ -10,6 +10,7 @@ namespace StudioRuntimes.Syncing.Pair
 		/// </summary>
 		public readonly bool IsOnlineChange => status == SyncPairStatus.NewOnline ||
 		                                       status == SyncPairStatus.ModifiedOnline ||
+		                                       status == SyncPairStatus.ModifiedOnlineDiff ||
 		                                       status == SyncPairStatus.DeletedOnline ||
 		                                       status == SyncPairStatus.PermanentlyDeletedOnline;
 		public TAsset localAsset { get; }
