@@ -66,7 +66,7 @@ namespace StudioRuntimes.TransformHandles.Position
     /// </summary>
     protected override ICommand CreateCommand(Vector3 originalValue)
     {
-      return new ChangeRetargetedSkinPositionOffsetCommand(_retargetedSkinConfigurationsComponent, originalValue);
+      return new ChangeRetargetedSkinPositionOffsetCommand(_retargetedSkinConfigurationsComponent, originalValue - _actor.transform.position);
     }
   }
 }
