@@ -149,7 +149,8 @@ namespace StudioRuntimes.TriggerMessages
         {
             if (isEnabled)
             {
-                await receiver.StartBroadcastListening(triggerPort);
+                if (!await receiver.StartBroadcastListening(triggerPort))
+                    return;
                 // Removing before adding keeps exactly one subscription across repeated starts.
                 receiver.onDataProcessed -= OnDataProcessed;
                 receiver.onDataProcessed += OnDataProcessed;
