@@ -69,9 +69,9 @@ namespace StudioRuntimes.Utilities
         }
 
         /// <summary>
-        /// The score is zero or negative and interfaces are sorted ascending. For example, an
+        /// The score is zero or negative and interfaces are sorted descending. For example, an
         /// address in the third favored range scores -2 and one outside every range scores -10, so
-        /// the ascending sort puts the lowest scores first.
+        /// the descending sort puts the highest scores first.
         /// </summary>
         internal static int GetNetworkInterfaceScore(this System.Net.NetworkInformation.NetworkInterface networkInterface)
         {
@@ -114,7 +114,7 @@ namespace StudioRuntimes.Utilities
             IEnumerable<System.Net.NetworkInformation.NetworkInterface> allNetworkInterfaces = NetworkHelper
                 .GetAllValidNetworkInterfaces()
                 .Where(x => !NetworkHelper.IsVirtualNetworkInterface(x))
-                .OrderBy(x => x.GetNetworkInterfaceScore());
+                .OrderByDescending(x => x.GetNetworkInterfaceScore());
 
             bool noValidNICs = allNetworkInterfaces.Count() == 0;
             // Without an interface there would be no receiver IP, so this fails early instead of
