@@ -118,8 +118,8 @@ namespace EntityMathematics.Extensions
         }
         public static Quaternion GetQuaternion(this Matrix4x4 matrix)
         {
-            // Treats the first matrix row as forward and the second as up.
-            return LookRotation(new Vector3(matrix.M11, matrix.M12, matrix.M13), new Vector3(matrix.M21, matrix.M22, matrix.M23));
+            // Treats the third matrix column as forward and the second as up, as ComposeMatrix lays them.
+            return LookRotation(new Vector3(matrix.M13, matrix.M23, matrix.M33), new Vector3(matrix.M12, matrix.M22, matrix.M32));
         }
     }
 
