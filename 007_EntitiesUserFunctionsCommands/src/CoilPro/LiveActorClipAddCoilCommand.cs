@@ -59,8 +59,8 @@ namespace EntitiesUserFunctions.Commands.CoilPro
             _liveActorClip.SetCoilProReferences(null, null, serializedValues);
             _liveActorClip.RemoveCoilProLayer(serializedValues);
             
-            // Undo also writes to doValues, so after Undo it holds the removal changes.
-            doValues = serializedValues.ToArray();
+            // Undo writes to undoValues, so after Undo it holds the removal changes.
+            undoValues = serializedValues.ToArray();
             
             return true;
         }
