@@ -105,7 +105,15 @@ namespace EntitiesUserFunctions.Commands
 		/// Performs the add layer action.
 		/// </summary>
 		/// <returns></returns>
-		public bool Redo() => Do();
+		public bool Redo()
+			{
+			if (_layer == null)
+				return Do();
+
+			List<object> cmds = new List<object>();
+			_clip.InsertLayer(_index, _layer, cmds);
+			return cmds.CommitBundledCommands(out _doPath, out _doValues);
+			}
 
 		/// <summary>
 		/// Performs the remove layer action.
