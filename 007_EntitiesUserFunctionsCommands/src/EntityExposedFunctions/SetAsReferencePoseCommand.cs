@@ -53,9 +53,11 @@ namespace EntitiesUserFunctions.Commands.EntityExposedFunctions
         {
             if (humanoidComponent == null) return false;
 
-            // The stored instance itself is assigned, so later edits to referencePose also change
-            // this command's snapshot.
-            humanoidComponent.referencePose = oldReferencePose;
+            // A copy of the stored instance is assigned, so later edits to referencePose do not
+            // change this command's snapshot.
+            HumanBodyPose restoredPose = new HumanBodyPose();
+            restoredPose.CopyFrom(oldReferencePose);
+            humanoidComponent.referencePose = restoredPose;
             return true;
         }
 
@@ -63,7 +65,9 @@ namespace EntitiesUserFunctions.Commands.EntityExposedFunctions
         {
             if (humanoidComponent == null) return false;
 
-            humanoidComponent.referencePose = newReferencePose;
+            HumanBodyPose redonePose = new HumanBodyPose();
+            redonePose.CopyFrom(newReferencePose);
+            humanoidComponent.referencePose = redonePose;
             return true;
         }
     }
