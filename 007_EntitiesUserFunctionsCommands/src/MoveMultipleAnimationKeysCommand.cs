@@ -66,13 +66,16 @@ namespace EntitiesUserFunctions.Commands {
 
         /// <summary>
         /// The arguments are the total offset from the start position, not an increment. Each call
-        /// adds the delta again on top of the current keys.
+        /// applies only the change since the previous call to the current keys.
         /// </summary>
         public void Move(TimeLong timeDif, float value) {
+            if (isDirty)
+                MoveNoUpdate(timeDif, value);
+            else
+                MoveNoUpdate(timeDif - this.offsetTime, value - this.offsetValue);
+
             this.offsetTime = timeDif;
             this.offsetValue = value;
-
-            MoveNoUpdate(timeDif, value);
 
             isDirty = false;
         }
