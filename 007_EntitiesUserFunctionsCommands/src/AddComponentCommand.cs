@@ -78,7 +78,7 @@ namespace EntitiesUserFunctions.Commands
             }
             // Runs even when no references were found, so world dependencies are resolved after
             // every add or remove.
-            entity.world.ResolveWorldDependencies();
+            entity.world?.ResolveWorldDependencies();
         }
 
         public string doPath { get; }

@@ -39,7 +39,7 @@ namespace EntitiesUserFunctions.Commands {
 		public bool Do() {
 			if (this.entity != null) {
 				this.entity.RemoveComponent(this.component);
-				this.entity.world.ResolveWorldDependencies();
+				this.entity.world?.ResolveWorldDependencies();
 				return true;
 			}
 			return false;
@@ -52,7 +52,7 @@ namespace EntitiesUserFunctions.Commands {
 				this.component = this.entity.components.Find(x => x.guid.Equals(this.component.guid));
 				if (this.component != null) {
 					this.entity.RemoveComponent(this.component);
-					this.entity.world.ResolveWorldDependencies();
+					this.entity.world?.ResolveWorldDependencies();
 					return true;
 				}
 			}
@@ -82,7 +82,7 @@ namespace EntitiesUserFunctions.Commands {
 				}
 			}
 
-			entity.world.ResolveWorldDependencies();
+			entity.world?.ResolveWorldDependencies();
 		}
 	}
 }
