@@ -41,10 +41,9 @@ namespace EntitiesUserFunctions.Commands.Transform {
         protected override void OnUpdate(object newValue) {
             var pos = (Vector3)newValue;
 
-            // Keeps the current local Y, so the drag stays at its present height; in world space
-            // this mixes a local Y into a world position.
+            // Keeps the current Y in the space being edited, so the drag stays at its present height.
             if (MoveInGroundPlane) {
-                pos.Y = TargetTransform.localPosition.Y;
+                pos.Y = IsLocalSpace ? TargetTransform.localPosition.Y : TargetTransform.position.Y;
             }
             
             if (IsLocalSpace) {
