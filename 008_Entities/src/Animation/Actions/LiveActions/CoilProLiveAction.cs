@@ -76,9 +76,9 @@ namespace Entities.Animation.Actions.LiveActions
                 layer.TryGetMainTargetEntityComponent(out KinematicModelComponent kinematicModelComponent ))
             {
                 var controlWeightPath = animatable.GetPathForAnimationAttributeInComponentByPropertyName(kinematicModelComponent, "InputControlWeight");
-                if (TryGetFCurve(MAIN_TARGET_REFERENCE_KEY, controlWeightPath.ToString(), out var foundCurve))
+                if (newLayerAction.TryGetFCurve(MAIN_TARGET_REFERENCE_KEY, controlWeightPath.ToString(), out var foundCurve))
                 {
-                    RemoveFCurve(MAIN_TARGET_REFERENCE_KEY, controlWeightPath.ToString());
+                    newLayerAction.RemoveFCurve(MAIN_TARGET_REFERENCE_KEY, controlWeightPath.ToString());
                 }
             }
         }
