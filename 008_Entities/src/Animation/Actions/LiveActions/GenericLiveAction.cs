@@ -136,6 +136,12 @@ namespace Entities.Animation.Actions.LiveActions
 						value = newPath.targetProperty.GetValue();
 					}
 
+					// Time values are stored as seconds so the curve holds a plain number.
+					if (value is TimeLong time)
+					{
+						value = (float)time.GetSeconds();
+					}
+
 					// Paths flagged to skip reduction, or any path when reduction is off, get a
 					// key every frame; the value must be a float or the cast throws.
 					if (!useConstKeyReducer || path.attribute.skipKeyReducer)
