@@ -36,6 +36,10 @@ namespace Entities.Animation.Actions.LiveActions
         {
             action = value;
             actionId = (action == null) ? Guid.Empty : action.guid;
+            if (action != null)
+            {
+                action.onGuidChange += Action_OnGuidUpdated;
+            }
         }
 
         /// <summary>
