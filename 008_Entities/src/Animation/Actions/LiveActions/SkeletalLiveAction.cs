@@ -61,15 +61,18 @@ namespace Entities.Animation.Actions.LiveActions
 			base.ApplyRecordedActionIntoANewLayerAction(actorClip, layer, newLayerAction, recordingLength);
 
 			// This assumes the recording was prepared by this class; if the cache was freed,
-			// skeletalFrameCache is null and the shortcut lines throw.
+			// skeletalFrameCache is null and no foot contact shortcuts are added.
 			var skeletalFrameCache = recordingFrameCache as SkeletalFrameCache;
 
 			// Add foot contact curves shortcuts to the layer
 			layer.curveShortcuts.Clear();
 			// The colours are packed ARGB values with partial alpha, red for the left foot and
 			// green for the right.
-			layer.curveShortcuts.Add(new CurveReference("Left Foot", liveTargetReferenceKey, skeletalFrameCache.leftFootContactPath, 0xBBFF0000u));
-			layer.curveShortcuts.Add(new CurveReference("Right Foot", liveTargetReferenceKey, skeletalFrameCache.rightFootContactPath, 0xBB00FF00u));
+			if (skeletalFrameCache != null)
+			{
+				layer.curveShortcuts.Add(new CurveReference("Left Foot", liveTargetReferenceKey, skeletalFrameCache.leftFootContactPath, 0xBBFF0000u));
+				layer.curveShortcuts.Add(new CurveReference("Right Foot", liveTargetReferenceKey, skeletalFrameCache.rightFootContactPath, 0xBB00FF00u));
+			}
 
 			// The layer must contain the main target reference, or the Find result is null and the
 			// next line throws.
