@@ -139,16 +139,13 @@ namespace Entities.Animation.Actions.LiveFrameCache
             var sensorHubFrame = (SensorHubFrame) baseFrame;
             var addKeyOptions = new FCurveUtils.AddKeyOptions(timeStamp, timeStampIndex, fraction: fraction);
 
-            int sensorCacheLength = _cacheSensorCurves.Length;
-
             // For each distinct sensor address look for the sensor component with the corresponding address.
             // If we found no component for a address we skip the _curveCache write for that address.
             // As soon as we found a component for an address we add it's values to the _curveCache
             
-            for (int i = 0; i < sensorCacheLength; i++)
+            for (int i = 0; i < sensorHubFrame.sensors.Length; i++)
             {
-                // This indexes frame sensors with the cache length, so the frame must hold at
-                // least as many sensor entries as there are cached sensors.
+                // Every sensor entry in the frame is visited, whatever the cache length.
                 ref SensorHubFrameMCU sensorInput = ref sensorHubFrame.sensors[i];
 
                 // Frame slots are matched to curve sets by sensor address, not by position. An
