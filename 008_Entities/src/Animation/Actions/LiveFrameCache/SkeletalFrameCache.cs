@@ -56,10 +56,10 @@ namespace Entities.Animation.Actions.LiveFrameCache
                 component.humanoid.component = skeletalFrameData;             
             
             if(component.definitionFrame.component == null)
-                component.definitionFrame.component = component.entity.FindImmediateChild("definitionFrame").GetComponent<SkeletalFrameComponent>();            
+                component.definitionFrame.component = component.entity.FindImmediateChild("definitionFrame")?.GetComponent<SkeletalFrameComponent>();            
             
             if(component.dynamicFrame.component == null)
-                component.dynamicFrame.component = component.entity.FindImmediateChild("dynamicFrame").GetComponent<SkeletalFrameComponent>();
+                component.dynamicFrame.component = component.entity.FindImmediateChild("dynamicFrame")?.GetComponent<SkeletalFrameComponent>();
 
             var definitionFrame = component.definitionFrame.component;
             var dynamicFrame = component.dynamicFrame.component;
