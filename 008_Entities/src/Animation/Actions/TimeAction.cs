@@ -233,9 +233,10 @@ namespace Entities.Animation.Actions
                 AnimatablePath animatablePath =
                     animatableComponent.GetPathForAnimationAttributeInComponentByPropertyName(component,
                         propertyName);
-                // Unlike create and key, there is no dot check here, so a dotted name with
-                // sub-targets still expands into its sub-targets.
-                if (animatablePath is AnimatableAnimationTargetPath targetPath &&
+                // As with create and key, a dotted name already addresses a single sub-target
+                // and is not expanded into sub-targets.
+                if (!propertyName.Contains('.') &&
+                    animatablePath is AnimatableAnimationTargetPath targetPath &&
                     targetPath.attribute.hasSubTargets
                 )
                 {
