@@ -148,7 +148,8 @@ namespace Entities.Animation.Actions
 			// stay backwards compatible for now 
 			else if (propertyType.IsEnum)
 			{
-				value = propertyType.GetDefaultValue();
+				// An enum with no DefaultValue attribute takes its zero value.
+				value = propertyType.GetDefaultValue() ?? Enum.ToObject(propertyType, 0);
 			}
 			return value;
 		}
@@ -196,7 +197,10 @@ namespace Entities.Animation.Actions
 						// Curves return floats, so an enum is truncated to int before conversion.
 						// For example, 2.7f becomes 2, which then maps to the enum member with
 						// value 2.
-						value = (int)(float)value;
+						if (value is float enumFloat)
+						{
+							value = (int)enumFloat;
+						}
 						value = Enum.ToObject(orginal.GetType(), value);
 					}
 					else
@@ -270,9 +274,9 @@ namespace Entities.Animation.Actions
 					IPostProcessable constraint = container.constraint as IPostProcessable;
 					if (constraint is not null && skipConstraints.Contains(constraint))
 					{
-						// This returns rather than continues, so the first skipped constraint also
-						// stops evaluation of every container after it in the list.
-						return;
+						// Only this container is skipped; the following containers are still
+						// evaluated.
+						continue;
 					}
 					container.Evaluate(animatables, time, blendmethod);
 				}
