@@ -106,6 +106,9 @@ namespace Entities.Animation
         [IgnoreMember]
         readonly Transform _rootTransformKeeper = new Transform();
 
+        [IgnoreMember]
+        float? _inputControlWeightKeeper;
+
         /// <summary>
         /// Parameterless constructor used by MessagePack when deserializing.
         /// </summary>
@@ -130,7 +133,8 @@ namespace Entities.Animation
             if (mainTargetNewton?.entity.TryGetComponent<KinematicModelComponent>(out var k) == true)
             {
                 // Weight 0 removes live input control from the IK model so playback alone drives
-                // the pose.
+                // the pose. The weight it had is kept so OnClipLeave can put it back.
+                _inputControlWeightKeeper = k.InputControlWeight;
                 k.SetInputControlWeight(0);
             }
             var mainTargetTransform = mainTargetNewton?.entity?.root?.transform;
@@ -148,6 +152,13 @@ namespace Entities.Animation
         internal override void OnClipLeave()
         {
             base.OnClipLeave();
+            //give control back to the ik once playback ends, with the weight it had before
+            if (_inputControlWeightKeeper is { } inputControlWeight &&
+                GetMainTargetNewton()?.entity.TryGetComponent<KinematicModelComponent>(out var k) == true)
+            {
+                k.SetInputControlWeight(inputControlWeight);
+            }
+            _inputControlWeightKeeper = null;
             var mainTargetTransform = GetMainTargetNewton()?.entity?.root?.transform;
             if (mainTargetTransform == null) return;
             mainTargetTransform.SetWorldPosition( _rootTransformKeeper.position);
