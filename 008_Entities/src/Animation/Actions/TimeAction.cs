@@ -134,10 +134,12 @@ namespace Entities.Animation.Actions
 
         /// <summary>
         /// Moves the curves, leaving xCurveCollection empty afterward. Everything runs under
-        /// curveThreadLock so readers never see a half-merged set.
+        /// curveThreadLock so readers never see a half-merged set. The shared pair guard is taken
+        /// before that lock, in the order AddCurves takes it, so two copies cannot wait on each other.
         /// </summary>
         public void MigrateCurves(AnimXCurveCollection xCurveCollection, TimeLong trimLength)
         {
+            lock (AnimXCurveCollection.pairLock)
             lock (fCurves.curveThreadLock)
             {
                 fCurves.AddCurves(xCurveCollection, trimLength);
@@ -154,6 +156,7 @@ namespace Entities.Animation.Actions
         /// </summary>
         public void CopyCurves(AnimXCurveCollection fCurveCollection, TimeLong trimLength)
         {
+            lock (AnimXCurveCollection.pairLock)
             lock (fCurves.curveThreadLock)
             {
                 //The copy is now the missing "Clone()"

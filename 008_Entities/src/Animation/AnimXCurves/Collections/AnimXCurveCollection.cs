@@ -28,6 +28,11 @@ namespace Entities.Animation.AnimXCurves.Collections
         /// </summary>
         [IgnoreMember()] public readonly object curveThreadLock = new object();
 
+        /// <summary>
+        /// Taken before holding the locks of two collections at once, so they are always acquired under one guard
+        /// </summary>
+        [IgnoreMember()] internal static readonly object pairLock = new object();
+
 
         /// <summary>
         /// Serialized under the key "curves". Renaming the key breaks existing saved data.
@@ -144,9 +149,9 @@ namespace Entities.Animation.AnimXCurves.Collections
         /// </summary>
         public void AddCurves(AnimXCurveCollection curves, TimeLong desireDuration)
         {
-            // Locks the source first and then this collection. Two threads adding each collection
-            // into the other in opposite directions could each hold one lock while waiting for the
-            // other.
+            // Locks the source first and then this collection, both under a shared guard so two
+            // threads adding each collection into the other cannot wait on each other.
+            lock (pairLock)
             lock (curves.curveThreadLock)
             {
                 lock (curveThreadLock)
@@ -168,6 +173,7 @@ namespace Entities.Animation.AnimXCurves.Collections
 
         public void CopyCurves(AnimXCurveCollection curves)
         {
+            lock (pairLock)
             lock (curves.curveThreadLock)
             {
                 lock (curveThreadLock)
