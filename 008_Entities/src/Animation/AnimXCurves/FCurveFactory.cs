@@ -52,8 +52,8 @@ namespace Entities.Animation.AnimXCurves
             if (totalTime.IsZero())
                 return src;
 
-            // Rounds up. Example: 1.5 s at 30 Hz gives 45 keys; 1.01 s at 30 Hz gives 31.
-            int numKeys = (int) Math.Ceiling(totalTime.GetSecondsDouble() * samplingRate);
+            // Rounds up and includes the end key. Example: 1.5 s at 30 Hz gives 46 keys; 1.01 s at 30 Hz gives 32.
+            int numKeys = (int) Math.Ceiling(totalTime.GetSecondsDouble() * samplingRate) + 1;
             // Only capacity is reserved, because keys are appended in the loop below.
             IAnimationCurve dst = CreateDefaultCurveForType(src.GetValueType(), keyType, numKeys, startTime, samplingRate,
                 true, 1);
@@ -61,7 +61,7 @@ namespace Entities.Animation.AnimXCurves
 
             for (int i = 0; i < numKeys; i++)
             {
-                // Key i sits at start + i / rate, so the last key lies at or before the end of the
+                // Key i sits at start + i / rate, so the last key lies at or after the end of the
                 // source.
                 var time = startTime + new TimeLong(i, samplingRate);
                 object value = src.Evaluate(time);
