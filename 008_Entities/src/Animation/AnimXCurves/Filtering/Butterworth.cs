@@ -300,11 +300,13 @@ namespace Entities.Animation.AnimXCurves.Filtering
             for (var i = 0; i < _numZeros; i++)
             {
                 _gain *= Blt(_zeros[i]);
+                _zeros[i] = (new Complex(2.0, 0.0) + _zeros[i] / _fs) / (new Complex(2.0, 0.0) - _zeros[i] / _fs);
             }
 
             for (var i = 0; i < _numPoles; i++)
             {
                 _gain /= Blt(_poles[i]);
+                _poles[i] = (new Complex(2.0, 0.0) + _poles[i] / _fs) / (new Complex(2.0, 0.0) - _poles[i] / _fs);
             }
 
             return true;
@@ -441,12 +443,12 @@ namespace Entities.Animation.AnimXCurves.Filtering
                 }
             }
 
-            _vectorTemp.Sort();
+            _vectorTemp.Sort((x, y) => x.Real != y.Real ? x.Real.CompareTo(y.Real) : x.Imaginary.CompareTo(y.Imaginary));
             _numZeros = _numPoles;
 
             for (var i = 0; i < _numZeros; i++)
             {
-                _zeros[i] = new Complex(1.0, 0.0);
+                _zeros[i] = new Complex(0.0, 0.0);
             }
 
             var val = 0;
