@@ -139,7 +139,7 @@ namespace Entities.Animation.AnimXCurves.Filtering
             if (CutOff == 0 || samplingRate == 0 || indata.Length < 2)
                 return indata;
 
-            var npts = indata.Length - 1;
+            var npts = indata.Length;
             var data = new double[npts + 4];
             var pdata = indata;
 
@@ -147,7 +147,7 @@ namespace Entities.Animation.AnimXCurves.Filtering
             for (; i < npts; i++) data[2 + i] = indata[i];
 
             data[0] = data[1] = indata[0];
-            data[npts + 2] = data[npts + 3] = indata[npts];
+            data[npts + 2] = data[npts + 3] = indata[npts - 1];
 
             var wc = Math.Tan(CutOff * Math.PI / samplingRate);
             var k1 = 1.414213562 * wc;
