@@ -10,9 +10,9 @@ namespace Entities.Animation.AnimXCurves.Filtering
     {
         public Int32 feather { get; set; } = 2;
 
-        public Int32 GetMaxChannelsCount() => 1;
+        public Int32 GetMaxChannelsCount() => 100;
         
-        public Int32 GetMinChannelsCount() => 100;
+        public Int32 GetMinChannelsCount() => 1;
 
         /// <summary>
         /// Stops at the first curve that cannot be filtered. Curves before it stay modified.
@@ -67,14 +67,14 @@ namespace Entities.Animation.AnimXCurves.Filtering
 
                     sum *= kernelStep;
                     curve.SetKeyValue(i, sum);
-                    // When the window reaches the end of the 1024-key buffer, the last feather
+                    // When the window reaches the end of the 1024-key buffer, the last 2 * feather
                     // keys are moved to the front and the following keys are loaded after them.
                     // chunkOffset rebases i so that chunkI starts again at 0.
                     if (chunkI == 1024 - kernelSize)
                     {
-                        var featherBytes = feather * keySize;
+                        var featherBytes = feather * 2 * keySize;
                         Array.Copy(buffer, copyLen - featherBytes, buffer, 0, featherBytes);
-                        Array.Copy(curve.keys, (i + 1) * keySize, buffer, featherBytes, Math.Min(1024 - feather, keyCount - i - 1) * keySize);
+                        Array.Copy(curve.keys, (i + feather + 1) * keySize, buffer, featherBytes, Math.Min(1024 - feather * 2, keyCount - i - feather - 1) * keySize);
 
                         chunkOffset = i - feather + 1;
                     }
