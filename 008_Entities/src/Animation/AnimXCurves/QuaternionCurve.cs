@@ -331,8 +331,8 @@ namespace Entities.Animation.AnimXCurves
             w.ClearBuffer();
         }
         /// <summary>
-        /// Leaves result untouched when any channel lacks a buffer; isAdditive is not applied here,
-        /// each component is overwritten.
+        /// Leaves result untouched when any channel lacks a buffer; with isAdditive each buffered
+        /// component is added to result, as in Evaluate, otherwise it is overwritten.
         /// </summary>
         public void GetBufferKeyValue(ref Quaternion result, int index, bool isAdditive)
         {
@@ -341,16 +341,16 @@ namespace Entities.Animation.AnimXCurves
             KeyInfo keyInfo = new KeyInfo();
 
             x.GetBufferKeyInfo(ref keyInfo, index);
-            result.X = keyInfo.value;
+            result.X = isAdditive ? result.X + keyInfo.value : keyInfo.value;
 
             y.GetBufferKeyInfo(ref keyInfo, index);
-            result.Y = keyInfo.value;
+            result.Y = isAdditive ? result.Y + keyInfo.value : keyInfo.value;
 
             z.GetBufferKeyInfo(ref keyInfo, index);
-            result.Z = keyInfo.value;
+            result.Z = isAdditive ? result.Z + keyInfo.value : keyInfo.value;
 
             w.GetBufferKeyInfo(ref keyInfo, index);
-            result.W = keyInfo.value;
+            result.W = isAdditive ? result.W + keyInfo.value : keyInfo.value;
         }
 
         /// <summary>

@@ -288,8 +288,8 @@ namespace Entities.Animation.AnimXCurves
             z.ClearBuffer();
         }
         /// <summary>
-        /// Returns with result unchanged if any channel lacks a buffer; isAdditive is ignored and
-        /// components are overwritten.
+        /// Returns with result unchanged if any channel lacks a buffer; with isAdditive the
+        /// buffered components are added to result, otherwise they overwrite it.
         /// </summary>
         public void GetBufferKeyValue(ref Vector3 result, int index, bool isAdditive)
         {
@@ -297,13 +297,13 @@ namespace Entities.Animation.AnimXCurves
             KeyInfo keyInfo = new KeyInfo();
 
             x.GetBufferKeyInfo(ref keyInfo, index);
-            result.X = keyInfo.value;
+            result.X = isAdditive ? result.X + keyInfo.value : keyInfo.value;
 
             y.GetBufferKeyInfo(ref keyInfo, index);
-            result.Y = keyInfo.value;
+            result.Y = isAdditive ? result.Y + keyInfo.value : keyInfo.value;
 
             z.GetBufferKeyInfo(ref keyInfo, index);
-            result.Z = keyInfo.value;
+            result.Z = isAdditive ? result.Z + keyInfo.value : keyInfo.value;
         }
 
         public bool AssignFrom(IAnimationCurve src)
