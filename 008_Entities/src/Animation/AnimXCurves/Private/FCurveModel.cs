@@ -100,8 +100,8 @@ namespace Entities.Animation.AnimXCurves.Private
         public void SetKeyCount(int newCount)
         {
             // A count below the current count or below the capacity only moves keyCount and leaves
-            // the bytes untouched. Any other larger count goes through Allocate, which starts from
-            // an empty buffer.
+            // the bytes untouched. Any other larger count goes through AllocateMore, which keeps
+            // the existing bytes.
             if (newCount < keyCount || newCount < _keyCapacity)
             {
                 // If we are shrinking in terms of key count, we just need to cap
@@ -111,7 +111,8 @@ namespace Entities.Animation.AnimXCurves.Private
             else if (newCount > keyCount)
             {
                 // If we are allocating the new keys, make sure we update the values
-                Allocate(newCount);
+                AllocateMore(newCount);
+                keyCount = newCount;
             }
         }
 
