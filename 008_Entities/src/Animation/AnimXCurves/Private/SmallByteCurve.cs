@@ -346,7 +346,7 @@ namespace Entities.Animation.AnimXCurves.Private
             // past the array.
             for (int i = 1; i < _curveModel.keyCount; i++)
             {
-                double ts = (float)keys[i].timestamp;
+                double ts = keys[i].timestamp.GetSecondsDouble();
                 diff = ts - prev;
 
                 if (diff > 5)
