@@ -173,10 +173,9 @@ namespace Entities.Animation.AnimXCurves
 
         public IAnimationCurve Copy()
         {
-            // The copy is sized from channel 0's key count and key type so that CopyFrom's
-            // key-count check can pass. CopyFrom's result is not checked, so a failed copy still
-            // returns the new curve.
-            var copyCurve = new MatrixCurve(keyCount, keyType);
+            // The copy is sized from channel 0's key count, key type, start time and sampling rate
+            // so that CopyFrom's key-count and rate checks pass.
+            var copyCurve = new MatrixCurve(keyCount, keyType, startTime, samplingRate);
             copyCurve.CopyFrom(this);
             return copyCurve;
         }

@@ -136,7 +136,7 @@ namespace Entities.Animation.AnimXCurves
         /// </summary>
         public IAnimationCurve Copy()
         {
-            var copy = new QuaternionCurve(keyCount, keyType);
+            var copy = new QuaternionCurve(keyCount, keyType, startTime, samplingRate);
             copy.CopyFrom(this);
             return copy;
         }

@@ -115,7 +115,7 @@ namespace Entities.Animation.AnimXCurves
         /// </summary>
         public IAnimationCurve Copy()
         {
-            var copy = new Vector3Curve(keyCount, keyType);
+            var copy = new Vector3Curve(keyCount, keyType, startTime, samplingRate);
             copy.CopyFrom(this);
             return copy;
         }
