@@ -519,7 +519,7 @@ namespace Entities.Animation
             //    - Don't needs to have its motion data applied in set in constraints
 
         //1- Reset Read layers
-            for (int i = 1; i < count; i++)
+            for (int i = 0; i < count; i++)
             {
                 var layer = layers[i];
 
