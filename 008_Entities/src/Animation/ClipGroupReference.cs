@@ -46,6 +46,7 @@ namespace Entities.Animation
             // Throws InvalidOperationException when value is null, because the null guid has no
             // Value.
             clipId = (clipGroup?.guid).Value;
+            clipGroup.onGuidChange += ClipGroup_OnGuidUpdated;
         }
 
         #endregion
