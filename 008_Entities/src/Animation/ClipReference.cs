@@ -42,9 +42,9 @@ namespace Entities.Animation
         public ClipReference(AnimationClip value) : this()
         {
             clip = value;
-            // Throws InvalidOperationException when value is null; this constructor also does not
-            // subscribe to guid changes.
+            // Throws InvalidOperationException when value is null.
             clipId = (clip?.guid).Value;
+            clip.onGuidChange += Take_OnGuidUpdated;
         }
 
         ~ClipReference()
