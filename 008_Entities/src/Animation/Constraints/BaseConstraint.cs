@@ -247,9 +247,8 @@ namespace Entities.Animation.Constraints
         }
 
         /// <summary>
-        /// Uses reflection to test every member whose declared type is exactly
-        /// IConstraintComponentReference; members declared as a concrete reference type are not
-        /// matched.
+        /// Uses reflection to test every member whose declared type is
+        /// IConstraintComponentReference or a type that implements it.
         /// </summary>
         public override bool DoesConstraintReferenceComponent(ReadOnlySpan<BaseAnimatableReference> animatables, EntityComponent entityComponent)
         {
@@ -258,7 +257,7 @@ namespace Entities.Animation.Constraints
 
             foreach (MemberInfo member in componentReferences)
             {
-                if (ReflectionHelper.GetObjectType(member).Equals(typeof(IConstraintComponentReference)))
+                if (typeof(IConstraintComponentReference).IsAssignableFrom(ReflectionHelper.GetObjectType(member)))
                 {
                     if ((ReflectionHelper.GetValue(member, this) as IConstraintComponentReference).GetReferencedEntityComponent(animatables) == entityComponent) return true;
                 }
