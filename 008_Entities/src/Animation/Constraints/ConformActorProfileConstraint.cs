@@ -38,7 +38,7 @@ public class ConformActorProfileConstraint : ComponentConstraint<ActorProfileCom
         
         var entity = profileComponent.entity;
         // A profile whose entity has no ghost component is left unchanged.
-        if (entity.GetComponent<NewtonComponent>().ghostComponent == null)
+        if (entity.GetComponent<NewtonComponent>()?.ghostComponent == null)
         {
             return;
         }
