@@ -413,9 +413,9 @@ public class FaceCaptureConstraint : ComponentConstraint<NewtonComponent>
 
             SetCorrectionAverage(FaceShapesDefinitions.Blendshapes.EyeLookOutL, FaceShapesDefinitions.Blendshapes.EyeLookOutR, Configuration.SyncEyesThreshold);
             SetCorrectionAverage(FaceShapesDefinitions.Blendshapes.EyeLookInL, FaceShapesDefinitions.Blendshapes.EyeLookInR, Configuration.SyncEyesThreshold);
-            // Up on one eye is paired with down on the other, as the sync pairs are given.
-            SetCorrectionAverage(FaceShapesDefinitions.Blendshapes.EyeLookUpL, FaceShapesDefinitions.Blendshapes.EyeLookDownR, Configuration.SyncEyesThreshold);
-            SetCorrectionAverage(FaceShapesDefinitions.Blendshapes.EyeLookDownL, FaceShapesDefinitions.Blendshapes.EyeLookUpR, Configuration.SyncEyesThreshold);
+            // Up on one eye is paired with up on the other, and down with down.
+            SetCorrectionAverage(FaceShapesDefinitions.Blendshapes.EyeLookUpL, FaceShapesDefinitions.Blendshapes.EyeLookUpR, Configuration.SyncEyesThreshold);
+            SetCorrectionAverage(FaceShapesDefinitions.Blendshapes.EyeLookDownL, FaceShapesDefinitions.Blendshapes.EyeLookDownR, Configuration.SyncEyesThreshold);
 
             SetCorrectionMaximum(FaceShapesDefinitions.Blendshapes.EyeSquintL, FaceShapesDefinitions.Blendshapes.EyeSquintR);
         }
