@@ -87,8 +87,8 @@ namespace Entities.Animation.Constraints
 			// In DEBUG mode only the hip pull is applied and the leg IK is skipped.
 			if (DEBUG) return;
 
-			Kinematic(humanoid, HumanBodyBone.RightFoot, HumanBodyBone.RightLowerLeg, leftfoot, LeftFootOrientation, enforcement);
-			Kinematic(humanoid, HumanBodyBone.LeftFoot, HumanBodyBone.LeftLowerLeg, rightfoot, RightFootOrientation, enforcement);
+			Kinematic(humanoid, HumanBodyBone.RightFoot, HumanBodyBone.RightLowerLeg, rightfoot, RightFootOrientation, enforcement);
+			Kinematic(humanoid, HumanBodyBone.LeftFoot, HumanBodyBone.LeftLowerLeg, leftfoot, LeftFootOrientation, enforcement);
 		}
 
 		public static void HipPose(HumanoidComponent humanoidComponent, Vector3 hipposition, float level, float blend)
