@@ -1075,6 +1075,9 @@ namespace Entities.Animation.Constraints
             shoulderRot = extrusionQ * shoulderRot;
 
             shoulderEntity.transform.SetModelRotation(shoulderRot);
+            // Children must be refreshed before the upper arm's model rotation is restored, or the
+            // upper arm would be set against a stale shoulder.
+            PropagateWorldRotationChange(shoulderEntity.transform, upperArmEntity.transform);
             // Restoring the upper arm keeps the arm's orientation while the shoulder moves.
             upperArmEntity.transform.SetModelRotation(upperArmRot);
         }
