@@ -1064,7 +1064,7 @@ namespace Entities.Animation.Constraints
             var adaa1 = fromToRotation2.ToEuler();
             if (weight < 1f) fromToRotation2 = Quaternion.Lerp(Quaternion.Identity, fromToRotation2, weight);
             var adaa4 = fromToRotation2.ToEuler();
-            b2.SetLocalRotation(fromToRotation2 * b2.modelRotation);
+            b2.SetModelRotation(fromToRotation2 * b2.modelRotation);
         }
 
         private static Vector3 GetDirectionToBendPoint(Vector3 direction, float directionMag, Vector3 bendDirection,
@@ -1120,7 +1120,7 @@ namespace Entities.Animation.Constraints
 
             // Result is in degrees despite the name: acos gives radians and 57.29578 converts
             // them, so a straight limb gives about 180.
-            var radians = (float) (Math.Acos(Vector3.Dot(normDiff1, normDiff2)) * 57.29578f);
+            var radians = (float) (Math.Acos(Mathf.Clamp(Vector3.Dot(normDiff1, normDiff2), -1, 1)) * 57.29578f);
             return radians;
         }
 
