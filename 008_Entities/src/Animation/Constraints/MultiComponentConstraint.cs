@@ -132,13 +132,13 @@ namespace Entities.Animation.Constraints
         }
 
         /// <summary>
-        /// MemberwiseClone shares the readonly list with the original, so the list must be cleared
-        /// and refilled with copies. The Clear call empties the clone's list, which at that point
-        /// is the same object as the original's list.
+        /// MemberwiseClone shares the readonly list with the original, so the clone is given its
+        /// own list, which is then filled with copies. The Clear call empties the clone's own list.
         /// </summary>
         public override BaseConstraint Copy()
         {
             var t = MemberwiseClone() as MultiComponentConstraint<T>;
+            typeof(MultiComponentConstraint<T>).GetField(nameof(constrainedComponents)).SetValue(t, new EventList<ConstraintComponentReference<T>>());
             t.constrainedComponents.Clear();
             for (int i = 0; i < constrainedComponents.Count; i++)
             {
