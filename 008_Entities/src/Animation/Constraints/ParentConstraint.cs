@@ -149,10 +149,10 @@ namespace Entities.Animation.Constraints
         {
             if (doPosition)
             {
-                // The local offset is multiplied by the scale offset before it goes through the
-                // source transform, so a non-unit scale offset moves the target point.
+                // The local offset goes straight through the source transform, which already
+                // applies the source scale.
                 var targetpositionoffset =
-                    positionoffset * scaleoffset;
+                    positionoffset;
                 var endPos =
                     source.TransformPoint(targetpositionoffset);
                 target.position = System.Numerics.Vector3.Lerp(target.position, endPos, blend);
@@ -170,10 +170,9 @@ namespace Entities.Animation.Constraints
             {
                 var A = target.lossyScale;
                 var B = source.lossyScale;
-                // Computes the target world scale as the constrained scale times source scale
-                // times offset. Dividing by the current world scale gives the factor to apply to
-                // localScale.
-                var TRS = A * B * scaleoffset;
+                // Computes the target world scale as the source scale times offset. Dividing by
+                // the current world scale gives the factor to apply to localScale.
+                var TRS = B * scaleoffset;
                 var newWorldScale = target.localScale * divVector(TRS,A);
                 target.localScale = System.Numerics.Vector3.Lerp(target.localScale, newWorldScale, blend);
             }
