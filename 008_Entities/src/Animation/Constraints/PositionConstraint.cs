@@ -49,9 +49,9 @@ namespace Entities.Animation.Constraints
         public override int componentCount => 2;
 
         /// <summary>
-        /// The offset is captured in world space. Execute with keepRelative enabled later rotates
-        /// this same offset by the source rotation, so snapping and executing agree only when the
-        /// source rotation is identity.
+        /// The offset is captured in world space, or in the source's rotated frame when keepRelative
+        /// is enabled, so that Execute rotating it by the source rotation reproduces the snapped
+        /// position.
         /// </summary>
         public override void Snap(ReadOnlySpan<BaseAnimatableReference> animatables)
         {
@@ -63,6 +63,7 @@ namespace Entities.Animation.Constraints
                 return;
             }
             positionOffset = transform.position - targetTransform.position;
+            if (keepRelative) positionOffset = System.Numerics.Vector3.Transform(positionOffset, System.Numerics.Quaternion.Inverse(targetTransform.rotation));
         }
         
         /// <summary>
