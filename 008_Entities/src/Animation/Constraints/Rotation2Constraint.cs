@@ -55,15 +55,13 @@ namespace Entities.Animation.Constraints
             var targetTransform2 = sourceComponent2.GetReferencedComponent(animatables);
             if (transform != null && targetTransform != null && targetTransform2 != null)
             {
-                var composite = System.Numerics.Quaternion.Slerp(
-                    targetTransform.rotation,
-                    targetTransform2.rotation,
-                    lerpAmount);
-                // Only rotationOffset is captured, and it is taken as the inverse of the
-                // constrained rotation times the blend. Execute, however, applies it on the right
-                // of source 1, so this is not the same relation that Execute uses.
-                var offsetrotation = transform.rotation.Invert() * composite;
+                // Each offset is taken as the inverse of its source rotation times the
+                // constrained rotation. Execute applies it on the right of that source,
+                // so both blended terms reproduce the current rotation.
+                var offsetrotation = targetTransform.rotation.Invert() * transform.rotation;
                 rotationOffset = offsetrotation.ToEuler();
+                var offsetrotation2 = targetTransform2.rotation.Invert() * transform.rotation;
+                rotationOffset2 = offsetrotation2.ToEuler();
             }
         }
         
