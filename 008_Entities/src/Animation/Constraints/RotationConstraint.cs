@@ -65,9 +65,9 @@ namespace Entities.Animation.Constraints
 
             if (target != null && source != null) {
                 // Captures the current relative rotation so Execute reproduces today's pose:
-                // target = source * offset gives offset = inverse(target) * source as written
+                // target = source * offset gives offset = inverse(source) * target as written
                 // here, then stored as Euler angles.
-                var quaternion = target.rotation.Invert() * source.rotation;
+                var quaternion = source.rotation.Invert() * target.rotation;
                 rotationOffset = quaternion.ToEuler();
             }
         }
