@@ -46,10 +46,10 @@ namespace Entities.Animation.Constraints
                 return;
             }
 
-            Run(skeletalComponent, humanoidComponent);
             _status = Status.OK;
+            Run(skeletalComponent, humanoidComponent);
             // Marks the body layer active only after a successful run; DeExecute clears it.
-            humanoidComponent.IsBodyLayerActive = true;
+            if (_status == Status.OK) humanoidComponent.IsBodyLayerActive = true;
         }
 
         public override void DeExecute(ReadOnlySpan<BaseAnimatableReference> animatables)
