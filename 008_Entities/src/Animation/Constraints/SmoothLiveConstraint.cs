@@ -128,7 +128,7 @@ namespace Entities.Animation.Constraints
             if (positionFilters == null)
                 return;
             foreach (var filter in positionFilters)
-                filter.beta = value * 0.001f;
+                filter.beta = value;
         }
         public void SetTranslationMinCutOff(float value)
         {
