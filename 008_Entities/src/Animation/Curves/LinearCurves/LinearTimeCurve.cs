@@ -130,11 +130,20 @@ public abstract class LinearTimeCurve<KeyType, ValueType> : TypedTimeCurve<KeyTy
         if (key is KeyType typedKey && keys.Contains(typedKey))
         {
             var oldIndex = sortedKeys.IndexOfValue(typedKey);
+            var oldTime = key.time;
             // The entry is removed under its old time before the time changes. Removing it
             // afterwards would miss it, because the sorted list is keyed by time.
             sortedKeys.RemoveAt(oldIndex);
 
             key.SetTime(newTime);
+
+            if (sortedKeys.ContainsKey(key.time))
+            {
+                _logger.Error("Error: another key already exists at the given time.");
+                key.SetTime(oldTime);
+                sortedKeys.Add(oldTime, typedKey);
+                return;
+            }
 
             sortedKeys.Add(key.time, typedKey);
             InvokeOnKeyMoved(key);
