@@ -173,8 +173,8 @@ namespace Entities.Animation.Layers {
             this._shortestfootindex = 0;
 
             _initializationComplete = true;
-            // The flag is set only when no hip curve is stored yet. Every completed run clears it
-            // again.
+            // The flag is set only when no hip curve is stored yet. Every run clears it again
+            // when it ends, completed or aborted.
             if(FootKinematicConstraint != null && IsCurveEmpty("hipPosition"))
                 FootKinematicConstraint.isPostProcessing = true;
         }
@@ -252,7 +252,11 @@ namespace Entities.Animation.Layers {
         protected override void OnEndPostProcess(bool isCompleted) {
             // An aborted run leaves the constraint curves as they were and keeps the partial
             // curves in the fields.
-            if (!isCompleted) return;
+            if (!isCompleted) {
+                if (FootKinematicConstraint != null)
+                    FootKinematicConstraint.isPostProcessing = false;
+                return;
+            }
 
             // This finishes the foot curves before they are handed to the constraint below.
             this._foot[LEFTFOOT].UpdateFootDown_forVision_Finish(_contacts[LEFTFOOT].positionCurve, 250);
