@@ -531,7 +531,11 @@ namespace Entities.Animation.Layers
         protected override void OnEndPostProcess(bool isCompleted)
         {
             if (!isCompleted)
+            {
+                if (locomotionLegacyConstraint != null)
+                    locomotionLegacyConstraint.isPostProcessing = false;
                 return;
+            }
 
             ReplaceCurve("hipPosition", _hipCurve);
             ReplaceCurve("LeftFootPosition", _contacts[0].positionCurve);
