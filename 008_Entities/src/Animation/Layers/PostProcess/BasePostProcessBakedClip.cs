@@ -70,6 +70,10 @@ namespace Entities.Animation.Layers.PostProcess
         /// </summary>
         public override bool ChangeRequest(TimeRangeLong changeTimeRange, bool inClipSpace = false)
         {
+            if (status == ProcessStatus.NotReady)
+            {
+                return false;
+            }
             SetStatus(ProcessStatus.PendingStart);
             return true;
         }
@@ -78,6 +82,10 @@ namespace Entities.Animation.Layers.PostProcess
 
         public override void Restart()
         {
+            if (status == ProcessStatus.NotReady)
+            {
+                return;
+            }
             SetStatus(ProcessStatus.PendingStart);
         }
 
