@@ -153,7 +153,7 @@ namespace Entities.Animation.Layers.PostProcess
 
                 // The target layer is switched off during baking and switched back on only when
                 // every frame is done, so an interrupted bake leaves it inactive.
-                bakedTargetLayer.isLayerActive = false;
+                if (bakedTargetLayer != null) bakedTargetLayer.isLayerActive = false;
                 BaseClip.PlaybackAnimationPassFlow(firstFrameTime, animatables.ToArray(), animatablesCount, _sourceLayers);
 
                 OnStartPostProcess(currentFrame, totalFrames, firstFrameTime);
@@ -180,7 +180,7 @@ namespace Entities.Animation.Layers.PostProcess
                     OnEndPostProcess(isCompleted);
                     prevTimelineTime = timelineTime;
 
-                    bakedTargetLayer.isLayerActive = true;
+                    if (bakedTargetLayer != null) bakedTargetLayer.isLayerActive = true;
                     SetStatus(ProcessStatus.Idling);
                 }
             }

@@ -122,7 +122,7 @@ namespace Entities.Animation.Layers.PostProcess
             var humanoid = postHumanoid;
             var animatable = postAnimatable;
 
-            if (humanoid == null || animatable == null)
+            if (humanoid == null || animatable == null || bakedCurves == null)
                 return;
 
             // Each frame overwrites key time and value at the same index, so a rebake replaces old
