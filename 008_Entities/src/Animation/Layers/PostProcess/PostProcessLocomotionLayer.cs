@@ -73,7 +73,7 @@ namespace Entities.Animation.Layers.PostProcess
 
             // If the tracker confidence curve has more than one key, or a single positive value at
             // time zero, partial post processing from a control point is turned off.
-            if (liveDeviceComponent != null)
+            if (liveDeviceComponent != null && locomotionComponent != null)
             {
                 // The curve is found by the animatable key joined to the property path with "|",
                 // so both must match how the base curves were stored.
