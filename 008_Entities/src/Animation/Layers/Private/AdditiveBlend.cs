@@ -78,13 +78,15 @@ namespace Entities.Animation.Layers.Private
         public override Quaternion Evaluate(Quaternion value1, Quaternion value2) => value1 * Quaternion.Lerp(Quaternion.Identity, value2, blendvalue);
 
         /// <summary>
-        /// This typed overload always uses scale blending and ignores the scale flag.
+        /// This typed overload uses scale blending when the scale flag is set, and adds the weighted offset otherwise.
         /// </summary>
         public override Vector3 Evaluate(Vector3 value1, Vector3 value2, bool scale)
-            => new Vector3(
+            => scale
+            ? new Vector3(
                 ScaleBlend(value1.X, value2.X, blendvalue),
                 ScaleBlend(value1.Y, value2.Y, blendvalue),
-                ScaleBlend(value1.Z, value2.Z, blendvalue));
+                ScaleBlend(value1.Z, value2.Z, blendvalue))
+            : value1 + value2 * blendvalue;
 
         public override Vector3 Evaluate(Vector3 value1, Vector3 value2) => value1 + value2 * blendvalue;
         public override bool Evaluate(bool value1, bool value2) => value1 || value2;
