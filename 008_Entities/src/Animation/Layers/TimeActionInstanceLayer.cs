@@ -52,7 +52,7 @@ namespace Entities.Animation.Layers
         public override void Deserialize(IWorldOfEntities world)
         {
             base.Deserialize(world);
-            timeAction.Deserialize(world);
+            timeAction?.Deserialize(world);
             if (timeAction != null)
             {
                 // Removing before adding keeps each handler subscribed only once if Deserialize
