@@ -744,10 +744,10 @@ namespace Entities.Animation
         {
             foreach (var layer in layers)
             {
-                // Unlike GetCoilProLayer, a layer with a null action throws here. Only the first
+                // As in GetCoilProLayer, layers without an action are skipped. Only the first
                 // match is removed, then the loop stops right after Remove, before the enumeration
                 // continues over the changed list.
-                if (layer.action.GetFirstConstraintByType<SmartglovesCoilProConstraint>() != null)
+                if (layer.action?.GetFirstConstraintByType<SmartglovesCoilProConstraint>() != null)
                 {
                     _logger?.Information("Contains Coil Pro Layer, Removing..");
                     Remove(layer, bundledCommands);
