@@ -31,12 +31,12 @@ namespace Entities.Animation
         }
 
         /// <summary>
-        /// This constructor assigns take directly, so no guid-change handler is attached and takeId
-        /// stays empty until SetTake is called.
+        /// This constructor goes through SetTake, so the guid-change handler is attached and takeId
+        /// matches the given clip.
         /// </summary>
         public LiveClipReference(LiveActorClip value) : this()
         {
-            take = value;
+            SetTake(value);
         }
 
         /// <summary>
