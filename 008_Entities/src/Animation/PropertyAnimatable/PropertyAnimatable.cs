@@ -165,7 +165,8 @@ namespace Entities.Animation.PropertyAnimatable
             {
                 var layerOverride = layers[srcIndex].isOverride;
                 var curves = layers[srcIndex].curves;
-                // This throws when the source layer has no curves.
+                // A source layer without curves cannot be duplicated.
+                if (curves == null) return false;
                 var alloccurves = AllocTypedCurve(curves.keyCount, curves.keyType, curves.startTime, curves.samplingRate);
                 layers.Add(new PropertyAnimatableLayer<DataType>
                 {
@@ -384,9 +385,8 @@ namespace Entities.Animation.PropertyAnimatable
 
             foreach (var layer in layers)
             {
-                // This condition is inverted: disabled layers are skipped only when skipDisabled
-                // is false.
-                if (!skipDisabled && !layer.isEnabled)
+                // Disabled layers are skipped only when skipDisabled is true.
+                if (skipDisabled && !layer.isEnabled)
                     continue;
 
                 if (skipLayerID != AnimatableLayerID.INVALID && layer.id == skipLayerID)
@@ -515,7 +515,7 @@ namespace Entities.Animation.PropertyAnimatable
         {
             if (useLayers && HasLayers())
             {
-                return EvaluateLayers(time);
+                return EvaluateLayers(time, true);
             }
 
             if (getter != null)
