@@ -27,8 +27,10 @@ namespace Entities.Animator {
         /// </summary>
         public void Dispose() {
             StopRunning();
-            _postProcessLayers.Clear();
-            sceneLayers.Clear();
+            lock (_sceneLayersLock) { //lock sceneLayers access (Clear and Foreach run on different threads)
+                sceneLayers.Clear();
+                _areSceneLayersModified = true;
+            }
         }
 
         #region POST PROCESS FIELDS
@@ -188,30 +190,31 @@ namespace Entities.Animator {
         /// away. An already running worker wakes on the same event.
         /// </summary>
         private void PostProcessStart() {
-            isRunning = true;
-            _dataEvent.Set();
-            // Blocks the caller until any previous worker has released _exitSignal, so two workers
-            // never run at once.
-            if (_solverThread == null || !_solverThread.IsAlive) {
-                _exitSignal.Wait();
-                _exitSignal = new SemaphoreSlim(0, 1);
-                _solverThread = new Thread(() => {
-                    PostProcessLoop();
-                });
-                _solverThread.IsBackground = true;
-                _solverThread.Start();
+            lock (_sceneLayersLock) {
+                isRunning = true;
+                _dataEvent.Set();
+                // Blocks the caller until any previous worker has released _exitSignal, so two workers
+                // never run at once.
+                if (_solverThread == null || !_solverThread.IsAlive) {
+                    _exitSignal.Wait();
+                    _exitSignal = new SemaphoreSlim(0, 1);
+                    _solverThread = new Thread(() => {
+                        PostProcessLoop();
+                    });
+                    _solverThread.IsBackground = true;
+                    _solverThread.Start();
+                }
             }
 
         }
 
         /// <summary>
-        /// Removes only the first post layer found for each clip. Other layers of the same clip
-        /// stay registered.
+        /// Removes every post layer found for each clip.
         /// </summary>
         public void LeaveClip(IClipPlayer clip) {
             lock(_sceneLayersLock) { //lock sceneLayers access (Clear and Foreach run on different threads)
                 foreach (AnimationClip animationClip in clip.GetClips()) {
-                    if (sceneLayers.Find(e => e.animationClip == animationClip) is BasePostProcessLayer postLayer) {
+                    foreach (BasePostProcessLayer postLayer in sceneLayers.FindAll(e => e.animationClip == animationClip)) {
                         postLayer.ClearClipReferences();
                         sceneLayers.Remove(postLayer);
                         _areSceneLayersModified = true;
@@ -229,7 +232,8 @@ namespace Entities.Animator {
             // Clearing isRunning lets the worker leave its outer loop after the current run. The
             // await then waits for that run's finish signal.
             isRunning = false;
-            await WaitForFinishAsync();
+            if (_solverThread != null && _solverThread.IsAlive)
+                await WaitForFinishAsync();
         }
 
         public void CurrentTimeChanged(TimeLong currentTime, bool isPlaying) {
@@ -290,7 +294,7 @@ namespace Entities.Animator {
 
         private void PostProcessLoop()
         {
-            while (isRunning || _isFirstEntry) {
+            while (true) {
                 _isFirstEntry = false;
 
                 // The one-second timeout lets the loop notice isRunning going false even when no
@@ -389,9 +393,16 @@ namespace Entities.Animator {
                 _finishSignal.Release();
 
                 // The worker stops by itself once no layers are left and no change is pending.
-                if (!_areSceneLayersModified && _postProcessLayers.Count == 0) {
-                    //If no more post processing is necessary
-                    isRunning = false;
+                lock (_sceneLayersLock) {
+                    if (!_areSceneLayersModified && _postProcessLayers.Count == 0) {
+                        //If no more post processing is necessary
+                        isRunning = false;
+                    }
+                    if (!isRunning) {
+                        if (_solverThread == Thread.CurrentThread)
+                            _solverThread = null;
+                        break;
+                    }
                 }
             }
             _exitSignal.Release();
