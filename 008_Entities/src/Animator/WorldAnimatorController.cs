@@ -294,7 +294,7 @@ namespace Entities.Animator
             // still caught next tick. _lastTime is committed only after listeners are told.
             var hasChanged = _lastTime != currentTime || !(_lastIsPlaying == isPlaying);
 
-            if ((isIdlingUpdate || isPlaying) && world.IsTimeToUpdateWorld(clockInfo.deltaTime)) {
+            if ((isIdlingUpdate || isPlaying) && world != null && world.IsTimeToUpdateWorld(clockInfo.deltaTime)) {
                 world.PlaybackAtTime(currentTime);
                 onWorldUpdated?.Invoke(world, null);
                 if (hasChanged) {
