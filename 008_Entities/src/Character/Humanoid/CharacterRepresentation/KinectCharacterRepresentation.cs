@@ -26,7 +26,7 @@ namespace Entities.Character.Humanoid.CharacterRepresentation
 
 			{ HumanBodyBone.LeftShoulder, "leftClavicle"},
 			{ HumanBodyBone.LeftUpperArm, "leftShoulder"},
-			{ HumanBodyBone.LeftLowerArm, "lefttElbow"},
+			{ HumanBodyBone.LeftLowerArm, "leftElbow"},
 			{ HumanBodyBone.LeftHand, "LeftWrist"},
 
 			{ HumanBodyBone.RightShoulder, "RightClavicle"},
