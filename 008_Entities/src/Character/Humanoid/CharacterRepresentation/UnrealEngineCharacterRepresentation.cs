@@ -463,13 +463,15 @@ namespace Entities.Character.Humanoid.CharacterRepresentation
                 if (TryGetEndOfSpine(out Bones mappedSpine))
                 {
                     humanoid.SetBoneEntityReference(HumanBodyBone.Chest,GetEntity(mappedSpine));
-                    // When the end of the spine is spine_03 or later, spine_02 and spine_03 also
-                    // fill the humanoid's Spine02 and Spine03 slots. The comparison relies on the
+                    // When the end of the spine is spine_03 or later, spine_02 and spine_03, where
+                    // mapped, also fill the humanoid's Spine02 and Spine03 slots. The comparison relies on the
                     // enum values rising from spine_01 to spine_05.
                     if (mappedSpine >= Bones.spine_03)
                     {
-                        humanoid.SetBoneEntityReference(HumanBodyBone.Spine02,GetEntity(Bones.spine_02));
-                        humanoid.SetBoneEntityReference(HumanBodyBone.Spine03,GetEntity(Bones.spine_03));
+                        if (IsBoneMapped(Bones.spine_02))
+                            humanoid.SetBoneEntityReference(HumanBodyBone.Spine02,GetEntity(Bones.spine_02));
+                        if (IsBoneMapped(Bones.spine_03))
+                            humanoid.SetBoneEntityReference(HumanBodyBone.Spine03,GetEntity(Bones.spine_03));
                     }
                 }
             }
