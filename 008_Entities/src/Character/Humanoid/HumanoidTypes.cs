@@ -239,8 +239,12 @@ namespace Entities.Character.Humanoid
             if (_rotations == null || _rotations.Length != other._rotations.Length) _rotations = new Quaternion[other._rotations.Length];
             System.Array.Copy(other._rotations, _rotations, other._rotations.Length);
 
-            if (_rollRotations == null || _rollRotations.Length != other._rollRotations.Length) _rollRotations = new Quaternion[other._rollRotations.Length];
-            System.Array.Copy(other._rollRotations, _rollRotations, other._rollRotations.Length);
+            if (other._rollRotations == null) _rollRotations = null;
+            else
+            {
+                if (_rollRotations == null || _rollRotations.Length != other._rollRotations.Length) _rollRotations = new Quaternion[other._rollRotations.Length];
+                System.Array.Copy(other._rollRotations, _rollRotations, other._rollRotations.Length);
+            }
         }
 
         public void CalculateRelativeTo(HumanBodyPose other)
