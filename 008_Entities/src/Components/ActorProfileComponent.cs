@@ -231,9 +231,8 @@ namespace Entities.Components
             for (int i = 0; i < _bones.Length; i++)
             {
                 TransformComponent transform = customHumanoid?.GetBoneEntity((HumanBodyBone)i)?.transform;
-                if (transform == null) { s_logger.Error($"{(HumanBodyBone)i}-custom entity is undefined."); }
-                // This runs even after the error is logged; a null target, or an unpaired source
-                // bone, throws inside CopyTo.
+                if (transform == null) { s_logger.Error($"{(HumanBodyBone)i}-custom entity is undefined."); continue; }
+                // An unpaired source bone throws inside CopyTo.
                 _bones[i].CopyTo(transform);
             }
 
@@ -242,9 +241,10 @@ namespace Entities.Components
             int index = 0;
             foreach (var entityHand in myHands)
             {
-                // The custom hands must have the same child names as this skeleton. A null hand in
-                // myHands throws here, and a finger slot never filled on this skeleton copies from
-                // null transforms.
+                // The custom hands must have the same child names as this skeleton. A missing hand
+                // is skipped, and a finger slot never filled on this skeleton copies from null
+                // transforms.
+                if (entityHand == null) { index++; continue; }
                 for (int i = 0; i < entityHand.childCount; i++)
                 {
                     TransformComponent entityFinger = entityHand.GetChild(i);
