@@ -99,13 +99,13 @@ public class ActorProfileData : IHaveActorDimensions, IEquatable<ActorProfileDat
         if (Color != other.Color)
             return false;
 
-        // Only this instance's keys are walked, and other.Measurements is indexed directly, so a
-        // key missing on the other side throws KeyNotFoundException. Keys held only by the other
+        // Only this instance's keys are walked, and a key missing on the other side falls back to
+        // the helper's default for that dimension. Keys held only by the other
         // instance are never compared.
         foreach (KeyValuePair<Dimension, float> pair in Measurements)
         {
             // If both values are autoset, they are equal.
-            float otherValue = other.Measurements[pair.Key];
+            float otherValue = other.GetDimensionValue(pair.Key);
 
             // Two autoset values count as equal even when their stored numbers differ.
             if (IsDimensionValueAutoset(pair.Value) && IsDimensionValueAutoset(otherValue))
