@@ -615,6 +615,7 @@ namespace Entities.Components.Animation
                                 attribute = animationTargetAttribute,
                                 property = deepAccessor,
                                 isScale = deepAccessor.IsAttributeDefined<ScaleVectorAttribute>(false),
+                                preExtrapolateAsDefault = animationTargetAttribute.preExtrapolateAsDefault,
                                 subProperty = deepAccessor.GetAccessor(subTargetString)
                             };
                             r.Add(path);
@@ -629,6 +630,7 @@ namespace Entities.Components.Animation
                             attribute = animationTargetAttribute,
                             property = deepAccessor,
                             isScale = deepAccessor.IsAttributeDefined<ScaleVectorAttribute>(false),
+                            preExtrapolateAsDefault = animationTargetAttribute.preExtrapolateAsDefault
                         };
                         r.Add(path);
                     }
@@ -875,10 +877,16 @@ namespace Entities.Components.Animation
                 
 
             MemberInfo memberInfo = null;
-            // A curve tag that matches no member gives a null memberInfo, and the next line then
-            // throws. So the null branch further down is reached only if memberInfo is non-null.
+            // A curve tag that matches no member gives a null memberInfo, which returns a cached
+            // null.
             memberInfo = ReflectionHelper.FindMemberOfAttribute<AnimationTargetAttribute>(component.GetType(),
                 (attr) => attr.curveTag == animationTargetID);
+            if (memberInfo == null)
+            {
+                _logger.Warning($"AnimatableComponent.ResolvePath => cannot find AnimationTargetAttribute with tag '{animationTargetID}'");
+                _animatableCacheDictionary.TryAdd(path, null);
+                return null;
+            }
             animationTargetAttribute = memberInfo.GetCustomAttribute<AnimationTargetAttribute>();
             // isScale is taken from ScaleVectorAttribute on the member itself.
             scaleVectorAttribute = memberInfo.GetCustomAttribute<ScaleVectorAttribute>();
@@ -1058,6 +1066,12 @@ namespace Entities.Components.Animation
             // outer component so it still belongs to the entity's component.
             memberInfo = ReflectionHelper.FindMemberOfAttribute<AnimationTargetAttribute>(currentObject.GetType(),
                 (attr) => attr.curveTag == animationTargetID);
+            if (memberInfo == null)
+            {
+                _logger.Warning($"AnimatableComponent.ResolvePath => cannot find AnimationTargetAttribute with tag '{animationTargetID}'");
+                _animatableCacheDictionary.TryAdd(path, null);
+                return null;
+            }
             animationTargetAttribute = memberInfo.GetCustomAttribute<AnimationTargetAttribute>();
             scaleVectorAttribute = memberInfo.GetCustomAttribute<ScaleVectorAttribute>();
             if (memberInfo.MemberType == MemberTypes.Property)
