@@ -33,7 +33,7 @@ namespace Entities.Components.Animation.IK
 
             if (System.Math.Abs(rollDelta) > 0f)
             {
-                return Quaternion.CreateFromAxisAngle(Axis, rollDelta) * delta;
+                return Quaternion.CreateFromAxisAngle(Axis, rollDelta * (float)(System.Math.PI / 180.0)) * delta;
             }
             else return delta;
         }
