@@ -380,7 +380,7 @@ namespace Entities.Components.Animation.IK
         /// </summary>
         public void UpdateBlend(float dt)
         {
-            if (IsTransition())
+            if (IsTransition() && !_isTransitionIKRequested)
             {
                 _blendTime += dt;
                 // With a zero duration this branch is taken on the first update, which avoids
