@@ -165,14 +165,14 @@ namespace Entities.Components.Constraints
 
             if (RotationSourceList != null && RotationSourceList.Count > 0)
             {
-                // Each source is lerped in with the weight left over from earlier ones. The first
+                // Each source is lerped in by its weight over the weight accumulated so far. The first
                 // positive-weight source uses t = 1 and fully replaces the identity.
-                float reminder = 1f;
+                float accumulated = 0f;
                 foreach (var target in RotationSourceList)
                 {
-                    if (target.Weight <= 0) continue;
-                    quaternion = Quaternion.Lerp(quaternion, target.GetRotation(local), reminder);
-                    reminder -= target.Weight;
+                    if (target.Weight <= 0 || target.RotationSource?.entity == null) continue;
+                    accumulated += target.Weight;
+                    quaternion = Quaternion.Lerp(quaternion, target.GetRotation(local), target.Weight / accumulated);
                 }
 
                 // The position-named Offset is applied here as an Euler rotation after blending.
