@@ -5,6 +5,7 @@ using Entities.Abstractions.Helper;
 using Entities.Enumerators;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using System.Text;
@@ -77,7 +78,7 @@ namespace Entities.Components
             csv.Append("Right_GroundReactionForce").Append(",,,");
             csv.Append("Left_GroundReactionForce").Append(",,,");
             csv.Append("GroundReactionForce").Append(",,,");
-            // Numbers are appended using the current culture, so a decimal comma would break the
+            // Numbers are appended using the invariant culture, so a decimal comma cannot break the
             // column layout.
             csv.Append("\n");
             for (var i = 0; i < this.RecordedRightFootForces.Count; i++)
@@ -85,9 +86,9 @@ namespace Entities.Components
                 var rightFootForce = this.RecordedRightFootForces[i];
                 var leftFootForce = this.RecordedLeftFootForces[i];
                 var groundReactionForce = this.RecordedFootForces[i];
-                csv.Append(rightFootForce.X).Append(",").Append(rightFootForce.Y).Append(",").Append(rightFootForce.Z).Append(",");
-                csv.Append(leftFootForce.X).Append(",").Append(leftFootForce.Y).Append(",").Append(leftFootForce.Z).Append(",");
-                csv.Append(groundReactionForce.X).Append(",").Append(groundReactionForce.Y).Append(",").Append(groundReactionForce.Z).Append(",");
+                csv.AppendFormat(CultureInfo.InvariantCulture, "{0},{1},{2},", rightFootForce.X, rightFootForce.Y, rightFootForce.Z);
+                csv.AppendFormat(CultureInfo.InvariantCulture, "{0},{1},{2},", leftFootForce.X, leftFootForce.Y, leftFootForce.Z);
+                csv.AppendFormat(CultureInfo.InvariantCulture, "{0},{1},{2},", groundReactionForce.X, groundReactionForce.Y, groundReactionForce.Z);
                 csv.Append("\n");
             }
 
