@@ -661,6 +661,9 @@ namespace Entities.Components
             // cosine of at least 0.85.
             if (doEnhanceChecks)
             {
+                if (rightupperleg.entity == null || rightfoot.entity == null || leftupperleg.entity == null || leftfoot.entity == null || leftlowerarm.entity == null || rightlowerarm.entity == null)
+                    return false;
+
                 Vector3 leftLeg = Vector3.Normalize(rightupperleg.entity.transform.position - rightfoot.entity.transform.position);
                 Vector3 rightLeg = Vector3.Normalize(leftupperleg.entity.transform.position - leftfoot.entity.transform.position);
 
@@ -678,8 +681,8 @@ namespace Entities.Components
                 if (llc < 0.85f)
                     return false;
 
-                Vector3 linkedRightLeg = Vector3.Normalize(rightfoot.entity.transform.position - rightlowerleg.entity.transform.position);
-                Vector3 linkedRightLegT = Vector3.Normalize(rightlowerleg.entity.transform.position - rightupperleg.entity.transform.position);
+                Vector3 linkedRightLeg = Vector3.Normalize(righthand.entity.transform.position - rightlowerarm.entity.transform.position);
+                Vector3 linkedRightLegT = Vector3.Normalize(rightlowerarm.entity.transform.position - rightupperarm.entity.transform.position);
 
                 var lrc = Mathf.Abs(Vector3.Dot(linkedRightLeg, linkedRightLegT));
 
