@@ -82,7 +82,7 @@ namespace Entities.Components.Limits
                         // Y and Z shift the range and the angle by 180 degrees before clamping,
                         // then shift back. X clamps directly. Keep this difference in mind if the
                         // axes are unified.
-                        float clampedValue = Mathf.Clamp(num, rotationLimitDataContainer.minRotation.Y + 180f, rotationLimitDataContainer.maxRotation.Y + 180f) - 180f;
+                        float clampedValue = Mathf.Clamp(num + 180f, rotationLimitDataContainer.minRotation.Y + 180f, rotationLimitDataContainer.maxRotation.Y + 180f) - 180f;
                         result.Y = (float)Math.Tan(0.5f * (clampedValue * Mathf.Deg2Rad));
                         rotationLimitDataContainer.lastRotationY = clampedValue;
                     }
@@ -97,7 +97,7 @@ namespace Entities.Components.Limits
                     }
                     else
                     {
-                        float clampedValue = Mathf.Clamp(num, rotationLimitDataContainer.minRotation.Z + 180f, rotationLimitDataContainer.maxRotation.Z + 180f) - 180f;
+                        float clampedValue = Mathf.Clamp(num + 180f, rotationLimitDataContainer.minRotation.Z + 180f, rotationLimitDataContainer.maxRotation.Z + 180f) - 180f;
                         result.Z = (float)Math.Tan(0.5f * (clampedValue * Mathf.Deg2Rad));
                         rotationLimitDataContainer.lastRotationZ = clampedValue;
                     }
