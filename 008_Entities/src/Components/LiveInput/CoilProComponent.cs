@@ -197,6 +197,7 @@ namespace Entities.Components.LiveInput
             // component is.
             mainCurves.UseCustomHeightCurve.SetKeyValue( 0, UseCustomHeight ? 1f : 0f );
             mainCurves.CustomHeightCurve.SetKeyValue( 0, CustomHeight );
+            mainCurves.CalibratedHeightCurve.SetKeyValue( 0, CalibratedHeight );
             liveAction.ClearAndKeyProperty( this, ANIMATABLE_KEY, nameof( MinimumRange ) );
             liveAction.ClearAndKeyProperty( this, ANIMATABLE_KEY, nameof( SafeRange ) );
             liveAction.ClearAndKeyProperty( this, ANIMATABLE_KEY, nameof( MaximumRange ) );
