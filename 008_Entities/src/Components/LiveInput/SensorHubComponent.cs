@@ -75,8 +75,8 @@ namespace Entities.Components.LiveInput
         {
             int magCount = 0;
             Vector3 magSum = Vector3.Zero;
-            // Reads the cache directly, so it must already be built.
-            foreach (var mcu in _cachedSensorComponents)
+            // Reads the sensors through GetAllMCUComponents, which builds the cache when needed.
+            foreach (var mcu in GetAllMCUComponents())
             {
                 if (!mcu.isOffline)
                 {
@@ -107,11 +107,11 @@ namespace Entities.Components.LiveInput
                 sensorComponents = _cachedSensorComponents;
                 return true;
             }
-            UpdateSensorComponentsCache();
+            bool found = UpdateSensorComponentsCache();
             sensorComponents = _cachedSensorComponents;
-            // Returns true even when no sensors were found, in which case sensorComponents is
+            // Returns false when no sensors were found, in which case sensorComponents is
             // null.
-            return true;
+            return found;
         }
         
         /// <summary>
