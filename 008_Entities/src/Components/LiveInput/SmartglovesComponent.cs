@@ -236,7 +236,7 @@ namespace Entities.Components.LiveInput
                 rawOrientation.Y = 180f;
                 handSensor.SetRawForwardDirection(rawOrientation);
                 for (byte i = THUMB_FINGER_ID;
-                     i < HAND_SENSOR_ID;
+                     i <= LITTLE_FINGER_ID;
                      i++)
                 {
                     
