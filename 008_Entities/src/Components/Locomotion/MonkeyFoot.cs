@@ -244,7 +244,7 @@ namespace Entities.Components.Locomotion
             for (var f = lockFrames[2]; f < deltaLockEnd; f++)
             {
                 var delta = Mathf.InverseLerp(lockFrames[2], deltaLockEnd, f);
-                legPositionsAdditive.AddKeyValue(f, -halfSpeed * (1 - delta));
+                legPositionsAdditive.AddKeyValue(f, halfSpeed * (1 - delta));
             }
         }
 
