@@ -35,6 +35,8 @@ namespace Entities.Components
         private Vector3[] _deformedVertices = null;
         [IgnoreMember] 
         private Vector3[][] _shapeVertexOffsets = null;
+        [IgnoreMember]
+        private int[] _cachedInvolvedIndices = null;
 
         public abstract event EventHandler<Vector3[]> onNormalsChanged;
         public abstract event EventHandler<Vector2[]> onUvChanged;
@@ -148,13 +150,9 @@ namespace Entities.Components
                 }
             }
 
-            // Reads rootBone.parent even when an entity is present, so a null root bone or parent
-            // throws here first.
-            Matrix4x4 meshTransformMatrix = rootBone.parent.localToWorldMatrix;
-            if (entity != null)
-            {
-                meshTransformMatrix = entity.transform.localToWorldMatrix;
-            }
+            // Reads rootBone.parent only when no entity is present, so a null root bone or parent
+            // throws here in that case.
+            Matrix4x4 meshTransformMatrix = entity != null ? entity.transform.localToWorldMatrix : rootBone.parent.localToWorldMatrix;
 
             var invertMeshTransform = new Matrix4x4();
             // A singular mesh transform, such as zero scale, cannot be undone. The method then
@@ -218,8 +216,9 @@ namespace Entities.Components
                     // Fix the worldspace of the bone parent... 
                     var bParent = cachedBonesParentTransform[bone];
                     // Parent is outside the bones: its current worldToLocalMatrix gives the local
-                    // matrix relative to the live parent.
-                    boneTRMatrix = bParent.worldToLocalMatrix * boneTRMatrix;
+                    // matrix relative to the live parent. A bone with no parent keeps the world matrix.
+                    if (bParent != null)
+                        boneTRMatrix = bParent.worldToLocalMatrix * boneTRMatrix;
                 }
 
                 // The transpose turns the matrix into the layout Decompose expects here. A matrix
@@ -248,10 +247,10 @@ namespace Entities.Components
             int channelCount = blendshape.numberOfChannels;
 
             // Prepare cache if needed
-            if (!IsVertexShapeOffsetCacheReady(vertexCount, involvedVertexCount, channelCount))
+            if (!IsVertexShapeOffsetCacheReady(vertexCount, involvedVertexCount, channelCount) ||
+                !IsInvolvedIndicesCacheMatch(useInvolveIndices ? involvedIndices : null))
             {
-                // The cache is rebuilt only when the counts change. A different set of indices
-                // with the same length reuses stale offsets.
+                // The cache is rebuilt when the counts or the set of involved indices change.
                 PrepareVertexShapeOffsetCache(vertexCount, involvedVertexCount, useInvolveIndices ? involvedIndices : null, channelCount, blendshape);
             }
 
@@ -303,8 +302,16 @@ namespace Entities.Components
                    _shapeVertexOffsets[0].Length == channelCount;
         }
 
+        private bool IsInvolvedIndicesCacheMatch(int[] involvedIndices)
+        {
+            if (involvedIndices == null || _cachedInvolvedIndices == null)
+                return involvedIndices == _cachedInvolvedIndices;
+            return involvedIndices.SequenceEqual(_cachedInvolvedIndices);
+        }
+
         private void PrepareVertexShapeOffsetCache(int vertexCount, int involvedVertexCount, int[] involvedIndices, int channelCount, Blendshape blendshape)
         {
+            _cachedInvolvedIndices = involvedIndices != null ? (int[])involvedIndices.Clone() : null;
             _deformedVertices = new Vector3[vertexCount];
             _shapeVertexOffsets = new Vector3[involvedVertexCount][];
 
