@@ -144,7 +144,7 @@ namespace Entities.Components
                 var numIndices = triangles.Length;
                 for (var index = 0; index < numIndices; index++)
                 {
-                    var controlIndex = triangles[index];
+                    var controlIndex = _triangleIndexToControlPoint != null ? _triangleIndexToControlPoint[index] : triangles[index];
                     if (!dictionary.ContainsKey(controlIndex))
                     {
                         dictionary.Add(controlIndex, new List<int> {index});
@@ -261,9 +261,9 @@ namespace Entities.Components
             set
             {
                 _bones = value;
-                // Adds to the mapping without clearing it, unlike rootBone, so assigning bones
-                // again appends entries.
-                _bonesMappingReference.AddComponent(value);
+                // Clears the mapping first, like rootBone, so assigning bones again replaces entries.
+                _bonesMappingReference.Clear();
+                if (value != null) _bonesMappingReference.AddComponent(value);
                 onBonesChanged?.Invoke(this, value);
             }
         }
