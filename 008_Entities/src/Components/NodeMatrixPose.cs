@@ -33,6 +33,7 @@ namespace Entities.Components
         public NodeMatrixPose(NodeMatrixPose source)
         {
             Name = source.Name;
+            IsBindPose = source.IsBindPose;
 
             // Deep Copy the nodes
             _nodes.Clear();
@@ -41,7 +42,7 @@ namespace Entities.Components
             _nodes.AddRange(new EntityReference[source._nodes.Count]);
             for (int i = 0; i < source._nodes.Count; i++)
             {
-                _nodes[i] = new EntityReference { entity = source._nodes[i].entity, entityId = source._nodes[i].entityId };
+                _nodes[i] = source._nodes[i] == null ? null : new EntityReference { entity = source._nodes[i].entity, entityId = source._nodes[i].entityId };
             }
             // Copy the matrices itself
             _transforms = new Matrix4x4[source._transforms.Length];
@@ -74,7 +75,7 @@ namespace Entities.Components
         /// Returns -1 when not found.
         /// </summary>
         public int Find(Guid nodeId)
-            => _nodes.FindIndex(e => e.entity?.guid == nodeId);
+            => _nodes.FindIndex(e => e?.entity?.guid == nodeId);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Guid GetNodeGuid(int index) => _nodes[index]?.entity?.guid ?? Guid.Empty;
@@ -105,7 +106,7 @@ namespace Entities.Components
         {
             foreach (EntityReference n in _nodes)
             {
-                n.Deserialize(world);
+                n?.Deserialize(world);
             }
         }
 
