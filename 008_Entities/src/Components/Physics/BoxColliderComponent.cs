@@ -73,7 +73,7 @@ namespace Entities.Components.Physics
             Vector3 direction = transform.InverseTransformDirection(ray.direction);
             Ray localSpaceRay = new Ray(origin, direction);
 
-            Bounds localSpaceAABB = new Bounds(Center, (Size / 2).Scale(entity.transform.lossyScale));
+            Bounds localSpaceAABB = new Bounds(Center, Size / 2);
             bool isIntersect = IntersectRayBox.HitBoundingBox(localSpaceAABB, localSpaceRay, out Vector3 hitPosition, out Vector3 hitNormal, out float hitDistance);
 
             intersectPoint = isIntersect ? transform.TransformPoint(hitPosition) : Vector3.Zero;
