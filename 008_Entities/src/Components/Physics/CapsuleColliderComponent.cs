@@ -61,13 +61,13 @@ namespace Entities.Components.Physics
         }
 
         /// <summary>
-        /// Each sphere centre is (Height - Radius)/2 from the centre along the axis. Example:
-        /// Height 1, Radius 0.5 puts the centres 0.25 each side.
+        /// Each sphere centre is Height/2 - Radius, but not less than 0, from the centre along the
+        /// axis. Example: Height 1, Radius 0.5 puts both centres on the centre.
         /// </summary>
         internal void Spheres(out Vector3 sphereA, out Vector3 sphereB)
         {
             Vector3 axis = Axis;
-            float localHalfCenter = (Height - Radius) / 2;
+            float localHalfCenter = MathF.Max(Height / 2 - Radius, 0f);
             Vector3 localCenter = entity.transform.TransformPoint(Center);
             sphereA = localCenter + entity.transform.TransformVector(axis * localHalfCenter);
             sphereB = localCenter + entity.transform.TransformVector(-axis * localHalfCenter);
