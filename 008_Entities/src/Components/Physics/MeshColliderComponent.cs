@@ -35,6 +35,7 @@ namespace Entities.Components.Physics
             set
 			{
                 _triangles = value;
+                lines = null;
 			}
         }
         
@@ -65,6 +66,7 @@ namespace Entities.Components.Physics
                 colliderLayer = 2;
                 _vertices = (Vector3[])meshcomponent.vertices.Clone();
                 _triangles = (int[])meshcomponent.triangles.Clone();
+                lines = null;
                 if(recalculatebounds)
                     RecalculateBounds();
             }
@@ -75,6 +77,8 @@ namespace Entities.Components.Physics
         /// </summary>
         public void FromMeshComponent(MeshComponent meshComponent, bool translatePosition = true)
         {
+            if (meshComponent == null)
+                return;
             colliderLayer = 2;
             CopyMeshComponent(meshComponent, false);
             if(translatePosition)
