@@ -129,6 +129,9 @@ public class ComponentReference<T> : IComponentReference, IComponentReferenceIDH
         if (componentIdInternal != default)
         {
             _component = GetFromIndexer(world);
+            // Removed first, so a reference deserialized again stays indexed once.
+            _component?.entity?.world?.Indexer?.DeIndexEntityComponentReference(componentIdInternal, this);
+            _component?.entity?.world?.Indexer?.IndexEntityComponentReference(componentIdInternal, this);
         }
         else
         {
