@@ -31,7 +31,7 @@ namespace Entities.Components.Reference
             internal set
             {
                 //World Indexer DeIndexing.
-                if(_entity != null)
+                if(_entity != null && _entity.world != null)
                     _entity.world.Indexer.DeIndexEntityReference(new EntityReferenceContainer(_entity.guid, this));
 
                 //World Indexer indexing.
