@@ -192,9 +192,8 @@ namespace Entities.Components
 
 		private Quaternion LimitRotation(Quaternion value)
 		{
-			// Unlike LimitPosition this dereferences entity directly, so it requires an entity to
-			// be attached.
-			var comp = entity.GetComponent<RotationLimitComponent>();
+			// With no entity attached no limit applies.
+			var comp = entity?.GetComponent<RotationLimitComponent>();
 			if (comp != null)
 			{
 				return comp.RotationLimit(value);
@@ -216,7 +215,7 @@ namespace Entities.Components
 
 		private Vector3 LimitScale(Vector3 value)
 		{
-			var comp = entity.GetComponent<ScaleLimitComponent>();
+			var comp = entity?.GetComponent<ScaleLimitComponent>();
 			if (comp != null)
 			{
 				return comp.ScaleLimit(value);
@@ -484,7 +483,7 @@ namespace Entities.Components
 				// World position is the parent position plus the local offset rotated by the
 				// parent and scaled by its lossy scale, e.g. parent at (1,0,0), scale 2, no
 				// rotation, local (1,0,0) gives (3,0,0).
-				_position = parent.position + parent.rotation.MultiplyWithVector(_localPosition).Scale(parent.lossyScale);
+				_position = parent.position + parent.rotation.MultiplyWithVector(_localPosition * parent.lossyScale);
 			}
 		}
 
@@ -746,7 +745,7 @@ namespace Entities.Components
 		[IgnoreMember]
 		public int childCount
 		{
-			get => entity.childCount;
+			get => entity?.childCount ?? 0;
 		}
 
 		public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
