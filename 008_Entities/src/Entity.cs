@@ -721,8 +721,9 @@ namespace Entities
 
             // Finally we create the new relationships/hierarchy of parent-children relationship on the entity
             parent?.RemoveChild(this);
-            // AddChild calls back into SetParent when IsParent is false; since parent is still old
-            // here, that recursion happens, and the parent field is set on the way back.
+            parent = newParent;
+            // AddChild calls back into SetParent when IsParent is false; since parent is already
+            // set here, that recursion does not happen.
             newParent?.AddChild(this, persistLocalValues);
 
             
