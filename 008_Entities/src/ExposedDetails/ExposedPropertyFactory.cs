@@ -562,7 +562,8 @@ namespace Entities.ExposedDetails
                                                              valueType: itemType,
                                                              rootDetail: rootDetail,
                                                              parentDetail: parentDetail,
-                                                             listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod);
+                                                             listItemFriendlyNameMethod: parentDetail.listItemFriendlyNameMethod,
+                                                             addListeners: false);
                     }
                     else if (typeof(IDictionary).IsAssignableFrom(itemType))
                     {

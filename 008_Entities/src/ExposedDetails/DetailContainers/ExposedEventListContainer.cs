@@ -100,11 +100,11 @@ namespace Entities.ExposedDetails.DetailContainers
         }
 
         /// <summary>
-        /// addListeners is ignored here; isListening stays false, so this constructor never
-        /// subscribes.
+        /// The flag is set before AddListeners so that the subscription honours it.
         /// </summary>
         public ExposedEventListContainer(int index, Type valueType, BaseExposedRootDetail rootDetail, ExposedContainer parentDetail, Func<object, string> listItemFriendlyNameMethod, bool addListeners = true) : base(index, valueType, rootDetail, parentDetail, listItemFriendlyNameMethod) 
         {
+            isListening = addListeners;
             AddListeners();
         }
 
