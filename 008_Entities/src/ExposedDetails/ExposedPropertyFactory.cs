@@ -349,8 +349,8 @@ namespace Entities.ExposedDetails
         /// <summary>
         /// This builds the detail for one member without walking its children, so path lookup
         /// creates only the nodes along the path. Unlike GetExposedDetails, it throws for
-        /// dictionaries and unsupported types instead of logging and skipping them. It has no
-        /// TimeFrameRate exclusion, so such a member resolves as a class container here.
+        /// dictionaries and unsupported types instead of logging and skipping them. Like the full
+        /// walk, it treats a TimeFrameRate member as a basic type, not a class container.
         /// </summary>
         private static BaseExposedDetail GetDirectExposedDetailForMember(MemberInfo member, BaseExposedRootDetail rootDetail, ExposedContainer parentDetail)
         {
@@ -394,7 +394,7 @@ namespace Entities.ExposedDetails
                 }
                 else { throw new ArgumentException(string.Format("Unsupported collection type: {0}:{1} ", member, member.GetObjectType())); }
             }
-            else if (member.IsCustomClass())
+            else if (member.IsCustomClass() && member.GetObjectType() != typeof(TimeFrameRate))
             {
                 return new ExposedClassContainer(memberInfo: member, rootDetail: rootDetail, parentDetail: parentDetail, attribute: member.GetCustomAttribute<ExposedPropertyAttribute>(true));
             }
