@@ -197,7 +197,8 @@ namespace Entities.Helper {
             bool endsWithTrueKey = false;
             TimeLong lastKeyTime = TimeLong.zero;
             if (curve.GetKeyBoolValue(keyCount - 1)) {
-                duplicateIndices.Add(keyCount - 1);
+                if (duplicateIndices.Count == 0 || duplicateIndices[duplicateIndices.Count - 1] != keyCount - 1)
+                    duplicateIndices.Add(keyCount - 1);
                 endsWithTrueKey = true;
                 lastKeyTime = curve.GetKeyTime(keyCount - 1);
             }
