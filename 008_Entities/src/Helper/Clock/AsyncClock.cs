@@ -5,6 +5,8 @@ namespace Entities.Helper.Clock
 {
     public class AsyncClock : ClockBase
     {
+        private int runId;
+
         /// <summary>
         /// This is async void, so exceptions cannot be awaited by the caller. The loop resumes on
         /// the captured context after each delay.
@@ -14,8 +16,9 @@ namespace Entities.Helper.Clock
             startTimeTicks = Stopwatch.GetTimestamp();
             lastTimeTicks = startTimeTicks;
             isRunning = true;
+            int myRun = ++runId;
 
-            while (isRunning)
+            while (isRunning && myRun == runId)
             {
                 long timeNow = Stopwatch.GetTimestamp();
                 float deltaTimeSec = (float)(timeNow - lastTimeTicks) / Stopwatch.Frequency;
