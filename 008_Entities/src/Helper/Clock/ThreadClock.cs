@@ -30,7 +30,7 @@ namespace Entities.Helper.Clock
             startTimeTicks = Stopwatch.GetTimestamp();
             lastTimeTicks = startTimeTicks;
 
-            while (isRunning) {
+            while (isRunning && thread == Thread.CurrentThread) {
                 long timeNow = Stopwatch.GetTimestamp();
                 float deltaTimeSec = (float)(timeNow - lastTimeTicks) / Stopwatch.Frequency;
                 lastTimeTicks = timeNow;
