@@ -173,10 +173,16 @@ namespace Entities.Helper
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static bool CompareValues(System.Numerics.Matrix4x4 value1, System.Numerics.Matrix4x4 value2)
         {
-            // Values match when value1 times the inverse of value2 is the identity; the result of
-            // Invert is not checked.
-            System.Numerics.Matrix4x4.Invert(value2, out var invValue);
-            return (value1 * invValue).IsIdentity;
+            // Values match when every element differs by less than the threshold.
+            var d = value1 - value2;
+            return Math.Abs(d.M11) < KEY_REDUCER_THRESHOLD && Math.Abs(d.M12) < KEY_REDUCER_THRESHOLD
+                && Math.Abs(d.M13) < KEY_REDUCER_THRESHOLD && Math.Abs(d.M14) < KEY_REDUCER_THRESHOLD
+                && Math.Abs(d.M21) < KEY_REDUCER_THRESHOLD && Math.Abs(d.M22) < KEY_REDUCER_THRESHOLD
+                && Math.Abs(d.M23) < KEY_REDUCER_THRESHOLD && Math.Abs(d.M24) < KEY_REDUCER_THRESHOLD
+                && Math.Abs(d.M31) < KEY_REDUCER_THRESHOLD && Math.Abs(d.M32) < KEY_REDUCER_THRESHOLD
+                && Math.Abs(d.M33) < KEY_REDUCER_THRESHOLD && Math.Abs(d.M34) < KEY_REDUCER_THRESHOLD
+                && Math.Abs(d.M41) < KEY_REDUCER_THRESHOLD && Math.Abs(d.M42) < KEY_REDUCER_THRESHOLD
+                && Math.Abs(d.M43) < KEY_REDUCER_THRESHOLD && Math.Abs(d.M44) < KEY_REDUCER_THRESHOLD;
         }
     }
 }
