@@ -200,9 +200,9 @@ namespace Entities.Helper
         public static void Bezier(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Color color, int segments = 12)
         {
             var prev = a;
-            // Samples t from 0 to (segments-1)/segments.
+            // Samples t from 1/segments to 1.
             var step = 1f / segments;
-            for (int i = 0; i < segments; i++)
+            for (int i = 1; i <= segments; i++)
             {
                 var t = step * i;
                 var current = Entities.Helper.Bezier.GetPoint(a, b, c, d, t);
