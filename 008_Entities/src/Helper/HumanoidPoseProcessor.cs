@@ -65,17 +65,17 @@ namespace Entities.Helper
                     selfBoneTransform.SetLocalRotation(sourceBoneTransform.localRotation);
                 }
             }
+            _areDirtyTransformsHi = true;
         }
 
         public void CopyTransformComponentsToHiPose(HumanoidComponent sourceHumanoid, bool skipFingers = true)
         {
             foreach(var kvp in sourceHumanoid.entitybones)
             {
-                // Stops at the left hand instead of skipping it, so every bone after it in the
-                // dictionary's order is left out.
-                if(skipFingers && kvp.Key == HumanBodyBone.LeftHand)
+                // Skips only the finger bones; every other bone is still copied.
+                if(skipFingers && kvp.Key >= HumanBodyBone.LeftThumbMetacarpal && kvp.Key <= HumanBodyBone.RightLittleDistal)
                 {
-                    break;
+                    continue;
                 }
                 var sourceBoneTransform = kvp.Value.entity.transform;
                 if(_boneTransformsHi.TryGetValue(kvp.Key, out var selfBoneTransform))
