@@ -1059,14 +1059,14 @@ namespace Entities.Helper.IK
             int[] spine = GetSpineIndiciesAndPosition(bodies, indexOfLastSpineJoint, out int spinePosition);
 
             // The spine list always holds at least the starting joint, so this never returns
-            // early. The midpoint index (Length/2)-1 becomes -1 when the list has a single joint.
+            // early. The midpoint index (Length/2)-1 is clamped to 0 when the list has a single joint.
             if (spine.Length == 0)
                 return;
 
             int parentId = bodies[spine[0]].parentIndex;
 
             int lastId = spine[spine.Length - 1];
-            int midId = spine[(spine.Length / 2) - 1];
+            int midId = spine[Math.Max(0, (spine.Length / 2) - 1)];
 
             System.Numerics.Quaternion rotationTarget = bodies[lastId].rotation;
             // Rotations are spread along the spine from the parent's reference-aligned rotation to
@@ -1190,7 +1190,7 @@ namespace Entities.Helper.IK
 
                 for (int i = 0; i < param.MaximumFabrikIterations; i++)
                 {
-                    if (param.SmoothOutSpine)
+                    if (param.SmoothOutSpine && indexOfLastSpineJoint < bodies.Length)
                     {
                         FABRIK_SpineGroupsSmoothing(bodies, indexOfLastSpineJoint);
                     }
