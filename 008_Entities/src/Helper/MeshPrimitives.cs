@@ -101,8 +101,8 @@ namespace Entities.Helper
 
         }
         /// <summary>
-        /// Eight shared corner vertices mean each corner has one normal and one UV. The 24 uv and
-        /// normal entries do not line up with the 8 vertices.
+        /// Eight shared corner vertices mean each corner has one normal and one UV. The uv and
+        /// normal arrays hold one entry per corner, in vertex order.
         /// </summary>
         public static void Box(this MeshComponent mesh, float width, float height, float depth)
         {
@@ -148,22 +148,20 @@ namespace Entities.Helper
 
             mesh.uv = new Vector2[]
             {
-                three, two, zeroZero, one, // bottom
-                three, two, zeroZero, one, // left
-                three, two, zeroZero, one, // front
-                three, two, zeroZero, one, // back
-                three, two, zeroZero, one, // right
-                three, two, zeroZero, one, // top
+                zeroZero, one, three, two, // back corners
+                two, three, one, zeroZero, // front corners
             };
 
             mesh.normals = new Vector3[]
             {
-                bottom, bottom, bottom, bottom,     // bottom     
-                left, left, left, left,     // left
-                front, front, front, front, // frotn
-                back, back, back, back,     // back
-                right, right, right, right, // right
-                top, top, top, top,         // top
+                Vector3.Normalize(bottom + back + right),  // Bottom-left
+                Vector3.Normalize(bottom + back + left),   // Bottom-right
+                Vector3.Normalize(top + back + left),      // Top-right
+                Vector3.Normalize(top + back + right),     // Top-left
+                Vector3.Normalize(top + front + right),    // Top-left
+                Vector3.Normalize(top + front + left),     // Top-right
+                Vector3.Normalize(bottom + front + left),  // Bottom-right
+                Vector3.Normalize(bottom + front + right), // Bottom-left
             };
         }
     }
