@@ -65,7 +65,8 @@ namespace Entities.Helper
                     // pose.
                     UpdatePose();
 
-                    _world.onWorldUpdated += World_onWorldUpdated;
+                    if (_isRunning)
+                        _world.onWorldUpdated += World_onWorldUpdated;
                 }
             }
         }
@@ -86,15 +87,18 @@ namespace Entities.Helper
 
         /// <summary>
         /// The caller hands in its own pose and gets back the freshly filled one. The index advance
-        /// makes the old front slot the next back slot. This method does not take _syncObject.
+        /// makes the old front slot the next back slot. This method takes _syncObject.
         /// </summary>
         public void SwapPose(ref HumanBodyPose pose)
         {
-            _poseSnapshotIndex = (_poseSnapshotIndex + 1) % 2;
-            (_poseSnapshot[_poseSnapshotIndex], pose) = (pose, _poseSnapshot[_poseSnapshotIndex]);
-            // Each swap resets the idle timer, so only a consumer that keeps swapping keeps the
-            // feed running.
-            _lastUpdateTime = System.Diagnostics.Stopwatch.GetTimestamp();
+            lock (_syncObject)
+            {
+                _poseSnapshotIndex = (_poseSnapshotIndex + 1) % 2;
+                (_poseSnapshot[_poseSnapshotIndex], pose) = (pose, _poseSnapshot[_poseSnapshotIndex]);
+                // Each swap resets the idle timer, so only a consumer that keeps swapping keeps the
+                // feed running.
+                _lastUpdateTime = System.Diagnostics.Stopwatch.GetTimestamp();
+            }
         }
 
         public void Dispose()
@@ -104,15 +108,18 @@ namespace Entities.Helper
 
         private void World_onWorldUpdated(object sender, EventArgs e)
         {
-            UpdatePose();
-
-            var now = Stopwatch.GetTimestamp();
-            // Ticks are converted to seconds with Stopwatch.Frequency before comparing against
-            // TIMEOUT_TIME.
-            double timeElapsed = (now - _lastUpdateTime) / (double)Stopwatch.Frequency;
-            if (timeElapsed > TIMEOUT_TIME)
+            lock (_syncObject)
             {
-                Stop();
+                UpdatePose();
+
+                var now = Stopwatch.GetTimestamp();
+                // Ticks are converted to seconds with Stopwatch.Frequency before comparing against
+                // TIMEOUT_TIME.
+                double timeElapsed = (now - _lastUpdateTime) / (double)Stopwatch.Frequency;
+                if (timeElapsed > TIMEOUT_TIME)
+                {
+                    Stop();
+                }
             }
         }
 

@@ -110,10 +110,12 @@ namespace StudioRuntimes.CommandAPI.Commands
             response.parameters = input.Mode switch
             {
                 PoseInputMode.Definition => GenerateDefinitionResponseParameters(humanoid),
-                PoseInputMode.Motion => GenerateMotionResponseParameters(value.manager, value.storagePose, input.CoordSpace),
+                PoseInputMode.Motion => GenerateMotionResponseParameters(value.manager, ref value.storagePose, input.CoordSpace),
                 PoseInputMode.Reference => GenerateReferenceResponseParameters(value.manager, value.storagePose, input.CoordSpace),
                 _ => throw new NotImplementedException(),
             };
+            // The swap handed the old pose to the manager; keep the one it handed back.
+            _poseSubscriptions[humanoid.guid] = value;
             
             // Only set start time when we have valid pose data to send
             if (input.Mode == PoseInputMode.Motion)
@@ -200,7 +202,7 @@ namespace StudioRuntimes.CommandAPI.Commands
         /// The layout is hip position, hip rotation, then one rotation per used non-hip bone. With
         /// 10 used joints that is 2 + 9 = 11 entries.
         /// </summary>
-        private object[] GenerateMotionResponseParameters(PoseSubscriptionManager poseManager, HumanBodyPose storagePose, PoseCoordSpace coordSpace)
+        private object[] GenerateMotionResponseParameters(PoseSubscriptionManager poseManager, ref HumanBodyPose storagePose, PoseCoordSpace coordSpace)
         {
             // Check if humanoid is still valid
             var humanoid = poseManager.Humanoid;
