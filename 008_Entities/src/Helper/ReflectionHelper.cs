@@ -244,11 +244,10 @@ namespace Entities.Helper
                     if(((PropertyInfo)memberInfo).CanWrite)
                     {
                         var memberType = memberInfo.GetObjectType();
-                        // For properties the value's runtime type must equal the declared type
-                        // exactly, so a subclass instance or a boxed value of a different type
-                        // throws, even where plain reflection would accept it. Null is let
+                        // For properties the value's runtime type must be assignable to the
+                        // declared type, so a boxed value of an unrelated type throws. Null is let
                         // through.
-                        if (value != null && memberType != value.GetType())
+                        if (value != null && !memberType.IsAssignableFrom(value.GetType()))
                         {
                             throw new ArgumentException($"Object type {value.GetType()} differs from {memberType}, cannot SetValue");
                         }
