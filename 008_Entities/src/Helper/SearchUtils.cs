@@ -33,7 +33,7 @@ namespace Entities.Helper
 
                 // Stops on the lower neighbour once the value falls between mid and mid+1, so a
                 // miss inside the range gives the floor index.
-                if (data[mid].GetSearchableValue() <= value && mid + 1 < data.Count && data[mid + 1].GetSearchableValue() > value)
+                if (data[mid].GetSearchableValue() <= value && (mid + 1 == data.Count || data[mid + 1].GetSearchableValue() > value))
                 {
                     return mid;
                 }
@@ -63,7 +63,7 @@ namespace Entities.Helper
                     return mid;
                 }
 
-                if (data[mid] <= value && mid + 1 < data.Count && data[mid + 1] > value)
+                if (data[mid] <= value && (mid + 1 == data.Count || data[mid + 1] > value))
                 {
                     return mid;
                 }
@@ -110,8 +110,8 @@ namespace Entities.Helper
                 }
 
                 if (data[mid].GetSearchableValue() <= value 
-                    && mid + 1 < data.Count 
-                    && data[mid + 1].GetSearchableValue() > value)
+                    && (mid + 1 == data.Count 
+                    || data[mid + 1].GetSearchableValue() > value))
                 {
                     return mid;
                 }
