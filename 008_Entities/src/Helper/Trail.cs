@@ -30,7 +30,7 @@ namespace Entities.Helper {
 		}
 
 		public Vector3 Last() {
-			if (_index > 0) return _buffer[_index - 1].GetVector3();
+			if (_index >= 0) return _buffer[_index].GetVector3();
 			return _buffer[_buffer.Length - 1].GetVector3();
 		}
 
