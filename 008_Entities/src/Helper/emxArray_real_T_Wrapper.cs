@@ -35,7 +35,7 @@ namespace Entities.Helper
 
             value.data = dataHandle.AddrOfPinnedObject();
 
-            // A 1-D array is described with sizes {1, n}, while numDimensions is set to 1.
+            // A 1-D array is described with sizes {1, n}, so numDimensions is set to 2.
             int[] size = new int[] { 1, data.Length };
             sizeHandle = GCHandle.Alloc(size, GCHandleType.Pinned);
 
@@ -43,7 +43,7 @@ namespace Entities.Helper
 
             value.allocatedSize = data.Length;
 
-            value.numDimensions = 1;
+            value.numDimensions = 2;
 
             // The native side must not free memory it does not own; the arrays stay owned by the
             // GC.
