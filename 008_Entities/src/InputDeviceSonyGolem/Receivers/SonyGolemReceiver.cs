@@ -3,6 +3,7 @@ using Entities.Connection.Receivers;
 using EntityTypes.LiveInputFrames;
 using Sony.SMF;
 using System;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using Serilog;
@@ -145,23 +146,34 @@ namespace InputDeviceSonyGolem.Receivers
             float[] position1   = new float[27];
             float[] position2   = new float[27];
             
-            for (int i = 0; i < 27; i++)
+            try
             {
-                var boneDefinition = block[i + 1].Split('|');
-                if (boneDefinition.Length < 10)
+                for (int i = 0; i < 27; i++)
                 {
-                    //error
-                    return;
+                    var boneDefinition = block[i + 1].Split('|');
+                    if (boneDefinition.Length < 10)
+                    {
+                        //error
+                        return;
+                    }
+                    id[i]          = Convert.ToInt32(boneDefinition[0], CultureInfo.InvariantCulture);
+                    parentId[i]    = Convert.ToInt32(boneDefinition[1], CultureInfo.InvariantCulture);
+                    position0[i]   = Convert.ToSingle(boneDefinition[3], CultureInfo.InvariantCulture);
+                    position1[i]   = Convert.ToSingle(boneDefinition[4], CultureInfo.InvariantCulture);
+                    position2[i]   = Convert.ToSingle(boneDefinition[5], CultureInfo.InvariantCulture);
+                    quaternion0[i] = Convert.ToSingle(boneDefinition[6], CultureInfo.InvariantCulture);
+                    quaternion1[i] = Convert.ToSingle(boneDefinition[7], CultureInfo.InvariantCulture);
+                    quaternion2[i] = Convert.ToSingle(boneDefinition[8], CultureInfo.InvariantCulture);
+                    quaternion3[i] = Convert.ToSingle(boneDefinition[9], CultureInfo.InvariantCulture);
                 }
-                id[i]          = Convert.ToInt32(boneDefinition[0]);
-                parentId[i]    = Convert.ToInt32(boneDefinition[1]);
-                position0[i]   = Convert.ToSingle(boneDefinition[3]);
-                position1[i]   = Convert.ToSingle(boneDefinition[4]);
-                position2[i]   = Convert.ToSingle(boneDefinition[5]);
-                quaternion0[i] = Convert.ToSingle(boneDefinition[6]);
-                quaternion1[i] = Convert.ToSingle(boneDefinition[7]);
-                quaternion2[i] = Convert.ToSingle(boneDefinition[8]);
-                quaternion3[i] = Convert.ToSingle(boneDefinition[9]);
+            }
+            catch (FormatException)
+            {
+                return;
+            }
+            catch (OverflowException)
+            {
+                return;
             }
 
             frame.SetDefinitionFlag(true);
@@ -205,22 +217,33 @@ namespace InputDeviceSonyGolem.Receivers
             float[] quaternion2 = new float[27];
             float[] quaternion3 = new float[27];
 
-            for (int i = 0; i < 27; i++)
+            try
             {
-                // Text motion data has no bone ids. The array index is used instead, which assumes
-                // bones arrive in definition order 0..26.
-                id[i] = (int)i;
-                //bone position
-                position0[i] = Convert.ToSingle(bodydef[offset]);
-                position1[i] = Convert.ToSingle(bodydef[offset + 1]);
-                position2[i] = Convert.ToSingle(bodydef[offset + 2]);
-                //bone rotation
-                quaternion0[i] = Convert.ToSingle(bodydef[offset + 3]);
-                quaternion1[i] = Convert.ToSingle(bodydef[offset + 4]);
-                quaternion2[i] = Convert.ToSingle(bodydef[offset + 5]);
-                quaternion3[i] = Convert.ToSingle(bodydef[offset + 6]);
+                for (int i = 0; i < 27; i++)
+                {
+                    // Text motion data has no bone ids. The array index is used instead, which assumes
+                    // bones arrive in definition order 0..26.
+                    id[i] = (int)i;
+                    //bone position
+                    position0[i] = Convert.ToSingle(bodydef[offset], CultureInfo.InvariantCulture);
+                    position1[i] = Convert.ToSingle(bodydef[offset + 1], CultureInfo.InvariantCulture);
+                    position2[i] = Convert.ToSingle(bodydef[offset + 2], CultureInfo.InvariantCulture);
+                    //bone rotation
+                    quaternion0[i] = Convert.ToSingle(bodydef[offset + 3], CultureInfo.InvariantCulture);
+                    quaternion1[i] = Convert.ToSingle(bodydef[offset + 4], CultureInfo.InvariantCulture);
+                    quaternion2[i] = Convert.ToSingle(bodydef[offset + 5], CultureInfo.InvariantCulture);
+                    quaternion3[i] = Convert.ToSingle(bodydef[offset + 6], CultureInfo.InvariantCulture);
 
-                offset += 7;
+                    offset += 7;
+                }
+            }
+            catch (FormatException)
+            {
+                return;
+            }
+            catch (OverflowException)
+            {
+                return;
             }
 
             offset += 6;
