@@ -214,11 +214,10 @@ namespace Entities.JalvorixCaptureTools.InputFrameBuffers
                 EnsureTimestampContinuity(deserializedFrame);
             }
 
-            // always stores the last history for later retrieval
-            history.AddCopy(deserializedFrame);
-
             lock (writeQueueLock)
             {
+                // always stores the last history for later retrieval
+                history.AddCopy(deserializedFrame);
                 queues[(readQueueIndex + 1) % 2].AddExchange(ref deserializedFrame);
             }
         }
@@ -281,7 +280,10 @@ namespace Entities.JalvorixCaptureTools.InputFrameBuffers
 
         public override BaseLiveInputFrame GetLatestHistoryFrame()
         {
-            return history.GetLast() as BaseLiveInputFrame;
+            lock (writeQueueLock)
+            {
+                return history.GetLast() as BaseLiveInputFrame;
+            }
         }
 
          /// <summary>
