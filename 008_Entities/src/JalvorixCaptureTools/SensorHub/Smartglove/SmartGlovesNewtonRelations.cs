@@ -470,7 +470,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
 
         public static void GetGroundPositionForNewton(NewtonComponent newton, SmartglovesComponent[] gloves, CoilProComponent emf, out Vector3 groundPosition, out Vector3 groundDirection)
         {
-            int k = 0;
+            int k = 1;
             var humanoid = newton.humanoidComponent;
             var hips = humanoid.hip.entity?.transform;
             if (hips != null)
@@ -920,7 +920,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
             // The hand is given a look rotation built from the palm and width axes of the sensors,
             // and the difference is applied to the hand bone.
             var handBoneConstructedLookRotation = QuaternionExtensions.LookRotation(palmAxis, Vector3.Cross(palmAxis, widthAxis));
-            var offset = handBone.rotation * Quaternion.Inverse(handBoneConstructedLookRotation);
+            var offset = handBoneConstructedLookRotation * Quaternion.Inverse(handBone.rotation);
             handBone.rotation = offset * handBone.rotation;
 
             for (int i = 1; i < 5; i++)
