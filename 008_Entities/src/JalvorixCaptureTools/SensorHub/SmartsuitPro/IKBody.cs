@@ -515,7 +515,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
             // Shifts angle by whole turns until it lies within 180 degrees of currentAngle.
             // Example: current 170, angle -170 becomes 190. Only angle is changed.
             float delta = angle - currentAngle; //lerp the target angle to our current angle
-            while (Mathf.Abs(delta) >= 180f)
+            while (Mathf.Abs(delta) > 180f)
             {
                 if (delta > 0f) angle = angle - 360f;
                 else angle = angle + 360f;
