@@ -803,8 +803,6 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
             {
                 KinematicStatic.Pose(this.filteredActorKinematic.LeftLeg, leftFootTarget, direction);
                 KinematicStatic.Pose(this.filteredActorKinematic.RightLeg, rightFootTarget, direction);
-
-                KinematicStatic.Pose(this.filteredActorKinematic.LeftLeg, leftFootTarget);
             }
         }
 
