@@ -2858,7 +2858,25 @@ namespace Entities.Persistence.IWorld
 			ManualResetEventSlim resetEvent = new ManualResetEventSlim();
 
 			//fire and forget
-			Task.Run(() => { onLiveInput?.Invoke(this, new LiveInputAssetsEventArg(syncedRootEntity, liveAction, resetEvent)); });
+			Task.Run(() =>
+			{
+				try
+				{
+					var handler = onLiveInput;
+					if (handler == null)
+					{
+						resetEvent.Set();
+						return;
+					}
+
+					handler.Invoke(this, new LiveInputAssetsEventArg(syncedRootEntity, liveAction, resetEvent));
+				}
+				catch (Exception ex)
+				{
+					_logger.Error(ex, "LiveInput asset invoke is failed for {LiveActionName}", liveAction.name);
+					resetEvent.Set();
+				}
+			});
 
 			//wait first
 			resetEvent.Wait();
