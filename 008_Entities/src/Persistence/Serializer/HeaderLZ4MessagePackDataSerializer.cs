@@ -41,6 +41,17 @@ namespace Entities.Persistence.Serializer
             return result;
         }
 
+        public override byte[] Serialize(Type type, object obj)
+        {
+            var body = base.Serialize(type, obj);
+            var header = CreateHeader();
+            var result = new byte[header.Length + body.Length];
+            Array.Copy(header, 0, result, 0, header.Length);
+            Array.Copy(body, 0, result, header.Length, body.Length);
+
+            return result;
+        }
+
         private static byte[] CreateHeader()
         {
             var header = BitConverter.GetBytes(SERIALIZATION_VERSION);
