@@ -99,8 +99,6 @@ public class LiveDataStatisticsManager
 
     private LiveProductDataStatistics GetProduct(int productID)
     {
-        productID = 1;
-
         Debug.Assert(productID != 0, "productID couldn't be null");
 
         // If another thread adds the key first, TryAdd returns false and the indexer returns that
