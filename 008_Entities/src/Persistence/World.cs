@@ -260,7 +260,7 @@ namespace Entities.Persistence
                 }
                 foreach (var liveActorClip in _clipsToRecordList)
                 {
-                    liveActorClip.isRecording = true;   
+                    liveActorClip.isRecording = started > 0;   
                 }
                 // The recorder receives a snapshot of the frame buffers registered at this moment.
                 if (started > 0) recorder.StartRecording(this, liveInputFrameBuffers.Values.ToList());
@@ -269,6 +269,7 @@ namespace Entities.Persistence
             sw.Stop();
             if (!isStarted) {
                 recorder = null; // release live input frame readers
+                ClearRecordingValues();
                 _logger.Warning("World.StartRecording: no live clips has been started");
                 return false;
             }
@@ -885,7 +886,7 @@ namespace Entities.Persistence
             // The incoming world is assumed to be a World; only its first root entity is
             // inspected.
             if (otherBaseWorld.RootEntities.Count == 0) {
-                liveDataStatistics.ReportEmpty(otherBaseWorld.inputProductID, otherBaseWorld.liveInputWorldTime);
+                liveDataStatistics?.ReportEmpty(otherBaseWorld.inputProductID, otherBaseWorld.liveInputWorldTime);
                 return false;
             }
 
@@ -893,7 +894,7 @@ namespace Entities.Persistence
             var otherLiveInputComponent = otherRootEntity.GetComponentInChildren<BaseLiveInputComponent>();
             if (otherLiveInputComponent == null)
             {
-                liveDataStatistics.ReportEmpty(otherBaseWorld.inputProductID, otherBaseWorld.liveInputWorldTime);
+                liveDataStatistics?.ReportEmpty(otherBaseWorld.inputProductID, otherBaseWorld.liveInputWorldTime);
                 return false;
             }
 
@@ -1620,8 +1621,8 @@ namespace Entities.Persistence
                 var members =
                     ReflectionHelper.GetAllMembersOfAttribute(currentSegment.GetType(),
                         typeof(PathContainerAttribute), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                ISynchronizedMemberPathSegment nextSegment = null;
                 foreach (var memberInfo in members) {
-                    ISynchronizedMemberPathSegment nextSegment = null;
                     var memberValue = ReflectionHelper.GetValue(memberInfo, currentSegment);
                     if (ReflectionHelper.IsCollection(memberValue.GetType())) {
                         foreach (var next in (IEnumerable)memberValue) {
@@ -1638,14 +1639,18 @@ namespace Entities.Persistence
                         }
                     }
 
-                    // A PathContainer member that does not match the segment throws here. The
-                    // callers catch the exception and log it.
-                    if (nextSegment == null) {
-                        throw new NullReferenceException($"Segment failed to resolve into anything '{splitPath[i]}'");
+                    if (nextSegment != null) {
+                        break;
                     }
-
-                    currentSegment = nextSegment;
                 }
+
+                // When no PathContainer member matches the segment, this throws. The
+                // callers catch the exception and log it.
+                if (nextSegment == null) {
+                    throw new NullReferenceException($"Segment failed to resolve into anything '{splitPath[i]}'");
+                }
+
+                currentSegment = nextSegment;
             }
 
             memberName = splitPath.Last();
