@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Entities;
 using Entities.Animation;
 using Entities.Animation.Actions;
 using Entities.Components;
@@ -10,6 +11,7 @@ using Entities.Pipeline;
 using EntitiesUserFunctions.Commands;
 using EntitiesUserFunctions.Commands.ActorProfile;
 using EntitiesUserFunctions.Commands.LiveInputPairing;
+using EntityTypes.Animation;
 using EntityTypes.Color;
 using Xunit;
 
@@ -39,6 +41,26 @@ namespace Program.Tests.Commands
             manager.Redo();
             Assert.Equal("Ann", actor.name);
             Assert.Equal(1.9f, profile.totalHeight);
+        }
+
+        [Fact]
+        public void LengthsAreCopiedToACustomNewtonThatLacksSomeBones()
+        {
+            var actor = EntityFactory.CreateEntityWithActorProfile();
+            var profile = actor.GetComponent<ActorProfileComponent>();
+            profile.SetDimension(ActorProfileHelper.Dimension.TotalHeight, 2.1f);
+            profile.ApplyProfileToSkeleton();
+            var custom = EntityFactory.LoadNewtonWorld().RootEntities[0].GetComponent<NewtonComponent>();
+            var humanoid = custom.humanoidComponent;
+            humanoid.SetBoneEntityReference(HumanBodyBone.LeftToes, null);
+            humanoid.SetBoneEntityReference(HumanBodyBone.LeftHand, null);
+            var customFinger = humanoid.GetBoneEntity(HumanBodyBone.RightHand).GetChild(0).transform;
+            var before = customFinger.localScale;
+
+            profile.CopyLengthsToNewton(custom);
+            var tallFinger = actor.GetComponent<HumanoidComponent>().GetBoneEntity(HumanBodyBone.RightHand).GetChild(0).transform;
+            Assert.NotEqual(before, customFinger.localScale);
+            Assert.Equal(tallFinger.localScale, customFinger.localScale);
         }
 
         [Fact]

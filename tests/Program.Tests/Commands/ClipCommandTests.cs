@@ -91,5 +91,18 @@ namespace Program.Tests.Commands
             manager.Undo();
             Assert.Same(top, layers[0]);
         }
+
+        [Fact]
+        public void RedoneLayerCreationsBringBackTheLayersLaterCommandsMove()
+        {
+            var target = newton.animatableComponent;
+            manager.Do(new CreateLayerCommand(clip, typeof(TimeActionInstanceLayer), "Base", target));
+            manager.Do(new InsertNewLayerCommand(clip, typeof(TimeActionInstanceLayer), 0, "Top", target));
+            manager.Do(new MoveLayerCommand(clip, clip.GetLayers()[0], 1));
+            manager.Do(new MoveLayerCommand(clip, clip.GetLayers()[0], 1));
+            for (int i = 0; i < 4; i++) manager.Undo();
+            for (int i = 0; i < 4; i++) manager.Redo();
+            Assert.Equal(new[] { "Top", "Base" }, clip.GetLayers().Select(l => l.action.name));
+        }
     }
 }

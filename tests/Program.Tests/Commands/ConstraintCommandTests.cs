@@ -1,3 +1,5 @@
+using System;
+using System.Numerics;
 using Entities.Animation;
 using Entities.Animation.Constraints;
 using Entities.Animation.Layers;
@@ -85,6 +87,34 @@ namespace Program.Tests.Commands
             Assert.NotEqual(headPath, constraint.sourceComponent.componentPath);
             manager.Undo();
             Assert.Equal(headPath, constraint.sourceComponent.componentPath);
+        }
+
+        [Fact]
+        public void ARotationConstraintAddedWithSnapKeepsTheHandWhereItWas()
+        {
+            var hand = newton.humanoidComponent.GetBoneEntity(HumanBodyBone.LEFT_HAND).transform;
+            var head = newton.humanoidComponent.GetBoneEntity(HumanBodyBone.HEAD).transform;
+            head.SetWorldRotation(Quaternion.CreateFromYawPitchRoll(0.7f, 0.3f, -0.2f));
+            var pose = hand.rotation;
+            manager.Do(new AddConstraintCommand(clip, body, typeof(RotationConstraint), hand, head, true));
+            body.action.GetFirstConstraintByType<RotationConstraint>().Execute(body.animatables.ToArray());
+            Assert.True(Math.Abs(Quaternion.Dot(pose, hand.rotation)) > 0.9999f);
+        }
+
+        [Fact]
+        public void FootKinematicsBringEachFootToItsOwnTarget()
+        {
+            var humanoid = newton.humanoidComponent;
+            manager.Do(new AddConstraintCommand(clip, body, typeof(FootKinematicConstraint), humanoid));
+            var feet = (FootKinematicConstraint)body.action.FindConstraint(c => c is FootKinematicConstraint f && !string.IsNullOrEmpty(f.constrainedComponent.componentPath));
+            var left = humanoid.GetBoneEntity(HumanBodyBone.LEFT_FOOT).transform;
+            var right = humanoid.GetBoneEntity(HumanBodyBone.RIGHT_FOOT).transform;
+            feet.RootPosition = newton.entity.root.transform.position;
+            feet.LeftFootPosition = left.position + new Vector3(0.1f, 0.1f, 0.1f);
+            feet.RightFootPosition = right.position + new Vector3(-0.1f, 0.1f, 0.1f);
+            feet.Execute(body.animatables.ToArray());
+            Assert.True(Vector3.Distance(left.position, feet.LeftFootPosition) < 0.001f);
+            Assert.True(Vector3.Distance(right.position, feet.RightFootPosition) < 0.001f);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Numerics;
+using Entities.Animation;
 using Entities.Components;
 using Entities.Components.LiveInput;
 using Entities.Pipeline;
@@ -38,6 +39,25 @@ namespace Program.Tests.Commands
             Assert.Equal(Vector2.Zero, XZ(coilEntity.transform.localPosition));
             manager.Redo();
             Assert.Equal(new Vector2(3f, 0f), XZ(coilEntity.transform.localPosition));
+        }
+
+        [Fact]
+        public void AddingTheCoilToALiveClipIsUndoneAndRedone()
+        {
+            var world = EntityFactory.LoadNewtonWorld();
+            var coilEntity = EntityFactory.CreateCoilPro();
+            world.AddEntityAsRoot(coilEntity);
+            var coil = coilEntity.GetComponent<CoilProComponent>();
+            var liveAction = coil.CreateNewLiveAction(null);
+            world.AddLiveAction(liveAction);
+            var clip = new LiveActorClip(world.RootEntities[0].GetComponent<NewtonComponent>());
+
+            manager.Do(new LiveActorClipAddCoilCommand(clip, coilEntity, liveAction));
+            Assert.Same(coil, clip.PairedCoilPro.component);
+            manager.Undo();
+            Assert.Null(clip.PairedCoilPro.component);
+            manager.Redo();
+            Assert.Same(coil, clip.PairedCoilPro.component);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Numerics;
 using Entities.Components;
@@ -49,6 +50,21 @@ namespace Program.Tests.Commands
             manager.Redo();
             Assert.Equal(new Vector3(1, 2, 3), transform.localPosition);
             Assert.True(manager.CanRedo);
+        }
+
+        [Fact]
+        public void AChildOfARotatedUnevenlyScaledParentSitsWhereItsWorldMatrixPutsIt()
+        {
+            var world = EntityFactory.CreateCubeWorld();
+            var parent = world.RootEntities[0].transform;
+            var child = EntityFactory.CreateEntityWithTransform("Child");
+            child.SetParent(parent.entity);
+
+            manager.Do(new TransformRotationCommand(parent, Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.PI / 2), true));
+            manager.Do(new TransformScaleCommand(parent, new Vector3(2, 1, 1)));
+            manager.Do(new TransformPositionCommand(child.transform, new Vector3(1, 0, 0), true));
+            Assert.True(Vector3.Distance(new Vector3(0, 0, -2), child.transform.position) < 1e-5f, child.transform.position.ToString());
+            Assert.True(Vector3.Distance(child.transform.TransformPoint(Vector3.Zero), child.transform.position) < 1e-5f);
         }
 
         [Fact]

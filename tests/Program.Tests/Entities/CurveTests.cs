@@ -1,6 +1,8 @@
 using System;
+using System.Numerics;
 using Entities.Animation.AnimXCurves;
 using Entities.Animation.AnimXCurves.Filtering;
+using Entities.Helper;
 using EntityTypes;
 using Xunit;
 
@@ -63,6 +65,64 @@ namespace Program.Tests.EntitiesCore
             for (int i = 0; i < 100; i++)
                 last = euro.Filter(NoisyStep().GetKeyValue(i), 0.01f);
             Assert.True(Math.Abs(last) < 0.05f);
+        }
+
+        [Fact]
+        public void SmoothingALongRampKeepsItPastTheFirstChunk()
+        {
+            var ramp = new FloatCurve(0, CurveKeyType.FULL);
+            for (int i = 0; i < 4000; i++)
+                ramp.AddKey(new TimeLong(i * 0.01), i);
+
+            Assert.True(new SmoothFCurveFilter().Filter(ramp));
+            for (int i = 0; i < 4000; i++)
+                Assert.Equal(i, ramp.GetKeyValue(i), 2);
+        }
+
+        [Fact]
+        public void ResamplingKeepsTheLastKeyOfTheCurve()
+        {
+            var curve = new FloatCurve(0, CurveKeyType.FULL);
+            curve.AddKey(new TimeLong(0.0), 0f);
+            curve.AddKey(new TimeLong(1.5), 1f);
+
+            var resampled = (FloatCurve)FCurveFactory.CreateReSampledCopy(curve, CurveKeyType.SAMPLED, 30f);
+
+            Assert.Equal(1.5, resampled.endTime.GetSecondsDouble(), 3);
+            Assert.Equal(1f, resampled.GetKeyValue(resampled.keyCount - 1), 4);
+        }
+
+        [Fact]
+        public void CopiesOfCurvesSampledAt60HzKeepTheirKeys()
+        {
+            var rotations = QuaternionCurve.Sampled(0, TimeLong.zero, 60.0, true);
+            var positions = Vector3Curve.Sampled(0, TimeLong.zero, 60.0, true);
+            for (int i = 0; i < 30; i++)
+            {
+                rotations.AddKey(new TimeLong(i, 60.0), Quaternion.CreateFromAxisAngle(Vector3.UnitY, i * 0.05f));
+                positions.AddKey(new TimeLong(i, 60.0), new Vector3(i, 0f, 0f));
+            }
+
+            var rotationsCopy = (QuaternionCurve)rotations.Copy();
+            var positionsCopy = (Vector3Curve)positions.Copy();
+
+            Assert.Equal(30, rotationsCopy.keyCount);
+            Assert.Equal(rotations.Evaluate(new TimeLong(20, 60.0)), rotationsCopy.Evaluate(new TimeLong(20, 60.0)));
+            Assert.Equal(30, positionsCopy.keyCount);
+            Assert.Equal(new Vector3(20f, 0f, 0f), positionsCopy.Evaluate(new TimeLong(20, 60.0)));
+        }
+
+        [Fact]
+        public void AContactCurveEndingInContactKeepsItsLastContact()
+        {
+            var contact = new FloatCurve(0, CurveKeyType.FULL);
+            contact.AddKey(new TimeLong(0.0), 0f);
+            contact.AddKey(new TimeLong(1.0), 1f);
+            contact.AddKey(new TimeLong(2.0), 1f);
+            BooleanCurveSegmentManager.RemoveDublicateKeys(contact);
+            Assert.Equal(2, contact.keyCount);
+            Assert.Equal((1.0, true), (contact.GetKeyTime(0).GetSecondsDouble(), contact.GetKeyBoolValue(0)));
+            Assert.Equal((2.0, false), (contact.GetKeyTime(1).GetSecondsDouble(), contact.GetKeyBoolValue(1)));
         }
     }
 }

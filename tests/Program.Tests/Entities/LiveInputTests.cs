@@ -139,5 +139,21 @@ namespace Program.Tests.EntitiesCore
             Assert.True(component.TryGetMCUComponentForSensorType(SmartsuitMCUSensorType.Head, out MCUSensorComponent mcu));
             Assert.Equal(Turn, mcu.quaternion);
         }
+
+        [Fact]
+        public void AReceivedWorldWithoutLiveInputIsRefused()
+        {
+            var world = LiveWorld();
+            Assert.False(world.TrySyncLiveInputWorld(new World()));
+            Assert.False(world.TrySyncLiveInputWorld(EntityFactory.CreateCubeWorld("Cube")));
+        }
+
+        [Fact]
+        public void ATwistHalfATurnAwayIsUnwrappedAtOnce()
+        {
+            float previous = 0f, twist = 180f;
+            Assert.True(Task.Run(() => KinematicStatic.ContinuousAngleValue(ref previous, ref twist)).Wait(5000));
+            Assert.Equal(180f, twist);
+        }
     }
 }

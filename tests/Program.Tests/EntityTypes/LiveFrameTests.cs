@@ -39,5 +39,12 @@ namespace Program.Tests.EntityTypes
             input.boneAttached = "Jaw";
             Assert.False(input.UpdateBoneAttached());
         }
+
+        [Fact]
+        public void TimecodesSplitTheRoundedFrameCountAtTheRoundedRate()
+        {
+            Assert.Equal("00:00:01:00", TimeLong.Seconds(0.996d).ToTimeCodeString(new TimeFrameRate(100d)));
+            Assert.Equal("00:59:56:12", new Time(3600f).ToTimeCodeString(new TimeFrameRate(29.97d)));
+        }
     }
 }

@@ -161,6 +161,35 @@ namespace Program.Tests.Exporters
         }
 
         [Fact]
+        public void RetargetedActorWithoutAFaceIsExportedWithItsMotion()
+        {
+            Find(_world, "Newton_HeadFace").name = "Face";
+            _task.Options.SkeletonPreset = ExportSkeletonPreset.UE4;
+            var model = ModelRoot.Load(Export(ExportFormats.GLTF));
+
+            var keys = TranslationKeys(model, "pelvis");
+            Assert.True(keys[^1].value.X - keys[1].value.X > 0.5f);
+        }
+
+        [Fact]
+        public void GltfWithARestPoseKeepsTheHipsMotion()
+        {
+            _task.Options.RestPose = ExportSkeletonPose.TPose;
+            var keys = TranslationKeys(ModelRoot.Load(Export(ExportFormats.GLTF)), "Hips");
+
+            Assert.Equal(1f, keys[^1].value.X, 3);
+        }
+
+        [Fact]
+        public void FbxImportFromBytes()
+        {
+            var bytes = File.ReadAllBytes(Export(ExportFormats.FBX));
+            World imported = new FbxImporter().ReadWorldSync(new MemoryStream(bytes), new FbxImporterOptions());
+
+            Assert.NotNull(Find(imported, "Hips"));
+        }
+
+        [Fact]
         public void ConstKeyReducerDropsUnchangingKeys()
         {
             int SpineKeys(bool reduce)
