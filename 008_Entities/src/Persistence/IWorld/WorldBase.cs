@@ -453,15 +453,21 @@ namespace Entities.Persistence.IWorld
 			//notify we have received the packet only after everything is set
 			coilProAction.NotifyPacketReceived();
 
-			//invoke onLiveInput handler for coilpro
+			//invoke onLiveInput handler for coilpro and wait for it
+			InvokeLiveInputAndWait(coilProEntity, coilProAction);
+		}
+
+		/// <summary>
+		/// Raises onLiveInput on a pool thread and blocks until the handler sets the event it
+		/// receives. With no subscribers, or when the handler throws, the event is set here instead.
+		/// </summary>
+		private void InvokeLiveInputAndWait(Entity rootEntity, BaseLiveAction liveAction)
+		{
 			ManualResetEventSlim resetEvent = new ManualResetEventSlim();
 
 			//fire and forget
 			Task.Run(() =>
 			{
-				// The handler runs on a pool thread and receives resetEvent. It must Set the event
-				// itself, or the Wait below blocks this thread indefinitely. With no subscribers,
-				// or when the handler throws, the event is set here instead.
 				try
 				{
 					var handler = onLiveInput;
@@ -471,12 +477,12 @@ namespace Entities.Persistence.IWorld
 						return;
 					}
 
-					handler.Invoke(this, new LiveInputAssetsEventArg(coilProEntity, coilProAction, resetEvent));
+					handler.Invoke(this, new LiveInputAssetsEventArg(rootEntity, liveAction, resetEvent));
 				}
 				catch (Exception ex)
 				{
-					_logger.Error(ex,"LiveInput asset invoke is failed for {CoilProEntityName} and {CoilProActionName}", coilProEntity.name,
-						coilProAction.name);
+					_logger.Error(ex,"LiveInput asset invoke is failed for {RootEntityName} and {LiveActionName}", rootEntity.name,
+						liveAction.name);
 					resetEvent.Set();
 				}
 			});
@@ -2855,31 +2861,7 @@ namespace Entities.Persistence.IWorld
 			if (onLiveInput is null)
 				return;
 
-			ManualResetEventSlim resetEvent = new ManualResetEventSlim();
-
-			//fire and forget
-			Task.Run(() =>
-			{
-				try
-				{
-					var handler = onLiveInput;
-					if (handler == null)
-					{
-						resetEvent.Set();
-						return;
-					}
-
-					handler.Invoke(this, new LiveInputAssetsEventArg(syncedRootEntity, liveAction, resetEvent));
-				}
-				catch (Exception ex)
-				{
-					_logger.Error(ex, "LiveInput asset invoke is failed for {LiveActionName}", liveAction.name);
-					resetEvent.Set();
-				}
-			});
-
-			//wait first
-			resetEvent.Wait();
+			InvokeLiveInputAndWait(syncedRootEntity, liveAction);
 
 			if ((liveAction is GenericLiveAction) == false)
 				AddGhostOnInputConnected(syncedRootEntity, liveAction);
