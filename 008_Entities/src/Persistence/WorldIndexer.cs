@@ -27,6 +27,7 @@ namespace Entities.Persistence
         private Dictionary<Guid, List<EntityReference>> guidToEntityReference = new();
         private Dictionary<Guid, List<IComponentReference>> componentGuidToEntityComponentReference = new();
         private Dictionary<Type, List<IComponentReferenceIDHandler>> cachedComponentMemberTypesDictionary = new();
+        private Dictionary<EntityComponent, List<IComponentReferenceIDHandler>> componentHandlers = new();
 
         public int EntityCount => entityDictionary.Count;
         public int ComponentCount => componentDictionary.Count;
@@ -267,11 +268,14 @@ namespace Entities.Persistence
                         cachedComponentMemberTypesDictionary.Add(componntMemberType, new());
                     }
 
-                    // Handlers are only added here and never removed, even by DeIndexComponent.
-                    // The list grows with each indexed component. A member value that is not an
-                    // IComponentReferenceIDHandler is stored as null.
-                    cachedComponentMemberTypesDictionary[componntMemberType].Add(
-                        ReflectionHelper.GetValue(member, component) as IComponentReferenceIDHandler);
+                    // Handlers are added here and removed again by DeIndexComponent. A member value
+                    // that is not an IComponentReferenceIDHandler is skipped.
+                    var handler = ReflectionHelper.GetValue(member, component) as IComponentReferenceIDHandler;
+                    if (handler == null) continue;
+                    cachedComponentMemberTypesDictionary[componntMemberType].Add(handler);
+                    if (!componentHandlers.TryGetValue(component, out var handlers))
+                        componentHandlers[component] = handlers = new List<IComponentReferenceIDHandler>();
+                    handlers.Add(handler);
                 }
             }
         }
@@ -279,6 +283,13 @@ namespace Entities.Persistence
         internal void DeIndexComponent(EntityComponent component)
         {
             componentDictionary.Remove(component.guid);
+            if (componentHandlers.TryGetValue(component, out var handlers))
+            {
+                componentHandlers.Remove(component);
+                foreach (var handler in handlers)
+                    foreach (var handlerList in cachedComponentMemberTypesDictionary.Values)
+                        handlerList.Remove(handler);
+            }
         }
 
         internal void IndexEntityReference(EntityReferenceContainer container)
@@ -368,6 +379,7 @@ namespace Entities.Persistence
             guidToEntityReference.Clear();
             componentGuidToEntityComponentReference.Clear();
             cachedComponentMemberTypesDictionary.Clear();
+            componentHandlers.Clear();
             
             world = null;
         }
