@@ -263,8 +263,8 @@ namespace Entities.Persistence
         
         private bool IsThreadDataReady(int id)
         {
-            // A thread is ready only when every device assigned to it has data. One idle device
-            // stops the whole thread's batch.
+            // A thread is ready when any device assigned to it has data. An idle device does not
+            // stop the other devices of the thread.
             for (int i = 0; i < inputDevicesJobs.Count; i++)
             {
                 var assignedThreadId = i % recorderThreads.Length;
@@ -273,11 +273,11 @@ namespace Entities.Persistence
                     continue;
                 }
 
-                if (!inputDevicesJobs[i].IsDataReady())
-                    return false;
+                if (inputDevicesJobs[i].IsDataReady())
+                    return true;
             }
 
-            return true;
+            return false;
         }
 
         private bool CheckIfProcessingIsFinished()
