@@ -32,9 +32,9 @@ namespace Entities.Reflection {
             // Two threads may both build a delegate on a miss; TryAdd keeps the first stored one,
             // and each accessor uses the one it built.
             if (!sharedMagicGetterCache.TryGetValue((type, info), out getter)) {
-                // Only a public getter is used; without one, getter stays null and GetValue
+                // Non-public getters are accepted; without one, getter stays null and GetValue
                 // throws.
-                var getMethod = info.GetGetMethod();
+                var getMethod = info.GetGetMethod(true);
                 if (getMethod != null) {
                     getter = TypedCallback.MagicGetMethod(type, getMethod);
                     sharedMagicGetterCache.TryAdd((type, info), getter);
