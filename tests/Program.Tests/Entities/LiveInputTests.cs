@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Numerics;
 using System.Threading.Tasks;
@@ -49,11 +50,11 @@ namespace Program.Tests.EntitiesCore
             return world;
         }
 
-        private static SensorHubFrame Glove(uint timeMs, float angle)
+        private static SensorHubFrame Glove(uint timeMs, float angle, string id = "G001")
         {
             var sensors = new (byte, Quaternion)[7];
             for (byte i = 0; i < 7; i++) sensors[i] = (i, Quaternion.CreateFromAxisAngle(Vector3.UnitX, angle));
-            return new SmartgloveFrameDeserializer().DeserializeBytes(HubPacket("G001", 1, timeMs, sensors));
+            return new SmartgloveFrameDeserializer().DeserializeBytes(HubPacket(id, 1, timeMs, sensors));
         }
 
         [Fact]
@@ -97,6 +98,51 @@ namespace Program.Tests.EntitiesCore
             Assert.NotEqual(early, finger.localRotation);
             world.PlaybackAtTime(new TimeLong(0.1));
             Assert.Equal(early, finger.localRotation);
+        }
+
+        [Fact]
+        public async Task AnIdleGloveDoesNotHoldBackTheGloveThatSharesItsRecorderThread()
+        {
+            // Six devices on the recorder's three threads, two on each: whichever thread the one
+            // sending glove lands on, an idle glove shares it.
+            var world = LiveWorld();
+            var ids = new[] { "G001", "G002", "G003", "G004", "G005", "G006" };
+            void SendFromEachGlove(uint timeMs)
+            {
+                foreach (var id in ids)
+                {
+                    var frame = Glove(timeMs, 0f, id);
+                    world.TrySyncLiveInputHubFrame(ref frame);
+                }
+                world.PlaybackAtTime(new TimeLong(1.0));
+            }
+            SendFromEachGlove(980);
+            SendFromEachGlove(990);
+            var fingers = new List<TransformComponent>();
+            foreach (var id in ids)
+            {
+                Entity actor = EntityFactory.CreateEntityWithActorProfile();
+                world.AddEntityAsRoot(actor);
+                world.AddLiveClip(new LiveActorClip(actor.GetComponent<NewtonComponent>()) { name = "Live Clip " + id });
+                var glove = world.GetLiveActionByDeviceID(id).GetSyncedLiveEntity().GetComponent<SmartglovesComponent>();
+                Assert.True(new PairNewtonWithSmartglovesCommand(world, actor.GetComponent<NewtonComponent>(), glove).Do());
+                fingers.Add(actor.GetComponent<HumanoidComponent>().GetBoneEntity(HumanBodyBone.LeftIndexProximal).transform);
+            }
+            SendFromEachGlove(1000);
+
+            Assert.True(await world.StartRecording(TimeLong.zero, "Take"));
+            for (uint i = 1; i <= 50; i++)
+            {
+                var frame = Glove(1000 + i * 10, i * 0.02f); // the other gloves send nothing
+                world.TrySyncLiveInputHubFrame(ref frame);
+                await Task.Delay(5);
+            }
+            await world.StopRecording(new TimeLong(0.5));
+
+            world.PlaybackAtTime(new TimeLong(0.1));
+            var early = fingers[0].localRotation;
+            world.PlaybackAtTime(new TimeLong(0.4));
+            Assert.NotEqual(early, fingers[0].localRotation);
         }
 
         [Fact]
