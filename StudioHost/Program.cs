@@ -166,7 +166,7 @@ namespace StudioHost
             Scene.sceneAPI.RemoteChangesDetected += (_, _) => Runtime.sceneSyncing.RequestSync(Scene.sceneAPI, teamId, project.project_id, scene.scene_id, syncNow: true, stopOnRemoteChanges: false);
 
             // The UI's frame loop drives the scene's animator; here a clock thread does.
-            Scene.worldAnimatorController.SetClock(new ThreadClock());
+            Scene.worldAnimatorController.SetClock(new FrameLoopClock());
             // The scene's requests go where the UI hands them: calibration to the runtime, record requests to the world.
             Scene.onCalibrateCommand += (_, input) => Report("calibrated", Calibrate(input));
             Scene.onStartRecordingCommand += (_, input) =>
@@ -293,5 +293,35 @@ namespace StudioHost
             Backend?.Dispose();
             Say("stopped");
         }
+    }
+
+    // A clock thread that runs like the UI's frame loop: a frame that throws is logged and the next
+    // frame runs. The scene is changed from other threads (syncing, live input, the command API)
+    // while a frame plays it back, and an exception left on the clock thread would end the process.
+    public sealed class FrameLoopClock : IClock
+    {
+        private readonly ThreadClock _clock = new();
+
+        public FrameLoopClock() => _clock.onClockTick += info =>
+        {
+            try
+            {
+                onClockTick?.Invoke(info);
+            }
+            catch (Exception e)
+            {
+                Log.Warning(e, "frame skipped");
+            }
+        };
+
+        public event Action<ClockInfo> onClockTick;
+        public float playbackSpeedMultiplier { get => _clock.playbackSpeedMultiplier; set => _clock.playbackSpeedMultiplier = value; }
+        public bool isPaused => _clock.isPaused;
+        public bool isRunning => _clock.isRunning;
+        public void Initialize(float ticksPerSecond) => _clock.Initialize(ticksPerSecond);
+        public void Start() => _clock.Start();
+        public void Pause() => _clock.Pause();
+        public void Stop() => _clock.Stop();
+        public void Dispose() => _clock.Dispose();
     }
 }
