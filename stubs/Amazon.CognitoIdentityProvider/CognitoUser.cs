@@ -88,8 +88,7 @@ namespace Amazon.Extensions.CognitoAuthentication
 
         public async Task<AuthFlowResponse> StartWithSrpAuthAsync(InitiateSrpAuthRequest request)
         {
-            var response = await InitiateAuth(AuthFlowType.USER_PASSWORD_AUTH, new JObject { ["USERNAME"] = Username, ["PASSWORD"] = request.Password });
-            return response;
+            return await InitiateAuth(AuthFlowType.USER_PASSWORD_AUTH, new JObject { ["USERNAME"] = Username, ["PASSWORD"] = request.Password });
         }
 
         public Task<AuthFlowResponse> StartWithRefreshTokenAuthAsync(InitiateRefreshTokenAuthRequest request) =>
