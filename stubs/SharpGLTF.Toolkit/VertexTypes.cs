@@ -75,7 +75,7 @@ namespace SharpGLTF.Geometry.VertexTypes
 
         public void SetBindings(params (int Joint, float Weight)[] bindings)
         {
-            var heaviest = bindings.OrderByDescending(b => b.Weight).Take(4).ToArray();
+            var heaviest = bindings.OrderByDescending(b => b.Weight).Take(MaxBindings).ToArray();
             Joints = Vector4.Zero;
             Weights = Vector4.Zero;
             for (int i = 0; i < heaviest.Length; i++)

@@ -366,7 +366,7 @@ namespace Program.Tests.StudioRuntimes
             Assert.Equal((new FirmwareVersion(1, 4, 2), new FirmwareVersion(2, 0, 1), false, false),
                 (suit.CurrentHubVersion, suit.CurrentSensorVersion, suit.HasNewFirmware, suit.RequiresReboot));
 
-            var network = new DeviceLibrary.Models.NetworkConfiguration { SSID = "Stage", Password = "secret", RsiBand = RsiBandType.BAND_5, ReceiverIp = IPAddress.Loopback, ReceiverPort = 14041 };
+            var network = new DeviceLibrary.Models.NetworkConfiguration { SSID = "Stage", Password = "secret", RsiBand = RsiBandType.BAND_5, ReceiverIp = IPAddress.Loopback, ReceiverPort = WiFiManager.DEFAULT_PORT };
             Assert.True((await suit.ConnectToWifiNetwork(network)).ConnectedToNetwork);
             await suit.ScanForWifiNetworks();
             Assert.Equal("Stage", suit.NetworkConfiguration.SSID);
