@@ -375,9 +375,7 @@ namespace BeldaRel
         public async Task<RmpAsset> GetSceneRmpAssetWithId(ProjectId projectId, SceneId sceneId, AssetId assetId)
         {
             List<RmpAsset>     sceneAssets = await ListSceneAssets(projectId, sceneId);
-            RmpAsset rootAsset    = sceneAssets?.Find(a => a.asset_id == assetId);
-
-            return rootAsset;
+            return sceneAssets?.Find(a => a.asset_id == assetId);
         }
 
         public Task<RmpAsset> CreateSceneRmpAsset(TeamId teamId, ProjectId projectId, SceneId sceneId, RmpAssetType rmpAssetType, string rootEntityName)
@@ -730,14 +728,12 @@ namespace BeldaRel
 
         public async Task<RmpCopySampleAssetsResult> CopySampleAssetsToNewScene(TeamId destinationTeamId, ProjectId destinationProjectId, SceneId targetSceneId)
         {
-            RmpCopySampleAssetsResult rmpCopySampleAssetsResult = await teamApi.CopySampleAssetsToNewScene(new RmpCopySampleAssetsInput
+            return await teamApi.CopySampleAssetsToNewScene(new RmpCopySampleAssetsInput
                                                                                                             {
                                                                                                                 team_id    = destinationTeamId,
                                                                                                                 project_id = destinationProjectId,
                                                                                                                 scene_id   = targetSceneId
                                                                                                             });
-
-            return rmpCopySampleAssetsResult;
         }
 
         internal async Task<RmpPlanType?> GetTeamStudioPlanType(TeamId teamId)
@@ -840,12 +836,11 @@ namespace BeldaRel
 
         private async Task<RmpTempAssetUrl> GetAssetUploadUrlV2(RmpAsset rmpAsset)
         {
-            RmpTempAssetUrl assetUploadUrl = await teamApi.GetAssetUrlV2(new RmpAssetUrlInput
+            return await teamApi.GetAssetUrlV2(new RmpAssetUrlInput
                                                                          {
                                                                              team_id    = rmpAsset.team_id, project_id = rmpAsset.project_id, scene_id = rmpAsset.scene_id,
                                                                              asset_id   = rmpAsset.asset_id, upload    = true
                                                                          }, true);
-            return assetUploadUrl;
         }
         
         public async Task<string> DownloadTexture(AssetId assetId, string textureId, string name)
@@ -939,9 +934,7 @@ namespace BeldaRel
             if (teamAvatar == null)
                 return null;
             
-            var result = await GenerateAvatarFromURL(teamAvatar.image_url);
-                
-            return result;
+            return await GenerateAvatarFromURL(teamAvatar.image_url);
         }
 
         public Task<RmpTeamUsersLastSeen> ReportLastSeen(TeamId teamId) => teamApi.CreateTeamUsersLastSeen(new RmpTeamUsersLastSeenInput{ team_id = teamId });

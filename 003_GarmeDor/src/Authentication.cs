@@ -200,9 +200,8 @@ namespace GarmeDor
 			
 			try
 			{
-				var result = await TaskOrTimeout(_userPool.SignUpAsync(signUpParams.email, signUpParams.password, userAttributes,
+				return await TaskOrTimeout(_userPool.SignUpAsync(signUpParams.email, signUpParams.password, userAttributes,
 				null), ct);
-				return result;
 			}
 			catch (Exception e)
 			{
@@ -502,8 +501,7 @@ namespace GarmeDor
 			var user = new CognitoUser(email, _config.cognitoClientId, _userPool, _provider, _config.cognitoClientSecret);
 			try
 			{
-				var result = await TaskOrTimeout(user.ResendConfirmationCodeAsync(), ct);
-				return result;
+				return await TaskOrTimeout(user.ResendConfirmationCodeAsync(), ct);
 			}
 			catch (Exception e)
 			{
@@ -524,8 +522,7 @@ namespace GarmeDor
 			var user = new CognitoUser(email, _config.cognitoClientId, _userPool, _provider, _config.cognitoClientSecret);
 			try
 			{
-				var result = await TaskOrTimeout(user.ConfirmSignUpAsync(confirmationCode, true), ct);
-				return result;
+				return await TaskOrTimeout(user.ConfirmSignUpAsync(confirmationCode, true), ct);
 			}
 			catch (Exception e)
 			{
@@ -551,8 +548,7 @@ namespace GarmeDor
 			var user = new CognitoUser(email, _config.cognitoClientId, _userPool, _provider, _config.cognitoClientSecret);
 			try
 			{
-				var result = await TaskOrTimeout(user.ForgotPasswordAsync(), ct);
-				return result;
+				return await TaskOrTimeout(user.ForgotPasswordAsync(), ct);
 			}
 			catch (Exception e)
 			{
@@ -572,8 +568,7 @@ namespace GarmeDor
 			var user = new CognitoUser(email, _config.cognitoClientId, _userPool, _provider, _config.cognitoClientSecret);
 			try
 			{
-				var result = await TaskOrTimeout(user.ConfirmForgotPasswordAsync(confirmationCode, newPassword), ct);
-				return result;
+				return await TaskOrTimeout(user.ConfirmForgotPasswordAsync(confirmationCode, newPassword), ct);
 			}
 			catch (Exception e)
 			{
@@ -597,7 +592,7 @@ namespace GarmeDor
 				DateTime.UtcNow.AddHours(1));
 			try
 			{
-				var ccc = await TaskOrTimeout(user.GetUserDetailsAsync(), ct, userResponse: userResp =>
+				return await TaskOrTimeout(user.GetUserDetailsAsync(), ct, userResponse: userResp =>
 				{
 					// if unknown, we have to ask again for consent
 					var consentState = ConsentState.Unknown;
@@ -618,13 +613,10 @@ namespace GarmeDor
 					if (_session != null)
 						_session.analyticsConsent = consentState;
 				});
-				
-				return ccc;
 			}
 			catch (Exception e)
 			{
-				var result = CognitoResult.UnknownError;
-				return result;
+				return CognitoResult.UnknownError;
 			}
 		}
 
@@ -655,8 +647,7 @@ namespace GarmeDor
 			}
 			catch (Exception e)
 			{
-				var result = CognitoResult.UnknownError;
-				return result;
+				return CognitoResult.UnknownError;
 			}
 		}
 		
@@ -667,12 +658,11 @@ namespace GarmeDor
 			user.SessionTokens = new CognitoUserSession(_session.idToken, _session.accessToken, _session.refreshToken, default(DateTime), DateTime.UtcNow.AddHours(1));
 			try
 			{
-				var result = await TaskOrTimeout(user.UpdateAttributesAsync(new Dictionary<string, string>
+				return await TaskOrTimeout(user.UpdateAttributesAsync(new Dictionary<string, string>
 				{
 					{OPTED_IN_ANALYTICS_USER_VARIABLE_NAME, consent == ConsentState.Accepted ? "true" : "false"},
 					{READ_EULA_V_2_VARIABLE_NAME, "true"}
 				}), ct);
-				return result;
 			}
 			catch (Exception e)
 			{
@@ -681,8 +671,7 @@ namespace GarmeDor
 				{
 					return CognitoResult.Success;
 				}
-				var result = CognitoResult.UnknownError;
-				return result;
+				return CognitoResult.UnknownError;
 			}
 		}
 
