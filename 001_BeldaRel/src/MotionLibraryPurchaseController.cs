@@ -213,7 +213,7 @@ namespace BeldaRel
         }
 
         private List<MotionLibraryAssetViewData> ConvertRmpMotionAssetToMotionLibraryAssetViewData(List<RmpMotionAsset> rmpMotionAssetList) =>
-            rmpMotionAssetList.Select(x => new MotionLibraryAssetViewData(x)).Cast<MotionLibraryAssetViewData>()
+            rmpMotionAssetList.Select(x => new MotionLibraryAssetViewData(x))
             .ToList<MotionLibraryAssetViewData>();
         
         /// <summary>
@@ -247,13 +247,10 @@ namespace BeldaRel
             if (_motionLibraryApi == null) return new RmpCart();
             
             var userTeamCart = await _motionLibraryApi.GetUserTeamCart(_currentTeamId);
-            RmpCart userTeamCartRef = userTeamCart;
-            if (userTeamCartRef == null)
+            if (userTeamCart == null)
             {
                 userTeamCart = await _motionLibraryApi.CreateTeamCart(_currentTeamId);
-                userTeamCartRef = userTeamCart;
             }
-            _ = userTeamCartRef;
             return userTeamCart;
         }
         
