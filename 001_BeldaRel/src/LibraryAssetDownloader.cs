@@ -90,9 +90,9 @@ namespace BeldaRel
         public Task<byte[]> DownloadFileFromUrlAsync(string fileUrl, bool useSessionAccessToken = false) =>
             _assetDownloader.DownloadFileFromUrlAsync(fileUrl, useSessionAccessToken);
 
-        public Task<byte[]> DownloadMotionLibraryAssetThumbnailAsync(MotionLibraryAssetViewData molibAssetMetaData)
+        public Task<byte[]> DownloadMotionLibraryAssetThumbnailAsync(MotionLibraryAssetViewData motionLibraryAssetViewData)
         {
-            string url = GetMotionLibraryAssetThumbnailUrl(molibAssetMetaData.molibAssetMetaData.asset_id);
+            string url = GetMotionLibraryAssetThumbnailUrl(motionLibraryAssetViewData.molibAssetMetaData.asset_id);
 
             return _assetDownloader.DownloadAssetAsync(url);
         }

@@ -258,11 +258,11 @@ namespace BeldaRel
                 .ToList();
         }
 
-        private async Task UpdateTeamCartData(TeamId currentTeamId, IProgress<float> updateTeamLibraryDataTask)
+        private async Task UpdateTeamCartData(TeamId currentTeamId, IProgress<float> progressor)
         {
             // Needs the controller created by SetMotionLibraryApiInstance, so it must run after
             // it.
-            await _motionLibraryPurchaseController.UpdateTeamData(currentTeamId, updateTeamLibraryDataTask);
+            await _motionLibraryPurchaseController.UpdateTeamData(currentTeamId, progressor);
         }
         
         public Task<CharacterClip> DownloadMotionLibraryAnimationAsync(AssetId asset_id, bool downloadPreview = false) =>

@@ -52,20 +52,20 @@ namespace BeldaRel
         /// Sets the team before fetching the cart because GetUserTeamCart reads _currentTeamId.
         /// Progress runs 0.7 to 0.9 and carries on from the search setup, which reports up to 0.6.
         /// </summary>
-        public async Task UpdateTeamData(TeamId currentTeamId, IProgress<float> updateTeamLibraryDataTask)
+        public async Task UpdateTeamData(TeamId currentTeamId, IProgress<float> progressor)
         {
-            updateTeamLibraryDataTask?.Report(0.7f);
+            progressor?.Report(0.7f);
             
             _currentTeamId = currentTeamId;
             var userTeamCart = await GetUserTeamCart();
             _currentCartId = userTeamCart.cart_id;
             
-            updateTeamLibraryDataTask?.Report(0.8f);
+            progressor?.Report(0.8f);
             // Owned IDs are loaded before the cart cache so IsAssetPurchased and GetAssetState are
             // accurate once listeners hear onTeamLibraryDataUpdated.
             await UpdateOwnedAssetsCache();
             
-            updateTeamLibraryDataTask?.Report(0.9f);
+            progressor?.Report(0.9f);
             UpdateUserTeamCartItemsCache(userTeamCart);
             
             _logger.Information(

@@ -274,7 +274,7 @@ namespace BeldaRel
         
         public async Task<bool> UpdateProject(TeamId teamId, RmpProject project, bool throwOnError = false)
         {
-            RmpProjectInput createProjectInput = new RmpProjectInput
+            RmpProjectInput updateProjectInput = new RmpProjectInput
                                                 {
                                                     team_id       = teamId,
                                                     project_id    = project.project_id,
@@ -283,7 +283,7 @@ namespace BeldaRel
                                                     is_deleted    = project.is_deleted
                                                 };
 
-            return ( await teamApi.UpdateProject(createProjectInput, throwOnError)) != null;
+            return ( await teamApi.UpdateProject(updateProjectInput, throwOnError)) != null;
         }
 
         public Task DeleteProjectForUnitTests(TeamId teamId, ProjectId projectId)
@@ -327,7 +327,7 @@ namespace BeldaRel
         
         public async Task<bool> UpdateScene(RmpScene scene, bool throwOnError = false)
         {
-            RmpSceneInput createSceneInput = new RmpSceneInput
+            RmpSceneInput updateSceneInput = new RmpSceneInput
                                              {
                                                  project_id    = scene.project_id,
                                                  scene_id      = scene.scene_id,
@@ -336,7 +336,7 @@ namespace BeldaRel
                                                  is_deleted    = scene.is_deleted
                                              };
 
-            return ( await teamApi.UpdateScene(createSceneInput, throwOnError)) != null;
+            return ( await teamApi.UpdateScene(updateSceneInput, throwOnError)) != null;
         }
 
         public Task<RmpScene> CopyScene(TeamId teamId, RmpScene scene, RmpUser teamMember, TeamId targetTeamId = null, RmpProject targetProject = null, bool throwOnError = false)

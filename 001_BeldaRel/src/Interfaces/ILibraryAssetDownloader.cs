@@ -15,7 +15,7 @@ namespace BeldaRel.Interfaces {
         
         Task<bool> DownloadMotionLibraryFreeAnimationAndExportAsync(List<MotionLibraryAssetViewData> assetsToDownload);
 
-        Task<byte[]> DownloadMotionLibraryAssetThumbnailAsync(MotionLibraryAssetViewData molibAssetMetaData);
+        Task<byte[]> DownloadMotionLibraryAssetThumbnailAsync(MotionLibraryAssetViewData motionLibraryAssetViewData);
 
         Task<T> DownloadMotionLibraryAsset<T>(AssetId asset_id, bool downloadPreview) where T : class;
         /// <summary>

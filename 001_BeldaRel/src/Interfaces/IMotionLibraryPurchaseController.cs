@@ -29,7 +29,7 @@ namespace BeldaRel.Interfaces {
         /// Reloads owned assets and cart for the given team, reporting progress through the second
         /// argument.
         /// </summary>
-        Task UpdateTeamData(TeamId currentTeamId, IProgress<float> updateTeamLibraryDataTask);
+        Task UpdateTeamData(TeamId currentTeamId, IProgress<float> progressor);
         Task<RmpOrder> PurchaseAssetsInCartAsync();
         #endregion
 

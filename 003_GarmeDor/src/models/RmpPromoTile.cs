@@ -42,11 +42,11 @@ namespace GarmeDor.models
 
 		public override bool Equals(object obj)
 		{
-			RmpPromoTile userObject = obj as RmpPromoTile;
-			if (userObject == null)
+			RmpPromoTile promoTile = obj as RmpPromoTile;
+			if (promoTile == null)
 				return false;
 			else
-				return Equals(userObject);
+				return Equals(promoTile);
 		}
 
 		public override string ToString()
