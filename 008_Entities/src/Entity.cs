@@ -306,7 +306,7 @@ namespace Entities
             // first.
             foreach (var o in new EntityFromChildToParentEnumerable(root, this))
             {
-                Entity entity = (Entity)o;
+                Entity entity = o;
 
 
                 T comp = entity.GetComponent<T>();
@@ -711,7 +711,7 @@ namespace Entities
             {
                 foreach (var o in new AllEntitiesInHierarchyEnumerable(this))
                 {
-                    var e = (Entity)o;
+                    var e = o;
                     e.SetWorld(newParent.world);
                 }
                 world?.IndexHierarchy(this);

@@ -223,7 +223,7 @@ namespace InputDeviceSonyGolem.Receivers
                 {
                     // Text motion data has no bone ids. The array index is used instead, which assumes
                     // bones arrive in definition order 0..26.
-                    id[i] = (int)i;
+                    id[i] = i;
                     //bone position
                     position0[i] = Convert.ToSingle(bodydef[offset], CultureInfo.InvariantCulture);
                     position1[i] = Convert.ToSingle(bodydef[offset + 1], CultureInfo.InvariantCulture);

@@ -78,7 +78,7 @@ namespace Entities.Persistence.IWorld {
 		/// </summary>
 		public void OnDeserialize(World world) {
 			foreach (BaseAction baseAction in sceneLiveActions) {
-				baseAction.Deserialize((World) world);
+				baseAction.Deserialize(world);
 			}
 
 			foreach (BaseLiveAction liveAction in sceneLiveActions) {
