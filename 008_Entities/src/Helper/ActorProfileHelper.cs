@@ -327,7 +327,7 @@ namespace Entities.Helper
 
             // This is the reference height that the DEFAULT_* values were calibrated for, so
             // scaling by tallness / really_tall keeps the default proportions.
-            float really_tall = Math.Abs(1.77f);
+            float really_tall = Math.Abs(NEWTON_MODEL_HEIGHT);
 
             #region Chest height
             float chest_height = profile.GetDimensionValue(Dimension.ShoulderHeight, out true_float);
@@ -580,7 +580,7 @@ namespace Entities.Helper
                     max = Math.Abs(height) * 1.25f;
                 } break;
                 case Dimension.FootLength: {
-                    float fittedValue = Relate(profile.GetDimensionValue(Dimension.TotalHeight), 1.77f, DEFAULT_FOOT_LENGTH);
+                    float fittedValue = Relate(profile.GetDimensionValue(Dimension.TotalHeight), NEWTON_MODEL_HEIGHT, DEFAULT_FOOT_LENGTH);
                     min = fittedValue * 0.666f;
                     max = fittedValue * 1.666f;
                 } break;
@@ -608,12 +608,12 @@ namespace Entities.Helper
                     max = Math.Abs(fittedValue) * 0.5f;
                 } break;
                 case Dimension.HipWidth: {
-                    float fittedValue = Relate(profile.GetDimensionValue(Dimension.TotalHeight), 1.77f, DEFAULT_HIP_WIDTH2);
+                    float fittedValue = Relate(profile.GetDimensionValue(Dimension.TotalHeight), NEWTON_MODEL_HEIGHT, DEFAULT_HIP_WIDTH2);
                     min = fittedValue * 0.866f;
                     max = fittedValue * 1.333f;
                 } break;
                 case Dimension.HipHeight: {
-                    float fittedValue = Relate(profile.GetDimensionValue(Dimension.TotalHeight), 1.77f, DEFAULT_HIP_HEIGHT2);
+                    float fittedValue = Relate(profile.GetDimensionValue(Dimension.TotalHeight), NEWTON_MODEL_HEIGHT, DEFAULT_HIP_HEIGHT2);
                     min = fittedValue * 0.66f;
                     max = fittedValue * 1.05f;
                 } break;
