@@ -315,28 +315,28 @@ namespace Entities.Helper
                 throw new ArgumentNullException(nameof(profile));
 
             float value;
-            bool true_float;
+            bool isAutosetValue;
 
             // A total height of zero or below, including an autoset negative one, discards every
             // stored dimension and restores the defaults. Nothing else is scaled in that case.
-            float tallness = profile.GetDimensionValue(Dimension.TotalHeight, out true_float);
+            float tallness = profile.GetDimensionValue(Dimension.TotalHeight, out isAutosetValue);
             if(tallness <= 0) {
                 profile.ResetDimensionsToDefault();
                 return;
             }
 
             // This is the reference height that the DEFAULT_* values were calibrated for, so
-            // scaling by tallness / really_tall keeps the default proportions.
-            float really_tall = Math.Abs(NEWTON_MODEL_HEIGHT);
+            // scaling by tallness / model_height keeps the default proportions.
+            float model_height = Math.Abs(NEWTON_MODEL_HEIGHT);
 
             #region Chest height
-            float chest_height = profile.GetDimensionValue(Dimension.ShoulderHeight, out true_float);
+            float chest_height = profile.GetDimensionValue(Dimension.ShoulderHeight, out isAutosetValue);
             // A stored shoulder height is kept only if it lies in (0.5, 0.95] of the total height.
             // A negative (autoset) value always fails the first test and is recomputed. Example:
             // height 1.6 gives -1.329.
             if (chest_height <= Math.Abs(tallness * 0.5f) || chest_height > Math.Abs(tallness * 0.95f))
             {
-                chest_height = -Relate(tallness, really_tall, DEFAULT_SHOULDER_HEIGHT);
+                chest_height = -Relate(tallness, model_height, DEFAULT_SHOULDER_HEIGHT);
                 profile.SetDimension(Dimension.ShoulderHeight, chest_height);
             }
             #endregion Chest height
@@ -372,7 +372,7 @@ namespace Entities.Helper
                 float hip_widthPivot = 0;
                 if (hip_widthPivot <= 0.01f)
                 {
-                    hip_widthPivot = -Relate(tallness, really_tall, DEFAULT_HIP_WIDTH);
+                    hip_widthPivot = -Relate(tallness, model_height, DEFAULT_HIP_WIDTH);
                     profile.SetDimension(Dimension.HipWidth_ThighPivots, hip_widthPivot);
                 }
                 float hip_width = profile.GetDimensionValue(Dimension.HipWidth);
@@ -411,7 +411,7 @@ namespace Entities.Helper
 
             if (arm_width <= 0)
             {
-                arm_width = -Relate(tallness, really_tall, DEFAULT_ARM_SPAN);
+                arm_width = -Relate(tallness, model_height, DEFAULT_ARM_SPAN);
                 profile.SetDimension(Dimension.ArmSpan, arm_width);
             }
 
@@ -476,7 +476,7 @@ namespace Entities.Helper
             value = profile.GetDimensionValue(Dimension.FootLength);
             if (value <= 0)
             {
-                value = -Relate(tallness, really_tall, DEFAULT_FOOT_LENGTH);
+                value = -Relate(tallness, model_height, DEFAULT_FOOT_LENGTH);
                 profile.SetDimension(Dimension.FootLength, value);
             }
             #endregion
