@@ -28,8 +28,7 @@ namespace Entities.Helper {
                 all_LiveComponents.Add(comp);
             }
 
-            List<BaseLiveInputComponent> list = all_LiveComponents.ToList();
-            return list;
+            return all_LiveComponents.ToList();
         }
 
         public static bool TryGetClipWithTargetEntity<T>(this IClipPlayer clipPlayer, Entity targetEntity, out T clip)

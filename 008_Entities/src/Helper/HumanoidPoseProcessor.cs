@@ -320,8 +320,7 @@ namespace Entities.Helper
         public Transform[] GetHiPoseTransforms()
         {
             // A snapshot array; later changes to the map are not reflected.
-            var arr = _boneTransformsHi.Values.ToArray();
-            return arr;
+            return _boneTransformsHi.Values.ToArray();
         }
     }
 }

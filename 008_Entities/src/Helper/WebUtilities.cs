@@ -9,8 +9,7 @@ namespace Entities.Helper
 		{
 			// Accepts only absolute http or https URLs; relative or other-scheme strings return
 			// false.
-			var isValid = Uri.TryCreate(urlToCheck, UriKind.Absolute, out var uriResult) && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
-			return isValid;
+			return Uri.TryCreate(urlToCheck, UriKind.Absolute, out var uriResult) && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
 		}
 
 		public static byte[] DecodeBase64ByteArrayToByteArray(byte[] base64ByteArray)
@@ -18,8 +17,7 @@ namespace Entities.Helper
 			// The bytes are read as base64 text in the platform default encoding; invalid base64
 			// makes Convert throw a FormatException.
 			var albumCoverBase64 = Encoding.Default.GetString(base64ByteArray);
-			var bytes = Convert.FromBase64String(albumCoverBase64);
-			return bytes;
+			return Convert.FromBase64String(albumCoverBase64);
 		}
 	}
 }

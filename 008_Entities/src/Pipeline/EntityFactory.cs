@@ -328,8 +328,7 @@ namespace Entities.Pipeline
 
 		public static Entity CreateRootEntity(string name)
 		{
-			Entity entity = CreateEntityWithTransform(name);
-			return entity;
+			return CreateEntityWithTransform(name);
 		}
 
 		public static Entity CreateStickton3Entity()

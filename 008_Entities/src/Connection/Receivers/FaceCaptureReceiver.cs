@@ -104,8 +104,7 @@ namespace Entities.Connection.Receivers
 
 			public FaceFrame GetFaceFrame(FaceFrameDTO faceFrameDTO)
 			{
-				var frame = FaceFrameDTO.CreateFaceFrame(faceFrameDTO, FaceCaptureSourceDevice.Apple);
-				return frame;
+				return FaceFrameDTO.CreateFaceFrame(faceFrameDTO, FaceCaptureSourceDevice.Apple);
 			}
 
 			public void Process(FaceFrame faceFrame)
@@ -120,8 +119,7 @@ namespace Entities.Connection.Receivers
 
 			public FaceFrame GetFaceFrame(FaceFrameDTO faceFrameDTO)
 			{
-				var frame = FaceFrameDTO.CreateFaceFrame(faceFrameDTO, FaceCaptureSourceDevice.Android);
-				return frame;
+				return FaceFrameDTO.CreateFaceFrame(faceFrameDTO, FaceCaptureSourceDevice.Android);
 			}
 
 			private const float ONE_EURO_FILTER_DEFAULT_MINCUTOFF = 0.01f;

@@ -18,8 +18,7 @@ namespace Entities.JalvorixCaptureTools.FaceCapture
         public Entity CreateLiveInputRoot(EntityTypes.LiveInputFrames.FaceFrame frame)
         {
             var name = ConvertFaceCaptureIDToFaceCaptureName(frame.UserProductID);
-            var entity = EntityFactory.CreateAnimatableEntityWithTransform(name);
-            return entity;
+            return EntityFactory.CreateAnimatableEntityWithTransform(name);
         }
 
         /// <summary>

@@ -54,8 +54,7 @@ namespace Entities.Persistence.Serializer
 
         private static byte[] CreateHeader()
         {
-            var header = BitConverter.GetBytes(SERIALIZATION_VERSION);
-            return header;
+            return BitConverter.GetBytes(SERIALIZATION_VERSION);
         }
     }
 }

@@ -18,8 +18,6 @@ public static class JsonSerializer
     public static T Deserialize<T>(byte[] data)
     {
         string jsonString = Encoding.UTF8.GetString(data);
-        T myObject = JsonConvert.DeserializeObject<T>(jsonString);
-
-        return myObject;
+        return JsonConvert.DeserializeObject<T>(jsonString);
     }
 }

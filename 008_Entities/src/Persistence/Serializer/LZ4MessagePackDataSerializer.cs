@@ -22,17 +22,13 @@ namespace Entities.Persistence.Serializer
             var body = base.Serialize(obj);
             // The pickled output carries its own header, which Unpickle reads back, so Deserialize
             // accepts only pickled data. L00_FAST favours speed over ratio.
-            var result = LZ4Pickler.Pickle(body, LZ4Level.L00_FAST);
-
-            return result;
+            return LZ4Pickler.Pickle(body, LZ4Level.L00_FAST);
         }
 
         public override byte[] Serialize(Type type, object obj)
         {
             var body = base.Serialize(type, obj);
-            var result = LZ4Pickler.Pickle(body, LZ4Level.L00_FAST);
-
-            return result;
+            return LZ4Pickler.Pickle(body, LZ4Level.L00_FAST);
         }
     }
 }

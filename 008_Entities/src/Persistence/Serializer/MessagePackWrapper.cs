@@ -52,8 +52,7 @@ namespace Entities.Persistence.Serializer
             if (serializedObject == null || serializedObject.Length==0)
                 return null;
 
-            var res = MessagePackSerializer.Deserialize(type, serializedObject);
-            return res;
+            return MessagePackSerializer.Deserialize(type, serializedObject);
         }
 
         /// <summary>

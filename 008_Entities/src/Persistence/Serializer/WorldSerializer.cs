@@ -45,9 +45,7 @@ public static class WorldSerializer
         if (encodedRawData == null)
             throw new FileNotFoundException("Couldn't find the specified file:" + filePath);
 
-        World result = externalSerializer.Deserialize<World>(encodedRawData);
-
-        return result;
+        return externalSerializer.Deserialize<World>(encodedRawData);
     }
 
     public static World LoadFromFileWorld(string filePath)
@@ -72,8 +70,7 @@ public static class WorldSerializer
 
     public static T LoadResource<T>(byte[] bytes) where T : class
     {
-        T? result = externalSerializer.Deserialize<T>(bytes);
-        return result;
+        return externalSerializer.Deserialize<T>(bytes);
     }
 
 
@@ -113,7 +110,6 @@ public static class WorldSerializer
     public static World Clone(World world)
     {
         byte[] serialized = Serialize(world, internalSerializer);
-        World result = Deserialize(serialized, internalSerializer);
-        return result;
+        return Deserialize(serialized, internalSerializer);
     }
 }

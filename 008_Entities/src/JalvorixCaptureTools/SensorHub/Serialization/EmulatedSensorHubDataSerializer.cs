@@ -77,9 +77,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Serialization
                 deserializer = smartgloveFrameDeserializer;
             }
 
-            var result = deserializer.DeserializeBytes(data, replaceTimeStamp);
-
-            return result;
+            return deserializer.DeserializeBytes(data, replaceTimeStamp);
         }
 
         /// <summary>
