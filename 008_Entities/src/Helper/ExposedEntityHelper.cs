@@ -70,11 +70,11 @@ namespace Entities.Helper
                 result.Add(entity.root);
             }
             //Retarget part
-            if(entity.root.IsRetargetedToCharacter(out var mixamo, out var source) && source.target.IsValid && mixamo.IsValidExposedEntity(exposedEntityOptions))
+            if(entity.root.IsRetargetedToCharacter(out var characterEntity, out var source) && source.target.IsValid && characterEntity.IsValidExposedEntity(exposedEntityOptions))
             {
                 // The Newton skeleton option picks the character's root; otherwise the retargeted
                 // entity's own root is added.
-                result.Add(exposedEntityOptions.IsNewtonSkeleton ? mixamo.root : entity.root);
+                result.Add(exposedEntityOptions.IsNewtonSkeleton ? characterEntity.root : entity.root);
             }
             return result;
         }

@@ -16,8 +16,8 @@ namespace Entities.Helper
 		{
 			// The bytes are read as base64 text in the platform default encoding; invalid base64
 			// makes Convert throw a FormatException.
-			var albumCoverBase64 = Encoding.Default.GetString(base64ByteArray);
-			return Convert.FromBase64String(albumCoverBase64);
+			var base64Text = Encoding.Default.GetString(base64ByteArray);
+			return Convert.FromBase64String(base64Text);
 		}
 	}
 }

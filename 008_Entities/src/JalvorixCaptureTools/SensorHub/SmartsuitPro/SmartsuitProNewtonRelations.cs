@@ -773,12 +773,12 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
 				Vector3 startpos = new Vector3((++i) * 0.25f, 2, 0);
 				Quaternion targetrot = component.entityWorldRotation;
 
-				var mimo = newton.imuTransformMap[bonesensor].component;
-				startpos = mimo.GetWorldPosition();
+				var mappedTransform = newton.imuTransformMap[bonesensor].component;
+				startpos = mappedTransform.GetWorldPosition();
 				// An offline sensor is drawn with its mapped transform's rotation in place of
 				// stale sensor data.
 				if (component.isOffline)
-					targetrot = mimo.GetWorldRotation();
+					targetrot = mappedTransform.GetWorldRotation();
 
 				Matrix4x4 render = NumericsExtension.ComposeMatrix(
 					startpos,
