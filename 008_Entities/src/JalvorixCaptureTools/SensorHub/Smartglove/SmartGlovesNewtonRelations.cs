@@ -676,19 +676,19 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
 
             // The elbow difference and the hand difference both run from left to right, so their
             // sum gives the across-body axis.
-            var localshoulderLeft = er - el;
-            var localshoulderRight = pr - pl;
+            var elbowDifference = er - el;
+            var handDifference = pr - pl;
 
             // The shoulder vectors are turned a quarter turn about Y, with the sign set by the
             // coil calibration flip, to get a forward perpendicular to the line between the hands.
             float coilFlip = Left.IsCoilProCalibrationFlipped() ? 90 : -90;
 
             // Calibration Error, CoilPro Reference Frame always orthogonal to player. Thus, we expect the forwards to be orthogonal on thier own axis.
-            Quaternion projectedZecken = NumericsExtension.Euler(0f, coilFlip, 0f);
-            Vector3 zeckenR = projectedZecken.MultiplyWithVector(new Vector3(localshoulderRight.X, 0f, localshoulderRight.Z));
-            Vector3 zeckenL = projectedZecken.MultiplyWithVector(new Vector3(localshoulderLeft.X, 0f, localshoulderLeft.Z));
+            Quaternion quarterTurn = NumericsExtension.Euler(0f, coilFlip, 0f);
+            Vector3 handForward = quarterTurn.MultiplyWithVector(new Vector3(handDifference.X, 0f, handDifference.Z));
+            Vector3 elbowForward = quarterTurn.MultiplyWithVector(new Vector3(elbowDifference.X, 0f, elbowDifference.Z));
 
-            return Vector3.Normalize(zeckenL + zeckenR);
+            return Vector3.Normalize(elbowForward + handForward);
         }
 
         public static void ResetDefaultCalibrationValues(this SmartglovesComponent smartgloves)
