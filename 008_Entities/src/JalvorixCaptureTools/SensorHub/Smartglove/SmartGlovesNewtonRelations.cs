@@ -241,19 +241,19 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
             switch (humanBodyBone)
             {
                 case HumanBodyBone.LeftThumbIntermediate:
-                    return 0;
+                    return THUMB_FINGER_ID;
                 case HumanBodyBone.LeftIndexIntermediate:
-                    return 1;
+                    return INDEX_FINGER_ID;
                 case HumanBodyBone.LeftMiddleIntermediate:
-                    return 2;
+                    return MIDDLE_FINGER_ID;
                 case HumanBodyBone.LeftRingIntermediate:
-                    return 3;
+                    return RING_FINGER_ID;
                 case HumanBodyBone.LeftLittleIntermediate:
-                    return 4;
+                    return LITTLE_FINGER_ID;
                 case HumanBodyBone.LeftLowerArm:
-                    return 5;
+                    return ARM_BONE_ID;
                 case HumanBodyBone.LeftHand:
-                    return 6;
+                    return HAND_BONE_ID;
                 default:
                     throw new Exception($"{humanBodyBone} is not supported by Smartgloves");
             }
@@ -1274,8 +1274,8 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
 
         internal static void GetHandPosition(this SmartglovesComponent smartgloves, out Vector3 handPosition, out Quaternion handRotation, out Vector3 elbowPosition, NewtonComponent newton = null)
         {
-            var handsensor = smartgloves.GetMCUComponentForSensorType(0x06);
-            var armsensor = smartgloves.GetMCUComponentForSensorType(0x05);
+            var handsensor = smartgloves.GetMCUComponentForSensorType(HAND_BONE_ID);
+            var armsensor = smartgloves.GetMCUComponentForSensorType(ARM_BONE_ID);
             var forearmsensor = smartgloves.GetMCUComponentForSensorType(0x07);
 
             // our first goal is to determine the position of the non existing "wrist" sensor.
@@ -1526,12 +1526,12 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                     _calibratedOrigins[4],
                     _calibratedOrigins[5]};
 
-                var hypoPositionOffset = smartgloves.GetMCUComponentForSensorType(0x06).positionOffset;
-                var hypoRotationOffset = smartgloves.GetMCUComponentForSensorType(0x06).calibrationOffset;
+                var hypoPositionOffset = smartgloves.GetMCUComponentForSensorType(HAND_BONE_ID).positionOffset;
+                var hypoRotationOffset = smartgloves.GetMCUComponentForSensorType(HAND_BONE_ID).calibrationOffset;
                 if (AlignCalibrationPoints(handBone, smartgloves.entity.transform, fromHand, toHand, ref hypoPositionOffset, ref hypoRotationOffset))
                 {
-                    smartgloves.GetMCUComponentForSensorType(0x06).calibrationOffset = hypoRotationOffset;
-                    smartgloves.GetMCUComponentForSensorType(0x06).positionOffset = hypoPositionOffset;
+                    smartgloves.GetMCUComponentForSensorType(HAND_BONE_ID).calibrationOffset = hypoRotationOffset;
+                    smartgloves.GetMCUComponentForSensorType(HAND_BONE_ID).positionOffset = hypoPositionOffset;
                 }
 
                 _calibrationestimated = true;
@@ -1749,12 +1749,12 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
             public void DrawCalibrationPoses(SmartglovesComponent smartgloves, HumanoidComponent humanoid)
             {
                 bool rightHand = smartgloves.IsRight;
-                var posoffset = smartgloves.GetMCUComponentForSensorType(0x06).positionOffset;
+                var posoffset = smartgloves.GetMCUComponentForSensorType(HAND_BONE_ID).positionOffset;
 
                 var handbone = SmartGlovesNewtonRelations.GetBoneTransform(humanoid, HumanBodyBone.LeftHand, rightHand);
                 var lowerarmbone = SmartGlovesNewtonRelations.GetBoneTransform(humanoid, HumanBodyBone.LeftLowerArm, rightHand);
 
-                var m = smartgloves.GetMCUComponentForSensorType(0x06);
+                var m = smartgloves.GetMCUComponentForSensorType(HAND_BONE_ID);
                 var unitq = m.GetWorldBoneTransformRotation();
 
                 // The tracked zero is the lower arm plus the scaled local position of the hand,
