@@ -705,8 +705,8 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
 
         public static void CalibrateStraightHand(this SmartglovesComponent smartgloves, NewtonComponent newton, bool ReCalibrateSmartsuitArmSensor)
         {
-            var handbone = GetBone(smartgloves, LeftHandDrivenBones[5], newton);
-            var armbonerotation = handbone.rotation;
+            var lowerArmBone = GetBone(smartgloves, LeftHandDrivenBones[5], newton);
+            var armbonerotation = lowerArmBone.rotation;
 
             smartgloves.SyncSensorTransforms();
 
