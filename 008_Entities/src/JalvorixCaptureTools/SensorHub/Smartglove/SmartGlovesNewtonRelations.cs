@@ -705,7 +705,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
 
         public static void CalibrateStraightHand(this SmartglovesComponent smartgloves, NewtonComponent newton, bool ReCalibrateSmartsuitArmSensor)
         {
-            var lowerArmBone = GetBone(smartgloves, LeftHandDrivenBones[5], newton);
+            var lowerArmBone = GetBone(smartgloves, LeftHandDrivenBones[ARM_BONE_ID], newton);
             var armbonerotation = lowerArmBone.rotation;
 
             smartgloves.SyncSensorTransforms();
@@ -724,7 +724,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
         private static void CalculateSmartGlovesOffsetToBody(NewtonComponent newton, SmartglovesComponent smartgloves, Quaternion armbonerotation)
         {
             var handsensor = smartgloves.GetMCUComponentForSensorType(HAND_BONE_ID);
-            var lowerarm = GetBone(smartgloves, LeftHandDrivenBones[5], newton);
+            var lowerarm = GetBone(smartgloves, LeftHandDrivenBones[ARM_BONE_ID], newton);
             var armsensor = smartgloves.GetMCUComponentForSensorType(ARM_BONE_ID);
 
             SmartglovesConstraint.SetForwardHorizontallyAlign(handsensor, armsensor, lowerarm, 1f);
