@@ -82,7 +82,7 @@ namespace Entities.Components
             this._bonesMappingReference.CopyFrom(meshBaseComponent._bonesMappingReference);
             // Bones are resolved from the copied mapping in mapping order, so bone indices follow
             // that order and must line up with bindPoses and bone weights.
-            this._bones = this._bonesMappingReference.Select(x => (TransformComponent) (object) x).ToArray();
+            this._bones = this._bonesMappingReference.Select(x => (TransformComponent) x).ToArray();
             
             this._rootBoneMappingReference = new MappingReference();
             this._rootBoneMappingReference.CopyFrom(meshBaseComponent._rootBoneMappingReference);
@@ -103,7 +103,7 @@ namespace Entities.Components
             this._bonesMappingReference.OnDeserialize(this.entity.world);
             this._rootBoneMappingReference.OnDeserialize(this.entity.world);
 
-            this._bones = this._bonesMappingReference.Select(x => (TransformComponent) (object)x).ToArray();
+            this._bones = this._bonesMappingReference.Select(x => (TransformComponent) x).ToArray();
             if (_rootBoneMappingReference.Select(x => (TransformComponent) x).Any()) 
                 _rootBone = _rootBoneMappingReference.Select(x => (TransformComponent) x).Single();
             // The snapshot may be absent, so it is deserialized only when present.

@@ -361,7 +361,7 @@ namespace Entities.Components
 			}
 
 			timeAction.CreateCurveForProperty(this, referenceKey, propertyName, creationBundledCommands, undoCreationBundledCommands);
-			timeAction.ClearAndKeyProperty((EntityComponent) this, referenceKey, propertyName, editBundledCommands, undoEditBundledCommands);
+			timeAction.ClearAndKeyProperty(this, referenceKey, propertyName, editBundledCommands, undoEditBundledCommands);
 		}
 
 		public void UnKeyThis(string propertyName, TimeAction timeAction, string referenceKey, List<object> bundledCommands, List<object> undoBundledCommands)

@@ -207,7 +207,7 @@ namespace Entities.Components.LiveInput
         /// Converts the base byte IDs to suit sensor types.
         /// </summary>
         public IEnumerable<SmartsuitMCUSensorType> GetAvailableSensorTypes() =>
-            new List<byte>((IEnumerable<byte>)base.GetAvailableSensorTypes()).ConvertAll(
+            new List<byte>(base.GetAvailableSensorTypes()).ConvertAll(
                 x => x.ConvertToSmartsuitMCUSensorType());
 
         public override BaseLiveAction CreateNewLiveAction(
