@@ -119,7 +119,7 @@ namespace Entities.Components.Animation
         {
             IDeepAccessor deepAccessor = DeepAccessorFactory.Create(component, propertyName);
             AnimationTargetAttribute animationTargetAttribute = deepAccessor.GetCustomAttribute<AnimationTargetAttribute>();
-            var path = new AnimatablePropertyPath
+            return new AnimatablePropertyPath
             {
                 entities = new List<Entity>(new EntityFromParentToChildEnumerable(entity, component.entity)),
                 component = component,
@@ -127,8 +127,6 @@ namespace Entities.Components.Animation
                 isScale = deepAccessor.IsAttributeDefined<ScaleVectorAttribute>(false),
                 preExtrapolateAsDefault = animationTargetAttribute?.preExtrapolateAsDefault ?? false
             };
-
-            return path;
         }
 
         /// <summary>
@@ -178,7 +176,7 @@ namespace Entities.Components.Animation
             // The attribute is dereferenced without a null check below, so the named member must
             // carry AnimationTargetAttribute.
             var attribute = deepAccessor.GetCustomAttribute<AnimationTargetAttribute>();
-            var path = new AnimatableAnimationTargetPath
+            return new AnimatableAnimationTargetPath
             {
                 entities = new List<Entity>(new EntityFromParentToChildEnumerable(entity, component.entity)),
                 component = component,
@@ -187,8 +185,6 @@ namespace Entities.Components.Animation
                 isScale = deepAccessor.IsAttributeDefined<ScaleVectorAttribute>(false),
                 preExtrapolateAsDefault = attribute.preExtrapolateAsDefault
             };
-
-            return path;
         }
 
         /// <summary>
@@ -281,7 +277,7 @@ namespace Entities.Components.Animation
             }
             var attribute = deepAccessor.GetCustomAttribute<AnimationTargetAttribute>();
             if (!attribute.hasSubTargets) throw new ArgumentException("Specified AnimationTargetAttribute does not have sub targets.");
-            var path = new AnimatableAnimationTargetPath
+            return new AnimatableAnimationTargetPath
             {
                 entities = new List<Entity>(new EntityFromParentToChildEnumerable(entity, component.entity)),
                 component = component,
@@ -291,8 +287,6 @@ namespace Entities.Components.Animation
                 preExtrapolateAsDefault = attribute.preExtrapolateAsDefault,
                 subProperty = deepAccessor.GetAccessor(subProperty)
             };
-
-            return path;
         }
 
         /// <summary>

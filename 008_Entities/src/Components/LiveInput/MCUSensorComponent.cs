@@ -334,8 +334,7 @@ namespace Entities.Components.LiveInput
             // Mirrors X to match the handedness flip before rotating by the entity's world
             // rotation; entity must be non-null here.
             Vector3 vectorRotatedByXSymetry = new Vector3(-acceleration.X, acceleration.Y, acceleration.Z);
-            Vector3 vector2 = entity.transform.rotation.MultiplyWithVector(vectorRotatedByXSymetry);
-            return vector2;
+            return entity.transform.rotation.MultiplyWithVector(vectorRotatedByXSymetry);
         }
 
         public byte GetAddress() => this.byteAddr;

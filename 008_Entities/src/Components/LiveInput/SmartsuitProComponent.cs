@@ -176,13 +176,11 @@ namespace Entities.Components.LiveInput
                     // for the sake of using LookRotation, treat the avgforwarddir as forward and cross as the up.
                     var tempOtherDir = Vector3.Cross(nonRotatedForwardDir, Vector3.UnitY);
                     // now we got both forward and up, turn it into a quaternion
-                    Quaternion rot = tempOtherDir.Length() > 0
+                    return tempOtherDir.Length() > 0
                         ? QuaternionExtensions.LookRotation(
                             Vector3.Normalize(tempOtherDir),
                             Vector3.UnitY)
                         : Quaternion.Identity;
-
-                    return rot;
                 }
                 return Quaternion.Identity;
             }
