@@ -559,7 +559,7 @@ namespace Entities.Components
             // The loop covers bone indices 0 to 68. Only the first 61 count toward the score.
             // Every bone is cleared before it is reassigned, so bones the map does not resolve end
             // up unassigned instead of keeping old entities.
-            for (int i = 0; i < 69; i++) 
+            for (int i = 0; i < HumanBodyPose.BONES_BASE_COUNT + HumanBodyPose.BONES_ROLL_COUNT; i++) 
             {
                 HumanBodyBone b = (HumanBodyBone)i;
                 GetEntityReference(b).entity = null;
@@ -568,10 +568,10 @@ namespace Entities.Components
                     // single bone.
                     RemoveBoneMappingFor(entity);
                     SetBoneEntityReference(b, entity);
-                    if(i < 61)
+                    if(i < HumanBodyPose.BONES_BASE_COUNT)
                         lenHeld += 1;
                 }
-                if(i < 61)
+                if(i < HumanBodyPose.BONES_BASE_COUNT)
                     lenOptional += 1;
             }
 

@@ -903,7 +903,7 @@ namespace Entities.Components.Locomotion
 			// Each foot is scanned backwards from the last frame, so a lock span is found at its
 			// end first (lockStart) and closed at its start (lockEnd). Fewer than two keys, or a
 			// key count that differs from the lock table's rows, skips that foot.
-			for (int footIndex = 0; footIndex < 2; footIndex++)
+			for (int footIndex = 0; footIndex < NUMBER_OF_FEET; footIndex++)
 			{
 				Vector3Curve bone = footIndex == 0 ? boneLeftLeg : boneRightLeg;
 				int totalFrames = bone.keyCount;
@@ -1088,7 +1088,7 @@ namespace Entities.Components.Locomotion
 			Vector3 rg = Vector3.Zero;
 			Vector3 lflg = Vector3.Zero;
 			Vector3 rflg = Vector3.Zero;
-			Vector3[] leg = new Vector3[2];
+			Vector3[] leg = new Vector3[NUMBER_OF_FEET];
 			for (int f = 0; f < boneBody.keyCount; f++)
 			{
 				boneBody.GetKeyValue(ref b, f, false);
@@ -1116,8 +1116,8 @@ namespace Entities.Components.Locomotion
 				// moving the body changes both of them.
 				for (int a = 0; a < 10; a++)
 				{
-					footIndex = (footIndex + 1) % 2;
-					int footIndexOther = (footIndex + 1) % 2;
+					footIndex = (footIndex + 1) % NUMBER_OF_FEET;
+					int footIndexOther = (footIndex + 1) % NUMBER_OF_FEET;
 					if (leg[footIndex].LengthSquared() > legsLengthSqr)
 					{
 						// This moves the body along the leg by exactly the excess. For example, a
@@ -1183,7 +1183,7 @@ namespace Entities.Components.Locomotion
 			_cacheLeftKneeAngles = FloatCurve.Sampled(_totalFrames, TimeLong.zero, SAMPLE_RATE, false, FloatCurve.DEFAULT_MIN_KEY_DISTANCE);
 			_cacheRightKneeAngles = FloatCurve.Sampled(_totalFrames, TimeLong.zero, SAMPLE_RATE, false, FloatCurve.DEFAULT_MIN_KEY_DISTANCE);
 
-			for (int i = 0; i < 2; ++i)
+			for (int i = 0; i < NUMBER_OF_FEET; ++i)
 			{
 				FloatCurve angleCache = i == 0 ? _cacheLeftKneeAngles : _cacheRightKneeAngles;
 				Vector3Curve footPositionPostCurve = i == 0 ? leftFootIKPositionPostCurve : rightFootIKPositionPostCurve;
