@@ -393,16 +393,16 @@ namespace Entities.Components
                     if (needsSuitForTrackingBodyCalibration)
                     {
                         SmartGlovesNewtonRelations.GetHandPosition(smartgloveDeviceLeft,
-                            out var pLeearly,
-                            out Quaternion qLarly, out var lHandVeloarly);
+                            out var leftHandPosition,
+                            out Quaternion leftHandRotation, out var leftElbowPosition);
                         SmartGlovesNewtonRelations.GetHandPosition(smartgloveDeviceRight,
-                            out var pRearly, out Quaternion qRarly,
-                            out var rHandVeloarly);
+                            out var rightHandPosition, out Quaternion rightHandRotation,
+                            out var rightElbowPosition);
 
                         // The wrist distance is in world units, meters as the log shows: 0.45 logs
                         // as 45cm. It is measured only when the suit is also calibrated, and it is
                         // passed on to posing.
-                        wristSpace = Vector3.Distance(pLeearly, pRearly);
+                        wristSpace = Vector3.Distance(leftHandPosition, rightHandPosition);
                         skipSuitForGlovesCalibration = false;
                         _logger.Information("Wrist distance measured to {Distance}cm.", $"{wristSpace * 100:N0}");
                     }
@@ -477,10 +477,10 @@ namespace Entities.Components
                 timeAction.ClearAndKeyProperty(entity.root.transform, "*MainTarget*", "localRotation",
                     bundledCommands, undoBundledCommands);
 
-                if (needsSuitForTrackingBodyCalibration && pairedBodyCapture.liveAction is SmartsuitProLiveAction sspqll)
+                if (needsSuitForTrackingBodyCalibration && pairedBodyCapture.liveAction is SmartsuitProLiveAction smartsuitLiveAction)
                 {
                     _logger.Information("Add calibration keys for Smartsuit Pro.");
-                    sspqll.AddCalibrationKeys(sspqll, bundledCommands);
+                    smartsuitLiveAction.AddCalibrationKeys(smartsuitLiveAction, bundledCommands);
                 }
             }
 
@@ -540,10 +540,10 @@ namespace Entities.Components
             }
             
             // finds hand location. 
-            SmartGlovesNewtonRelations.GetHandPosition(sgLeft, out var pLeearly,
-                out Quaternion qLarly, out var lHandVeloarly);
-            SmartGlovesNewtonRelations.GetHandPosition(sgRight, out var pRearly, out Quaternion qRarly,
-                out var rHandVeloarly);
+            SmartGlovesNewtonRelations.GetHandPosition(sgLeft, out var leftHandPosition,
+                out Quaternion leftHandRotation, out var leftElbowPosition);
+            SmartGlovesNewtonRelations.GetHandPosition(sgRight, out var rightHandPosition, out Quaternion rightHandRotation,
+                out var rightElbowPosition);
             
             
             // Given the handPosition and hip Position we define a relationship that estimates the rotation of the hip and shoulders together.
@@ -555,17 +555,17 @@ namespace Entities.Components
             // updating the hand position with how people wear their caps
             if (hasEmfFlippedOutside)
             {
-                pLeearly.Y = -pLeearly.Y;
-                pRearly.Y = -pRearly.Y;
+                leftHandPosition.Y = -leftHandPosition.Y;
+                rightHandPosition.Y = -rightHandPosition.Y;
             }
 
             // This is the average, over both hands, of the humanoid hand bone position minus the
             // measured glove position. For example, bones at (0.4,1.4,0) and (-0.4,1.4,0) with
             // gloves at (0.3,1.0,1) and (-0.3,1.0,1) give (0,0.4,-1).
-            var handShoulderNeg = (handShoulderLeft + handShoulderRight - (pLeearly + pRearly)) * 0.5f;
+            var handShoulderNeg = (handShoulderLeft + handShoulderRight - (leftHandPosition + rightHandPosition)) * 0.5f;
             
             // direction the body is facing which is the cross product of both normals for upvector of the player.
-            var forward = qLarly.MultiplyWithVector(Vector3.UnitZ) + qRarly.MultiplyWithVector(-Vector3.UnitZ);
+            var forward = leftHandRotation.MultiplyWithVector(Vector3.UnitZ) + rightHandRotation.MultiplyWithVector(-Vector3.UnitZ);
 
             // The vertical part is dropped before normalizing, so the facing is horizontal and
             // LookRotation gets a level forward vector.
@@ -1574,15 +1574,15 @@ namespace Entities.Components
             // Can either be set to active clip (Not fully tested) or locally overriden
             if (smartglovesDebug && TryGetActiveActorClip(out var ac))
             {
-                var hasLGlove =
+                var leftGlove =
                     ac?.GetLeftHandLayer()?.GetAnimatableTarget("Smartglove")?.target?.component?.entity
                         .GetComponent<SmartglovesComponent>();
-                DebugDrawSmartGlove(hasLGlove);
+                DebugDrawSmartGlove(leftGlove);
 
-                var hasRGlove =
+                var rightGlove =
                     ac?.GetRightHandLayer()?.GetAnimatableTarget("Smartglove")?.target?.component?.entity
                         .GetComponent<SmartglovesComponent>();
-                DebugDrawSmartGlove(hasRGlove);
+                DebugDrawSmartGlove(rightGlove);
             }
 
             if (TryGetPairedCoilPro(out var pairedCoil))
@@ -1701,7 +1701,7 @@ namespace Entities.Components
         private void DebugDrawSmartGlove(SmartglovesComponent smartglove)
         {
             if (smartglove == null) return;
-            SmartGlovesNewtonRelations.GetHandPosition(smartglove, out var lHandPos, out var orientation, out var lHandVelo, this);
+            SmartGlovesNewtonRelations.GetHandPosition(smartglove, out var handPosition, out var orientation, out var elbowPosition, this);
             // global space coil centers
             var coil = ((World)entity.world).GetCoilPro();
             if (coil != null)
@@ -1713,9 +1713,9 @@ namespace Entities.Components
                 var m = NumericsExtension.ComposeMatrix(p, q);
 
                 // recovered direction of smartgloves sensor in live world space
-                var sgc = coil.TransformPosition(lHandVelo);
+                var sgc = coil.TransformPosition(elbowPosition);
 
-                var hh = coil.TransformPosition(lHandPos);
+                var hh = coil.TransformPosition(handPosition);
 
                 EntitiesGizmo.DrawLine("lowerArmLine", sgc, hh, Color.Color.grey);
 
