@@ -351,14 +351,14 @@ namespace Entities.Components
                 // here.
                 var needsSuitForTrackingBodyCalibration = !calibrationInput.skipSuit && hasPairedBodyCapture;
 
-                var hasSmartsuitPairedLeft =
-                    TryGetPairedSmartgloveLeft(out var pairedSengloveLeft, ignoreDisconnected: true);
-                var smartgloveDeviceLeft = pairedSengloveLeft?.device;
-                var hasSmartsuitPairedRight =
-                    TryGetPairedSmartgloveRight(out var pairedSengloveRight, ignoreDisconnected: true);
-                var smartgloveDeviceRight = pairedSengloveRight?.device;
+                var hasSmartglovePairedLeft =
+                    TryGetPairedSmartgloveLeft(out var pairedSmartgloveLeft, ignoreDisconnected: true);
+                var smartgloveDeviceLeft = pairedSmartgloveLeft?.device;
+                var hasSmartglovePairedRight =
+                    TryGetPairedSmartgloveRight(out var pairedSmartgloveRight, ignoreDisconnected: true);
+                var smartgloveDeviceRight = pairedSmartgloveRight?.device;
                 var needsGlovesCalibration = !calibrationInput.skipGloves &&
-                                             (hasSmartsuitPairedLeft || hasSmartsuitPairedRight);
+                                             (hasSmartglovePairedLeft || hasSmartglovePairedRight);
 
                 var hasPairedCoilPro =
                     TryGetPairedCoilPro(out var pairedCoilPro, ignoreDisconnected: true);
@@ -382,9 +382,9 @@ namespace Entities.Components
                 {
                     // Coil-based calibration requires both gloves to be live. Having one glove
                     // throws before any state is changed.
-                    if (!hasSmartsuitPairedLeft || !hasSmartsuitPairedRight)
+                    if (!hasSmartglovePairedLeft || !hasSmartglovePairedRight)
                         throw new InvalidOperationException(
-                            $"Expected two paired Smartgloves to perform Coil-based calibrations. Has left glove: {hasSmartsuitPairedLeft}, has right glove {hasSmartsuitPairedRight}");
+                            $"Expected two paired Smartgloves to perform Coil-based calibrations. Has left glove: {hasSmartglovePairedLeft}, has right glove {hasSmartglovePairedRight}");
 
                     SetForwardDirection(calibrationInput, coilProDevice, smartgloveDeviceLeft, smartgloveDeviceRight);
 
@@ -418,10 +418,10 @@ namespace Entities.Components
                 // Use new suit to update Glove Forward Direction to fix position issues
                 if (needsGlovesCalibration)
                 {
-                    if (hasSmartsuitPairedLeft)
+                    if (hasSmartglovePairedLeft)
                         CalibrateSmartglove(smartgloveDeviceLeft, bundledCommands, skipSuitForGlovesCalibration,
                             smartgloveDeviceRight);
-                    if (hasSmartsuitPairedRight)
+                    if (hasSmartglovePairedRight)
                         CalibrateSmartglove(smartgloveDeviceRight, bundledCommands,
                             skipSuitForGlovesCalibration,
                             smartgloveDeviceLeft);
@@ -453,16 +453,16 @@ namespace Entities.Components
 
                 if (needsGlovesCalibration)
                 {
-                    if (hasSmartsuitPairedLeft && pairedSengloveLeft.liveAction is SmartgloveLiveAction sgLL)
+                    if (hasSmartglovePairedLeft && pairedSmartgloveLeft.liveAction is SmartgloveLiveAction sgLL)
                     {
                         _logger.Information("Adding calibration keys for left Smartglove.");
-                        sgLL.AddCalibrationKeys(sgLL, pairedSengloveLeft.device, bundledCommands);
+                        sgLL.AddCalibrationKeys(sgLL, pairedSmartgloveLeft.device, bundledCommands);
                     }
 
-                    if (hasSmartsuitPairedRight && pairedSengloveRight.liveAction is SmartgloveLiveAction sgLR)
+                    if (hasSmartglovePairedRight && pairedSmartgloveRight.liveAction is SmartgloveLiveAction sgLR)
                     {
                         _logger.Information("Adding calibration keys for right Smartglove.");
-                        sgLR.AddCalibrationKeys(sgLR, pairedSengloveRight.device, bundledCommands);
+                        sgLR.AddCalibrationKeys(sgLR, pairedSmartgloveRight.device, bundledCommands);
                     }
                 }
 
