@@ -228,7 +228,7 @@ namespace Entities.Components.Animation
 
                 if (attribute.hasSubTargets) throw new ArgumentException("Specified AnimationTargetAttribute has sub targets.");
 
-                var deepAccessor = DeepAccessorFactory.Create((component as object), memberInfo.Name);
+                var deepAccessor = DeepAccessorFactory.Create(component, memberInfo.Name);
 
                 path.property = deepAccessor;
 
@@ -311,7 +311,7 @@ namespace Entities.Components.Animation
 
                 if (!attribute.hasSubTargets) throw new ArgumentException("Specified AnimationTargetAttribute does not have sub targets.");
 
-                IDeepAccessor deepAccessor = DeepAccessorFactory.Create((component as object), memberInfo.Name);
+                IDeepAccessor deepAccessor = DeepAccessorFactory.Create(component, memberInfo.Name);
 
                 path.property = deepAccessor;
 
@@ -347,7 +347,7 @@ namespace Entities.Components.Animation
 
             if (attribute != null)
             {
-                IDeepAccessor deepAccessor = DeepAccessorFactory.Create((component as object), memberName);
+                IDeepAccessor deepAccessor = DeepAccessorFactory.Create(component, memberName);
 
                 path.property = deepAccessor;
 
