@@ -310,11 +310,11 @@ public class GLTFImporter : IImporter<ImportOptions>
         // Weights and joints are read only from primitive 0, while the vertices come from
         // whichever primitive ConvertMesh handled last. The two must agree for multi-primitive
         // meshes.
-        Accessor accessor = mesh.Primitives[0].GetVertexAccessor("WEIGHTS_0");
-        Accessor accessor2 = mesh.Primitives[0].GetVertexAccessor("JOINTS_0");
+        Accessor weightsAccessor = mesh.Primitives[0].GetVertexAccessor("WEIGHTS_0");
+        Accessor jointsAccessor = mesh.Primitives[0].GetVertexAccessor("JOINTS_0");
 
-        IAccessorArray<Vector4> weights = accessor.AsVector4Array();
-        IAccessorArray<Vector4> indices = accessor2.AsVector4Array();
+        IAccessorArray<Vector4> weights = weightsAccessor.AsVector4Array();
+        IAccessorArray<Vector4> indices = jointsAccessor.AsVector4Array();
 
         var vcount = meshComponent.vertices.Length;
 

@@ -499,8 +499,8 @@ namespace Entities.Exporters.FBX
             // Negating X and W equals negating Y and Z, because q and -q are the same rotation.
             // Together with the negated X positions, this mirrors the pose across the X axis for
             // the BVH handedness.
-            System.Numerics.Quaternion whatever = new System.Numerics.Quaternion(-1 * rotation.X, rotation.Y, rotation.Z, -1 * rotation.W);
-            double[] rotationDouble = FBXExporterHelper.RotationToDouble(whatever);
+            System.Numerics.Quaternion mirroredRotation = new System.Numerics.Quaternion(-1 * rotation.X, rotation.Y, rotation.Z, -1 * rotation.W);
+            double[] rotationDouble = FBXExporterHelper.RotationToDouble(mirroredRotation);
 
             var order = _globalRotationOrder;
             int rotOrderIndex = (int)order;
@@ -546,8 +546,8 @@ namespace Entities.Exporters.FBX
             string[] separated = Regex.Split(data, "\n");
             // This assumes the text ends with the last frame line and no trailing newline. Each
             // value on that line is followed by one space, so the spaces give the value count.
-            var writtentLine = separated[separated.Length - 1];
-            return writtentLine.Count(x => x == ' ');
+            var lastLine = separated[separated.Length - 1];
+            return lastLine.Count(x => x == ' ');
         }
 
         private static int GetDeclaredChannels(string data)

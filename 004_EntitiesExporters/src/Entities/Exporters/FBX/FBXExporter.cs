@@ -1126,7 +1126,7 @@ namespace Entities.Exporters.FBX
 
         private void SetFileTexture(IntPtr exposedScene, IntPtr materialPtr, nint nodePtr, MaterialComponent materialComponent, ExportTask exportTask)
         {
-            var emmbedSupport = false;
+            var embedSupport = false;
             foreach (var type in new TextureTypeEnumerator())
             {
                 if (!materialComponent.textures.TryGetValue(type, out var texture))
@@ -1135,7 +1135,7 @@ namespace Entities.Exporters.FBX
                 if (!File.Exists(texture.pathToFile))
                     continue;
 
-                if (!emmbedSupport)
+                if (!embedSupport)
                 {
                     NativeMethods.SetShadingMode(nodePtr, FbxNode_EShadingMode.eTextureShading);
                 }

@@ -2462,8 +2462,8 @@ namespace EntitiesExporters.Importers.FBX
                     }
                     else if (referenceMode == FbxLayerElement_EReferenceMode.eIndexToDirect)
                     {
-                        int temp = NativeMethods.ExposeMesh_GetPolygonVertex(meshPtr, p, v);
-                        colIndex = NativeMethods.ExposeLayer_GetLayerIndexAt(currentLayer, temp);
+                        int controlPointIndex = NativeMethods.ExposeMesh_GetPolygonVertex(meshPtr, p, v);
+                        colIndex = NativeMethods.ExposeLayer_GetLayerIndexAt(currentLayer, controlPointIndex);
                     }
                     else
                     {
