@@ -52,7 +52,7 @@ namespace EntitiesUserFunctions.Commands
         /// <summary>
         /// Indexof the settings container in the layer
         /// </summary>
-        private readonly int _indexOf;
+        private readonly int _constraintIndex;
 
         #endregion
 
@@ -92,7 +92,7 @@ namespace EntitiesUserFunctions.Commands
 
             // GetIndex also assigns _constraint, so it has to run before the previous value is
             // read on the next line.
-            GetIndex(clip, out _parentLayer, out _indexOf);
+            GetIndex(clip, out _parentLayer, out _constraintIndex);
 
             _previousValue = _constraint.useTwistNPopSmoothing;
 		}
@@ -114,7 +114,7 @@ namespace EntitiesUserFunctions.Commands
 		    {
 		        case LiveTimeActionReferenceLayer layer:
 		            doPath = ExposedPropertyFactory.BuildUniquePropertyTargetPath(layer.action,
-		                "constraints", "containers", _indexOf, "constraint", "useTwistNPopSmoothing");
+		                "constraints", "containers", _constraintIndex, "constraint", "useTwistNPopSmoothing");
 
 		            doValues = new object[] {_setValue};
 		            undoValues = new object[] {_previousValue};
@@ -122,7 +122,7 @@ namespace EntitiesUserFunctions.Commands
                 case TimeActionInstanceLayer timeActionInstanceLayer:
                     var layerIndex = _clip.GetLayers().IndexOf(timeActionInstanceLayer);
 		            doPath = ExposedPropertyFactory.BuildUniquePropertyTargetPath(_clip,
-		                "layers", layerIndex, "timeAction", "constraints", "containers", _indexOf,
+		                "layers", layerIndex, "timeAction", "constraints", "containers", _constraintIndex,
 		                "constraint", "useTwistNPopSmoothing");
 
                     doValues = new object[] {_setValue};
@@ -168,7 +168,7 @@ namespace EntitiesUserFunctions.Commands
         /// Uses the first layer whose action has a LocomotionConstraint; later layers are never
         /// inspected. No layer with one throws, so the constructor fails for such a clip.
         /// </summary>
-        private void GetIndex(IActorClip clip, out BaseLayer parentLayer, out int indexOf)
+        private void GetIndex(IActorClip clip, out BaseLayer parentLayer, out int constraintIndex)
         {
             foreach (BaseLayer layer in clip.GetLayers())
             {
@@ -176,8 +176,8 @@ namespace EntitiesUserFunctions.Commands
                 {
                     _constraint = constraint;
                     parentLayer = layer;
-                    indexOf = layer.action.baseConstraints.IndexOfConstraint(_constraint.guid);
-                    if (indexOf < 0) throw new IndexOutOfRangeException("Given constraint does not belong to given clip.");
+                    constraintIndex = layer.action.baseConstraints.IndexOfConstraint(_constraint.guid);
+                    if (constraintIndex < 0) throw new IndexOutOfRangeException("Given constraint does not belong to given clip.");
                     return;
                 }
             }

@@ -27,7 +27,7 @@ namespace EntityTypes
         /// Recomputes the inverse on every read; if the matrix is singular Matrix4x4.Invert fails
         /// and the output is not a usable inverse.
         /// </summary>
-        public Matrix4x4 worldToLocalMatrix { get { Matrix4x4.Invert(localToWorldMatrix, out var look); return look; } }
+        public Matrix4x4 worldToLocalMatrix { get { Matrix4x4.Invert(localToWorldMatrix, out var inverse); return inverse; } }
         public Vector3 localScale { get; private set; } = Vector3.One;
         public Time timeout { get; set; } = Time.zero;
 
