@@ -60,19 +60,19 @@ namespace EntitiesUserFunctions.Commands
 			if (baseTimeActionLayer != null)
 			{
 				// The new layer gets the source action and main target up front.
-				var newLayer = _clip.AddTimeActionLayerWithTarget((baseTimeActionLayer as BaseTimeActionLayer).typedAction,
-					(baseTimeActionLayer as BaseTimeActionLayer).mainTarget.component);
+				var newLayer = _clip.AddTimeActionLayerWithTarget(baseTimeActionLayer.typedAction,
+					baseTimeActionLayer.mainTarget.component);
 				// Starts at 1 because entry 0 is taken as the main target already set by the call
 				// above.
-				for (int i = 1; i < (baseTimeActionLayer as BaseTimeActionLayer).animatables.Count; i++)
-					newLayer.animatables.Add(new AnimatableReference((baseTimeActionLayer as BaseTimeActionLayer).animatables[i].GetKey(),
-						(baseTimeActionLayer as BaseTimeActionLayer).animatables[i].target.component));
+				for (int i = 1; i < baseTimeActionLayer.animatables.Count; i++)
+					newLayer.animatables.Add(new AnimatableReference(baseTimeActionLayer.animatables[i].GetKey(),
+						baseTimeActionLayer.animatables[i].target.component));
 
 				newLayer.CopyRangeFrom(new Entities.Helper.TimeRangeLong(_layer.range.start, _layer.range.end));
 
 				// Both casts become null if either transform is not an ActionTimeTransform, and
 				// the copy below would then throw.
-				var sourceTimeTransform = (baseTimeActionLayer as BaseTimeActionLayer).timeTransform as Entities.Animation.TimeTransform.ActionTimeTransform;
+				var sourceTimeTransform = baseTimeActionLayer.timeTransform as Entities.Animation.TimeTransform.ActionTimeTransform;
 				var destinationTimeTransform = newLayer.timeTransform as Entities.Animation.TimeTransform.ActionTimeTransform;
 				destinationTimeTransform.actionStart = sourceTimeTransform.actionStart;
 				destinationTimeTransform.actionEnd = sourceTimeTransform.actionEnd;
