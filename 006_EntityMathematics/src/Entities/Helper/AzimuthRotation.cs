@@ -140,8 +140,7 @@ namespace Entities.Helper
             var azimuthsOut = azimuths.ArcClamp(Min, Max);
 
             //convert the azimuths BACK to rotation and finally return the new roll (preserved)
-            var rotOut = azimuthsOut.AzimuthVectorToRotation(axis);
-            return rotOut;
+            return azimuthsOut.AzimuthVectorToRotation(axis);
         }
 
         /// <summary>
@@ -278,9 +277,7 @@ namespace Entities.Helper
             // This variant always measures against Z, whatever RollAxis is in use elsewhere.
             var sigma = Numerics.Vector3.UnitZ.Angle(normalized);
 
-            Numerics.Vector2 a = sigma > 0 ? Numerics.Vector2.Normalize(new Numerics.Vector2(normalized.X, normalized.Y)) * sigma : Numerics.Vector2.Zero;
-
-            return a;
+            return sigma > 0 ? Numerics.Vector2.Normalize(new Numerics.Vector2(normalized.X, normalized.Y)) * sigma : Numerics.Vector2.Zero;
         }
 
         /// <summary>

@@ -145,8 +145,7 @@ namespace EntityMathematics.Extensions
             // Positive when turning from onto to is a turn about axis, negative when it is a turn
             // about -axis; the magnitude always stays in 0 to 180 degrees.
             float sign = Vector3.Dot(cross_a_b, axis) < 0 ? -1.0f : 1.0f;
-            float signed_angle = unsignedAngle * sign;
-            return signed_angle;
+            return unsignedAngle * sign;
         }
 
         public static void OrthoNormalize(ref Vector3 normal, ref Vector3 tangent)

@@ -310,9 +310,7 @@ namespace EntitiesExporters.Importers.FBX
                 }
             }
 
-            BlendshapeChannel channel = new BlendshapeChannel(name, targetShapes.ToArray(), deformValue);
-
-            return channel;
+            return new BlendshapeChannel(name, targetShapes.ToArray(), deformValue);
         }
 
         private static Vector3[] ExtractShapeNormals(IntPtr meshPtr, IntPtr shapeLayerPtr,
@@ -409,26 +407,22 @@ namespace EntitiesExporters.Importers.FBX
         #region IMPORT_INTERFACE
         public async Task<World> ReadWorldAsync(string filename, FbxImporterOptions options, CancellationToken token = default)
         {
-            World world = await ImportFbxDataToNewWorldAsynchronous(filename, options, token);
-            return world;
+            return await ImportFbxDataToNewWorldAsynchronous(filename, options, token);
         }
 
         public async Task<World> ReadWorldAsync(MemoryStream stream, FbxImporterOptions options, CancellationToken token = default)
         {
-            World world = await ImportFbxDataToNewWorldAsynchronous(stream, options, token);
-            return world;
+            return await ImportFbxDataToNewWorldAsynchronous(stream, options, token);
         }
 
         public World ReadWorldSync(string filename, FbxImporterOptions options, CancellationToken token = default)
         {
-            World world = ImportFbxDataToNewWorldSynchronous(filename, options, token);
-            return world;
+            return ImportFbxDataToNewWorldSynchronous(filename, options, token);
         }
 
         public World ReadWorldSync(MemoryStream stream, FbxImporterOptions options, CancellationToken token = default)
         {
-            World world = ImportFbxDataToNewWorldSynchronous(stream, options, token);
-            return world;
+            return ImportFbxDataToNewWorldSynchronous(stream, options, token);
         }
         #endregion
 
@@ -492,11 +486,9 @@ namespace EntitiesExporters.Importers.FBX
                 unmanagedPointer = Marshal.AllocHGlobal((int)stream.Length);
                 Marshal.Copy(stream.ToArray(), 0, unmanagedPointer, (int)stream.Length);
 
-                World world = ImportFbxSceneToNewWorld(
+                return ImportFbxSceneToNewWorld(
                     () => NativeMethods.ExposeScene_LoadFbxFromBytes(unmanagedPointer, (int)stream.Length, options.redirectStdHandles),
                     options, token);
-
-                return world;
             }
             finally
             {
@@ -509,11 +501,9 @@ namespace EntitiesExporters.Importers.FBX
             //Outputs info messages
             s_logger.Information("FBX Importer trying to import: '" + fileName + "'");
             options.Filename = fileName;
-            World world = ImportFbxSceneToNewWorld(
+            return ImportFbxSceneToNewWorld(
                 () => NativeMethods.ExposeScene_LoadFbxFromFile(new StringBuilder(fileName), options.redirectStdHandles),
                 options, token);
-
-            return world;
         }
 
         private static World ImportFbxSceneToNewWorld(Func<IntPtr> loadScene, FbxImporterOptions userOptions,
