@@ -32,7 +32,7 @@ namespace EntityTypes.LiveInputFrames
         /// <summary>
         /// 52 slots; the copy code below relies on this fixed length.
         /// </summary>
-        public float[] shapeValues { get; set; } = new float[52];
+        public float[] shapeValues { get; set; } = new float[FaceShapesDefinitions.Count];
         public Quaternion headRotation { get; set; }
         public Quaternion leftEyeRotation { get; set; }
         public Quaternion rightEyeRotation { get; set; }
@@ -70,10 +70,10 @@ namespace EntityTypes.LiveInputFrames
 
             // Reuses the existing array when it is already 52 long, so repeated copies do not
             // allocate.
-            if (this.shapeValues == null || this.shapeValues.Length != 52)
-                this.shapeValues = new float[52];
+            if (this.shapeValues == null || this.shapeValues.Length != FaceShapesDefinitions.Count)
+                this.shapeValues = new float[FaceShapesDefinitions.Count];
             // The source must also hold at least 52 values, otherwise Array.Copy throws.
-            Array.Copy(faceFrame.shapeValues, shapeValues, 52);
+            Array.Copy(faceFrame.shapeValues, shapeValues, FaceShapesDefinitions.Count);
 
             this.headRotation = faceFrame.headRotation;
             this.leftEyeRotation = faceFrame.leftEyeRotation;

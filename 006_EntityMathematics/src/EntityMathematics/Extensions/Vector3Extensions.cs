@@ -233,7 +233,7 @@ namespace EntityMathematics.Extensions
         {
             Vector3[] points = new Vector3[samples];
 
-            float phi = 3.1415927f * (float)(3 - System.Math.Sqrt(5)); // Golden angle
+            float phi = Mathf.PI * (float)(3 - System.Math.Sqrt(5)); // Golden angle
 
             for (int i = 0; i < samples; i++)
             {

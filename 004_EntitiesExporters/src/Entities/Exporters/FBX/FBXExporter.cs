@@ -90,11 +90,11 @@ namespace Entities.Exporters.FBX
             if (meshComponent.blendshapes == null || meshComponent.triangles == null) return;
 
             // Four doubles per point: x, y, z and a zero pad, matching SHAPE_CONTROL_POINT_STRIDE.
-            var originalControlPoints = new double[meshComponent.vertices.Length * 4];
-            var shapeControlPoints = new double[meshComponent.vertices.Length * 4];
+            var originalControlPoints = new double[meshComponent.vertices.Length * SHAPE_CONTROL_POINT_STRIDE];
+            var shapeControlPoints = new double[meshComponent.vertices.Length * SHAPE_CONTROL_POINT_STRIDE];
 
-            var originalNormals = new double[(meshComponent.normals?.Length ?? 0) * 4];
-            var shapeNormals = new double[(meshComponent.normals?.Length ?? 0) * 4];
+            var originalNormals = new double[(meshComponent.normals?.Length ?? 0) * SHAPE_CONTROL_POINT_STRIDE];
+            var shapeNormals = new double[(meshComponent.normals?.Length ?? 0) * SHAPE_CONTROL_POINT_STRIDE];
 
             for (int i = 0; i < meshComponent.vertices.Length; i++)
             {
@@ -179,9 +179,9 @@ namespace Entities.Exporters.FBX
                     if (!blendshapeShape.isAbsolute) controlPoint += meshComponent.vertices[vertexIndex];
                     // Shape positions get the same 100x scale as the base mesh, or shape and mesh
                     // would disagree by that factor.
-                    shapeControlPoints[vertexIndex * 4] = controlPoint.X * 100.0;
-                    shapeControlPoints[vertexIndex * 4 + 1] = controlPoint.Y * 100.0;
-                    shapeControlPoints[vertexIndex * 4 + 2] = controlPoint.Z * 100.0;
+                    shapeControlPoints[vertexIndex * SHAPE_CONTROL_POINT_STRIDE] = controlPoint.X * 100.0;
+                    shapeControlPoints[vertexIndex * SHAPE_CONTROL_POINT_STRIDE + 1] = controlPoint.Y * 100.0;
+                    shapeControlPoints[vertexIndex * SHAPE_CONTROL_POINT_STRIDE + 2] = controlPoint.Z * 100.0;
                 }
 
                 IntPtr shapePtr = NativeMethods.ExposeScene_CreateShape(exposedScene, blendshapeShape.name);
@@ -196,9 +196,9 @@ namespace Entities.Exporters.FBX
                     int normalIndex = blendshapeShape.GetDiffIndexToNormalIndex(n);
                     Vector3 normal = blendshapeShape.normals[n];
                     if (!blendshapeShape.isAbsolute) normal += meshComponent.normals[normalIndex];
-                    shapeNormals[normalIndex * 4] = normal.X;
-                    shapeNormals[normalIndex * 4 + 1] = normal.Y;
-                    shapeNormals[normalIndex * 4 + 2] = normal.Z;
+                    shapeNormals[normalIndex * SHAPE_CONTROL_POINT_STRIDE] = normal.X;
+                    shapeNormals[normalIndex * SHAPE_CONTROL_POINT_STRIDE + 1] = normal.Y;
+                    shapeNormals[normalIndex * SHAPE_CONTROL_POINT_STRIDE + 2] = normal.Z;
                 }
 
                 // When there is one normal per triangle index, normals are per polygon vertex;
