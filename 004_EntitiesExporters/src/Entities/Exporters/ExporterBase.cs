@@ -730,12 +730,12 @@ namespace Entities.Exporters
                         if (exportRoot.TryGetComponent(out HumanoidComponent humanoid))
                         {
                             // we need to use temp transform, since parameter transform component is not a reference
-                            var tempT = humanoid.GetBoneEntity(HumanBodyBone.Hips)?.transform;
+                            var hipTransform = humanoid.GetBoneEntity(HumanBodyBone.Hips)?.transform;
 
-                            if (tempT != null)
+                            if (hipTransform != null)
                             {
                                 // store the temporary values and replace them with the custom root motion
-                                tempTransform = tempT.parent;
+                                tempTransform = hipTransform.parent;
                                 tempV = tempTransform.position;
                                 tempQ = tempTransform.rotation;
 
@@ -770,8 +770,8 @@ namespace Entities.Exporters
                                 tempTransform.position = lHorizontalPosition;
                                 tempTransform.rotation = yQ;
 
-                                tempT.position = lFinalPosition;
-                                tempT.rotation = lFinalRotation;
+                                hipTransform.position = lFinalPosition;
+                                hipTransform.rotation = lFinalRotation;
                             }
                         }
 
