@@ -300,7 +300,7 @@ namespace StudioRuntimes
                                 // elsewhere gives the same result, and a stored version of 1 makes
                                 // later loads skip this branch.
                                 migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{recordLayer.action.TotalPath, BaseAction.MIGRATE_FROM_VERSION_0_TO_VERSION_1}), new object[0], null));
-                                migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{recordLayer.action.TotalPath, "change_ver_number"}), new object[]{(int)1}, null));
+                                migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{recordLayer.action.TotalPath, "change_ver_number"}), new object[]{1}, null));
                             }
                         }
                         else
@@ -326,7 +326,7 @@ namespace StudioRuntimes
                         // and queue both steps for persistence once the command manager is wired
                         // up.
                         migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{timeAction.TotalPath, BaseAction.MIGRATE_FROM_VERSION_0_TO_VERSION_1}), new object[0], null));
-                        migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{timeAction.TotalPath, "change_ver_number"}), new object[]{(int)1}, null));
+                        migrateCommands.Add((SerializedPropertyChange.BuildPath(new string[]{timeAction.TotalPath, "change_ver_number"}), new object[]{1}, null));
                     }
                 }
                 else

@@ -101,7 +101,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence {
                                 if (String.IsNullOrWhiteSpace(texture.pathToFile)) throw new ArgumentException("No filename in texture asset");
                                 if (String.IsNullOrWhiteSpace(texture.md5)) throw new ArgumentException("No md5 crc in texture asset");
 
-                                rmpTextures.Add(await ExecuteInsertRmpTextureAsync(insertRmpTextureCommand, texture, parentRmp, concurrencyTimestamp) as RmpTexture);
+                                rmpTextures.Add(await ExecuteInsertRmpTextureAsync(insertRmpTextureCommand, texture, parentRmp, concurrencyTimestamp));
                             }
                         }
 
@@ -244,7 +244,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence {
 
                         await using (SqliteDataReader dbReader = await dbCommand.ExecuteReaderAsync()) {
                             while (await dbReader.ReadAsync()) {
-                                result.Add(ReadDbRmpAsset(dbReader) as RmpSceneAssetBase);
+                                result.Add(ReadDbRmpAsset(dbReader));
                             }
 
                             return result;
