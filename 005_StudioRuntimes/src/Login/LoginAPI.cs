@@ -89,8 +89,7 @@ namespace StudioRuntimes.Login
 			auth.SetUserSession(userSession);
 			if (_connectivityManager.hasInternetConnectivity) {
 				_logger.Information("Signing in with refresh token");
-				var signInResult = await auth.SignInRefreshToken();
-				return signInResult;
+				return await auth.SignInRefreshToken();
 			}
 		
 			// Offline with a stored session reports a timeout so subclasses can decide whether the

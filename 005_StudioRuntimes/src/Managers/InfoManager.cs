@@ -89,8 +89,7 @@ namespace StudioRuntimes.Managers
 
 			try
 			{
-				var imagePngByteArray = await downloadAndDecodeImageTask;
-				return imagePngByteArray;
+				return await downloadAndDecodeImageTask;
 			}
 			finally
 			{
@@ -113,8 +112,7 @@ namespace StudioRuntimes.Managers
 
 			try
 			{
-				var imagePngByteArray = await downloadAndDecodeImageTask;
-				return imagePngByteArray;
+				return await downloadAndDecodeImageTask;
 			}
 			finally
 			{

@@ -62,8 +62,7 @@ namespace StudioRuntimes.TransformHandles
                     // offset and not only to the transform.
                     if (entity.world.TryGetActiveClip(out IClipPlayer clipPlayer) && clipPlayer.TryGetClipWithTargetEntity(entity, out ActorClip activeActorClip))
                     {
-                        var frankensteinClass = new ActorRootOffsetPositionHandle(commandStack, entity.transform, activeActorClip);
-                        handle = frankensteinClass;
+                        handle = new ActorRootOffsetPositionHandle(commandStack, entity.transform, activeActorClip);
                     }
                     else
                         handle = new TransformPositionHandle<TransformPositionCommand>(commandStack, entity.transform, true, false);

@@ -93,8 +93,7 @@ namespace StudioRuntimes.TriggerMessages
                 // The backToLive flag is written negated, mirroring the negation on read, so a
                 // round trip keeps its value. A processId of zero or below falls back to this
                 // process's ID, which lets receivers filter self-sent packets.
-                var test = Encoding.UTF8.GetBytes(GenerateXMLCommand(cmd.isStart ? CAPTURE_START_COMMAND : CAPTURE_STOP_COMMAND, cmd.filename, cmd.time, !cmd.backToLive, "", "", "", cmd.packetId, cmd.processId > 0 ? cmd.processId : processID));
-                return test;
+                return Encoding.UTF8.GetBytes(GenerateXMLCommand(cmd.isStart ? CAPTURE_START_COMMAND : CAPTURE_STOP_COMMAND, cmd.filename, cmd.time, !cmd.backToLive, "", "", "", cmd.packetId, cmd.processId > 0 ? cmd.processId : processID));
             }
 
             // Objects of any other type produce no payload.

@@ -170,8 +170,7 @@ namespace StudioRuntimes.FileAPI.Dashboard
         public async Task<RmpCopySampleAssetsResult> CopySampleSceneToProject(TeamId teamId, ProjectId projectId, RmpScene rmpScene)
         {
             var dashboardPersistence = await _dashboardPersistenceFactory.Create(teamId);
-            var result = await dashboardPersistence.CopySampleSceneToProject(teamId, projectId, rmpScene);
-            return result;
+            return await dashboardPersistence.CopySampleSceneToProject(teamId, projectId, rmpScene);
         }
 
         private bool CopiedSampleSceneIsValid(RmpCopySampleAssetsResult result)
