@@ -73,7 +73,7 @@ namespace StudioRuntimes
             // Blocks on the async assembly because ExecuteTask is synchronous.
             var exportWorld      = AssembleExportWorld(_scenePersistence, progressor, cancellationToken).GetAwaiter().GetResult();
             var exporterEnum     = _exportTask.Options.ToExporterEnum();
-            var didSayItExported = false;
+            var exporterFound = false;
             cancellationToken.ThrowIfCancellationRequested();
             // Only the first exporter whose type matches runs, and the break stops any later
             // match.
@@ -81,7 +81,7 @@ namespace StudioRuntimes
             {
                 if (exporter.ExporterType != exporterEnum) continue;
 
-                didSayItExported = true;
+                exporterFound = true;
 
                 if(progressor == null) exporter.Export(exportWorld, _exportTask, null);
                 else
@@ -100,7 +100,7 @@ namespace StudioRuntimes
             }
             // Thrown when no enumerated exporter has the requested type, after the world has
             // already been assembled.
-            if (!didSayItExported) throw new ExporterNotFoundException();
+            if (!exporterFound) throw new ExporterNotFoundException();
         }
 
         private async Task<World> AssembleExportWorld(IScenePersistence scenePersistence, IProgress<float> progressor, CancellationToken cancellationToken)

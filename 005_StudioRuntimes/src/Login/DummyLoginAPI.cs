@@ -81,9 +81,9 @@ namespace StudioRuntimes.Login
 		public void SignOut()
 		{
 			// isSignedIn is left true after sign-out here, unlike LoginAPI.
-			var loggedOutUSer = user;
+			var loggedOutUser = user;
 			user = null;
-			onUserLogout?.Invoke(this, loggedOutUSer);
+			onUserLogout?.Invoke(this, loggedOutUser);
 		}
 
 		public Task SetUserRole(RmpUserRole userRole)

@@ -215,11 +215,11 @@ namespace StudioRuntimes.Mixpanel
             // ids with no row are skipped.
             while (await dbReader.ReadAsync())
             {
-                long val0 = dbReader.GetInt64(0);
-                string val1 = dbReader.GetString(1);
+                long id = dbReader.GetInt64(0);
+                string data = dbReader.GetString(1);
                 var result = new RmpMixPanelInputWithUID(
-                    val0,
-                    JsonConvert.DeserializeObject<RmpMixpanelInput>(val1));
+                    id,
+                    JsonConvert.DeserializeObject<RmpMixpanelInput>(data));
                 results.Add(result);
             }
 

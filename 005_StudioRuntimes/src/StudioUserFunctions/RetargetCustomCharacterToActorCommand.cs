@@ -159,9 +159,9 @@ namespace StudioRuntimes.StudioUserFunctions
             {
                 // The character had no earlier performer. It goes back to its reference pose and a
                 // free position. These commands run directly and are not recorded as child steps.
-                if (_character.entity.TryGetComponent<HumanoidComponent>(out var temp))
+                if (_character.entity.TryGetComponent<HumanoidComponent>(out var humanoid))
                 {
-                    new RestoreToReferencePoseCommand(temp).Do();
+                    new RestoreToReferencePoseCommand(humanoid).Do();
                 }
 
                 if (_character.entity.TryGetComponent<UnpairedRetargetedSkinOffsetComponent>(out var unpairedComponent))

@@ -686,8 +686,8 @@ namespace StudioRuntimes.Syncing
             // and a new timestamp.
             if (pendingLocalAssetModifications.assetChanges == null || pendingLocalAssetModifications.assetChanges.Count == 0)
             {
-                var tempFix = await remoteSceneAPI.LoadSceneAssetModifications(assetId, serverSyncTimestamp);
-                onlineModifications = new FileAPI.Scene.SceneAssetSyncedModifications(tempFix.lastSyncTimestamp, tempFix.assetChanges);
+                var remoteModifications = await remoteSceneAPI.LoadSceneAssetModifications(assetId, serverSyncTimestamp);
+                onlineModifications = new FileAPI.Scene.SceneAssetSyncedModifications(remoteModifications.lastSyncTimestamp, remoteModifications.assetChanges);
             }
             else
             {

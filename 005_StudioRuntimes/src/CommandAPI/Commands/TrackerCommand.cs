@@ -83,10 +83,10 @@ namespace StudioRuntimes.CommandAPI.Commands
                     }
 
                     // Returns the world transform of the requested bone.
-                    var selected2 = validActor.humanoidComponent.GetBoneEntity(input.boneAttachedIndex);
-                    var transformComponent2 = selected2.transform;
+                    var boneEntity = validActor.humanoidComponent.GetBoneEntity(input.boneAttachedIndex);
+                    var boneTransform = boneEntity.transform;
 
-                    response.parameters = new object[] {transformComponent2.position, transformComponent2.rotation};
+                    response.parameters = new object[] {boneTransform.position, boneTransform.rotation};
                 }
                 else
                 {
@@ -108,9 +108,9 @@ namespace StudioRuntimes.CommandAPI.Commands
                     }
 
                     // This branch returns the hip transform, not the requested bone.
-                    var transformComponent3 = activeActor.newton.component.humanoidComponent.hip.entity.transform;
+                    var hipTransform = activeActor.newton.component.humanoidComponent.hip.entity.transform;
 
-                    response.parameters = new object[] { transformComponent3.position, transformComponent3.rotation };
+                    response.parameters = new object[] { hipTransform.position, hipTransform.rotation };
                 }
                 else
                 {
