@@ -866,7 +866,7 @@ namespace StudioRuntimes
             Do(new SetConstraintComponentReferenceCommand(layer, constraint, componentReference, entity));
         }
 
-        public void AddConstraintΤοSelectedEntity(BaseClip clip, Type type, AnimatableComponent targetAnimatable,
+        public void AddConstraintToSelectedEntity(BaseClip clip, Type type, AnimatableComponent targetAnimatable,
             EntityComponent targetComponent, AnimatableComponent sourceAnimatable, EntityComponent sourceComponent)
         {
             Do(new AddConstraintToSelectedEntityCommand(clip, type, targetAnimatable, targetComponent, sourceAnimatable,
