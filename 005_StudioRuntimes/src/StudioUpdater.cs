@@ -55,7 +55,7 @@ namespace StudioRuntimes
 		private readonly RmpUserPlatform _platform;
 		private readonly INetworkClient _networkClient;
 
-		private readonly bool _skipDownloadIfFileExits;
+		private readonly bool _skipDownloadIfFileExists;
 		private readonly string _baseUrl;
 		private readonly bool _networkClientOwned;
 		private readonly string _shortEnvName;
@@ -70,7 +70,7 @@ namespace StudioRuntimes
 			_networkClient = networkClient ?? new DefaultNetworkClient();
 			_platform = platform;
 			
-			_skipDownloadIfFileExits = settings.GetValue("StudioUpdater:SkipDownloadIfFileExists", true);
+			_skipDownloadIfFileExists = settings.GetValue("StudioUpdater:SkipDownloadIfFileExists", true);
 			var environmentSegment = settings.GetValue("StudioUpdater:EnvironmentSegment", GetEnvironmentSegment(environment));
 			var platformSegment = GetStudioPlatformSegment(_platform);
 			_baseUrl = $"{settings.GetValue("StudioUpdater:BaseUrl", BASE_STUDIO_URL)}/{environmentSegment}/{APPLICATION_NAME}/{platformSegment}";
@@ -110,7 +110,7 @@ namespace StudioRuntimes
 			{
 				var checksum = versionInfo.Checksum;
 				var hasValidChecksum = !string.IsNullOrWhiteSpace(checksum) && HasValidChecksum(installerDownloadPath, checksum);
-				if (hasValidChecksum && _skipDownloadIfFileExits)
+				if (hasValidChecksum && _skipDownloadIfFileExists)
 					return installerDownloadPath;
 					
 				File.Delete(installerDownloadPath);

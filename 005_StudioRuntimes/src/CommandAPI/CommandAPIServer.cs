@@ -39,7 +39,7 @@ namespace StudioRuntimes.CommandAPI
 
 		public Dictionary<string, CommandAPIGenericCommand> Commands { get; private set; } = new Dictionary<string, CommandAPIGenericCommand>();
 
-		private readonly JsonDataSerializer _assetSeriliazer = new();
+		private readonly JsonDataSerializer _assetSerializer = new();
 
 		private CancellationToken _token = CancellationToken.None;
 
@@ -58,7 +58,7 @@ namespace StudioRuntimes.CommandAPI
 		/// <param name="serializer"></param>
 		public CommandAPIServer(JsonDataSerializer serializer, CancellationToken token) : this(token)
 		{
-			_assetSeriliazer = serializer;
+			_assetSerializer = serializer;
 		}
 
 		/// <summary>
@@ -67,7 +67,7 @@ namespace StudioRuntimes.CommandAPI
 		/// <param name="serializer"></param>
 		public CommandAPIServer(JsonDataSerializer serializer)
         {
-			_assetSeriliazer = serializer;
+			_assetSerializer = serializer;
 		}
 
 		/// <summary>
@@ -261,7 +261,7 @@ namespace StudioRuntimes.CommandAPI
 
 			var response = new HttpResponse
 			{
-				Content = _assetSeriliazer.Serialize(message),
+				Content = _assetSerializer.Serialize(message),
 				StatusCode = $"{code}",
 				ReasonPhrase = reasonPhrase,
 				Headers = headers,
