@@ -124,7 +124,7 @@ namespace Entities.Animation.Constraints
                 {
                     // The Y Euler angle of the parent rotation is the base yaw. Each leg's twist
                     // curve is added to it as an offset.
-                    float kneeTwist = ((Quaternion)transformComponent.rotation).ToEuler().Y;
+                    float kneeTwist = transformComponent.rotation.ToEuler().Y;
                     newtonComponent.locomotionComponent.bodymodel.ApplyKneeDirectionNow(transformComponent, LeftFootPosition, RightFootPosition, kneeTwist + ((float)lc.leftLegTwistPost), kneeTwist + ((float)lc.rightLegTwistPost), (float)lc.leftLegAnglePost, (float)lc.rightLegAnglePost);
                 }
                 else
@@ -142,11 +142,11 @@ namespace Entities.Animation.Constraints
                 // green-tinted for the right, each 0.1 in size.
                 if (newtonComponent.locomotionComponent.footGaitAnalyzerComponent.IsLeftFootLocked())
                 {
-                    EntityGizmoShapes.Cross("", ((Matrix4x4)LeftFootPosition.ComposeMatrix(Quaternion.Identity)), 0.1f, new Vector4(0.25f, 0.25f, 1f, 1f));
+                    EntityGizmoShapes.Cross("", LeftFootPosition.ComposeMatrix(Quaternion.Identity), 0.1f, new Vector4(0.25f, 0.25f, 1f, 1f));
                 }
                 if (newtonComponent.locomotionComponent.footGaitAnalyzerComponent.IsRightFootLocked())
                 {
-                    EntityGizmoShapes.Cross("", ((Matrix4x4)RightFootPosition.ComposeMatrix(Quaternion.Identity)), 0.1f, new Vector4(0.25f, 1f, 0.25f, 1f));
+                    EntityGizmoShapes.Cross("", RightFootPosition.ComposeMatrix(Quaternion.Identity), 0.1f, new Vector4(0.25f, 1f, 0.25f, 1f));
                 }
 
                 DrawCalibrationPose(newtonComponent);

@@ -337,7 +337,7 @@ namespace Entities.Animation.Constraints
             
             if (debugDraw)
             {
-                EntitiesGizmo.DrawLine("leftUpperLeg", lknee, lknee + (Vector3)src.lastLeftKneeDir);
+                EntitiesGizmo.DrawLine("leftUpperLeg", lknee, lknee + src.lastLeftKneeDir);
             }
         }
 

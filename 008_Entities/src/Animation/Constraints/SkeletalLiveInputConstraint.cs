@@ -61,8 +61,7 @@ namespace Entities.Animation.Constraints
 
         private void Run(SkeletalLiveInputComponent src, HumanoidComponent humanoid) {
             var boneMap = src.boneMap;
-            // Frames of any other component type are treated as empty.
-            var frame = src.dynamicFrame.component as SkeletalFrameComponent;
+            var frame = src.dynamicFrame.component;
 
             if (boneMap == null) { _status = Status.BONE_MAP_IS_EMPTY;
                 return; }

@@ -139,7 +139,7 @@ namespace Entities.Animation.Actions.LiveActions
 					// Time values are stored as seconds so the curve holds a plain number.
 					if (value is TimeLong time)
 					{
-						value = (float)time.GetSeconds();
+						value = time.GetSeconds();
 					}
 
 					// Paths flagged to skip reduction, or any path when reduction is off, get a
