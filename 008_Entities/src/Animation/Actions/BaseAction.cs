@@ -353,8 +353,7 @@ namespace Entities.Animation.Actions
         public BaseAnimatableReference FindReference(string referenceKey)
         {
             // Matching uses exact ordinal string equality, and the first match wins.
-            BaseAnimatableReference idAnimatableReference = animatables.Find(r => r.GetKey() == referenceKey);
-            return idAnimatableReference;
+            return animatables.Find(r => r.GetKey() == referenceKey);
         }
 
         /// <summary>

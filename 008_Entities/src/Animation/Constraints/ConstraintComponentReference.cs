@@ -120,7 +120,6 @@ public class ConstraintComponentReference<T> : IConstraintComponentReference whe
     /// </summary>
     public object Copy()
     {
-        var copy = MemberwiseClone();
-        return copy;
+        return MemberwiseClone();
     }
 }

@@ -40,9 +40,7 @@ namespace Entities.Animation.AnimXCurves.Private
             // Reinterprets the whole keys buffer as keys; any trailing bytes past a full key are
             // dropped by the cast.
             Span<SmallByteKey> tmpKeys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys.AsSpan());
-            EntityTypes.TimeLong res = new EntityTypes.TimeLong(tmpKeys[index].timestamp.GetSeconds());
-
-            return res;
+            return new EntityTypes.TimeLong(tmpKeys[index].timestamp.GetSeconds());
         }
 
         public float GetKeyValue(int index)
@@ -51,27 +49,21 @@ namespace Entities.Animation.AnimXCurves.Private
             // Reinterprets the bytes at index * 5 as a key in place, so writes through keyPtr
             // change the model's buffer directly.
             ref SmallByteKey keyPtr = ref Unsafe.As<byte, SmallByteKey>(ref _curveModel.keys[startInd]);
-            float keyVal = (float)keyPtr.value;
-
-            return keyVal;
+            return (float)keyPtr.value;
         }
 
         public float GetArrayKeyValue(byte[] arr, int index)
         {
             int startInd = index * GetKeySize();
             ref SmallByteKey keyPtr = ref Unsafe.As<byte, SmallByteKey>(ref arr[startInd]);
-            float keyVal = (float)keyPtr.value;
-
-            return keyVal;
+            return (float)keyPtr.value;
         }
 
         public float GetArrayKeyValue(Span<byte> arr, int index)
         {
             int startInd = index * GetKeySize();
             ref SmallByteKey keyPtr = ref Unsafe.As<byte, SmallByteKey>(ref arr[startInd]);
-            float keyVal = (float)keyPtr.value;
-
-            return keyVal;
+            return (float)keyPtr.value;
         }
 
         public void SetKey(int index, EntityTypes.TimeLong time, float value)

@@ -38,9 +38,7 @@ namespace Entities.Animation.AnimXCurves.Private
         {
             Span<SmallHalfKey> tmpKeys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys.AsSpan());
             // Converts through double seconds before building the TimeLong.
-            EntityTypes.TimeLong res = new EntityTypes.TimeLong(tmpKeys[index].timestamp.GetSecondsDouble());
-
-            return res;
+            return new EntityTypes.TimeLong(tmpKeys[index].timestamp.GetSecondsDouble());
         }
 
         public float GetKeyValue(int index)
