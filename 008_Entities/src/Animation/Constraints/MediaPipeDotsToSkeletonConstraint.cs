@@ -1052,18 +1052,14 @@ namespace Entities.Animation.Constraints
             EntitiesGizmo.DrawSphere("toBendPoint", solvedDirection, 0.05f);
             var parentHipRotation = humanoid.hip.entity.transform.localRotation;
             var fromToRotation = FromToRotation(b2.position - b1.position, solvedDirection);
-            var adaa2 = fromToRotation.ToEuler();
             if (weight < 1f) fromToRotation = Quaternion.Lerp(Quaternion.Identity, fromToRotation, weight);
-            var adaa = fromToRotation.ToEuler();
             // The first bone must be rotated before fromToRotation2 is taken, because b2 and b3
             // positions depend on it.
             b1.SetModelRotation(fromToRotation * b1.modelRotation);
             
             var fromToRotation2 = FromToRotation(b3.position - b2.position, targetPosition - b2.position);
             
-            var adaa1 = fromToRotation2.ToEuler();
             if (weight < 1f) fromToRotation2 = Quaternion.Lerp(Quaternion.Identity, fromToRotation2, weight);
-            var adaa4 = fromToRotation2.ToEuler();
             b2.SetModelRotation(fromToRotation2 * b2.modelRotation);
         }
 
