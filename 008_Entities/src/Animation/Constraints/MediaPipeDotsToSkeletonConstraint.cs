@@ -757,12 +757,12 @@ namespace Entities.Animation.Constraints
             var offset = diffLocal.Invert() * transformComponent.localRotation;
             
             var refRot = humanoid.referencePose.GetRotation(bodyBone);
-            var refstuff = refRot;
-            refstuff.X = 0;
-            refstuff.Z = 0;
-            refstuff = Quaternion.Normalize(refstuff);
+            var refTwist = refRot;
+            refTwist.X = 0;
+            refTwist.Z = 0;
+            refTwist = Quaternion.Normalize(refTwist);
                         
-            offset = refstuff * offset;
+            offset = refTwist * offset;
                     
             transformComponent.localRotation = offset;
         }

@@ -263,32 +263,32 @@ namespace Entities.Animation.Layers
             _hipCurve = new Vector3Curve(totalFrames, CurveKeyType.SMALL, true);
             for (int i = 0; i < _contacts.Length; i++)
             {
-                var theContant = _contacts[i];
-                var curveRef = locomotionLayer.curveShortcuts.FirstOrDefault(c => c.Label == theContant.Label);
+                var theContact = _contacts[i];
+                var curveRef = locomotionLayer.curveShortcuts.FirstOrDefault(c => c.Label == theContact.Label);
 
                 if (curveRef == null)
                 {
-                    logger.Warning("shortcut label not found: "+theContant.Label);
+                    logger.Warning("shortcut label not found: "+theContact.Label);
                     return;
                 }
-                theContant.lockCurve = locomotionLayer.typedAction.fCurves.GetCurve(curveRef.FullPath) as FloatCurve;
+                theContact.lockCurve = locomotionLayer.typedAction.fCurves.GetCurve(curveRef.FullPath) as FloatCurve;
                 
-                theContant.position = _contacts[i].ModelPosition;
-                theContant.position.Y = 0;
-                theContant.rootPosition = _contacts[i].ModelRootPosition;
+                theContact.position = _contacts[i].ModelPosition;
+                theContact.position.Y = 0;
+                theContact.rootPosition = _contacts[i].ModelRootPosition;
                 
-                theContant.ContactDirection = _contacts[i].ModelPosition - _contacts[i].ModelRootPosition;
+                theContact.ContactDirection = _contacts[i].ModelPosition - _contacts[i].ModelRootPosition;
 
                 // Initial lock state is sampled 10 ms ahead so that a lock beginning on the first
                 // frame counts as already active.
-                theContant.Locked = _contacts[i].lockCurve.Evaluate(time+minimalTime) > 0;
-                theContant.lockPositionStart = _contacts[i].position;
-                theContant.lockedStarted = false;
-                theContant.lockedFinished = false;
-                theContant.lockstartTime = time;
+                theContact.Locked = _contacts[i].lockCurve.Evaluate(time+minimalTime) > 0;
+                theContact.lockPositionStart = _contacts[i].position;
+                theContact.lockedStarted = false;
+                theContact.lockedFinished = false;
+                theContact.lockstartTime = time;
 
-                theContant.positionCurve = new Vector3Curve(totalFrames, CurveKeyType.SMALL, true);
-                theContant.orientationCurve = new Vector3Curve(totalFrames, CurveKeyType.SMALL, true);
+                theContact.positionCurve = new Vector3Curve(totalFrames, CurveKeyType.SMALL, true);
+                theContact.orientationCurve = new Vector3Curve(totalFrames, CurveKeyType.SMALL, true);
             }
 
             _hipPosition = _hip.transform.position;

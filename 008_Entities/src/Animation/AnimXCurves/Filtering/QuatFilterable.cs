@@ -16,9 +16,9 @@ namespace Entities.Animation.AnimXCurves.Filtering
 
             // Order matters: the rotation is current * inverse(prev), so prev's rotation is
             // removed first.
-            Quaternion temp = Quaternion.Identity;
-            Q_invert(ref temp, ref prev);
-            Q_mult(ref dx, ref current, ref temp);
+            Quaternion prevInverse = Quaternion.Identity;
+            Q_invert(ref prevInverse, ref prev);
+            Q_mult(ref dx, ref current, ref prevInverse);
             dx.X *= feedback1;
             dx.Y *= feedback1;
             dx.Z *= feedback1;
