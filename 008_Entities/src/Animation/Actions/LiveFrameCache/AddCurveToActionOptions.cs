@@ -17,9 +17,9 @@ namespace Entities.Animation.Actions.LiveFrameCache
 
 		public FloatCurve timestampCurve { get; set; } = null;
 
-		public int numberOfAllocKeys { get; set; } = 6000;
+		public int numberOfAllocKeys { get; set; } = PRE_ALLOC_KEYS;
 
-		public int resizeAlignment { get; set; } = 6000;
+		public int resizeAlignment { get; set; } = PRE_ALLOC_KEYS;
 
 		/// <summary>
 		/// Samples per second used for sampled curves. At 100, one sample is taken every 10 ms.
