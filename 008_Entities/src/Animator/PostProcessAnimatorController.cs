@@ -251,13 +251,13 @@ namespace Entities.Animator {
             _dataEvent.Set(); //trigger worker thread
         }
 
-        public void ChangeRequest(BasePostProcessLayer postProcessayer, TimeRangeLong changeTimeRange, bool inClipSpace = false) {
-            if(sceneLayers.Find(e => e == postProcessayer) is BasePostProcessLayer postLayer) {
+        public void ChangeRequest(BasePostProcessLayer postProcessLayer, TimeRangeLong changeTimeRange, bool inClipSpace = false) {
+            if(sceneLayers.Find(e => e == postProcessLayer) is BasePostProcessLayer postLayer) {
                 if (postLayer.ChangeRequest(changeTimeRange, inClipSpace)) { //If there was a change
                     _dataEvent.Set(); //trigger worker thread
                 }
             } else {
-                _logger.Warning(string.Format("[ChangeRequest] requested post process locomotion layer {0} is not registered", postProcessayer.guid));
+                _logger.Warning(string.Format("[ChangeRequest] requested post process locomotion layer {0} is not registered", postProcessLayer.guid));
             }
         }
 
