@@ -1053,12 +1053,12 @@ namespace Entities.Animation.Actions
 				// It will be automatically processed by MCUSensors with Installed Components.
 				// Initalize input buffer for solver
 
-				TimeLong localLime = solverFrames.lastComputedFrame.TimeStamp;
+				TimeLong localTime = solverFrames.lastComputedFrame.TimeStamp;
 				if (localRecording)
 				{
 					// Decrease the recordingBaseTimestamp to get the frame time on this recording.
 					// Fix this entry to account for the smoothed time tick.
-					localLime = solverFrames.lastComputedFrame.TimeStamp - recordingBaseTimestamp;
+					localTime = solverFrames.lastComputedFrame.TimeStamp - recordingBaseTimestamp;
 				}
 
 				// Set last smoothed frames rotation into Sensors
@@ -1068,7 +1068,7 @@ namespace Entities.Animation.Actions
                 // pulled in one call gets the same decision. A value of 0 solves every substep.
                 if (emulationSkip == 0 || _emulationCounter % emulationSkip == 0)
                 {
-	                SolveSmartsuitPro(localLime, solverFrames.GetPeriodTime(), localRecording);
+	                SolveSmartsuitPro(localTime, solverFrames.GetPeriodTime(), localRecording);
 	                solverRate.Increment();
                 }
 				subStepNumber++;
