@@ -44,7 +44,7 @@ namespace Entities.Animation.Constraints
         /// Squared distance limit for the foot-moved test below. The value is the square root of
         /// 0.1, so the foot may move about 0.56 units before it counts as moved.
         /// </summary>
-        private const float POINT_ONE_SQUARED = 0.316227766f;
+        private const float FOOT_MOVED_SQUARED_DISTANCE_LIMIT = 0.316227766f;
 
         [IgnoreMember]
         private readonly ILogger _logger;
@@ -145,7 +145,7 @@ namespace Entities.Animation.Constraints
                             locomotion.toeBendState.footposition[foot.right ? 1 : 0] = currentFootPosition;
                             locomotion.toeBendState.footLevel[foot.right ? 1 : 0] = floorLevel;
                         }
-                        else if (Vector3.DistanceSquared(currentFootPosition, previousFootPosition) < POINT_ONE_SQUARED)
+                        else if (Vector3.DistanceSquared(currentFootPosition, previousFootPosition) < FOOT_MOVED_SQUARED_DISTANCE_LIMIT)
                         {
                             // An unlocked foot close to where it was last locked keeps the stored
                             // level, so the toes stay bent through heel rise.
