@@ -129,7 +129,7 @@ namespace Entities.Components.LiveInput
                 // leaves the cache null, so the next call scans again.
                 if (_cachedSensorComponents == null && !UpdateSensorComponentsCache())
                     return null;
-                int index = SearchUtils.FindIndexBinarySearch(_cachedSensorComponents, (byte)sensorType);
+                int index = SearchUtils.FindIndexBinarySearch(_cachedSensorComponents, sensorType);
                 return index >= 0 ? _cachedSensorComponents[index] : null;
             }
             }
@@ -200,7 +200,7 @@ namespace Entities.Components.LiveInput
             {
                 if (_cachedSensorComponents == null && !UpdateSensorComponentsCache())
                     return false;
-                int index = SearchUtils.FindIndexBinarySearch(_cachedSensorComponents, (byte)sensorType);
+                int index = SearchUtils.FindIndexBinarySearch(_cachedSensorComponents, sensorType);
                 return index >= 0;
             }
         }
