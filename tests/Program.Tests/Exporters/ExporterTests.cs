@@ -204,5 +204,31 @@ namespace Program.Tests.Exporters
             Assert.Equal(31, SpineKeys(false));
             Assert.True(SpineKeys(true) < 4);
         }
+
+        private static World ImportGltf(ModelRoot model)
+        {
+            string file = Path.Combine(Directory.CreateTempSubdirectory("import").FullName, "model.gltf");
+            model.SaveGLTF(file);
+            return new GLTFImporter(false).ReadWorldSync(file, new ImportOptions());
+        }
+
+        [Fact]
+        public void GltfImportTurnsTheShortWayBetweenRotationKeysOnOppositeHemispheres()
+        {
+            var model = ModelRoot.CreateModel();
+            var arm = model.UseScene("Scene").CreateNode("Arm");
+            // The second key is -q of a turn of 0.6 rad about Y: the same rotation, on the other hemisphere.
+            model.CreateAnimation("Wave").CreateRotationChannel(arm, new System.Collections.Generic.Dictionary<float, Quaternion>
+            {
+                [0] = Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.2f),
+                [1] = -Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.6f),
+            });
+            World imported = ImportGltf(model);
+
+            imported.animation.sceneAnimationClips.Single().PlaybackAnimationPass(new TimeLong(0.5d));
+            var expected = Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.4f);
+            Assert.Equal(expected.Y, imported.RootEntities[0].transform.localRotation.Y, 3);
+            Assert.Equal(expected.W, imported.RootEntities[0].transform.localRotation.W, 3);
+        }
     }
 }

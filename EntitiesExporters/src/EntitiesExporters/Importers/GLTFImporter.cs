@@ -180,8 +180,8 @@ public class GLTFImporter : IImporter<ImportOptions>
                 {
                     QuaternionCurve curve = new QuaternionCurve(0, CurveKeyType.Linear);
                     
-                    // first is never reassigned, so it stays Identity and the sign check below
-                    // never runs as written.
+                    // first holds the previous key, so each key is checked against the one before
+                    // it. It stays Identity until the first key is read, which is never flipped.
                     var first = Quaternion.Identity;
 
                     foreach ((float, Quaternion) valueTuple in rotationAnim.GetRotationSampler().GetLinearKeys())
@@ -207,6 +207,7 @@ public class GLTFImporter : IImporter<ImportOptions>
                         }
 
                         curve.AddKey(new TimeLong(time), targetQ);
+                        first = targetQ;
                     }
 
                     var path = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyName(transform, "localRotation");
