@@ -230,5 +230,22 @@ namespace Program.Tests.Exporters
             Assert.Equal(expected.Y, imported.RootEntities[0].transform.localRotation.Y, 3);
             Assert.Equal(expected.W, imported.RootEntities[0].transform.localRotation.W, 3);
         }
+
+        [Fact]
+        public void GltfImportAnimatesTheNodesUnderEachRoot()
+        {
+            var model = ModelRoot.CreateModel();
+            var scene = model.UseScene("Scene");
+            var animation = model.CreateAnimation("Walk");
+            foreach (string name in new[] { "First", "Second" })
+            {
+                var hips = scene.CreateNode(name).CreateNode(name + "Hips");
+                animation.CreateTranslationChannel(hips, new System.Collections.Generic.Dictionary<float, Vector3> { [0] = Vector3.Zero, [1] = Vector3.UnitX });
+            }
+            World imported = ImportGltf(model);
+
+            imported.animation.sceneAnimationClips.Single().PlaybackAnimationPass(new TimeLong(1d));
+            Assert.All(imported.RootEntities, root => Assert.Equal(1f, root.GetChild(0).transform.localPosition.X, 3));
+        }
     }
 }

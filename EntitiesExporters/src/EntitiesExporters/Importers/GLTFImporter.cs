@@ -110,8 +110,8 @@ public class GLTFImporter : IImporter<ImportOptions>
         {
             Entity entity = ImportNode(null, node);
 
-            // Every root gets an AnimatableComponent, but only the last one is kept. All clips
-            // target that last root, and it stays null when the scene has no roots.
+            // Every root gets an AnimatableComponent, and the last one is kept as each clip's
+            // main target. It stays null when the scene has no roots.
             animatableComponent = entity.AddComponent<AnimatableComponent>();
 
             world.AddEntityAsRoot(entity);
@@ -155,6 +155,10 @@ public class GLTFImporter : IImporter<ImportOptions>
             {
                 Node               node           = inputModel.LogicalNodes[kvp.Key];
                 TransformComponent transform      = kvp.Value.GetComponent<TransformComponent>();
+                // Paths are relative to the AnimatableComponent of the node's own root. A root
+                // other than the main target is reached through a reference keyed by its guid.
+                AnimatableComponent rootAnimatable = kvp.Value.root.GetComponent<AnimatableComponent>();
+                string             reference      = rootAnimatable == animatableComponent ? "*MainTarget*" : action.AddOrEditReference(rootAnimatable.guid.ToString(), rootAnimatable).Key;
                 AnimationChannel?  positionAnims  = animation.FindTranslationChannel(node);
                 AnimationChannel?  rotationAnim   = animation.FindRotationChannel(node);
                 AnimationChannel?  scaleAnim      = animation.FindScaleChannel(node);
@@ -170,10 +174,8 @@ public class GLTFImporter : IImporter<ImportOptions>
                         curve.AddKey(new TimeLong(time), value);
                     }
 
-                    // Assumes that at least one root exists, because animatableComponent is
-                    // otherwise null.
-                    var path = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyName(transform, "localPosition");
-                    action.AddFCurve("*MainTarget*", path.ToString(), curve);
+                    var path = rootAnimatable.GetPathForAnimationAttributeInComponentByPropertyName(transform, "localPosition");
+                    action.AddFCurve(reference, path.ToString(), curve);
                 }
 
                 if(rotationAnim != null)
@@ -210,8 +212,8 @@ public class GLTFImporter : IImporter<ImportOptions>
                         first = targetQ;
                     }
 
-                    var path = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyName(transform, "localRotation");
-                    action.AddFCurve("*MainTarget*", path.ToString(), curve);
+                    var path = rootAnimatable.GetPathForAnimationAttributeInComponentByPropertyName(transform, "localRotation");
+                    action.AddFCurve(reference, path.ToString(), curve);
                 }
 
                 if(scaleAnim != null)
@@ -225,8 +227,8 @@ public class GLTFImporter : IImporter<ImportOptions>
                         curve.AddKey(new TimeLong(time), value);
                     }
                     
-                    var path = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyName(transform, "localScale");
-                    action.AddFCurve("*MainTarget*", path.ToString(), curve);
+                    var path = rootAnimatable.GetPathForAnimationAttributeInComponentByPropertyName(transform, "localScale");
+                    action.AddFCurve(reference, path.ToString(), curve);
                 }
             }
             // Trims the curve storage once all channels for this animation have been added.
