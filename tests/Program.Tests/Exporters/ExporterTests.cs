@@ -125,8 +125,6 @@ namespace Program.Tests.Exporters
         [Fact]
         public void GltfImportOfExportedFile()
         {
-            // The importer reads meshes with normals and UVs, which the exporter's meshes lack.
-            _task.Options.ExportMesh = false;
             World imported = new GLTFImporter(false).ReadWorldSync(Export(ExportFormats.GLTF), new ImportOptions());
 
             var clip = imported.animation.sceneAnimationClips.Single();

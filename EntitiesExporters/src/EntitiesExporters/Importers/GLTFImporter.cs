@@ -346,16 +346,17 @@ public class GLTFImporter : IImporter<ImportOptions>
             meshComponent.vertices = new System.Numerics.Vector3[vertexArray.Count];
             vertexArray.CopyTo(meshComponent.vertices, 0);
 
-            // Assumes TEXCOORD_0, NORMAL and indices are present on every primitive.
+            // A primitive without TEXCOORD_0 or NORMAL gets an empty uv or normals array. Indices
+            // are assumed present on every primitive.
             Accessor uvAccessor = meshPrimitive.GetVertexAccessor("TEXCOORD_0");
-            IAccessorArray<System.Numerics.Vector2> uvArray = uvAccessor.AsVector2Array();
-            meshComponent.uv = new System.Numerics.Vector2[uvArray.Count];
-            uvArray.CopyTo(meshComponent.uv, 0);
+            IAccessorArray<System.Numerics.Vector2> uvArray = uvAccessor?.AsVector2Array();
+            meshComponent.uv = new System.Numerics.Vector2[uvArray?.Count ?? 0];
+            uvArray?.CopyTo(meshComponent.uv, 0);
 
             Accessor normalAccessor = meshPrimitive.GetVertexAccessor("NORMAL");
-            vertexArray            = normalAccessor.AsVector3Array();
-            meshComponent.normals = new System.Numerics.Vector3[vertexArray.Count];
-            vertexArray.CopyTo(meshComponent.normals, 0);
+            vertexArray            = normalAccessor?.AsVector3Array();
+            meshComponent.normals = new System.Numerics.Vector3[vertexArray?.Count ?? 0];
+            vertexArray?.CopyTo(meshComponent.normals, 0);
 
             IList<uint> iList = meshPrimitive.GetIndices();
             meshComponent.triangles = new int[iList.Count];
