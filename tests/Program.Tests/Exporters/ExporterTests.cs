@@ -16,6 +16,9 @@ using EntitiesExporters.Importers;
 using EntitiesExporters.Importers.FBX;
 using EntityTypes;
 using EntityTypes.Animation;
+using SharpGLTF.Geometry;
+using SharpGLTF.Geometry.VertexTypes;
+using SharpGLTF.Materials;
 using SharpGLTF.Schema2;
 using Xunit;
 
@@ -244,6 +247,31 @@ namespace Program.Tests.Exporters
 
             imported.animation.sceneAnimationClips.Single().PlaybackAnimationPass(new TimeLong(1d));
             Assert.All(imported.RootEntities, root => Assert.Equal(1f, root.GetChild(0).transform.localPosition.X, 3));
+        }
+
+        [Fact]
+        public void GltfImportSkinsTheMeshPrimitiveItKeeps()
+        {
+            var model = ModelRoot.CreateModel();
+            var scene = model.UseScene("Scene");
+            var bone = scene.CreateNode("Bone");
+            var builder = new MeshBuilder<VertexPosition, VertexColor1, VertexJoints4>("Body");
+            VertexBuilder<VertexPosition, VertexColor1, VertexJoints4> Vertex(float x) => new(new Vector3(x, 0, 0), Vector4.One, (0, 1f));
+            // Two materials, so two primitives: a shirt of three vertices, trousers of six.
+            builder.UsePrimitive(new MaterialBuilder("Shirt")).AddTriangle(Vertex(0), Vertex(1), Vertex(2));
+            var trousers = builder.UsePrimitive(new MaterialBuilder("Trousers"));
+            trousers.AddTriangle(Vertex(3), Vertex(4), Vertex(5));
+            trousers.AddTriangle(Vertex(6), Vertex(7), Vertex(8));
+            var body = scene.CreateNode("Body");
+            body.Mesh = model.CreateMeshes(builder).First();
+            body.Skin = model.CreateSkin();
+            body.Skin.BindJoints(Matrix4x4.Identity, bone);
+            World imported = ImportGltf(model);
+
+            var mesh = imported.RootEntities[1].GetComponent<MeshComponent>();
+            Assert.Equal(6, mesh.vertices.Length);
+            Assert.Equal(6, mesh.boneWeights1.Length);
+            Assert.All(mesh.boneWeights1, weight => Assert.Equal(1f, weight.weights[0]));
         }
     }
 }

@@ -310,11 +310,10 @@ public class GLTFImporter : IImporter<ImportOptions>
 
         Mesh mesh = node.Mesh;
 
-        // Weights and joints are read only from primitive 0, while the vertices come from
-        // whichever primitive ConvertMesh handled last. The two must agree for multi-primitive
-        // meshes.
-        Accessor weightsAccessor = mesh.Primitives[0].GetVertexAccessor("WEIGHTS_0");
-        Accessor jointsAccessor = mesh.Primitives[0].GetVertexAccessor("JOINTS_0");
+        // Weights and joints are read from the last primitive, the one whose vertices
+        // ConvertMesh kept.
+        Accessor weightsAccessor = mesh.Primitives[^1].GetVertexAccessor("WEIGHTS_0");
+        Accessor jointsAccessor = mesh.Primitives[^1].GetVertexAccessor("JOINTS_0");
 
         IAccessorArray<Vector4> weights = weightsAccessor.AsVector4Array();
         IAccessorArray<Vector4> indices = jointsAccessor.AsVector4Array();
