@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Numerics;
@@ -219,7 +220,7 @@ namespace Program.Tests.Exporters
             var model = ModelRoot.CreateModel();
             var arm = model.UseScene("Scene").CreateNode("Arm");
             // The second key is -q of a turn of 0.6 rad about Y: the same rotation, on the other hemisphere.
-            model.CreateAnimation("Wave").CreateRotationChannel(arm, new System.Collections.Generic.Dictionary<float, Quaternion>
+            model.CreateAnimation("Wave").CreateRotationChannel(arm, new Dictionary<float, Quaternion>
             {
                 [0] = Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.2f),
                 [1] = -Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.6f),
@@ -241,7 +242,7 @@ namespace Program.Tests.Exporters
             foreach (string name in new[] { "First", "Second" })
             {
                 var hips = scene.CreateNode(name).CreateNode(name + "Hips");
-                animation.CreateTranslationChannel(hips, new System.Collections.Generic.Dictionary<float, Vector3> { [0] = Vector3.Zero, [1] = Vector3.UnitX });
+                animation.CreateTranslationChannel(hips, new Dictionary<float, Vector3> { [0] = Vector3.Zero, [1] = Vector3.UnitX });
             }
             World imported = ImportGltf(model);
 
@@ -272,6 +273,17 @@ namespace Program.Tests.Exporters
             Assert.Equal(6, mesh.vertices.Length);
             Assert.Equal(6, mesh.boneWeights1.Length);
             Assert.All(mesh.boneWeights1, weight => Assert.Equal(1f, weight.weights[0]));
+        }
+
+        [Fact]
+        public void GltfImportAnimatesAnUnnamedNode()
+        {
+            var model = ModelRoot.CreateModel();
+            var child = model.UseScene("Scene").CreateNode("Root").CreateNode(null);
+            model.CreateAnimation("Walk").CreateTranslationChannel(child, new Dictionary<float, Vector3> { [0] = Vector3.Zero, [1] = Vector3.UnitX });
+            World imported = ImportGltf(model);
+            imported.animation.sceneAnimationClips.Single().PlaybackAnimationPass(new TimeLong(1d));
+            Assert.Equal(1f, imported.RootEntities[0].GetChild(0).transform.localPosition.X, 3);
         }
     }
 }

@@ -246,7 +246,9 @@ public class GLTFImporter : IImporter<ImportOptions>
 
     Entity ImportNode(Entity parentEntity, Node node)
     {
-        Entity entity = new Entity(node.Name);
+        // A node without a name is named by its index, since entity names key the child lookup
+        // and the animation paths.
+        Entity entity = new Entity(node.Name ?? $"Node{node.LogicalIndex}");
 
         TransformComponent transform      = entity.AddComponent<TransformComponent>();
         AffineTransform    affineTransform = node.LocalTransform;
