@@ -372,5 +372,12 @@ namespace Program.Tests.StudioRuntimes
             Assert.Equal("Stage", suit.NetworkConfiguration.SSID);
             Assert.Equal(RsiBandType.BAND_5, suit.ScannedWifiNetworks.Single().RsiBand);
         }
+
+        [Fact]
+        public async Task TrackerCommandWithoutAWorldAnswersStudioNotLoaded()
+        {
+            var tracker = new global::StudioRuntimes.CommandAPI.Commands.TrackerCommand((World)null, null);
+            Assert.Equal(CommandApiResponseCodes.STUDIO_NOT_LOADED, (await tracker.ExecuteCommand("{\"bone_attached\":\"HIPS\"}")).response_code);
+        }
     }
 }

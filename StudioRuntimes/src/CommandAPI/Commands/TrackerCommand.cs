@@ -54,6 +54,12 @@ namespace StudioRuntimes.CommandAPI.Commands
             }
 
             var world = _scene?.world ?? testWorld;
+            if (world == null)
+            {
+                global::Entities.Abstractions.Helper.Logger.GetLogger<TrackerCommand>().Error("Local world reference is not set");
+                response = ResponseMessage.Create(CommandApiResponseCodes.STUDIO_NOT_LOADED);
+                return Task.FromResult(response);
+            }
 
             // This response is the default, replaced only when no actor is found.
             response = ResponseMessage.Create(CommandApiResponseCodes.COMMAND_OK, "Tracker binded");
