@@ -164,7 +164,7 @@ namespace StudioRuntimes
 					return new SceneAPI(logger, teamId, projectId, sceneId, persistence, studioRuntime.localTextureLibrary);
 				},
 				studioRuntime.sceneManager,
-				new DelegateScenePersistenceFactory<SQLiteScenePersistence>((teamId, projectId, sceneId) => SQLiteScenePersistence.Create(serverPersistencePath, teamId, projectId, sceneId)),
+				localScenePersistenceFactory,
 				null,
 				studioRuntime.localTextureLibrary,
 				studioRuntime.CommercialManager);

@@ -354,5 +354,41 @@ namespace Program.Tests.StudioRuntimes
             Assert.True(await done.Task);
             Assert.NotEmpty(Directory.GetFiles(Data("exported")));
         }
+    
+
+        /// <summary>
+        /// Signs a dummy-login variant in and selects its team, as the host does for those, and
+        /// waits until its dashboard has loaded (and, with syncing, the team has synced).
+        /// </summary>
+        private static async Task<T> SignInDummy<T>(T rt) where T : StudioRuntimeCore
+        {
+            await BackendFixture.WaitUntil(() => rt.ConnectivityManager.hasInternetConnectivity);
+            var loaded = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            rt.dashboardAPI.onDashboardDataLoaded += (_, _) => loaded.TrySetResult(true);
+            Assert.True(await rt.loginAPI.SignIn(BackendFixture.Email, BackendFixture.Password));
+            await rt.teamAPI.SelectTeam((await rt.teamAPI.LoadTeams())[0].team_id);
+            Assert.Same(loaded.Task, await Task.WhenAny(loaded.Task, Task.Delay(20000)));
+            return rt;
+        }
+
+        /// <summary>A scene of the dummy team with a prop, stored under the folder by a variant that does not sync.</summary>
+        private async Task<(TeamId team, ProjectId project, SceneId scene, string prop)> UnsyncedSceneWithAProp(string folder)
+        {
+            using var rt = await SignInDummy(StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_fx.Logger, AuthEnvironment.Production, Data(folder), null, null));
+            var (team, project, sceneId) = await NewScene(rt);
+            var prop = await (await rt.OpenScene(team, project, sceneId)).CreateDefaultAsset(RmpAssetType.Prop);
+            Assert.True(rt.UnloadScene(sceneId));
+            return (team, project, sceneId, prop.name);
+        }
+
+        [Fact]
+        public async Task The_local_syncing_variant_syncs_a_scene_changed_while_it_was_not_running_into_its_server_folder()
+        {
+            var (team, project, sceneId, prop) = await UnsyncedSceneWithAProp("studio");
+
+            using var rt = await SignInDummy(StudioRuntimeFactory.CreateDummyLoginDummyTeamAndLocalSyncing(_fx.Logger, Data("studio"), Data("server"), null, null));
+            var server = await SQLiteScenePersistence.Create(Data("server"), team, project, sceneId);
+            Assert.Contains((await server.LoadSceneData(team, project, sceneId)).sceneAssets, a => a.name == prop && !a.is_deleted);
+        }
     }
 }
