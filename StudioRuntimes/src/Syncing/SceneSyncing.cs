@@ -936,6 +936,7 @@ namespace StudioRuntimes.Syncing
                     bool retry = false;
                     do
                     {
+                        retry = false;
                         // Fresh data is loaded on every try, so a retry after a conflict works
                         // from the current stored state.
                         var localSceneAPI = await localSceneAPIFactory(modifiedScene.teamId, modifiedScene.projectId, modifiedScene.sceneId);

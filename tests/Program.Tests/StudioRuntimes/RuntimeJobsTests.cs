@@ -11,6 +11,7 @@ using Entities.Animation.Layers;
 using Entities.Components;
 using Entities.ExposedDetails;
 using Entities.ExposedDetails.DetailContainers;
+using Entities.Persistence.Texture;
 using Entities.Pipeline;
 using EntityTypes.Enums;
 using EntitiesExporters.Export;
@@ -24,11 +25,15 @@ using Newtonsoft.Json.Linq;
 using Program.Tests.GarmeDor;
 using StudioRuntimes;
 using StudioRuntimes.Exceptions;
+using StudioRuntimes.FileAPI.Dashboard;
+using StudioRuntimes.FileAPI.Dashboard.Persistence;
+using StudioRuntimes.FileAPI.Scene;
 using StudioRuntimes.FileAPI.Scene.Persistence;
 using StudioRuntimes.Login;
 using StudioRuntimes.Login.Persistence;
 using StudioRuntimes.Managers;
 using StudioRuntimes.Presets;
+using StudioRuntimes.Syncing;
 using StudioRuntimes.TransformHandles;
 using Xunit;
 
@@ -389,6 +394,32 @@ namespace Program.Tests.StudioRuntimes
             using var rt = await SignInDummy(StudioRuntimeFactory.CreateDummyLoginDummyTeamAndLocalSyncing(_fx.Logger, Data("studio"), Data("server"), null, null));
             var server = await SQLiteScenePersistence.Create(Data("server"), team, project, sceneId);
             Assert.Contains((await server.LoadSceneData(team, project, sceneId)).sceneAssets, a => a.name == prop && !a.is_deleted);
+        }
+    
+
+        [Fact]
+        public async Task A_modified_scene_whose_sync_meets_one_conflict_is_synced_once_more_and_the_sync_ends()
+        {
+            var (team, _, _, _) = await UnsyncedSceneWithAProp("studio");
+            using var rt = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_fx.Logger, AuthEnvironment.Production, Data("managers"), null, null);
+            var textures = new LocalTextureLibrary(Data("studio"), _fx.Logger);
+            async Task<SceneAPI> SceneIn(string folder, TeamId t, ProjectId p, SceneId s) =>
+                new SceneAPI(_fx.Logger, t, p, s, await SQLiteScenePersistence.Create(Data(folder), t, p, s), textures);
+            IDashboardAPI DashboardIn(string folder) =>
+                new DashboardAPI(_fx.Logger, new DelegateDashboardPersistenceFactory<SQLiteDashboardPersistence>(t => SQLiteDashboardPersistence.Create(Data(folder), t)));
+
+            // The server side's first answer is a concurrency conflict; the next ones succeed.
+            var remoteSyncs = 0;
+            var sceneSyncing = new SceneSyncing(_fx.Logger,
+                (t, p, s) => Interlocked.Increment(ref remoteSyncs) == 1 ? throw new SQLiteOptimisticConcurrencyException() : SceneIn("server", t, p, s),
+                rt.sceneManager, new DelegateScenePersistenceFactory<SQLiteScenePersistence>((t, p, s) => SQLiteScenePersistence.Create(Data("studio"), t, p, s)),
+                null, textures, rt.CommercialManager);
+            var dashboardSyncing = new DashboardSyncing(_fx.Logger, sceneSyncing, () => DashboardIn("server"), () => DashboardIn("studio"),
+                (t, p, s) => SceneIn("studio", t, p, s), null, rt.CommercialManager);
+
+            var sync = dashboardSyncing.SyncTeam(team, sceneSyncing, (t, p, s) => SceneIn("studio", t, p, s), null, null);
+            Assert.Same(sync, await Task.WhenAny(sync, Task.Delay(20000)));
+            Assert.Equal(2, Volatile.Read(ref remoteSyncs));
         }
     }
 }
