@@ -26,6 +26,7 @@ namespace StudioRuntimes.Syncing
 {
     public sealed class DashboardSyncing : IDashboardSyncing, ISceneAssetDownloader
     {
+        private const int MAX_TRIES_COUNT = 10;
         private readonly ILogger _logger;
 
         private readonly Func<IDashboardAPI> _remoteDashboardServiceFactory;
@@ -815,9 +816,11 @@ namespace StudioRuntimes.Syncing
                         try
                         {
                             var completed = false;
+                            var tries = MAX_TRIES_COUNT;
 
-                            // Optimistic concurrency conflicts are retried without limit or delay.
-                            // Any other exception fails every job in the group.
+                            // Optimistic concurrency conflicts are retried without delay, up to
+                            // MAX_TRIES_COUNT more times. After that, or on any other exception,
+                            // every job in the group fails.
                             while (!completed)
                             {
                                 try
@@ -835,6 +838,9 @@ namespace StudioRuntimes.Syncing
                                 }
                                 catch (SQLiteOptimisticConcurrencyException ex)
                                 {
+                                    if (tries-- <= 0)
+                                        throw;
+
                                     self._logger.Warning(ex, "Failed to sync dashboard team:{TeamId} retrying ...", teamId);
                                 }
                             }
