@@ -618,8 +618,8 @@ namespace StudioRuntimes
         #region Private event Handlers
 
         /// <summary>
-        /// This is async void, so the rethrow at the end reaches no caller. The handler does
-        /// nothing when the user is signed out or no team is selected.
+        /// This is async void, so a failure is logged and not rethrown: no caller could catch it.
+        /// The handler does nothing when the user is signed out or no team is selected.
         /// </summary>
         private async void ConnectivityManager_onInternetConnectivityChanged(object sender, bool hasInternet)
         {
@@ -658,7 +658,6 @@ namespace StudioRuntimes
             catch (Exception ex)
             {
                 Logger.Error(ex, "Failed to process ConnectivityChanged event for: {hasInternet}", hasInternet);
-                throw;
             }
         }
 
