@@ -1,10 +1,14 @@
 using System;
 using System.Numerics;
 using Entities;
+using Entities.Animation;
+using Entities.Animation.Constraints;
+using Entities.Animation.Layers;
 using Entities.Animation.AnimXCurves;
 using Entities.Animation.AnimXCurves.Filtering;
 using Entities.Components;
 using Entities.Components.Animation;
+using Entities.Components.Physics;
 using Entities.Connection;
 using Entities.ExposedDetails;
 using Entities.JalvorixCaptureTools.SensorHub.Smartglove;
@@ -92,5 +96,31 @@ namespace Program.Tests.EntitiesCore
 
         private static string ExposedDetailsPath(EntityComponent component, string member) =>
             ExposedPropertyFactory.BuildUniquePropertyTargetPath(component, member);
+
+        private static BaseAnimatableReference[] Constrain(BaseConstraint constraint, Func<HumanoidComponent, TransformComponent> bone, out TransformComponent transform)
+        {
+            var newton = EntityFactory.LoadNewtonWorld().RootEntities[0].GetComponent<NewtonComponent>();
+            var layer = new TimeActionInstanceLayer("Body");
+            layer.SetMainTarget(newton.animatableComponent);
+            layer.TryGetKeyForAnimatable(newton.animatableComponent, out string key);
+            transform = bone(newton.humanoidComponent);
+            constraint.SetComponentReference(newton.animatableComponent.GetPathForComponent(transform), key);
+            return layer.animatables.ToArray();
+        }
+
+        [Fact]
+        public void ACollisionConstraintOnALeafJointGivesItACapsuleOnTheJoint()
+        {
+            var collision = new CollisionConstraint();
+            var animatables = Constrain(collision, humanoid =>
+            {
+                var joint = humanoid.GetBoneEntity(HumanBodyBone.HEAD).transform;
+                while (joint.childCount > 0)
+                    joint = joint.GetChild(0);
+                return joint;
+            }, out var leaf);
+            collision.Execute(animatables);
+            Assert.Equal(0f, leaf.entity.GetComponent<CapsuleColliderComponent>().Height);
+        }
     }
 }

@@ -187,10 +187,10 @@ namespace Entities.Animation.Constraints
                 if (targetCollider == null)
                 {
                     // A thin capsule is added along the bone from this joint to its first child:
-                    // centred halfway, as long as the child offset, radius 0.008. Index 0 is read
-                    // without a check, so this needs at least one child.
+                    // centred halfway, as long as the child offset, radius 0.008. A joint with no
+                    // child gets one of no length, on the joint.
                     var cap = c.entity.AddComponent<Entities.Components.Physics.CapsuleColliderComponent>();
-                    var child = c.GetChild(0).localPosition;
+                    var child = c.childCount > 0 ? c.GetChild(0).localPosition : default;
                     cap.Center = child / 2;
                     cap.Radius = 0.008f;
                     cap.Height = child.Magnitude();
