@@ -122,5 +122,18 @@ namespace Program.Tests.EntitiesCore
             collision.Execute(animatables);
             Assert.Equal(0f, leaf.entity.GetComponent<CapsuleColliderComponent>().Height);
         }
+
+        [Fact]
+        public void AnInactiveSmoothLiveConstraintLeavesTheTransformAlone()
+        {
+            var smooth = new SmoothLiveConstraint();
+            var animatables = Constrain(smooth, humanoid => humanoid.GetBoneEntity(HumanBodyBone.HEAD).transform, out var head);
+            smooth.Execute(animatables);
+            var turned = Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.05f) * head.localRotation;
+            head.SetLocalRotation(turned);
+            smooth.isConstraintActive = false;
+            smooth.Execute(animatables);
+            Assert.Equal(turned, head.localRotation);
+        }
     }
 }

@@ -174,6 +174,8 @@ namespace Entities.Animation.Constraints
 
         public override void Execute(ReadOnlySpan<BaseAnimatableReference> animatables, bool forceExecute = false)
         {
+            if (!forceExecute && !isConstraintActive)
+                return;
 
             if (componentCount == 0)
                 return;
