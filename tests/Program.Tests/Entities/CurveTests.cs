@@ -124,5 +124,18 @@ namespace Program.Tests.EntitiesCore
             Assert.Equal((1.0, true), (contact.GetKeyTime(0).GetSecondsDouble(), contact.GetKeyBoolValue(0)));
             Assert.Equal((2.0, false), (contact.GetKeyTime(1).GetSecondsDouble(), contact.GetKeyBoolValue(1)));
         }
+
+        [Fact]
+        public void ASwappedBufferReadsTheKeysSwappedOut()
+        {
+            var curve = new FloatCurve(0, CurveKeyType.FULL);
+            curve.AddKey(new TimeLong(0.0), 1f);
+            curve.StoreBuffer();
+            curve.SetKeyValue(0, 5f);
+            curve.SwapBuffer();
+            var key = new KeyInfo();
+            curve.GetBufferKeyInfo(ref key, 0);
+            Assert.Equal((1f, 5f), (curve.GetKeyValue(0), key.value));
+        }
     }
 }

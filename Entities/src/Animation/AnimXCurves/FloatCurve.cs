@@ -1278,6 +1278,7 @@ namespace Entities.Animation.AnimXCurves
             // Restore Old
             _bufferModel = oldModel;
             _bufferKeyType = oldKeyType;
+            _bufferControl = AllocTypedCurveControl(_bufferKeyType, _bufferModel);
         }
 
         /// <summary>
