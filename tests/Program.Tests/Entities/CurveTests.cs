@@ -137,5 +137,18 @@ namespace Program.Tests.EntitiesCore
             curve.GetBufferKeyInfo(ref key, 0);
             Assert.Equal((1f, 5f), (curve.GetKeyValue(0), key.value));
         }
+
+        [Fact]
+        public void KeyInfosAtIndicesTakeTheTimestampCurvesTimes()
+        {
+            var curve = TwoKeys(TangentType.Linear, 0f);
+            var timestamps = new FloatCurve(0, CurveKeyType.FULL);
+            timestamps.AddKey(new TimeLong(0.0), 0f);
+            timestamps.AddKey(new TimeLong(2.0), 0f);
+            curve.SetTimestampCurve(timestamps);
+            var keys = new KeyInfo[1];
+            curve.GetKeyInfos(new[] { 1 }, keys);
+            Assert.Equal(2.0, keys[0].time.GetSecondsDouble(), 3);
+        }
     }
 }

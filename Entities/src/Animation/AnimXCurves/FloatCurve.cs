@@ -592,7 +592,8 @@ namespace Entities.Animation.AnimXCurves
             // If there is no TimeWrap curve return clean
             if (_timestampCurve != null)
             {
-                _control.GetKeyInfosTime(indices, keyInfos);
+                for (int i = 0; i < indices.Length; i++)
+                    keyInfos[i].time = _timestampCurve.GetKeyTime(indices[i]);
             }
         }
 
