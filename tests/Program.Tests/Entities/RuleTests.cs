@@ -2,6 +2,7 @@ using System;
 using System.Numerics;
 using Entities;
 using Entities.Animation;
+using Entities.Animation.AnimatablePaths;
 using Entities.Animation.Constraints;
 using Entities.Animation.Layers;
 using Entities.Animation.AnimXCurves;
@@ -134,6 +135,14 @@ namespace Program.Tests.EntitiesCore
             smooth.isConstraintActive = false;
             smooth.Execute(animatables);
             Assert.Equal(turned, head.localRotation);
+        }
+
+        [Fact]
+        public void ArrayTargetPathsStartWithTheirEntities()
+        {
+            var entities = new[] { EntityFactory.LoadNewtonWorld().RootEntities[0] };
+            string path = AnimatableAnimationTargetPath.BuildPathForArrayTarget(entities, typeof(TransformComponent), "points").ToString();
+            Assert.StartsWith(AnimatablePath.BuildPathForComponent(entities, typeof(TransformComponent)), path);
         }
     }
 }

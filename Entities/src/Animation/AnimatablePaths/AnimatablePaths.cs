@@ -88,6 +88,8 @@ namespace Entities.Animation.AnimatablePaths
         public static StringBuilder BuildPathForArrayTarget(IList<Entity> entities, Type component, String propertyName)
         {
             var stringBuilder = new StringBuilder();
+            if (entities != null)
+                AppendPathForEntities(stringBuilder, entities);
             AppendPathForComponent(stringBuilder, component);
             // Returns the builder unfinished, so the caller can append the element name and
             // target.
