@@ -144,5 +144,16 @@ namespace Program.Tests.EntitiesCore
             string path = AnimatableAnimationTargetPath.BuildPathForArrayTarget(entities, typeof(TransformComponent), "points").ToString();
             Assert.StartsWith(AnimatablePath.BuildPathForComponent(entities, typeof(TransformComponent)), path);
         }
+
+        [Fact]
+        public void RotationLimitClampsAHalfTurn()
+        {
+            var limit = new Entities.Components.Limits.RotationLimitComponent();
+            var settings = limit.RotationLimitDataContainer;
+            settings.isRotationLimitEnabled = settings.isYRotationLimitEnabled = true;
+            (settings.minRotation, settings.maxRotation) = (new Vector3(0, -90, 0), new Vector3(0, 90, 0));
+            var limited = limit.RotationLimit(new Quaternion(0, 1, 0, 0));
+            Assert.True(Quaternion.Dot(Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.PI / 2), limited) > 0.9999f);
+        }
     }
 }

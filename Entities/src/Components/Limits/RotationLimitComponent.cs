@@ -37,13 +37,15 @@ namespace Entities.Components.Limits
 
         /// <summary>
         /// Divides X, Y and Z by W so that each becomes tan(angle/2) for its axis. W becomes 1, and
-        /// the result is normalized at the end. When W is 0 the division gives infinity or NaN.
+        /// the result is normalized at the end. A half turn has W = 0; W is then taken as a tiny
+        /// value, so the axes it turns about get almost 180 degrees and the others 0.
         /// </summary>
         public Quaternion RotationLimit(Quaternion value)
         {
             Quaternion result = value;
             if (rotationLimitDataContainer.isRotationLimitEnabled)
             {
+                if (result.W == 0f) result.W = 1e-6f;
                 result.X /= result.W;
                 result.Y /= result.W;
                 result.Z /= result.W;
