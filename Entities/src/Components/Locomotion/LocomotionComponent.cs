@@ -1016,7 +1016,7 @@ namespace Entities.Components.Locomotion
 			// drift stays flat over the span. The percentage is taken at the span's midpoint. For
 			// example, with total = 600 and a span 100..200 past framestart, the whole span gets
 			// 150/600 = 0.25.
-			for (int f = 1; f < leftFootChange.Count - 1; f += 2)
+			for (int f = 1; f < leftFootChange.Count; f += 2)
 			{
 				var keyBefore = leftFootChange[f - 1];
 				var keyAfter = leftFootChange[f];
