@@ -1032,7 +1032,7 @@ namespace Entities.Components.Locomotion
 			//right foot distribution with offset due to the body being moved by movement due to last good frame to the newer
 			FloatCurve rightFootPercent = new FloatCurve(rightFootChange.Count, CurveKeyType.SMALL, true);
 
-			for (int f = 1; f < rightFootChange.Count - 1; f += 2)
+			for (int f = 1; f < rightFootChange.Count; f += 2)
 			{
 				var keyBefore = rightFootChange[f - 1];
 				var keyAfter = rightFootChange[f];
