@@ -893,8 +893,8 @@ namespace Entities.Components
         {
             GetLiveNewtonIndex(out int index, out int count);
             return new Vector3(
-                0,
                 (index - (count - 1) * 0.5f),
+                0,
                 -2);
         }
 

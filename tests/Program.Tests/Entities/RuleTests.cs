@@ -155,5 +155,21 @@ namespace Program.Tests.EntitiesCore
             var limited = limit.RotationLimit(new Quaternion(0, 1, 0, 0));
             Assert.True(Quaternion.Dot(Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.PI / 2), limited) > 0.9999f);
         }
+
+        [Fact]
+        public void ActorsCalibrateSideBySideOnTheFloor()
+        {
+            var world = new World();
+            var actors = new[] { EntityFactory.CreateEntityWithActorProfile(), EntityFactory.CreateEntityWithActorProfile() };
+            foreach (var actor in actors)
+                world.AddEntityAsRoot(actor);
+            foreach (var actor in actors)
+            {
+                actor.GetComponent<NewtonComponent>().SetCalibrationPosition();
+                actor.GetComponent<NewtonComponent>().SetCalibrationState(true);
+            }
+            Assert.Equal(new Vector3(-0.5f, 0, -2), actors[0].transform.position);
+            Assert.Equal(new Vector3(0.5f, 0, -2), actors[1].transform.position);
+        }
     }
 }
