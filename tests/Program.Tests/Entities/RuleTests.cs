@@ -171,5 +171,18 @@ namespace Program.Tests.EntitiesCore
             Assert.Equal(new Vector3(-0.5f, 0, -2), actors[0].transform.position);
             Assert.Equal(new Vector3(0.5f, 0, -2), actors[1].transform.position);
         }
+
+        [Fact]
+        public void ASuitWithEverySensorOfflineHasAZeroMagnetometerMean()
+        {
+            var world = LiveInputTests.LiveWorld();
+            var frame = new SmartsuitProFrameDeserializer().DeserializeBytes(LiveInputTests.HubPacket("D001", 0, 10, (64, LiveInputTests.Turn)));
+            Assert.True(world.TrySyncLiveInputHubFrame(ref frame));
+            world.PlaybackAtTime(new TimeLong(1.0));
+            var suit = world.GetLiveActionByDeviceID("D001").GetSyncedLiveEntity().GetComponent<Entities.Components.LiveInput.SmartsuitProComponent>();
+            suit.OnDeserialize();
+            Assert.NotEmpty(suit.GetAllMCUComponents());
+            Assert.Equal(Vector3.Zero, suit.WorldMagnetometerMean);
+        }
     }
 }

@@ -85,9 +85,8 @@ namespace Entities.Components.LiveInput
                 }
             }
 
-            // With every sensor offline magCount is 0, and the float division yields NaN
-            // components rather than an exception.
-            return magSum / magCount;
+            // With every sensor offline magCount is 0, and the mean is zero.
+            return magCount > 0 ? magSum / magCount : Vector3.Zero;
         }
 
         [IgnoreMember] public Vector3 WorldMagnetometerMean { get => CalculateMagnetometerMean(); }
