@@ -86,8 +86,8 @@ namespace EntitiesUserFunctions.Commands.CoilPro
                 // into.
                 if (mainLayer == null)
                 {
-                    Commands.Add(new InsertNewLayerCommand(actorClip as BaseClip, typeof(TimeActionInstanceLayer), 0,
-                        "Root Layer", actorComponent.animatableComponent));
+                    Do(new InsertNewLayerCommand(actorClip as BaseClip, typeof(TimeActionInstanceLayer), 0,
+                        "Root Layer", actorComponent.animatableComponent), false);
                     mainLayer = actorClip.GetRootLayer();
                 }
 

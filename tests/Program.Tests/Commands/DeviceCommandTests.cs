@@ -1,7 +1,10 @@
 using System.Numerics;
 using Entities.Animation;
+using Entities.Animation.Constraints;
+using Entities.Animation.Layers;
 using Entities.Components;
 using Entities.Components.LiveInput;
+using Entities.Persistence;
 using Entities.Pipeline;
 using EntitiesUserFunctions.Commands;
 using EntitiesUserFunctions.Commands.CoilPro;
@@ -70,6 +73,33 @@ namespace Program.Tests.Commands
             // A calibration has no undo: undoing it raises no change.
             manager.Undo();
             Assert.Empty(changes);
+        }
+
+        [Fact]
+        public void CoilMovesItsActorWhenTheActorsClipHasNoRootLayerYet()
+        {
+            var world = new World();
+            var actor = EntityFactory.CreateEntityWithActorProfile();
+            world.AddEntityAsRoot(actor);
+            var newton = actor.GetComponent<NewtonComponent>();
+            var coilEntity = EntityFactory.CreateCoilPro();
+            world.AddEntityAsRoot(coilEntity);
+            var coil = coilEntity.GetComponent<CoilProComponent>();
+            // A take whose only layer is the coil's: the actor is attached to the coil.
+            var clip = new ActorClip(newton) { name = "Take" };
+            var coilLayer = new TimeActionInstanceLayer("Coil Pro");
+            clip.AddLayer(coilLayer);
+            coilLayer.SetMainTarget(coilEntity.GetComponent<Entities.Components.Animation.AnimatableComponent>());
+            coilLayer.action.AddConstraint(new SmartglovesCoilProConstraint());
+            world.AddClipPlayer(clip);
+            world.SetActiveClip(clip);
+            Assert.Null(clip.GetRootLayer());
+
+            var move = new MoveCoilProCommand(coil, new Vector3(1f, 0f, 2f));
+            manager.Do(move);
+            Assert.NotNull(clip.GetRootLayer());
+            Assert.True(move.Update(new Vector3(3f, 0f, 0f)));
+            Assert.Equal(new Vector2(3f, 0f), XZ(newton.entity.root.transform.position));
         }
     }
 }
