@@ -88,5 +88,20 @@ namespace Program.Tests.EntitiesCore
             await transport.Abort();
             await broker.StopAsync();
         }
+
+        [Fact]
+        public async Task HttpTransportEndsTheRequestWhenHandingItOnFails()
+        {
+            var transport = new HttpTransport("127.0.0.1");
+            transport.onDataReceived += (_, _) => throw new System.InvalidOperationException("not handled");
+            int port = FreePort(SocketType.Stream);
+            Assert.True(transport.StartListening(port, CancellationToken.None));
+            using var http = new HttpClient();
+            var request = http.PostAsync($"http://127.0.0.1:{port}/", new StringContent("{\"command\":1}"));
+            var done = await Task.WhenAny(request, Task.Delay(5000));
+            await transport.StopListening();
+            Assert.Same(request, done);
+            Assert.Equal(HttpStatusCode.InternalServerError, request.Result.StatusCode);
+        }
     }
 }

@@ -101,9 +101,10 @@ namespace Entities.Connection.DataTransport
         {
             if (token.IsCancellationRequested || !_listener.IsListening)
                 return;
+            HttpListenerContext context = null;
             try
             {
-                var context = _listener.GetContext();
+                context = _listener.GetContext();
                 context.Response.ContentType = "application/json";
                 context.Response.SendChunked = false;
                 context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
@@ -115,6 +116,13 @@ namespace Entities.Connection.DataTransport
             }
             catch (Exception e)
             {
+                // A request taken but not answered is answered as failed, so its client does not
+                // wait on it.
+                if (context != null)
+                {
+                    context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                    context.Response.Close();
+                }
                 var ex = new DataTransportException($"Failed to listen to HTTP transport in http transport with port: {_listener.Prefixes}", e);
                 Logger.Verbose(ex, ex.Message);
                 throw ex;
