@@ -15,6 +15,7 @@ using EntityTypes;
 using EntityTypes.Animation;
 using EntityTypes.LiveInputFrames;
 using EntitiesUserFunctions.Commands.LiveInputPairing;
+using InputDeviceSonyGolem.CaptureTools;
 using Xunit;
 
 namespace Program.Tests.EntitiesCore
@@ -200,6 +201,42 @@ namespace Program.Tests.EntitiesCore
             float previous = 0f, twist = 180f;
             Assert.True(Task.Run(() => KinematicStatic.ContinuousAngleValue(ref previous, ref twist)).Wait(5000));
             Assert.Equal(180f, twist);
+        }
+
+        /// <summary>A mocopi frame of 27 joints, each a child of the one before; spine holds spineHeight.</summary>
+        private static SkeletalInputFrame Mocopi(bool definition, int frameNumber, float spineHeight)
+        {
+            var frame = new SkeletalInputFrame { UserProductID = "M001", frameNumber = frameNumber, TimeStamp = new TimeLong(frameNumber * 0.02) };
+            frame.SetDefinitionFlag(definition);
+            frame.jointIds = new int[27];
+            frame.parentJointIds = new int[27];
+            frame.positionsX = new float[27]; frame.positionsY = new float[27]; frame.positionsZ = new float[27];
+            frame.rotationsX = new float[27]; frame.rotationsY = new float[27]; frame.rotationsZ = new float[27]; frame.rotationsW = new float[27];
+            for (int i = 0; i < 27; i++)
+            {
+                frame.jointIds[i] = i;
+                frame.parentJointIds[i] = i - 1;
+                frame.positionsY[i] = i == 3 ? spineHeight : 0.1f;
+                frame.rotationsW[i] = 1f;
+            }
+            return frame;
+        }
+
+        [Fact]
+        public void ANewMocopiDefinitionRebuildsTheSkeleton()
+        {
+            var buffer = new SonyGolemFrameBuffer();
+            var root = (Entity)null;
+            foreach (var (spineHeight, frameNumber) in new[] { (0.1f, 1), (0.3f, 2) })
+            {
+                buffer.SetDefinitionFrame(Mocopi(true, 0, spineHeight));
+                var motion = Mocopi(false, frameNumber, 0.1f);
+                buffer.SetDeserializedFrameExchange(ref motion);
+                root ??= buffer.CreateLiveInputRoot();
+                Assert.True(buffer.UpdateLiveInputComponentAndFrame(root));
+            }
+            var spine = root.GetComponent<HumanoidComponent>().GetBoneEntity(HumanBodyBone.Spine);
+            Assert.Equal(0.3f, spine.transform.localPosition.Y, 4);
         }
     }
 }

@@ -167,6 +167,12 @@ namespace InputDeviceSonyGolem.CaptureTools
                 // entities exist when motion is written.
                 Update(component, definitionFrame, rootEntity);
             }
+            else if (definitionFrame != null)
+            {
+                // A definition that arrived since is applied too, so a different one rebuilds the
+                // hierarchy.
+                Update(component, definitionFrame, rootEntity);
+            }
 
             if(frame!=null && component != null && rootEntity != null)
             {
@@ -187,9 +193,10 @@ namespace InputDeviceSonyGolem.CaptureTools
             else if(component.definitionFrame.component != null)
             {
                 Update(component.definitionFrame.component, inputFrame);
-                // The rebuild check runs only when the definition frame number changes. The hash
-                // comparison then avoids tearing down the hierarchy for an identical resend.
-                if (component.latestDefinitionIndex != component.definitionFrame.component.frameNumber)
+                // The rebuild check runs when the definition frame number changes, and always for
+                // frame 0, which every definition uses. The hash comparison then avoids tearing
+                // down the hierarchy for an identical resend.
+                if (component.latestDefinitionIndex != component.definitionFrame.component.frameNumber || component.definitionFrame.component.frameNumber == 0)
                 {
                     component.latestDefinitionIndex = component.definitionFrame.component.frameNumber;
                     if (!IsSameDefinitionFrame(component, component.definitionFrame.component))
