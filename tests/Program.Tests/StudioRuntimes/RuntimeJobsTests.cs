@@ -359,7 +359,6 @@ namespace Program.Tests.StudioRuntimes
             Assert.True(await done.Task);
             Assert.NotEmpty(Directory.GetFiles(Data("exported")));
         }
-    
 
         /// <summary>
         /// Signs a dummy-login variant in and selects its team, as the host does for those, and
@@ -395,7 +394,6 @@ namespace Program.Tests.StudioRuntimes
             var server = await SQLiteScenePersistence.Create(Data("server"), team, project, sceneId);
             Assert.Contains((await server.LoadSceneData(team, project, sceneId)).sceneAssets, a => a.name == prop && !a.is_deleted);
         }
-    
 
         [Fact]
         public async Task A_modified_scene_whose_sync_meets_one_conflict_is_synced_once_more_and_the_sync_ends()
